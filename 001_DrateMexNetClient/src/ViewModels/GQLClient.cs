@@ -42,7 +42,7 @@ namespace DrateMex.Net.Client.ViewModels
 		{
 		}
 
-		public GQLClient(GQLClientType type, Login login, App app, Settings settings, Func<Task<Contract.StatusResponse>> getRemoteConfig) : this(type, login, getRemoteConfig)
+		public GQLClient(GQLClientType type, Login login, Models.App app, Settings settings, Func<Task<Contract.StatusResponse>> getRemoteConfig) : this(type, login, getRemoteConfig)
 		{
 			// Only Service clients get this handler chain and basic credentials. Other types keep
 			// the plain HttpClient and use a bearer token instead.

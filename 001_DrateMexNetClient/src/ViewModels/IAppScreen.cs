@@ -17,7 +17,7 @@ namespace DrateMex.Net.Client.ViewModels
 	public interface IAppScreen
 	{
 		Env Env { get; set; }
-		App App { get; }
+		Models.App App { get; }
 		Address[] Addresses { get; }
 		NotifyValue<Settings> Settings { get; }
 		ShellViewModel Shell { get; }

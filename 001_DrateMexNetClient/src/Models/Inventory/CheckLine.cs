@@ -10,7 +10,6 @@ using DrateMex.Net.Client.Controls.Behaviors;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.ViewModels.Inventory;
-using DrateMex.Net.Client.ViewModels.Main;
 using DrateMex.Contract;
 using Common.NHibernate;
 using Common.Tools;

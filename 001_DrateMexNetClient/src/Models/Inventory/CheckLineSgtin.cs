@@ -1,7 +1,6 @@
 using System;
 using System.Reactive.Linq;
 using DrateMex.Net.Client.ViewModels.Inventory;
-using DrateMex.Net.Client.ViewModels.Main;
 using DrateMex.Contract;
 using Common.NHibernate;
 using NHibernate;

@@ -20,7 +20,6 @@ using NHibernate;
 using NHibernate.Linq;
 using ReactiveUI;
 using static DrateMex.Net.Client.Config.Caliburn.ViewModelHelper;
-using static Common.Tools.Helpers;
 
 namespace DrateMex.Net.Client.ViewModels.Inventory
 {

@@ -14,7 +14,6 @@ using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels.Waybills;
 using DrateMex.Net.Client.Views.Inventory;
 using Common.Tools;
-using MenuItem = DrateMex.Net.Client.Models.MenuItem;
 
 namespace DrateMex.Net.Client.ViewModels.Inventory
 {

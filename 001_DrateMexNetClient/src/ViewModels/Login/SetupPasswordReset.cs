@@ -5,7 +5,7 @@ using DrateMex.Contract;
 using DrateMex.Net.Client.Helpers;
 using NHibernate;
 
-namespace DrateMex.Net.Client.ViewModels.Login
+namespace DrateMex.Net.Client.Views.Login
 {
     /// <summary>
     /// First step of password recovery: sends the entered name to the server.

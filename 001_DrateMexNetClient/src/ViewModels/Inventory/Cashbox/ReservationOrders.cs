@@ -492,7 +492,7 @@ lines {
 		/// settings if none exists yet, and fetches remote config through HttpHelper.
 		/// </summary>
 		public async Task<ReservationOrdersStatictic> GetResrervationOrdersStatistics(Address address, CancellationToken token,
-			Login login,App app, Client.Models.Settings settings, Config.Config config, NotifyValue<LocalSettings> localSettings)
+			Login login, Models.App app, Client.Models.Settings settings, Config.Config config, NotifyValue<LocalSettings> localSettings)
 		{
 			base.OnInitialize();
 
@@ -529,7 +529,7 @@ query Orders_Statistics($addressId : Long!) {
 		/// way as the statistics call, with its own error message.
 		/// </summary>
 		public async Task SetUnreservedQuantity(List<int> linesIds, CancellationToken token,
-			Login login, App app, Client.Models.Settings settings, Config.Config config, NotifyValue<LocalSettings> localSettings)
+			Login login, Models.App app, Client.Models.Settings settings, Config.Config config, NotifyValue<LocalSettings> localSettings)
 		{
 			base.OnInitialize();
 
