@@ -7,6 +7,7 @@ using DrateMex.Net.Client.Config.Caliburn;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using Caliburn.Micro;
+using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
 
 namespace DrateMex.Net.Client.ViewModels
 {

@@ -5,6 +5,7 @@ using DrateMex.Net.Client.Models.Commands;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using Caliburn.Micro;
 using log4net;
+using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
 
 namespace DrateMex.Net.Client.Models.Results
 {

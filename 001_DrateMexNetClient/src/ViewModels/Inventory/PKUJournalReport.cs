@@ -20,6 +20,7 @@ using NHibernate;
 using DrateMex.Net.Client.ViewModels.Reports;
 
 using Common.Tools;
+using Caliburn.Micro;
 
 namespace DrateMex.Net.Client.ViewModels.Inventory
 {

@@ -7,6 +7,8 @@ using DrateMex.Net.Client.Config.Caliburn;
 using Caliburn.Micro;
 using Common.Tools;
 using ReactiveUI;
+using Message = Common.Tools.Message;
+using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
 
 namespace DrateMex.Net.Client.ViewModels.Parts
 {
