@@ -14,6 +14,7 @@ using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Inventory;
 using Common.NHibernate;
 using Common.Tools;
+using Common.Tools.Helpers;
 using Ionic.Zip;
 using log4net;
 using Microsoft.Win32;

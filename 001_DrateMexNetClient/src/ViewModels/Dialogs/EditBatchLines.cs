@@ -8,7 +8,6 @@ using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels.Parts;
 using Caliburn.Micro;
-using Common.Models;
 using Common.Tools;
 using Dapper;
 using Humanizer;

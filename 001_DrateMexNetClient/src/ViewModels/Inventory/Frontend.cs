@@ -17,8 +17,6 @@ using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Player;
 using Common.Tools;
-using Common.Tools.CallMonad;
-using Common.Tools.Calculator;
 using DynamicData;
 using DynamicData.Binding;
 using NHibernate.Criterion;

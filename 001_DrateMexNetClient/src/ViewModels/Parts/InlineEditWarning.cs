@@ -7,6 +7,7 @@ using DrateMex.Net.Client.Config.Caliburn;
 using Caliburn.Micro;
 using Common.Tools;
 using ReactiveUI;
+using Message = Common.Tools.Message;
 
 namespace DrateMex.Net.Client.ViewModels.Parts
 {

@@ -8,8 +8,6 @@ using Caliburn.Micro;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;
-using ILog = Common.Tools.Logging.ILog;
-using LogManager = Common.Tools.Logging.LogManager;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills
 {

@@ -7,7 +7,6 @@ using DrateMex.Net.Client.Models.Commands;
 using DrateMex.Net.Client.Models.Configs;
 using DrateMex.Net.Client.Models.Entities;
 using DrateMex.Net.Client.Models.Results;
-using Common.Models;
 using Dapper;
 using Dapper.Contrib.Extensions;
 using NHibernate.Dialect;

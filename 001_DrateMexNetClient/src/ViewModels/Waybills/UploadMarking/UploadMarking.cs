@@ -28,7 +28,6 @@ using DrateMex.Net.Client.Models.Results.ForMarking;
 using DrateMex.Net.Client.ViewModels.Parts;
 using Common.Tools;
 using Common.Tools.Helpers;
-using Common.Tools.IoC;
 using ReactiveUI;
 using Caliburn.Micro;
 using Common.NHibernate;

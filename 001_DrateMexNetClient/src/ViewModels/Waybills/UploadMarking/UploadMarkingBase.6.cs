@@ -13,6 +13,7 @@ using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using Caliburn.Micro;
 using Common.Tools;
+using NHibernate.Util;
 using NHibernate.Linq;
 using static DrateMex.Net.Client.Models.Inventory.SgtinAction;
 using Document = DrateMex.Net.Client.Models.HonestSign.Xml.Document;
