@@ -1,0 +1,29 @@
+using System.Data;
+using System.Data.Common;
+
+namespace DrateMex.Net.Client.Helpers
+{
+	public static class DbConnectionHelper
+	{
+		public static bool IsSqlite(this DbConnection connection)
+		{
+			return NHHelper.IsSqlite(connection);
+		}
+
+		/// <summary>
+		/// Reads the whole result of the query into a table, with the schema (keys included)
+		/// the reader reports.
+		/// </summary>
+		public static DataTable Fill(this DbConnection connection, string sql)
+		{
+			using (var command = connection.CreateCommand()) {
+				command.CommandText = sql;
+				using (var reader = command.ExecuteReader()) {
+					var table = new DataTable();
+					table.Load(reader);
+					return table;
+				}
+			}
+		}
+	}
+}
