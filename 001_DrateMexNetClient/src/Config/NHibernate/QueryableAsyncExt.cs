@@ -15,7 +15,7 @@ namespace DrateMex.Net.Client.Config.NHibernate
 		}
 
 		/// <summary>
-		/// Query<T> limited to rows of the addresses this copy serves (Address.Available), read
+		/// The session's query of T limited to rows of the addresses this copy serves (Address.Available), read
 		/// through the given session; T must map an Address reference.
 		/// </summary>
 		public static IQueryableAsync<T> AuthQuery<T>(this ISessionAsync sessionAsync, ISession session)
