@@ -1,0 +1,83 @@
+// Stand-in for Devart.Data.MySql.MySqlConnection (dotConnect for MySQL, not served by NuGet): only the members
+// DrateMex.Net calls, handing on to MySqlConnector. NHibernate's DevartDriver and Dapper reach the server through it.
+using System.Data;
+using System.Data.Common;
+
+namespace Devart.Data.MySql
+{
+	public class MySqlConnection : DbConnection
+	{
+		public MySqlConnection()
+		{
+			Inner = new MySqlConnector.MySqlConnection();
+		}
+
+		public MySqlConnection(string connectionString)
+		{
+			Inner = new MySqlConnector.MySqlConnection(connectionString);
+		}
+
+		internal MySqlConnector.MySqlConnection Inner { get; }
+
+		public override string ConnectionString
+		{
+			get => Inner.ConnectionString;
+			set => Inner.ConnectionString = value;
+		}
+
+		public override int ConnectionTimeout => Inner.ConnectionTimeout;
+
+		public override string Database => Inner.Database;
+
+		public override string DataSource => Inner.DataSource;
+
+		public override string ServerVersion => Inner.ServerVersion;
+
+		public override ConnectionState State => Inner.State;
+
+		public override void Open()
+		{
+			var state = State;
+			MySqlException.Translate(() => Inner.Open());
+			OnStateChange(new StateChangeEventArgs(state, State));
+		}
+
+		public override void Close()
+		{
+			var state = State;
+			Inner.Close();
+			OnStateChange(new StateChangeEventArgs(state, State));
+		}
+
+		public override void ChangeDatabase(string databaseName)
+		{
+			MySqlException.Translate(() => Inner.ChangeDatabase(databaseName));
+		}
+
+		// NHibernate's MySQLDataBaseSchema reads the metadata collections through these.
+		public override DataTable GetSchema() => MySqlException.Translate(() => Inner.GetSchema());
+
+		public override DataTable GetSchema(string collectionName)
+			=> MySqlException.Translate(() => Inner.GetSchema(collectionName));
+
+		public override DataTable GetSchema(string collectionName, string[] restrictionValues)
+			=> MySqlException.Translate(() => Inner.GetSchema(collectionName, restrictionValues));
+
+		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
+		{
+			return new MySqlTransaction(this, MySqlException.Translate(() => Inner.BeginTransaction(isolationLevel)));
+		}
+
+		protected override DbCommand CreateDbCommand()
+		{
+			return new MySqlCommand { Connection = this };
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				Inner.Dispose();
+			base.Dispose(disposing);
+		}
+	}
+}

@@ -1,0 +1,33 @@
+// Stand-in for ReactiveUI's ReactiveCollection<T> (gone from ReactiveUI 20): only the members DrateMex.Net calls.
+// An observable collection whose Reset swaps the whole content with a single Reset notification.
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+
+namespace ReactiveUI
+{
+	public class ReactiveCollection<T> : ObservableCollection<T>
+	{
+		public ReactiveCollection()
+		{
+		}
+
+		public ReactiveCollection(IEnumerable<T> items) : base(items)
+		{
+		}
+
+		public void Reset(IEnumerable<T> items)
+		{
+			CheckReentrancy();
+			Items.Clear();
+			if (items != null) {
+				foreach (var item in items)
+					Items.Add(item);
+			}
+			OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
+			OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+			OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+		}
+	}
+}
