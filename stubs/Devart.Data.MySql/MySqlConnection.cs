@@ -61,7 +61,18 @@ namespace Devart.Data.MySql
 			=> MySqlException.Translate(() => Inner.GetSchema(collectionName));
 
 		public override DataTable GetSchema(string collectionName, string[] restrictionValues)
-			=> MySqlException.Translate(() => Inner.GetSchema(collectionName, restrictionValues));
+		{
+			// Devart restricts "Columns" by (database, table, column) and names the column "Name"; MySqlConnector
+			// (as NHibernate calls it) by (catalog, schema, table, column) with COLUMN_NAME. The three-value form is
+			// Devart's: it is turned into MySqlConnector's and the result gets the Devart "Name" column too.
+			var devartColumns = collectionName == "Columns" && restrictionValues?.Length == 3;
+			if (devartColumns)
+				restrictionValues = new[] { null, restrictionValues[0], restrictionValues[1], restrictionValues[2] };
+			var table = MySqlException.Translate(() => Inner.GetSchema(collectionName, restrictionValues));
+			if (devartColumns && !table.Columns.Contains("Name"))
+				table.Columns.Add("Name", typeof(string), "COLUMN_NAME");
+			return table;
+		}
 
 		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
 		{
