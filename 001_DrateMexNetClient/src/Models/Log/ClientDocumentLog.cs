@@ -105,7 +105,7 @@ namespace DrateMex.Net.Client.Models.Log
                 if (DocumentType.StartsWith(((LogDocType)item).GetDescription())) typeDoc = (LogDocType)item;
             }
 
-            TypeDoc = typeDoc;
+            TypeDoc = (InventoryDocType)typeDoc;
         }
     }
 }
