@@ -1,0 +1,15 @@
+namespace DrateMex.Net.Client.Models.Inventory
+{
+	/// <summary>
+	/// Sync base of the documents and marking entities; unlike BaseSync a hidden row can be
+	/// brought back, which marks it changed again.
+	/// </summary>
+	public abstract class BaseSync2 : BaseSync
+	{
+		public virtual void Unhide()
+		{
+			Hidden = false;
+			IsNew = true;
+		}
+	}
+}

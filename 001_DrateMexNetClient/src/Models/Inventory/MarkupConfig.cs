@@ -1,0 +1,20 @@
+using System;
+
+namespace DrateMex.Net.Client.Models.Inventory
+{
+	/// <summary>
+	/// A markup of a type for a price band Begin..End at an address, capped for vital drugs by
+	/// MaxMarkup.
+	/// </summary>
+	public class MarkupConfig
+	{
+		public virtual Guid Id { get; set; }
+		public virtual Address Address { get; set; }
+		public virtual MarkupType Type { get; set; }
+		public virtual decimal Begin { get; set; }
+		public virtual decimal End { get; set; }
+		public virtual decimal Markup { get; set; }
+		public virtual decimal MaxMarkup { get; set; }
+		public virtual MarkupAssortment MarkupAssortment { get; set; }
+	}
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using Common.NHibernate;
+using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Print;
+
+namespace DrateMex.Net.Client.Models
+{
+	/// <summary>
+	/// The company-wide settings shared by the workstations (one row).
+	/// </summary>
+	public class Settings
+	{
+		public virtual Guid Id { get; set; }
+		public virtual bool IsNew { get; set; }
+
+		public virtual IList<WaybillSettings> Waybills { get; set; } = new List<WaybillSettings>();
+		public virtual IList<MarkupConfig> Markups { get; set; } = new List<MarkupConfig>();
+		[Ignore]
+		public virtual SpecialMarkups SpecialMarkups { get; set; } = new SpecialMarkups();
+		[Ignore]
+		public virtual WaybillProtocolDocumentSettings WaybillProtocolDoc { get; set; } = new WaybillProtocolDocumentSettings();
+
+		public virtual Rounding Rounding { get; set; }
+		public virtual Rounding UnpackingRounding { get; set; }
+		public virtual KKMTaxation KKMTaxation { get; set; }
+		// Markup over the purchase price and the price cap of sales without a stock lot.
+		public virtual decimal Up { get; set; }
+		public virtual decimal MaxCost { get; set; }
+		public virtual bool FreeSale { get; set; }
+		public virtual bool LoadPriceWithLeaders { get; set; }
+		// Months before expiry from which goods count as junk.
+		public virtual int JunkPeriod { get; set; }
+		public virtual Address StaticAddress { get; set; }
+
+		// Auto-order (ADR) settings.
+		public virtual DateTime? ADRLastRecalc { get; set; }
+		public virtual bool ADRMandatory { get; set; }
+		public virtual decimal ADRMandatoryQuantity { get; set; }
+		public virtual bool ADRMarketing { get; set; }
+		public virtual int ADRAnalyzeOrderDays { get; set; }
+		public virtual int ADRWaybillDays { get; set; }
+		public virtual decimal ADROrderQuantityDays { get; set; }
+		public virtual decimal ADRThresholdQuantityDays { get; set; }
+
+		public virtual bool UseProxy { get; set; }
+		public virtual string ProxyHost { get; set; }
+		public virtual int? ProxyPort { get; set; }
+		public virtual string ProxyUserName { get; set; }
+		public virtual string ProxyPassword { get; set; }
+
+		/// <summary>
+		/// The proxy of the settings, or null to let the system proxy apply.
+		/// </summary>
+		public virtual IWebProxy GetProxy()
+		{
+			if (!UseProxy || String.IsNullOrEmpty(ProxyHost))
+				return null;
+			var proxy = new WebProxy(ProxyHost, ProxyPort.GetValueOrDefault(80));
+			if (!String.IsNullOrEmpty(ProxyUserName))
+				proxy.Credentials = new NetworkCredential(ProxyUserName, ProxyPassword);
+			return proxy;
+		}
+
+		/// <summary>
+		/// Message handlers the settings put in front of every request; the settings define none
+		/// of their own.
+		/// </summary>
+		public virtual IEnumerable<DelegatingHandler> Handlers()
+		{
+			return Enumerable.Empty<DelegatingHandler>();
+		}
+	}
+}
