@@ -1,0 +1,24 @@
+using System;
+using DrateMex.Net.Client.Helpers;
+using Caliburn.Micro;
+
+namespace DrateMex.Net.Client.Config.Caliburn.Conventions
+{
+	// Screens keep their bindable state in NotifyValue<T> properties: an element named after such a
+	// property (or a Can guard of that kind) binds to its Value.
+	public static class NotifyValueConvention
+	{
+		public static void Register()
+		{
+			ConventionManager.ValuePath = (property, path) => IsNotifyValue(property.PropertyType) ? path + ".Value" : path;
+		}
+
+		private static bool IsNotifyValue(Type type)
+		{
+			for (; type != null; type = type.BaseType)
+				if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(NotifyValue<>))
+					return true;
+			return false;
+		}
+	}
+}
