@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.Results;
