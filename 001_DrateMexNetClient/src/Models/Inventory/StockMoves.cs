@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using DrateMex.Contract;
+using DrateMex.Net.Client.Config.NHibernate;
+using NHibernate;
+
+namespace DrateMex.Net.Client.Models.Inventory
+{
+	/// <summary>
+	/// The stock moves shared by the stock documents. Each returns the rows to write (the lot,
+	/// its StockLog, the reserve record), so one rule serves the sync and the async sessions.
+	/// </summary>
+	internal static class StockMoves
+	{
+		/// <summary>
+		/// Goods a posted document held leave the lot: the reserve is spent, and a negative
+		/// reserve record brings the document's reserves to zero.
+		/// </summary>
+		public static List<object> Spend(BaseDoc doc, Stock stock, decimal quantity)
+		{
+			stock.ReservedQuantity -= quantity;
+			stock.IsNew = true;
+			return new List<object> {
+				stock,
+				new StockLog(stock.Id, nameof(Stock.ReservedQuantity), stock.ReservedQuantity),
+				new StockReserve(stock, doc, -quantity)
+			};
+		}
+
+		/// <summary>
+		/// Goods come into the free quantity of a lot (surplus, a receipt, a cancelled posting).
+		/// </summary>
+		public static List<object> Income(Stock stock, decimal quantity)
+		{
+			stock.Quantity += quantity;
+			stock.IsNew = true;
+			return new List<object> { stock, new StockLog(stock.Id, nameof(Stock.Quantity), stock.Quantity) };
+		}
+
+		/// <summary>
+		/// Free goods leave a lot without a reserve (a shortage found by a stocktaking).
+		/// </summary>
+		public static List<object> Outcome(Stock stock, decimal quantity)
+		{
+			stock.SetQuantityNoValidate(stock.Quantity - quantity);
+			stock.IsNew = true;
+			return new List<object> { stock, new StockLog(stock.Id, nameof(Stock.Quantity), stock.Quantity) };
+		}
+
+		/// <summary>
+		/// A document gives back what it reserved, e.g. when its line or the document goes.
+		/// </summary>
+		public static List<object> Release(BaseDoc doc, Stock stock, decimal quantity)
+		{
+			var (log, reserve) = stock.Release(doc, quantity);
+			stock.IsNew = true;
+			return new List<object> { stock, log, reserve };
+		}
+
+		public static void Save(ISession session, IEnumerable<object> items)
+		{
+			foreach (var item in items.Where(x => x != null))
+				session.SaveOrUpdate(item);
+		}
+
+		public static async Task Save(ISessionAsync session, IEnumerable<object> items)
+		{
+			foreach (var item in items.Where(x => x != null))
+				await session.Save(item);
+		}
+	}
+}
