@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Common.Tools;
+using DrateMex.Contract;
+using DrateMex.Net.Client.Config.NHibernate;
+using DrateMex.Net.Client.Helpers;
+using DrateMex.Net.Client.Models.Log;
+
+namespace DrateMex.Net.Client.Models.Inventory
+{
+	/// <summary>
+	/// The record of packs opened to sell single units (made by the cash box). Posting spends the
+	/// reserved packs and makes the unit lots available.
+	/// </summary>
+	public class UnpackingDoc : SimpleDoc
+	{
+		protected UnpackingDoc()
+		{
+		}
+
+		public UnpackingDoc(Address address, App app, Login login) : base(app, login)
+		{
+			Address = address;
+		}
+
+		public override Address Address { get; set; }
+		public virtual DateTime? CloseDate { get; set; }
+		public virtual IList<UnpackingLine> Lines { get; set; } = new List<UnpackingLine>();
+
+		public override string DisplayName => "Распаковка";
+		public override InventoryDocType GetDocType() => InventoryDocType.Unpacking;
+		public override bool IsNotPosted => Status == DocStatus.Opened;
+		public override IList<BaseLine> GetLines() => Lines.Cast<BaseLine>().ToList();
+
+		// Writes the line; a scanned code of the opened pack is confirmed on it.
+		public virtual async Task AddLine(ISessionAsync session, UnpackingLine line, string sgtin)
+		{
+			Lines.Add(line);
+			await session.Save(line);
+			if (!String.IsNullOrEmpty(sgtin))
+				await SgtinAction.CreateConfirmSgtinActionsForDocLine(session, this, line, new List<string> { sgtin });
+		}
+
+		public virtual async Task Post(ISessionAsync session)
+		{
+			if (!IsNotPosted)
+				throw new EndUserException($"Документ {this} уже проведен");
+			foreach (var line in Lines) {
+				await StockMoves.Save(session, StockMoves.Spend(this, line.SrcStock, line.Quantity));
+				if (line.DstStock?.Status == StockStatus.InTransit) {
+					line.DstStock.Status = StockStatus.Available;
+					line.DstStock.IsNew = true;
+					await session.Save(line.DstStock);
+					await session.Save(new StockLog(line.DstStock.Id, nameof(Stock.Status), line.DstStock.Status));
+				}
+			}
+			Status = DocStatus.Closed;
+			CloseDate = SystemTime2.Now();
+			IsNew = true;
+			await session.Save(this);
+			await session.Save(new ClientDocumentLog(this, DocumentLogAction.Post));
+		}
+
+		public virtual async Task Delete(Config.Config config, ISessionAsync session)
+		{
+			if (!IsNotPosted)
+				throw new EndUserException($"Документ {this} проведен, удаление невозможно");
+			foreach (var line in Lines.ToArray()) {
+				await StockMoves.Save(session, StockMoves.Release(this, line.SrcStock, line.Quantity));
+				await SgtinAction.DeleteDocumentLine(session, line);
+				await session.Delete(line);
+			}
+			Lines.Clear();
+			await Hide(session);
+			await session.Save(new ClientDocumentLog(this, DocumentLogAction.Deleted));
+		}
+	}
+}
