@@ -13,6 +13,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual DisplacementDoc Doc { get; set; }
 		public virtual Stock SrcStock { get; set; }
 		public virtual Stock DstStock { get; set; }
+		public virtual string Unit { get; set; }
 		public virtual decimal SupplierSum => (SupplierCost ?? 0) * Quantity;
 		public virtual decimal SupplierSumWithoutNds => (SupplierCostWithoutNds ?? 0) * Quantity;
 		public virtual decimal RetailSum => (RetailCost ?? 0) * Quantity;

@@ -7,6 +7,7 @@ using DrateMex.Contract;
 using DrateMex.Net.Client.Config.NHibernate;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Log;
+using Common.NHibernate;
 using NHibernate;
 
 namespace DrateMex.Net.Client.Models.Inventory

@@ -56,6 +56,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual int LinesCount { get; set; }
 		public virtual IList<ReturnLine> Lines { get; set; } = new List<ReturnLine>();
 
+		public virtual string AddressName => Address?.Name;
 		public override string DisplayName => "Возврат поставщику";
 		public override InventoryDocType GetDocType() => InventoryDocType.Return;
 		public override bool IsNotPosted => Status == DocStatus.Opened;
