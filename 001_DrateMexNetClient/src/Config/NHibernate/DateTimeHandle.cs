@@ -21,6 +21,6 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			return ((DateTime)value).ToLocalTime();
 		}
 
-		public override DbType DbType => DbType.DateTime;
+		public DbType DbType => DbType.DateTime;
 	}
 }

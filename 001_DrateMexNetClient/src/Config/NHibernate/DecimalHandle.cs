@@ -19,6 +19,6 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			return Convert.ToDecimal(value);
 		}
 
-		public override DbType DbType => DbType.Decimal;
+		public DbType DbType => DbType.Decimal;
 	}
 }

@@ -64,7 +64,7 @@ namespace DrateMex.Net.Client.Models.Migrations
 										var counter = 0;
 										var sql = fk.SqlCreateString(
 											dialect,
-											(IMapping) Cfg.GetPrivateField("mapping"),
+											Cfg.BuildMapping(),
 											defaultCatalog,
 											defaultSchema);
 										// Retries creation after deleting rows that point to a
