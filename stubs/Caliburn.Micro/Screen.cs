@@ -48,6 +48,12 @@ namespace Caliburn.Micro
 		void DeactivateItem(object item, bool close);
 	}
 
+	public class ViewAttachedEventArgs : EventArgs
+	{
+		public object View { get; set; }
+		public object Context { get; set; }
+	}
+
 	/// <summary>
 	/// A model that knows the views bound to it, one per context.
 	/// </summary>
@@ -72,12 +78,18 @@ namespace Caliburn.Micro
 			this.cacheViews = cacheViews;
 		}
 
+		/// <summary>
+		/// Raised after a view is attached to this model.
+		/// </summary>
+		public event EventHandler<ViewAttachedEventArgs> ViewAttached;
+
 		void IViewAware.AttachView(object view, object context)
 		{
 			if (cacheViews)
 				Views[context ?? DefaultContext] = view;
 			var element = view as FrameworkElement;
 			OnViewAttached(view, context);
+			ViewAttached?.Invoke(this, new ViewAttachedEventArgs { View = view, Context = context });
 			if (element == null)
 				return;
 			if (element.IsLoaded) {

@@ -13,5 +13,11 @@ namespace DrateMex.Net.Client.Helpers
 			return Observable.FromEventPattern<PropertyChangedEventHandler, PropertyChangedEventArgs>(
 				h => value.PropertyChanged += h, h => value.PropertyChanged -= h);
 		}
+
+		// Every change of a value holder, for callers that name the value type.
+		public static IObservable<EventPattern<PropertyChangedEventArgs>> Changed<T>(NotifyValue<T> value)
+		{
+			return Changed((INotifyPropertyChanged)value);
+		}
 	}
 }

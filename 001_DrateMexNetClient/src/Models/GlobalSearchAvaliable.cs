@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Documents;
+using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Print;
 using DrateMex.Contract;
 
@@ -25,18 +26,18 @@ namespace DrateMex.Net.Client.Models
 			this.legalFullName = legalFullName;
 			//устанавливаем отступы на страни. указываем формат страницы.
 			doc.PagePadding = new Thickness(29);
-			doc.DocumentPaginator.PageSize = new Size(756, 1069);
+			((IDocumentPaginatorSource)doc).DocumentPaginator.PageSize = new Size(756, 1069);
 			BlockStyle = new Style(typeof (Paragraph))
-				.Set(Block.FontSizeProperty, 12d)
-				.Set(Block.MarginProperty, new Thickness(0, 1, 0, 1));
+				.Set(System.Windows.Documents.Block.FontSizeProperty, 12d)
+				.Set(System.Windows.Documents.Block.MarginProperty, new Thickness(0, 1, 0, 1));
 			HeaderStyle = new Style(typeof(Run), HeaderStyle)
-				.Set(Block.FontSizeProperty, 12d)
-				.Set(Block.FontWeightProperty, FontWeights.Normal)
-				.Set(Block.MarginProperty, new Thickness(0));
+				.Set(System.Windows.Documents.Block.FontSizeProperty, 12d)
+				.Set(System.Windows.Documents.Block.FontWeightProperty, FontWeights.Normal)
+				.Set(System.Windows.Documents.Block.MarginProperty, new Thickness(0));
 			TableHeaderStyle = new Style(typeof (TableCell), TableHeaderStyle)
-				.Set(Block.FontSizeProperty, 12d);
+				.Set(System.Windows.Documents.Block.FontSizeProperty, 12d);
 			CellStyle = new Style(typeof (TableCell), CellStyle)
-				.Set(Block.FontSizeProperty, 12d);
+				.Set(System.Windows.Documents.Block.FontSizeProperty, 12d);
 			PrintHeader = false;
 			doc.PagePadding = new Thickness(36, 6.0, 26, 6);
 		}

@@ -71,7 +71,7 @@ namespace DrateMex.Net.Client.Models.Print
             HeaderStyle = new Style(typeof(Run), HeaderStyle) {
                 Setters = {
                     new Setter(TextElement.FontSizeProperty, 14d),
-                    new Setter(Block.TextAlignmentProperty, TextAlignment.Center),
+                    new Setter(System.Windows.Documents.Block.TextAlignmentProperty, TextAlignment.Center),
                 }
             };
 
@@ -86,8 +86,8 @@ namespace DrateMex.Net.Client.Models.Print
                 {
                     new Setter(TextElement.FontSizeProperty, 11d),
                     new Setter(Table.CellSpacingProperty, 0d),
-                    new Setter(Block.BorderBrushProperty, Brushes.Black),
-                    new Setter(Block.BorderThicknessProperty, new Thickness(1, 1, 0, 0))
+                    new Setter(System.Windows.Documents.Block.BorderBrushProperty, Brushes.Black),
+                    new Setter(System.Windows.Documents.Block.BorderThicknessProperty, new Thickness(1, 1, 0, 0))
                 }
             };
 

@@ -143,8 +143,8 @@ namespace DrateMex.Net.Client.Models.Print
 				Setters = {
 					new Setter(TextElement.FontSizeProperty, 11d),
 					new Setter(Table.CellSpacingProperty, 0d),
-					new Setter(Block.BorderBrushProperty, Brushes.Black),
-					new Setter(Block.BorderThicknessProperty, new Thickness(1, 1, 0, 0))
+					new Setter(System.Windows.Documents.Block.BorderBrushProperty, Brushes.Black),
+					new Setter(System.Windows.Documents.Block.BorderThicknessProperty, new Thickness(1, 1, 0, 0))
 				}
 			};
 			CellStyle = new Style(typeof(TableCell)) {

@@ -25,7 +25,7 @@ namespace DrateMex.Net.Client.Models.Print
             this.lines = lines;
             BlockStyle = new Style(typeof(Paragraph));
             BlockStyle.Setters.Add(new Setter(TextBlock.FontSizeProperty, 12D));
-            BlockStyle.Setters.Add(new Setter(Block.MarginProperty, new Thickness(0, 3, 0, 3)));
+            BlockStyle.Setters.Add(new Setter(System.Windows.Documents.Block.MarginProperty, new Thickness(0, 3, 0, 3)));
             // Built on the inherited HeaderStyle, so its setters carry over and only size and bold
             // are added here.
             HeaderStyle = new Style(typeof(Run), HeaderStyle);

@@ -25,7 +25,7 @@ namespace DrateMex.Net.Client.Models.Print
 		{
 			doc.PagePadding = new Thickness(29);
 			// Width exceeds height, so the page is landscape to fit the 23 columns.
-			doc.DocumentPaginator.PageSize = new Size(1069, 756);
+			((IDocumentPaginatorSource)doc).DocumentPaginator.PageSize = new Size(1069, 756);
 			this.waybill = waybill;
 			this.settings = waybill.WaybillSettings;
 			// Only lines flagged ActualVitallyImportant are printed. With none, the table has
