@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using DrateMex.Net.Client.Config.Caliburn;
 using DrateMex.Net.Client.Config.NHibernate;
-using DrateMex.Net.Client.Controls.Result;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Print;
 using DrateMex.Net.Client.ViewModels;

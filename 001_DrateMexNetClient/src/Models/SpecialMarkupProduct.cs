@@ -9,7 +9,6 @@ using DrateMex.Net.Client.ViewModels.Orders;
 using Common.NHibernate;
 using Caliburn.Micro;
 using DrateMex.Net.Client.ViewModels.Dialogs;
-using DrateMex.Net.Client.ViewModels.Farm;
 
 namespace DrateMex.Net.Client.Models
 {

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DrateMex.Net.Client.Controls;
-using DrateMex.Net.Client.Extentions;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.ViewModels.Dialogs;

@@ -6,7 +6,6 @@ using DrateMex.Net.Client.Controls;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Commands;
-using DrateMex.Net.Client.Models.Jobs;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using Caliburn.Micro;

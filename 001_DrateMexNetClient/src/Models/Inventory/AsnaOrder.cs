@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DrateMex.Contract;
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.Methods;
 using DrateMex.Net.Client.ViewModels.Parts;
 using NHibernate;
 using NHibernate.Linq;

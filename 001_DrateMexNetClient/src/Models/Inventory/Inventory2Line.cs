@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using DrateMex.Net.Client.ViewModels.Parts;
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.Helpers.ErrorProviders;
 using DrateMex.Net.Client.Models.Print;
 using NHibernate;
 using NHibernate.Linq;

@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Linq.Expressions;
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.Helpers.ErrorProviders;
 using DrateMex.Net.Client.Models.Commands;
 using Common.NHibernate;
 using NHibernate;

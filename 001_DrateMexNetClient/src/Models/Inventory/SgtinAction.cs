@@ -8,7 +8,6 @@ using DrateMex.Net.Client.Config;
 using DrateMex.Net.Client.Config.NHibernate;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Commands;
-using DrateMex.Net.Client.Models.Despatch;
 using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.ViewModels;
 using Common.NHibernate;

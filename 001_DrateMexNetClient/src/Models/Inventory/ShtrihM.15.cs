@@ -1,6 +1,5 @@
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
-using DrateMex.Net.Client.Controls.Inventory;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels;

@@ -1,5 +1,4 @@
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.Methods;
 
 namespace DrateMex.Net.Client.Models.Inventory
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using DrateMex.Net.Client.Config.NHibernate;
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.ViewModels.Forms;
 using NHibernate;
 
 namespace DrateMex.Net.Client.Models.Inventory

@@ -2,8 +2,6 @@ using System;
 using DrateMex.Contract;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Inventory;
-using DrateMex.Net.Client.ViewModels.Catalogs;
-using DrateMex.Net.Client.ViewModels.Logs;
 using Common.Tools;
 
 namespace DrateMex.Net.Client.Models.Log

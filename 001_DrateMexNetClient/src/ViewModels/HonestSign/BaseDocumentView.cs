@@ -5,7 +5,6 @@ using DrateMex.Net.Client.Config;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Commands;
-using DrateMex.Net.Client.Models.Commands.Exchange;
 using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.ViewModels.Inventory.Cashbox;
 using Caliburn.Micro;

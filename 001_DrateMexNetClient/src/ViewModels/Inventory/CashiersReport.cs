@@ -8,7 +8,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DrateMex.Net.Client.Controls;
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.Helpers.Reporting;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Views;
 using Common.Tools;

@@ -5,7 +5,6 @@ using DrateMex.Net.Client.Config.NHibernate;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Results;
-using DrateMex.Net.Client.Properties;
 using GraphQL;
 using GraphQL.Client;
 using Newtonsoft.Json;

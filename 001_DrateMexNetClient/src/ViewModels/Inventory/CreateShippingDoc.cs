@@ -7,7 +7,6 @@ using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Results;
-using DrateMex.Net.Client.Properties;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using GraphQL;
 using GraphQL.Client;

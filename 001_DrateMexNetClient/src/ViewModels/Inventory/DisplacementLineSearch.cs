@@ -6,7 +6,6 @@ using System.Windows;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.ViewModels.Parts;
-using DrateMex.Net.Client.ViewModels.Print;
 using DrateMex.Net.Client.Views.Inventory;
 using Common.Tools;
 using Microsoft.Win32;

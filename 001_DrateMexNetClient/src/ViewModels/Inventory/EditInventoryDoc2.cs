@@ -16,7 +16,6 @@ using DrateMex.Net.Client.Models.Commands;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Print;
 using DrateMex.Net.Client.Models.Results;
-using DrateMex.Net.Client.Models.Results.Message;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using DrateMex.Net.Client.ViewModels.Inventory.Cashbox;
 using DrateMex.Net.Client.ViewModels.Waybills;

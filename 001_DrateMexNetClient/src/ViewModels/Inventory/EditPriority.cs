@@ -12,7 +12,6 @@ using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Print;
 using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.Config.Caliburn;
-using DrateMex.Net.Client.View;
 using Caliburn.Micro;
 using NHibernate;
 using NHibernate.Linq;

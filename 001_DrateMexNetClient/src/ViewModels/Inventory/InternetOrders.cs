@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.Helpers.Reporting;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.Inventory;

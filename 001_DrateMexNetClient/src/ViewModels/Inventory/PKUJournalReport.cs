@@ -17,7 +17,6 @@ using NHibernate.Linq;
 using ReactiveUI;
 using System.Windows;
 using NHibernate;
-using DrateMex.Net.Client.ViewModels.Reports;
 
 using Common.Tools;
 using Caliburn.Micro;

@@ -11,7 +11,6 @@ using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels.Parts;
-using DrateMex.Net.Client.ViewModels.Print;
 using DrateMex.Net.Client.ViewModels.Waybills;
 using Caliburn.Micro;
 using NHibernate;

@@ -9,7 +9,6 @@ using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Print;
 using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels.Dialogs;
-using DrateMex.Net.Client.ViewModels.Print;
 using DrateMex.Net.Client.ViewModels.Waybills;
 using ReactiveUI;
 using NHibernate;

@@ -9,7 +9,6 @@ using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Commands;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Results;
-using DrateMex.Net.Client.Models.Waybills;
 using Caliburn.Micro;
 using Common.Tools;
 using ReactiveUI;

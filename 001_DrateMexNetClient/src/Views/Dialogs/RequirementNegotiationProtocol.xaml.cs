@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.ViewModels.Dialogs;
-using DrateMex.Net.Client.Views.Controls;
 
 namespace DrateMex.Net.Client.Views.Dialogs
 {

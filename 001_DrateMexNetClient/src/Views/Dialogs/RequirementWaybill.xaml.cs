@@ -1,6 +1,5 @@
 using System.Windows;
 using DrateMex.Net.Client.ViewModels.Dialogs;
-using DrateMex.Net.Client.Views.Controls;
 
 namespace DrateMex.Net.Client.Views.Dialogs
 {

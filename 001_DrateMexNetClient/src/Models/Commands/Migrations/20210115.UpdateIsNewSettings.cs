@@ -1,7 +1,6 @@
 using System;
 using System.Data.Common;
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.Models.Entities;
 using Dapper;
 using NHibernate;
 using NHibernate.Tool.hbm2ddl;

@@ -4,8 +4,6 @@ using System.Data.Common;
 using System.Linq;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Commands;
-using DrateMex.Net.Client.Models.Configs;
-using DrateMex.Net.Client.Models.Entities;
 using DrateMex.Net.Client.Models.Results;
 using Dapper;
 using Dapper.Contrib.Extensions;

@@ -11,7 +11,6 @@ using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.HonestSign.Json;
 using DrateMex.Net.Client.Models.HonestSign.Xml;
 using DrateMex.Net.Client.Models.Inventory;
-using DrateMex.Net.Client.ViewModels.Msc;
 using DrateMex.Net.Client.Views.Waybills.UploadMarking;
 using Common.NHibernate;
 using Common.Tools;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using DrateMex.Contract;
 using DrateMex.Net.Client.Config.NHibernate;
-using DrateMex.Net.Client.Helpers.HonestSign;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.HonestSign.Json;
 using DrateMex.Net.Client.Models.HonestSign.Xml;

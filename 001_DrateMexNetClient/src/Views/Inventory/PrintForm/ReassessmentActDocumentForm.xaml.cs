@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DrateMex.Net.Client.Controllers;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using Caliburn.Micro;
