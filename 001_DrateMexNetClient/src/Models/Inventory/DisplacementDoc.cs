@@ -43,6 +43,23 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public override string FromIn => SrcAddressName ?? Address?.Name;
 		public override string OutTo => DstAddressName ?? DstAddress?.Name;
 
+		public virtual (DisplacementLine, StockLog, StockReserve) AddLine(Stock srcStock, decimal quantity)
+		{
+			var line = new DisplacementLine(this, srcStock, quantity, out var log, out var reserve);
+			Lines.Add(line);
+			SupplierSum = Lines.Sum(x => x.SupplierSum);
+			return (line, log, reserve);
+		}
+
+		public virtual async Task DeleteLine(ISessionAsync session, DisplacementLine line)
+		{
+			await StockMoves.Save(session, StockMoves.Release(this, line.SrcStock, line.Quantity));
+			await SgtinAction.DeleteDocumentLine(session, line);
+			Lines.Remove(line);
+			await session.Delete(line);
+			SupplierSum = Lines.Sum(x => x.SupplierSum);
+		}
+
 		/// <summary>
 		/// Sends the documents: each is reloaded with its lines, its reserves are spent and it
 		/// becomes Posted; the sync then delivers it to the target address.

@@ -1,3 +1,6 @@
+using DrateMex.Contract;
+using DrateMex.Net.Client.Helpers;
+
 namespace DrateMex.Net.Client.Models.Inventory
 {
 	/// <summary>
@@ -8,6 +11,19 @@ namespace DrateMex.Net.Client.Models.Inventory
 	{
 		protected DisplacementLine()
 		{
+		}
+
+		// Reserves the quantity on the source lot until the document is posted.
+		public DisplacementLine(DisplacementDoc doc, Stock srcStock, decimal quantity, out StockLog log, out StockReserve reserve)
+		{
+			if (quantity <= 0)
+				throw new EndUserException("Неверное количество");
+			Stock.Copy(srcStock, this);
+			Doc = doc;
+			SrcStock = srcStock;
+			WaybillLineId = srcStock.WaybillLineId;
+			(log, reserve) = srcStock.Reserve(doc, quantity);
+			Quantity = quantity;
 		}
 
 		public virtual DisplacementDoc Doc { get; set; }

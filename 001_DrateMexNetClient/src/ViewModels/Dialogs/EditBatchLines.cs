@@ -11,6 +11,7 @@ using Caliburn.Micro;
 using Common.Tools;
 using Dapper;
 using Humanizer;
+using NHibernate;
 using NHibernate.Linq;
 using ReactiveUI;
 using static System.Reactive.Linq.Observable;

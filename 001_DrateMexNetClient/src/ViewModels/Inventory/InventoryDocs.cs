@@ -17,6 +17,7 @@ using Common.Tools;
 using Microsoft.Win32;
 using NHibernate;
 using NHibernate.Linq;
+using ReactiveUI;
 
 namespace DrateMex.Net.Client.ViewModels.Inventory
 {
