@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using Common.Tools;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
