@@ -1,6 +1,9 @@
+using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using DrateMex.Contract;
+using DrateMex.Net.Client.Models;
 using Newtonsoft.Json;
 
 namespace DrateMex.Net.Client.Helpers
@@ -19,6 +22,26 @@ namespace DrateMex.Net.Client.Helpers
 			using (var response = await client.PostAsJsonAsync(path, body, token)) {
 				await EnsureSuccess(response);
 				return await response.Content.ReadAsAsync<T>(token);
+			}
+		}
+
+		// The server's status answer: where the other services are (GET Status on Config.BaseUrl). The install token
+		// of the workstation goes along, so the server can send each installation to its own services.
+		public static StatusResponse GetRemoteConfig(Settings settings, NotifyValue<LocalSettings> localSettings, Config.Config config)
+		{
+			var handler = new HttpClientHandler {
+				Proxy = settings?.GetProxy()
+			};
+			using (var client = new HttpClient(handler)) {
+				client.BaseAddress = config.BaseUrl;
+				client.Timeout = TimeSpan.FromSeconds(30);
+				var token = localSettings?.Value?.GetClientToken();
+				if (!string.IsNullOrEmpty(token))
+					client.DefaultRequestHeaders.Add("Client-Token", token);
+				using (var response = client.GetAsync("Status").GetAwaiter().GetResult()) {
+					EnsureSuccess(response).GetAwaiter().GetResult();
+					return response.Content.ReadAsAsync<StatusResponse>().GetAwaiter().GetResult();
+				}
 			}
 		}
 

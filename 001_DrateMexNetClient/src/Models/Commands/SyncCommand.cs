@@ -45,6 +45,7 @@ using Newtonsoft.Json.Converters;
 using ReactiveUI;
 using Column = NHibernate.Mapping.Column;
 using QueryOver = NHibernate.Criterion.QueryOver;
+using Recipe = DrateMex.Net.Client.Models.Inventory.Recipe;
 
 namespace DrateMex.Net.Client.Models.Commands
 {

@@ -182,6 +182,21 @@ namespace DrateMex.Net.Client.Models.Inventory
 		}
 
 		/// <summary>
+		/// As Copy, but the Id and the named properties of dst keep their values (LocalSettings.SafeSave).
+		/// </summary>
+		public static void Copy(object src, object dst, string[] keep)
+		{
+			var kept = keep.Concat(new[] { nameof(Id) })
+				.Select(x => dst.GetType().GetProperty(x, BindingFlags.Public | BindingFlags.Instance))
+				.Where(x => x != null && x.CanRead && x.CanWrite)
+				.Select(x => (property: x, value: x.GetValue(dst)))
+				.ToArray();
+			Copy(src, dst);
+			foreach (var (property, value) in kept)
+				property.SetValue(dst, value);
+		}
+
+		/// <summary>
 		/// Copies every public property that src can read and dst can write, by name. The Id goes
 		/// along only between two lots or two lines, so a line built from a lot keeps its own.
 		/// </summary>
