@@ -13,7 +13,7 @@ namespace DrateMex.Net.Client.Models.Print
 	/// Build runs BuildDoc once; GetPaginator pages the result with the running header and footer
 	/// of GetHeader and GetFooter. Widths and sizes are device-independent units (1/96 inch).
 	/// </summary>
-	public abstract class BaseDocument
+	public abstract class BaseDocument : IFixedDocumentBuilder
 	{
 		// A4 in the units the documents lay out with; Landscape swaps the sides.
 		private static readonly Size PortraitPageSize = new Size(756, 1069);
@@ -75,6 +75,28 @@ namespace DrateMex.Net.Client.Models.Print
 				doc.ColumnWidth = ((IDocumentPaginatorSource)doc).DocumentPaginator.PageSize.Width;
 			}
 			return paginator;
+		}
+
+		/// <summary>
+		/// The pages of GetPaginator laid out for the printer's page, one FixedPage each, for printing
+		/// and preview.
+		/// </summary>
+		public FixedDocument Build(Size pageSize)
+		{
+			var paginator = GetPaginator();
+			paginator.PageSize = pageSize;
+			paginator.ComputePageCount();
+			var result = new FixedDocument();
+			for (var i = 0; i < paginator.PageCount; i++) {
+				var page = new FixedPage { Width = pageSize.Width, Height = pageSize.Height };
+				page.Children.Add(new System.Windows.Shapes.Rectangle {
+					Width = pageSize.Width,
+					Height = pageSize.Height,
+					Fill = new VisualBrush(paginator.GetPage(i).Visual) { Stretch = Stretch.None, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top },
+				});
+				result.Pages.Add(new PageContent { Child = page });
+			}
+			return result;
 		}
 
 		/// <summary>
