@@ -46,6 +46,15 @@ namespace DrateMex.Net.Client.Models
 		public virtual decimal ADROrderQuantityDays { get; set; }
 		public virtual decimal ADRThresholdQuantityDays { get; set; }
 
+		// Marking system (Честный знак): the signing certificate's label (DigitalSignature.GetListCertificate),
+		// the API client id and secret, the API address (empty: HsClient.DefaultUrl), and the age in days of
+		// received but unconfirmed waybill codes that are returned to the supplier (0: never).
+		public virtual string HsCert { get; set; }
+		public virtual string HsClientId { get; set; }
+		public virtual string HsClientSecret { get; set; }
+		public virtual string HsUrl { get; set; }
+		public virtual int HsAutoReturnOlderThan { get; set; }
+
 		public virtual bool UseProxy { get; set; }
 		public virtual string ProxyHost { get; set; }
 		public virtual int? ProxyPort { get; set; }

@@ -12,6 +12,8 @@ using DocumentStatus = DrateMex.Net.Client.Models.HonestSign.Json.DocumentStatus
 
 namespace DrateMex.Net.Client.Models.HonestSign
 {
+	using DocumentType = DrateMex.Net.Client.Models.HonestSign.Xml.DocumentType;
+
 	public class MarkingDocument : BaseSync2
 	{
 		//1790 документа

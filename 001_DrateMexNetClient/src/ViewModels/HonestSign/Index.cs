@@ -12,6 +12,8 @@ using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.HonestSign.Json;
 using Common.Tools;
 using Document = DrateMex.Net.Client.Models.HonestSign.Json.Document;
+using Address = DrateMex.Net.Client.Models.Address;
+using DocumentType = DrateMex.Net.Client.Models.HonestSign.Json.DocumentType;
 
 namespace DrateMex.Net.Client.ViewModels.HonestSign
 {

@@ -27,7 +27,6 @@ using Process = System.Diagnostics.Process;
 using System.Windows.Controls;
 using DrateMex.Net.Client.Config.NHibernate;
 using DrateMex.Net.Client.Models.Commands;
-using DrateMex.Net.Client.ViewModels.Inventory.PendingLines;
 using Common.Tools.Calendar;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills

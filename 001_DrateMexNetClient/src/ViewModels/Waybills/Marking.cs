@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using DrateMex.Contract;
 using DrateMex.Net.Client.Config.Caliburn;
 using DrateMex.Net.Client.Config.Caliburn.Conventions;
-using DrateMex.Net.Client.Config.StatusReporting;
 using DrateMex.Net.Client.Controls;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;

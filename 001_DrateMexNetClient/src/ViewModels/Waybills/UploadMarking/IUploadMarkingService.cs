@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using DrateMex.Net.Client.Config.Logging;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
 using log4net;

@@ -24,7 +24,6 @@ using DrateMex.Net.Client.Models.HonestSign.Json;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Print;
 using DrateMex.Net.Client.Models.Results;
-using DrateMex.Net.Client.Models.Results.ForMarking;
 using DrateMex.Net.Client.ViewModels.Parts;
 using Common.Tools;
 using Common.Tools.Helpers;
@@ -36,6 +35,7 @@ using DrateMex.Net.Client.ViewModels.Dialogs;
 using GraphQL;
 using Action = System.Action;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
+using Address = DrateMex.Net.Client.Models.Address;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 {

@@ -27,7 +27,6 @@ using NHibernate.Linq;
 using NHibernate.Util;
 using ReactiveUI;
 using Action = System.Action;
-using HsSettings = DrateMex.Net.Client.Models.HonestSign.Settings;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 {

@@ -29,8 +29,8 @@ using Common.NHibernate;
 using log4net;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
-using Account = DrateMex.Net.Client.Models.Account;
-using Service = DrateMex.Net.Client.Models.Commands.Service;
+using DocumentType = DrateMex.Net.Client.Models.HonestSign.Xml.DocumentType;
+using Document = DrateMex.Net.Client.Models.HonestSign.Xml.Document;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 {

@@ -28,7 +28,6 @@ using log4net;
 using Newtonsoft.Json;
 using NHibernate.Linq;
 using ReactiveUI;
-using static DrateMex.Net.Client.Models.Results.MatchSgtinResult;
 using Document = DrateMex.Net.Client.Models.HonestSign.Xml.Document;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking;

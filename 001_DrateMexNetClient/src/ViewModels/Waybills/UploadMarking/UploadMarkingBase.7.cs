@@ -14,6 +14,7 @@ using Common.Tools;
 using NHibernate;
 using NHibernate.Linq;
 using ReactiveUI;
+using DocumentType = DrateMex.Net.Client.Models.HonestSign.Xml.DocumentType;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 {

@@ -23,7 +23,7 @@ using Newtonsoft.Json;
 using System.Windows.Input;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Config.Caliburn;
-using Result = DrateMex.Net.Client.Models.Results.Result;
+using DocumentType = DrateMex.Net.Client.Models.HonestSign.Xml.DocumentType;
 using DrateMex.Net.Client.Config.NHibernate;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
