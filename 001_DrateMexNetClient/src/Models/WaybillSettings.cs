@@ -22,6 +22,8 @@ namespace DrateMex.Net.Client.Models
 		public virtual string Director { get; set; }
 		public virtual string Accountant { get; set; }
 		public virtual Taxation Taxation { get; set; }
+		// The address of activity in the marking system (Честный знак) whose documents go with this entity.
+		public virtual string HonestSignId { get; set; }
 		// Whether retail prices include VAT, for vital drugs and for the other goods.
 		public virtual bool IncludeNdsForVitallyImportant { get; set; }
 		public virtual bool IncludeNds { get; set; }
