@@ -76,6 +76,18 @@ namespace DrateMex.Net.Client.Helpers
 			}
 		}
 
+		// Sizes the column with the header to fit the sample value (e.g. "00.00.0000" for a date) or the header.
+		public static void CalculateColumnWidth(this DataGrid grid, string sample, string header)
+		{
+			var column = grid.Columns.FirstOrDefault(x => GetHeader(x) == header);
+			if (column == null)
+				return;
+			var typeface = new Typeface(grid.FontFamily, grid.FontStyle, grid.FontWeight, grid.FontStretch);
+			var width = new[] { sample, header }.Max(x => new FormattedText(x, CultureInfo.CurrentUICulture,
+				FlowDirection.LeftToRight, typeface, grid.FontSize, Brushes.Black, VisualTreeHelper.GetDpi(grid).PixelsPerDip).Width);
+			column.Width = new DataGridLength(Math.Ceiling(width) + 16);
+		}
+
 		// The header text of a column, whatever holds it.
 		public static string GetHeader(DataGridColumn column)
 		{

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reactive.Linq;
+using DrateMex.Net.Client.Helpers;
+
+namespace DrateMex.Net.Client.ViewModels
+{
+	/// <summary>
+	/// The main screen: the sections of the main menu, reached by the keyboard (the view turns key presses into
+	/// EnteredKey): a digit opens the section of that number, a letter moves to the next section beginning with
+	/// it, Enter or Space (" ") opens the current one. Beside them the news.
+	/// </summary>
+	public class Main : SlimScreen
+	{
+		public class Section
+		{
+			public Section(string key, string name, Action open)
+			{
+				Key = key;
+				Name = name;
+				Open = open;
+			}
+
+			public string Key { get; }
+			public string Name { get; }
+			public Action Open { get; }
+		}
+
+		public class News
+		{
+			public DateTime Date { get; set; }
+			public string Text { get; set; }
+		}
+
+		public Main()
+		{
+			DisplayName = "Главная";
+			Newses.Value = new List<News>();
+			EnteredKey.Where(x => !string.IsNullOrEmpty(x)).Subscribe(Enter);
+		}
+
+		public NotifyValue<string> EnteredKey { get; set; }
+		public NotifyValue<Section[]> Items { get; set; }
+		public NotifyValue<Section> CurrentItem { get; set; }
+		// The company's news; no source of them is known yet, the list stays empty.
+		public NotifyValue<List<News>> Newses { get; set; }
+
+		protected override void OnInitialize()
+		{
+			base.OnInitialize();
+			BuildItems();
+		}
+
+		private Section[] BuildItems()
+		{
+			if (Items.Value == null && Shell != null) {
+				Items.Value = Shell.MainMenu()
+					.Select((x, i) => new Section(i < 9 ? (i + 1).ToString() : "", x.Item1, x.Item2))
+					.ToArray();
+				CurrentItem.Value = Items.Value.FirstOrDefault();
+			}
+			return Items.Value ?? new Section[0];
+		}
+
+		private void Enter(string key)
+		{
+			var items = BuildItems();
+			if (key == " ") {
+				CurrentItem.Value?.Open();
+				return;
+			}
+			var byNumber = items.FirstOrDefault(x => x.Key == key);
+			if (byNumber != null) {
+				CurrentItem.Value = byNumber;
+				byNumber.Open();
+				return;
+			}
+			// Letters cycle through the sections that begin with them, starting after the current one.
+			var start = Array.IndexOf(items, CurrentItem.Value) + 1;
+			var next = items.Skip(start).Concat(items.Take(start))
+				.FirstOrDefault(x => x.Name.StartsWith(key, StringComparison.CurrentCultureIgnoreCase));
+			if (next != null)
+				CurrentItem.Value = next;
+		}
+
+		public void EnterItem()
+		{
+			CurrentItem.Value?.Open();
+		}
+	}
+}

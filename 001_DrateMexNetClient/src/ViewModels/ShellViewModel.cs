@@ -1,0 +1,308 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Threading.Tasks;
+using DrateMex.Contract;
+using DrateMex.Net.Client.Config.Caliburn;
+using DrateMex.Net.Client.Helpers;
+using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.Commands;
+using DrateMex.Net.Client.Models.Results;
+using DrateMex.Net.Client.ViewModels.Inventory;
+using DrateMex.Net.Client.ViewModels.Inventory.Cashbox;
+using DrateMex.Net.Client.ViewModels.Orders;
+using DrateMex.Net.Client.ViewModels.Parts;
+using DrateMex.Net.Client.Views.Login;
+using Caliburn.Micro;
+using log4net;
+using NHibernate.Linq;
+using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
+
+namespace DrateMex.Net.Client.ViewModels
+{
+	/// <summary>
+	/// The main window: signs the user in, keeps the current address and the GraphQL clients, and conducts the
+	/// screens as a stack: Navigate opens a screen over the current one, closing it returns to the one beneath,
+	/// NavigateRoot starts the stack anew. Scans go to the screen on top.
+	/// </summary>
+	public class ShellViewModel : Conductor<IScreen>.Collection.OneActive, INavigator
+	{
+		private static readonly ILog log = LogManager.GetLogger(typeof(ShellViewModel));
+
+		// The editors of the documents, opened with the document's id. They are found by name, since not every
+		// editor is part of the build yet.
+		private static readonly Dictionary<InventoryDocType, string> editors = new Dictionary<InventoryDocType, string> {
+			{ InventoryDocType.Waybill, "WaybillDetails2" },
+			{ InventoryDocType.Inventory, "Inventory.EditInventoryDoc" },
+			{ InventoryDocType.Reassessment, "Inventory.EditReassessmentDoc" },
+			{ InventoryDocType.Writeoff, "Inventory.EditWriteoffDoc" },
+			{ InventoryDocType.Return, "Inventory.EditReturnToSupplierDoc" },
+			{ InventoryDocType.Displacement, "Inventory.EditDisplacementDoc" },
+			{ InventoryDocType.Shipping, "Inventory.EditShippingDoc" },
+			{ InventoryDocType.Inventory2, "Inventory.EditInventoryDoc2" },
+			{ InventoryDocType.Quarantine, "Inventory.EditQuarantineDoc" },
+			{ InventoryDocType.Unpacking, "Inventory.EditUnpackingDoc" },
+			{ InventoryDocType.SsccUnpack, "WaybillDetails2" },
+			{ InventoryDocType.Check, "Inventory.CheckDetails" },
+		};
+
+		private WindowManager manager;
+
+		public ShellViewModel(Env env)
+		{
+			Env = env;
+			env.Shell = this;
+			DisplayName = "DrateMex.Net";
+			Trace = new Trace { Shell = this };
+			CurrentAddress.Subscribe(x => log.Debug($"Текущий адрес {x?.Name}"));
+		}
+
+		public Env Env { get; }
+		public Config.Config Config => Env.Config;
+		public Login Login => Env.Login.Value;
+		public Trace Trace { get; }
+
+		public WindowManager Manager
+		{
+			get => manager ?? (manager = (WindowManager)IoC.Get<IWindowManager>());
+			set => manager = value;
+		}
+
+		public Address[] Addresses { get; private set; } = new Address[0];
+		public NotifyValue<Address> CurrentAddress { get; } = new NotifyValue<Address>();
+
+		public GQLClient GQLClient { get; private set; }
+		public GQLClient GQLServiceClient { get; private set; }
+
+		// Ends the background work of the session (the background sync) when the program closes.
+		public CancellationDisposable CancelDisposable { get; } = new CancellationDisposable();
+
+		// Ordering from suppliers (offers, the order batch) is not part of this program.
+		public bool IsOrderEnabled { get; set; }
+
+		// The updater restarted the program: the data are imported again after sign-in.
+		public bool SyncOnStart { get; set; }
+
+		public IEnumerable<IScreen> NavigationStack => Items;
+
+		protected override void OnInitialize()
+		{
+			base.OnInitialize();
+			Start().ProcessResult();
+		}
+
+		protected override void OnDeactivate(bool close)
+		{
+			if (close)
+				CancelDisposable.Dispose();
+			base.OnDeactivate(close);
+		}
+
+		/// <summary>
+		/// Signs the user in, loads the addresses, starts the background sync and shows the main screen. When the
+		/// user gives up signing in, the program closes.
+		/// </summary>
+		public async Task Start()
+		{
+			try {
+				await Authenticate();
+			}
+			catch (OperationCanceledException) {
+				TryClose();
+				return;
+			}
+			await Init();
+			if (SyncOnStart) {
+				SyncOnStart = false;
+				await Env.ResultRunner(new TaskResult(Config, new SyncCommand(), "Синхронизация") { Manager = Manager });
+				await LoadAddresses();
+			}
+			SyncCommand.Start(Config, Env.Login, Env.App, Env.LocalSettings, GQLServiceClient,
+				CancelDisposable.Token, Env.NeedBackgroundSync).LogResult();
+			NavigateRoot(new Main());
+		}
+
+		/// <summary>
+		/// The first start asks for the phone login and the program copy, later starts for an employee of the copy.
+		/// Throws OperationCanceledException when the user closes the dialog.
+		/// </summary>
+		public async Task Authenticate()
+		{
+			var app = await Env.Query(s => s.Query<Models.App>().FirstOrDefault());
+			Login login;
+			if (app == null) {
+				var first = new FirstLogin();
+				await Env.ResultRunner(new DialogResult(first));
+				app = await Env.Query(s => s.Query<Models.App>().FirstOrDefault());
+				if (app == null)
+					throw new OperationCanceledException();
+				login = await Env.Query(s => s.Get<Login>(first.LoginAttrs.Id)) ?? new Login(first.LoginAttrs);
+				login.UpdatePassword(first.LoginAttrs.Password);
+				// The employees and the settings of the copy come with the first sync.
+				SyncOnStart = true;
+			}
+			else {
+				var auth = new AuthEmployee();
+				await Env.ResultRunner(new DialogResult(auth));
+				login = auth.CurrentLogin.Value;
+			}
+			login.ActiveApp = app;
+			Env.App.Value = app;
+			Env.Login.Value = login;
+			log.Info($"Вход пользователя {login.Identity}, копия программы {app.Id}");
+		}
+
+		// The session of a signed-in user: the GraphQL clients and the addresses.
+		public async Task Init()
+		{
+			Func<Task<StatusResponse>> remoteConfig = () => Task.Run(()
+				=> HttpHelper.GetRemoteConfig(Env.Settings.Value, Env.LocalSettings, Config));
+			GQLClient = new GQLClient(GQLClientType.Api, Login, Env.App.Value, Env.Settings.Value, remoteConfig);
+			GQLServiceClient = new GQLClient(GQLClientType.Service, Login, Env.App.Value, Env.Settings.Value, remoteConfig);
+			await LoadAddresses();
+		}
+
+		public async Task LoadAddresses()
+		{
+			Addresses = await Env.Query(s => s.Query<Address>().OrderBy(x => x.Name).ToArray());
+			NotifyOfPropertyChange(nameof(Addresses));
+			CurrentAddress.Value = Addresses.FirstOrDefault(x => x.Id == CurrentAddress.Value?.Id) ?? Addresses.FirstOrDefault();
+		}
+
+		public void Navigate(IScreen screen)
+		{
+			ActivateItem(screen);
+		}
+
+		public void NavigateRoot(IScreen screen)
+		{
+			CloseAll();
+			ActivateItem(screen);
+		}
+
+		public void NavigateBack()
+		{
+			if (ActiveItem != null)
+				DeactivateItem(ActiveItem, true);
+		}
+
+		// Closes the screen wherever it is in the stack.
+		public void Release(IScreen screen)
+		{
+			DeactivateItem(screen, true);
+		}
+
+		public void CloseAll()
+		{
+			foreach (var item in Items.Reverse().ToArray())
+				DeactivateItem(item, true);
+		}
+
+		/// <summary>
+		/// A scan goes to the screen on top when it takes barcodes; one typed into Trace's box to a screen that
+		/// does not is answered with a warning.
+		/// </summary>
+		public void HandleBarcode(string barcode, bool fromTrace, string rawBarcode = null)
+		{
+			log.Info($"Получен штрихкод {barcode}{(fromTrace ? " (введен вручную)" : "")}");
+			if (ActiveItem is IBarcodeRawAware raw)
+				raw.BarcodeScanned(barcode, rawBarcode ?? barcode);
+			else if (ActiveItem is IBarcodeAware aware)
+				aware.BarcodeScanned(barcode);
+			else if (fromTrace)
+				Manager.Warning("Текущая форма не принимает штрихкоды");
+		}
+
+		public void OpenDoc(Guid id, InventoryDocType type)
+		{
+			var editor = editors.TryGetValue(type, out var name)
+				? typeof(ShellViewModel).Assembly.GetType($"{typeof(ShellViewModel).Namespace}.{name}")
+				: null;
+			if (editor == null) {
+				Manager.Warning($"Документ типа '{type.GetDescription()}' нельзя открыть");
+				return;
+			}
+			Navigate((IScreen)Activator.CreateInstance(editor, id));
+		}
+
+		public void OpenWaybill(Guid id)
+		{
+			OpenDoc(id, InventoryDocType.Waybill);
+		}
+
+		// The settings screen of the program is not part of this build.
+		public void ShowSettings(string tabName)
+		{
+			log.Warn($"Запрошена вкладка настроек {tabName}");
+			Manager.Warning("Настройки программы недоступны");
+		}
+
+		// The order batch belongs to ordering, which this program does not have: there is nothing to reload.
+		public Task Batch(string file, BatchMode mode)
+		{
+			if (file != null)
+				Manager.Warning("Автозаказ недоступен");
+			return Task.CompletedTask;
+		}
+
+		// The sections of the main menu, in the order the main screen numbers them.
+		public IEnumerable<Tuple<string, System.Action>> MainMenu()
+		{
+			yield return Tuple.Create<string, System.Action>("Касса", ShowFrontend);
+			yield return Tuple.Create<string, System.Action>("Товары", ShowCatalogs);
+			yield return Tuple.Create<string, System.Action>("Расходные накладные", ShowShippingDocs);
+			yield return Tuple.Create<string, System.Action>("Списание", ShowWriteoffDocs);
+			yield return Tuple.Create<string, System.Action>("Инвентаризация", ShowInventoryDocs2);
+			yield return Tuple.Create<string, System.Action>("Интернет заказы", ShowReservationOrders);
+			yield return Tuple.Create<string, System.Action>("Товарный отчет", ShowGoodsReport);
+			yield return Tuple.Create<string, System.Action>("Журнал операций", ShowActionLog);
+			yield return Tuple.Create<string, System.Action>("Маркировка", ShowHonestSign);
+		}
+
+		public void ShowMain() => NavigateRoot(new Main());
+		public void ShowFrontend() => Navigate(new Frontend());
+		public void ShowCashOperations() => Navigate(new CashOperations());
+		public void ShowReservationOrders() => Navigate(new ReservationOrders());
+		public void ShowInternetOrders() => Navigate(new InternetOrders());
+		public void ShowCatalogs() => Navigate(new Catalogs());
+		public void ShowShippingDocs() => Navigate(new ShippingDocs());
+		public void ShowWriteoffDocs() => Navigate(new WriteoffDocs());
+		public void ShowQuarantineDocs() => Navigate(new QuarantineDocs());
+		public void ShowInventoryDocs() => Navigate(new InventoryDocs());
+		public void ShowInventoryDocs2() => Navigate(new InventoryDocs2());
+		public void ShowProductInquiries() => Navigate(new ProductInquiryes());
+		public void ShowMinimumResidues() => Navigate(new MinimumResidues());
+		public void ShowGoodsReport() => Navigate(new GoodsReport());
+		public void ShowGoodsReportDocumentDate() => Navigate(new GoodsReportDocumentDate());
+		public void ShowGoodsReportWithNDS() => Navigate(new GoodsReportWithNDS());
+		public void ShowMarkupReport() => Navigate(new MarkupReport());
+		public void ShowChecksStatReport() => Navigate(new ChecksStatReport());
+		public void ShowCashiersReport() => Navigate(new CashiersReport());
+		public void ShowBonusCardReport() => Navigate(new BonusCardReport());
+		public void ShowUnsoldGoodsReport() => Navigate(new UnsoldGoodsReport());
+		public void ShowProductMovementReport() => Navigate(new ProductMovementReport());
+		public void ShowPKUJournalReport() => Navigate(new PKUJournalReport());
+		public void ShowUnpackReport() => Navigate(new UnpackReport());
+		public void ShowRpDoctorGrp() => Navigate(new RpDoctorGrp());
+		public void ShowMainSale() => Navigate(new MainSale());
+		public void ShowCompanies() => Navigate(new Companies());
+		public void ShowDoctors() => Navigate(new Doctors());
+		public void ShowInsuranceCompanies() => Navigate(new InsuranceCompanies());
+		public void ShowDiscountTypes() => Navigate(new DiscountTypes());
+		public void ShowDiscountCards() => Navigate(new DiscountCards());
+		public void ShowGiftCards() => Navigate(new GiftCards());
+		public void ShowCatalogLists() => Navigate(new CatalogLists());
+		public void ShowCustomBarcodes() => Navigate(new CustomBarcodes());
+		public void ShowCustomSynonyms() => Navigate(new CustomSynonyms());
+		public void ShowPriorities() => Navigate(new Priorities());
+		public void ShowPackaging() => Navigate(new Packaging());
+		public void ShowStorageShelves() => Navigate(new StorageShelves());
+		public void ShowMkbCatalog() => Navigate(new MkbCatalog());
+		public void ShowCustomMaxProduserCost() => Navigate(new CustomMaxProduserCostViewModel());
+		public void ShowHonestSign() => Navigate(new HonestSign.Index());
+		public void ShowActionLog() => Navigate(new ActionLog());
+		public void ShowJournal() => Navigate(new Journal());
+		public void ShowAbout() => Navigate(new About());
+	}
+}
