@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Dapper;
+using DrateMex.Net.Client;
+using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Migrations;
+using Xunit;
+
+namespace DrateMex.Net.Tests
+{
+	[Collection("Database")]
+	public class DataLayerTests
+	{
+		private readonly Client.Config.Config config = TestDatabase.FreshConfig();
+
+		private string Schema()
+		{
+			using (var connection = TestDatabase.Open()) {
+				var columns = connection.Query<string>("select concat(table_name, '.', column_name, ' ', column_type) from information_schema.columns where table_schema = 'data' order by 1");
+				var migrations = connection.Query<string>("select Name from SchemaMigrations order by 1");
+				return String.Join("\n", columns.Concat(migrations));
+			}
+		}
+
+		[Fact]
+		public void Fresh_database_gets_schema_and_every_migration_once()
+		{
+			AppBootstrapper.InitDatabase(config);
+			var migrations = typeof(AppBootstrapper).Assembly.GetTypes()
+				.Count(x => !x.IsAbstract && (typeof(Client.Models.IDataMigration).IsAssignableFrom(x) || typeof(Client.Models.ISchemaMigration).IsAssignableFrom(x)));
+			var first = Schema();
+
+			AppBootstrapper.InitDatabase(config);
+
+			using (var connection = TestDatabase.Open())
+				Assert.Equal(migrations, connection.ExecuteScalar<int>("select count(*) from SchemaMigrations"));
+			Assert.Contains("stocks.reserved_quantity", first);
+			Assert.Equal(first, Schema());
+		}
+
+		[Fact]
+		public async Task Entity_saved_through_async_session_reads_back()
+		{
+			var env = AppBootstrapper.InitDatabase(config);
+			var stock = new Stock { Quantity = 5, ReservedQuantity = 2 };
+
+			using (var session = await env.SessionAsync()) {
+				await session.Save(stock);
+				await session.Commit();
+			}
+
+			Assert.NotEqual(Guid.Empty, stock.Id);
+			using (var connection = TestDatabase.Open())
+				Assert.Equal(2m, connection.ExecuteScalar<decimal>("select reserved_quantity from Stocks where Id = @id", new { id = stock.Id }));
+			var read = await env.Query(s => s.Get<Stock>(stock.Id));
+			Assert.Equal(5m, read.Quantity);
+		}
+
+		[Fact]
+		public void Missing_foreign_key_is_restored_after_orphans_are_deleted()
+		{
+			AppBootstrapper.InitDatabase(config);
+			using (var connection = TestDatabase.Open()) {
+				var fk = connection.QuerySingle<string>("select constraint_name from information_schema.key_column_usage where table_schema = 'data' and table_name = 'checklines' and referenced_table_name = 'checks'");
+				connection.Execute($"alter table checklines drop foreign key `{fk}`; alter table checklines drop index `{fk}`");
+				connection.Execute("insert into checklines (Id, DocId) values (@id, @doc)", new { id = Guid.NewGuid().ToString(), doc = Guid.NewGuid().ToString() });
+
+				new FixFK().Up(connection);
+
+				Assert.Equal(0, connection.ExecuteScalar<int>("select count(*) from checklines"));
+				Assert.Equal(1, connection.ExecuteScalar<int>("select count(*) from information_schema.key_column_usage where table_schema = 'data' and table_name = 'checklines' and referenced_table_name = 'checks'"));
+			}
+		}
+	}
+}
