@@ -49,6 +49,9 @@ namespace DrateMex.Net.Client.Config
 			+ $"Password={DbPassword};CharSet=utf8mb4;GuidFormat=Char36;AllowUserVariables=true;IgnoreCommandTransaction=true";
 
 		// One synchronisation at a time, foreground or background.
+		// The cash desk uses the program's own register and terminal emulators instead of the devices of the settings.
+		public bool EmulateDevices { get; set; }
+
 		public SemaphoreSlim SyncLock { get; } = new SemaphoreSlim(1, 1);
 
 		// Set by the background synchronisation when a requested run has ended.

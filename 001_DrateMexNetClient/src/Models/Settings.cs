@@ -27,6 +27,14 @@ namespace DrateMex.Net.Client.Models
 		public virtual Rounding Rounding { get; set; }
 		public virtual Rounding UnpackingRounding { get; set; }
 		public virtual KKMTaxation KKMTaxation { get; set; }
+		// Cash desk devices: the fiscal register, the bank terminal, the receipt rounding, the non-fiscal printer, the
+		// scanner's device name filter and keystroke timeout (ms).
+		public virtual CheckPrintingType CheckPrintingType { get; set; }
+		public virtual BankTerminalType TerminalType { get; set; }
+		public virtual Rounding CheckRounding { get; set; }
+		public virtual string CheckPrinter { get; set; }
+		public virtual string BarcodeDev { get; set; }
+		public virtual int BarcodeTimeout { get; set; } = 200;
 		// Markup over the purchase price and the price cap of sales without a stock lot.
 		public virtual decimal Up { get; set; }
 		public virtual decimal MaxCost { get; set; }

@@ -25,6 +25,50 @@ namespace DrateMex.Net.Client.Models.Hardware
 		[DllImport("Arccom.dll")]
 		public static extern int ITPosRun(IntPtr pClassNameObject, int cmd);
 
+		// Driver commands: sale, return, totals reconciliation (the terminal's daily report).
+		private const int SaleCommand = 1;
+		private const int ReturnCommand = 3;
+		private const int ReportCommand = 7;
+
+		/// <summary>
+		/// Card part of the check in kopecks, truncated; no card part, no call. The slip text comes back.
+		/// </summary>
+		public string Process(Check check)
+		{
+			if (check.PaymentByCard == 0)
+				return null;
+			var command = check.CheckType == CheckType.CheckReturn ? ReturnCommand : SaleCommand;
+			var terminalHandle = Init();
+			try {
+				var buffer = new byte[4096];
+				SetValue(terminalHandle, "amount", ((long)(check.PaymentByCard * 100)).ToString());
+				SetValue(terminalHandle, "currency", "643");
+				RunCmd(terminalHandle, buffer, command);
+				return ReadResponse();
+			}
+			finally {
+				DeleteITPos(terminalHandle);
+			}
+		}
+
+		private static void SetValue(IntPtr terminalHandle, string name, string value)
+		{
+			var bytes = Encoding.ASCII.GetBytes(value);
+			CheckError(ITPosSet(terminalHandle, Encoding.ASCII.GetBytes(name), bytes, bytes.Length));
+		}
+
+		public string Report()
+		{
+			var terminalHandle = Init();
+			try {
+				RunCmd(terminalHandle, new byte[4096], ReportCommand);
+				return ReadResponse();
+			}
+			finally {
+				DeleteITPos(terminalHandle);
+			}
+		}
+
 		/// <summary>
 		/// Any nonzero driver result is an error.
 		/// </summary>

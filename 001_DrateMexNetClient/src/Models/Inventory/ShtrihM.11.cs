@@ -1,7 +1,6 @@
 using System;
 using DrateMex.Net.Client.Config;
 using log4net;
-using H = DrateMex.Net.Client.Helpers.Hypens;
 
 namespace DrateMex.Net.Client.Models.Inventory
 {

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using DrateMex.Net.Client.Config.NHibernate;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Inventory;
-using DrateMex.Net.Client.Services;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using DrateMex.Net.Client.ViewModels.Parts;
 using DrateMex.Net.Client.ViewModels.Orders;
