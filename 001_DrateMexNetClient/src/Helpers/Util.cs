@@ -45,7 +45,7 @@ namespace DrateMex.Net.Client.Helpers
 		}
 
 		// Throws the first validation message for the user.
-		public static void Validate(IDataErrorInfo2 value)
+		public static void Validate(this IDataErrorInfo2 value)
 		{
 			var error = FirstError(value);
 			if (error != null)

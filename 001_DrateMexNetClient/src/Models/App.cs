@@ -5,7 +5,7 @@ namespace DrateMex.Net.Client.Models
 	/// </summary>
 	public class App
 	{
-		public virtual uint? Id { get; set; }
+		public virtual uint Id { get; set; }
 		public virtual string Name { get; set; }
 		public virtual bool IsStockEnabled { get; set; }
 		public virtual bool SendRetailMarkup { get; set; }

@@ -6,7 +6,7 @@ namespace DrateMex.Net.Client.Models
     /// </summary>
     public enum PermissionItem
     {
-        Waybill,
+        WaybillDoc,
         InventoryDoc,
         ReassessmentDoc,
         WriteoffDoc,

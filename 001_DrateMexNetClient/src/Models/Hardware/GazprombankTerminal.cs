@@ -41,7 +41,7 @@ namespace DrateMex.Net.Client.Models.Hardware
 			try {
 				// Sale maps to operation code 1, return to 3; any other check type throws before a
 				// request is sent, and the session is still released.
-				var code = check.CheckType == CheckType.Check ? "1" : (check.CheckType == CheckType.CheckReturn ? "3" : throw new NotImplementedException());
+				var code = check.CheckType == CheckType.SaleBuyer ? "1" : (check.CheckType == CheckType.CheckReturn ? "3" : throw new NotImplementedException());
 				// Amount goes to the driver in kopecks, truncated: 123.456 becomes 12345.
 				var amount = (int)(check.PaymentByCard * 100);
 				// Request is space-separated: "01", operation code, amount, fiscal check number,

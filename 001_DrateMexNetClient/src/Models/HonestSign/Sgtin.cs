@@ -305,7 +305,7 @@ namespace DrateMex.Net.Client.Models.HonestSign
 			var gtin = Code.Substring(0, 14);
 			// Mixed-category stock accepts codes of any GTIN; validate=false skips the check
 			// entirely.
-			if (validate && gtin != stock.Gtin && stock.KatMark != KatMark.Mixed)
+			if (validate && gtin != stock.Gtin && stock.KatMark != (int)KatMarking.Water)
 				throw new EndUserException($"КИЗ (код маркировки) '{Code}' не соответствует коду Gtin '{stock.Gtin}' товарного остатка");
 
 			// WaybillLineId is left unchanged when the stock has no waybill id.

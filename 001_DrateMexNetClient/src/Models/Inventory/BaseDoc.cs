@@ -16,7 +16,7 @@ using NHibernate.Linq;
 
 namespace DrateMex.Net.Client.Models.Inventory
 {
-	public abstract class BaseDoc : BaseSync2, IStockDocument, IHasIdentity, INotifySyncIds
+	public abstract class BaseDoc : BaseSync2, IStockDocument, IHasIdentity, INotifySyncIds, Print.ICanBePosted
 	{
 		public abstract string DisplayName { get; }
 

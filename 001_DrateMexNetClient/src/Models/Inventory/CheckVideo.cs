@@ -15,7 +15,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		/// </summary>
 		public CheckVideo(Check check, DateTime startVideo, DateTime endVideo, string fileName)
 		{
-			if (check.Id == Guid.Empty || check.Status != DocStatus.Closed) {
+			if (check.Id == Guid.Empty || check.Status != CheckStatus.Closed) {
 				throw new Exception("Перед выполнение операции чек должны быть сохранен и закрыт");
 			}
 			this.CheckId = check.Id;

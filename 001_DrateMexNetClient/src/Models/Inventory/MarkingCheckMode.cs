@@ -5,6 +5,7 @@ namespace DrateMex.Net.Client.Models.Inventory {
 	public enum MarkingCheckMode {
 		Soft = 0,
 		Hard = 1,
-		Mix = 2
+		Mix = 2,
+		Old = 3
 	}
 }

@@ -14,7 +14,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		{
 			dev.TaxValueEnabled = false;
 			dev.Summ1Enabled = false;
-			if (line.Doc.CheckType == CheckType.Sell) {
+			if (line.Doc.CheckType == CheckType.SaleBuyer) {
 				dev.CheckType = 1;
 			}
 			else {

@@ -78,7 +78,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 				CheckErrorCode(dev, dev.FNGetSerial());
 				check.KKMFnNumber = dev.SerialNumber;
 
-				dev.CheckType = check.CheckType == Models.CheckType.SaleReceipt ? 0 : 2;
+				dev.CheckType = check.CheckType == CheckType.SaleBuyer ? 0 : 2;
 				dev.OpenCheck();
 				if (_ffd == FFD.V1_2) {
 					// Under format 1.2 the marking codes are checked with the fiscal data operator

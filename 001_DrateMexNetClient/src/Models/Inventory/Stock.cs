@@ -184,7 +184,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		/// <summary>
 		/// As Copy, but the Id and the named properties of dst keep their values (LocalSettings.SafeSave).
 		/// </summary>
-		public static void Copy(object src, object dst, string[] keep)
+		public static void Copy(object src, object dst, params string[] keep)
 		{
 			var kept = keep.Concat(new[] { nameof(Id) })
 				.Select(x => dst.GetType().GetProperty(x, BindingFlags.Public | BindingFlags.Instance))
@@ -428,6 +428,12 @@ namespace DrateMex.Net.Client.Models.Inventory
 			WaitConfirmSgtinQuantity += count;
 			IsNew = true;
 			return new StockLog(Id, nameof(WaitConfirmSgtinQuantity), WaitConfirmSgtinQuantity);
+		}
+
+		// The reverse of WaitConfirmSgtin: the codes are no longer awaited for the lot.
+		public virtual StockLog CancelWaitSgtin(int count)
+		{
+			return WaitConfirmSgtin(-count);
 		}
 
 		/// <summary>

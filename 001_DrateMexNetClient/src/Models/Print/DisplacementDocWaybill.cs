@@ -25,6 +25,8 @@ using NPOI.SS.Util;
 using IRow = NPOI.SS.UserModel.IRow;
 using ISheet = NPOI.SS.UserModel.ISheet;
 using IWorkbook = NPOI.SS.UserModel.IWorkbook;
+using HorizontalAlignment = NPOI.SS.UserModel.HorizontalAlignment;
+using VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment;
 
 namespace DrateMex.Net.Client.Models.Print
 {

@@ -167,12 +167,12 @@ namespace DrateMex.Net.Client.Models.Print
 		}
 
 		/// <summary>
-		/// Under Osno this column gets the retail cost. Under Nds it gets a dash, and under any
+		/// Under Envd this column gets the retail cost. Under Nds it gets a dash, and under any
 		/// other taxation it is left blank.
 		/// </summary>
 		private string GetRetailCost(WaybillLine line)
 		{
-			if (this.waybill.WaybillSettings.Taxation == Taxation.Osno && line.RetailCost.HasValue)
+			if (this.waybill.WaybillSettings.Taxation == Taxation.Envd && line.RetailCost.HasValue)
 				return line.RetailCost.Value.ToString("0.00");
 			if (this.waybill.WaybillSettings.Taxation == Taxation.Nds)
 				return "-";
@@ -186,7 +186,7 @@ namespace DrateMex.Net.Client.Models.Print
 		{
 			if (this.waybill.WaybillSettings.Taxation == Taxation.Nds)
 				return line.RetailCost.Value.ToString("0.00");
-			if (this.waybill.WaybillSettings.Taxation == Taxation.Osno)
+			if (this.waybill.WaybillSettings.Taxation == Taxation.Envd)
 				return line.RetailCost.HasValue ? "-" : "";
 			return "";
 		}
@@ -199,7 +199,7 @@ namespace DrateMex.Net.Client.Models.Print
 		private string GetRetailNds(WaybillLine line)
 		{
 
-			if (this.waybill.WaybillSettings.Taxation == Taxation.Osno)
+			if (this.waybill.WaybillSettings.Taxation == Taxation.Envd)
 				return line.RetailCost.HasValue ? "-" : "";
 			if (this.waybill.WaybillSettings.Taxation == Taxation.Nds)
 				return (Math.Truncate(line.RetailCost.Value / (100 + (line.Nds ?? 0)) * 100 * 100) / 100.00m).ToString("0.00");
@@ -207,13 +207,13 @@ namespace DrateMex.Net.Client.Models.Print
 		}
 
 		/// <summary>
-		/// The markup is retail minus supplier price, gross under Osno and net of VAT under Nds. If
+		/// The markup is retail minus supplier price, gross under Envd and net of VAT under Nds. If
 		/// either price is missing, the result is null and prints blank. For example, 150.00 -
 		/// 120.00 prints 30.00.
 		/// </summary>
 		private string GetRetailMarkupInRubles(WaybillLine line)
 		{
-			if (this.waybill.WaybillSettings.Taxation == Taxation.Osno)
+			if (this.waybill.WaybillSettings.Taxation == Taxation.Envd)
 				return line.RetailCost - line.SupplierCost != null
 					? (line.RetailCost - line.SupplierCost)?.ToString("0.00")
 					: "";

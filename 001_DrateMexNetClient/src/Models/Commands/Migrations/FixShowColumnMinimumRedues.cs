@@ -20,7 +20,7 @@ namespace DrateMex.Net.Client.Models.Commands.Migrations
 
 		public void Up(DbConnection connection)
 		{
-			var configDir = new Config.Config();
+			var configDir = new Client.Config.Config();
 			var settingFile = new FileInfo(configDir.SettingsPath);
 			if (!settingFile.Exists || settingFile.Length == 0) return;
 

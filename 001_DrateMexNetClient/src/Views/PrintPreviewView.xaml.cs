@@ -1,0 +1,10 @@
+namespace DrateMex.Net.Client.Views
+{
+	public partial class PrintPreviewView
+	{
+		public PrintPreviewView()
+		{
+			InitializeComponent();
+		}
+	}
+}
