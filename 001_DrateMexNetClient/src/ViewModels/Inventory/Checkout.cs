@@ -118,7 +118,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		/// check on the register. Returns the terminal's slip. A register failure after the card was charged leaves
 		/// the card payment done: the check is to be repeated on the register, not paid again.
 		/// </summary>
-		public static string Pay(Check check, App app, Login login, IKKM kkm, ITerminal terminal,
+		public static string Pay(Check check, Models.App app, Login login, IKKM kkm, ITerminal terminal,
 			Action<ProgressInfo> infoStep = null)
 		{
 			infoStep = infoStep ?? (_ => { });

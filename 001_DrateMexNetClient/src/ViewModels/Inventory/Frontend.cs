@@ -74,8 +74,8 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				if (productLine == null) {
 					// Same product and producer but a different stock means this package belongs
 					// to another batch, possibly at another price.
-					var checkLineWith = Lines.FirstOrDefault(x => x.Stock?.Id != stock?.Id && x.Product?.Id == stock?.Product?.Id
-						&& x.ProducerName == stock?.ProducerName);
+					var checkLineWith = Lines.FirstOrDefault(x => x.Stock?.Id != stock?.Id && x.ProductGuidId == stock?.ProductGuidId
+						&& x.ProducerId == stock?.ProducerId);
 					if (checkLineWith != null) {
 						var currentRetailCost = $"с розничной ценой = {stock.RetailCost.Value:N2}";
 						if (stock.RetailCost == checkLineWith.RetailCost) {
@@ -139,7 +139,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			if (productLine == null) {
 				Check.Value?.EnsureEditable();
 				var stocks = await Query(s => {
-					var productIds = Keyboard.Find(s,
+					var productIds = Keyboard.Find(s, barcode, Address,
 						new Check(Settings.Value.Up, Markup.MaxMarkup,
 							Settings.Value.MaxCost));
 					return productIds.Select(x => x.Stock).ToArray();
@@ -149,7 +149,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				var match = false;
 				if (!stocks.Any()) {
 					stocks = await Session(s => {
-						var productIds = NSSelector.Find(s,
+						var productIds = NSSelector.Find(s, barcode, Address,
 							new Check(Settings.Value.Up, Markup.MaxMarkup,
 								Settings.Value.MaxCost));
 						return productIds.Select(x => x.Stock).ToArray();
@@ -162,7 +162,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 					barcodeProduct = await Query(s => Keyboard.Match(s, barcode));
 					if (barcodeProduct != null) {
 						match = true;
-						stocks = await Query(s => Keyboard.Find(s, barcodeProduct, new Check(Settings.Value.Up,
+						stocks = await Query(s => Keyboard.Find(s, barcodeProduct, Address, new Check(Settings.Value.Up,
 							Markup.MaxMarkup, Settings.Value.MaxCost),
 							Settings.Value.LoadPriceWithLeaders));
 					}
@@ -277,7 +277,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 			if (barcodeProduct == null) {
 				var bonusCard = await Query(s =>
-					s.Query<BonusCard>().FirstOrDefault(x => x.TragetProductCode == barcode));
+					s.Query<BonusCard>().FirstOrDefault(x => x.Barcode == barcode));
 				if (bonusCard != null) {
 					Check.Value.BonusCard = bonusCard;
 					return;
