@@ -23,7 +23,7 @@ namespace DrateMex.Net.Client.Views.Inventory.Cashbox
 		public SelectStock()
 		{
 			InitializeComponent();
-			DataGridHelper.BuildStockColumns<Stock>(Items, StockChooser.GetStockVisibility(), true, true);
+			DataGridHelper.BuildStockColumns<Stock>(Items, ViewModels.Inventory.StockChooser.GetStockVisibility(), true, true);
 			// Styles are applied on Loaded because ApplyStyles searches Legend's descendants,
 			// which must already exist.
 			Loaded += (sender, args) => { ApplyStyles(); };
