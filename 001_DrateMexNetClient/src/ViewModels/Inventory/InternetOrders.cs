@@ -118,7 +118,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			var dlg = new FillSupplierPostDateForReturnDoc();
 			// Dialog is awaited before the supplier post date is read; that date is read with no
 			// null check.
-			await Dialog(dlg, close: false);
+			await Dialog(dlg);
 
 			var doc = await Session(s => order.CreateReturnDocAndPost(
 				s, Address, App, Login, dlg.SupplierPostDate.Value.Value));

@@ -61,7 +61,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory.Cashbox
 				End.Value = DateTime.Now.AddDays(1);
 			}
 
-			StatusFilter.Value = _defaultFilter.FromEnum();
+			StatusFilter.Value = SelectableHelper.FromEnum<StatusDocs>(_defaultFilter);
 
 			SearchText
 				.Changed()
@@ -357,7 +357,7 @@ query {
 			}
 			// The await above has completed, so Result does not block here.
 			var result2 = task.Result;
-			var updIdx = Items.Value.IndexOf(x => x.GuidId == id);
+			var updIdx = Items.Value.FindIndex(x => x.GuidId == id);
 			// If the order is no longer in the displayed list, nothing is replaced, but the list
 			// is still re-prepared.
 			if (updIdx >= 0)
