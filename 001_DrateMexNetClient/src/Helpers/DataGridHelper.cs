@@ -15,7 +15,7 @@ using DrateMex.Net.Client.Config.Caliburn;
 
 namespace DrateMex.Net.Client.Helpers
 {
-	public static class DataGridHelper
+	public static partial class DataGridHelper
 	{
 		// A check box column bound to path; the check box in its header passes its state to checkAll (to tick every row).
 		// isEnabledPath names a bool property that enables the cell's check box.

@@ -5,7 +5,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 	using Common.NHibernate;
 
 
-	public class DiscountBonus : BaseNotify
+	public partial class DiscountBonus : BaseNotify
 	{
 		/// <summary>
 		/// With no other value set, each full set of Quantity yields one bonus unit.

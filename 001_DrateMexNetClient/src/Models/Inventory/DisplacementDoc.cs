@@ -16,7 +16,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 	/// the reserves are spent and the sync hands the document to the target), Received (taken in
 	/// at the target).
 	/// </summary>
-	public class DisplacementDoc : BaseDoc
+	public partial class DisplacementDoc : BaseDoc
 	{
 		public DisplacementDoc()
 		{

@@ -69,7 +69,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
                         .ToList());
             }
             else if (Doc.Value.DiscountAlgorithmId == DiscountAlgorithmEnum.Cumulative
-                || Doc.Value.DiscountAlgorithmId == DiscountAlgorithmEnum.None ) 
+                || Doc.Value.DiscountAlgorithmId == DiscountAlgorithmEnum.Fix ) 
             {
                 DiscountCards.Value = await Query(s => s.Query<DiscountCard>().Fetch(x => x.Address)
                     .Where(x => x.DiscountType.Id == id && !x.Hidden)

@@ -161,7 +161,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			var discountCards = new List<DiscountCard>();
 			var bonusCards = new List<BonusCard>();
 			if (discount.DiscountAlgorithmId == DiscountAlgorithmEnum.Cumulative
-				|| discount.DiscountAlgorithmId == DiscountAlgorithmEnum.Discount)
+				|| discount.DiscountAlgorithmId == DiscountAlgorithmEnum.Fix)
 			{
 				discountCards = await Session(s => s.Query<DiscountCard>()
 					.Where(x => x.DiscountType.Id == discount.Id && x.Hidden == false)

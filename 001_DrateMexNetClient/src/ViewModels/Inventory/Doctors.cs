@@ -16,6 +16,7 @@ using NHibernate;
 using NHibernate.Linq;
 using ReactiveUI;
 using PermissionItem = DrateMex.Net.Client.Models.PermissionItem;
+using EditDoctor = DrateMex.Net.Client.ViewModels.Dialogs.EditDoctor;
 
 namespace DrateMex.Net.Client.ViewModels.Inventory
 {

@@ -273,7 +273,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			while (true) {
 				if (IsBonusesGood) {
 					var bonus = new DiscountBonus(Doc.Value);
-					var dlg = new EditDiscountBonus(bonus, reset: true);
+					var dlg = new EditDiscountBonus(bonus, isCreate: true);
 					await ExecuteAsync(new DialogResult(dlg));
 					if (dlg.WasCancelled) {
 						return;
@@ -326,7 +326,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				return;
 			}
 			// The bonus is edited in place, so it is refreshed even if that dialog was cancelled.
-			var dlg = new EditDiscountBonus(CurrentBonus.Value, reset: false);
+			var dlg = new EditDiscountBonus(CurrentBonus.Value, isCreate: false);
 			await ExecuteAsync(new DialogResult(dlg));
 			CurrentBonus.Value.NotifyUpdate();
 		}

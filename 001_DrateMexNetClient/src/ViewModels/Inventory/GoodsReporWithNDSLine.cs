@@ -234,6 +234,8 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
         public decimal? DiscontNDS20 { get; set; }
         public Guid? Id { get; set; }
         public InventoryDocType? TypeDoc { get; set; }
+        // A row of one document (not a total): it can be opened.
+        public bool IsDocument => TypeDoc != null && Id != null;
         /// <summary>
         /// Returns Description, so this is null for rows without a Document.
         /// </summary>

@@ -128,7 +128,7 @@ AND s.AddressId IN @addresses";
                 snapshootDate = confirmedAtAddresses.Date;
                 var historyStart = LocalSettings.Value.LastUpdate
                     ?.AddMonths(-1 * LocalSettings.Value.MaxHistoryDepthInMonths)
-                    ?.NextDayOfWeek(DayOfWeek.Monday);
+                    .NextDayOfWeek(DayOfWeek.Monday);
                 // The extra date filter is used only when a history start is known and either
                 // reaches the snapshot date or the snapshot is not after the period start.
                 if (historyStart.HasValue &&

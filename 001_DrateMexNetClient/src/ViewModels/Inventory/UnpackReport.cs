@@ -65,7 +65,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			if (!VitallyImportantViewed.Value) {
 				// A null VitallyImportant counts as not vital, so those rows stay visible when
 				// vital drugs are hidden.
-				query = query.Where(x => (x.VitallyImportant ?? false) == false);
+				query = query.Where(x => x.VitallyImportant == false);
 			}
 
 			var addresses = Addresses2.Value.Where(x => x.IsSelected).Select(x => x.Item.Id).ToArray();

@@ -22,7 +22,7 @@ namespace DrateMex.Net.Client.Views.Login
 			if (!(DataContext is AuthEmployee auth))
 				return;
 
-			auth.OpenLink(e.Uri.AbsoluteUri);
+			OpenLink(e.Uri.AbsoluteUri);
 			e.Handled = true;
 		}
 

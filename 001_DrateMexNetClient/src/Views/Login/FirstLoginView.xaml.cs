@@ -58,7 +58,7 @@ namespace DrateMex.Net.Client.Views.Login
 			if (!(DataContext is FirstLogin auth))
 				return;
 
-			auth.OpenLink(e.Uri.AbsoluteUri);
+			OpenLink(e.Uri.AbsoluteUri);
 			e.Handled = true;
 		}
 
