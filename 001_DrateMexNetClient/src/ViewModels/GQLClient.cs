@@ -85,7 +85,7 @@ namespace DrateMex.Net.Client.ViewModels
 			return result.Data;
 		}
 
-		public virtual async Task<T> GraphQLMutation<T>(GraphQLRequest request, CancellationToken token)
+		public virtual async Task<T> GraphQLMutation<T>(GraphQLRequest request, CancellationToken token = default)
 		{
 			var httpClient = await GetGraphQLHttpClient();
 			var result = await httpClient.SendMutationAsync<T>(request, token);

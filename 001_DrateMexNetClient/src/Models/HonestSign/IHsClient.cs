@@ -37,7 +37,7 @@ namespace DrateMex.Net.Client.Models.HonestSign
         /// <summary>
         /// No default token here, so callers must pass one explicitly.
         /// </summary>
-        Task<Json.RejectionResult> GetRejections(object filterIn, CancellationToken cancellationToken);
+        Task<Json.RejectionResult> GetRejections(object filterIn, CancellationToken cancellationToken = default);
         string Name { get; }
     }
 }

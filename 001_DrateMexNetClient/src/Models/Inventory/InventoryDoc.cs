@@ -25,7 +25,14 @@ namespace DrateMex.Net.Client.Models.Inventory
 		[Description("Подтвержден ИС Честный знак")]
 		Processed = 6,
 		[Description("Код SSCC распакован")]
-		SsccUnpacked = 7
+		SsccUnpacked = 7,
+		[Description("Не выгружается в ИС Честный знак")]
+		Ignored = 8,
+		// Older names of Ready: a confirmed code not yet sent ("waiting for the session").
+		[Description("Готов к отправке")]
+		None = Ready,
+		[Description("Готов к отправке")]
+		W4Session = Ready
 	}
 
 	/// <summary>

@@ -18,7 +18,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 	/// A lot of goods at an address. Free goods are Quantity, goods held by open documents are
 	/// ReservedQuantity; every change the server must replay is written as a StockLog.
 	/// </summary>
-	public class Stock : BaseStock
+	public partial class Stock : BaseStock
 	{
 		// VAT rates a stock may carry.
 		public static int[] ValidTaxes = { 0, 10, 20 };
@@ -92,7 +92,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual string SupplierFullName { get; set; }
 		public virtual string ShipperId { get; set; }
 		public virtual Guid? CompanyId { get; set; }
-		public virtual Guid HaltId { get; set; }
+		public virtual Guid? HaltId { get; set; }
 
 		public virtual Guid ProductGuidId { get; set; }
 		public virtual Guid CatalogGuidId { get; set; }

@@ -14,6 +14,7 @@ using Common.Tools;
 using Document = DrateMex.Net.Client.Models.HonestSign.Json.Document;
 using Address = DrateMex.Net.Client.Models.Address;
 using DocumentType = DrateMex.Net.Client.Models.HonestSign.Json.DocumentType;
+using Subject = DrateMex.Net.Client.Models.HonestSign.Subject;
 
 namespace DrateMex.Net.Client.ViewModels.HonestSign
 {

@@ -35,7 +35,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 					TypeDoc = TypeDoc,
 					Stock = x.SrcStock,
 					Unit = x.SrcStock.Unit,
-					IsPosted = x.Doc.Status == DocStatus.Posted,
+					IsPosted = x.Doc.Status == DocStatus.Closed,
 				}).ToArray();
 		}
 
@@ -58,7 +58,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 				.ThenBy(x => x.Product)
 				.Select(x => new MarkingLine(x) {
 					Quantity = (int)x.FactQuantity,
-					IsPosted = x.Doc.Status == DocStatus.Posted
+					IsPosted = x.Doc.Status == DocStatus.Closed
 				}).ToArray();
 		}
 

@@ -151,7 +151,7 @@ mutation DeleteDublSgtinActionsInServer($docId: UUID!, $sgtins: [String]!, $id: 
                 Cost = x.RetailCost,
                 Quantity = (int)x.Quantity,
                 Multiplicy = x.Multiplicity,
-                IsPosted = x.Waybill.Status == DocStatus.Posted,
+                IsPosted = x.Waybill.Status == WaybillStatus.Closed,
                 Vat = Math.Round((x.RetailCost ?? 0) * (x.Nds ?? 0) / (100 + x.Nds ?? 0), 2),
             }).ToArray();
         }

@@ -39,7 +39,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
                     Cost = x.RetailCost,
                     Quantity = (int)x.Quantity,
                     Multiplicy = x.Multiplicity,
-                    IsPosted = x.Doc.Status == DocStatus.Posted,
+                    IsPosted = x.Doc.Status == DocStatus.Closed,
                     Vat = Math.Round(((x.RetailCost ?? 0) * (x.Nds ?? 0)) / 100, 2)
                 })
                 .ToArray();
@@ -77,7 +77,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
                     Cost = x.RetailCost,
                     Quantity = (int)x.Quantity,
                     Multiplicy = x.Multiplicity,
-                    IsPosted = x.Doc.Status == DocStatus.Posted,
+                    IsPosted = x.Doc.Status == DocStatus.Closed,
                     Vat = Math.Round(((x.RetailCost ?? 0) * (x.Nds ?? 0)) / 100, 2)
                 })
                 .ToArray();

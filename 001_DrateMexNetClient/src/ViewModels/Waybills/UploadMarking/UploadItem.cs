@@ -175,6 +175,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
             // This counts every code in the passed array that has either request id, not only
             // those of this request.
             CountSendedSgtins = sgtins.Where(x => (x.Request702Id ?? x.RequestId) != null).Count();
+            Ignored = sgtins.Any() && sgtins.All(x => x.Status == SgtinActionStatus.Ignored);
             // Quantity sums over Details, so every constructor assigns Details before calling
             // UpdateStats.
             Quantity = Details.Sum(x => x.Quantity);
@@ -242,6 +243,15 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
         public Guid? Request702Id { get; set; }
 
         public int NumberShemaReturn { get; set; }
+
+        // Every action of the item is excluded from the exchange, so the item is not listed.
+        public bool Ignored { get; set; }
+
+        // Refreshes every bound property after the item's fields were changed in place.
+        public void NotifyUpdate()
+        {
+            OnPropertyChanged(string.Empty);
+        }
 
         public override string ToString()
         {

@@ -164,8 +164,8 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 			else {
 				// A failed validation is recorded as both a download and an upload error, using
 				// the same time for each.
-				await UpdateLocalSettings(nameof(LocalSettings.HsLastDownloadError), SystemTime2.Now());
-				await UpdateLocalSettings(nameof(LocalSettings.HsLastUploadError), SystemTime2.Now());
+				await UpdateLocalSettings(nameof(Models.LocalSettings.HsLastDownloadError), SystemTime2.Now());
+				await UpdateLocalSettings(nameof(Models.LocalSettings.HsLastUploadError), SystemTime2.Now());
 				UploadMarkingDocsReadyAndSent.InactiveButton.Value = true;
 				UploadMarkingDocsIncome.InactiveButton.Value = true;
 				UploadMarkingDocsWithError.InactiveButton.Value = true;
@@ -202,7 +202,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 		public async Task LogException(Exception exception, bool upload)
 		{
 			await UpdateLocalSettings(
-				upload ? nameof(LocalSettings.HsLastUploadError) : nameof(LocalSettings.HsLastDownloadError),
+				upload ? nameof(Models.LocalSettings.HsLastUploadError) : nameof(Models.LocalSettings.HsLastDownloadError),
 				SystemTime2.Now());
 			Log.Error("Ошибка обмена данными", exception);
 			Manager.Warning(HsClient.HandleException(exception));

@@ -19,6 +19,7 @@ using DrateMex.Net.Client.Config.Caliburn;
 using DrateMex.Net.Client.Controls;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.HonestSign.Xml;
+using Document = DrateMex.Net.Client.Models.HonestSign.Xml.Document;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using Caliburn.Micro;
 using Common.Tools;

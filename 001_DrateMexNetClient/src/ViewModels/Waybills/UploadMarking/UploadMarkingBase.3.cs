@@ -10,6 +10,7 @@ using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.HonestSign.Json;
 using DrateMex.Net.Client.Models.HonestSign.Xml;
+using Document = DrateMex.Net.Client.Models.HonestSign.Xml.Document;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Views.Waybills.UploadMarking;
 using Common.NHibernate;
@@ -261,7 +262,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 					}
 				);
 				
-				UploadBase document = null;
+				BaseDocument document = null;
 				// The withdrawal flag selects the document type: 441 for a receiver known only by
 				// INN, 415 for one registered by id.
 				if (shippingDoc.ShipTo.WriteoffSgtin)

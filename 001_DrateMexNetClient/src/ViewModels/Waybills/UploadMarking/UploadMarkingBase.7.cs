@@ -21,7 +21,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
     public partial class UploadMarkingBase : ViewAware
     {
         async Task<List<UploadItem>> SelectUploadBase(
-            ISession sessionAsync, DateTime begin, DateTime end, uint[] addressIds,
+            ISessionAsync sessionAsync, DateTime begin, DateTime end, uint[] addressIds,
             DocumentType[] types)
         {
             var uploadItems = new List<UploadItem>();
@@ -67,7 +67,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                         .Fetch(x => x.Supplier)
                         .FetchMany(x => x.Lines)
                         .ThenFetch(x => x.Stock)
-                        .Where(x => x.Status == DocStatus.Accepted
+                        .Where(x => x.Status == WaybillStatus.Closed
                             && x.DocumentDate > begin.AddSeconds(-10801)
                             && x.DocumentDate < end.AddSeconds(-10799)
                             && addressIds.Contains(x.Address.Id)
@@ -92,7 +92,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                             var productCodes = await UploadSgtinGroup(sessionAsync, waybill,
                                 begin, end, forwardWaybill: false);
                             productCodes.Each(x => uploadItems.Add(
-                                new UploadItem(waybill, x.Value)));
+                                new UploadItem(waybill, x.Key, x.Value)));
                         }
                     }
                 }
@@ -103,7 +103,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                         .Fetch(x => x.Supplier)
                         .FetchMany(x => x.Lines)
                         .ThenFetch(x => x.Stock)
-                        .Where(x => x.Status == DocStatus.Accepted
+                        .Where(x => x.Status == WaybillStatus.Closed
                             && x.DocumentDate > begin.AddSeconds(-10801)
                             && x.DocumentDate < end.AddSeconds(-10799)
                             && addressIds.Contains(x.Address.Id)
@@ -123,7 +123,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                             var productCodes = await UploadSgtinGroup(sessionAsync, waybill,
                                 begin, end, forwardWaybill: true);
                             productCodes.Each(x => uploadItems.Add(
-                                new UploadItem(waybill, x.Value)));
+                                new UploadItem(waybill, x.Key, x.Value)));
                         }
                     }
                 }
@@ -144,7 +144,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                     .ThenFetch(x => x.SrcStock)
                     .FetchMany(x => x.Lines)
                     .ThenFetch(x => x.DstStock)
-                    .Where(x => x.Status == DisplacementDocStatus.End
+                    .Where(x => x.Status == DisplacementDocStatus.Received
                         && x.CloseDate > begin
                         && x.CloseDate < end
                         && addressIds.Contains(x.DstAddress.Id)
@@ -201,7 +201,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                         var productCodes = await UploadSgtinGroup(sessionAsync, displacement,
                             begin, end, forwardWaybill: false);
                         productCodes.Each(x => uploadItems.Add(
-                            new UploadItem(displacement, x.Value)));
+                            new UploadItem(displacement, x.Key, x.Value)));
                     }
                 }
             }
@@ -220,7 +220,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                     .FetchMany(x => x.Lines)
                     .ThenFetch(x => x.Stock)
                     .Where(x => addressIds.Contains(x.Address.Id)
-                        && x.Status == DocStatus.Accepted
+                        && x.Status == DocStatus.Closed
                         && x.CloseDate > begin
                         && x.CloseDate < end
                         && writeoffIds.Contains(x.Id))
@@ -237,7 +237,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                         var productCodes = await UploadSgtinGroup(sessionAsync, writeoff,
                             begin, end, forwardWaybill: false);
                         productCodes.Each(x => uploadItems.Add(
-                            new UploadItem(writeoff, x.Value)));
+                            new UploadItem(writeoff, x.Key, x.Value)));
                     }
                 }
             }
@@ -258,7 +258,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                     .FetchMany(x => x.Lines)
                     .ThenFetch(x => x.Stock)
                     .Where(x => addressIds.Contains(x.Address.Id)
-                        && x.Status == DocStatus.Accepted
+                        && x.Status == DocStatus.Closed
                         && x.CloseDate > begin
                         && x.CloseDate < end
                         && returnIds.Contains(x.Id))
@@ -275,7 +275,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                         var productCodes = await UploadSgtinGroup(sessionAsync, returnItem,
                             begin, end, forwardWaybill: false);
                         productCodes.Each(x => uploadItems.Add(
-                            new UploadItem(returnItem, x.Value)));
+                            new UploadItem(returnItem, x.Key, x.Value)));
                     }
                 }
             }
@@ -294,7 +294,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                     .Fetch(x => x.ShipToAddress)
                     .FetchMany(x => x.Lines)
                     .ThenFetch(x => x.Stock)
-                    .Where(x => x.Status == DocStatus.Accepted
+                    .Where(x => x.Status == DocStatus.Closed
                         && x.CloseDate > begin
                         && x.CloseDate < end
         && addressIds.Contains(x.Address.Id)
@@ -322,7 +322,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                         var productCodes = await UploadSgtinGroup(sessionAsync, shipping,
                             begin, end, forwardWaybill: false);
                         productCodes.Each(x => uploadItems.Add(
-                            new UploadItem(shipping, x.Value)));
+                            new UploadItem(shipping, x.Key, x.Value)));
                     }
                 }
             }
@@ -352,7 +352,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                     .Fetch(x => x.Supplier)
                     .FetchMany(x => x.Lines)
                     .ThenFetch(x => x.Stock)
-                    .Where(x => x.Status == DocStatus.Accepted
+                    .Where(x => x.Status == WaybillStatus.Closed
                         && x.DocumentDate > begin.AddSeconds(-10801)
                         && x.DocumentDate < end.AddSeconds(-10799)
                         && addressIds.Contains(x.Address.Id)
@@ -379,7 +379,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                     .Fetch(x => x.Address)
                     .FetchMany(x => x.Lines)
                     .ThenFetch(x => x.Stock)
-                    .Where(x => x.Status == DocStatus.Accepted
+                    .Where(x => x.Status == DocStatus.Closed
                         && x.CloseDate > begin
                         && x.CloseDate < end
                         && addressIds.Contains(x.Address.Id)
@@ -412,7 +412,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                             .ToDictionary(x => x.Key.GetValueOrDefault(),
                                 x => x.ToArray());
                         productCodes.Each(x => uploadItems.Add(
-                            new UploadItem(inventory2Doc, x.Value)));
+                            new UploadItem(inventory2Doc, x.Key, x.Value)));
                     }
                 }
             }

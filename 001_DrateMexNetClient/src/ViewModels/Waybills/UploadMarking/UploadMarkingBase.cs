@@ -55,7 +55,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 			FilterDocType.Value = outcomeDocumentTypes.Select(x => new Selectable<ValueDescription>(x)).ToList();
 			// Selection changes are handled on the UI scheduler because the handler updates bound
 			// collections.
-			CurrentUpload.ObserveOn(Parent.UiScheduler).Subscribe(OnCurrentUploadChanged);
+			CurrentUpload.ObserveOn(Parent.UiScheduler).Subscribe(EditUploadItemChanged);
 			CurrentUpload.Select(x => x != null).Merge(Parent.IsAsyncOperationInProgress)
 				.Subscribe(_ => {
 					// Every command flag depends on CanRefresh, so an operation in progress or
@@ -132,7 +132,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 
 				}
 				await using (var sessionAsync = await Parent.Env.SessionAsync(_cancellationToken)) {
-					var uploads = await LoadData(sessionAsync, addressIds, begin, end, docTypes);
+					var uploads = await SelectUploadBase(sessionAsync, begin ?? DateTime.Now.AddYears(-100), end ?? DateTime.Now.AddDays(1), addressIds, docTypes?.ToArray());
 						Uploads.Load(uploads);
 					if (!CurrentUpload.HasValue)
 						CurrentUpload.Value = uploads.FirstOrDefault();
