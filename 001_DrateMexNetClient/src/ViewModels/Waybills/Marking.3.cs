@@ -23,6 +23,7 @@ using NHibernate.Linq;
 using NHibernate.Linq.Functions;
 using NHibernate.Transform;
 using ReactiveUI;
+using DrateMex.Net.Client.ViewModels.Parts;
 
 namespace DrateMex.Net.Client.ViewModels.Waybills
 {
@@ -57,19 +58,19 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 				// Lines whose KatMark equals Nomenclature.MarkRu are never reported. Each document
 				// type casts to its own line class, so the cast must match GetDocType().
 				if (doc.GetDocType() == InventoryDocType.Waybill
-					&& ((WaybillLine) line).KatMark == Nomenclature.MarkRu)
+					&& ((WaybillLine) line).KatMark == (int)KatMarking.Water)
 					continue;
 				if (doc.GetDocType() == InventoryDocType.WriteOff
-					&& ((WriteoffLine) line).Stock.KatMark == Nomenclature.MarkRu)
+					&& ((WriteoffLine) line).Stock.KatMark == (int)KatMarking.Water)
 					continue;
 				if (doc.GetDocType() == InventoryDocType.Shipping
-					&& ((ShippingLine) line).Stock.KatMark == Nomenclature.MarkRu)
+					&& ((ShippingLine) line).Stock.KatMark == (int)KatMarking.Water)
 					continue;
 				if (doc.GetDocType() == InventoryDocType.ReturnSupplier
-					&& ((ReturnLine) line).Stock.KatMark == Nomenclature.MarkRu)
+					&& ((ReturnLine) line).Stock.KatMark == (int)KatMarking.Water)
 					continue;
 				if (doc.GetDocType() == InventoryDocType.Displacement
-					&& ((DisplacementLine) line).Stock.KatMark == Nomenclature.MarkRu)
+					&& ((DisplacementLine) line).Stock.KatMark == (int)KatMarking.Water)
 					continue;
 
 				if (doc.GetDocType() == InventoryDocType.ReturnSupplier)

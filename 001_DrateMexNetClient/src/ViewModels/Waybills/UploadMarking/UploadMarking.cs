@@ -248,7 +248,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 						.FirstOrDefault()
 					);
 				if (waybill != null) {
-					var returnDoc = new ReturnDoc(waybill, App, Login);
+					var returnDoc = new ReturnDoc(waybill.Address, App, Login, waybill.Supplier);
 					var groupLines = group.GroupBy(x => x.DocLineId).ToArray();
 					if (groupLines.Any()) {
 						await Session(s => {
