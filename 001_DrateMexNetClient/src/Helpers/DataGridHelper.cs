@@ -15,19 +15,23 @@ using DrateMex.Net.Client.Config.Caliburn;
 
 namespace DrateMex.Net.Client.Helpers
 {
-	public static class DataGridHelper
+	public static partial class DataGridHelper
 	{
 		// A check box column bound to path; the check box in its header passes its state to checkAll (to tick every row).
-		// isEnabledPath names a bool property that enables the cell's check box.
-		public static DataGridColumn CheckBoxColumn(string header, string path, Action<bool> checkAll, bool sortable = false, string isEnabledPath = null)
+		// isEnabledPath names a bool property that enables the cell's check box; isReadOnly disables every cell's check box,
+		// oneWay binds the cells one way (the row's value is shown, ticking does not write it back).
+		public static DataGridColumn CheckBoxColumn(string header, string path, Action<bool> checkAll, bool sortable = false, string isEnabledPath = null,
+			bool isReadOnly = false, bool oneWay = false)
 		{
 			var headerBox = new CheckBox { Content = header, IsThreeState = false };
 			headerBox.Checked += (s, e) => checkAll(true);
 			headerBox.Unchecked += (s, e) => checkAll(false);
 			var cell = new FrameworkElementFactory(typeof(CheckBox));
 			cell.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-			cell.SetBinding(ToggleButtonIsChecked, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-			if (isEnabledPath != null)
+			cell.SetBinding(ToggleButtonIsChecked, new Binding(path) { Mode = oneWay ? BindingMode.OneWay : BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+			if (isReadOnly)
+				cell.SetValue(UIElement.IsEnabledProperty, false);
+			else if (isEnabledPath != null)
 				cell.SetBinding(UIElement.IsEnabledProperty, new Binding(isEnabledPath));
 			return new DataGridTemplateColumn {
 				Header = headerBox,

@@ -81,9 +81,9 @@ namespace DrateMex.Net.Client.Views.Inventory {
         }
 
         private void ToReadonly() {
-            CollectionExtention.Each(WpfHelper.Descendants<TextBox>(this), x => x.IsReadOnly = true);
-            CollectionExtention.Each(WpfHelper.Descendants<CheckBox>(this), x => x.IsEnabled = false);
-            CollectionExtention.Each(WpfHelper.Descendants<ComboBox>(this), x => x.IsEnabled = false);
+            Extensions.Each(WpfHelper.Descendants<TextBox>(this), x => x.IsReadOnly = true);
+            Extensions.Each(WpfHelper.Descendants<CheckBox>(this), x => x.IsEnabled = false);
+            Extensions.Each(WpfHelper.Descendants<ComboBox>(this), x => x.IsEnabled = false);
         }
     }
 }
@@ -107,7 +107,7 @@ namespace DrateMex.Net.Client.Views.Inventory {
                 if (model == null)
                     return;
                 if (!model.Login.HasWritePermission(PermissionItem.DisplacementDoc))
-                    CollectionExtention.Each(WpfHelper.Descendants<TextBox>(this), x => x.IsReadOnly = true);
+                    Extensions.Each(WpfHelper.Descendants<TextBox>(this), x => x.IsReadOnly = true);
             };
 
             Keyboard.AddPreviewKeyDownHandler(this, (sender, args) => {
