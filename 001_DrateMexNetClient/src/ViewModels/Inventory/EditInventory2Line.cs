@@ -65,7 +65,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			}
 			// Barcode editing is allowed only while the document is unsaved and the line has no
 			// barcode yet; BarcodeScanned obeys this same flag.
-			canEditBarcode = Item.Value.Doc.Status == DocStatus.NotSaved
+			canEditBarcode = Item.Value.Doc.Status == DocStatus.Opened
 				&& String.IsNullOrEmpty(Item.Value.Barcode);
 			// Confirm is skipped when editing is not allowed, because && short-circuits, so the
 			// user is asked only when a barcode could be added.

@@ -26,7 +26,7 @@ namespace DrateMex.Net.Client.Views.Inventory
 
 					ChnageState(true);
 
-					if (line.Doc.Status == Models.DocStatus.NotPosted)
+					if (line.Doc.Status == Models.Inventory.DocStatus.Opened)
 					{
 						// Without a stock entry all Item_ fields become editable, while with one
 						// only fact quantity, barcode and series open.

@@ -27,7 +27,7 @@ namespace DrateMex.Net.Client.Views.Inventory
 			DataContextChanged += DataContextAssign;
 
 			// Builds the totals grid once, from the columns of the Lines grid.
-			BuildTotalColumns(Lines, Total, true);
+			DataGridHelper.BuildTotalColumns(Lines, Total, true);
 		}
 
 		private void DataContextAssign(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
