@@ -430,12 +430,6 @@ namespace DrateMex.Net.Client.Models.Inventory
 			return new StockLog(Id, nameof(WaitConfirmSgtinQuantity), WaitConfirmSgtinQuantity);
 		}
 
-		// The reverse of WaitConfirmSgtin: the codes are no longer awaited for the lot.
-		public virtual StockLog CancelWaitSgtin(int count)
-		{
-			return WaitConfirmSgtin(-count);
-		}
-
 		/// <summary>
 		/// Takes the marking off the lot: no category, no GTIN, nothing to wait for.
 		/// </summary>
