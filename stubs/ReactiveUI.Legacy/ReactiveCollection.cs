@@ -1,9 +1,11 @@
 // Stand-in for ReactiveUI's ReactiveCollection<T> (gone from ReactiveUI 20): only the members DrateMex.Net calls.
 // An observable collection whose Reset swaps the whole content with a single Reset notification.
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Reactive.Linq;
 
 namespace ReactiveUI
 {
@@ -16,6 +18,11 @@ namespace ReactiveUI
 		public ReactiveCollection(IEnumerable<T> items) : base(items)
 		{
 		}
+
+		// Every change of the content.
+		public IObservable<NotifyCollectionChangedEventArgs> Changed
+			=> Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(
+				h => CollectionChanged += h, h => CollectionChanged -= h).Select(x => x.EventArgs);
 
 		public void Reset(IEnumerable<T> items)
 		{

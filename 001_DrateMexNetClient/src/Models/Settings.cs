@@ -47,12 +47,12 @@ namespace DrateMex.Net.Client.Models
 		// Auto-order (ADR) settings.
 		public virtual DateTime? ADRLastRecalc { get; set; }
 		public virtual bool ADRMandatory { get; set; }
-		public virtual decimal ADRMandatoryQuantity { get; set; }
+		public virtual uint ADRMandatoryQuantity { get; set; }
 		public virtual bool ADRMarketing { get; set; }
-		public virtual int ADRAnalyzeOrderDays { get; set; }
-		public virtual int ADRWaybillDays { get; set; }
-		public virtual decimal ADROrderQuantityDays { get; set; }
-		public virtual decimal ADRThresholdQuantityDays { get; set; }
+		public virtual uint ADRAnalyzeOrderDays { get; set; }
+		public virtual uint ADRWaybillDays { get; set; }
+		public virtual uint ADROrderQuantityDays { get; set; }
+		public virtual uint ADRThresholdQuantityDays { get; set; }
 
 		// Marking system (Честный знак): the signing certificate's label (DigitalSignature.GetListCertificate),
 		// the API client id and secret, the API address (empty: HsClient.DefaultUrl), and the age in days of

@@ -33,7 +33,7 @@ namespace DrateMex.Net.Client.ViewModels
 	/// tracked tables, dialogs and results, printing and export plumbing. Every NotifyValue
 	/// property left null by the derived class is created here.
 	/// </summary>
-	public class SlimScreen : Screen, IAppScreen
+	public partial class SlimScreen : Screen, IAppScreen
 	{
 		public enum ErrorHanding
 		{

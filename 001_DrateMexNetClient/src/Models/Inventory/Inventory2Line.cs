@@ -12,7 +12,7 @@ using NHibernate.Criterion;
 
 namespace DrateMex.Net.Client.Models.Inventory
 {
-	public class Inventory2Line : BaseLine, IWriteoffActLine, IInventoryActLine, IDataErrorInfo2
+	public partial class Inventory2Line : BaseLine, IWriteoffActLine, IInventoryActLine, IDataErrorInfo2
 	{
 		private decimal factQuantity;
 		private string serialNumber;

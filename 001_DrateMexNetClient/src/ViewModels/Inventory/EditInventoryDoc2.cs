@@ -138,7 +138,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				  .Subscribe(_ => RxQuery(s => Doc.Value.UpdateStock(s, true))));
 
 			var canWrite = Login.HasWritePermission(PermissionItem.InventoryDoc2);
-			var hasDoc = Doc.ObservableForProperty(x => x.Value.UserId, includeInitialValue: true);
+			var hasDoc = Doc.ObservableForProperty(x => x.Value.UserId, false, false);
 			// Editing needs an open document, write permission, and the document created by this
 			// program copy. Non-short-circuit & is used, but all operands are plain bools so the
 			// result is the same.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -371,7 +372,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		
 		public async Task Marking()
 		{
-			await Dialog(new Waybills.Marking(Doc.Value, false, false), forceDialog: true);
+			await Dialog(new Waybills.Marking(Doc.Value, false, false), false, true);
 		}
 
 		public async Task Save()

@@ -121,7 +121,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			// Only unposted documents are deleted; posted ones were warned about above and are
 			// left untouched.
 			var docs_ids = SelectedItems.Where(x => x.IsNotPosted).Select(x=>x.Id).ToArray();
-			await using (var session = await OpenSessionAsync(default)) {
+			await using (var session = await OpenSessionAsync()) {
 				// Lines, their stock and unpacking source are fetched up front because
 				// ShippingDoc.Delete works with them inside the same session.
 				var docs = await session.Query<ShippingDoc>().FetchMany(x=> x.Lines).ThenFetch(x=> x.Stock).ThenFetch(x=> x.UnpackingSource)

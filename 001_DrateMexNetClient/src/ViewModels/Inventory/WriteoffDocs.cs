@@ -147,7 +147,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				return;
 
 			WriteoffDoc doc;
-			using (var session = await OpenSessionAsync()) {
+			await using (var session = await OpenSessionAsync()) {
 				doc = await session.Query<WriteoffDoc>()
 					.Fetch(x => x.Address)
 					.FetchMany(x => x.Lines).ThenFetch(x => x.Stock)
@@ -237,7 +237,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 			var deleteDocIds = SelectedItems.Where(x => x.IsNotPosted).Select(x => x.Id).ToArray();
 
-			using (var s = await OpenSessionAsync()) {
+			await using (var s = await OpenSessionAsync()) {
 				// Lines, stock and unpacking sources are fetched up front because Delete walks
 				// them for every document.
 				var list = await s.Query<WriteoffDoc>()
