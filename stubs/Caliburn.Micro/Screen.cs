@@ -284,9 +284,9 @@ namespace Caliburn.Micro
 		/// Deactivates (or closes) the current item, then makes newItem active and activates it
 		/// when this conductor is active.
 		/// </summary>
-		protected virtual void ChangeActiveItem(T newItem, bool closePrevious)
+		protected virtual void ChangeActiveItem(T newItem, bool close)
 		{
-			(activeItem as IDeactivate)?.Deactivate(closePrevious);
+			(activeItem as IDeactivate)?.Deactivate(close);
 			newItem = EnsureItem(newItem);
 			if (IsActive)
 				(newItem as IActivate)?.Activate();

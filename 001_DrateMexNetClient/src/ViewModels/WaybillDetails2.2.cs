@@ -8,6 +8,7 @@ using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using DrateMex.Net.Client.ViewModels.Waybills;
 using NHibernate.Linq;
+using SgtinStatus = DrateMex.Net.Client.Models.Inventory.SgtinActionStatus;
 
 namespace DrateMex.Net.Client.ViewModels
 {

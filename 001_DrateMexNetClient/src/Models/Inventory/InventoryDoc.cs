@@ -32,7 +32,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 		[Description("Готов к отправке")]
 		None = Ready,
 		[Description("Готов к отправке")]
-		W4Session = Ready
+		W4Session = Ready,
+		[Description("Готов к отправке")]
+		UpdateRules = Ready
 	}
 
 	/// <summary>

@@ -16,6 +16,7 @@ using Common.NHibernate;
 using Common.Tools;
 using NHibernate;
 using NHibernate.Linq;
+using ReactiveUI;
 
 namespace DrateMex.Net.Client.ViewModels.Dialogs
 {
@@ -304,7 +305,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
         {
             if (!UnpackVisible)
                 return;
-            var vm = new Unpack(Source, isReuse:true);
+            var vm = new Unpack(Source, makeReserve: true);
             await ExecuteAsync(new DialogResult(vm, false, false));
             // The stock produced by unpacking becomes the new source, and the -1 reset makes its
             // quantity the new maximum.
@@ -351,7 +352,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
                 return;
             }
             var marking = new Marking(waybill, stock);
-            await Dialog(marking, canActivate: true);
+            await Dialog(marking, false, true);
             if (marking.IsCloseWithoutConfirm) {
                 return;
             }
@@ -454,21 +455,21 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 
                         // Each Log call writes a StockLog only when the value differs by Equals,
                         // so unchanged fields leave no entry.
-                        await Log(sessionAsync, stock, originstock, x => x.StorageShelf, nameof(Stock.StorageShelf));
-                        await Log(sessionAsync, stock, originstock, x => x.Barcode, nameof(Stock.Barcode));
+                        await Log(sessionAsync, stock, originstock, x => x.StorageShelf, nameof(stock.StorageShelf));
+                        await Log(sessionAsync, stock, originstock, x => x.Barcode, nameof(stock.Barcode));
                         await Log(sessionAsync, stock, originstock, x => x.BillOfEntryNumber,
-                            nameof(Stock.BillOfEntryNumber));
-                        await Log(sessionAsync, stock, originstock, x => x.SerialNumber, nameof(Stock.SerialNumber));
-                        await Log(sessionAsync, stock, originstock, x => x.Exp, nameof(Stock.Exp));
-                        await Log(sessionAsync, stock, originstock, x => x.Period, nameof(Stock.Period));
-                        await Log(sessionAsync, stock, originstock, x => x.ProducerCost, nameof(Stock.ProducerCost));
-                        await Log(sessionAsync, stock, originstock, x => x.Certificates, nameof(Stock.Certificates));
-                        await Log(sessionAsync, stock, originstock, x => x.ShopWindow, nameof(Stock.ShopWindow));
-                        await Log(sessionAsync, stock, originstock, x => x.Country, nameof(Stock.Country));
-                        await Log(sessionAsync, stock, originstock, x => x.Unit, nameof(Stock.Unit));
-                        await Log(sessionAsync, stock, originstock, x => x.ControlBatch, nameof(Stock.ControlBatch));
-                        await Log(sessionAsync, stock, originstock, x => x.Gtin, nameof(Stock.Gtin));
-                        await Log(sessionAsync, stock, originstock, x => x.Status, nameof(Stock.Status));
+                            nameof(stock.BillOfEntryNumber));
+                        await Log(sessionAsync, stock, originstock, x => x.SerialNumber, nameof(stock.SerialNumber));
+                        await Log(sessionAsync, stock, originstock, x => x.Exp, nameof(stock.Exp));
+                        await Log(sessionAsync, stock, originstock, x => x.Period, nameof(stock.Period));
+                        await Log(sessionAsync, stock, originstock, x => x.ProducerCost, nameof(stock.ProducerCost));
+                        await Log(sessionAsync, stock, originstock, x => x.Certificates, nameof(stock.Certificates));
+                        await Log(sessionAsync, stock, originstock, x => x.ShopWindow, nameof(stock.ShopWindow));
+                        await Log(sessionAsync, stock, originstock, x => x.Country, nameof(stock.Country));
+                        await Log(sessionAsync, stock, originstock, x => x.Unit, nameof(stock.Unit));
+                        await Log(sessionAsync, stock, originstock, x => x.ControlBatch, nameof(stock.ControlBatch));
+                        await Log(sessionAsync, stock, originstock, x => x.Gtin, nameof(stock.Gtin));
+                        await Log(sessionAsync, stock, originstock, x => x.Status, nameof(stock.Status));
 
                         var waybill = await sessionAsync.Query<Waybill>().FirstOrDefault(x => x.Id == originstock.WaybillId);
                         // The else belongs to the inner if. When the GTIN was edited in this
@@ -476,7 +477,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
                         // as a GTIN reset; any other case logs scan progress if the waybill
                         // exists.
                         if (!ChangedGtin)
-                            if (originstock.Status == StockStatus.OnHold && stock.Status == StockStatus.Valid) {
+                            if (originstock.Status == StockStatus.OnHold && stock.Status == StockStatus.Available) {
                                 await sessionAsync.Save(new ClientDocumentLog(waybill,
                                     DocumentLogAction.ResetGtin, Login, stock.Product, null, "Сброшен GTIN '" + originstock.Gtin + "'"));
                             }
@@ -525,7 +526,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
                     foreach (var x in sgtinActions) {
                         // Every action is saved first, including unconfirmed ones; only confirmed
                         // ones move on to the next steps.
-                        await x.Save(sessionAsync, saveLog: false);
+                        await x.Save(sessionAsync);
                     }
 
                     // Only confirmed actions with status New are queued for MDLP confirmation.
@@ -573,12 +574,12 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
                         // Leaving the OnHold status counts as a real change, so the dialog reports
                         // acceptance even if the user cancels later.
                         if (!Equals(originstock.Status, StockStatus.OnHold)) {
-                            await sessionAsync.Save(new StockLog(originstock.Id, nameof(Stock.Status), originstock.Status));
+                            await sessionAsync.Save(new StockLog(originstock.Id, nameof(originstock.Status), originstock.Status));
                             WasCancelled = false;
                         }
 
                         if (!Equals(originstock.IsStrictMarking, isStrictMarking_originValue)) {
-                            await sessionAsync.Save(new StockLog(originstock.Id, nameof(Stock.IsStrictMarking), originstock.IsStrictMarking));
+                            await sessionAsync.Save(new StockLog(originstock.Id, nameof(originstock.IsStrictMarking), originstock.IsStrictMarking));
                         }
                     }
                 }
@@ -691,7 +692,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
                     await sessionAsync.Save(clientDocumentLog);
                 }
                 await sessionAsync.Save(stock);
-                await sessionAsync.Save(new StockLog(stock.Id, nameof(Stock.Gtin), gtin));
+                await sessionAsync.Save(new StockLog(stock.Id, nameof(stock.Gtin), gtin));
                 await sessionAsync.Commit();
                 Manager.Warning("Gtin успешно отредактирован");
             }

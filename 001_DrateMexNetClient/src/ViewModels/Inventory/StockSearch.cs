@@ -483,7 +483,7 @@ WHERE st.Quantity > 0 AND st.Hidden = 0
 				// company, date and expiry filters above and below do not apply to it.
 				if (SgtinAction.IsMatchSgtin(activeTerm)) {
 					// Это КИЗ
-					var list = Stock.SearchBySgtins(s, activeTerm);
+					var list = Stock.SearchBySgtins(s, activeTerm).ToList();
 					return list;
 				}
 				else if (Util.IsValidBarCode(activeTerm)) {

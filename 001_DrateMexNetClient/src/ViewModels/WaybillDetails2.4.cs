@@ -1,0 +1,143 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using DrateMex.Net.Client.Helpers;
+using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.HonestSign;
+using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Print;
+using DrateMex.Net.Client.Models.Results;
+using DrateMex.Net.Client.ViewModels.Waybills;
+using NHibernate.Linq;
+
+namespace DrateMex.Net.Client.ViewModels
+{
+	/// <summary>
+	/// A receipt waybill with its lines: scanning confirms lines (HandleBarcode), user-created waybills take
+	/// lines from the catalogue, marked goods are confirmed in the marking screen.
+	/// </summary>
+	public partial class WaybillDetails2
+	{
+		// True while the marking screen is opened for water (volume-sort) codes; the marking screen resets it.
+		public static bool IsMarkingWater { get; set; }
+
+		public WaybillDetails2(Guid id)
+		{
+			this.id = id;
+			DisplayName = "Детализация накладной";
+		}
+
+		public NotifyValue<Waybill> Waybill { get; set; }
+		public NotifyValue<WaybillLine> CurrentWaybillLine { get; set; }
+		public NotifyValue<bool> CanEditGtin { get; set; }
+		public NotifyValue<bool> CanOpenMarking { get; set; }
+
+		public override async Task Load()
+		{
+			var waybill = await Query(s => s.Query<Waybill>()
+				.Fetch(x => x.Address)
+				.FetchMany(x => x.Lines)
+				.Where(x => x.Id == id)
+				.ToList()
+				.FirstOrDefault());
+			if (waybill == null)
+				throw new EndUserException("Накладная не найдена");
+			waybill.Init(Settings);
+			Waybill.Value = waybill;
+			DisplayName = $"{waybill.DisplayName} {waybill.DisplayedText}";
+			CanOpenMarking.Value = waybill.Lines.Any(x => !x.Hidden && x.IsMarking);
+		}
+
+		public async Task OpenMarking()
+		{
+			if (!CanOpenMarking.Value)
+				return;
+			IsMarkingWater = CurrentWaybillLine.Value?.KatMark == (int)KatMarking.Water;
+			await Dialog(new Marking(Waybill.Value), false, true);
+		}
+
+		public override PrintResult Print()
+		{
+			return new PrintResult(DisplayName, new WaybillDocument2(Waybill.Value, Waybill.Value.Lines.Where(x => !x.Hidden).ToList()));
+		}
+
+		/// <summary>
+		/// Confirms one more unit of the line by its scan and makes the line current. A marked line takes
+		/// only its marking codes, each once, kept as confirmed codes of the line. False when there is no
+		/// line or all its units are confirmed.
+		/// </summary>
+		private async Task<bool> TryConfirm(WaybillLine line, string barcode)
+		{
+			if (line == null || line.Confirmed)
+				return false;
+			CurrentWaybillLine.Value = line;
+			await using (var session = await OpenSessionAsync()) {
+				if (line.IsMarking) {
+					if (!SgtinAction.IsMatchSgtin(barcode)) {
+						Manager.Warning($"Товар '{line.Product}' маркирован, отсканируйте код маркировки с упаковки");
+						return true;
+					}
+					var action = await SgtinAction.LoadSgtinActions(session, line).FirstOrDefault(x => x.Sgtin == barcode);
+					if (action?.Confirmed == true) {
+						Manager.Warning($"КИЗ '{barcode}' уже отсканирован");
+						return true;
+					}
+					// A forward-accepted line confirms only the codes matched from the shipping notice.
+					if (action == null && line.AcceptType == AcceptType.Forward)
+						throw new EndUserException("Для позиции прямого подтверждения, должно быть проведено сопоставление с уведомлением об отгрузке!");
+					action = action ?? new SgtinAction(barcode) {
+						DocId = Waybill.Value.Id,
+						DocLineId = line.Id,
+						Address = Waybill.Value.Address,
+						TypeDoc = Waybill.Value.GetDocType(),
+					};
+					action.Confirm();
+					await action.Save(session);
+				}
+				line.ConfirmedQuantity++;
+				line.Confirmed = line.ConfirmedQuantity >= line.Quantity;
+				await session.Save(line);
+				await session.Commit();
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Builds the line chosen in the catalogue dialog, prices the waybill with it and saves both; a
+		/// cancelled dialog ends the operation.
+		/// </summary>
+		private async Task<WaybillLine> AddLine(AddWaybillLineFromCatalog dialog)
+		{
+			if (dialog.WasCancelled)
+				throw new OperationCanceledException();
+			var waybill = Waybill.Value;
+			var product = dialog.CurrentProduct.Value;
+			var producer = dialog.CurrentProducer.Value;
+			var line = new WaybillLine {
+				Waybill = waybill,
+				Catalog = product.Catalog,
+				ProductGuidId = product.GuidId,
+				Product = product.Name,
+				ProducerId = producer?.Id,
+				Producer = producer?.Name,
+				VitallyImportant = product.Catalog.VitallyImportant,
+				Quantity = dialog.Quantity.Value,
+				Multiplicity = dialog.Unpacked.Value ? dialog.Multiplicity.Value : 1,
+				Unpacked = dialog.Unpacked.Value,
+				Nds = dialog.Nds.Value,
+				SupplierCost = dialog.SupplierCost.Value,
+				ProducerCost = dialog.ProducerCostWithoutNds.Value,
+				RetailCost = dialog.RetailCost.Value,
+				KatMark = dialog.KatMark.Value,
+			};
+			waybill.Lines.Add(line);
+			waybill.Pricing();
+			await Session(s => {
+				s.Save(line);
+				s.Update(waybill);
+			});
+			CurrentWaybillLine.Value = line;
+			return line;
+		}
+	}
+}
