@@ -16,58 +16,36 @@ namespace DrateMex.Net.Client.Models
 	/// A line of a receipt waybill: the goods as the supplier sent them, the retail price the
 	/// pharmacy sets from its markups, and the stock lot the line became once posted.
 	/// </summary>
-	public class WaybillLine : BaseNotify
+	public class WaybillLine : BaseLine
 	{
 		private static Regex gtinReg = new Regex(@"^\d{14}$");
-		private readonly Guid _tmpId = Guid.NewGuid();
 
-		public virtual Guid Id { get; set; }
-		[Ignore]
-		public virtual Guid TmpId => Id == Guid.Empty ? _tmpId : Id;
 		public virtual Waybill Waybill { get; set; }
-		public virtual Stock Stock { get; set; }
+		// The stock lot made from the line on posting (a mapped reference, not BaseLine's GetStock()).
+		public new virtual Stock Stock { get; set; }
 		public virtual Catalog Catalog { get; set; }
-		public virtual bool Hidden { get; set; }
 
-		public virtual Guid ProductGuidId { get; set; }
-		public virtual uint? ProducerId { get; set; }
-		public virtual string Product { get; set; }
-		public virtual string Producer { get; set; }
 		public virtual string SupplierMnn { get; set; }
-		public virtual string SerialNumber { get; set; }
-		public virtual string Period { get; set; }
-		public virtual DateTime? Exp { get; set; }
-		public virtual string Certificates { get; set; }
-		public virtual string BillOfEntryNumber { get; set; }
 		public virtual string Unit { get; set; }
-		public virtual string Barcode { get; set; }
 		public virtual string EAN13 { get; set; }
-		public virtual string Gtin { get; set; }
 		public virtual int KatMark { get; set; }
 		public virtual AcceptType AcceptType { get; set; }
 		public virtual string ShipperId { get; set; }
 		public virtual string StorageShelf { get; set; }
 		public virtual string ShopWindow { get; set; }
-		public virtual bool? VitallyImportant { get; set; }
+		// Null: the supplier did not say, the catalog decides (ActualVitallyImportant).
+		public new virtual bool? VitallyImportant { get; set; }
 		public virtual bool WasMatchProduct { get; set; }
 		public virtual bool WasMatchProducer { get; set; }
 
-		public virtual decimal Quantity { get; set; }
 		public virtual uint ConfirmedQuantity { get; set; }
 		public virtual bool Confirmed { get; set; }
 		public virtual bool Unpacked { get; set; }
-		public virtual int Multiplicity { get; set; } = 1;
 
-		public virtual int? Nds { get; set; }
-		public virtual decimal? NdsAmount { get; set; }
-		public virtual decimal? TaxPerUnit { get; set; }
 		public virtual decimal? Amount { get; set; }
 		public virtual decimal? RegistryCost { get; set; }
-		public virtual decimal? ProducerCost { get; set; }
 		public virtual decimal? ProducerPriceWithNds { get; set; }
 		public virtual DateTime? ProducerSaleDate { get; set; }
-		public virtual decimal? SupplierCost { get; set; }
-		public virtual decimal? SupplierCostWithoutNds { get; set; }
 		// Price chain of vital drugs as declared by the supplier (the protocol of agreed prices).
 		public virtual decimal? PrimaryWholesalePriceUsn { get; set; }
 		public virtual decimal? PrimaryWholesalePriceWithoutNds { get; set; }
@@ -81,9 +59,7 @@ namespace DrateMex.Net.Client.Models
 		public virtual decimal? WholesaleMarkupCurrency { get; set; }
 		// Retail price the supplier fixed; it wins over the markups.
 		public virtual decimal? ServerRetailCost { get; set; }
-		public virtual decimal? RetailCost { get; set; }
 		// Markup of the markup settings, and the one the rounded price really gives.
-		public virtual decimal? RetailMarkup { get; set; }
 		public virtual decimal? RealRetailMarkup { get; set; }
 
 		public virtual string InternetOrderId { get; set; }
@@ -98,7 +74,7 @@ namespace DrateMex.Net.Client.Models
 		public virtual bool SpecialMarkUp { get; set; }
 
 		[Ignore]
-		public virtual bool IsMarking => KatMark != 0 && !String.IsNullOrEmpty(Gtin);
+		public override bool IsMarking => KatMark != 0 && !String.IsNullOrEmpty(Gtin);
 		[Ignore]
 		public virtual bool ActualVitallyImportant => VitallyImportant ?? Catalog?.VitallyImportant ?? false;
 		[Ignore]
@@ -107,6 +83,12 @@ namespace DrateMex.Net.Client.Models
 		[Ignore]
 		public virtual decimal? RetailCostWithoutNds => RetailCost == null ? null
 			: Math.Truncate(RetailCost.Value * 100 / (100 + (Nds ?? 0)) * 100) / 100;
+
+		public override bool IsUnpacked => Unpacked;
+
+		public override BaseDoc Owner => Waybill;
+
+		public override Stock GetStock() => Stock;
 
 		public static bool IsMatchGtin(string gtin) => gtin != null && gtinReg.IsMatch(gtin.Trim());
 

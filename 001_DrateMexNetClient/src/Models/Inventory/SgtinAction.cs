@@ -96,7 +96,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 
             // A waybill line must already have an Id. A forward-accepted line marks the action so
             // that Unconfirm keeps it visible instead of hiding it.
-            if ((object)line is WaybillLine waybillLine)
+            if (line is WaybillLine waybillLine)
             {
                 if (line.Id == Guid.Empty)
                 {
@@ -1079,7 +1079,7 @@ namespace DrateMex.Net.Client.Models.Inventory
             if (!IsMatchSgtin(sgtin))
                 return null;
 
-            var waybillLine = (object)line as WaybillLine;
+            var waybillLine = line as WaybillLine;
             var sgtinAction = await CheckExistsSgtin(sessionAsync, doc, line, sgtin);
 
             if (waybillLine != null && waybillLine.AcceptType == AcceptType.Forward)
