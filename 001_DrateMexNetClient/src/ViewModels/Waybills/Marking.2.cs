@@ -236,7 +236,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 
             // This is computed once and is used only when validation mode is None.
             var checked_CISVbase = await db.Query<Sgtin>().Any(x => x.Code == sgtin && x.IsNotAvailable);
-            if (SgtinValidationMode == ValidationMode.None)
+            if (SgtinValidationMode == ValidationMode.ExistSgtin)
             {
                 if (TypeDoc == InventoryDocType.CheckInvoice)
                 {

@@ -140,7 +140,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 				.Fetch(x => x.DstStock)
 				.Where(x => x.Doc.Id == Doc.Id
 					&& (x.DstStock.Gtin != null || x.SrcStock.Gtin != null)
-					&& (x.DstStock.KatMark != CatalogMark.NotMarked || x.SrcStock.KatMark != CatalogMark.NotMarked))
+					&& (x.DstStock.KatMark != (int)KatMarking.Unmarket || x.SrcStock.KatMark != (int)KatMarking.Unmarket))
 				.OrderBy(x => x.Product)
 				.ToArray());
 			return document.Select(x =>
@@ -177,7 +177,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 
 		public async Task<MarkingLine[]> LoadWriteoff()
 		{
-			var document = await Query(QueryWriteoffLines);
+			var document = await Query(GetWriteOffLines);
 			return document;
 		}
 
@@ -189,19 +189,19 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 			// Codes already bound to this return are grouped by document line into lookup before
 			// the lines are loaded.
 			lookup.AddEach(actions.GroupBy(x => x.DocLineId).ToDictionary(x => x.Key, x => x.ToList()));
-			var document = await Query(QueryReturnLines);
+			var document = await Query(GetReturnLines);
 			return document;
 		}
 
 		public async Task<MarkingLine[]> LoadReassessment()
 		{
-			var document = await Query(QueryReassessmentLines);
+			var document = await Query(ReassessmentLines);
 			return document;
 		}
 
 		public async Task<MarkingLine[]> LoadShipping()
 		{
-			var document = await Query(QueryShippingLines);
+			var document = await Query(ShippingLines);
 			return document;
 		}
 
@@ -209,7 +209,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 		{
 			// Only marked sale lines with a marked stock are checked, keyed by TmpId because they
 			// may not be saved yet.
-			return _check.Lines.Where(x => x.IsMarking && x.Stock.KatMark != CatalogMark.NotMarked)
+			return _check.Lines.Where(x => x.IsMarking && x.Stock.KatMark != (int)KatMarking.Unmarket)
 				.Select(x => new MarkingLine {
 					Id = x.TmpId,
 					Product = x.Product,
@@ -232,13 +232,13 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 
 		public async Task<MarkingLine[]> LoadUnpack()
 		{
-			var document = await Query(QueryUnpackLines);
+			var document = await Query(LoadUnpackingLine);
 			return document;
 		}
 
 		public async Task<MarkingLine[]> LoadInventory2Doc()
 		{
-			var document = await Query(QueryInventory2Lines);
+			var document = await Query(LoadInventory2Line);
 			return document;
 		}
 	}

@@ -68,64 +68,45 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 			// loaded, so the database lines serve only as a fallback.
 			items = this.preloadMarkingLines ?? items;
 
-			// Actions passed in at construction are reused instead of re-reading every
-			// SgtinAction, so this list can already hold unsaved scans.
-			var sgtinActions = _initSgtinActions ?? await Query(x => x.Query<SgtinAction>().ToList());
-			var sgtinIds = sgtinActions.Select(x => x.Sgtin).ToArray();
+			// Actions passed in at construction are reused instead of reading the document's
+			// visible actions, so this list can already hold unsaved scans.
+			var sgtinActions = _initSgtinActions ?? await Session(x => SgtinAction.LoadSgtinActions(x, Doc)
+				.Where(y => !y.Hidden)
+				.ToList());
+			var sgtinIds = sgtinActions.Where(x => x.IsSgtin).Select(x => x.Sgtin).ToArray();
 			var stockIds = items.Where(x => x.Stock != null).Select(x => x.Stock.Id).Distinct().ToArray();
-			// A code is kept either when it sits in one of the loaded stocks as a printed code
-			// outside a pallet or as an unpacked one, or when any of the other conditions holds;
-			// those conditions ignore the stock filter.
+			// The codes of the document's actions, and the codes bound to the lines' stocks: the
+			// latter are offered on their lines as codes to confirm.
 			var sgtins = await Session(x => x.Query<Sgtin>()
-				.Where(y => sgtinIds.Contains(y.Code))
-				.Where(y => y.Stock.Id.IsIn(stockIds) && (y.State == SgtinState.Printed && y.ParentSscc == null
-					|| y.State == SgtinState.Unpacked)
-				// Стикер с третичной упаковки может быть использован для всех накладных пока позиция не проведена
-				|| y.Source != null
-				|| y.Line != null && y.Line.Id.IsIn(items.Select(i => i.Id).ToArray())
-				|| y.State == SgtinState.Accounting
-				// Скроем трех и более кратные отсканированные SSCC если они не были подтверждены
-				|| y.SourceSscc != null && !sgtinActions.Any(i => i.Id == y.Id)
-				|| y.TransferWaybill != null)
+				.Where(y => !y.Hidden && (sgtinIds.Contains(y.Code)
+					|| y.StockId != null && stockIds.Contains(y.StockId.Value)))
 				.ToList());
 
-			// Codes in state None or Registered that are free or already bound to this document
-			// line.
-			var existsSgtins = await Session(session =>
-				session.CreateSQLQuery(@"
-select code
-from Sgtins
-where State in ('None', 'Registered') and (LastWaybillLine is null or LastWaybillLine = :line)
-  and Code in (:codes)"
-				).AddEntity(typeof(Sgtin)).SetParameter("line", Doc.Id).SetParameterList("codes",
-					sgtinActions.Select(x => x.Sgtin).ToArray())
-				.List<Sgtin>().ToList());
-
-			// An action whose code was not selected above gets a null SgtinRef, so later filters
-			// on SgtinRef?.State drop it.
+			// An action whose code has no Sgtin row gets a null SgtinRef, so later filters on
+			// SgtinRef?.State drop it.
 			sgtinActions.Each(x => x.SgtinRef = sgtins.FirstOrDefault(s => s.Code == x.Sgtin));
 
 			if (TypeDoc != InventoryDocType.WaybillLine)
 			{
-				// Receipts, transfers and revaluations keep codes in every selected state; all
-				// other types keep only codes in state None.
-				if (TypeDoc != InventoryDocType.WaybillLine && TypeDoc != InventoryDocType.Displacement && TypeDoc != InventoryDocType.Reassessment) {
+				// Transfers and revaluations keep sold codes too; all other types keep only codes
+				// in state None.
+				if (TypeDoc != InventoryDocType.Displacement && TypeDoc != InventoryDocType.Reassessment) {
 					sgtins = sgtins.Where(x => x.State == SgtinState.None).ToList();
 					sgtinActions = sgtinActions.Where(x => x.SgtinRef?.State == SgtinState.None).ToList();
 				}
 
 				//Разупакованные SGTIN, но не отмеченные в акте разупаковки
-				var noValidUnpacked = items.Where(x => NoValidUnpacked(x.Stock)).ToList();
-				if (TypeDoc != InventoryDocType.WaybillLine && noValidUnpacked.Any()) {
-					// Only lines whose stock has an unpacking source contribute ids, but every
-					// flagged line is marked as not validly unpacked.
-					var noValidUnpackedIds = noValidUnpacked.Where(x => x.Stock.UnpackingSource != null)
-						.Select(x => x.Stock.UnpackingSource.Id)
-						.ToArray();
+				// An opened pack whose lot holds no code of its own: the codes of the source lot are
+				// offered on its line, the user confirms the one of the opened pack.
+				var noValidUnpacked = items.Where(x => x.Stock != null && x.Stock.Unpacked && x.Stock.UnpackingSource != null
+					&& !sgtins.Any(s => s.StockId == x.Stock.Id)).ToList();
+				if (noValidUnpacked.Any()) {
+					var noValidUnpackedIds = noValidUnpacked.Select(x => x.Stock.UnpackingSource.Id).ToArray();
 					var noValidUnpackedSgtins = await Session(x => x.Query<Sgtin>()
-						.Where(s => s.Line != null && s.Line.Id.IsIn(noValidUnpackedIds))
+						.Where(s => !s.Hidden && s.State == SgtinState.None
+							&& s.StockId != null && noValidUnpackedIds.Contains(s.StockId.Value))
 						.ToList());
-					noValidUnpackedSgtins.Each(s => sgtins.Add(s));
+					noValidUnpackedSgtins.Where(s => !sgtins.Any(x => x.Id == s.Id)).Each(s => sgtins.Add(s));
 					noValidUnpacked.Each(x => x.IsNotValidUnpacked = true);
 				}
 			}
@@ -143,11 +124,14 @@ where State in ('None', 'Registered') and (LastWaybillLine is null or LastWaybil
 						sgtinActions.Add(new SgtinAction(sgtin.Sgtin, Doc, line.Document));
 				}
 			} else {
-				foreach (var sgtin in sgtins)
+				// Every code bound to a line's stock (or to the source lot of a not validly
+				// unpacked line) that has no action on that line yet gets an unconfirmed one.
+				foreach (var (sgtin, line) in sgtins.SelectMany(s => items.Where(l => l.Stock != null
+					&& (l.Stock.Id == s.StockId || l.IsNotValidUnpacked && l.Stock.UnpackingSource?.Id == s.StockId))
+					.Select(l => (s, l))).ToArray())
 				{
-					// First throws if no loaded line lists this code, so every selected code must
-					// belong to one of the items.
-					var line = items.First(l => l.CheckDoc.Lines.Any(ln => ln.Sgtins.Any(s => s.Sgtin == sgtin.Code)));
+					if (sgtinActions.Any(x => x.Sgtin == sgtin.Code && x.DocLineId == line.Document.TmpId))
+						continue;
 					SgtinAction action = null;
 					switch (TypeDoc) {
 						case InventoryDocType.WaybillLine:
@@ -212,12 +196,11 @@ where State in ('None', 'Registered') and (LastWaybillLine is null or LastWaybil
 				item.DoubleSgtins = sgtinActions.Any(x => x.DocLineId == item.Id && x.IsGtinsDouble);
 			}
 
-			// Actions are grouped by document line id; DeleteSscc reads the group keyed by the
-			// document id.
-			lookup = sgtinActions.GroupBy(x => x.DocLineId)
+			// Single-pack codes are grouped by document line id, SSCC codes by the document id
+			// (DeleteSscc, ReloadSgtins); every line gets a group, UpdateCounts reads them all.
+			lookup = sgtinActions.GroupBy(x => x.IsSgtin ? x.DocLineId : x.DocId)
 				.ToDictionary(x => x.Key, x => x.ToList());
-
-			items.Each(x => x.Match(lookup));
+			items.Where(x => !lookup.ContainsKey(x.Id)).Each(x => lookup[x.Id] = new List<SgtinAction>());
 
 			// In strict mode lines with nothing left to confirm are hidden from the list.
 			if (_isStrictMarking) {
@@ -244,7 +227,9 @@ where State in ('None', 'Registered') and (LastWaybillLine is null or LastWaybil
 		}
 
 		var marking = new ScanMarking($"Для удаления КИЗ{(CanScanSscc ? "/SSCC" : "")},", canScanSscc: CanScanSscc);
-		await Dialog(marking, fullValidate: false);
+		await Dialog(marking);
+		if (marking.WasCancelled)
+			return;
 		// A barcode matching the SSCC format is deleted as a pallet code only when pallet scanning
 		// is enabled; everything else is treated as an item code.
 		if (CanScanSscc && SgtinAction.IsMatchSscc(marking.Barcode)) {

@@ -86,7 +86,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 			// carry the unconfirmed state.
 			sgtinAction.Unconfirm();
 			if (CurrentLine.Value.TypeDoc == InventoryDocType.WaybillLine
-				&& ((WaybillLine)(object)CurrentLine.Value.Document).AcceptType == AcceptTypeEnum.Accept
+				&& ((WaybillLine)(object)CurrentLine.Value.Document).AcceptType == AcceptType.Reverse
 			) {
 				// Only persisted actions (non-empty Id) are kept for the save in OK; a new one is
 				// just dropped from the collections.
@@ -202,8 +202,8 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 			}
 
 			// An unpacked line with at least one confirmed code has its unpacking registered
-			// first. Its first confirmed code is tied to the waybill line and the batch that was
-			// made.
+			// first: its first confirmed code, the code of the opened pack, moves from the source
+			// lot to the lot of single units, and the unpacking line that made that lot records it.
 			var registerUnpack = Lines.Where(x => x.IsNotValidUnpacked &&
 					lookup[x.Id].Any(a => a.Confirmed))
 				.Select(x => new { Line = x, sgtin = lookup[x.Id].First(a => a.Confirmed)})
@@ -211,11 +211,12 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 			if (registerUnpack.Any()) {
 				await Session(s => {
 					registerUnpack.Each(x => {
-						var commands = new List<ClientCommand>();
-						commands.Add(new CheckMarkBatchCommand(x.Line));
-						var respons = new UnpackStock(commands, x.Line.Stock.Unpacking, s).Execute();
-						x.sgtin.WaybillLine = ((WaybillLine)x.Line.Document);
-						x.sgtin.ParentUnpacking = (Batch)respons.BatchId;
+						var stock = x.Line.Stock;
+						Sgtin.MoveBind(s, new[] { x.sgtin.Sgtin }, stock.UnpackingSource.Id, stock.Id);
+						var unpackingLine = s.Query<UnpackingLine>().FirstOrDefault(l => l.DstStock.Id == stock.Id);
+						if (unpackingLine != null && !s.Query<SgtinAction>().Any(a => !a.Hidden
+							&& a.DocLineId == unpackingLine.Id && a.Sgtin == x.sgtin.Sgtin))
+							new SgtinAction(x.sgtin.Sgtin, unpackingLine).Save(s);
 					});
 				});
 			}

@@ -128,7 +128,7 @@ mutation DeleteDublSgtinActionsInServer($docId: UUID!, $sgtins: [String]!, $id: 
         /// Loads the document's marked lines for display. Lines with KatMark 2 are left out. When
         /// _stock is set, only that stock's lines are loaded.
         /// </summary>
-        MarkingLine[] euc(IStatelessSession s)
+        MarkingLine[] QueryWaybillLines(IStatelessSession s)
         {
             var lines = s.Query<WaybillLine>()
                 .Fetch(x => x.Waybill)
