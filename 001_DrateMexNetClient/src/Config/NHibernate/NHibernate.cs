@@ -117,10 +117,19 @@ namespace DrateMex.Net.Client.Config.NHibernate
 		{
 			var getter = property.GetGetMethod();
 			if (getter == null || !getter.IsVirtual || !property.CanWrite || property.GetIndexParameters().Length > 0
-				|| property.IsDefined(typeof(IgnoreAttribute), true))
+				|| property.IsDefined(typeof(IgnoreAttribute), true) || IsHidden(property))
 				return false;
 			var type = property.PropertyType;
 			return IsBasic(type) || IsEntity(type) || ElementType(type) != null;
+		}
+
+		// A base property that a subclass hides with its own ("new", as WaybillLine.VitallyImportant bool?
+		// over BaseLine's bool): only the subclass's is mapped, else NHibernate sees the name twice.
+		private static bool IsHidden(PropertyInfo property)
+		{
+			return property.ReflectedType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+				.Any(x => x.Name == property.Name && x.DeclaringType != property.DeclaringType
+					&& property.DeclaringType.IsAssignableFrom(x.DeclaringType));
 		}
 
 		private static bool IsBasic(Type type)
