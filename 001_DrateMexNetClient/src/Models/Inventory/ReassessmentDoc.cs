@@ -16,7 +16,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 	/// A reassessment: new retail prices for lots. Lines reserve the whole lot; posting moves the
 	/// goods to new lots at the new price and records the reassessment on them.
 	/// </summary>
-	public class ReassessmentDoc : SimpleDoc
+	public partial class ReassessmentDoc : SimpleDoc
 	{
 		protected ReassessmentDoc()
 		{

@@ -23,7 +23,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 	/// A movement of a lot by a document, kept as the lot's ledger (table StockActions) and
 	/// uploaded by the sync while IsNew; RowId keeps the order of writing.
 	/// </summary>
-	public class StockAction
+	public partial class StockAction
 	{
 		public StockAction()
 		{

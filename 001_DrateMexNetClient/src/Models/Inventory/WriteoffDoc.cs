@@ -16,7 +16,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 	/// A write-off of goods (expired, damaged...). Lines reserve the goods; posting spends the
 	/// reserves.
 	/// </summary>
-	public class WriteoffDoc : SimpleDoc, IWriteoffActDoc
+	public partial class WriteoffDoc : SimpleDoc, IWriteoffActDoc
 	{
 		protected WriteoffDoc()
 		{

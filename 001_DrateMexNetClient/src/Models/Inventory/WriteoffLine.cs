@@ -3,7 +3,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 	/// <summary>
 	/// A line of a write-off: goods of a lot held in reserve until the write-off is posted.
 	/// </summary>
-	public class WriteoffLine : BaseLine, Print.IWriteoffActLine
+	public partial class WriteoffLine : BaseLine, Print.IWriteoffActLine
 	{
 		protected WriteoffLine()
 		{
