@@ -45,7 +45,7 @@ namespace DrateMex.Net.Tests
 			var env = AppBootstrapper.InitDatabase(config);
 			var stock = new Stock { Quantity = 5, ReservedQuantity = 2 };
 
-			using (var session = await env.SessionAsync()) {
+			await using (var session = await env.SessionAsync()) {
 				await session.Save(stock);
 				await session.Commit();
 			}

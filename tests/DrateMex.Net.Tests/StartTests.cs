@@ -8,6 +8,7 @@ using DrateMex.Net.Client.Config.Caliburn;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using Xunit;
+using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
 
 namespace DrateMex.Net.Tests
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using Dapper;
+using Xunit;
 
 namespace DrateMex.Net.Tests
 {
