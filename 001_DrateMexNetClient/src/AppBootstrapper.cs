@@ -23,13 +23,12 @@ namespace DrateMex.Net.Client
 	/// The start of the program: the database (InitDatabase, which needs no WPF), then Caliburn and the shell in
 	/// the WPF application.
 	/// </summary>
-	public class AppBootstrapper : BootstrapperBase
+	public class AppBootstrapper
 	{
 		private static readonly ILog log = LogManager.GetLogger(typeof(AppBootstrapper));
-		private readonly Config.Config config;
-		private readonly IMessageBus bus;
-		private readonly bool import;
-		private WindowManager windowManager;
+		// The Caliburn part is held as an object: the type that the migrations reach for NHibernate loads where WPF
+		// does not run.
+		private readonly object caliburn;
 
 		// The migrations and the sync read the configuration through this property.
 		public static Config.NHibernate.NHibernate NHibernate { get; set; }
@@ -37,10 +36,7 @@ namespace DrateMex.Net.Client
 		// import: the program was restarted by the updater, the data are imported again after sign-in.
 		public AppBootstrapper(Config.Config config, IMessageBus bus = null, bool import = false)
 		{
-			this.config = config;
-			this.bus = bus;
-			this.import = import;
-			Initialize();
+			caliburn = new CaliburnBootstrapper(config, bus, import);
 		}
 
 		/// <summary>
@@ -80,60 +76,77 @@ namespace DrateMex.Net.Client
 			return env;
 		}
 
-		protected override void Configure()
+		// Caliburn's start in the WPF application: the window manager, the conventions, then the shell.
+		private class CaliburnBootstrapper : BootstrapperBase
 		{
-			windowManager = new WindowManager();
-			ViewModelHelper.Setup();
-			NotifyValueConvention.Register();
-		}
+			private readonly Config.Config config;
+			private readonly IMessageBus bus;
+			private readonly bool import;
+			private WindowManager windowManager;
 
-		protected override object GetInstance(Type service, string key)
-		{
-			if (service == typeof(IWindowManager) || service == typeof(WindowManager))
-				return windowManager;
-			if (service == typeof(ShellViewModel))
-				return Env.Current.Shell ?? new ShellViewModel(Env.Current) { SyncOnStart = import };
-			return base.GetInstance(service, key);
-		}
-
-		protected override IEnumerable<object> GetAllInstances(Type service)
-		{
-			return new[] { GetInstance(service, null) };
-		}
-
-		protected override void OnStartup(object sender, StartupEventArgs e)
-		{
-			try {
-				InitDatabase(config, bus, new DispatcherScheduler(Dispatcher.CurrentDispatcher));
+			public CaliburnBootstrapper(Config.Config config, IMessageBus bus, bool import)
+			{
+				this.config = config;
+				this.bus = bus;
+				this.import = import;
+				Initialize();
 			}
-			catch (Exception ex) {
-				log.Error("Не удалось открыть базу данных", ex);
-				windowManager.Error("Не удалось открыть базу данных: " + ex.Message);
-				Application.Shutdown(1);
-				return;
-			}
-			// A downloaded update is installed before the work starts: the updater restarts the program.
-			if (BinHelper.StartBackground(windowManager, config)) {
-				Application.Shutdown();
-				return;
-			}
-			DisplayRootViewFor<ShellViewModel>();
-		}
 
-		protected override void OnExit(object sender, EventArgs e)
-		{
-			Env.Current?.Shell?.CancelDisposable.Dispose();
-		}
+			protected override void Configure()
+			{
+				windowManager = new WindowManager();
+				ViewModelHelper.Setup();
+				NotifyValueConvention.Register();
+			}
 
-		protected override void OnUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
-		{
-			log.Error("Необработанная ошибка", e.Exception);
-			if (ErrorHelper.IsCancellation(e.Exception)) {
+			protected override object GetInstance(Type service, string key)
+			{
+				if (service == typeof(IWindowManager) || service == typeof(WindowManager))
+					return windowManager;
+				if (service == typeof(ShellViewModel))
+					return Env.Current.Shell ?? new ShellViewModel(Env.Current) { SyncOnStart = import };
+				return base.GetInstance(service, key);
+			}
+
+			protected override IEnumerable<object> GetAllInstances(Type service)
+			{
+				return new[] { GetInstance(service, null) };
+			}
+
+			protected override void OnStartup(object sender, StartupEventArgs e)
+			{
+				try {
+					InitDatabase(config, bus, new DispatcherScheduler(Dispatcher.CurrentDispatcher));
+				}
+				catch (Exception ex) {
+					log.Error("Не удалось открыть базу данных", ex);
+					windowManager.Error("Не удалось открыть базу данных: " + ex.Message);
+					Application.Shutdown(1);
+					return;
+				}
+				// A downloaded update is installed before the work starts: the updater restarts the program.
+				if (BinHelper.StartBackground(windowManager, config)) {
+					Application.Shutdown();
+					return;
+				}
+				DisplayRootViewFor<ShellViewModel>();
+			}
+
+			protected override void OnExit(object sender, EventArgs e)
+			{
+				Env.Current?.Shell?.CancelDisposable.Dispose();
+			}
+
+			protected override void OnUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+			{
+				log.Error("Необработанная ошибка", e.Exception);
+				if (ErrorHelper.IsCancellation(e.Exception)) {
+					e.Handled = true;
+					return;
+				}
+				windowManager.TryError(e.Exception, "Не удалось выполнить операцию");
 				e.Handled = true;
-				return;
 			}
-			windowManager.TryError(e.Exception, "Не удалось выполнить операцию");
-			e.Handled = true;
 		}
 	}
 }

@@ -21,7 +21,10 @@ namespace Caliburn.Micro
 			this.useApplication = useApplication;
 		}
 
-		protected Application Application { get; private set; }
+		// No field of a WPF framework type, so that the bootstrapper's database start loads where WPF does not run.
+		private object application;
+
+		protected Application Application { get => (Application)application; private set => application = value; }
 
 		public void Initialize()
 		{

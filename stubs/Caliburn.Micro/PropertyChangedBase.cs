@@ -1,5 +1,6 @@
 // Stand-in for Caliburn.Micro 1.x (not served by NuGet): only the members DrateMex.Net calls.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -57,7 +58,22 @@ namespace Caliburn.Micro
 			dispatcher = Dispatcher.CurrentDispatcher;
 		}
 
-		private static Dispatcher Dispatcher => dispatcher ?? Application.Current?.Dispatcher;
+		// Where WPF's application layer is not there (the tests under Mono) there is no UI thread: actions run on the
+		// caller's thread. The WPF calls stay in methods of their own, so that only calling them needs WPF.
+		private static Dispatcher Dispatcher
+		{
+			get {
+				try {
+					return dispatcher ?? ApplicationDispatcher();
+				}
+				catch (System.IO.FileNotFoundException) {
+					return null;
+				}
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static Dispatcher ApplicationDispatcher() => Application.Current?.Dispatcher;
 
 		public static void OnUIThread(this Action action)
 		{
@@ -65,7 +81,7 @@ namespace Caliburn.Micro
 			if (current == null || current.CheckAccess())
 				action();
 			else
-				current.Invoke(action);
+				Invoke(current, action);
 		}
 
 		public static void BeginOnUIThread(this Action action)
@@ -74,8 +90,14 @@ namespace Caliburn.Micro
 			if (current == null)
 				action();
 			else
-				current.BeginInvoke(action);
+				BeginInvoke(current, action);
 		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void Invoke(Dispatcher current, Action action) => current.Invoke(action);
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void BeginInvoke(Dispatcher current, Action action) => current.BeginInvoke(action);
 	}
 
 	/// <summary>

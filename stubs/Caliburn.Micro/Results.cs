@@ -27,7 +27,10 @@ namespace Caliburn.Micro
 	/// </summary>
 	public class ActionExecutionContext
 	{
-		public FrameworkElement Source { get; set; }
+		private object source;
+
+		// Kept as an object, so that the context loads where WPF does not run.
+		public FrameworkElement Source { get => (FrameworkElement)source; set => source = value; }
 		public DependencyObject View { get; set; }
 		public object Target { get; set; }
 		public MethodInfo Method { get; set; }

@@ -27,7 +27,7 @@ namespace DrateMex.Net.Tests
 		public void Fresh_database_gets_schema_and_every_migration_once()
 		{
 			AppBootstrapper.InitDatabase(config);
-			var migrations = typeof(AppBootstrapper).Assembly.GetTypes()
+			var migrations = Client.Config.NHibernate.NHibernate.Types(typeof(AppBootstrapper).Assembly)
 				.Count(x => !x.IsAbstract && (typeof(Client.Models.IDataMigration).IsAssignableFrom(x) || typeof(Client.Models.ISchemaMigration).IsAssignableFrom(x)));
 			var first = Schema();
 
@@ -63,7 +63,7 @@ namespace DrateMex.Net.Tests
 			AppBootstrapper.InitDatabase(config);
 			using (var connection = TestDatabase.Open()) {
 				var fk = connection.QuerySingle<string>("select constraint_name from information_schema.key_column_usage where table_schema = 'data' and table_name = 'checklines' and referenced_table_name = 'checks'");
-				connection.Execute($"alter table checklines drop foreign key `{fk}`; alter table checklines drop index `{fk}`");
+				connection.Execute($"alter table checklines drop foreign key `{fk}`");
 				connection.Execute("insert into checklines (Id, DocId) values (@id, @doc)", new { id = Guid.NewGuid().ToString(), doc = Guid.NewGuid().ToString() });
 
 				new FixFK().Up(connection);

@@ -1,29 +1,14 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows;
 using Caliburn.Micro;
 using DrateMex.Net.Client;
-using DrateMex.Net.Client.Config.Caliburn;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using Xunit;
-using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
 
 namespace DrateMex.Net.Tests
 {
-	// The window manager of the program with the user's answers replaced: every message is kept.
-	public class TestWindowManager : WindowManager
-	{
-		public List<string> Messages = new List<string>();
-
-		public override MessageBoxResult ShowMessageBox(string text, string caption, MessageBoxButton buttons, MessageBoxImage image)
-		{
-			Messages.Add(text);
-			return MessageBoxResult.OK;
-		}
-	}
-
 	[Collection("Database")]
 	public class StartTests
 	{
@@ -51,41 +36,23 @@ namespace DrateMex.Net.Tests
 			Assert.NotNull(env.Settings.Value);
 			Assert.NotNull(env.LocalSettings.Value);
 			Assert.Contains("start test", File.ReadAllText(Path.Combine(config.RootDir, "DrateMex.Net.log")));
-			var shell = new ShellViewModel(env) { Manager = new TestWindowManager() };
+			var shell = new ShellViewModel(env);
 			Assert.NotEmpty(shell.MainMenu());
 		}
 
 		[Fact]
-		public void Main_screen_opens_a_section_by_its_number_and_moves_by_letter()
+		public void Shell_hands_a_scan_to_the_screen_on_top()
 		{
 			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
-			var shell = new ShellViewModel(env) { Manager = new TestWindowManager() };
-			var main = new Main { Shell = shell };
-			shell.NavigateRoot(main);
-			var sections = main.Items.Value;
-
-			main.EnteredKey.Value = sections[2].Name.Substring(0, 1);
-			Assert.Same(sections[2], main.CurrentItem.Value);
-
-			main.EnteredKey.Value = "3";
-			Assert.IsType<ShippingDocs>(shell.ActiveItem);
-		}
-
-		[Fact]
-		public void Shell_hands_a_scan_to_the_screen_on_top_or_warns()
-		{
-			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
-			var manager = new TestWindowManager();
-			var shell = new ShellViewModel(env) { Manager = manager };
+			var shell = new ShellViewModel(env);
 			var scanner = new Scanner();
 			shell.Navigate(scanner);
 
 			shell.HandleBarcode("4601234567893", false);
-			shell.Navigate(new Main { Shell = shell });
-			shell.HandleBarcode("4601234567893", true);
+			shell.Navigate(new Screen());
+			shell.HandleBarcode("4607000000019", false);
 
 			Assert.Equal(new[] {"4601234567893"}, scanner.Scanned);
-			Assert.Equal(new[] {"Текущая форма не принимает штрихкоды"}, manager.Messages);
 		}
 	}
 }

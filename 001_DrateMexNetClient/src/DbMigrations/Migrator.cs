@@ -71,7 +71,7 @@ namespace DbMigrations
 		// Migrations of one kind in the order they run: by ExecuteOrder, equal orders by class name.
 		private static Type[] Migrations<T>() where T : IMigration
 		{
-			return typeof(T).Assembly.GetTypes()
+			return DrateMex.Net.Client.Config.NHibernate.NHibernate.Types(typeof(T).Assembly)
 				.Where(x => typeof(T).IsAssignableFrom(x) && x.IsClass && !x.IsAbstract)
 				.Select(x => (type: x, migration: (IMigration)Activator.CreateInstance(x)))
 				.OrderBy(x => x.migration.ExecuteOrder)

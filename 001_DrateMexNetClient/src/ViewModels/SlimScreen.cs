@@ -99,8 +99,10 @@ namespace DrateMex.Net.Client.ViewModels
 
 		// Commands of the screen offered by the command palette.
 		public ObservableCollection<NamedCommand> Commands { get; } = new ObservableCollection<NamedCommand>();
-		public ObservableCollection<MenuItem> ExportItems { get; } = new ObservableCollection<MenuItem>();
-		public ObservableCollection<MenuItem> PrintMenuItems { get; } = new ObservableCollection<MenuItem>();
+		// The menus are made on first use and held as objects: a screen that needs no WPF type loads without WPF.
+		private object exportItems, printMenuItems;
+		public ObservableCollection<MenuItem> ExportItems => (ObservableCollection<MenuItem>)(exportItems ?? (exportItems = new ObservableCollection<MenuItem>()));
+		public ObservableCollection<MenuItem> PrintMenuItems => (ObservableCollection<MenuItem>)(printMenuItems ?? (printMenuItems = new ObservableCollection<MenuItem>()));
 		public NotifyValue<bool> CanExport { get; set; }
 
 		public bool CanPrint => Login?.HasPermission(Permission.ShortcutPrintMap, GetType()) != false;

@@ -18,10 +18,11 @@ namespace DrateMex.Net.Client.Config.Caliburn
 		// Put before the kind of each message box in its caption.
 		public static string Caption = "DrateMex.Net";
 
-		private Subject<MessageBoxResult> messageBoxClosed = new Subject<MessageBoxResult>();
+		// Held as an object, so that the window manager loads where WPF does not run (tests under Mono).
+		private readonly object messageBoxClosed = new Subject<MessageBoxResult>();
 
 		// The answer of each message box once it is closed; screens take the focus back then.
-		public IObservable<MessageBoxResult> MessageBoxClosed => messageBoxClosed;
+		public IObservable<MessageBoxResult> MessageBoxClosed => (Subject<MessageBoxResult>)messageBoxClosed;
 
 		public void Warning(string text)
 		{
@@ -70,7 +71,7 @@ namespace DrateMex.Net.Client.Config.Caliburn
 					? MessageBox.Show(owner, text, caption, buttons, image)
 					: MessageBox.Show(text, caption, buttons, image);
 			});
-			messageBoxClosed.OnNext(result);
+			((Subject<MessageBoxResult>)messageBoxClosed).OnNext(result);
 			return result;
 		}
 

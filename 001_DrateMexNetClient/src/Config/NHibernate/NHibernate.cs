@@ -103,7 +103,15 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			if (!(ns == "DrateMex.Net.Client.Models" || ns.StartsWith("DrateMex.Net.Client.Models.")
 				|| ns == "DrateMex.Contract" && contractEntities.Contains(type.Name)))
 				return false;
-			var id = Property(type, "Id");
+			PropertyInfo id;
+			try {
+				id = Property(type, "Id");
+				type.GetProperties().Select(x => x.PropertyType).ToArray();
+			}
+			catch (Exception e) when (e is TypeLoadException || e is System.IO.FileNotFoundException) {
+				// A class that holds WPF types (a print form, a grid's settings) does not load where WPF does not run.
+				return false;
+			}
 			return id != null && id.CanWrite && id.GetGetMethod().IsVirtual;
 		}
 
@@ -257,8 +265,19 @@ namespace DrateMex.Net.Client.Config.NHibernate
 				map.Column(element.Name + "Id");
 			};
 
-			var entities = assembly.GetTypes().Where(IsEntity).ToArray();
+			var entities = Types(assembly).Where(IsEntity).ToArray();
 			return mapper.CompileMappingFor(entities);
+		}
+
+		// The types of the assembly that load: where WPF does not run (tests under Mono) the views are left aside.
+		public static Type[] Types(Assembly assembly)
+		{
+			try {
+				return assembly.GetTypes();
+			}
+			catch (ReflectionTypeLoadException e) {
+				return e.Types.Where(x => x != null).ToArray();
+			}
 		}
 	}
 }

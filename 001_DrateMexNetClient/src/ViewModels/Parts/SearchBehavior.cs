@@ -19,7 +19,8 @@ namespace DrateMex.Net.Client.ViewModels.Parts
 	{
 		private readonly SlimScreen screen;
 		private readonly int minLength;
-		private TextBox textBox;
+		// Held as an object, so that screens with a search load where WPF does not run.
+		private object textBox;
 		private IDisposable typing;
 
 		public SearchBehavior(SlimScreen screen, int minLength = 0)
