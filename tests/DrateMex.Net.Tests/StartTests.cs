@@ -43,7 +43,9 @@ namespace DrateMex.Net.Tests
 		[Fact]
 		public void Shell_hands_a_scan_to_the_screen_on_top()
 		{
-			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
+			var config = TestDatabase.FreshConfig();
+			Program.ConfigureLogging(config);
+			var env = AppBootstrapper.InitDatabase(config);
 			var shell = new ShellViewModel(env);
 			var scanner = new Scanner();
 			shell.Navigate(scanner);
