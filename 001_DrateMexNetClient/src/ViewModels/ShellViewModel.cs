@@ -304,5 +304,18 @@ namespace DrateMex.Net.Client.ViewModels
 		public void ShowActionLog() => Navigate(new ActionLog());
 		public void ShowJournal() => Navigate(new Journal());
 		public void ShowAbout() => Navigate(new About());
+		public void ShowChecks() => Navigate(new Checks());
+		public void ShowKktService() => Navigate(new Inventory.Kkt.KktService());
+		public void ShowStocks() => Navigate(new Stocks());
+		public void ShowStockAssortment() => Navigate(new StockAssortment());
+		public void ShowWaybills() => Navigate(new WaybillsViewModel());
+		public void ShowDisplacementDocs() => Navigate(new DisplacementDocs());
+		public void ShowBonusCards() => Navigate(new BonusCards());
+		// The searches through the lines of documents start with the last month.
+		public void ShowWaybillLineSearch() => Navigate(new WaybillLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
+		public void ShowReturnLineSearch() => Navigate(new ReturnLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
+		public void ShowDisplacementLineSearch() => Navigate(new DisplacementLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
+		public void ShowReassessmentLineSearch() => Navigate(new ReassessmentLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
+		public void ShowUnpackingLineSearch() => Navigate(new UnpackingLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
 	}
 }
