@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reactive.PlatformServices;
+using System.Runtime.CompilerServices;
 using log4net;
 using log4net.Appender;
 using log4net.Core;
@@ -37,13 +38,20 @@ namespace DrateMex.Net.Client
 				.Put(typeof(Exception), new ExceptionRenderer(bus));
 			try {
 				Log.Info($"Запуск {typeof(Program).Assembly.GetName().Version}");
-				var app = new App(config, bus, commands.Contains("import"));
-				return app.Run();
+				return RunApp(config, bus, commands.Contains("import"));
 			}
 			catch (Exception e) {
 				Log.Error("Ошибка при запуске программы", e);
 				return 1;
 			}
+		}
+
+		// The WPF application in a method of its own: where WPF is missing (Mono) the start fails here, logged, and
+		// not before Main runs.
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static int RunApp(Config.Config config, MessageBus bus, bool import)
+		{
+			return new App(config, bus, import).Run();
 		}
 
 		/// <summary>
