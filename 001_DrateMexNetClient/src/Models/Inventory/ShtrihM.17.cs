@@ -62,10 +62,5 @@ namespace DrateMex.Net.Client.Models.Inventory
 			return (string)dev.SerialNumber;
 		}
 
-		// The receipt calls it with the device first.
-		private void SetLoginAttributes(dynamic dev, Login login)
-		{
-			SetLoginAttributes(login, dev);
-		}
 	}
 }

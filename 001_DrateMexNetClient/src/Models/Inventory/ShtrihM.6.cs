@@ -28,7 +28,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 				if (dev.FNSessionState == 0) {
 					infoStep(new ProgressInfo("Открываем смену в ККМ"));
 					CheckErrorCode(dev, dev.FNBeginOpenSession());
-					SetLoginAttributes(dev, login);
+					SetLoginAttributes(login, dev);
 					CheckErrorCode(dev, dev.FNOpenSession());
 					CheckErrorCode(dev, dev.WaitForPrinting());
 					//после открытия смены статус ошибки снова устанавливается в 0
@@ -164,7 +164,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 					CheckErrorCode(dev, dev.FNSendCustomerEmail());
 				}
 
-				SetLoginAttributes(dev, login);
+				SetLoginAttributes(login, dev);
 				dev.CheckSubTotal();
 				var sum1 = dev.Summ1;
 				dev.Summ1 = check.Payment;
