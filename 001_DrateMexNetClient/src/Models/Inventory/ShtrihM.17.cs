@@ -61,6 +61,5 @@ namespace DrateMex.Net.Client.Models.Inventory
 			CheckErrorCode(dev, dev.GetECRStatus());
 			return (string)dev.SerialNumber;
 		}
-
 	}
 }
