@@ -27,9 +27,9 @@ namespace DrateMex.Net.Client.Helpers
 							if (certSubject[i] == ',') {
 									parts.Add(tmp);
 									tmp = "";
-									// Also skips the character right after each comma, so the
-									// space after the separator is not kept.
-									i++;
+									// The space after the separator is not kept.
+									if (i + 1 < certSubject.Length && certSubject[i + 1] == ' ')
+										i++;
 							}
 							else if (certSubject[i] == '"') {
 									if (quoteOpened) {

@@ -10,8 +10,8 @@ namespace DrateMex.Net.Client.Models.HonestSign.Json
         [Description("Cобственное производство")]
         OwnProduction = 1,
         [Description("Контрактное производство")]
-        ContractProduction = 1,
+        ContractProduction = 2,
         [Description("Иностранное производство")]
-        ForeignProducttion = 2
+        ForeignProducttion = 3
     }
 }
