@@ -122,7 +122,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		void UpdateData()
 		{
 			Update();
-			NotifyDbChanged(typeof(Doctor));
+			NotifyDbChanged(typeof(DrateMex.Net.Client.Models.Inventory.CatalogList));
 		}
 	}
 }

@@ -20,7 +20,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             Doc = doc;
             DocDate.Value = Doc.AccountingDate;
 
-            DisplayName = "Создание накладной возврата";
+            DisplayName = "Создание перемещения в карантин";
             WasCancelled = true;
         }
 

@@ -128,7 +128,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		public void UpdateData()
 		{
 			Update();
-			NotifyDbChanged(typeof(MinimumResidue));
+			NotifyDbChanged(typeof(Priority));
 		}
 
 		public async Task Delete()

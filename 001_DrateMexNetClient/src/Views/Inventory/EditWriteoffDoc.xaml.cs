@@ -18,7 +18,7 @@ namespace DrateMex.Net.Client.Views.Inventory
 			{
 				if (!(DataContext is ViewModels.Inventory.EditWriteoffDoc model))
 					return;
-				if (!model.Login.HasWritePermission(PermissionItem.ShippingDoc)) {
+				if (!model.Login.HasWritePermission(PermissionItem.WriteoffDoc)) {
 					WpfHelper.Descendants<TextBox>(this)
 						.Each(x => x.IsReadOnly = true);
 				}
