@@ -11,7 +11,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
         {
             // Cancelled by default; only NoScaning clears it and sets NoScan.
             WasCancelled = true;
-            DisplayName = "АналитФармация: Внимание!";
+            DisplayName = "DrateMex.Net: Внимание!";
             // By Caliburn.Micro convention, CanNoScaning guards the NoScaning action, so false
             // disables going on without scanning.
             CanNoScaning = isNoScanning;

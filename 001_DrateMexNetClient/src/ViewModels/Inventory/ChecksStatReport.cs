@@ -127,7 +127,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
                 var months = DateTime.Today.MonthsFrom(Begin) + 1;
                 var messageMessageBox = "Данные для подготовки отчета не были загружены, увеличьте настройку \"Глубина загрузки истории документов при кумулятивном обновлении\" " +
                     $"до {months} и выполните кумулятивное обновление.";
-                MessageBox.Show(messageMessageBox, "АналитФАРМАЦИЯ: Внимание",
+                MessageBox.Show(messageMessageBox, "DrateMex.Net: Внимание",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 

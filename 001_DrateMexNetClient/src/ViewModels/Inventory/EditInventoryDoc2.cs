@@ -633,7 +633,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			if (needScanLines != null
 				&& await Waybills.Marking.IsNeedScan(this, Doc.Value, MarkingCheckMode.Mix, needScanLines)) {
 				var dialogResult = Manager.ShowMessageBox("Требуется подтверждение КИЗ по ряду позиций! \r\nПерейти к сканированию?",
-					"АналитФАРМАЦИЯ: Внимание", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+					"DrateMex.Net: Внимание", MessageBoxButton.YesNo, MessageBoxImage.Warning);
 				if (dialogResult == MessageBoxResult.No) {
 					return;
 				}
@@ -773,7 +773,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				|| (prevLine.Multiplicity > 1 && prevLine.FactQuantity > prevLine.Multiplicity)) {
 				var message = "Увеличения количества маркированного товара - запрещено! Изменение для позиции '" + prevLine.Product + "' не сохранены!";
 				using (var buttons = new TaskDialog {
-					WindowTitle = "АналитФАРМАЦИЯ: Внимание",
+					WindowTitle = "DrateMex.Net: Внимание",
 					MainInstruction = message,
 					MainIcon = TaskDialogIcon.Warning
 				}) {
