@@ -87,12 +87,9 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 			// Invariant culture keeps the dots and digit order fixed on any machine. For example,
 			// 5 March 2024 is written as "05.03.2024". An unset date is written as "01.01.0001".
 			get => DocumentDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-			// TryParse uses the current culture and wins when it succeeds, so the day/month order
-			// of an ambiguous string follows that culture. Only strings it rejects go to
-			// ParseExact, which throws FormatException for anything not in dd.MM.yyyy form and
-			// ArgumentNullException for null.
-			set => DocumentDate = DateTime.TryParse(value, out var date)
-				? date : DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+			// Read in the form it is written in, whatever the machine's culture: FormatException for
+			// anything not in dd.MM.yyyy form, ArgumentNullException for null.
+			set => DocumentDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 		}
 
 		[XmlElement("turnover_type")]
@@ -147,8 +144,7 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 		public virtual string ProxyDocumentDate
 		{
 			get => DocumentDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-			set => DocumentDate = DateTime.TryParse(value, out var date)
-				? date : DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+			set => DocumentDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 		}
 
 		[XmlElement("receive_type")]
@@ -209,8 +205,7 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 		public virtual string ProxyDocumentDate
 		{
 			get => DocumentDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-			set => DocumentDate = DateTime.TryParse(value, out var date)
-				? date : DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+			set => DocumentDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 		}
 
 		[XmlElement("order_details")]
@@ -262,8 +257,7 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 		public virtual string ProxyDocumentDate
 		{
 			get => DocumentDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-			set => DocumentDate = DateTime.TryParse(value, out var date)
-				? date : DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+			set => DocumentDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 		}
 
 		[XmlElement("order_details")]
@@ -376,8 +370,7 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 		public virtual string ProxyDocumentDate
 		{
 			get => DocumentDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-			set => DocumentDate = DateTime.TryParse(value, out var date)
-				? date : DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+			set => DocumentDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 		}
 		/// <summary>
 		/// Shipments reuse ShipmentOrder, the same union list that move orders use.
@@ -422,8 +415,7 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 		public virtual string ProxyDocumentDate
 		{
 			get => DocumentDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-			set => DocumentDate = DateTime.TryParse(value, out var date)
-				? date : DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+			set => DocumentDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
@@ -482,8 +474,7 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 		public virtual string ProxyDocumentDate
 		{
 			get => DocumentDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-			set => DocumentDate = DateTime.TryParse(value, out var date)
-				? date : DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+			set => DocumentDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 		}
 
 		[XmlElement("turnover_type")]
@@ -660,8 +651,7 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 		public virtual string ProxyDocumentDate
 		{
 			get => DocumentDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-			set => DocumentDate = DateTime.TryParse(value, out var date)
-				? date : DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+			set => DocumentDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 		}
 
 		[XmlElement("contract_type")]
