@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
 using NHibernate;
 using NHibernate.Linq;
 
-namespace DrateMex.Net.Client.ViewModels.Inventory
+namespace DrateMex.Net.Client.Models
 {
 	/// <summary>
 	/// A priority rule: the product is to be sold first, at one address or at all (Address

@@ -146,10 +146,10 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			return type.IsEnum || basicTypes.Contains(type);
 		}
 
-		// The entity of an IList<T> property, mapped as a bag.
+		// The entity of an IList<T> (mapped as a bag) or ISet<T> property.
 		private static Type ElementType(Type type)
 		{
-			if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(IList<>))
+			if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(IList<>) && type.GetGenericTypeDefinition() != typeof(ISet<>))
 				return null;
 			var element = type.GetGenericArguments()[0];
 			return IsEntity(element) ? element : null;
@@ -244,7 +244,10 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			};
 			mapper.BeforeMapManyToOne += (inspector, member, map)
 				=> map.Column(ColumnName(member.GetContainerEntity(inspector), (PropertyInfo)member.LocalMember));
-			mapper.BeforeMapBag += (inspector, member, map) => {
+			// Lists map as bags, sets (DiscountType.Ranges) as sets, both the same way.
+			mapper.BeforeMapBag += (inspector, member, map) => Collection(inspector, member, map);
+			mapper.BeforeMapSet += (inspector, member, map) => Collection(inspector, member, map);
+			void Collection(IModelInspector inspector, PropertyPath member, ICollectionPropertiesMapper map) {
 				var property = (PropertyInfo)member.LocalMember;
 				var back = BackReference(property);
 				if (back != null) {
@@ -259,7 +262,7 @@ namespace DrateMex.Net.Client.Config.NHibernate
 					map.Table(owner.Name + property.Name);
 					map.Key(x => x.Column(owner.Name + "Id"));
 				}
-			};
+			}
 			mapper.BeforeMapManyToMany += (inspector, member, map) => {
 				var element = ElementType(((PropertyInfo)member.LocalMember).PropertyType);
 				map.Column(element.Name + "Id");

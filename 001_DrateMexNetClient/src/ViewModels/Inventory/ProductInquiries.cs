@@ -153,7 +153,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             {
                 var array = Users.Value.Where(x => x.IsSelected).Select(x => x.Item).ToArray();
                 if (array.Length != Users.Value.Count)
-                    query += "\n and p.Clerk in (@users)";
+                    query += "\n and p.Clerk in @users";
             }
             return query;
         }
@@ -167,7 +167,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			{
 				var array = Addresses2.Value.Where(x => x.IsSelected).Select(x => x.Item.Id).ToArray();
 				if (array.Length != Addresses2.Value.Count)
-					query += "\n and p.addressid in (@address)";
+					query += "\n and p.addressid in @address";
 			}
 			return query;
 		}

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DrateMex.Net.Client;
+using DrateMex.Net.Client.Helpers;
+using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.Commands;
+using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.ViewModels.Inventory;
+using NPOI.HSSF.UserModel;
+using Xunit;
+
+namespace DrateMex.Net.Tests
+{
+	// Report screens do not load under Mono: their totals, export, snapshots and priorities are
+	// tested through the code beneath them, the dictionaries through the entity methods their
+	// dialogs call.
+	[Collection("Database")]
+	public class ReportTests
+	{
+		private static ProductMovementRow Row(string doc, int day, decimal inQty, decimal outQty, decimal discount = 0) =>
+			new ProductMovementRow {
+				CatalogGuidId = new Guid("00000000-0000-0000-0000-00000000000a"), Catalog = "Анальгин", AddressId = 1,
+				StockId = new Guid("00000000-0000-0000-0000-00000000000b"), DisplayDoc = doc, NumberDoc = day.ToString(),
+				DateDoc = new DateTime(2024, 3, day), ActionDate = new DateTime(2024, 3, day),
+				InQuantity = inQty, OutQuantity = outQty, EndQuantity = 6, RetailCost = 50, SupplierCostWithoutNds = 30,
+				DiscountSum = discount
+			};
+
+		[Fact]
+		public void Product_movement_export_reads_back_with_balances_and_sums()
+		{
+			var settings = new GoodsReport3Settings {
+				Begin = new DateTime(2024, 3, 1), End = new DateTime(2024, 3, 31), AddressNames = "Аптека 1",
+				DetailsType = GoodsReportDetailsType.DocDetails
+			};
+			var rows = new List<ProductMovementRow> {
+				Row("Накладная", 2, 10, 0), Row("Переоценка", 3, 100, 0), Row("Чек", 4, 0, 4, discount: 5)
+			};
+			var command = new GoodsReport3Command(settings, rows);
+			command.ToTask(new Client.Config.Config { RootDir = Path.Combine(Path.GetTempPath(), "dratemex-reports") }).RunSynchronously();
+
+			HSSFWorkbook book;
+			using (var file = File.OpenRead(command.Result))
+				book = new HSSFWorkbook(file);
+			var sheet = book.GetSheetAt(0);
+			string[] Cells(int row) => sheet.GetRow(row).Cells.Select(x => x.ToString()).ToArray();
+			Assert.Equal("Адреса: Аптека 1", Cells(1)[0]);
+			Assert.Equal("Наименование", Cells(3)[0]);
+			// Revaluation moves nothing; opening = closing 6 - in 10 + out 4 = 0; 4 of 0 + 10 went out;
+			// retail out 4 x 50 + discount 5; supplier out without VAT 4 x 30.
+			Assert.Equal(new[] {"Анальгин", "0", "10", "4", "6", "0.4", "205", "120"}, Cells(4));
+			Assert.Equal(new[] {$"Накладная 2 от {new DateTime(2024, 3, 2):d}", "", "10", "0", "0", "", "0", "0"}, Cells(5));
+			Assert.Equal(new[] {$"Чек 4 от {new DateTime(2024, 3, 4):d}", "", "0", "4", "0", "", "205", "120"}, Cells(6));
+			Assert.Null(sheet.GetRow(7));
+		}
+
+		[Fact]
+		public void Markup_report_closes_each_address_and_the_period_with_totals()
+		{
+			var day = new DateTime(2024, 3, 1);
+			var lines = new List<MarkupReportLine> {
+				new MarkupReportLine { AddressId = 1, AddressName = "Аптека 1", Date = day, SupplySumOut = 100, SummOut = 125, DocCountOut = 2, SupplySumIn = 200, SummIn = 260, DocCountIn = 1 },
+				new MarkupReportLine { AddressId = 1, AddressName = "Аптека 1", Date = day.AddDays(1), SupplySumIn = 50, SummIn = 60, DocCountIn = 1 },
+				new MarkupReportLine { AddressId = 2, AddressName = "Аптека 2", Date = day, SupplySumOut = 80, SummOut = 100, DocCountOut = 1 },
+			};
+
+			var report = MarkupReportLine.MakeTotal(lines);
+
+			Assert.Equal(new[] {"Аптека 1", "Аптека 1", "Итого по Аптека 1", "Аптека 2", "Итого по Аптека 2", "Итого"}, report.Select(x => x.AddressName));
+			var first = report[2];
+			Assert.Equal((100m, 125m, 2, 25.00m, 250m, 320m, 2, 28.00m),
+				(first.SupplySumOut, first.SummOut, first.DocCountOut, first.MarkupPercentOut, first.SupplySumIn, first.SummIn, first.DocCountIn, first.MarkupPercentIn));
+			var total = report.Last();
+			Assert.Equal((180m, 225m, 3, 25.00m, 45m, 250m, 320m, 2), (total.SupplySumOut, total.SummOut, total.DocCountOut, total.MarkupPercentOut, total.MarkupOut, total.SupplySumIn, total.SummIn, total.DocCountIn));
+			Assert.Null(report[4].MarkupPercentIn);
+		}
+
+		[Fact]
+		public void Cashiers_report_total_row_sums_shares_only_when_some_cashiers_are_left_out()
+		{
+			var items = new List<CashiersReportLine> {
+				new CashiersReportLine { CheckCount = 2, CheckProductCount = 5, RevenueSum = 300, SupplierSum = 200, MarkupSum = 100, PrioritySum = 10, PriorityParticipationPercentage = 40, RevenueShare = 33 },
+				new CashiersReportLine { CheckCount = 1, CheckProductCount = 2, RevenueSum = 100, SupplierSum = 50, MarkupSum = 50, PrioritySum = 5, PriorityParticipationPercentage = 20, RevenueShare = 34 },
+			};
+
+			var some = new CashiersReportLine(items, false);
+			var all = new CashiersReportLine(items, true);
+
+			Assert.Equal((3, 400m, 60.00m, 60m, 33, 133.33m, 2), (some.CheckCount, some.RevenueSum, some.MarkupPercent, some.PriorityParticipationPercentage, some.RevenueShare, some.AverageCheckSum, some.AverageCheckCount));
+			Assert.Equal(100m, all.PriorityParticipationPercentage);
+		}
+
+		[Fact]
+		public void Report_balances_start_from_the_stored_snapshot_not_after_the_period_start()
+		{
+			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
+			var march = new DateTime(2024, 3, 1);
+			env.Session(s => {
+				s.Save(new StockSnapshoot { StockId = Guid.NewGuid(), Date = march, Quantity = 3 });
+				foreach (var (address, date, retail) in new[] {(1u, march, 100m), (2u, march, 50m), (1u, march.AddMonths(1), 70m), (3u, march.AddMonths(1), 10m)})
+					s.Save(new DocSnapshoot { AddressId = address, Date = date, RetailAmount = retail });
+			}).Wait();
+
+			var april = env.Query(s => (StockSnapshoot.GetSnapshoot(s, march.AddDays(20)).Quantity, DocSnapshoot.GetSnapshoots(s, march.AddDays(40), new[] {1u, 2u}))).Result;
+
+			Assert.Equal(3, april.Item1);
+			Assert.Equal(new[] {70m}, april.Item2.Select(x => x.RetailAmount));
+			Assert.Equal(new[] {100m, 50m}, env.Query(s => DocSnapshoot.GetSnapshoots(s, march.AddDays(20), new[] {1u, 2u})).Result.Select(x => x.RetailAmount).OrderByDescending(x => x));
+			Assert.Empty(env.Query(s => DocSnapshoot.GetSnapshoots(s, march, new[] {4u})).Result);
+			// History that starts after the period: the user is told to load a deeper one.
+			var early = march.AddDays(-1);
+			Assert.IsType<EndUserException>(Assert.Throws<AggregateException>(() => env.Query(s => StockSnapshoot.GetSnapshoot(s, early)).Wait()).InnerException);
+			Assert.IsType<EndUserException>(Assert.Throws<AggregateException>(() => env.Query(s => DocSnapshoot.GetSnapshoots(s, early, new[] {3u})).Wait()).InnerException);
+		}
+
+		[Fact]
+		public void Priority_list_ranks_unsold_goods_by_the_most_specific_rule()
+		{
+			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
+			var (a, b) = (new Address { Name = "Аптека 1" }, new Address { Name = "Аптека 2" });
+			var (p, q) = (new Producer { Name = "Фармстандарт" }, new Producer { Name = "Озон" });
+			var (product, other) = (new Product { Id = 1, GuidId = Guid.NewGuid(), Name = "Анальгин" }, new Product { Id = 2, GuidId = Guid.NewGuid(), Name = "Аспирин" });
+			env.Session(s => {
+				foreach (var x in new object[] {a, b, p, q, product, other})
+					s.Save(x);
+				new Priority { Address = a, Product = product, Producer = p }.Save(s);
+				new Priority { Product = product, Producer = p }.Save(s);
+				new Priority { Product = product }.Save(s);
+				var hidden = new Priority { Address = b, Product = product, Producer = q };
+				hidden.Hide();
+				hidden.Save(s);
+			}).Wait();
+			UnsoldGoodsLine Line(Address address, Producer producer, Product x) => new UnsoldGoodsLine { AddressId = address.Id, ProducerId = producer.Id, ProductId = x.GuidId, Priority = 9 };
+			var lines = new[] {Line(a, p, product), Line(b, p, product), Line(b, q, product), Line(a, p, other)};
+
+			env.Query(s => Priority.CalculatePriority(s, lines)).Wait();
+
+			Assert.Equal(new int?[] {1, 2, 3, null}, lines.Select(x => x.Priority));
+		}
+
+		[Fact]
+		public void Doctor_is_added_renamed_and_hidden()
+		{
+			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
+			var doctor = new Doctor(" ");
+			Assert.Equal("Поле 'Врач' должно быть заполнено", doctor[nameof(Doctor.Name)]);
+			doctor.Name = "Иванов И.И.";
+
+			env.Session(s => doctor.Save(s)).Wait();
+			var edit = new Doctor { Id = doctor.Id, Name = "Петров П.П." };
+			env.Session(s => edit.Save(s)).Wait();
+			var stored = env.Query(s => s.Get<Doctor>(doctor.Id)).Result;
+			env.Session(s => stored.Delete(s)).Wait();
+
+			Assert.Equal("Петров П.П.", stored.Name);
+			var hidden = env.Query(s => s.Query<Doctor>().Single()).Result;
+			Assert.True(hidden.Hidden);
+		}
+
+		[Fact]
+		public void Discount_card_is_created_found_accumulates_and_is_hidden()
+		{
+			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
+			var address = new Address { Name = "Аптека 1" };
+			var type = new DiscountType(address, Rounding.None) { Name = "Накопительная", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Cumulative };
+			type.Ranges.Add(new DiscountRange(type, 3, 0, 5000));
+			type.Ranges.Add(new DiscountRange(type, 5, 5000));
+			env.Session(s => { s.Save(address); type.Save(s); }).Wait();
+			var card = new DiscountCard(address) { DiscountType = type, Barcode = "12a45678", Person = "Сидоров", Phone = "9031234567" };
+			Assert.Equal("Поле 'Номер карты' может содержать только цифры", card[nameof(DiscountCard.Barcode)]);
+			card.Barcode = "12345678";
+
+			env.Query(s => s.Insert(card)).Wait();
+			Assert.Single(env.Query(s => DiscountCard.GetByBarcodeOrPhone(s, "903123")).Result);
+			var found = env.Query(s => DiscountCard.GetByBarcodeOrPhone(s, "2345")).Result;
+			Assert.Equal(3m, found.Single().RealDiscount);
+			found[0].UpdateDiscountValue(6000, 300);
+			env.Query(s => s.Update(found[0])).Wait();
+			var read = env.Query(s => DiscountCard.Find(s, "12345678")).Result;
+			Assert.Equal((6000m, 300m, 5m, 5m), (read.Amount, read.DiscountAmount, read.PersonalDiscount, read.RealDiscount));
+			env.Session(s => read.Hide(s)).Wait();
+
+			Assert.Empty(env.Query(s => DiscountCard.GetByBarcodeOrPhone(s, "12345678")).Result);
+			Assert.Null(env.Query(s => DiscountCard.Find(s, "12345678")).Result);
+		}
+	}
+}
