@@ -1566,7 +1566,7 @@ select
 	false Bold,
 	17 as Sort1,
 	'Расход' MovementType,
-	'' as Document,
+	'Кассовый отчет' as Document,
 	null as DocumentDate,
 	null as NumberDoc,
 	null as Counterparty,
@@ -1776,8 +1776,8 @@ where c.accounting_date >= @begin
 			// Till sales come from checks in status 0, and the period always uses the accounting
 			// date, whatever FilterDate says. A check with CheckType 1 reverses the sign, so
 			// returns reduce every sum. The query has no group by and returns one summary row,
-			// even when there are no checks; the sums are then null. Its Document is an empty
-			// string, so it never gets a per-document subtotal. The discount per line is
+			// even when there are no checks; the sums are then null. Its Document is "Кассовый отчет",
+			// which gets the discount subtotals and the printed proceeds. The discount per line is
 			// (RetailCost - Price) * quantity, and a null Price means no discount. FactSum is the
 			// retail sum minus the discount. For example, retail 100, price 90 and 2 units give a
 			// discount of 20 and a fact sum of 180. DiscontPercent divides the discount by the
