@@ -22,7 +22,6 @@ namespace DrateMex.Contract
 		/// release); false: Value replaces it</param>
 		public StockLog(Guid stockId, string property, object value, bool increment)
 		{
-			Id = Guid.NewGuid();
 			StockId = stockId;
 			Property = property;
 			Value = Format(value);

@@ -158,7 +158,9 @@ namespace DrateMex.Net.Client.Models
 			AcceptDate = SystemTime2.Now();
 			IsNew = true;
 			await session.Save(this);
-			await session.Save(new ClientDocumentLog(this, DocumentLogAction.Post));
+			// A waybill received by the sync was not made by a login here: it gets no log entry.
+			if (LoginId != null && UserId != null)
+				await session.Save(new ClientDocumentLog(this, DocumentLogAction.Post));
 		}
 
 		/// <summary>

@@ -299,8 +299,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 		/// <summary>
 		/// The lot of single units made by opening one pack of this lot: the pack price is split
-		/// over the units and rounded as the settings say. With makeReserve the units are reserved
-		/// for the document that opens the pack. Nothing is saved here.
+		/// over the units and rounded as the settings say. With makeReserve the units stay in transit
+		/// (not for sale) until the document that opens the pack posts. Nothing is saved here.
 		/// </summary>
 		public virtual Stock Unpack(uint multiplicity, Rounding rounding, bool makeReserve)
 		{
@@ -312,8 +312,10 @@ namespace DrateMex.Net.Client.Models.Inventory
 			dst.UnpackingSource = this;
 			dst.Unpacked = true;
 			dst.Multiplicity = (int)multiplicity;
-			dst.Quantity = makeReserve ? 0 : multiplicity;
-			dst.ReservedQuantity = makeReserve ? multiplicity : 0;
+			dst.Quantity = multiplicity;
+			dst.ReservedQuantity = 0;
+			if (makeReserve)
+				dst.Status = StockStatus.InTransit;
 			dst.SupplyQuantity = multiplicity;
 			dst.RetailCost = Round(RetailCost / multiplicity, rounding);
 			dst.SupplierCost = SupplierCost / multiplicity;

@@ -1,0 +1,301 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using DrateMex.Net.Client;
+using DrateMex.Net.Client.Helpers;
+using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.Commands;
+using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.ViewModels;
+using NHibernate.Linq;
+using Xunit;
+using App = DrateMex.Net.Client.Models.App;
+
+namespace DrateMex.Net.Tests
+{
+	// The stock documents as their screens drive the models: create, add a line from a lot, post, then unpost or delete.
+	[Collection("Database")]
+	public class StockDocumentTests
+	{
+		private readonly Client.Config.Config config = TestDatabase.FreshConfig();
+		private readonly Env env;
+		private readonly Address address = new Address { Name = "Аптека на Ленина" };
+		private readonly App app = new App { Id = 12 };
+		private readonly Login login = new Login { Id = 3, Name = "Иванова" };
+
+		public StockDocumentTests()
+		{
+			env = AppBootstrapper.InitDatabase(config);
+			login.ActiveApp = app;
+			env.Session(s => s.Save(address)).Wait();
+		}
+
+		private Stock NewStock(decimal quantity)
+		{
+			var stock = new Stock { Address = address, Product = "Аспирин", Quantity = quantity, SupplierCost = 110, RetailCost = 150, Nds = 10 };
+			env.Session(s => s.Save(stock)).Wait();
+			return stock;
+		}
+
+		// The lot as a screen reloads it before adding a line.
+		private Stock Load(Stock stock) => env.Session(s => s.Query<Stock>().Fetch(x => x.Address).First(x => x.Id == stock.Id)).Result;
+
+		private (decimal free, decimal reserved) Held(Stock stock)
+		{
+			var read = Load(stock);
+			return (read.Quantity, read.ReservedQuantity);
+		}
+
+		// What the reserve records of a document still hold.
+		private decimal Reserved(BaseDoc doc)
+			=> env.Query(s => s.Query<StockReserve>().Where(x => x.DocId == doc.Id && !x.Hidden).Sum(x => (decimal?)x.Quantity) ?? 0).Result;
+
+		private T Create<T>(T doc) where T : BaseDoc
+		{
+			env.Execute(s => doc.Create(s, app, login, true)).Wait();
+			return doc;
+		}
+
+		// Writes a new line with its stock move as the editors do.
+		private Task SaveLine(BaseDoc doc, BaseLine line, Stock stock, params object[] records)
+			=> env.Session(s => {
+				s.Save(line);
+				foreach (var record in records.SelectMany(x => x as object[] ?? new[] { x }).Where(x => x != null))
+					s.Save(record);
+				s.Update(stock);
+				s.Update(doc);
+			});
+
+		// Deletes an unposted document as the old-documents processing does.
+		private async Task Delete(BaseDoc doc)
+		{
+			await using (var s = await env.SessionAsync()) {
+				var loaded = await BaseDoc.GetDocument(s, doc.GetDocType(), doc.Id);
+				await BaseDoc.DeleteDocument(loaded, s, config, login, env.Settings.Value);
+				await s.Commit();
+			}
+		}
+
+		[Fact]
+		public async Task Return_to_supplier_spends_its_reserve_on_post_and_delete_gives_it_back()
+		{
+			var stock = NewStock(10);
+			var doc = Create(new ReturnDoc(address, app, login));
+			var (line, log, reserve) = doc.AddLine(stock, 3);
+			await SaveLine(doc, line, stock, log, reserve);
+			Assert.Equal((7m, 3m), Held(stock));
+
+			await env.Session(s => s.Load<ReturnDoc>(doc.Id).Post(s, DateTime.Today));
+			Assert.Equal((7m, 0m), Held(stock));
+			Assert.Equal(0, Reserved(doc));
+			await Assert.ThrowsAsync<EndUserException>(() => env.Session(s => s.Load<ReturnDoc>(doc.Id).Post(s, DateTime.Today)));
+
+			var other = Create(new ReturnDoc(address, app, login));
+			stock = Load(stock);
+			Assert.Throws<EndUserException>(() => other.AddLine(stock, 8));
+			(line, log, reserve) = other.AddLine(stock, 5);
+			await SaveLine(other, line, stock, log, reserve);
+			await Delete(other);
+			Assert.Equal((7m, 0m), Held(stock));
+			Assert.Equal(0, Reserved(other));
+			Assert.EndsWith("-00000002", other.NumberDoc);
+		}
+
+		[Fact]
+		public async Task Writeoff_posts_the_quantity_the_marking_scan_allows_and_delete_gives_the_reserve_back()
+		{
+			var stock = NewStock(10);
+			var doc = Create(new WriteoffDoc(address, app, login));
+			var (line, log, reserve) = doc.AddLine(stock, 3);
+			await SaveLine(doc, line, stock, log, reserve);
+
+			await env.Session(s => {
+				var loaded = s.Load<WriteoffDoc>(doc.Id);
+				loaded.PostWithNewQuantities(s, login, new System.Collections.Generic.Dictionary<BaseLine, uint> { { loaded.Lines[0], 2 } });
+			});
+			Assert.Equal((8m, 0m), Held(stock));
+
+			var other = Create(new WriteoffDoc(address, app, login));
+			stock = Load(stock);
+			(line, log, reserve) = other.AddLine(stock, 8);
+			await SaveLine(other, line, stock, log, reserve);
+			Assert.Equal((0m, 8m), Held(stock));
+			await Delete(other);
+			Assert.Equal((8m, 0m), Held(stock));
+		}
+
+		[Fact]
+		public async Task Displacement_sends_the_reserved_goods_and_delete_gives_them_back()
+		{
+			var stock = NewStock(10);
+			var doc = new DisplacementDoc { Address = address, DstAddress = address, Date = DateTime.Now };
+			await env.Session(s => doc.Create(s, app, login));
+			var (line, log, reserve) = doc.AddLine(stock, 4);
+			await SaveLine(doc, line, stock, log, reserve);
+
+			await DisplacementDoc.Post(new[] { doc }, config, login, null);
+			Assert.Equal((6m, 0m), Held(stock));
+			Assert.Equal(DisplacementDocStatus.Posted, env.Query(s => s.Get<DisplacementDoc>(doc.Id).Status).Result);
+
+			var other = new DisplacementDoc { Address = address, DstAddress = address };
+			await env.Session(s => other.Create(s, app, login));
+			stock = Load(stock);
+			(line, log, reserve) = other.AddLine(stock, 6);
+			await SaveLine(other, line, stock, log, reserve);
+			await Delete(other);
+			Assert.Equal((6m, 0m), Held(stock));
+		}
+
+		[Fact]
+		public async Task Shipping_unpost_puts_the_goods_back_into_reserve_of_a_new_open_copy()
+		{
+			var stock = NewStock(10);
+			var doc = new ShippingDoc(address, app, login);
+			await env.Session(s => doc.CreateInsideClient(s, app, login));
+			var (line, logs, reserves) = doc.AddLine(stock, 140, 3);
+			await SaveLine(doc, line, stock, logs, reserves);
+			Assert.Equal(420m, doc.Sum);
+
+			await env.Session(s => s.Load<ShippingDoc>(doc.Id).Post(s, login));
+			Assert.Equal((7m, 0m), Held(stock));
+
+			var copyId = await env.Session(s => s.Load<ShippingDoc>(doc.Id).Unpost(s, app, login).Id);
+			Assert.Equal((7m, 3m), Held(stock));
+			var copy = env.Query(s => s.Query<ShippingDoc>().Fetch(x => x.Address).First(x => x.Id == copyId)).Result;
+			Assert.True(copy.IsNotPosted);
+			Assert.Equal(3m, Reserved(copy));
+			Assert.True(env.Query(s => s.Get<ShippingDoc>(doc.Id).Hidden).Result);
+		}
+
+		[Fact]
+		public async Task Quarantine_moves_goods_to_a_quarantine_lot_and_unpost_brings_them_back()
+		{
+			var stock = NewStock(10);
+			var doc = Create(new QuarantineDoc(address, app, login));
+			var (line, log, reserve) = doc.AddLine(stock, 3, "");
+			await SaveLine(doc, line, stock, log, reserve);
+
+			await env.Session(s => s.Load<QuarantineDoc>(doc.Id).Post(s));
+			Assert.Equal((7m, 0m), Held(stock));
+			var quarantined = env.Query(s => s.Query<Stock>().Single(x => x.Status == StockStatus.Quarantine)).Result;
+			Assert.Equal(3m, quarantined.Quantity);
+
+			await env.Session(s => s.Load<QuarantineDoc>(doc.Id).Unpost(s, app, login));
+			Assert.Equal((7m, 3m), Held(stock));
+			Assert.Equal((0m, 0m), Held(quarantined));
+		}
+
+		[Fact]
+		public async Task Reassessment_moves_the_lot_to_a_new_one_at_the_new_price_and_delete_gives_it_back()
+		{
+			var stock = NewStock(10);
+			var doc = Create(new ReassessmentDoc(address, app, login));
+			var dst = stock.Clone();
+			dst.RetailCost = 120;
+			await env.Session(s => doc.AddLine(s, s.Get<Stock>(stock.Id), dst));
+			Assert.Equal((0m, 10m), Held(stock));
+
+			await env.Session(s => s.Load<ReassessmentDoc>(doc.Id).Post(s));
+			Assert.Equal((0m, 0m), Held(stock));
+			var repriced = env.Query(s => s.Query<Stock>().Single(x => x.Id != stock.Id)).Result;
+			Assert.Equal((10m, 120m), (repriced.Quantity, repriced.RetailCost.Value));
+			Assert.Equal(ActionType.Reassessment, env.Query(s => s.Query<StockAction>().Single(x => x.StockId == repriced.Id).ActionType).Result);
+
+			var other = Create(new ReassessmentDoc(address, app, login));
+			dst = repriced.Clone();
+			dst.RetailCost = 130;
+			await env.Session(s => other.AddLine(s, s.Get<Stock>(repriced.Id), dst));
+			await Delete(other);
+			Assert.Equal((10m, 0m), Held(repriced));
+		}
+
+		[Fact]
+		public async Task Stocktaking_brings_surplus_in_takes_shortage_out_and_makes_lots_of_catalogue_lines()
+		{
+			var more = NewStock(10);
+			var less = NewStock(5);
+			var doc = new Inventory2Doc(address, app, login);
+			await env.Session(s => doc.Create(s, app, login));
+			doc.Lines.Add(new Inventory2Line(doc, more, 12));
+			doc.Lines.Add(new Inventory2Line(doc, less, 3));
+			var product = new Product("Бинт");
+			doc.AddLine(product, product.Catalog, null, 4, new NotifyValue<decimal?>(25m));
+			await env.Session(s => s.Update(doc));
+
+			await env.Session(s => s.Load<Inventory2Doc>(doc.Id).Post(s, login));
+			Assert.Equal((12m, 0m), Held(more));
+			Assert.Equal((3m, 0m), Held(less));
+			var found = env.Query(s => s.Query<Stock>().Single(x => x.Product == "Бинт")).Result;
+			Assert.Equal((4m, 25m, StockStatus.Available), (found.Quantity, found.RetailCost.Value, found.Status));
+		}
+
+		[Fact]
+		public async Task Surplus_document_adds_its_lines_to_their_lots()
+		{
+			var stock = NewStock(10);
+			var doc = Create(new InventoryDoc(address, app, login));
+			// Lines of a surplus document come from the server by the sync.
+			var line = (InventoryLine)Activator.CreateInstance(typeof(InventoryLine), true);
+			line.Doc = doc;
+			line.Stock = stock;
+			line.Quantity = 2;
+			await env.Session(s => s.Save(line));
+
+			await env.Session(s => s.Load<InventoryDoc>(doc.Id).Post(s));
+			Assert.Equal((12m, 0m), Held(stock));
+		}
+
+		[Fact]
+		public async Task Unpacking_of_a_sold_pack_spends_the_pack_and_frees_the_units_at_the_rounded_price()
+		{
+			var pack = NewStock(5);
+			pack.RetailCost = 103;
+			// The cash box opens a pack with its units held for the check (Frontend.Unpack).
+			var units = pack.Unpack(10, Rounding.To0_50, true);
+			Assert.Equal(StockStatus.InTransit, units.Status);
+			var line = new CheckLine(units, pack, 3) { Doc = new Check { Address = address } };
+
+			await using (var s = await env.SessionAsync()) {
+				await s.Save(units);
+				await line.CreateUnpackDoc(s, app, login, null);
+				await s.Commit();
+			}
+			Assert.Equal((4m, 0m), Held(pack));
+			var read = Load(units);
+			Assert.Equal((10m, 10.5m, StockStatus.Available), (read.Quantity, read.RetailCost.Value, read.Status));
+		}
+
+		[Fact]
+		public async Task Waybill_priced_by_the_markup_of_its_band_and_rounded_posts_into_stock()
+		{
+			await env.Session(s => {
+				var settings = s.Query<Settings>().First();
+				settings.Rounding = Rounding.To0_50;
+				foreach (var (begin, end, markup) in new[] { (0m, 100m, 30m), (100m, 1000000m, 25m) }) {
+					var config = new MarkupConfig { Address = address, Type = MarkupType.Over, Begin = begin, End = end, Markup = markup };
+					s.Save(config);
+					settings.Markups.Add(config);
+				}
+			});
+			var waybill = new Waybill { Address = address, AddressName = address.Name, DocumentDate = DateTime.Today, IsCreatedByUser = true, ProviderDocumentId = "4711" };
+			waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = "Аспирин", Quantity = 5, SupplierCost = 111.10m, SupplierCostWithoutNds = 101m, Nds = 10 });
+			await env.Session(s => {
+				s.Save(waybill);
+				s.Save(waybill.Lines[0]);
+			});
+
+			using (var command = new CalculateRetailCostWaybillCommand(new[] { waybill.Id }) { Config = config })
+				command.Execute();
+			await using (var s = await env.SessionAsync()) {
+				await BaseDoc.PostDocument(await BaseDoc.GetDocument(s, Contract.InventoryDocType.Waybill, waybill.Id), s, config, null, login);
+				await s.Commit();
+			}
+
+			// 111.10 + 101 * 25% * 1.10 = 138.875, rounded to 50 kopecks.
+			var stock = env.Query(s => s.Query<Stock>().Single(x => x.WaybillId == waybill.Id)).Result;
+			Assert.Equal((5m, 139m, 25m, StockStatus.Available), (stock.Quantity, stock.RetailCost.Value, stock.RetailMarkup.Value, stock.Status));
+			Assert.Equal("4711", stock.WaybillNumber);
+			Assert.Equal(WaybillStatus.Closed, env.Query(s => s.Get<Waybill>(waybill.Id).Status).Result);
+		}
+	}
+}
