@@ -149,7 +149,7 @@ namespace DrateMex.Net.Client.Config.NHibernate
 		// The entity of an IList<T> property, mapped as a bag.
 		private static Type ElementType(Type type)
 		{
-			if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(IList<>))
+			if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(IList<>) && type.GetGenericTypeDefinition() != typeof(ISet<>))
 				return null;
 			var element = type.GetGenericArguments()[0];
 			return IsEntity(element) ? element : null;
@@ -208,7 +208,11 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			mapper.IsPersistentProperty((member, declared) => member is PropertyInfo property && IsPersistent(property));
 			mapper.IsVersion((member, declared) => member.Name == "Version"
 				&& typeof(IHasVersion).IsAssignableFrom(member.ReflectedType));
-			mapper.IsBag((member, declared) => member is PropertyInfo property && ElementType(property.PropertyType) != null);
+			// IList collections are bags, ISet ones sets.
+			mapper.IsBag((member, declared) => member is PropertyInfo property && ElementType(property.PropertyType) != null
+				&& property.PropertyType.GetGenericTypeDefinition() == typeof(IList<>));
+			mapper.IsSet((member, declared) => member is PropertyInfo property && ElementType(property.PropertyType) != null
+				&& property.PropertyType.GetGenericTypeDefinition() == typeof(ISet<>));
 			mapper.IsOneToMany((member, declared) => member is PropertyInfo property
 				&& ElementType(property.PropertyType) != null && BackReference(property) != null);
 			mapper.IsManyToMany((member, declared) => member is PropertyInfo property
@@ -244,7 +248,7 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			};
 			mapper.BeforeMapManyToOne += (inspector, member, map)
 				=> map.Column(ColumnName(member.GetContainerEntity(inspector), (PropertyInfo)member.LocalMember));
-			mapper.BeforeMapBag += (inspector, member, map) => {
+			Action<IModelInspector, PropertyPath, ICollectionPropertiesMapper> collection = (inspector, member, map) => {
 				var property = (PropertyInfo)member.LocalMember;
 				var back = BackReference(property);
 				if (back != null) {
@@ -260,6 +264,8 @@ namespace DrateMex.Net.Client.Config.NHibernate
 					map.Key(x => x.Column(owner.Name + "Id"));
 				}
 			};
+			mapper.BeforeMapBag += (inspector, member, map) => collection(inspector, member, map);
+			mapper.BeforeMapSet += (inspector, member, map) => collection(inspector, member, map);
 			mapper.BeforeMapManyToMany += (inspector, member, map) => {
 				var element = ElementType(((PropertyInfo)member.LocalMember).PropertyType);
 				map.Column(element.Name + "Id");

@@ -302,16 +302,16 @@ namespace DrateMex.Net.Client.Models.Inventory
 				.Where(x => x.Barcode == number && !x.Hidden)
 				.Fetch(x => x.Details)
 				.Fetch(x => x.DiscountType)
-				.ThenFetchMany(x => x.Lines)
-				.ThenFetch(x => x.Product)
 				.ToList()
 				.FirstOrDefault();
 			if (card != null) {
 				// A card is found only if its discount type is active. Otherwise the user gets an
 				// error instead of a card.
-				var discountType = session.Query<DiscountType>().FirstOrDefault(x => x.Id == card.DiscountType.Id && x.IsActive);
+				var discountType = session.Query<DiscountType>().Where(x => x.Id == card.DiscountType.Id && x.IsActive)
+					.FetchMany(x => x.Lines).ThenFetch(x => x.Product).ToList().FirstOrDefault();
 				if (discountType == null)
 					throw new EndUserException("Не найдена настройка условий начисления бонусов (скидка), соответствующая данной бонусной карте");
+				card.DiscountType = discountType;
 			}
 			return card;
 		}

@@ -306,6 +306,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 			line.Priority = Priority;
 			line.NomenclatureCode = NomenclatureCode;
 			Stock.Copy(this, line);
+			line.Id = Guid.Empty;
 			line.Doc = null;
 			line.Sgtins = new List<CheckLineSgtin>();
 			return line;

@@ -341,7 +341,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			await Task.Run(() => Checkout.Pay(check, App, Login, kkm, terminal, x => Status.Value = x.Text));
 			check.Status = CheckStatus.Closed;
 			await Session(s => {
-				s.SaveOrUpdate(check);
+				check.Create(s, App, Login);
 				foreach (var line in check.Lines) {
 					s.SaveOrUpdate(line);
 					var (action, stockLog) = line.UpdateStock();
@@ -349,6 +349,11 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 					s.SaveNotNull(stockLog);
 					if (line.Stock != null)
 						s.Update(line.Stock);
+				}
+				check.BonusCard?.Save(s, check);
+				if (check.DiscountCard != null) {
+					check.DiscountCard.UpdateDiscountValue(check.RetailSum, check.DiscountSum);
+					s.Update(check.DiscountCard);
 				}
 			});
 			await StopRecordVideo(check);
@@ -529,6 +534,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				var copy = line.Clone();
 				copy.Doc = check;
 				copy.ConfirmedQuantity = 0;
+				copy.AvialibleReturn = line.Quantity;
 				check.Lines.Add(copy);
 			}
 			check.UpdateStat(false);

@@ -277,7 +277,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 			if (barcodeProduct == null) {
 				var bonusCard = await Query(s =>
-					s.Query<BonusCard>().FirstOrDefault(x => x.Barcode == barcode));
+					BonusCard.Find(s, barcode));
 				if (bonusCard != null) {
 					Check.Value.BonusCard = bonusCard;
 					return;
