@@ -208,7 +208,11 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			mapper.IsPersistentProperty((member, declared) => member is PropertyInfo property && IsPersistent(property));
 			mapper.IsVersion((member, declared) => member.Name == "Version"
 				&& typeof(IHasVersion).IsAssignableFrom(member.ReflectedType));
-			mapper.IsBag((member, declared) => member is PropertyInfo property && ElementType(property.PropertyType) != null);
+			// IList collections are bags, ISet ones sets.
+			mapper.IsBag((member, declared) => member is PropertyInfo property && ElementType(property.PropertyType) != null
+				&& property.PropertyType.GetGenericTypeDefinition() == typeof(IList<>));
+			mapper.IsSet((member, declared) => member is PropertyInfo property && ElementType(property.PropertyType) != null
+				&& property.PropertyType.GetGenericTypeDefinition() == typeof(ISet<>));
 			mapper.IsOneToMany((member, declared) => member is PropertyInfo property
 				&& ElementType(property.PropertyType) != null && BackReference(property) != null);
 			mapper.IsManyToMany((member, declared) => member is PropertyInfo property
