@@ -24,6 +24,7 @@ namespace DrateMex.Net.Client.Models
 			IsNew = true;
 		}
 
+		public virtual uint Id { get; set; }
 		public virtual Guid GuidId { get; set; }
 		public virtual CatalogName Name { get; set; }
 		public virtual string FullName { get; set; }

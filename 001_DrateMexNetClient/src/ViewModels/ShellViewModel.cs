@@ -116,6 +116,8 @@ namespace DrateMex.Net.Client.ViewModels
 			if (SyncOnStart) {
 				SyncOnStart = false;
 				await Env.ResultRunner(new TaskResult(Config, new SyncCommand(), "Синхронизация") { Manager = Manager });
+				// The background sync runs only for a client synced once: it reads LastSync from these settings.
+				Env.LocalSettings.Value = await Env.Query(s => s.Query<LocalSettings>().First());
 				await LoadAddresses();
 			}
 			SyncCommand.Start(Config, Env.Login, Env.App, Env.LocalSettings, GQLServiceClient,

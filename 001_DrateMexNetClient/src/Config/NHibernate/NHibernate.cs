@@ -38,6 +38,8 @@ namespace DrateMex.Net.Client.Config.NHibernate
 
 		// Entities of the contract shared with the server (namespace DrateMex.Contract).
 		private static readonly HashSet<string> contractEntities = new HashSet<string> { "StockLog" };
+		// Entities that their callers know in the namespace of the stock screens.
+		private static readonly HashSet<string> inventoryEntities = new HashSet<string> { "CatalogName", "Package", "Priority" };
 
 		private static readonly HashSet<Type> basicTypes = new HashSet<Type> {
 			typeof(bool), typeof(byte), typeof(sbyte), typeof(short), typeof(ushort), typeof(int), typeof(uint),
@@ -101,7 +103,8 @@ namespace DrateMex.Net.Client.Config.NHibernate
 				return false;
 			var ns = type.Namespace ?? "";
 			if (!(ns == "DrateMex.Net.Client.Models" || ns.StartsWith("DrateMex.Net.Client.Models.")
-				|| ns == "DrateMex.Contract" && contractEntities.Contains(type.Name)))
+				|| ns == "DrateMex.Contract" && contractEntities.Contains(type.Name)
+				|| ns == "DrateMex.Net.Client.ViewModels.Inventory" && inventoryEntities.Contains(type.Name)))
 				return false;
 			PropertyInfo id;
 			try {
@@ -219,7 +222,7 @@ namespace DrateMex.Net.Client.Config.NHibernate
 				// The version is declared here; IsVersion only keeps it out of the plain properties.
 				if (typeof(IHasVersion).IsAssignableFrom(type))
 					map.Version(Property(type, "Version"), x => { });
-				var id = Property(type, "Id").PropertyType;
+				var id = Nullable.GetUnderlyingType(Property(type, "Id").PropertyType) ?? Property(type, "Id").PropertyType;
 				map.Id(x => {
 					x.Column(IsModernType(type) ? "id" : "Id");
 					if (id == typeof(uint) || id == typeof(int) || id == typeof(ulong) || id == typeof(long))
@@ -242,8 +245,14 @@ namespace DrateMex.Net.Client.Config.NHibernate
 					}
 				});
 			};
-			mapper.BeforeMapManyToOne += (inspector, member, map)
-				=> map.Column(ColumnName(member.GetContainerEntity(inspector), (PropertyInfo)member.LocalMember));
+			mapper.BeforeMapManyToOne += (inspector, member, map) => {
+				map.Column(ColumnName(member.GetContainerEntity(inspector), (PropertyInfo)member.LocalMember));
+				// A product names its catalog form by GuidId (Products.CatalogGuidId = Catalogs.GuidId).
+				if (member.LocalMember.ReflectedType.Name == "Product" && member.LocalMember.Name == "Catalog") {
+					map.Column("CatalogGuidId");
+					map.PropertyRef("GuidId");
+				}
+			};
 			mapper.BeforeMapBag += (inspector, member, map) => {
 				var property = (PropertyInfo)member.LocalMember;
 				var back = BackReference(property);

@@ -494,7 +494,7 @@ namespace DrateMex.Net.Client.Models.Commands
 					}
 					else {
 						Session.Connection.Execute("update " + tableName + " set " + key + " = 0"
-							+ " where Id in @ids", new {
+							+ (pair.Key == typeof(Catalog) || pair.Key == typeof(Product) ? " where GuidId in @ids" : " where Id in @ids"), new {
 							ids = pair.Value,
 						});
 					}

@@ -40,6 +40,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual decimal Nominal { get; set; }
 		// The card number is sold as the line's barcode, else as its serial number.
 		public virtual bool UseBarcode { get; set; }
+		// The addresses where the group's cards are sold (GiftCardsGroupAddresses).
+		public virtual System.Collections.Generic.IList<Address> Addresses { get; set; } = new System.Collections.Generic.List<Address>();
 
 		public virtual void Post(ISession session)
 		{

@@ -9,6 +9,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 	public class MarkupConfig
 	{
 		public virtual Guid Id { get; set; }
+		// The settings whose markup scale this is (MarkupConfigs.SettingsId).
+		public virtual Settings Settings { get; set; }
 		public virtual Address Address { get; set; }
 		public virtual MarkupType Type { get; set; }
 		public virtual decimal Begin { get; set; }

@@ -7,6 +7,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 	{
 		public virtual uint Id { get; set; }
 		public virtual string Name { get; set; }
+		public virtual bool IsNew { get; set; }
 
 		public override string ToString() => Name;
 	}

@@ -68,6 +68,8 @@ namespace DrateMex.Net.Client.Views.Login
 					if (LoginAttrs.PhoneConfirmationRequired //требуется подтверждение
 						&& !await SpecifyPhoneNumber(LoginAttrs.Id))
 						return;
+					// The confirmation's answer replaced LoginAttrs and carries no password.
+					LoginAttrs.Password = Password.Value;
 
 					if (await GetAppCopies(login, LoginAttrs))
 						TryClose();
