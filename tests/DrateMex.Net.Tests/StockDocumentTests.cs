@@ -272,7 +272,7 @@ namespace DrateMex.Net.Tests
 				var settings = s.Query<Settings>().First();
 				settings.Rounding = Rounding.To0_50;
 				foreach (var (begin, end, markup) in new[] { (0m, 100m, 30m), (100m, 1000000m, 25m) }) {
-					var config = new MarkupConfig { Address = address, Type = MarkupType.Over, Begin = begin, End = end, Markup = markup };
+					var config = new MarkupConfig { Address = address, Type = MarkupType.Over, Begin = begin, End = end, Markup = markup, Settings = settings };
 					s.Save(config);
 					settings.Markups.Add(config);
 				}
