@@ -313,6 +313,10 @@ namespace DrateMex.Net.Client.ViewModels
 		public void ShowWaybills() => Navigate(new WaybillsViewModel());
 		public void ShowDisplacementDocs() => Navigate(new DisplacementDocs());
 		public void ShowBonusCards() => Navigate(new BonusCards());
+		public void ShowUnpackingDocs() => Navigate(new UnpackingDocs());
+		public void ShowFixCosts() => Navigate(new FixCosts());
+		public void ShowTags() => Navigate(new Tags());
+		public void ShowCheckDefectSeries() => Navigate(new CheckDefectSeries());
 		// The searches through the lines of documents start with the last month.
 		public void ShowWaybillLineSearch() => Navigate(new WaybillLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
 		public void ShowReturnLineSearch() => Navigate(new ReturnLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
