@@ -97,6 +97,8 @@ namespace DrateMex.Net.Client
 				windowManager = new WindowManager();
 				ViewModelHelper.Setup();
 				NotifyValueConvention.Register();
+				// A time picker named after a property binds its time value.
+				ConventionManager.AddElementConvention<Xceed.Wpf.Toolkit.TimePicker>(Xceed.Wpf.Toolkit.TimePicker.ValueProperty, "ValueChanged");
 			}
 
 			protected override object GetInstance(Type service, string key)

@@ -342,10 +342,11 @@ namespace DrateMex.Net.Client.ViewModels
 			}
 		}
 
-		// Synchronisation in the foreground, with the wait dialog.
+		// Synchronisation in the foreground, with the dialog of its progress.
 		public Task Sync()
 		{
-			return ExecuteAsync(new TaskResult(Config, new SyncCommand(), "Синхронизация") { Manager = Manager });
+			var command = new SyncCommand();
+			return ExecuteAsync(new TaskResult(Config, command, new Dialogs.SyncViewModel(command, UiScheduler)) { Manager = Manager });
 		}
 
 		// Asks the background synchronisation to run now.

@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Handlers;
 using System.Net.Http.Headers;
+using System.Reactive.Subjects;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,6 +25,12 @@ namespace DrateMex.Net.Client.Models.Commands
 	/// </summary>
 	public abstract class RemoteCommand : BaseCommand
 	{
+		// The stages of an exchange, in their order: the request goes out, the answer comes in, then it is
+		// processed.
+		public const string SendStage = "Отправка данных на сервер";
+		public const string ReceiveStage = "Получение данных с сервера";
+		public const string ProcessStage = "Обработка полученных данных";
+
 		private GQLClient gqlClient;
 		private NotifyValue<LocalSettings> localSettings;
 		private StatusResponse remoteConfig;
@@ -30,6 +38,9 @@ namespace DrateMex.Net.Client.Models.Commands
 		private bool configured;
 
 		public HttpClient Client { get; private set; }
+
+		// The sending and receiving of a request report the percent done (k of 100), from the thread of the request.
+		public Subject<Progress> Progress { get; } = new Subject<Progress>();
 
 		public abstract UpdateResult Execute();
 
@@ -66,7 +77,10 @@ namespace DrateMex.Net.Client.Models.Commands
 			var handler = new HttpClientHandler {
 				Proxy = Settings?.GetProxy()
 			};
-			var handlers = Settings?.Handlers().ToArray() ?? new DelegatingHandler[0];
+			var progress = new ProgressMessageHandler();
+			progress.HttpSendProgress += (sender, args) => Progress.OnNext(new Progress(SendStage, args.ProgressPercentage, 100));
+			progress.HttpReceiveProgress += (sender, args) => Progress.OnNext(new Progress(ReceiveStage, args.ProgressPercentage, 100));
+			var handlers = (Settings?.Handlers() ?? new DelegatingHandler[0]).Concat(new[] { progress }).ToArray();
 			var client = HttpClientFactory.Create(handler, handlers);
 			client.BaseAddress = url;
 			// The sync exchange moves the whole change set of the workstation both ways.
@@ -103,6 +117,7 @@ namespace DrateMex.Net.Client.Models.Commands
 			var response = await request.ConfigureAwait(false);
 			watch.Stop();
 			Log.Info($"Запрос {name} выполнен за {watch.Elapsed}, ответ {(int)response.StatusCode} {response.ReasonPhrase}");
+			Progress.OnNext(new Progress(ProcessStage, 0, 0));
 			return (response, watch.Elapsed);
 		}
 
@@ -144,6 +159,7 @@ namespace DrateMex.Net.Client.Models.Commands
 
 		public override void Dispose()
 		{
+			Progress.OnCompleted();
 			Client?.Dispose();
 			Client = null;
 			base.Dispose();

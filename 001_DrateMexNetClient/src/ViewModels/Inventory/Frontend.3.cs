@@ -369,12 +369,22 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 		public async Task Help()
 		{
-			await Task.CompletedTask;
-			Manager.ShowMessageBox(String.Join(Environment.NewLine, new[] {
-				"F1 - справка", "F2 - скидка, Ctrl+F2 - отменить скидку", "F3 - очистить чек", "F4 - возврат",
-				"F6 - проверить коды маркировки", "F7 - закрыть чек", "Ctrl+D - описание товара",
-				"Ctrl+F - поиск по цене", "Ctrl+G - свободная продажа", "Ctrl+U - распаковка"
-			}), "Горячие клавиши", MessageBoxButton.OK, MessageBoxImage.Information);
+			// The keys of the view's KeyProcess.
+			await Dialog(new Help("Горячие клавиши",
+				new HelpItem("F1", "Справка"),
+				new HelpItem("F2", "Скидка"),
+				new HelpItem("Ctrl+F2", "Отменить скидку"),
+				new HelpItem("F3", "Очистить чек"),
+				new HelpItem("F4", "Возврат"),
+				new HelpItem("F6", "Проверить коды маркировки"),
+				new HelpItem("F7", "Закрыть чек"),
+				new HelpItem("Ctrl+D", "Описание товара"),
+				new HelpItem("Ctrl+F", "Поиск по цене"),
+				new HelpItem("Ctrl+G", "Свободная продажа"),
+				new HelpItem("Ctrl+H", "Продажа подарочной карты"),
+				new HelpItem("Ctrl+Q", "Запрос товара"),
+				new HelpItem("Ctrl+S", "Выбор партии товара"),
+				new HelpItem("Ctrl+U", "Распаковка")));
 		}
 
 		public async Task FindByRetailCost()
