@@ -115,7 +115,8 @@ namespace DrateMex.Net.Client.ViewModels
 			await Init();
 			if (SyncOnStart) {
 				SyncOnStart = false;
-				await Env.ResultRunner(new TaskResult(Config, new SyncCommand(), "Синхронизация") { Manager = Manager });
+				var command = new SyncCommand();
+				await Env.ResultRunner(new TaskResult(Config, command, new Dialogs.SyncViewModel(command, Env.UiScheduler)) { Manager = Manager });
 				// The background sync runs only for a client synced once: it reads LastSync from these settings.
 				Env.LocalSettings.Value = await Env.Query(s => s.Query<LocalSettings>().First());
 				await LoadAddresses();
