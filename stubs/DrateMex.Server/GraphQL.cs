@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
+using DrateMex.Contract;
 using Newtonsoft.Json.Linq;
 
 namespace DrateMex.Server
@@ -27,6 +28,9 @@ namespace DrateMex.Server
 		public List<JObject> Orders { get; } = new List<JObject>();
 		// Discounts of the "discounts" query (id, algorithm, description, autostartTime, autostopTime, lines [...]).
 		public List<JObject> Discounts { get; } = new List<JObject>();
+		// Partner orders (id, addressId, number, date, status, isDisassembledRequired, reservedUntil,
+		// lines [{id, quantity, price, stock {id}}]).
+		public List<JObject> AsnaOrders { get; } = new List<JObject>();
 		public List<ServerAddress> Addresses { get; } = new List<ServerAddress>();
 
 		public JObject AddOrder(object order)
@@ -86,6 +90,23 @@ namespace DrateMex.Server
 						if (ids.Contains(Find(line, "id")?.ToString()))
 							Set(line, "hidden", 1);
 					return true;
+				}
+				case "asnaorders":
+					return new JArray(AsnaOrders.Where(x => Same(Find(x, "addressId"), args["addressId"])));
+				case "updateasnaorder": {
+					var input = (JObject)args["input"];
+					var order = AsnaOrder(input["orderId"]);
+					if (!AsnaOrderAttr.StatusesEditableByStore.Contains(AsnaStatus(Find(order, "status"))))
+						throw new HttpError(400, "Заказ уже оформлен, изменить его нельзя");
+					foreach (var key in new[] { "status", "reservedUntil" })
+						if (input[key] != null && input[key].Type != JTokenType.Null)
+							Set(order, key, input[key]);
+					return new JArray(order);
+				}
+				case "disassembleasnaorder": {
+					var order = AsnaOrder(args["orderId"]);
+					Set(order, "isDisassembledRequired", false);
+					return new JArray(order);
 				}
 				case "discounts":
 					// A single value stands for a list of one, as GraphQL coerces it.
@@ -163,6 +184,12 @@ namespace DrateMex.Server
 			}
 			return new JObject { ["matches"] = matches, ["logs"] = logs };
 		}
+
+		private JObject AsnaOrder(JToken id) => AsnaOrders.FirstOrDefault(x => Same(Find(x, "id"), id)) ?? throw new HttpError(400, "Заказ не найден");
+
+		// The status as the client sends it (a number) or as it was stored (a name).
+		private static AsnaOrderStatus AsnaStatus(JToken status) => status?.Type == JTokenType.Integer ? (AsnaOrderStatus)(int)status
+			: (AsnaOrderStatus)Enum.Parse(typeof(AsnaOrderStatus), (string)status ?? nameof(AsnaOrderStatus.Created), true);
 
 		private static string Gtin(string sgtin) => sgtin.Length >= 14 ? sgtin.Substring(0, 14) : sgtin;
 

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 
 namespace DrateMex.Contract
@@ -7,6 +8,14 @@ namespace DrateMex.Contract
 	{
 		/// <summary>Statuses the pharmacy may still change itself.</summary>
 		public static readonly AsnaOrderStatus[] StatusesEditableByStore = { AsnaOrderStatus.Created, AsnaOrderStatus.Assembled };
+
+		// Not virtual: the client does not keep partner orders in its database.
+		public Guid Id { get; set; }
+		public uint AddressId { get; set; }
+		public string Number { get; set; }
+		public DateTime Date { get; set; }
+		/// <summary>Until when the pharmacy keeps the assembled goods for the buyer.</summary>
+		public DateTime? ReservedUntil { get; set; }
 
 		public virtual AsnaOrderStatus Status { get; set; }
 

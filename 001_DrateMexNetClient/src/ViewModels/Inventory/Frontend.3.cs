@@ -426,9 +426,9 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		public void AttachDoctor()
 		{
 			AssertIsReadOnly();
-			var doctors = new Doctors();
+			var doctors = new ChooseDoctor();
 			Manager.ShowFixedDialog(doctors);
-			if (doctors.CurrentItem.Value != null)
+			if (!doctors.WasCancelled)
 				Check.Value.Doctor = doctors.CurrentItem.Value;
 		}
 
@@ -485,22 +485,21 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		public async Task SaleGiftCard()
 		{
 			AssertIsReadOnly();
-			var input = new EnterBarcodeManually();
-			input.DisplayName = "Номер подарочной карты";
+			var input = new GiftCardNumber();
 			await ExecuteAsync(new DialogResult(input));
 			if (input.WasCancelled)
 				return;
-			var card = await Query(s => s.Query<GiftCard>().FirstOrDefault(x => x.Barcode == input.Barcode));
-			if (card == null)
-				throw new EndUserException($"Подарочная карта {input.Barcode} не найдена");
+			if (Lines.Any(x => x.GiftCard?.Id == input.Card.Id))
+				throw new EndUserException($"Подарочная карта {input.Card.Barcode} уже есть в чеке");
 			EnsureAddProduct(false);
-			Check.Value.Lines.Add(new CheckLine(card) { Doc = Check.Value });
+			Check.Value.Lines.Add(new CheckLine(input.Card) { Doc = Check.Value });
 			Check.Value.UpdateStat(true);
 			UpdateStatus();
 		}
 
 		/// <summary>
-		/// A discount of the address chosen by the cashier, applied to every line by its percentage.
+		/// A discount of the address chosen by the cashier, its percentage (offered from the type) applied to every line,
+		/// and the rounding of the check sum.
 		/// </summary>
 		public async Task Discount()
 		{
@@ -510,9 +509,14 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			if (select.WasCancelled || select.CurrentItem.Value == null)
 				return;
 			var type = select.CurrentItem.Value;
+			var discount = new Discount(type.DiscountValue, Check.Value.Rounding);
+			await ExecuteAsync(new DialogResult(discount));
+			if (discount.WasCancelled)
+				return;
 			Check.Value.DiscountType = type;
+			Check.Value.Rounding = discount.Rounding.Value;
 			foreach (var line in Lines.Where(x => !x.IsBonus))
-				type.ApplyDiscount(line, DiscountMethod.Discount_Percent, type.DiscountValue);
+				type.ApplyDiscount(line, DiscountMethod.Discount_Percent, discount.Value.Value.Value);
 			Check.Value.UpdateStat(false);
 			CheckLinesDiscountAnalysis();
 		}
