@@ -99,7 +99,9 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				var warning = await CurrentItem.Value.GetWarning(db);
 				await db.Commit();
 				if (warning != null) {
-					if (Manager.Question(warning, MessageBoxButton.OKCancel) != MessageBoxResult.OK)
+					var dialog = new OrderWarning(warning);
+					await ExecuteAsync(new DialogResult(dialog));
+					if (dialog.WasCancelled)
 						return;
 				}
 				WasCancelled = false;
