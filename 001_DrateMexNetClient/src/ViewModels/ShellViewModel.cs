@@ -318,6 +318,11 @@ namespace DrateMex.Net.Client.ViewModels
 		public void ShowFixCosts() => Navigate(new FixCosts());
 		public void ShowTags() => Navigate(new Tags());
 		public void ShowCheckDefectSeries() => Navigate(new CheckDefectSeries());
+		public void ShowABCReport() => Navigate(new ABCReport());
+		public void ShowXYZReport() => Navigate(new XYZReport());
+		public void ShowDiscountReport() => Navigate(new DiscountReport());
+		public void ShowShelfLife() => Navigate(new ShelfLife());
+		public void ShowBookkeepingReport() => Manager.ShowDialog(new BookkeepingReport());
 		// The searches through the lines of documents start with the last month.
 		public void ShowWaybillLineSearch() => Navigate(new WaybillLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
 		public void ShowReturnLineSearch() => Navigate(new ReturnLineSearch(DateTime.Today.AddMonths(-1), DateTime.Today));
