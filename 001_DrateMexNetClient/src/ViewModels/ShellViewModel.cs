@@ -307,6 +307,7 @@ namespace DrateMex.Net.Client.ViewModels
 		public void ShowActionLog() => Navigate(new ActionLog());
 		public void ShowJournal() => Navigate(new Journal());
 		public void ShowAbout() => Navigate(new About());
+		public void ShowScannerConfig() => Manager.ShowDialog(new Dialogs.ScannerConfig());
 		public void ShowChecks() => Navigate(new Checks());
 		public void ShowKktService() => Navigate(new Inventory.Kkt.KktService());
 		public void ShowStocks() => Navigate(new Stocks());
