@@ -69,5 +69,24 @@ namespace DrateMex.Net.Client.Models.Inventory
 			foreach (var item in items.Where(x => x != null))
 				await session.Save(item);
 		}
+
+		/// <summary>
+		/// Deletes an unposted document: each line gives back the goods it reserved and its marking codes, then the
+		/// document is hidden (for the sync) and the deletion logged.
+		/// </summary>
+		public static async Task DeleteUnposted<TLine>(BaseDoc doc, ISessionAsync session, IList<TLine> lines, System.Func<TLine, Stock> stock)
+			where TLine : BaseLine
+		{
+			if (!doc.IsNotPosted)
+				throw new Helpers.EndUserException($"Документ {doc} проведен, удаление невозможно");
+			foreach (var line in lines.ToArray()) {
+				await Save(session, Release(doc, stock(line), line.Quantity));
+				await SgtinAction.DeleteDocumentLine(session, line);
+				await session.Delete(line);
+			}
+			lines.Clear();
+			await doc.Hide(session);
+			await session.Save(new Log.ClientDocumentLog(doc, DocumentLogAction.Deleted));
+		}
 	}
 }

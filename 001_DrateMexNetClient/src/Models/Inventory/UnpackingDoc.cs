@@ -63,18 +63,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 			await session.Save(new ClientDocumentLog(this, DocumentLogAction.Post));
 		}
 
-		public virtual async Task Delete(Config.Config config, ISessionAsync session)
+		public virtual Task Delete(Config.Config config, ISessionAsync session)
 		{
-			if (!IsNotPosted)
-				throw new EndUserException($"Документ {this} проведен, удаление невозможно");
-			foreach (var line in Lines.ToArray()) {
-				await StockMoves.Save(session, StockMoves.Release(this, line.SrcStock, line.Quantity));
-				await SgtinAction.DeleteDocumentLine(session, line);
-				await session.Delete(line);
-			}
-			Lines.Clear();
-			await Hide(session);
-			await session.Save(new ClientDocumentLog(this, DocumentLogAction.Deleted));
+			return StockMoves.DeleteUnposted(this, session, Lines, x => x.SrcStock);
 		}
 	}
 }
