@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Results;
+using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.ViewModels.Inventory;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using DrateMex.Net.Client.Helpers;
@@ -37,6 +43,30 @@ namespace DrateMex.Net.Client.ViewModels
 		protected static IObservable<T> Throttle<T>(IObservable<T> source, TimeSpan dueTime, IScheduler scheduler)
 		{
 			return source.Throttle(dueTime, scheduler);
+		}
+
+		/// <summary>
+		/// A reassessment of a lot (the stock list, the shelf life report): the new price is asked, a reassessment
+		/// document of the lot's address is created with it and opened.
+		/// </summary>
+		protected async Task ReassessStock(Stock stock)
+		{
+			var edit = new EditStock(stock, EditStock.Mode.EditRetailCostAndQuantity, editCopy: true) {
+				IsEnabledReassessmentLineQty = false,
+			};
+			await ExecuteAsync(new DialogResult(edit));
+			var dst = edit.Stock.Value;
+			if (dst.RetailCost == stock.RetailCost) {
+				Manager.Warning("Цена товара не изменилась");
+				return;
+			}
+			var address = Addresses.FirstOrDefault(x => x.Id == stock.Address?.Id) ?? stock.Address;
+			var doc = new ReassessmentDoc(address, App, Login);
+			await ExecuteAsync(new DialogResult(new CreateReassessmentDoc(doc)));
+			await Session(s => doc.AddLine(s, s.Get<Stock>(stock.Id), dst));
+			NotifyDbChanged(typeof(ReassessmentDoc));
+			NotifyDbChanged(typeof(Stock));
+			Shell.Navigate(new EditReassessmentDoc(doc.Id));
 		}
 	}
 }

@@ -93,23 +93,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		{
 			if (!CanReassessment)
 				return;
-			var stock = CurrentItem.Value;
-			var edit = new EditStock(stock, EditStock.Mode.EditRetailCostAndQuantity, editCopy: true) {
-				IsEnabledReassessmentLineQty = false,
-			};
-			await ExecuteAsync(new DialogResult(edit));
-			var dst = edit.Stock.Value;
-			if (dst.RetailCost == stock.RetailCost) {
-				Manager.Warning("Цена товара не изменилась");
-				return;
-			}
-			var address = Addresses.FirstOrDefault(x => x.Id == stock.Address?.Id) ?? stock.Address;
-			var doc = new ReassessmentDoc(address, App, Login);
-			await ExecuteAsync(new DialogResult(new CreateReassessmentDoc(doc)));
-			await Session(s => doc.AddLine(s, s.Get<Stock>(stock.Id), dst));
-			NotifyDbChanged(typeof(ReassessmentDoc));
-			NotifyDbChanged(typeof(Stock));
-			Shell.Navigate(new EditReassessmentDoc(doc.Id));
+			await ReassessStock(CurrentItem.Value);
 		}
 	}
 }
