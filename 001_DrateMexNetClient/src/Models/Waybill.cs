@@ -177,7 +177,8 @@ namespace DrateMex.Net.Client.Models
 				await session.Save(line);
 			}
 			await Hide(session);
-			await session.Save(new ClientDocumentLog(this, DocumentLogAction.Deleted));
+			if (LoginId != null && UserId != null)
+				await session.Save(new ClientDocumentLog(this, DocumentLogAction.Deleted));
 		}
 	}
 }
