@@ -29,36 +29,17 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 	/// subtracted) from the largest; the products that make the first 80 % of the revenue are A, the next
 	/// 15 % B, the rest (and those with no net revenue) C.
 	/// </summary>
-	public class ABCReport : SlimScreen
+	public class ABCReport : PeriodReport<ABCReportLine>
 	{
 		public const decimal ALimit = 80;
 		public const decimal BLimit = 95;
 
-		public ABCReport()
+		public ABCReport() : base(DateTime.Today.AddMonths(-3), DateTime.Today)
 		{
 			DisplayName = "ABC-анализ";
-			End.Value = DateTime.Today;
-			Begin.Value = DateTime.Today.AddMonths(-3);
-			Addresses2.Value = new List<Selectable<Address>>();
-
-			Observable.Merge(DbReloadToken, Begin.Changed(), End.Changed(), Addresses2.FilterChanged())
-				.Throttle(Consts.FilterUpdateTimeout, UiScheduler)
-				.SelectMany(_ => RxQuery(IsAsyncOperationInProgress, LoadData, ErrorHanding.Notify))
-				.Subscribe(Items, CloseCancellation.Token);
 		}
 
-		public NotifyValue<DateTime> Begin { get; set; }
-		public NotifyValue<DateTime> End { get; set; }
-		public NotifyValue<IList<Selectable<Address>>> Addresses2 { get; set; }
-		public NotifyValue<List<ABCReportLine>> Items { get; set; }
-
-		public override Task Load()
-		{
-			Addresses2.Value = Addresses.Select(x => new Selectable<Address>(x)).ToList();
-			return null;
-		}
-
-		public List<ABCReportLine> LoadData(IStatelessSession session)
+		public override List<ABCReportLine> LoadData(IStatelessSession session)
 		{
 			var addressIds = Addresses2.GetValues().Select(x => x.Id).ToArray();
 			if (addressIds.Length == 0)

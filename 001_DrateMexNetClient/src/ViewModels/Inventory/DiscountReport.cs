@@ -30,33 +30,14 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 	/// and discount type (a discount given without a type, by hand, is a row of its own), returns subtracted;
 	/// the last row sums them all.
 	/// </summary>
-	public class DiscountReport : SlimScreen
+	public class DiscountReport : PeriodReport<DiscountReportLine>
 	{
-		public DiscountReport()
+		public DiscountReport() : base(DateTime.Today.AddDays(-7), DateTime.Today)
 		{
 			DisplayName = "Отчет по скидкам";
-			End.Value = DateTime.Today;
-			Begin.Value = DateTime.Today.AddDays(-7);
-			Addresses2.Value = new List<Selectable<Address>>();
-
-			Observable.Merge(DbReloadToken, Begin.Changed(), End.Changed(), Addresses2.FilterChanged())
-				.Throttle(Consts.FilterUpdateTimeout, UiScheduler)
-				.SelectMany(_ => RxQuery(IsAsyncOperationInProgress, LoadData, ErrorHanding.Notify))
-				.Subscribe(Items, CloseCancellation.Token);
 		}
 
-		public NotifyValue<DateTime> Begin { get; set; }
-		public NotifyValue<DateTime> End { get; set; }
-		public NotifyValue<IList<Selectable<Address>>> Addresses2 { get; set; }
-		public NotifyValue<List<DiscountReportLine>> Items { get; set; }
-
-		public override Task Load()
-		{
-			Addresses2.Value = Addresses.Select(x => new Selectable<Address>(x)).ToList();
-			return null;
-		}
-
-		public List<DiscountReportLine> LoadData(IStatelessSession session)
+		public override List<DiscountReportLine> LoadData(IStatelessSession session)
 		{
 			var addressIds = Addresses2.GetValues().Select(x => x.Id).ToArray();
 			if (addressIds.Length == 0)

@@ -30,36 +30,18 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 	/// of the period (a month without sales counts as 0); a coefficient of variation up to 10 % is X (steady
 	/// demand), up to 25 % Y, else Z.
 	/// </summary>
-	public class XYZReport : SlimScreen
+	public class XYZReport : PeriodReport<XYZReportLine>
 	{
 		public const decimal XLimit = 10;
 		public const decimal YLimit = 25;
 
-		public XYZReport()
+		// The last six whole months.
+		public XYZReport() : base(ThisMonth.AddMonths(-6), ThisMonth.AddDays(-1))
 		{
 			DisplayName = "XYZ-анализ";
-			// The last six whole months.
-			var month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-			Begin.Value = month.AddMonths(-6);
-			End.Value = month.AddDays(-1);
-			Addresses2.Value = new List<Selectable<Address>>();
-
-			Observable.Merge(DbReloadToken, Begin.Changed(), End.Changed(), Addresses2.FilterChanged())
-				.Throttle(Consts.FilterUpdateTimeout, UiScheduler)
-				.SelectMany(_ => RxQuery(IsAsyncOperationInProgress, LoadData, ErrorHanding.Notify))
-				.Subscribe(Items, CloseCancellation.Token);
 		}
 
-		public NotifyValue<DateTime> Begin { get; set; }
-		public NotifyValue<DateTime> End { get; set; }
-		public NotifyValue<IList<Selectable<Address>>> Addresses2 { get; set; }
-		public NotifyValue<List<XYZReportLine>> Items { get; set; }
-
-		public override Task Load()
-		{
-			Addresses2.Value = Addresses.Select(x => new Selectable<Address>(x)).ToList();
-			return null;
-		}
+		private static DateTime ThisMonth => new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
 
 		private class MonthSale
 		{
@@ -71,7 +53,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			public decimal Quantity { get; set; }
 		}
 
-		public List<XYZReportLine> LoadData(IStatelessSession session)
+		public override List<XYZReportLine> LoadData(IStatelessSession session)
 		{
 			var addressIds = Addresses2.GetValues().Select(x => x.Id).ToArray();
 			if (addressIds.Length == 0 || End.Value < Begin.Value)
