@@ -18,7 +18,7 @@ namespace DrateMex.Net.Client.ViewModels
 	{
 		bool CanPrint { get; }
 		bool IsView { get; set; }
-		ObservableCollection<MenuItem> PrintMenuItems { get; }
+		ObservableCollection<object> PrintMenuItems { get; }
 		PrintResult Print();
 		/// <summary>
 		/// Both settable strings hold printing state.

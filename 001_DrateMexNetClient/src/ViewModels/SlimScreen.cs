@@ -33,7 +33,7 @@ namespace DrateMex.Net.Client.ViewModels
 	/// tracked tables, dialogs and results, printing and export plumbing. Every NotifyValue
 	/// property left null by the derived class is created here.
 	/// </summary>
-	public partial class SlimScreen : Screen, IAppScreen
+	public partial class SlimScreen : Screen
 	{
 		public enum ErrorHanding
 		{
@@ -99,10 +99,10 @@ namespace DrateMex.Net.Client.ViewModels
 
 		// Commands of the screen offered by the command palette.
 		public ObservableCollection<NamedCommand> Commands { get; } = new ObservableCollection<NamedCommand>();
-		// The menus are made on first use and held as objects: a screen that needs no WPF type loads without WPF.
-		private object exportItems, printMenuItems;
+		// The menus hold their items as objects: a screen that needs no WPF type loads without WPF.
+		private object exportItems;
 		public ObservableCollection<MenuItem> ExportItems => (ObservableCollection<MenuItem>)(exportItems ?? (exportItems = new ObservableCollection<MenuItem>()));
-		public ObservableCollection<MenuItem> PrintMenuItems => (ObservableCollection<MenuItem>)(printMenuItems ?? (printMenuItems = new ObservableCollection<MenuItem>()));
+		public ObservableCollection<object> PrintMenuItems { get; } = new ObservableCollection<object>();
 		public NotifyValue<bool> CanExport { get; set; }
 
 		public bool CanPrint => Login?.HasPermission(Permission.ShortcutPrintMap, GetType()) != false;
