@@ -100,8 +100,7 @@ namespace DrateMex.Net.Client.ViewModels
 		// Commands of the screen offered by the command palette.
 		public ObservableCollection<NamedCommand> Commands { get; } = new ObservableCollection<NamedCommand>();
 		// The menus hold their items as objects: a screen that needs no WPF type loads without WPF.
-		private object exportItems;
-		public ObservableCollection<MenuItem> ExportItems => (ObservableCollection<MenuItem>)(exportItems ?? (exportItems = new ObservableCollection<MenuItem>()));
+		public ObservableCollection<object> ExportItems { get; } = new ObservableCollection<object>();
 		public ObservableCollection<object> PrintMenuItems { get; } = new ObservableCollection<object>();
 		public NotifyValue<bool> CanExport { get; set; }
 
