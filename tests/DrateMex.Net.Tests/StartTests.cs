@@ -56,5 +56,25 @@ namespace DrateMex.Net.Tests
 
 			Assert.Equal(new[] {"4601234567893"}, scanner.Scanned);
 		}
+
+		[Fact]
+		public void Main_screen_moves_by_a_letter_and_opens_a_section_by_its_number()
+		{
+			var config = TestDatabase.FreshConfig();
+			Program.ConfigureLogging(config);
+			var shell = new ShellViewModel(AppBootstrapper.InitDatabase(config));
+			shell.ShowMain();
+			var main = (Main)shell.ActiveItem;
+
+			main.EnteredKey.Value = "т";
+			Assert.Equal("Товары", main.CurrentItem.Value.Name);
+			main.EnteredKey.Value = "Т";
+			main.EnteredKey.Value = "Т";
+			Assert.Equal("Товары", main.CurrentItem.Value.Name);
+			main.EnteredKey.Value = "7";
+
+			Assert.Equal("Товарный отчет", main.CurrentItem.Value.Name);
+			Assert.IsType<GoodsReport>(shell.ActiveItem);
+		}
 	}
 }

@@ -65,6 +65,8 @@ namespace DrateMex.Net.Client.ViewModels
 
 		private void Enter(string key)
 		{
+			// The view sets the same key again on each press: cleared, the next press is a change too.
+			EnteredKey.Value = null;
 			var items = BuildItems();
 			if (key == " ") {
 				CurrentItem.Value?.Open();
