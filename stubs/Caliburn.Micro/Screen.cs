@@ -219,6 +219,13 @@ namespace Caliburn.Micro
 				conductor.DeactivateItem(this, true);
 				return;
 			}
+			// The window part is a method of its own: a screen without a view closes where WPF does not run.
+			if (Views.Count > 0)
+				CloseView(dialogResult);
+		}
+
+		private void CloseView(bool? dialogResult)
+		{
 			foreach (var view in AttachedViews) {
 				if (view is Popup popup) {
 					popup.IsOpen = false;

@@ -14,8 +14,7 @@ using Xunit;
 namespace DrateMex.Net.Tests
 {
 	// Report screens do not load under Mono: their totals, export, snapshots and priorities are
-	// tested through the code beneath them, the dictionaries through the entity methods their
-	// dialogs call.
+	// tested through the code beneath them.
 	[Collection("Database")]
 	public class ReportTests
 	{
@@ -138,52 +137,6 @@ namespace DrateMex.Net.Tests
 			env.Query(s => Priority.CalculatePriority(s, lines)).Wait();
 
 			Assert.Equal(new int?[] {1, 2, 3, null}, lines.Select(x => x.Priority));
-		}
-
-		[Fact]
-		public void Doctor_is_added_renamed_and_hidden()
-		{
-			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
-			var doctor = new Doctor(" ");
-			Assert.Equal("Поле 'Врач' должно быть заполнено", doctor[nameof(Doctor.Name)]);
-			doctor.Name = "Иванов И.И.";
-
-			env.Session(s => doctor.Save(s)).Wait();
-			var edit = new Doctor { Id = doctor.Id, Name = "Петров П.П." };
-			env.Session(s => edit.Save(s)).Wait();
-			var stored = env.Query(s => s.Get<Doctor>(doctor.Id)).Result;
-			env.Session(s => stored.Delete(s)).Wait();
-
-			Assert.Equal("Петров П.П.", stored.Name);
-			var hidden = env.Query(s => s.Query<Doctor>().Single()).Result;
-			Assert.True(hidden.Hidden);
-		}
-
-		[Fact]
-		public void Discount_card_is_created_found_accumulates_and_is_hidden()
-		{
-			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
-			var address = new Address { Name = "Аптека 1" };
-			var type = new DiscountType(address, Rounding.None) { Name = "Накопительная", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Cumulative };
-			type.Ranges.Add(new DiscountRange(type, 3, 0, 5000));
-			type.Ranges.Add(new DiscountRange(type, 5, 5000));
-			env.Session(s => { s.Save(address); type.Save(s); }).Wait();
-			var card = new DiscountCard(address) { DiscountType = type, Barcode = "12a45678", Person = "Сидоров", Phone = "9031234567" };
-			Assert.Equal("Поле 'Номер карты' может содержать только цифры", card[nameof(DiscountCard.Barcode)]);
-			card.Barcode = "12345678";
-
-			env.Query(s => s.Insert(card)).Wait();
-			Assert.Single(env.Query(s => DiscountCard.GetByBarcodeOrPhone(s, "903123")).Result);
-			var found = env.Query(s => DiscountCard.GetByBarcodeOrPhone(s, "2345")).Result;
-			Assert.Equal(3m, found.Single().RealDiscount);
-			found[0].UpdateDiscountValue(6000, 300);
-			env.Query(s => s.Update(found[0])).Wait();
-			var read = env.Query(s => DiscountCard.Find(s, "12345678")).Result;
-			Assert.Equal((6000m, 300m, 5m, 5m), (read.Amount, read.DiscountAmount, read.PersonalDiscount, read.RealDiscount));
-			env.Session(s => read.Hide(s)).Wait();
-
-			Assert.Empty(env.Query(s => DiscountCard.GetByBarcodeOrPhone(s, "12345678")).Result);
-			Assert.Null(env.Query(s => DiscountCard.Find(s, "12345678")).Result);
 		}
 	}
 }

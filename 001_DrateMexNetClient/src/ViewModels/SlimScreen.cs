@@ -236,7 +236,7 @@ namespace DrateMex.Net.Client.ViewModels
 			return ExecuteAsync(new DialogResult(screen, fullScreen, resizable));
 		}
 
-		public bool Confirm(string question)
+		public virtual bool Confirm(string question)
 		{
 			return Manager.Question(question, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
 		}

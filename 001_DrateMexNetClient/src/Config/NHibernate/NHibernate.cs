@@ -256,6 +256,10 @@ namespace DrateMex.Net.Client.Config.NHibernate
 					map.Column("CatalogGuidId");
 					map.PropertyRef("GuidId");
 				}
+				// A card's setter recomputes its discount from the type's ranges: loading writes the field, as a
+				// stateless session cannot read the type it has not fetched.
+				if (member.LocalMember.ReflectedType.Name == "DiscountCard" && member.LocalMember.Name == "DiscountType")
+					map.Access(Accessor.Field);
 			};
 			// Lists map as bags, sets (DiscountType.Ranges) as sets, both the same way.
 			mapper.BeforeMapBag += (inspector, member, map) => Collection(inspector, member, map);

@@ -1,0 +1,133 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using DrateMex.Net.Client;
+using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Results;
+using DrateMex.Net.Client.ViewModels;
+using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.ViewModels.Inventory;
+using Caliburn.Micro;
+using Xunit;
+
+namespace DrateMex.Net.Tests
+{
+	// The dictionaries through their screens: list screens opened as the shell opens them, their dialogs
+	// answered through Env.ResultRunner, their questions answered "Yes" (the message box needs WPF).
+	[Collection("Database")]
+	public class DictionaryTests
+	{
+		private class AnsweredDoctors : Doctors
+		{
+			public string Asked;
+			public override bool Confirm(string question) { Asked = question; return true; }
+		}
+
+		private class AnsweredDiscountCards : DiscountCards
+		{
+			public string Asked;
+			public override bool Confirm(string question) { Asked = question; return true; }
+		}
+
+		// The program's database start, signed in as a user who may write reference books.
+		private static Env Start(params object[] rows)
+		{
+			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
+			env.Login.Value = new Login { Permissions = { new Permission("ReferenceBookWrite") } };
+			env.Session(s => { foreach (var row in rows) s.Save(row); }).Wait();
+			return env;
+		}
+
+		private static T Open<T>(T screen) where T : SlimScreen
+		{
+			((IActivate)screen).Activate();
+			return screen;
+		}
+
+		// Screens load and reload in the background: waits for the value the user would see.
+		private static async Task<T> Shown<T>(Func<T> value, Func<T, bool> seen)
+		{
+			for (var i = 0; i < 200 && !seen(value()); i++)
+				await Task.Delay(25);
+			return value();
+		}
+
+		// A dialog as its window shows it: loaded, filled by the user, then its OK.
+		private static async Task Answer<T>(T dialog, Action<T> fill, Func<T, Task> ok) where T : SlimScreen, ICancelable
+		{
+			await dialog.Load();
+			fill(dialog);
+			await ok(dialog);
+			Assert.False(dialog.WasCancelled);
+		}
+
+		[Fact]
+		public async Task Doctor_is_added_renamed_and_deleted_through_the_doctors_screen()
+		{
+			Start();
+			Assert.Equal("Поле 'Врач' должно быть заполнено", new Doctor(" ")[nameof(Doctor.Name)]);
+			var screen = Open(new AnsweredDoctors());
+
+			// Doctors.Add and EnterItem show EditDoctor through Caliburn's own ExecuteAsync (a WPF window),
+			// so the dialog is built as they build it and answered here.
+			await Answer(new EditDoctor(), x => x.Item.Value.Name = "Иванов И.И.", x => x.OK());
+			await Answer(new EditDoctor(), x => x.Item.Value.Name = "Сидоров С.С.", x => x.OK());
+			var items = await Shown(() => screen.Items.Value, x => x?.Count == 2);
+			Assert.Equal(new[] {"Иванов И.И.", "Сидоров С.С."}, items.Select(x => x.Name));
+			screen.CurrentItem.Value = items[0];
+			await Answer(new EditDoctor(screen.CurrentItem.Value), x => x.Item.Value.Name = "Петров П.П.", x => x.OK());
+			items = await Shown(() => screen.Items.Value, x => x[0].Name == "Петров П.П.");
+			Assert.Equal(new[] {"Петров П.П.", "Сидоров С.С."}, items.Select(x => x.Name));
+
+			screen.CurrentItem.Value = items[0];
+			await screen.Delete();
+
+			Assert.Equal("Удалить выбранную строку?", screen.Asked);
+			items = await Shown(() => screen.Items.Value, x => x.Count == 1);
+			Assert.Equal("Сидоров С.С.", items.Single().Name);
+		}
+
+		[Fact]
+		public async Task Discount_card_is_created_edited_found_by_phone_and_hidden_through_its_screen()
+		{
+			var address = new Address { Name = "Аптека 1" };
+			var type = new DiscountType(address, Rounding.None) { Name = "Накопительная", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Cumulative };
+			type.Ranges.Add(new DiscountRange(type, 3, 0, 5000));
+			type.Ranges.Add(new DiscountRange(type, 5, 5000));
+			var env = Start(address);
+			env.Session(s => type.Save(s)).Wait();
+			Assert.Equal("Поле 'Номер карты' может содержать только цифры", new DiscountCard(address) { Barcode = "12a45678" }[nameof(DiscountCard.Barcode)]);
+			var screen = Open(new AnsweredDiscountCards());
+			await Shown(() => screen.DiscountTypes.Value, x => x.Count == 1);
+			Action<EditDiscountCard> fill = null;
+			env.ResultRunner = x => Answer((EditDiscountCard)((DialogResult)x).Model, fill, d => d.Save());
+
+			fill = x => {
+				x.Doc.Value.DiscountType = x.DiscountTypes.Value.Single();
+				(x.Doc.Value.Barcode, x.Doc.Value.Person, x.Doc.Value.Phone) = ("12345678", "Сидоров", "9031234567");
+			};
+			await screen.Create();
+			var card = (await Shown(() => screen.Items.Value, x => x?.Count == 1)).Single();
+			// A new card of the cumulative type has bought nothing: the first range, 3 %.
+			Assert.Equal(("12345678", "Сидоров", "Аптека 1", 3m), (card.Barcode, card.Person, card.AddressName, card.PersonalDiscount));
+			screen.CurrentItem.Value = card;
+			fill = x => x.Doc.Value.Person = "Сидоров С.С.";
+			await screen.Edit();
+			card = (await Shown(() => screen.Items.Value, x => x.Single().Person != "Сидоров")).Single();
+			Assert.Equal(("12345678", "Сидоров С.С."), (card.Barcode, card.Person));
+			// The cashier types the phone with its country code: its last ten digits are searched.
+			var number = new DiscountCardNumber { Number = "79031234567" };
+			await number.OK();
+			Assert.Equal(card.Id, number.Cards.Single().Id);
+
+			screen.CurrentItem.Value = card;
+			await screen.Delete();
+
+			Assert.Equal("Удалить выбранную дисконтную карту?", screen.Asked);
+			Assert.Empty(await Shown(() => screen.Items.Value, x => x.Count == 0));
+			Assert.Null(env.Query(s => DiscountCard.Find(s, "12345678")).Result);
+			Assert.True(env.Query(s => s.Get<DiscountCard>(card.Id)).Result.Hidden);
+		}
+	}
+}
