@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using DrateMex.Net.Client;
+using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Results;
@@ -22,6 +23,11 @@ namespace DrateMex.Net.Tests
 		{
 			public string Asked;
 			public override bool Confirm(string question) { Asked = question; return true; }
+		}
+
+		private class AnsweredCompanies : Companies
+		{
+			public override bool Confirm(string question) => true;
 		}
 
 		private class AnsweredDiscountCards : DiscountCards
@@ -128,6 +134,37 @@ namespace DrateMex.Net.Tests
 			Assert.Empty(await Shown(() => screen.Items.Value, x => x.Count == 0));
 			Assert.Null(env.Query(s => DiscountCard.Find(s, "12345678")).Result);
 			Assert.True(env.Query(s => s.Get<DiscountCard>(card.Id)).Result.Hidden);
+		}
+
+		[Fact]
+		public async Task Company_linked_to_a_waybill_is_kept_another_is_hidden()
+		{
+			var address = new Address { Name = "Аптека 1" };
+			var env = Start(address);
+			var screen = Open(new AnsweredCompanies());
+			var (name, inn) = ("", "");
+			env.ResultRunner = x => Answer((EditCompany)((DialogResult)x).Model, d => {
+				(d.Item.Value.Name, d.Item.Value.Inn, d.Item.Value.Address, d.Item.Value.OrgFullName) = (name, inn, "Москва", "ООО " + name);
+			}, d => d.OK());
+			// Name and INN are each unique among visible companies.
+			(name, inn) = ("Ромашка", "7701234567");
+			await screen.Add();
+			(name, inn) = ("Лютик", "7701234568");
+			await screen.Add();
+			var items = await Shown(() => screen.Items.Value, x => x?.Count == 2);
+			Assert.Equal(new[] {"Лютик", "Ромашка"}, items.Select(x => x.Name));
+			var waybill = new Waybill { Address = address, DocumentDate = new DateTime(2024, 3, 5), IsCreatedByUser = true, ProviderDocumentId = "4711", UserSupplierId = items[1].Id };
+			env.Session(s => s.Save(waybill)).Wait();
+
+			screen.CurrentItem.Value = items[1];
+			var refused = await Assert.ThrowsAsync<EndUserException>(() => screen.Delete());
+			// The grid's selection follows the user's click; the screen never clears it itself.
+			screen.SelectedItems.Clear();
+			screen.CurrentItem.Value = items[0];
+			await screen.Delete();
+
+			Assert.Equal($"Невозможно выполнить удаление контрагента Ромашка, т.к. с ним связаны документы: \"{waybill.DisplayName}\" №{waybill.NumberDoc} от {waybill.Date:d}.", refused.Message);
+			Assert.Equal("Ромашка", (await Shown(() => screen.Items.Value, x => x.Count == 1)).Single().Name);
 		}
 	}
 }

@@ -236,6 +236,7 @@ namespace DrateMex.Net.Client.ViewModels
 			return ExecuteAsync(new DialogResult(screen, fullScreen, resizable));
 		}
 
+		// The user's yes or no; virtual, so that a question can be answered where its message box cannot show.
 		public virtual bool Confirm(string question)
 		{
 			return Manager.Question(question, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
