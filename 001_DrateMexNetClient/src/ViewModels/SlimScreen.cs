@@ -236,7 +236,8 @@ namespace DrateMex.Net.Client.ViewModels
 			return ExecuteAsync(new DialogResult(screen, fullScreen, resizable));
 		}
 
-		public bool Confirm(string question)
+		// The user's yes or no; virtual, so that a question can be answered where its message box cannot show.
+		public virtual bool Confirm(string question)
 		{
 			return Manager.Question(question, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
 		}
