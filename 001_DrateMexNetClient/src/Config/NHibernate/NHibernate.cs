@@ -36,6 +36,9 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			{ "ClientDocumentLog", "document_logs" },
 		};
 
+		// Columns that the reports' SQL names in snake_case on the PascalCase tables.
+		private static readonly HashSet<string> snakeColumns = new HashSet<string> { "AccountingDate" };
+
 		// Entities of the contract shared with the server (namespace DrateMex.Contract).
 		private static readonly HashSet<string> contractEntities = new HashSet<string> { "StockLog" };
 		// Entities that their callers know in the namespace of the stock screens.
@@ -176,7 +179,7 @@ namespace DrateMex.Net.Client.Config.NHibernate
 
 		private static string ColumnName(Type entity, PropertyInfo property)
 		{
-			var snake = IsModernType(entity) || property.IsDefined(typeof(SnakeCaseAttribute), true);
+			var snake = IsModernType(entity) || property.IsDefined(typeof(SnakeCaseAttribute), true) || snakeColumns.Contains(property.Name);
 			var name = snake ? SnakeCase(property.Name) : property.Name;
 			if (IsEntity(property.PropertyType))
 				name += snake ? "_id" : "Id";

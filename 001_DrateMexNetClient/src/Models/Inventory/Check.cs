@@ -20,6 +20,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 		{
 			// CheckStatus.Closed is zero, so a new check is opened explicitly.
 			Status = CheckStatus.Open;
+			// The day the sale counts for in the reports, as the other documents get it on creation.
+			AccountingDate = SystemTime2.Today();
 		}
 
 		/// <summary>

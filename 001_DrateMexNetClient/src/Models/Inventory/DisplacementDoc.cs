@@ -29,6 +29,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual string SrcAddressName { get; set; }
 		public virtual string DstAddressName { get; set; }
 		public virtual decimal SupplierSum { get; set; }
+		public virtual decimal RetailSum { get; set; }
 		// Received from another address through the electronic exchange: it can only be accepted
 		// or rejected.
 		public virtual bool IsReadOnly { get; set; }
@@ -48,6 +49,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 			var line = new DisplacementLine(this, srcStock, quantity, out var log, out var reserve);
 			Lines.Add(line);
 			SupplierSum = Lines.Sum(x => x.SupplierSum);
+			RetailSum = Lines.Sum(x => x.RetailSum);
 			return (line, log, reserve);
 		}
 
@@ -58,6 +60,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 			Lines.Remove(line);
 			await session.Delete(line);
 			SupplierSum = Lines.Sum(x => x.SupplierSum);
+			RetailSum = Lines.Sum(x => x.RetailSum);
 		}
 
 		/// <summary>

@@ -35,6 +35,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual DateTime? CloseDate { get; set; }
 		public virtual decimal? SurplusSum { get; set; }
 		public virtual decimal? DeficitSum { get; set; }
+		// The surplus less the shortage, at retail and at supplier prices, for the goods reports.
+		public virtual decimal? DifferenceRetailSum { get; set; }
+		public virtual decimal? SupplySum { get; set; }
 		public virtual IList<Inventory2Line> Lines { get; set; } = new List<Inventory2Line>();
 
 		public virtual string AddressName => Address?.Name;
@@ -48,6 +51,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 		{
 			SurplusSum = Lines.Where(x => x.DifferenceQuantity > 0).Sum(x => x.DifferenceRetailSum);
 			DeficitSum = -Lines.Where(x => x.DifferenceQuantity < 0).Sum(x => x.DifferenceRetailSum);
+			DifferenceRetailSum = Lines.Sum(x => x.DifferenceRetailSum);
+			SupplySum = Lines.Sum(x => x.DifferenceQuantity * (x.SupplierCost ?? 0));
 			OnPropertyChanged(nameof(SurplusSum));
 			OnPropertyChanged(nameof(DeficitSum));
 		}

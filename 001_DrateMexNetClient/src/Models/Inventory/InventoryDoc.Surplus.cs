@@ -26,6 +26,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 		public override Address Address { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
+		// Set on posting, for the goods reports.
+		public virtual decimal? SupplySum { get; set; }
+		public virtual decimal? RetailSum { get; set; }
 		public virtual IList<InventoryLine> Lines { get; set; } = new List<InventoryLine>();
 
 		public override string DisplayName => "Излишки";
@@ -39,6 +42,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 				throw new EndUserException($"Документ {this} уже проведен");
 			foreach (var line in Lines)
 				StockMoves.Save(session, StockMoves.Income(line.Stock, line.Quantity));
+			SupplySum = Lines.Sum(x => x.SupplierSum);
+			RetailSum = Lines.Sum(x => x.RetailSum);
 			Status = DocStatus.Closed;
 			CloseDate = SystemTime2.Now();
 			IsNew = true;

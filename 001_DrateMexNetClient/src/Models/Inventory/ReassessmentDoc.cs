@@ -30,6 +30,10 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public override Address Address { get; set; }
 		public virtual string Comment { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
+		// Set on posting, for the goods reports: the goods at the supplier's and at the old and new retail prices.
+		public virtual decimal? SupplySum { get; set; }
+		public virtual decimal? SrcRetailSum { get; set; }
+		public virtual decimal? RetailSum { get; set; }
 		public virtual IList<ReassessmentLine> Lines { get; set; } = new List<ReassessmentLine>();
 
 		public override string DisplayName => "Переоценка";
@@ -74,6 +78,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 				items.Add(dst);
 				items.Add(line);
 			}
+			SupplySum = Lines.Sum(x => x.SupplierCost * x.Quantity);
+			SrcRetailSum = Lines.Sum(x => x.SrcRetailSum);
+			RetailSum = Lines.Sum(x => x.RetailSum);
 			Status = DocStatus.Closed;
 			CloseDate = SystemTime2.Now();
 			IsNew = true;

@@ -37,12 +37,15 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual Supplier Supplier { get; set; }
 		public virtual Company Company { get; set; }
 		public virtual string SupplierName { get; set; }
+		// The name of a supplier the user keyed in, which the goods reports show when no supplier is chosen.
+		public virtual string UserSupplierName { get; set; }
 		// Scheme of the tracking system the return is reported by: 415 or 417.
 		public virtual int NumberShemaReturn { get; set; }
 		// The waybill and the period the returned goods were picked from.
 		public virtual Guid? WaybillId { get; set; }
 		public virtual DateTime? BeginDate { get; set; }
 		public virtual DateTime? EndDate { get; set; }
+		[SnakeCase]
 		public virtual DateTime? SupplierPostDate { get; set; }
 		// Receiver and place of activity typed by the user for a repeated sending.
 		public virtual string EditedReceiverId { get; set; }

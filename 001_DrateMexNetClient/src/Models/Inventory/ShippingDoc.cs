@@ -40,8 +40,12 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual bool IsOtherApp { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
 		public virtual decimal Sum { get; set; }
-		public virtual decimal RetailSum { get; set; }
-		public virtual decimal? SupplierSum { get; set; }
+		// Sum under the name the document's view and the goods reports read.
+		public virtual decimal Amount { get; set; }
+		public virtual decimal RetailAmount { get; set; }
+		public virtual decimal? SupplyAmount { get; set; }
+		// The kind the goods reports open the document as.
+		public virtual InventoryDocType DocType { get; set; } = InventoryDocType.Shipping;
 		public virtual int LinesCount { get; set; }
 		public virtual IList<ShippingLine> Lines { get; set; } = new List<ShippingLine>();
 
@@ -53,9 +57,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 		public virtual void UpdateStat()
 		{
-			Sum = Lines.Sum(x => x.Amount);
-			RetailSum = Lines.Sum(x => x.RetailSum);
-			SupplierSum = Lines.Sum(x => x.SupplierSum);
+			Amount = Sum = Lines.Sum(x => x.Amount);
+			RetailAmount = Lines.Sum(x => x.RetailSum);
+			SupplyAmount = Lines.Sum(x => x.SupplierSum);
 			LinesCount = Lines.Count;
 		}
 

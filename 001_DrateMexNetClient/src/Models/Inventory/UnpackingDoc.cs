@@ -27,6 +27,11 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 		public override Address Address { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
+		// Set on posting, for the goods reports: the packs opened and the units made of them.
+		public virtual decimal? SrcSupplySum { get; set; }
+		public virtual decimal? SrcRetailSum { get; set; }
+		public virtual decimal? SupplySum { get; set; }
+		public virtual decimal? RetailSum { get; set; }
 		public virtual IList<UnpackingLine> Lines { get; set; } = new List<UnpackingLine>();
 
 		public override string DisplayName => "Распаковка";
@@ -56,6 +61,10 @@ namespace DrateMex.Net.Client.Models.Inventory
 					await session.Save(new StockLog(line.DstStock.Id, nameof(Stock.Status), line.DstStock.Status));
 				}
 			}
+			SrcSupplySum = Lines.Sum(x => x.SrcStock.SupplierCost * x.Quantity);
+			SrcRetailSum = Lines.Sum(x => x.SrcStock.RetailCost * x.Quantity);
+			SupplySum = Lines.Sum(x => x.DstStock?.SupplierCost * x.DstStock?.Quantity);
+			RetailSum = Lines.Sum(x => x.DstStock?.RetailCost * x.DstStock?.Quantity);
 			Status = DocStatus.Closed;
 			CloseDate = SystemTime2.Now();
 			IsNew = true;

@@ -32,6 +32,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual string Comment { get; set; }
 		public virtual bool IsOtherApp { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
+		// Set on posting, for the goods reports.
+		public virtual decimal? SupplySum { get; set; }
+		public virtual decimal? RetailSum { get; set; }
 		public virtual IList<WriteoffLine> Lines { get; set; } = new List<WriteoffLine>();
 
 		public virtual string ReasonName => Reason?.Name;
@@ -47,6 +50,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 			if (!IsNotPosted)
 				throw new EndUserException($"Документ {this} уже проведен");
 			var items = Lines.SelectMany(x => StockMoves.Spend(this, x.Stock, x.Quantity)).ToList();
+			SupplySum = Lines.Sum(x => x.SupplierSum);
+			RetailSum = Lines.Sum(x => x.RetailSum);
 			Status = DocStatus.Closed;
 			CloseDate = SystemTime2.Now();
 			IsNew = true;
