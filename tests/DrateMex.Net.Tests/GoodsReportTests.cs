@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Common.NHibernate;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.Controls;
@@ -82,6 +83,60 @@ namespace DrateMex.Net.Tests
 			Assert.Equal((120m, 200m), rows.Where(x => x.Document == "Списание").Select(x => (x.SupplierSum, x.RetailSum)).Single());
 			Assert.Equal((300m, 500m), Sums(rows, "Итого по расходу"));
 			Assert.Equal((0m, 0m), Sums(rows, "Итого по приходу"));
+		}
+
+		[Fact]
+		public void Daily_sales_report_gives_a_row_per_day_with_empty_days_at_zero()
+		{
+			env.Session(s => s.Save(new StockSnapshoot { StockId = stock.Id, Date = DateTime.Today.AddDays(-1), Quantity = 10 })).Wait();
+			SellAndWriteOff();
+			var report = new GoodsReportDaySales { Addresses2 = { Value = Selected(address, true) } };
+			report.Begin.Value = DateTime.Today.AddDays(-1);
+			report.End.Value = DateTime.Today;
+
+			report.Generate().Wait();
+
+			var days = report.Items.Value.Where(x => x.Sort1 == 17 && x.DocumentDate != null).Select(x => (x.DocumentDate, x.SupplierSum, x.RetailSum, x.Bold));
+			// Nothing sold yesterday; today 3 x 60 / 3 x 100.
+			Assert.Equal(new[] { (DateTime.Today.AddDays(-1), 0m, 0m, false), (DateTime.Today, 180m, 300m, false) }, days.Select(x => (x.DocumentDate.Value, x.SupplierSum.Value, x.RetailSum.Value, x.Bold)));
+			Assert.Equal((180m, 300m), Sums(report.Items.Value, "Итого Продажи по кассе"));
+		}
+
+		[Fact]
+		public async Task Goods_report_by_document_date_closes_with_opening_plus_receipts_less_issues()
+		{
+			env.Session(s => s.Save(new DocSnapshoot { AddressId = address.Id, Date = DateTime.Today, SupplierAmount = 600, RetailAmount = 1000, StockAmount = 1000, RetailMarkup = 400 })).Wait();
+			SellAndWriteOff();
+			// A waybill of 500 at supplier prices, priced at 800 retail, received today.
+			var waybill = new Waybill { Address = address, AddressName = address.Name, DocumentDate = DateTime.Today, IsCreatedByUser = true, ProviderDocumentId = "4711", Sum = 500, RetailSum = 800 };
+			await env.Session(s => s.Save(waybill));
+			await using (var s = await env.SessionAsync()) {
+				await waybill.Post(s);
+				await s.Commit();
+			}
+			var report = new GoodsReportDocumentDate { Addresses2 = { Value = Selected(address, true) } };
+			report.Begin.Value = report.End.Value = DateTime.Today;
+
+			var rows = await env.Query(report.LoadData);
+
+			Assert.Equal((600m, 1000m), Sums(rows, "Остаток на начало периода"));
+			Assert.Equal((500m, 800m), Sums(rows, "Итого по приходу"));
+			// Issues: check 180 / 300 + write-off 120 / 200.
+			Assert.Equal((300m, 500m), Sums(rows, "Итого по расходу"));
+			// 600 + 500 - 300 = 800; 1000 + 800 - 500 = 1300.
+			Assert.Equal((800m, 1300m), Sums(rows, "Остаток на конец периода"));
+		}
+
+		[Fact]
+		public void Addresses_listed_but_none_selected_give_no_movement()
+		{
+			SellAndWriteOff();
+			var report = new GoodsReport { Addresses2 = { Value = Selected(address, false) } };
+			report.Begin.Value = report.End.Value = DateTime.Today;
+
+			var rows = env.Query(report.LoadData).Result;
+
+			Assert.DoesNotContain(rows, x => x.Id != null || x.SupplierSum > 0 || x.RetailSum > 0);
 		}
 	}
 }
