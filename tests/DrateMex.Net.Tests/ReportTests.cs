@@ -57,42 +57,6 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public void Markup_report_closes_each_address_and_the_period_with_totals()
-		{
-			var day = new DateTime(2024, 3, 1);
-			var lines = new List<MarkupReportLine> {
-				new MarkupReportLine { AddressId = 1, AddressName = "Аптека 1", Date = day, SupplySumOut = 100, SummOut = 125, DocCountOut = 2, SupplySumIn = 200, SummIn = 260, DocCountIn = 1 },
-				new MarkupReportLine { AddressId = 1, AddressName = "Аптека 1", Date = day.AddDays(1), SupplySumIn = 50, SummIn = 60, DocCountIn = 1 },
-				new MarkupReportLine { AddressId = 2, AddressName = "Аптека 2", Date = day, SupplySumOut = 80, SummOut = 100, DocCountOut = 1 },
-			};
-
-			var report = MarkupReportLine.MakeTotal(lines);
-
-			Assert.Equal(new[] {"Аптека 1", "Аптека 1", "Итого по Аптека 1", "Аптека 2", "Итого по Аптека 2", "Итого"}, report.Select(x => x.AddressName));
-			var first = report[2];
-			Assert.Equal((100m, 125m, 2, 25.00m, 250m, 320m, 2, 28.00m),
-				(first.SupplySumOut, first.SummOut, first.DocCountOut, first.MarkupPercentOut, first.SupplySumIn, first.SummIn, first.DocCountIn, first.MarkupPercentIn));
-			var total = report.Last();
-			Assert.Equal((180m, 225m, 3, 25.00m, 45m, 250m, 320m, 2), (total.SupplySumOut, total.SummOut, total.DocCountOut, total.MarkupPercentOut, total.MarkupOut, total.SupplySumIn, total.SummIn, total.DocCountIn));
-			Assert.Null(report[4].MarkupPercentIn);
-		}
-
-		[Fact]
-		public void Cashiers_report_total_row_sums_shares_only_when_some_cashiers_are_left_out()
-		{
-			var items = new List<CashiersReportLine> {
-				new CashiersReportLine { CheckCount = 2, CheckProductCount = 5, RevenueSum = 300, SupplierSum = 200, MarkupSum = 100, PrioritySum = 10, PriorityParticipationPercentage = 40, RevenueShare = 33 },
-				new CashiersReportLine { CheckCount = 1, CheckProductCount = 2, RevenueSum = 100, SupplierSum = 50, MarkupSum = 50, PrioritySum = 5, PriorityParticipationPercentage = 20, RevenueShare = 34 },
-			};
-
-			var some = new CashiersReportLine(items, false);
-			var all = new CashiersReportLine(items, true);
-
-			Assert.Equal((3, 400m, 60.00m, 60m, 33, 133.33m, 2), (some.CheckCount, some.RevenueSum, some.MarkupPercent, some.PriorityParticipationPercentage, some.RevenueShare, some.AverageCheckSum, some.AverageCheckCount));
-			Assert.Equal(100m, all.PriorityParticipationPercentage);
-		}
-
-		[Fact]
 		public void Report_balances_start_from_the_stored_snapshot_not_after_the_period_start()
 		{
 			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());

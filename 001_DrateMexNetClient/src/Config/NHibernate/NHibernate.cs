@@ -256,6 +256,9 @@ namespace DrateMex.Net.Client.Config.NHibernate
 					map.Column("CatalogGuidId");
 					map.PropertyRef("GuidId");
 				}
+				// A check line names its lot GuidStockId, as the reports and migrations read it.
+				if (member.LocalMember.ReflectedType.Name == "CheckLine" && member.LocalMember.Name == "Stock")
+					map.Column("GuidStockId");
 			};
 			// Lists map as bags, sets (DiscountType.Ranges) as sets, both the same way.
 			mapper.BeforeMapBag += (inspector, member, map) => Collection(inspector, member, map);

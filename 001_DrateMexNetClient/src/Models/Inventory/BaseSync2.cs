@@ -6,6 +6,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 	/// </summary>
 	public abstract class BaseSync2 : BaseSync
 	{
+		// The server's row version, read with the row (bonus_cards.Version in BonusCardReport).
+		public virtual int Version { get; set; }
+
 		public virtual void Unhide()
 		{
 			Hidden = false;

@@ -37,6 +37,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             MarkupSumAllowDiscount = items.Sum(x => x.MarkupSumAllowDiscount);
             MarkupSum = items.Sum(x => x.MarkupSum);
             var supplierSum = items.Sum(x => x.SupplierSum);
+            SupplierSum = supplierSum;
             // Markup percent is recomputed from summed amounts rather than averaged, e.g. markup
             // 25 on supplier 200 gives 12.5; zero supplier sum gives 0.
             MarkupPercent = supplierSum != 0
