@@ -52,14 +52,14 @@ namespace Caliburn.Micro
 			popup.CaptureMouse();
 		}
 
-		protected virtual Popup CreatePopup(object rootModel, IDictionary<string, object> settings)
+		protected Popup CreatePopup(object rootModel, IDictionary<string, object> settings)
 		{
 			var popup = new Popup { Placement = PlacementMode.MousePoint, AllowsTransparency = true, StaysOpen = false };
 			ApplySettings(popup, settings);
 			return popup;
 		}
 
-		protected virtual Window CreateWindow(object rootModel, bool isDialog, object context, IDictionary<string, object> settings)
+		protected Window CreateWindow(object rootModel, bool isDialog, object context, IDictionary<string, object> settings)
 		{
 			var view = EnsureWindow(rootModel, ViewLocator.LocateForModel(rootModel, null, context), isDialog);
 			ViewModelBinder.Bind(rootModel, view, context);
@@ -73,7 +73,7 @@ namespace Caliburn.Micro
 		/// <summary>
 		/// Uses the view when it is a window, else wraps it in one owned by the active window.
 		/// </summary>
-		protected virtual Window EnsureWindow(object model, object view, bool isDialog)
+		protected Window EnsureWindow(object model, object view, bool isDialog)
 		{
 			if (view is Window window) {
 				var owner = InferOwnerOf(window);
@@ -97,7 +97,7 @@ namespace Caliburn.Micro
 			return window;
 		}
 
-		protected virtual Window InferOwnerOf(Window window)
+		protected Window InferOwnerOf(Window window)
 		{
 			var application = Application.Current;
 			if (application == null)

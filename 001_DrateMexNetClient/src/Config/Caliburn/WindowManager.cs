@@ -10,7 +10,8 @@ using log4net;
 namespace DrateMex.Net.Client.Config.Caliburn
 {
 	// The program's window manager: Caliburn's windows and dialogs, plus the message boxes the screens
-	// show. Every message goes through ShowMessageBox, so a subclass can answer instead of the user.
+	// show, all through ShowMessageBox. No member names a WPF type in its signature where it can be overridden,
+	// so that the window manager loads where WPF does not run (tests under Mono).
 	public partial class WindowManager : global::Caliburn.Micro.WindowManager
 	{
 		private static ILog log = LogManager.GetLogger(typeof(WindowManager));
@@ -18,11 +19,12 @@ namespace DrateMex.Net.Client.Config.Caliburn
 		// Put before the kind of each message box in its caption.
 		public static string Caption = "DrateMex.Net";
 
-		// Held as an object, so that the window manager loads where WPF does not run (tests under Mono).
-		private readonly object messageBoxClosed = new Subject<MessageBoxResult>();
+		// Held as an object and made on first use, for the same reason.
+		private object messageBoxClosed;
 
 		// The answer of each message box once it is closed; screens take the focus back then.
-		public IObservable<MessageBoxResult> MessageBoxClosed => (Subject<MessageBoxResult>)messageBoxClosed;
+		public IObservable<MessageBoxResult> MessageBoxClosed
+			=> (Subject<MessageBoxResult>)(messageBoxClosed ?? (messageBoxClosed = new Subject<MessageBoxResult>()));
 
 		public void Warning(string text)
 		{
@@ -63,7 +65,7 @@ namespace DrateMex.Net.Client.Config.Caliburn
 			Error(ErrorHelper.TranslateException(e) ?? message);
 		}
 
-		public virtual MessageBoxResult ShowMessageBox(string text, string caption, MessageBoxButton buttons, MessageBoxImage image)
+		public MessageBoxResult ShowMessageBox(string text, string caption, MessageBoxButton buttons, MessageBoxImage image)
 		{
 			var result = UiThread.Run(() => {
 				var owner = InferOwnerOf(null);
@@ -71,7 +73,7 @@ namespace DrateMex.Net.Client.Config.Caliburn
 					? MessageBox.Show(owner, text, caption, buttons, image)
 					: MessageBox.Show(text, caption, buttons, image);
 			});
-			((Subject<MessageBoxResult>)messageBoxClosed).OnNext(result);
+			((Subject<MessageBoxResult>)MessageBoxClosed).OnNext(result);
 			return result;
 		}
 
