@@ -1,3 +1,5 @@
+using Common.NHibernate;
+
 namespace DrateMex.Net.Client.Models
 {
 	/// <summary>
@@ -22,6 +24,9 @@ namespace DrateMex.Net.Client.Models
 		// Identifier of the address in the marking system.
 		public virtual string HonestSignId { get; set; }
 		public virtual bool Available { get; set; }
+		// The pharmacy's code, put before the name by the report of goods without movement.
+		[SnakeCase]
+		public virtual string PharmCode { get; set; }
 
 		public override string ToString() => Name;
 	}

@@ -108,7 +108,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual DateTime? DateOfManufacture { get; set; }
 		public virtual string Certificates { get; set; }
 		public virtual string BillOfEntryNumber { get; set; }
-		public virtual string ControlBatch { get; set; }
+		// A lot under batch control (column control_batch, read by the stock search and the unsold goods report).
+		[SnakeCase]
+		public virtual bool ControlBatch { get; set; }
 		public virtual bool VitallyImportant { get; set; }
 		public virtual bool IsOverdue { get; set; }
 		public virtual DateTime? InventoryDate { get; set; }
