@@ -117,5 +117,106 @@ namespace DrateMex.Net.Tests
 			report.Addresses2.Value[0].IsSelected = false;
 			Assert.Empty(env.Query(report.LoadData).Result);
 		}
+		[Fact]
+		public void ABC_classes_products_by_their_running_share_of_net_sales()
+		{
+			var (analgin, bandage, cotton, iodine, green) = (Lot("Анальгин", 10, 100), Lot("Бинт", 10, 50), Lot("Вата", 10, 20), Lot("Йод", 10, 25), Lot("Зеленка", 10, 10));
+			var now = DateTime.Now;
+			Close(now, CheckType.SaleBuyer, (analgin, 6), (bandage, 6), (cotton, 5));
+			Close(now, CheckType.SaleBuyer, (iodine, 2));
+			Close(now, CheckType.CheckReturn, (bandage, 1), (green, 1));
+			Close(now.AddDays(-10), CheckType.SaleBuyer, (green, 1), (analgin, 1));
+			var report = new ABCReport();
+			report.Begin.Value = Today.AddDays(-7);
+			report.Addresses2.Value = Ticked();
+
+			var rows = env.Query(report.LoadData).Result;
+
+			// Net sales 600, 300 - 50, 100, 50 of 1000: shares 60, 25, 10, 5; running share before each 0, 60, 85, 95
+			// gives A, A, B, C; Зеленка only returned (-10): C.
+			Assert.Equal(new[] {
+				("Анальгин", 6m, 600m, 60m, 60m, "A"), ("Бинт", 5m, 250m, 25m, 85m, "A"), ("Вата", 5m, 100m, 10m, 95m, "B"),
+				("Йод", 2m, 50m, 5m, 100m, "C"), ("Зеленка", -1m, -10m, 0m, 0m, "C"),
+			}, rows.Select(x => (x.Product, x.Quantity, x.Sum, x.Share, x.CumulativeShare, x.Category)));
+		}
+
+		[Fact]
+		public void XYZ_classes_products_by_the_variation_of_their_monthly_net_sales()
+		{
+			var (analgin, bandage, cotton) = (Lot("Анальгин", 100, 10), Lot("Бинт", 100, 10), Lot("Вата", 100, 10));
+			Close(new DateTime(2024, 1, 15), CheckType.SaleBuyer, (analgin, 10), (bandage, 10));
+			Close(new DateTime(2024, 2, 10), CheckType.SaleBuyer, (analgin, 10), (bandage, 14), (cotton, 9));
+			Close(new DateTime(2024, 2, 29, 23, 0, 0), CheckType.CheckReturn, (bandage, 2));
+			Close(new DateTime(2024, 3, 31, 20, 0, 0), CheckType.SaleBuyer, (analgin, 10), (bandage, 8));
+			Close(new DateTime(2024, 4, 1), CheckType.SaleBuyer, (analgin, 50));
+			var report = new XYZReport();
+			report.Begin.Value = new DateTime(2024, 1, 1);
+			report.End.Value = new DateTime(2024, 3, 31);
+			report.Addresses2.Value = Ticked();
+
+			var rows = env.Query(report.LoadData).Result;
+
+			// 3 months. Анальгин 10, 10, 10: deviation 0, X. Бинт 10, 14 - 2, 8: mean 10, deviation sqrt(8 / 3) = 1.63,
+			// 16.33 %, Y. Вата 0, 9, 0: mean 3, deviation sqrt(18) = 4.24, 141.42 %, Z.
+			Assert.Equal(new[] {
+				("Анальгин", 30m, 10m, 0m, (decimal?)0m, "X"), ("Бинт", 30m, 10m, 1.63m, 16.33m, "Y"), ("Вата", 9m, 3m, 4.24m, 141.42m, "Z"),
+			}, rows.Select(x => (x.Product, x.Quantity, x.AverageQuantity, x.Deviation, x.Variation, x.Category)));
+		}
+
+		[Fact]
+		public void Shelf_life_lists_lots_on_hand_expiring_in_the_period_overdue_or_not_as_ticked()
+		{
+			Lot("Анальгин", 2, 10, x => x.Exp = Today.AddDays(-10));
+			Lot("Бинт", 4, 10, x => x.Exp = Today.AddDays(30));
+			Lot("Вата", 1, 10, x => x.Exp = Today.AddDays(200));
+			Lot("Йод", 1, 10, x => x.Exp = Today.AddDays(-40));
+			Lot("Зеленка", 0, 10, x => x.Exp = Today.AddDays(10));
+			Lot("Аспирин", 1, 10, x => { x.Exp = Today.AddDays(20); x.Address = other; });
+			Lot("Пластырь", 1, 10, x => { x.Exp = Today.AddDays(20); x.Status = StockStatus.Quarantine; });
+			var report = new ShelfLife();
+			report.Addresses2.Value = Ticked();
+			string[] Products() => env.Query(report.LoadData).Result.Select(x => $"{x.Product} {x.AddressName}").ToArray();
+
+			// From a month ago to 6 months ahead: expired 10 days ago and due in 30 days; by expiry.
+			Assert.Equal(new[] { "Анальгин Аптека 1", "Бинт Аптека 1" }, Products());
+			report.IsOverdue.Value = false;
+			Assert.Equal(new[] { "Бинт Аптека 1" }, Products());
+			report.IsOverdue.Value = true;
+			report.IsNotOverdue.Value = false;
+			Assert.Equal(new[] { "Анальгин Аптека 1" }, Products());
+		}
+
+		[Fact]
+		public async Task Repacking_journal_lists_the_packs_opened_in_the_period()
+		{
+			async Task Open(string product, Address at, bool vital)
+			{
+				var pack = Lot(product, 5, 100, x => { x.Address = at; x.VitallyImportant = vital; });
+				var units = pack.Unpack(10, Rounding.None, true);
+				// The cash box opens a pack for a check (Frontend.Unpack).
+				var line = new CheckLine(units, pack, 3) { Doc = new Check { Address = at } };
+				await using (var s = await env.SessionAsync()) {
+					await s.Save(units);
+					await line.CreateUnpackDoc(s, app, login, null);
+					await s.Commit();
+				}
+			}
+			await Open("Бинт", address, false);
+			await Open("Анальгин", address, true);
+			await Open("Вата", other, false);
+			var report = new UnpackReport();
+			report.Addresses2.Value = Ticked();
+			string[] Lines() => env.Query(report.Build).Result.Select(x => $"{x.Product} {x.Quantity:0} {x.RetailCost:0}").ToArray();
+
+			// One pack of 100 each, in the order they were opened; the vital one only when asked for, the other
+			// address's only when ticked, none opened after the period.
+			Assert.Equal(new[] { "Бинт 1 100" }, Lines());
+			report.VitallyImportantViewed.Value = true;
+			Assert.Equal(new[] { "Бинт 1 100", "Анальгин 1 100" }, Lines());
+			report.Addresses2.Value[1].IsSelected = true;
+			Assert.Equal(3, Lines().Length);
+			report.Begin.Value = Today.AddDays(1);
+			Assert.Empty(Lines());
+		}
 	}
 }
