@@ -1,17 +1,21 @@
+extern alias server;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Common.NHibernate;
 using Common.Tools;
+using DrateMex.Contract;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.Controls;
 using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.Commands;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using Xunit;
 using App = DrateMex.Net.Client.Models.App;
+using Server = server::DrateMex.Server.Server;
 
 namespace DrateMex.Net.Tests
 {
@@ -47,10 +51,10 @@ namespace DrateMex.Net.Tests
 			return stock;
 		}
 
-		// A check closed at the given time as Frontend.CloseCheck writes it.
+		// A check of the lots' address closed at the given time as Frontend.CloseCheck writes it.
 		private void Close(DateTime at, CheckType type, params (Stock stock, uint quantity)[] lines)
 		{
-			var check = new Check { Address = address, CheckType = type, Clerk = login.Name, Status = CheckStatus.Closed };
+			var check = new Check { Address = lines[0].stock.Address, CheckType = type, Clerk = login.Name, Status = CheckStatus.Closed };
 			foreach (var (stock, quantity) in lines)
 				check.Lines.Add(new CheckLine(stock, quantity) { Doc = check });
 			check.UpdateStat(true);
@@ -217,6 +221,106 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(3, Lines().Length);
 			report.Begin.Value = Today.AddDays(1);
 			Assert.Empty(Lines());
+		}
+		// The screen's start: its addresses, then its own Load (suppliers and producers).
+		private class MovementReport : ProductMovementReport
+		{
+			public async Task Start()
+			{
+				await LoadAddresses();
+				await Load();
+			}
+		}
+
+		[Fact]
+		public async Task Product_movement_shows_the_sales_the_sync_sent_to_the_company_server()
+		{
+			using (var server = new Server(18479).Start()) {
+				env.Config.BaseUrl = server.Url;
+				var user = server.AddUser("anna", "secret", "Анна Петрова", homeAppId: app.Id);
+				env.Login.Value = new Login(new UserAttr { Id = user.Id, Identity = "anna", Name = user.Name, Password = "secret" }) { ActiveApp = app };
+				env.App.Value = app;
+				app.IsStockEnabled = true;
+				await env.Session(s => { s.Save(app); s.Save(env.Login.Value); });
+				// Lots made here (as a stocktaking makes them) go to the server with the next sync.
+				var analgin = Lot("Анальгин", 10, 100, x => { x.SupplierFullName = "Катрен"; x.IsNew = true; });
+				var bandage = Lot("Бинт", 5, 50, x => { x.Address = other; x.SupplierFullName = "Протек"; x.IsNew = true; });
+				Close(DateTime.Now.AddDays(-2), CheckType.SaleBuyer, (analgin, 3));
+				Close(DateTime.Now, CheckType.SaleBuyer, (analgin, 2));
+				Close(DateTime.Now, CheckType.SaleBuyer, (bandage, 1));
+				var sync = new SyncCommand().ToTask(env.Config);
+				sync.Start(TaskScheduler.Default);
+				await sync;
+				var report = new MovementReport();
+				await report.Start();
+
+				await report.GetData();
+
+				// Анальгин 10 - 3 - 2 = 5 left, Бинт 5 - 1 = 4.
+				Assert.Equal(new[] { ("Анальгин", 0m, 5m, 5m), ("Бинт", 0m, 1m, 4m) },
+					report.Catalogs.Value.Select(x => (x.Catalog, x.InQuantity, x.OutQuantity, x.EndQuantity)).OrderBy(x => x.Item1));
+				report.CurrentCatalog.Value = report.Catalogs.Value.Single(x => x.Catalog == "Анальгин");
+				var addresses = await env.Query(report.LoadAddresses);
+				Assert.Equal(new[] { ("Аптека 1", 5m, 5m) }, addresses.Select(x => (x.Address, x.OutQuantity, x.EndQuantity)));
+				report.CurrentGoodsAddress.Value = addresses[0];
+				// A row per sale: 3 x 100, 2 x 100.
+				var rows = await env.Query(report.LoadItems);
+				Assert.Equal(new[] { (3m, 300m), (2m, 200m) }, rows.Select(x => (x.OutQuantity, x.OutRetailSum.Value)).OrderByDescending(x => x.Item1));
+
+				// A supplier unticked: only the lots of the ticked one; none ticked: nothing.
+				Assert.Equal(new[] { "Катрен", "Протек" }, report.Suppliers.Value.Select(x => ((SimpleSupplier)x.Item).FullName));
+				report.Suppliers.Value[1].IsSelected = false;
+				await report.GetData();
+				Assert.Equal(new[] { "Анальгин" }, report.Catalogs.Value.Select(x => x.Catalog));
+				report.Suppliers.Value[0].IsSelected = false;
+				await report.GetData();
+				Assert.Empty(report.Catalogs.Value);
+			}
+		}
+		private class Bookkeeping : BookkeepingReport
+		{
+			public async Task Start()
+			{
+				await LoadAddresses();
+				Load();
+			}
+		}
+
+		[Fact]
+		public async Task Bookkeeping_export_writes_the_accepted_waybills_and_the_daily_sales_to_the_folder()
+		{
+			var waybill = new Waybill { Address = address, AddressName = address.Name, DocumentDate = Today, IsCreatedByUser = true, ProviderDocumentId = "4711", SupplierName = "Катрен" };
+			waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = "Аспирин", Quantity = 5, SupplierCost = 110m, SupplierCostWithoutNds = 100m, Nds = 10, NdsAmount = 50m, RetailCost = 150m });
+			waybill.Calculate(env.Settings.Value);
+			await env.Session(s => { s.Save(waybill); s.Save(waybill.Lines[0]); });
+			await using (var s = await env.SessionAsync()) {
+				await BaseDoc.PostDocument(await BaseDoc.GetDocument(s, InventoryDocType.Waybill, waybill.Id), s, env.Config, null, login);
+				await s.Commit();
+			}
+			var stock = Lot("Бинт", 10, 100);
+			Close(DateTime.Now, CheckType.SaleBuyer, (stock, 3));
+			Close(DateTime.Now, CheckType.CheckReturn, (stock, 1));
+			var report = new Bookkeeping();
+			await report.Start();
+			report.Begin.Value = Today;
+			report.End.Value = Today;
+			report.Dir.Value = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dratemex-bookkeeping-" + Guid.NewGuid().ToString("N"));
+
+			// OK's query (OK itself ends in Screen.TryClose, which needs WPF).
+			var files = await env.Query(s => report.Export(s, report.AddressSelector.GetActiveFilter().Select(x => x.Id).ToArray()));
+
+			string[] Row(string file, int row)
+			{
+				using (var stream = System.IO.File.OpenRead(System.IO.Path.Combine(report.Dir.Value, file)))
+					return new NPOI.HSSF.UserModel.HSSFWorkbook(stream).GetSheetAt(0).GetRow(row).Cells.Select(x => x.ToString()).ToArray();
+			}
+			var period = $"{Today:yyyyMMdd}-{Today:yyyyMMdd}";
+			Assert.Equal(new[] { $"Приход {period}.xls", $"Продажи {period}.xls" }, files.Select(System.IO.Path.GetFileName));
+			// 5 x 110 = 550 with VAT 50, retail 5 x 150 = 750.
+			Assert.Equal(new[] { "Аптека 1", "Катрен", "4711", "550", "50", "750" }, Row($"Приход {period}.xls", 1).Where((x, i) => i != 3 && i != 4));
+			// Sales 3 x 100 = 300, returns 100, revenue 300 - 100 = 200.
+			Assert.Equal(new[] { "Аптека 1", "300", "100", "0", "200" }, Row($"Продажи {period}.xls", 1).Where((x, i) => i != 1).Take(5));
+			System.IO.Directory.Delete(report.Dir.Value, true);
 		}
 	}
 }
