@@ -44,7 +44,7 @@ namespace DrateMex.Server
 				var quantity = (decimal?)action["Quantity"] ?? 0;
 				result.Add(new JObject {
 					["StockId"] = action["StockId"], ["AddressId"] = Convert.ToUInt32(Lookup(stock, "AddressId") ?? 0m),
-					["Address"] = (string)stock["AddressName"] ?? (string)stock["Address"]?["Name"],
+					["Address"] = (string)stock["AddressName"] ?? (string)(stock["Address"] as JObject)?["Name"],
 					["CatalogGuidId"] = stock["CatalogGuidId"], ["Catalog"] = stock["Product"],
 					["ActionDate"] = action["ActionDate"], ["DateDoc"] = action["DateDoc"], ["NumberDoc"] = action["NumberDoc"],
 					["DisplayDoc"] = action["DisplayDoc"],
