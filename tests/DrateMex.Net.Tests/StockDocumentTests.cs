@@ -1,19 +1,27 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
+using Caliburn.Micro;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Commands;
 using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels;
+using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.ViewModels.Inventory;
 using NHibernate.Linq;
 using Xunit;
 using App = DrateMex.Net.Client.Models.App;
 
 namespace DrateMex.Net.Tests
 {
-	// The stock documents as their screens drive the models: create, add a line from a lot, post, then unpost or delete.
+	// The stock documents through their screens (list creates, editor adds a lot, dialogs answered as the user does)
+	// where these run without WPF; else through the models the screens call: post, then unpost or delete.
 	[Collection("Database")]
 	public class StockDocumentTests
 	{
@@ -21,13 +29,59 @@ namespace DrateMex.Net.Tests
 		private readonly Env env;
 		private readonly Address address = new Address { Name = "Аптека на Ленина" };
 		private readonly App app = new App { Id = 12 };
-		private readonly Login login = new Login { Id = 3, Name = "Иванова" };
+		private readonly Login login = new Login { Id = 3, Name = "Иванова", Permissions = new[] { "WriteoffDocWrite", "ReturnToSupplierWrite",
+			"DisplacementDocWrite", "ReassessmentDocWrite" }.Select(x => new Permission(x)).ToList() };
+		private readonly ShellViewModel shell;
+		// The user's answer to each dialog the screens open, by the dialog's type.
+		private readonly Dictionary<Type, Func<SlimScreen, Task>> answers = new Dictionary<Type, Func<SlimScreen, Task>>();
 
 		public StockDocumentTests()
 		{
+			config.RootDir = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(config.RootDir, "docs")).FullName;
+			Program.ConfigureLogging(config);
 			env = AppBootstrapper.InitDatabase(config);
 			login.ActiveApp = app;
+			env.Login.Value = login;
+			env.App.Value = app;
 			env.Session(s => s.Save(address)).Wait();
+			shell = new ShellViewModel(env);
+			env.ResultRunner = async result => {
+				var dialog = await Open((SlimScreen)((DialogResult)result).Model);
+				await answers[dialog.GetType()](dialog);
+				if ((dialog as ICancelable)?.WasCancelled == true)
+					throw new OperationCanceledException();
+			};
+		}
+
+		private void On<T>(Func<T, Task> answer) where T : SlimScreen => answers[typeof(T)] = x => answer((T)x);
+
+		// The editors add a lot picked in the stock search (or scanned) through Add(stock); the search itself fails on
+		// this schema (StockSearch.LoadItems1 reads stocks columns the Stock mapping names otherwise), so the lot is
+		// handed to Add(stock) and the quantity dialog answered as the user does.
+		private void Quantity(decimal quantity) => On<EditStock>(x => {
+			x.Stock.Value.Quantity = quantity;
+			return x.OK();
+		});
+
+		// Activates the screen as its conductor does and waits for its load (its first reload follows it).
+		private static async Task<T> Open<T>(T screen) where T : SlimScreen
+		{
+			var loaded = screen.DbReloadToken.FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
+			((IActivate)screen).Activate();
+			await loaded;
+			return screen;
+		}
+
+		private static Task<T> Loaded<T>(NotifyValue<T> value) => value.Where(x => x != null).FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
+
+		// The editor the list opened in the shell.
+		private Task<T> Editor<T>() where T : SlimScreen => Open((T)shell.ActiveItem);
+
+		// A coroutine of a screen, its results run as Caliburn runs them, the dialogs answered.
+		private async Task Run(IEnumerable<IResult> coroutine)
+		{
+			foreach (var result in coroutine)
+				await env.ResultRunner(result);
 		}
 
 		private Stock NewStock(decimal quantity)
@@ -80,11 +134,15 @@ namespace DrateMex.Net.Tests
 		public async Task Return_to_supplier_spends_its_reserve_on_post_and_delete_gives_it_back()
 		{
 			var stock = NewStock(10);
+			// No list screen creates returns here (the list is not in the sources), so the model creates it.
 			var doc = Create(new ReturnDoc(address, app, login));
-			var (line, log, reserve) = doc.AddLine(stock, 3);
-			await SaveLine(doc, line, stock, log, reserve);
+			var editor = await Open(new EditReturnToSupplierDoc(doc.Id));
+			Quantity(3);
+			await editor.Add(Load(stock));
 			Assert.Equal((7m, 3m), Held(stock));
 
+			// EditReturnToSupplierDoc.Post asks the supplier's date in FillSupplierPostDateForReturnDoc (a Visibility
+			// field) and confirms (SlimScreen.Confirm: MessageBoxButton): the model posts.
 			await env.Session(s => s.Load<ReturnDoc>(doc.Id).Post(s, DateTime.Today));
 			Assert.Equal((7m, 0m), Held(stock));
 			Assert.Equal(0, Reserved(doc));
@@ -93,9 +151,12 @@ namespace DrateMex.Net.Tests
 			var other = Create(new ReturnDoc(address, app, login));
 			stock = Load(stock);
 			Assert.Throws<EndUserException>(() => other.AddLine(stock, 8));
-			(line, log, reserve) = other.AddLine(stock, 5);
-			await SaveLine(other, line, stock, log, reserve);
-			await Delete(other);
+			editor = await Open(new EditReturnToSupplierDoc(other.Id));
+			Quantity(5);
+			await editor.Add(stock);
+			Assert.Equal((2m, 5m), Held(stock));
+			editor.CurrentLine.Value = editor.Lines.Single();
+			await editor.Delete();
 			Assert.Equal((7m, 0m), Held(stock));
 			Assert.Equal(0, Reserved(other));
 			Assert.EndsWith("-00000002", other.NumberDoc);
@@ -105,22 +166,28 @@ namespace DrateMex.Net.Tests
 		public async Task Writeoff_posts_the_quantity_the_marking_scan_allows_and_delete_gives_the_reserve_back()
 		{
 			var stock = NewStock(10);
-			var doc = Create(new WriteoffDoc(address, app, login));
-			var (line, log, reserve) = doc.AddLine(stock, 3);
-			await SaveLine(doc, line, stock, log, reserve);
+			var list = await Open(new WriteoffDocs());
+			On<CreateWriteoffDoc>(x => x.OK());
+			await Run(list.Create());
+			var editor = await Editor<EditWriteoffDoc>();
+			Quantity(3);
+			await editor.Add(Load(stock));
+			Assert.Equal((7m, 3m), Held(stock));
+			var doc = editor.Doc.Value;
 
+			// Posting asks for confirmation (SlimScreen.Confirm: MessageBoxButton), so the model posts as the list does.
 			await env.Session(s => {
 				var loaded = s.Load<WriteoffDoc>(doc.Id);
-				loaded.PostWithNewQuantities(s, login, new System.Collections.Generic.Dictionary<BaseLine, uint> { { loaded.Lines[0], 2 } });
+				loaded.PostWithNewQuantities(s, login, new Dictionary<BaseLine, uint> { { loaded.Lines[0], 2 } });
 			});
 			Assert.Equal((8m, 0m), Held(stock));
 
-			var other = Create(new WriteoffDoc(address, app, login));
-			stock = Load(stock);
-			(line, log, reserve) = other.AddLine(stock, 8);
-			await SaveLine(other, line, stock, log, reserve);
+			await Run(list.Create());
+			editor = await Editor<EditWriteoffDoc>();
+			Quantity(8);
+			await editor.Add(Load(stock));
 			Assert.Equal((0m, 8m), Held(stock));
-			await Delete(other);
+			await Delete(editor.Doc.Value);
 			Assert.Equal((8m, 0m), Held(stock));
 		}
 
@@ -128,17 +195,26 @@ namespace DrateMex.Net.Tests
 		public async Task Displacement_sends_the_reserved_goods_and_delete_gives_them_back()
 		{
 			var stock = NewStock(10);
-			var doc = new DisplacementDoc { Address = address, DstAddress = address, Date = DateTime.Now };
-			await env.Session(s => doc.Create(s, app, login));
+			var list = await Open(new DisplacementDocs());
+			On<CreateDisplacementDoc>(x => {
+				x.Doc.DstAddress = address;
+				x.OK();
+				return Task.CompletedTask;
+			});
+			await list.Create();
+			// The editor adds lines only through the stock search (EditDisplacementDoc.Add()), which fails on this
+			// schema: the model adds the line as the editor does.
+			var doc = await Loaded((await Editor<EditDisplacementDoc>()).Doc);
 			var (line, log, reserve) = doc.AddLine(stock, 4);
 			await SaveLine(doc, line, stock, log, reserve);
 
+			// DisplacementDocs.Post confirms (SlimScreen.Confirm: MessageBoxButton): the model posts as it does.
 			await DisplacementDoc.Post(new[] { doc }, config, login, null);
 			Assert.Equal((6m, 0m), Held(stock));
 			Assert.Equal(DisplacementDocStatus.Posted, env.Query(s => s.Get<DisplacementDoc>(doc.Id).Status).Result);
 
-			var other = new DisplacementDoc { Address = address, DstAddress = address };
-			await env.Session(s => other.Create(s, app, login));
+			await list.Create();
+			var other = await Loaded((await Editor<EditDisplacementDoc>()).Doc);
 			stock = Load(stock);
 			(line, log, reserve) = other.AddLine(stock, 6);
 			await SaveLine(other, line, stock, log, reserve);
@@ -150,6 +226,8 @@ namespace DrateMex.Net.Tests
 		public async Task Shipping_unpost_puts_the_goods_back_into_reserve_of_a_new_open_copy()
 		{
 			var stock = NewStock(10);
+			// The model path: CreateShippingDoc asks the server (GQLClient), the lists' Post and Unpost confirm
+			// (SlimScreen.Confirm: MessageBoxButton).
 			var doc = new ShippingDoc(address, app, login);
 			await env.Session(s => doc.CreateInsideClient(s, app, login));
 			var (line, logs, reserves) = doc.AddLine(stock, 140, 3);
@@ -171,6 +249,7 @@ namespace DrateMex.Net.Tests
 		public async Task Quarantine_moves_goods_to_a_quarantine_lot_and_unpost_brings_them_back()
 		{
 			var stock = NewStock(10);
+			// The model path: the editor's constructor builds its print menu of WPF MenuItems (EditQuarantineDoc()).
 			var doc = Create(new QuarantineDoc(address, app, login));
 			var (line, log, reserve) = doc.AddLine(stock, 3, "");
 			await SaveLine(doc, line, stock, log, reserve);
@@ -189,12 +268,18 @@ namespace DrateMex.Net.Tests
 		public async Task Reassessment_moves_the_lot_to_a_new_one_at_the_new_price_and_delete_gives_it_back()
 		{
 			var stock = NewStock(10);
+			// The reassessment is made from the stock list (SlimScreen.ReassessStock), the editor adds a lot at a new price.
 			var doc = Create(new ReassessmentDoc(address, app, login));
-			var dst = stock.Clone();
-			dst.RetailCost = 120;
-			await env.Session(s => doc.AddLine(s, s.Get<Stock>(stock.Id), dst));
+			var editor = await Open(new EditReassessmentDoc(doc.Id));
+			var price = "120";
+			On<EditStock>(x => {
+				x.RetailCost.Value = price;
+				return x.OK();
+			});
+			await editor.Add(Load(stock));
 			Assert.Equal((0m, 10m), Held(stock));
 
+			// EditReassessmentDoc.Post confirms (SlimScreen.Confirm: MessageBoxButton): the model posts.
 			await env.Session(s => s.Load<ReassessmentDoc>(doc.Id).Post(s));
 			Assert.Equal((0m, 0m), Held(stock));
 			var repriced = env.Query(s => s.Query<Stock>().Single(x => x.Id != stock.Id)).Result;
@@ -202,9 +287,9 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(ActionType.Reassessment, env.Query(s => s.Query<StockAction>().Single(x => x.StockId == repriced.Id).ActionType).Result);
 
 			var other = Create(new ReassessmentDoc(address, app, login));
-			dst = repriced.Clone();
-			dst.RetailCost = 130;
-			await env.Session(s => other.AddLine(s, s.Get<Stock>(repriced.Id), dst));
+			price = "130";
+			await (await Open(new EditReassessmentDoc(other.Id))).Add(repriced);
+			Assert.Equal((0m, 10m), Held(repriced));
 			await Delete(other);
 			Assert.Equal((10m, 0m), Held(repriced));
 		}
