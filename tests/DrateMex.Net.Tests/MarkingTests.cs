@@ -1,31 +1,41 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Caliburn.Micro;
 using Common.Tools;
 using DrateMex.Contract;
+using DrateMex.Net.Client;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.HonestSign;
-using DrateMex.Net.Client.Models.HonestSign.Json;
 using DrateMex.Net.Client.Models.HonestSign.Xml;
 using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.ViewModels;
+using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.ViewModels.Waybills.UploadMarking;
 using Marking.Server;
+using NHibernate.Linq;
 using Xunit;
 using Address = DrateMex.Net.Client.Models.Address;
 using Document = DrateMex.Net.Client.Models.HonestSign.Xml.Document;
 
 namespace DrateMex.Net.Tests
 {
-	// Medicine marking: the XML documents, sending through HsClient to the marking-system stand-in with the test
-	// signature (LocalSettings.DebugUseTestSign, a certificate of CurrentUser\My), receipts, incoming 601, code states.
-	// The marking screens (UploadMarking and its tabs) derive from SlimScreen and do not load under Mono, so the
-	// tests make the calls their builders and ProcessTicket make.
+	// Medicine marking through the program's screens: the shell opens "Активный обмен с ИС Честный знак"
+	// (UploadMarking), whose tabs send the closed documents' codes through HsClient to the marking-system stand-in
+	// with the test signature (LocalSettings.DebugUseTestSign, a certificate of CurrentUser\My), read the receipts,
+	// show the rejected ones and take in an incoming 601. The window manager cannot load without WPF (IoC gives
+	// none), so no test takes a path that shows a message box or a window.
+	[Collection("Database")]
 	public class MarkingTests : IDisposable
 	{
 		private const string Gtin = "04601234567893";
@@ -33,22 +43,44 @@ namespace DrateMex.Net.Tests
 		private const string Supplier = "00000000200001";
 		private static readonly DateTime Day = new DateTime(2026, 3, 5);
 		private readonly MarkingServer server = new MarkingServer(18310).Start();
-		private readonly HsClient client;
+		private readonly Func<Type, string, object> getInstance = IoC.GetInstance;
+		private readonly Client.ViewModels.Env env;
+		private readonly ShellViewModel shell;
+		private readonly Address address = new Address { Name = "Аптека на Ленина", HonestSignId = Pharmacy };
+		private readonly Client.Models.App app = new Client.Models.App { Id = 12 };
+		private readonly Login login = new Login { Id = 3, Name = "Иванова" };
 
 		public MarkingTests()
 		{
 			server.AddClient("pharmacy", "secret", server.AddMember("Аптека", "7701000001", Pharmacy));
 			server.AddMember("Поставщик", "7702000002", Supplier);
 			TestCertificate.Get();
-			var label = DigitalSignature.GetListCertificate().First(x => x.StartsWith(TestCertificate.Name));
-			var settings = new Settings { HsUrl = server.Url.ToString(), HsClientId = "pharmacy", HsClientSecret = "secret", HsCert = label };
-			client = new HsClient(settings, null, new LocalSettings { DebugUseTestSign = true }, null);
-			client.Validate();
+			var config = TestDatabase.FreshConfig();
+			config.RootDir = Directory.CreateDirectory(Path.Combine(config.RootDir, "marking")).FullName;
+			Client.Program.ConfigureLogging(config);
+			env = AppBootstrapper.InitDatabase(config);
+			login.ActiveApp = app;
+			var settings = env.Settings.Value;
+			settings.HsUrl = server.Url.ToString();
+			settings.HsClientId = "pharmacy";
+			settings.HsClientSecret = "secret";
+			settings.HsCert = DigitalSignature.GetListCertificate().First(x => x.StartsWith(TestCertificate.Name));
+			settings.Waybills.Add(new WaybillSettings { Settings = settings, BelongsToAddress = address, HonestSignId = Pharmacy });
+			env.LocalSettings.Value.DebugUseTestSign = true;
+			env.Session(s => {
+				s.Save(address);
+				s.SaveOrUpdate(settings);
+				s.SaveOrUpdate(env.LocalSettings.Value);
+			}).Wait();
+			IoC.GetInstance = (type, key) => null;
+			shell = new ShellViewModel(env);
 		}
 
 		public void Dispose()
 		{
-			client.Dispose();
+			// Closing the screen closes its connection and ends its "exchange in use" heartbeat.
+			shell.DeactivateItem(shell.ActiveItem, true);
+			IoC.GetInstance = getInstance;
 			server.Dispose();
 		}
 
@@ -56,6 +88,48 @@ namespace DrateMex.Net.Tests
 
 		private static OrderDetail[] Orders(params int[] codes)
 			=> codes.Select(x => new OrderDetail { SgtinId = Code(x), Cost = 100.5m, Vat = 9.14m }).ToArray();
+
+		// As ShellViewModel.ShowUploadMarking opens the screen; its Load connects to the marking system. The wait
+		// window is a WPF window: its scheduler here never runs, so it is never shown. The tab in front is not
+		// refreshed by Load: UploadMarkingCurrent.Refresh ends in CheckCreateReturnDoc, which cannot run without WPF
+		// (its TextDoc makes a FlowDocument), so the tests make the calls Refresh makes before it.
+		private async Task<UploadMarking> Open()
+		{
+			var screen = new UploadMarking();
+			screen.WaitDialog = new WaitDialog(screen.Manager, new HistoricalScheduler());
+			screen.UploadMarkingDocsReadyAndSent.IsActive.Value = false;
+			var loaded = screen.DbReloadToken.FirstAsync().ToTask();
+			shell.Navigate(screen);
+			// The shell is not shown, so not active: the screen is activated as an active shell activates it.
+			((IActivate)screen).Activate();
+			Assert.Same(loaded, await Task.WhenAny(loaded, Task.Delay(10000)));
+			return screen;
+		}
+
+		// A closed write-off of one marked pack with its scanned code, as the write-off editor and its marking scan leave it.
+		private async Task<SgtinAction> Writeoff(string code)
+		{
+			var stock = new Stock { Address = address, Product = "Аспирин", Quantity = 1, SupplierCost = 110, RetailCost = 150, Nds = 10, KatMark = 1, Gtin = Gtin };
+			await env.Session(s => s.Save(stock));
+			var doc = new WriteoffDoc(address, app, login);
+			await env.Execute(s => doc.Create(s, app, login, true));
+			var (line, log, reserve) = doc.AddLine(stock, 1);
+			await env.Session(s => {
+				s.Save(line);
+				s.Save(log);
+				s.Save(reserve);
+				s.Update(stock);
+			});
+			var action = new SgtinAction(code, line);
+			action.Confirm();
+			await env.Session(s => {
+				action.Save(s);
+				s.Load<WriteoffDoc>(doc.Id).PostWithNewQuantities(s, login, null);
+			});
+			return action;
+		}
+
+		private Task<SgtinAction> Stored(SgtinAction action) => env.Query(s => s.Get<SgtinAction>(action.Id));
 
 		[Fact]
 		public void Sent_document_types_read_back_the_same()
@@ -103,64 +177,62 @@ namespace DrateMex.Net.Tests
 			}
 		}
 
+		// The tab's Upload of its one document, then what its Refresh does next: ProcessSendStatus reads the receipt.
+		private static async Task Send(UploadMarkingCurrent tab)
+		{
+			await tab.LoadUploads();
+			var item = Assert.Single(tab.Uploads);
+			item.SelectedForUpload = true;
+			tab.CurrentUpload.Value = item;
+			await tab.Upload();
+			Assert.True(await tab.ProcessSendStatus());
+		}
+
 		[Fact]
 		public async Task Sent_writeoff_is_accepted_and_its_receipt_processes_the_document()
 		{
 			server.AddSgtin(Code(1), Gtin, Pharmacy);
-			var action = new SgtinAction(Code(1)) { TypeDoc = InventoryDocType.Writeoff };
-			action.Confirm();
+			var action = await Writeoff(Code(1));
+			var screen = await Open();
 
-			var (document, result) = await Send(new _552_Withdrawal { SubjectId = Pharmacy, OperationDate = SystemTime2.Now(),
-				DocumentNumber = "1", DocumentDate = Day, Orders = new WithdrawalOrderDetail { Items = new[] { new SgtinValue { Value = Code(1) } } } }, action);
+			await Send(screen.UploadMarkingDocsReadyAndSent);
 
-			Assert.Equal(OperationResult.Accepted, result.OperationResult);
+			var sent = await Stored(action);
+			Assert.Equal(SgtinActionStatus.Processed, sent.Status);
+			Assert.Equal(sent.RequestId, sent.ConfirmId);
+			var document = await env.Query(s => s.Get<MarkingDocument>(sent.RequestId.Value));
+			Assert.Equal(Client.Models.HonestSign.Xml.DocumentType._552_Withdrawal, document.DocumentType);
 			Assert.Equal(DocumentProcesses.Accepted, document.Processed);
-			Assert.Equal(SgtinActionStatus.Processed, action.Status);
-			Assert.Equal(document.Id, action.ConfirmId);
 			Assert.Equal("out_of_circulation", server.Sgtins[Code(1)].Status);
+			var success = screen.UploadMarkingDocsWithSuccess;
+			await success.Refresh();
+			Assert.Equal(action.DocId, Assert.Single(success.Uploads).DocId);
 		}
 
 		[Fact]
 		public async Task Rejected_document_shows_its_errors()
 		{
 			server.AddSgtin(Code(1), Gtin, Supplier);
-			var action = new SgtinAction(Code(1)) { TypeDoc = InventoryDocType.Writeoff };
-			action.Confirm();
+			var action = await Writeoff(Code(1));
+			var screen = await Open();
 
-			var (document, result) = await Send(new _552_Withdrawal { SubjectId = Pharmacy, OperationDate = SystemTime2.Now(),
-				DocumentNumber = "2", DocumentDate = Day, Orders = new WithdrawalOrderDetail { Items = new[] { new SgtinValue { Value = Code(1) } } } }, action);
+			await Send(screen.UploadMarkingDocsReadyAndSent);
 
-			Assert.Equal(DocumentProcesses.Rejected, document.Processed);
-			Assert.Equal(SgtinActionStatus.Error, action.Status);
+			var sent = await Stored(action);
+			Assert.Equal(SgtinActionStatus.Error, sent.Status);
 			Assert.Equal("in_circulation", server.Sgtins[Code(1)].Status);
-			// The receipt's view (EditUploadItemChanged shows Body.CreateViewModel).
-			var getInstance = IoC.GetInstance;
-			IoC.GetInstance = (type, key) => null;
-			try {
-				var view = Assert.IsType<Client.ViewModels.HonestSign._200_Result>(result.CreateViewModel(client));
-				Assert.True(view.IsShowErrors);
-			}
-			finally {
-				IoC.GetInstance = getInstance;
-			}
-			var error = Assert.Single(result.Errors);
+			// The errors tab lists it; the selected item shows its receipt (EditUploadItemChanged).
+			var errors = screen.UploadMarkingDocsWithError;
+			var shown = errors.Ticket.Where(x => x != null).FirstAsync().ToTask();
+			await errors.Refresh();
+			Assert.Equal(action.DocId, Assert.Single(errors.Uploads).DocId);
+			Assert.Same(shown, await Task.WhenAny(shown, Task.Delay(10000)));
+			var view = Assert.IsType<Client.ViewModels.HonestSign._200_Result>(shown.Result);
+			Assert.True(view.IsShowErrors);
+			var document = await env.Query(s => s.Get<MarkingDocument>(sent.RequestId.Value));
+			Assert.Equal(DocumentProcesses.Rejected, document.Processed);
+			var error = Assert.Single(view.Doc.Errors);
 			Assert.Equal($"Ошибка 2: {Code(1)} - Код принадлежит другому месту деятельности", error.ToString());
-		}
-
-		// UploadMarkingBase.UploadDoc then ProcessTicket: the document sent, stored as sent, its receipt applied.
-		private async Task<(MarkingDocument, _200_Result)> Send(BaseDocument body, SgtinAction action)
-		{
-			var sent = await client.UploadDoc(new Document(body));
-			action.Sended(sent.DocumentId);
-			var document = new MarkingDocument { Id = sent.DocumentId, DocumentType = body.DocumentType, Processed = DocumentProcesses.Sent };
-			var ticket = await client.GetDocument<Document>(sent.DocumentId, true);
-			var result = Assert.IsType<_200_Result>(ticket.Body);
-			document.UpdateByProcessingTicket(result);
-			if (result.OperationResult == OperationResult.Rejected)
-				action.Status = SgtinActionStatus.Error;
-			else
-				action.Confirm(sent.DocumentId);
-			return (document, result);
 		}
 
 		[Fact]
@@ -169,38 +241,47 @@ namespace DrateMex.Net.Tests
 			server.AddSgtin(Code(1), Gtin, Supplier);
 			server.AddSgtin(Code(2), Gtin, Supplier);
 			var notice = new Document(new _601_MoveOrderNotification { SubjectId = Supplier, ReceiverId = Pharmacy, OperationDate = SystemTime2.Now(),
-				DocumentNumber = "П-17", DocumentDate = Day, TurnoverType = TurnoverType.Sale, FundsType = FundsType.Own, ContractType = ContractType.Sale,
+				DocumentNumber = "П-17", DocumentDate = SystemTime2.Today(), TurnoverType = TurnoverType.Sale, FundsType = FundsType.Own, ContractType = ContractType.Sale,
 				Orders = new ShipmentOrder { Items = Orders(1, 2) } });
 			server.AddIncoming(Pharmacy, notice.ToString());
-			var waybill = new Waybill { Id = Guid.NewGuid(), ProviderDocumentId = "П-17", DocumentDate = Day, Address = new Address { HonestSignId = Pharmacy } };
-			var line = new WaybillLine { Id = Guid.NewGuid(), Waybill = waybill, Gtin = Gtin, ShipperId = Supplier, Quantity = 2 };
+			var waybill = new Waybill { ProviderDocumentId = "П-17", DocumentDate = SystemTime2.Today(), Address = address, Status = WaybillStatus.Closed };
+			// Closed: its goods are in stock.
+			var stock = new Stock { Address = address, Product = "Аспирин", Quantity = 2, KatMark = 1, Gtin = Gtin };
+			var line = new WaybillLine { Waybill = waybill, Product = "Аспирин", Gtin = Gtin, KatMark = 1, ShipperId = Supplier, Quantity = 2, Stock = stock };
 			waybill.Lines.Add(line);
+			await env.Session(s => {
+				s.Save(stock);
+				s.Save(waybill);
+				s.Save(line);
+			});
+			var screen = await Open();
 
-			// UploadMarkingIncome: the notice downloaded, stored with its codes and matched to the waybill.
-			var filter = new DocumentFilter { StartDate = $"{SystemTime2.Today():yyyy-MM-dd} 00:00:00", EndDate = $"{SystemTime2.Today():yyyy-MM-dd} 23:59:59" };
-			var income = Assert.Single(await client.GetDocuments<IncomeDocument>(100, filter));
-			Assert.Equal(Client.Models.HonestSign.Xml.DocumentType._601_MoveOrderNotification, income.DocType);
-			var body = Assert.IsType<_601_MoveOrderNotification>((await client.GetDocument<Document>(income.Id)).Body);
-			Assert.Equal(waybill.ProviderDocumentId, body.DocumentNumber);
-			Assert.Equal(waybill.DocumentDate, body.DocumentDate);
-			var doc = new MarkingDocument(income.Id) { DocumentType = income.DocType };
-			body.Orders.Items.Each(x => doc.Sgtins.Add(new MarkingDocumentSgtin(doc, x.SgtinId)));
-			var actions = doc.Sgtins.Select(x => new SgtinAction(x.Sgtin, waybill.Lines.First(l => l.Gtin == x.Gtin), isForwardWaybill: true)).ToArray();
-			doc.SetDocument(waybill);
-			waybill.HsDocumentId = doc.Id;
+			// The incoming tab, once shown, downloads the notice and shows it; Process matches it to the waybill.
+			var income = screen.UploadMarkingDocsIncome;
+			await income.Refresh();
+			var doc = Assert.Single(income.Downloads);
+			Assert.Equal(Client.Models.HonestSign.Xml.DocumentType._601_MoveOrderNotification, doc.DocumentType);
+			Assert.True(income.CanProcess.Value);
+			await income.Process();
+			var processed = Assert.Single(income.Downloads);
+			Assert.Equal(DocumentProcesses.Procceed, processed.Processed);
+			Assert.Equal(waybill.Id, processed.Waybill.Id);
+			var actions = await env.Query(s => s.Query<SgtinAction>().Where(x => x.DocId == waybill.Id).ToList());
+			Assert.All(actions, x => Assert.True(x.IsForwardWaybill));
 
-			// Scanned, then WaybillUpload sends the forward codes as a 701 and ProcessTicket applies the receipt.
-			actions.Each(x => x.Confirm());
-			var accept = new _701_Accept { SubjectId = Pharmacy, CounterPartyId = line.ShipperId, OperationDate = SystemTime2.Now(),
-				Orders = new OrderDetails { Items = actions.Select(x => (SsccOrSgtin)new SgtinValue { Value = x.Sgtin }).ToArray() } };
-			var sent = await client.UploadDoc(new Document(accept));
-			actions.Each(x => x.Sended(sent.DocumentId));
-			var result = Assert.IsType<_200_Result>((await client.GetDocument<Document>(sent.DocumentId, true)).Body);
-			actions.Each(x => x.Confirm(sent.DocumentId));
+			// The codes scanned on the waybill (Marking's scan confirms them, then they wait for sending), then the
+			// tab sends them as a 701.
+			await env.Session(s => {
+				actions.Each(x => x.Confirm());
+				SgtinAction.ToWaitConfirmSgtin(s, actions);
+			});
+			await Send(screen.UploadMarkingDocsReadyAndSent);
 
-			Assert.Same(waybill, doc.Waybill);
-			Assert.Equal(OperationResult.Accepted, result.OperationResult);
-			Assert.All(actions, x => Assert.Equal(SgtinActionStatus.Processed, x.Status));
+			var sent = await env.Query(s => s.Query<SgtinAction>().Where(x => x.DocId == waybill.Id).ToList());
+			Assert.Equal(new[] { Code(1), Code(2) }, sent.Select(x => x.Sgtin).OrderBy(x => x));
+			Assert.All(sent, x => Assert.Equal(SgtinActionStatus.Processed, x.Status));
+			var accept = await env.Query(s => s.Get<MarkingDocument>(sent[0].RequestId.Value));
+			Assert.Equal(Client.Models.HonestSign.Xml.DocumentType._701_Accept, accept.DocumentType);
 			Assert.All(new[] { Code(1), Code(2) }, x => Assert.Equal(Pharmacy, server.Sgtins[x].Owner));
 		}
 

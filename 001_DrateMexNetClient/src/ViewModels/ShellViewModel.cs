@@ -304,6 +304,7 @@ namespace DrateMex.Net.Client.ViewModels
 		public void ShowMkbCatalog() => Navigate(new MkbCatalog());
 		public void ShowCustomMaxProduserCost() => Navigate(new CustomMaxProduserCostViewModel());
 		public void ShowHonestSign() => Navigate(new HonestSign.Index());
+		public void ShowUploadMarking() => Navigate(new Waybills.UploadMarking.UploadMarking());
 		public void ShowActionLog() => Navigate(new ActionLog());
 		public void ShowJournal() => Navigate(new Journal());
 		public void ShowAbout() => Navigate(new About());

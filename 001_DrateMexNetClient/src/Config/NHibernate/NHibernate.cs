@@ -231,7 +231,8 @@ namespace DrateMex.Net.Client.Config.NHibernate
 					x.Column(IsModernType(type) ? "id" : "Id");
 					if (id == typeof(uint) || id == typeof(int) || id == typeof(ulong) || id == typeof(long))
 						x.Generator(Generators.Native);
-					else if (id == typeof(Guid))
+					// A marking document keeps the id the marking system gave it.
+					else if (id == typeof(Guid) && type != typeof(Models.HonestSign.MarkingDocument))
 						x.Generator(Generators.GuidComb);
 					else
 						x.Generator(Generators.Assigned);

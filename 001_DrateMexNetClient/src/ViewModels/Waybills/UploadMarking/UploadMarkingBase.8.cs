@@ -68,7 +68,8 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 			}
 
 			await using (var sessionAsync = await Parent.Env.SessionAsync(_cancellationToken)) {
-				var markingDocument = await sessionAsync.Query<MarkingDocument>().FirstOrDefault(x => x.Id == requestId.Value);
+				var markingDocument = (await sessionAsync.Query<MarkingDocument>().Where(x => x.Id == requestId.Value)
+					.FetchMany(x => x.Sgtins).ToList()).FirstOrDefault();
 				if (markingDocument != null) {
 					markingDocument.UpdateByProcessingTicket(result);
 					await markingDocument.Save(sessionAsync);
