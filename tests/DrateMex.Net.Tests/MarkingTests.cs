@@ -34,7 +34,9 @@ namespace DrateMex.Net.Tests
 	// (UploadMarking), whose tabs send the closed documents' codes through HsClient to the marking-system stand-in
 	// with the test signature (LocalSettings.DebugUseTestSign, a certificate of CurrentUser\My), read the receipts,
 	// show the rejected ones and take in an incoming 601. The window manager cannot load without WPF (IoC gives
-	// none), so no test takes a path that shows a message box or a window.
+	// none), so no test takes a path that shows a message box or a window. The round trip of the XML documents and
+	// the code states stay on the models: no screen is needed for the first, and the sale and scan screens that
+	// change code states (Frontend, Marking) are not driven here.
 	[Collection("Database")]
 	public class MarkingTests : IDisposable
 	{
