@@ -219,6 +219,13 @@ namespace Caliburn.Micro
 				conductor.DeactivateItem(this, true);
 				return;
 			}
+			// The views are closed in a method of their own: a screen without a view closes where WPF does not run.
+			if (Views.Count > 0)
+				CloseViews(dialogResult);
+		}
+
+		private void CloseViews(bool? dialogResult)
+		{
 			foreach (var view in AttachedViews) {
 				if (view is Popup popup) {
 					popup.IsOpen = false;

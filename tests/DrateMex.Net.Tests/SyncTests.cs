@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using DrateMex.Contract;
@@ -14,13 +12,18 @@ using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Commands;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Log;
+using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.Views.Login;
+using Caliburn.Micro;
 using Ionic.Zip;
 using Xunit;
 using App = DrateMex.Net.Client.Models.App;
 using CatalogName = DrateMex.Net.Client.ViewModels.Inventory.CatalogName;
+using DialogResult = DrateMex.Net.Client.Models.Results.DialogResult;
 using Server = server::DrateMex.Server.Server;
+using ServerUser = server::DrateMex.Server.ServerUser;
 
 namespace DrateMex.Net.Tests
 {
@@ -33,52 +36,76 @@ namespace DrateMex.Net.Tests
 		private readonly Server server = new Server(18470).Start();
 		private readonly Client.Config.Config config = TestDatabase.FreshConfig();
 
+		// The user's answers to the dialogs the screens open, by the dialog's type.
+		private Func<object, Task> user;
+		private readonly Func<Type, string, object> ioc = IoC.GetInstance;
+
 		public SyncTests()
 		{
 			config.BaseUrl = server.Url;
+			Program.ConfigureLogging(config);
+			// No window manager: the program's one does not load without WPF (ShowMessageBox's MessageBoxButton).
+			IoC.GetInstance = (type, key) => null;
 		}
 
-		public void Dispose() => server.Dispose();
-
-		// The client of SlimScreen.GetHttpClient: the base address, the user's credentials when known, App-Id.
-		private HttpClient Client(Login login = null, uint? appId = null)
+		public void Dispose()
 		{
-			var handler = new HttpClientHandler();
-			if (login != null) {
-				handler.PreAuthenticate = true;
-				handler.Credentials = new System.Net.NetworkCredential(login.Identity, login.Password);
-			}
-			var client = HttpClientFactory.Create(handler);
-			client.BaseAddress = config.BaseUrl;
-			if (appId != null)
-				client.DefaultRequestHeaders.Add("App-Id", appId.ToString());
-			return client;
+			IoC.GetInstance = ioc;
+			Env.Current?.Shell?.CancelDisposable.Dispose();
+			server.Dispose();
 		}
 
-		// A signed-in employee of a stock-keeping copy serving one address, as the shell leaves them.
-		private Env SignedIn()
+		// The program's database and a shell over it. The windows of the results are played here: a dialog's
+		// screen is answered by the user (a cancelled ICancelable one cancels, as DialogResult does); a wait
+		// dialog's task is awaited, as TaskResult.Execute does (its WindowManager.ShowFixedDialog needs WPF's Window).
+		private ShellViewModel Shell()
 		{
 			var env = AppBootstrapper.InitDatabase(config);
-			var user = server.AddUser("anna", "secret", "Анна Петрова", homeAppId: AppId);
-			var login = new Login(new UserAttr { Id = user.Id, Identity = "anna", Name = user.Name, Password = "secret" });
-			var app = new App { Id = AppId, Name = "Аптека 1", IsStockEnabled = true };
-			env.Session(s => {
-				s.Save(app);
-				s.Save(new Address { Id = 1, Name = "Ленина, 1", Available = true });
-				s.Save(login);
-			}).Wait();
-			login.ActiveApp = app;
-			env.App.Value = app;
-			env.Login.Value = login;
-			return env;
+			env.ResultRunner = async result => {
+				if (result is TaskResult wait) {
+					if (wait.Task.Status == TaskStatus.Created)
+						wait.Task.Start(TaskScheduler.Default);
+					await wait.Task;
+					return;
+				}
+				var dialog = ((DialogResult)result).Model;
+				await user(dialog);
+				if ((dialog as ICancelable)?.WasCancelled == true)
+					throw new OperationCanceledException();
+			};
+			return new ShellViewModel(env);
 		}
 
-		// The foreground sync of the shell and SlimScreen.Sync: the command's task as TaskResult starts it.
-		private Task Sync()
+		// Anna, an employee of a stock-keeping copy serving one address, signs in as the shell starts.
+		private async Task<ShellViewModel> SignIn(bool syncOnStart = false, Action<NHibernate.ISession> data = null)
 		{
-			var task = new SyncCommand().ToTask(config);
-			task.Start(TaskScheduler.Default);
-			return task;
+			var shell = Shell();
+			var attrs = server.AddUser("anna", "secret", "Анна Петрова", homeAppId: AppId);
+			await shell.Env.Session(s => {
+				s.Save(new App { Id = AppId, Name = "Аптека 1", IsStockEnabled = true });
+				s.Save(new Address { Id = 1, Name = "Ленина, 1", Available = true });
+				data?.Invoke(s);
+			});
+			Store(attrs);
+			user = SignsIn("secret");
+			shell.SyncOnStart = syncOnStart;
+			await shell.Start();
+			return shell;
+		}
+
+		// AuthEmployee: the only employee is preselected, the password typed, OK.
+		private static Func<object, Task> SignsIn(string password) => async dialog => {
+			var auth = (AuthEmployee)dialog;
+			await auth.Load();
+			auth.Password.Value = password;
+			await auth.OK();
+		};
+
+		// An employee of the copy as the sync stores them, under the server's id.
+		private static void Store(ServerUser user)
+		{
+			using (var connection = TestDatabase.Open())
+				connection.Execute("insert into Logins (Id, Identity, Name) values (@Id, @Identity, 'Анна')", user);
 		}
 
 		private static int Count(string sql)
@@ -90,59 +117,109 @@ namespace DrateMex.Net.Tests
 		[Fact]
 		public async Task Employee_signs_in_and_first_login_confirms_the_phone_by_sms_code()
 		{
-			server.AddUser("anna", "secret", "Анна Петрова");
 			var boris = server.AddUser("boris", "pass1", phone: "+79160000001", phoneConfirmationRequired: true, homeAppId: AppId);
 			server.AddApp("boris", AppId, "Аптека 1");
+			server.AddApp("boris", 8, "Аптека 2");
+			var shell = Shell();
+			var env = shell.Env;
+			string[] copies = null;
+			user = async dialog => {
+				switch (dialog) {
+					case FirstLogin first:
+						// FirstLogin.OK needs WPF (MessageBox.Show in its body and in Name's change handler), and so does
+						// AuthBase.SpecifyPhoneNumber (WindowManager.ShowMessageBox with MessageBoxButton): their requests
+						// are made here, the phone dialogs and the copies through their own screens.
+						using (var client = await first.GetHttpClient())
+							first.LoginAttrs = await client.PostApi<UserAttr>("Identity/Auth", new { Name = "+79160000001", Password = "pass1" }, default);
+						Assert.True(first.LoginAttrs.PhoneConfirmationRequired);
+						await env.ResultRunner(new DialogResult(new PhoneNumber(first.LoginAttrs.Id)));
+						var confirm = new ConfirmPhoneNumber(first.LoginAttrs.Id, "+79169999999");
+						await env.ResultRunner(new DialogResult(confirm));
+						first.LoginAttrs = confirm.UserAttrs;
+						first.LoginAttrs.Password = "pass1";
+						first.WasCancelled = false;
+						Assert.True(await first.GetAppCopies(null, first.LoginAttrs));
+						break;
+					case PhoneNumber phone:
+						phone.Name.Value = "+79169999999";
+						await phone.OK();
+						break;
+					case ConfirmPhoneNumber code:
+						code.Code.Value = server.SmsCodes["+79169999999"];
+						await code.OK();
+						break;
+					case SelectProgramCopy select:
+						copies = select.Items.Select(x => x.DisplayName).ToArray();
+						select.CurrentItem = select.Items[0];
+						select.OK();
+						break;
+				}
+			};
 
-			using (var client = Client()) {
-				// AuthEmployee.OK: {Identity, Value}; a refusal reaches the user as the server's text.
+			// The first start: the phone login, its confirmation by the SMS code, the copy chosen.
+			await shell.Authenticate();
+
+			Assert.False(boris.PhoneConfirmationRequired);
+			Assert.Equal("+79169999999", boris.Phone);
+			Assert.Equal(new[] { "[7] - <Аптека 1>", "[8] - <Аптека 2>" }, copies);
+			Assert.Equal((AppId, "Аптека 1", "boris"), (env.App.Value.Id, env.App.Value.Name, env.Login.Value.Identity));
+			Assert.True(shell.SyncOnStart);
+
+			// A later start: an employee of the copy, stored by the sync. AuthEmployee.OK reports a refused password
+			// through WindowManager.TryWarn (MessageBox): the server's refusal is read here.
+			var anna = server.AddUser("anna", "secret", "Анна Петрова");
+			Store(anna);
+			using (var client = await new AuthEmployee().GetHttpClient()) {
 				var refusal = await Assert.ThrowsAsync<EndUserException>(() => client.PostApi<UserAttr>("Identity/Auth", new { Identity = "anna", Value = "wrong" }, default));
 				Assert.Equal("Неверное имя пользователя или пароль", refusal.Message);
-				var anna = await client.PostApi<UserAttr>("Identity/Auth", new { Identity = "anna", Value = "secret" }, default);
-				Assert.Equal("Анна Петрова", new Login(anna).Name);
-
-				// FirstLogin.OK by phone number, then the phone dialogs of AuthBase.SpecifyPhoneNumber.
-				var attrs = await client.PostApi<UserAttr>("Identity/Auth", new { Name = "+79160000001", Password = "pass1" }, default);
-				Assert.True(attrs.PhoneConfirmationRequired);
-				await client.PostApi("Identity/SendSmsCode", new { LoginId = attrs.Id, Name = "+79169999999" }, default);
-				var code = server.SmsCodes["+79169999999"];
-				var confirmed = await client.PostApi<UserAttr>("Identity/ConfirmPhoneNumber",
-					new { LoginId = attrs.Id, Name = "+79169999999", Number = "+79169999999", Code = code }, default);
-				Assert.False(confirmed.PhoneConfirmationRequired);
-				Assert.Equal("+79169999999", boris.Phone);
 			}
-
-			// FirstLogin.GetAppCopies: no login stored yet, Basic from the identity and the typed password.
-			var login = new Login(new UserAttr { Identity = "boris", Password = "pass1" });
-			using (var client = Client(login, AppId)) {
-				var copies = await client.PostApi<List<AppItem>>("User/SearchAppIds", string.Empty, default);
-				Assert.Equal(new[] { "[7] - <Аптека 1>" }, copies.Select(x => x.DisplayName));
-			}
+			user = SignsIn("secret");
+			await shell.Authenticate();
+			// The stored employee takes the server's answer.
+			Assert.Equal("anna", env.Login.Value.Identity);
+			Assert.Equal("Анна Петрова", await env.Query(s => s.Get<Login>(anna.Id).Name));
 		}
 
 		[Fact]
 		public async Task Password_reset_by_sms_code_gives_a_password_that_signs_in()
 		{
-			server.AddUser("anna", "secret");
-			using (var client = Client()) {
-				// AuthEmployee.Reset / Reset.OK, then ConfirmReset.OkAction.
-				await client.PostApi("Identity/Reset", "anna", default);
-				await Assert.ThrowsAsync<EndUserException>(() => client.PostApi<UserAttr>("Identity/Confirm", new { Name = "anna", Code = "000000" }, default));
-				var attrs = await client.PostApi<UserAttr>("Identity/Confirm", new { Name = "anna", Code = server.SmsCodes["anna"] }, default);
+			var shell = await SignIn();
+			string password = null;
+			// AuthEmployee.Reset, then ConfirmReset: a wrong code is refused (the server's answer to its OkAction; its
+			// OK shows that through WindowManager.TryWarn, MessageBox), the code sent by SMS gives the new password.
+			user = async dialog => {
+				switch (dialog) {
+					case AuthEmployee auth:
+						await auth.Load();
+						await auth.Reset();
+						password = auth.Password.Value;
+						break;
+					case ConfirmReset confirm:
+						confirm.Code.Value = "000000";
+						using (var client = await confirm.GetHttpClient())
+							await Assert.ThrowsAsync<EndUserException>(() => confirm.OkAction(client));
+						confirm.Code.Value = server.SmsCodes["anna"];
+						await confirm.OK();
+						break;
+				}
+			};
+			await shell.Authenticate();
+			Assert.NotEqual("secret", password);
 
-				var login = new Login(attrs);
-				Assert.NotEqual("secret", login.GetPassword());
-				await client.PostApi<UserAttr>("Identity/Auth", new { Identity = "anna", Value = login.GetPassword() }, default);
-			}
+			user = SignsIn(password);
+			await shell.Authenticate();
+			Assert.Equal(password, shell.Login.GetPassword());
 		}
 
 		[Fact]
 		public async Task Sync_sends_local_changes_imports_the_servers_and_a_second_sync_sends_nothing_new()
 		{
-			var env = SignedIn();
 			var doctor = new Doctor("Иванова И.И.");
 			Catalog catalog = null;
-			await env.Session(s => {
+			var serverDoctor = Guid.NewGuid();
+			server.AddRow("Doctors", new { Id = serverDoctor, Name = "Сидоров С.С.", IsNew = true, Hidden = false });
+			// The shell's sync at the start after an update, with the changes made before it.
+			var shell = await SignIn(true, s => {
 				doctor.Save(s);
 				// CreateCatalog.OK: a custom catalog form and its product.
 				var name = new CatalogName { Id = 1, Name = "Настойка пиона" };
@@ -151,29 +228,17 @@ namespace DrateMex.Net.Tests
 				s.Save(catalog);
 				s.Save(new Product(catalog));
 			});
-			var serverDoctor = Guid.NewGuid();
-			server.AddRow("Doctors", new { Id = serverDoctor, Name = "Сидоров С.С.", IsNew = true, Hidden = false });
-
-			await Sync();
+			var env = shell.Env;
 
 			Assert.Contains(server.GetTable("Doctors").Rows.Cast<System.Data.DataRow>(), x => x["Id"].ToString() == doctor.Id.ToString());
 			Assert.Contains(server.GetTable("Catalogs").Rows.Cast<System.Data.DataRow>(), x => x["GuidId"].ToString() == catalog.GuidId.ToString());
 			Assert.Equal("Сидоров С.С.", await env.Query(s => s.Get<Doctor>(serverDoctor).Name));
 			Assert.Equal(0, Count("select count(*) from Doctors where IsNew = 1")
 				+ Count("select count(*) from Catalogs where IsNew = 1") + Count("select count(*) from Products where IsNew = 1"));
-			var settings = await env.Query(s => s.Query<LocalSettings>().First());
-			Assert.NotEqual(DateTime.MinValue, settings.LastSync);
+			Assert.NotEqual(DateTime.MinValue, env.LocalSettings.Value.LastSync);
 
-			// The background loop (SlimScreen.BackgroundSyncAndWait) runs the next sync; it skips a client never synced,
-			// by the settings the shell holds.
-			env.LocalSettings.Value = settings;
-			using (var stop = new CancellationTokenSource()) {
-				var loop = SyncCommand.Start(config, env.Login, env.App, env.LocalSettings, null, stop.Token, env.NeedBackgroundSync);
-				config.BackgroundSyncComplete.Reset();
-				env.NeedBackgroundSync.Set();
-				Assert.True(await config.BackgroundSyncComplete.WaitAsync(TimeSpan.FromSeconds(30), default));
-				stop.Cancel();
-			}
+			// The background loop the shell started runs the next sync when a screen asks for it.
+			await ((SlimScreen)shell.ActiveItem).BackgroundSyncAndWait(TimeSpan.FromSeconds(30));
 
 			Assert.Equal(2, server.SyncRequests.Count);
 			var second = server.SyncRequests[1];
@@ -184,27 +249,30 @@ namespace DrateMex.Net.Tests
 		[Fact]
 		public async Task Server_error_during_sync_is_reported_and_the_next_sync_sends_the_changes()
 		{
-			var env = SignedIn();
+			var shell = await SignIn();
+			var screen = (SlimScreen)shell.ActiveItem;
 			var doctor = new Doctor("Иванова И.И.");
-			await env.Session(s => doctor.Save(s));
+			await screen.Session(s => doctor.Save(s));
 			server.FailStocks = 1;
 
-			var error = await Assert.ThrowsAsync<ServerException>(Sync);
+			// The screen's Sync fails with the server's answer; TaskResult shows it by WindowManager.TryError (MessageBox).
+			var error = await Assert.ThrowsAsync<ServerException>(screen.Sync);
 
 			Assert.Equal("Сбой сервера при синхронизации", error.Message);
 			Assert.Null(server.GetTable("Doctors"));
 			Assert.Equal(1, Count("select count(*) from Doctors where IsNew = 1"));
 
-			await Sync();
+			await screen.Sync();
 
 			Assert.Equal(doctor.Id.ToString(), server.GetTable("Doctors").Rows[0]["Id"].ToString());
 			Assert.Equal(0, Count("select count(*) from Doctors where IsNew = 1"));
 		}
 
 		[Fact]
-		public void Update_check_downloads_a_newer_program_for_the_next_start()
+		public async Task Update_check_downloads_a_newer_program_for_the_next_start()
 		{
-			var env = SignedIn();
+			// No screen runs the check (UpdateCommand has no caller but GQLClient's GetAccessToken): the command runs.
+			var env = (await SignIn()).Env;
 			config.RootDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dratemex-update-" + Guid.NewGuid().ToString("N"))).FullName;
 			UpdateResult Check()
 			{
@@ -244,7 +312,8 @@ namespace DrateMex.Net.Tests
 		[Fact]
 		public async Task Operations_journal_search_returns_the_entries_the_sync_sent()
 		{
-			var env = SignedIn();
+			var shell = await SignIn();
+			var env = shell.Env;
 			var login = env.Login.Value;
 			var address = await env.Query(s => s.Get<Address>(1u));
 			await env.Session(s => {
@@ -252,21 +321,17 @@ namespace DrateMex.Net.Tests
 				s.Save(new ClientDocumentLog(new ReturnDoc(address, env.App.Value, login) { NumberDoc = "18" }, DocumentLogAction.Post, login));
 			});
 
-			await Sync();
+			// The server's list of the copy's cashiers comes with the sync.
+			server.AddRow("Cashiers", new { Id = login.Id, Name = login.Name, Identity = login.Identity });
+			await ((SlimScreen)shell.ActiveItem).Sync();
 
 			Assert.Equal(0, Count("select count(*) from document_logs"));
-			// ActionLog.GetFilter with the cashier and the write-off type ticked and the number searched.
-			var parameters = new Dictionary<string, object> {
-				{ "begin", DateTime.Today.AddDays(-7) }, { "end", DateTime.Today.AddDays(1) },
-				{ "selectedCashiers", new[] { login.Id } }, { "selectedDocTypes", new[] { (int)LogDocType.WriteoffDoc } },
-				{ "searchDocNum", "17" },
-			};
-			var request = new ReportRequest("where ol.Login_Id in @selectedCashiers and ol.type_doc in @selectedDocTypes and ol.document_number like @searchDocNum", parameters);
-			using (var client = Client(login, AppId)) {
-				var items = await client.PostApi<List<ActionLogItem>>("OperationReport/Search", request, default);
-				var item = Assert.Single(items);
-				Assert.Equal(("17", "Анна Петрова", DocumentLogAction.Post), (item.DocumentNumber, item.LoginName, item.Action));
-			}
+			// The journal opened for write-offs with the number searched (as a document's screen opens it), every
+			// cashier ticked.
+			var journal = new ActionLog(LogDocType.WriteoffDoc, "17");
+			await journal.Load();
+			var item = Assert.Single(await journal.Build());
+			Assert.Equal(("17", "Анна Петрова", DocumentLogAction.Post), (item.DocumentNumber, item.LoginName, item.Action));
 		}
 	}
 }

@@ -229,7 +229,10 @@ namespace DrateMex.Net.Client.Config.NHibernate
 				var id = Nullable.GetUnderlyingType(Property(type, "Id").PropertyType) ?? Property(type, "Id").PropertyType;
 				map.Id(x => {
 					x.Column(IsModernType(type) ? "id" : "Id");
-					if (id == typeof(uint) || id == typeof(int) || id == typeof(ulong) || id == typeof(long))
+					// A copy of the program keeps the id the server gave it, its App-Id.
+					if (type == typeof(Models.App))
+						x.Generator(Generators.Assigned);
+					else if (id == typeof(uint) || id == typeof(int) || id == typeof(ulong) || id == typeof(long))
 						x.Generator(Generators.Native);
 					else if (id == typeof(Guid))
 						x.Generator(Generators.GuidComb);
