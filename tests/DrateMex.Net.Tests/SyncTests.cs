@@ -1,6 +1,5 @@
 extern alias server;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
