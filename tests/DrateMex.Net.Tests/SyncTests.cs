@@ -16,6 +16,7 @@ using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using DrateMex.Net.Client.Views.Login;
 using Caliburn.Micro;
+using log4net;
 using Ionic.Zip;
 using Xunit;
 using App = DrateMex.Net.Client.Models.App;
@@ -42,7 +43,9 @@ namespace DrateMex.Net.Tests
 		public SyncTests()
 		{
 			config.BaseUrl = server.Url;
-			Program.ConfigureLogging(config);
+			// The shell's Trace reads the program's log: configured once, as the program's start does.
+			if (!LogManager.GetRepository(typeof(Program).Assembly).Configured)
+				Program.ConfigureLogging(config);
 			// No window manager: the program's one does not load without WPF (ShowMessageBox's MessageBoxButton).
 			IoC.GetInstance = (type, key) => null;
 		}
