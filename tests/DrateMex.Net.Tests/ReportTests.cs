@@ -13,8 +13,8 @@ using Xunit;
 
 namespace DrateMex.Net.Tests
 {
-	// Report screens do not load under Mono: their totals, export, snapshots and priorities are
-	// tested through the code beneath them.
+	// What the report screens rest on: the product movement export (the screen runs it in a TaskResult, whose
+	// window needs WPF), the snapshots the balances start from, the priority ranks of unsold goods.
 	[Collection("Database")]
 	public class ReportTests
 	{
