@@ -1,6 +1,7 @@
 // Stand-in for Caliburn.Micro 1.x (not served by NuGet): only the members DrateMex.Net calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 
@@ -219,6 +220,13 @@ namespace Caliburn.Micro
 				conductor.DeactivateItem(this, true);
 				return;
 			}
+			if (AttachedViews.Any())
+				CloseView(dialogResult);
+		}
+
+		// Apart, so that a screen shown without a view (tests under Mono) closes without loading WPF.
+		private void CloseView(bool? dialogResult)
+		{
 			foreach (var view in AttachedViews) {
 				if (view is Popup popup) {
 					popup.IsOpen = false;

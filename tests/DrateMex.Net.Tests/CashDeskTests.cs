@@ -1,92 +1,149 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using Caliburn.Micro;
 using Dapper;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels;
-using Common.NHibernate;
+using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.ViewModels.Inventory;
+using DrateMex.Net.Client.ViewModels.Inventory.Cashbox;
+using DrateMex.Net.Client.ViewModels.Inventory.Kkt;
+using DrateMex.Net.Client.Views.Login;
 using Common.Tools;
-using NHibernate.Linq;
 using Xunit;
 
 namespace DrateMex.Net.Tests
 {
-	// The cash desk beneath its screens: Frontend and Checkout are SlimScreens that Mono cannot load, so the check is
-	// built, paid and closed by the calls they make (Frontend.NewCheck/AddStock/CloseCheck/ReturnCheck, Checkout.Pay),
-	// on the devices Devices picks with Config.EmulateDevices.
+	// The cash desk through its screens on the devices Devices picks with Config.EmulateDevices: the shell starts
+	// and signs the cashier in, opens the till (Frontend); goods come by the search by price (Ctrl+F), since a scan
+	// (Frontend.handleBarcode) calls Manager.Question with WPF's MessageBoxButton, which Mono cannot load; the
+	// check is paid in the Checkout dialog and closed by Frontend.Close. Dialogs are answered through
+	// Env.ResultRunner as the user would; message boxes need WPF, so the paths taken show none (no window manager).
 	[Collection("Database")]
-	public class CashDeskTests
+	public class CashDeskTests : IDisposable
 	{
-		private Client.Config.Config config;
 		private Env env;
+		private ShellViewModel shell;
+		private Frontend till;
 		private readonly Address address = new Address(1, "Аптека на Ленина");
-		private readonly Client.Models.App app = new Client.Models.App { Id = 7 };
-		private readonly Login login = new Login { Id = 3, Name = "Кассир" };
+		private readonly Login login = new Login { Name = "Кассир" };
+		// The user's answer to the next dialog (the sign-in and the payment are answered below).
+		private Func<object, Task> answer;
+		private Action<Checkout> pay = _ => { };
 
-		private void Start()
+		private async Task Start(Action<Settings> settings = null)
 		{
-			config = TestDatabase.FreshConfig();
+			var config = TestDatabase.FreshConfig();
 			config.EmulateDevices = true;
+			Program.ConfigureLogging(config);
 			env = AppBootstrapper.InitDatabase(config);
 			env.Settings.Value.CheckPrintingType = CheckPrintingType.AtolKKMv10;
 			env.Settings.Value.TerminalType = BankTerminalType.Gazprombank;
-			env.Session(s => s.Save(address)).Wait();
+			settings?.Invoke(env.Settings.Value);
+			await env.Session(s => { s.Save(address); s.Save(new Client.Models.App { Id = 7 }); s.Save(login); });
+			IoC.GetInstance = (type, key) => null;
+			env.ResultRunner = Answer;
+			shell = new ShellViewModel(env);
+			((IActivate)shell).Activate();
+			await Until(() => shell.ActiveItem is Main);
+			shell.ShowFrontend();
+			till = (Frontend)shell.ActiveItem;
+			await Until(() => till.Check.Value.Address != null);
+			// A line is confirmed by scanning each unit (Frontend.handleBarcode, WPF): the cashier's checkbox.
+			till.CloseWithoutConfirm.Value = true;
 		}
 
-		private Stock NewStock(string product, decimal retailCost, decimal quantity, bool vitallyImportant = false)
+		public void Dispose()
+		{
+			if (shell != null)
+				((IDeactivate)shell).Deactivate(true);
+		}
+
+		private async Task Answer(IResult result)
+		{
+			if (result is TaskResult task)
+				await task.Task;
+			else if (((DialogResult)result).Model is AuthEmployee auth)
+				auth.CurrentLogin.Value = login;
+			else if (((DialogResult)result).Model is Checkout checkout) {
+				pay(checkout);
+				checkout.OK();
+			}
+			else {
+				var screen = (IScreen)((DialogResult)result).Model;
+				screen.Activate();
+				await answer(screen);
+			}
+		}
+
+		private static async Task Until(Func<bool> done)
+		{
+			for (var i = 0; i < 100 && !done(); i++)
+				await Task.Delay(50);
+			Assert.True(done());
+		}
+
+		private async Task<Stock> NewStock(string product, decimal retailCost, decimal quantity, bool vitallyImportant = false)
 		{
 			var stock = new Stock {
 				Product = product, ProductGuidId = Guid.NewGuid(), CatalogGuidId = Guid.NewGuid(), Address = address,
 				Status = StockStatus.Available, Quantity = quantity, RetailCost = retailCost, SupplierCost = retailCost / 2,
 				VitallyImportant = vitallyImportant,
 			};
-			env?.Session(s => s.Save(stock)).Wait();
+			await env.Session(s => s.Save(stock));
 			return stock;
 		}
 
-		// Frontend.NewCheck and AddStock.
-		private Check NewCheck(params (Stock stock, uint quantity)[] lines)
+		// Ctrl+F: the lots of the address are listed, the cashier types the quantity of one and takes it.
+		private Task Add(Stock stock, uint quantity)
 		{
-			var check = new Check {
-				Address = address, Date = SystemTime2.Now(), CheckType = CheckType.SaleBuyer, Clerk = login.Name,
-				Rounding = env?.Settings.Value.CheckRounding ?? Rounding.None,
+			answer = async model => {
+				var search = (FindByRetailCostDialog)model;
+				await Until(() => search.CurrentItem.Value != null);
+				search.CurrentItem.Value = search.Items.Value.Single(x => x.Id == stock.Id);
+				search.CurrentItem.Value.Ordered = quantity;
+				search.EnterItem();
 			};
-			foreach (var (stock, quantity) in lines)
-				check.Lines.Add(new CheckLine(stock, quantity) { Doc = check });
-			check.UpdateStat(true);
-			return check;
+			return till.FindByRetailCost();
 		}
 
-		// Checkout.Pay, then Frontend.CloseCheck; returns the register's progress texts.
-		private List<string> Close(Check check)
+		// F7: the payment dialog, then the register; returns the progress the till showed, from the payment on.
+		private async Task<string[]> Close()
 		{
 			var steps = new List<string>();
-			var kkm = Devices.CreateKKM(env.Settings.Value, env.LocalSettings.Value, config);
-			var terminal = Devices.CreateTerminal(env.Settings.Value, env.LocalSettings.Value, config);
-			if (terminal != null && check.PaymentByCard > 0)
-				terminal.Process(check);
-			kkm.Check(app, login, check, x => steps.Add(x.Text));
-			check.Status = CheckStatus.Closed;
-			env.Session(s => {
-				check.Create(s, app, login);
-				foreach (var line in check.Lines) {
-					s.SaveOrUpdate(line);
-					var (action, stockLog) = line.UpdateStock();
-					s.SaveNotNull(action);
-					s.SaveNotNull(stockLog);
-					if (line.Stock != null)
-						s.Update(line.Stock);
-				}
-				check.BonusCard?.Save(s, check);
-				if (check.DiscountCard != null) {
-					check.DiscountCard.UpdateDiscountValue(check.RetailSum, check.DiscountSum);
-					s.Update(check.DiscountCard);
-				}
-			}).Wait();
-			return steps;
+			using (till.Status.Subscribe(steps.Add))
+				foreach (var result in till.Close())
+					await env.ResultRunner(result);
+			return steps.SkipWhile(x => x != "Печать чека").TakeWhile(x => !x.StartsWith("Позиций")).ToArray();
+		}
+
+		// F4: the return of a sale of the day, chosen in the list.
+		private async Task Return(Check sale)
+		{
+			answer = async model => {
+				var select = (SelectReturnCheck)model;
+				await Until(() => select.Items.Value.Count > 0);
+				select.CurrentItem.Value = select.Items.Value.Single(x => x.Id == sale.Id);
+				select.EnterItem();
+			};
+			foreach (var result in till.ReturnCheck())
+				await env.ResultRunner(result);
+		}
+
+		// The quantity typed into the grid. (Its inline warning is not checked: without a dispatcher the
+		// InlineEditWarning's Throttle on the current-thread scheduler clears it before it can be read.)
+		private CheckLine Enter(CheckLine line, decimal quantity)
+		{
+			till.CurrentLine.Value = line;
+			line.Quantity = quantity;
+			till.Updated();
+			return line;
 		}
 
 		private static decimal Db(string sql, object args = null)
@@ -96,24 +153,28 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public void Sale_of_two_products_in_cash_is_printed_numbered_saved_and_moves_stock()
+		public async Task Sale_of_two_products_in_cash_is_printed_numbered_saved_and_moves_stock()
 		{
-			Start();
-			var a = NewStock("Аспирин", 120.509m, 5);
-			var b = NewStock("Бинт", 99.99m, 3);
-			var check = NewCheck((a, 2), (b, 1));
-			check.Payment = 500;
+			await Start();
+			var a = await NewStock("Аспирин", 120.509m, 5);
+			var b = await NewStock("Бинт", 99.99m, 3);
+			await Add(a, 2);
+			await Add(b, 1);
+			var check = till.Check.Value;
+			pay = x => x.CashAmount.Value = 500;
 			var number = Emulator.Instance.Number;
 
-			var steps = Close(check);
+			var steps = await Close();
 
-			Assert.Equal(new[] { "Начинаем печатать чек", "Печатаем позицию 'Аспирин'", "Печатаем позицию 'Бинт'" }, steps);
+			Assert.Equal(new[] { "Печать чека", "Начинаем печатать чек", "Печатаем позицию 'Аспирин'", "Печатаем позицию 'Бинт'" }, steps);
 			Assert.Equal(KKMStatus.Printed, check.KKMStatus);
 			Assert.Equal((number + 1).ToString(), check.KKMCheckNumber);
 			Assert.Equal(340.99m, check.Sum);
 			Assert.Equal(340.99m, check.PaymentByCash);
-			Assert.Equal("7-00000001", check.NumberDoc);
-			Assert.Equal(340.99m, Db("select Sum from Checks where Id = @Id and Status = 0 and LoginId = 3", check));
+			Assert.Equal(500m, check.Payment);
+			Assert.Equal($"{env.App.Value.Id}-00000001", check.NumberDoc);
+			Assert.NotSame(check, till.Check.Value);
+			Assert.Equal(340.99m, Db("select Sum from Checks where Id = @Id and Status = 0 and LoginId = @loginId", new { check.Id, loginId = login.Id }));
 			Assert.Equal(2, Db("select count(*) from CheckLines where DocId = @Id", check));
 			Assert.Equal(3, Db("select Quantity from Stocks where Id = @Id", a));
 			Assert.Equal(2, Db("select Quantity from Stocks where Id = @Id", b));
@@ -121,98 +182,97 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public void Mixed_payment_goes_through_the_terminal_before_the_register_and_a_decline_prints_nothing()
+		public async Task Mixed_payment_goes_through_the_terminal_before_the_register_and_a_decline_prints_nothing()
 		{
-			Start();
-			env.Settings.Value.CheckRounding = Rounding.To1_00;
-			var check = NewCheck((NewStock("Аспирин", 120.50m, 5), 1));
-			check.PaymentByCard = 100;
-			check.UpdateStat(false);
+			await Start(x => x.CheckRounding = Rounding.To1_00);
+			await Add(await NewStock("Аспирин", 120.50m, 5), 1);
+			var check = till.Check.Value;
 			Assert.Equal(0.50m, check.SumRounding);
-			Assert.Equal(20m, check.PaymentByCash);
+			pay = x => { x.CardAmount.Value = 100; x.CashAmount.Value = 20; };
 
 			env.LocalSettings.Value.DebugTerminalFault = true;
-			var e = Assert.Throws<TerminalException>(() => Close(check));
+			var e = await Assert.ThrowsAsync<TerminalException>(Close);
 			Assert.Equal(521, e.ErrorCode);
+			Assert.Equal(20m, check.PaymentByCash);
 			Assert.Equal(KKMStatus.None, check.KKMStatus);
 			Assert.Equal(CheckStatus.Open, check.Status);
+			Assert.Same(check, till.Check.Value);
 
 			env.LocalSettings.Value.DebugTerminalFault = false;
-			Close(check);
+			await Close();
 			Assert.Equal(KKMStatus.Printed, check.KKMStatus);
 			Assert.Equal(100m, Db("select PaymentByCard from Checks where Id = @Id", check));
 		}
 
 		[Fact]
-		public void Register_fault_leaves_the_check_open_and_unsaved_and_the_next_try_prints_it_once()
+		public async Task Register_fault_leaves_the_check_open_and_unsaved_and_the_next_try_prints_it_once()
 		{
-			Start();
-			var stock = NewStock("Аспирин", 100m, 5);
-			var check = NewCheck((stock, 1));
+			await Start();
+			await Add(await NewStock("Аспирин", 100m, 5), 1);
+			var check = till.Check.Value;
 			var number = Emulator.Instance.Number;
 
 			env.LocalSettings.Value.DebugKKMFault = true;
-			Assert.Throws<KKMException>(() => Close(check));
+			await Assert.ThrowsAsync<KKMException>(Close);
 			Assert.Equal(CheckStatus.Open, check.Status);
+			Assert.Same(check, till.Check.Value);
 			Assert.Equal(number, Emulator.Instance.Number);
 			Assert.Equal(0, Db("select count(*) from Checks"));
 			Assert.Equal(5, Db("select Quantity from Stocks"));
 
 			env.LocalSettings.Value.DebugKKMFault = false;
-			Close(check);
+			await Close();
 			Assert.Equal((number + 1).ToString(), check.KKMCheckNumber);
 			Assert.Equal(1, Db("select count(*) from Checks"));
 			Assert.Equal(4, Db("select Quantity from Stocks"));
 		}
 
 		[Fact]
-		public void Register_service_on_the_emulator_reports_and_records_cash_in_and_out()
+		public async Task Register_service_prints_reports_and_records_cash_in_and_out_that_the_cash_operations_list()
 		{
-			Start();
-			var kkm = Devices.CreateKKM(env.Settings.Value, env.LocalSettings.Value, config);
-			Assert.Same(Emulator.Instance, kkm);
+			await Start();
+			shell.ShowKktService();
+			var service = (KktService)shell.ActiveItem;
+			await Until(() => service.Address != null);
+			Assert.Same(Emulator.Instance, service.Kkm);
 
-			// Kkt.KktService: X and Z reports, then the register first and the cash operation after it.
-			kkm.XReport(app, login);
-			kkm.ZReport(app, login);
-			kkm.DepositCash(app, login, 500);
-			env.Session(s => CashOperation.Deposit(s, login, address, 500)).Wait();
-			kkm.WithdrawalCash(app, login, 200);
-			env.Session(s => CashOperation.Withdrawal(s, login, address, 200)).Wait();
+			await service.XReport();
+			Assert.Equal("X-отчет напечатан", service.Status.Value);
+			// KktService.ZReport asks SlimScreen.Confirm first (Manager.Question, WPF's MessageBoxButton): the register's call.
+			service.Kkm.ZReport(env.App.Value, env.Login.Value);
+			service.Amount.Value = 500;
+			await service.DepositCash();
+			service.Amount.Value = 200;
+			await service.WithdrawalCash();
+			Assert.Equal("Изъято 200.00", service.Status.Value);
 
-			Assert.Equal(new[] { "Withdrawal:200.00:3", "Deposite:-500.00:3" },
-				env.Query(s => s.Query<CashOperation>().OrderBy(x => x.Type).ToList()).Result.Select(x => $"{x.Type}:{x.Amount:0.00}:{x.LoginId}"));
+			shell.ShowCashOperations();
+			var operations = (CashOperations)shell.ActiveItem;
+			await Until(() => operations.Items.Value?.Count == 2);
+			Assert.Equal(new[] { "Withdrawal:200.00", "Deposite:-500.00" },
+				operations.Items.Value.OrderBy(x => x.Type).Select(x => $"{x.Type}:{x.Amount:0.00}"));
+			Assert.All(operations.Items.Value, x => Assert.Equal(login.Id, x.LoginId));
+			Assert.Equal(-300m, operations.Stat.Value.Single().Amount.Value);
 			env.Settings.Value.CheckPrintingType = CheckPrintingType.None;
-			Assert.IsType<Nope>(Devices.CreateKKM(env.Settings.Value, env.LocalSettings.Value, config));
+			Assert.IsType<Nope>(service.Kkm);
 		}
 
 		[Fact]
-		public void Return_of_part_of_a_check_puts_the_part_back_and_keeps_the_sale()
+		public async Task Return_of_part_of_a_check_puts_the_part_back_and_keeps_the_sale()
 		{
-			Start();
-			var stock = NewStock("Аспирин", 100m, 5);
-			var sale = NewCheck((stock, 3));
-			Close(sale);
-			var loaded = env.Query(s => Check.Query(s).Where(x => x.Id == sale.Id).FetchMany(x => x.Lines).ThenFetch(x => x.Stock).ToList()[0]).Result;
+			await Start();
+			await Add(await NewStock("Аспирин", 100m, 5), 3);
+			var sale = till.Check.Value;
+			await Close();
 
-			// Frontend.ReturnCheck
-			var check = NewCheck();
-			check.CheckType = CheckType.CheckReturn;
-			check.OwnerCheck = loaded;
-			foreach (var line in loaded.Lines) {
-				var copy = line.Clone();
-				copy.Doc = check;
-				copy.ConfirmedQuantity = 0;
-				copy.AvialibleReturn = line.Quantity;
-				check.Lines.Add(copy);
-			}
-			var returned = check.Lines[0];
-			Assert.False(returned.TryUpdateQuantity(5, out var error));
+			await Return(sale);
+			var check = till.Check.Value;
+			Assert.Equal(CheckType.CheckReturn, check.CheckType);
+			var returned = Enter(check.Lines.Single(), 5);
 			Assert.Equal(3, returned.Quantity);
-			Assert.NotNull(error);
-			Assert.True(returned.TryUpdateQuantity(1, out _));
+			Enter(returned, 1);
 			Assert.Equal(100m, check.Sum);
-			Close(check);
+			await Close();
 
 			Assert.Equal(3, Db("select Quantity from Stocks"));
 			Assert.Equal(3, Db("select Quantity from CheckLines where DocId = @Id", sale));
@@ -221,92 +281,106 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public void Card_discount_kinds_price_the_lines()
+		public async Task Card_discount_kinds_price_the_lines()
 		{
-			Start();
-			var a = NewStock("Аспирин", 200m, 5);
-			var b = NewStock("Бинт", 100m, 5, vitallyImportant: true);
-			decimal[] Prices(DiscountType type, DiscountCard card = null)
+			await Start();
+			var a = await NewStock("Аспирин", 200m, 5);
+			var b = await NewStock("Бинт", 100m, 5, vitallyImportant: true);
+			await Add(a, 1);
+			await Add(b, 1);
+			var check = till.Check.Value;
+			// The card as Frontend applies it (a scan or EnterDiscountCard), after Ctrl+F2 cleared the last one.
+			async Task<decimal[]> Prices(DiscountType type, DiscountCard card = null)
 			{
-				var check = NewCheck((a, 1), (b, 1));
+				await till.ClearDiscount();
 				type.IsActive = true;
 				var applied = check.ApplyDiscountCard(card ?? new DiscountCard(type, address, "1234", "Иванов"));
 				Assert.Equal(check.Lines.Sum(x => x.Sum), check.Sum);
 				Assert.Equal(300 - check.Sum, check.DiscountSum);
-				return applied ? check.Lines.Select(x => x.Price.Value).ToArray() : null;
+				return applied ? check.Lines.Select(x => x.Price ?? x.RetailCost.Value).ToArray() : null;
 			}
-			DiscountType Type(DiscountAlgorithmEnum kind, decimal value, decimal vital = 0)
+			DiscountType Kind(DiscountAlgorithmEnum kind, decimal value, decimal vital = 0)
 				=> new DiscountType(address, Rounding.None) { DiscountAlgorithmId = kind, DiscountValue = value, DiscountValueVitallyImportant = vital };
 
-			Assert.Equal(new[] { 180m, 95m }, Prices(Type(DiscountAlgorithmEnum.Fix, 10, 5)));
-			Assert.Equal(new[] { 180m, 100m }, Prices(Type(DiscountAlgorithmEnum.ReleaseOfConcessional, 10)));
-			var ignoreVital = Type(DiscountAlgorithmEnum.Fix, 10, 5);
+			Assert.Equal(new[] { 180m, 95m }, await Prices(Kind(DiscountAlgorithmEnum.Fix, 10, 5)));
+			Assert.Equal(new[] { 180m, 100m }, await Prices(Kind(DiscountAlgorithmEnum.ReleaseOfConcessional, 10)));
+			var ignoreVital = Kind(DiscountAlgorithmEnum.Fix, 10, 5);
 			ignoreVital.IgnoreVitallyImportant = true;
-			Assert.Equal(new[] { 180m, 100m }, Prices(ignoreVital));
-			// Cumulative: the tier of the card's amount, the vitally important drugs at the same rate.
-			var cumulative = Type(DiscountAlgorithmEnum.Cumulative, 0);
-			cumulative.Ranges.Add(new DiscountRange(cumulative, 3, 0, 5000));
-			cumulative.Ranges.Add(new DiscountRange(cumulative, 5, 5000));
-			cumulative.Name = "Накопительная";
-			cumulative.IsActive = true;
-			env.Session(s => { s.Save(cumulative); s.Save(new DiscountCard(cumulative, address, "1234", "Иванов")); }).Wait();
-			var card = env.Query(s => DiscountCard.Find(s, "1234")).Result;
-			card.UpdateDiscountValue(4999, 0);
-			Assert.Equal(new[] { 194m, 97m }, Prices(cumulative, card));
-			card.UpdateDiscountValue(1, 0);
-			Assert.Equal(new[] { 190m, 95m }, Prices(cumulative, card));
-			var sale = NewCheck((a, 1));
-			sale.ApplyDiscountCard(card);
-			Close(sale);
-			Assert.Equal(5200m, Db("select Amount from DiscountCards"));
+			Assert.Equal(new[] { 180m, 100m }, await Prices(ignoreVital));
 			// Below the threshold, an excluded product, the type's rounding and the minimum markup.
-			var threshold = Type(DiscountAlgorithmEnum.Fix, 10);
+			var threshold = Kind(DiscountAlgorithmEnum.Fix, 10);
 			threshold.LowerThreshold = 301;
-			Assert.Equal(new[] { 200m, 100m }, Prices(threshold));
-			var excluded = Type(DiscountAlgorithmEnum.Fix, 10, 10);
+			Assert.Equal(new[] { 200m, 100m }, await Prices(threshold));
+			var excluded = Kind(DiscountAlgorithmEnum.Fix, 10, 10);
 			excluded.Lines.Add(new ProductWithoutDiscount(excluded, new Product { GuidId = b.ProductGuidId }));
-			Assert.Equal(new[] { 180m, 100m }, Prices(excluded));
+			Assert.Equal(new[] { 180m, 100m }, await Prices(excluded));
 			var rounded = new DiscountType(address, Rounding.To1_00) { DiscountAlgorithmId = DiscountAlgorithmEnum.Fix, DiscountValue = 3.3m, MinMarkupPercent = 95 };
-			Assert.Equal(new[] { 195m, 100m }, Prices(rounded));
+			Assert.Equal(new[] { 195m, 100m }, await Prices(rounded));
 			// Schedule: only inside a window of the weekday.
-			var schedule = Type(DiscountAlgorithmEnum.Schedule, 10);
+			var schedule = Kind(DiscountAlgorithmEnum.Schedule, 10);
 			schedule.Schedules.Add(new DiscountSchedule(schedule, DayOfWeek.Monday, "09:00", "18:00"));
 			try {
 				SystemTime2.Now = () => new DateTime(2024, 6, 3, 17, 59, 0);
-				Assert.Equal(new[] { 180m, 100m }, Prices(schedule));
+				Assert.Equal(new[] { 180m, 100m }, await Prices(schedule));
 				SystemTime2.Now = () => new DateTime(2024, 6, 3, 18, 0, 0);
-				Assert.Equal(new[] { 200m, 100m }, Prices(schedule));
+				Assert.Equal(new[] { 200m, 100m }, await Prices(schedule));
 			}
 			finally {
 				SystemTime2.Now = () => DateTime.Now;
 			}
 			// A bonus kind is no card discount; another address's card is refused.
-			Assert.Null(Prices(Type(DiscountAlgorithmEnum.Bonus, 10)));
-			var other = Type(DiscountAlgorithmEnum.Fix, 10);
+			Assert.Null(await Prices(Kind(DiscountAlgorithmEnum.Bonus, 10)));
+			var other = Kind(DiscountAlgorithmEnum.Fix, 10);
 			other.Address = new Address(2, "Другая");
-			Assert.Throws<EndUserException>(() => Prices(other));
+			await Assert.ThrowsAsync<EndUserException>(() => Prices(other));
+			// Cumulative: the tier of the card's amount, the vitally important drugs at the same rate.
+			var cumulative = Kind(DiscountAlgorithmEnum.Cumulative, 0);
+			cumulative.Ranges.Add(new DiscountRange(cumulative, 3, 0, 5000));
+			cumulative.Ranges.Add(new DiscountRange(cumulative, 5, 5000));
+			cumulative.Name = "Накопительная";
+			cumulative.IsActive = true;
+			await env.Session(s => { s.Save(cumulative); s.Save(new DiscountCard(cumulative, address, "1234", "Иванов")); });
+			var card = await env.Query(s => DiscountCard.Find(s, "1234"));
+			card.UpdateDiscountValue(4999, 0);
+			Assert.Equal(new[] { 194m, 97m }, await Prices(cumulative, card));
+			card.UpdateDiscountValue(1, 0);
+			await env.Session(s => s.Update(card));
+			// The card typed in (EnterDiscountCard), then the sale adds its retail sum to the card's amount: 5000 + 300.
+			await till.ClearDiscount();
+			answer = model => {
+				var input = (DiscountCardNumber)model;
+				input.Number = "1234";
+				return input.OK();
+			};
+			await till.EnterDiscountCard();
+			Assert.Equal(new[] { 190m, 95m }, check.Lines.Select(x => x.Price.Value));
+			await Close();
+			Assert.Equal(5300m, Db("select Amount from DiscountCards"));
 		}
 
 		[Fact]
-		public void Bonus_card_spends_points_on_the_check_and_accrues_on_close()
+		public async Task Bonus_card_spends_points_on_the_check_and_accrues_on_close()
 		{
-			Start();
+			await Start();
 			var type = new DiscountType(address, Rounding.None) {
 				Name = "Бонусы", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Bonus,
 				BonusAccuralValue = 100, BonusPaymentValue = 0.5m, BonusPercentPayment = 20, BonusValidDays = 30,
 			};
-			var card = new BonusCard(type, address, "2000000000015", "Иванов") { Amount = 300 };
-			env.Session(s => { s.Save(type); s.Save(card); }).Wait();
-			var check = NewCheck((NewStock("Аспирин", 200m, 5), 2), (NewStock("Бинт", 100m, 5), 1));
-			check.BonusCard = env.Query(s => BonusCard.Find(s, "2000000000015")).Result;
+			await env.Session(s => { s.Save(type); s.Save(new BonusCard(type, address, "2000000000015", "Иванов") { Amount = 300 }); });
+			await Add(await NewStock("Аспирин", 200m, 5), 2);
+			await Add(await NewStock("Бинт", 100m, 5), 1);
+			// As a scan of the card sets it (EnterBonusCard fails: BonusCard.GetByBarcodeOrPhone fetches two bags).
+			var check = till.Check.Value;
+			check.BonusCard = await env.Query(s => BonusCard.Find(s, "2000000000015"));
 
-			// 100 points are worth 50: the dearer line takes them, up to 20 % of its price.
+			// No screen spends points yet (nothing calls BonusCard.Apply): 100 points are worth 50, the dearer line
+			// takes them, up to 20 % of its price.
 			check.BonusCard.AmountTemp = 100;
 			check.BonusCard.Apply(check);
 			Assert.Equal(new[] { 175m, 100m }, check.Lines.Select(x => x.Price.Value));
 			Assert.Equal(450m, check.Sum);
 			Assert.Equal(100m, check.BonusAmountInPoints);
-			Close(check);
+			await Close();
 
 			// 300 - 100 spent + 450 / 100 earned.
 			Assert.Equal(204m, Db("select amount from bonus_cards"));
@@ -316,31 +390,29 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public void Gift_card_is_sold_at_its_nominal_once_and_is_not_returned()
+		public async Task Gift_card_is_sold_at_its_nominal_once_and_is_not_returned()
 		{
-			Start();
-			var group = new GiftCardsGroup("Сертификат 1000") { Nominal = 1000, UseBarcode = true };
-			var card = new GiftCard { GiftCardsGroup = group, Barcode = "2900000000017" };
-			env.Session(s => { s.Save(group); s.Save(card); }).Wait();
-			var check = NewCheck();
-			var line = new CheckLine(card) { Doc = check };
-			check.Lines.Add(line);
+			await Start();
+			var group = new GiftCardsGroup("Сертификат 1000") { Nominal = 1000, UseBarcode = true, Status = DocStatus.Closed };
+			await env.Session(s => { s.Save(group); s.Save(new GiftCard { GiftCardsGroup = group, Barcode = "2900000000017" }); });
+			answer = model => {
+				var input = (GiftCardNumber)model;
+				input.Number = "2900000000017";
+				return input.OK();
+			};
+			await till.SaleGiftCard();
+			var sale = till.Check.Value;
+			var line = Enter(sale.Lines.Single(), 2);
 
-			Assert.False(line.TryUpdateQuantity(2, out _));
 			Assert.Equal(1, line.Quantity);
-			Assert.Equal(1000m, check.Sum);
+			Assert.Equal(1000m, sale.Sum);
 			Assert.Equal(1000m * 20 / 120, line.NdsAmount.Value);
-			Close(check);
+			await Close();
 			Assert.Equal(1000m, Db("select Sum from Checks"));
 
-			var refund = NewCheck();
-			refund.CheckType = CheckType.CheckReturn;
-			var back = line.Clone();
-			back.Doc = refund;
-			refund.Lines.Add(back);
-			Assert.False(back.TryUpdateQuantity(1, out var error));
+			await Return(sale);
+			var back = Enter(till.Check.Value.Lines.Single(), 1);
 			Assert.Equal(0, back.Quantity);
-			Assert.Contains("возврату не подлежат", error);
 		}
 	}
 }

@@ -176,6 +176,9 @@ namespace DrateMex.Net.Client.Config.NHibernate
 
 		private static string ColumnName(Type entity, PropertyInfo property)
 		{
+			// A lot keeps the ids of its waybill and waybill line as WaybillGuidId, WaybillLineGuidId (the SQL reads them so).
+			if (entity.Name == "Stock" && (property.Name == "WaybillId" || property.Name == "WaybillLineId"))
+				return property.Name.Replace("Id", "GuidId");
 			var snake = IsModernType(entity) || property.IsDefined(typeof(SnakeCaseAttribute), true);
 			var name = snake ? SnakeCase(property.Name) : property.Name;
 			if (IsEntity(property.PropertyType))

@@ -348,7 +348,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 					s.SaveNotNull(action);
 					s.SaveNotNull(stockLog);
 					if (line.Stock != null)
-						s.Update(line.Stock);
+						s.Update(typeof(Stock).FullName, line.Stock); // a lot found by a search is an OrderedStock
 				}
 				check.BonusCard?.Save(s, check);
 				if (check.DiscountCard != null) {
@@ -541,10 +541,14 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			if (select.WasCancelled || select.CurrentItem.Value == null)
 				yield break;
 			var sale = select.CurrentItem.Value;
+			// The list holds the checks without their lines.
+			var lines = new List<CheckLine>();
+			yield return new TaskResult(Query(s => lines.AddRange(s.Query<CheckLine>().Where(x => x.Doc.Id == sale.Id)
+				.Fetch(x => x.Doc).Fetch(x => x.Stock).Fetch(x => x.GiftCard).ToList())));
 			var check = NewCheck();
 			check.CheckType = CheckType.CheckReturn;
 			check.OwnerCheck = sale;
-			foreach (var line in sale.Lines) {
+			foreach (var line in lines) {
 				var copy = line.Clone();
 				copy.Doc = check;
 				copy.ConfirmedQuantity = 0;
