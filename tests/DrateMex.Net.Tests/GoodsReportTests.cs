@@ -15,7 +15,8 @@ using App = DrateMex.Net.Client.Models.App;
 namespace DrateMex.Net.Tests
 {
 	// The goods reports through their screens' own queries, on a lot on hand at the start (a snapshot), a check
-	// that sold 3 of it and a write-off of 2, made as the cash desk and the write-off screen make them.
+	// that sold 3 of it and a write-off of 2, made as the cash desk and the write-off screen make them; the lots'
+	// ledger (StockActions) the movement-date balances read is written by the postings themselves.
 	[Collection("Database")]
 	public class GoodsReportTests
 	{
@@ -67,22 +68,33 @@ namespace DrateMex.Net.Tests
 			=> rows.Where(x => x.Description?.Trim() == description).Select(x => (x.SupplierSum, x.RetailSum)).Single();
 
 		[Fact]
-		public void Goods_report_by_movement_date_gives_balances_sales_and_writeoff()
+		public async Task Goods_report_by_movement_date_closes_with_opening_plus_receipts_less_issues()
 		{
-			env.Session(s => s.Save(new StockSnapshoot { StockId = stock.Id, Date = DateTime.Today, Quantity = 10 })).Wait();
+			await env.Session(s => s.Save(new StockSnapshoot { StockId = stock.Id, Date = DateTime.Today, Quantity = 10 }));
+			// A waybill of 5 at supplier 80, retail 120 (400 / 600), posted as the waybill screens post it.
+			var waybill = new Waybill { Address = address, AddressName = address.Name, DocumentDate = DateTime.Today, IsCreatedByUser = true, ProviderDocumentId = "4711", SupplierName = "Протек" };
+			waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = "Анальгин", Quantity = 5, SupplierCost = 80, RetailCost = 120 });
+			await env.Session(s => { s.Save(waybill); s.Save(waybill.Lines[0]); });
+			await using (var s = await env.SessionAsync()) {
+				await BaseDoc.PostDocument(await BaseDoc.GetDocument(s, Contract.InventoryDocType.Waybill, waybill.Id), s, null, null, login);
+				await s.Commit();
+			}
 			SellAndWriteOff();
 			var report = new GoodsReport { Addresses2 = { Value = Selected(address, true) } };
 			report.Begin.Value = report.End.Value = DateTime.Today;
 
-			report.Generate().Wait();
+			await report.Generate();
 
 			var rows = report.Items.Value;
 			Assert.Equal((600m, 1000m), Sums(rows, "Остаток на начало периода"));
+			Assert.Equal((400m, 600m, "Протек"), rows.Where(x => x.Document == "Приходная накладная").Select(x => (x.SupplierSum, x.RetailSum, x.Counterparty)).Single());
+			Assert.Equal((400m, 600m), Sums(rows, "Итого по приходу"));
 			// Sales 3 x 60 / 3 x 100; write-off 2 x 60 / 2 x 100; issues 180 + 120 / 300 + 200.
 			Assert.Equal((180m, 300m), Sums(rows, "Продажи по кассе"));
 			Assert.Equal((120m, 200m), rows.Where(x => x.Document == "Списание").Select(x => (x.SupplierSum, x.RetailSum)).Single());
 			Assert.Equal((300m, 500m), Sums(rows, "Итого по расходу"));
-			Assert.Equal((0m, 0m), Sums(rows, "Итого по приходу"));
+			// 600 + 400 - 300 = 700; 1000 + 600 - 500 = 1100 (5 left of the lot at 60 / 100, the 5 received at 80 / 120).
+			Assert.Equal((700m, 1100m), Sums(rows, "Остаток на конец периода"));
 		}
 
 		[Fact]

@@ -151,6 +151,7 @@ namespace DrateMex.Net.Client.Models
 				stock.Status = line.IsMarking && !IsAllMarkingConfirmed ? StockStatus.OnHold : StockStatus.Available;
 				stock.IsNew = true;
 				await session.Save(stock);
+				await session.Save(StockMoves.Action(this, stock, stock.Quantity, true));
 				line.Stock = stock;
 				await session.Save(line);
 			}

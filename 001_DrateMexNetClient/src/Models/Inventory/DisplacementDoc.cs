@@ -72,6 +72,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 			var ids = docs.Select(x => x.Id).ToArray();
 			await using (var session = await Env.Current.SessionAsync()) {
 				var loaded = await session.Query<DisplacementDoc>()
+					.Fetch(x => x.Address)
+					.Fetch(x => x.DstAddress)
 					.FetchMany(x => x.Lines)
 					.ThenFetch(x => x.SrcStock)
 					.Where(x => ids.Contains(x.Id))

@@ -155,9 +155,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 					created.Add(stock);
 				}
 				if (difference > 0)
-					items.AddRange(StockMoves.Income(line.Stock, difference));
+					items.AddRange(StockMoves.Income(this, line.Stock, difference));
 				else if (difference < 0)
-					items.AddRange(StockMoves.Outcome(line.Stock, -difference));
+					items.AddRange(StockMoves.Outcome(this, line.Stock, -difference));
 				items.Add(line);
 			}
 			Status = DocStatus.Closed;

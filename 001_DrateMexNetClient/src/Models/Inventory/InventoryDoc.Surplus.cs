@@ -41,7 +41,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 			if (!IsNotPosted)
 				throw new EndUserException($"Документ {this} уже проведен");
 			foreach (var line in Lines)
-				StockMoves.Save(session, StockMoves.Income(line.Stock, line.Quantity));
+				StockMoves.Save(session, StockMoves.Income(this, line.Stock, line.Quantity));
 			SupplySum = Lines.Sum(x => x.SupplierSum);
 			RetailSum = Lines.Sum(x => x.RetailSum);
 			Status = DocStatus.Closed;

@@ -77,6 +77,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 				dst.Quantity = line.Quantity;
 				line.DstStock = dst;
 				items.Add(dst);
+				items.Add(StockMoves.Action(this, dst, line.Quantity, true));
 				items.Add(line);
 			}
 			Status = DocStatus.Closed;
@@ -109,8 +110,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 			doc.Create(session, app, login);
 			foreach (var line in Lines) {
 				if (line.DstStock != null)
-					StockMoves.Save(session, StockMoves.Outcome(line.DstStock, line.Quantity));
-				StockMoves.Save(session, StockMoves.Income(line.SrcStock, line.Quantity));
+					StockMoves.Save(session, StockMoves.Outcome(this, line.DstStock, line.Quantity));
+				StockMoves.Save(session, StockMoves.Income(this, line.SrcStock, line.Quantity));
 				var (newLine, log, reserve) = doc.AddLine(line.SrcStock, line.Quantity, line.Comment);
 				session.Save(newLine);
 				session.SaveNotNull(log);

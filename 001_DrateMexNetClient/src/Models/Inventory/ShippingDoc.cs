@@ -127,7 +127,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 			};
 			doc.Create(session, app, login);
 			foreach (var line in Lines) {
-				StockMoves.Save(session, StockMoves.Income(line.Stock, line.Quantity));
+				StockMoves.Save(session, StockMoves.Income(this, line.Stock, line.Quantity));
 				var (newLine, logs, reserves) = doc.AddLine(line.Stock, line.Price, (uint)line.Quantity);
 				session.Save(newLine);
 				session.SaveEach(logs);

@@ -9,6 +9,16 @@ namespace DrateMex.Net.Client.Models.Inventory
 		Check = 0,
 		Reassessment = 1,
 		CheckReturn = 2,
+		// The stock documents' moves; these numbers are this client's own.
+		Waybill = 3,
+		Writeoff = 4,
+		Return = 5,
+		Shipping = 6,
+		Displacement = 7,
+		Inventory = 8,
+		Inventory2 = 9,
+		Unpacking = 10,
+		Quarantine = 11,
 	}
 
 	// How the action changes the lot: nothing, decrease, increase.
@@ -35,7 +45,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 			ActionType = actionType;
 			TypeChange = typeChange;
 			ActionDate = SystemTime2.Now();
-			StockId = stock.Id;
+			this.stock = stock;
 			DocId = doc.Id;
 			DateDoc = doc.Date;
 			NumberDoc = doc.NumberDoc;
@@ -55,7 +65,10 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual ActionType ActionType { get; set; }
 		public virtual ActionTypeChange TypeChange { get; set; }
 		public virtual DateTime ActionDate { get; set; }
-		public virtual Guid StockId { get; set; }
+		// A lot made by the same posting gets its id only when written: the action reads it then.
+		private Stock stock;
+		private Guid stockId;
+		public virtual Guid StockId { get => stock?.Id ?? stockId; set { stockId = value; stock = null; } }
 		public virtual Guid DocId { get; set; }
 		public virtual DateTime DateDoc { get; set; }
 		public virtual string NumberDoc { get; set; }

@@ -24,29 +24,49 @@ namespace DrateMex.Net.Client.Models.Inventory
 			return new List<object> {
 				stock,
 				new StockLog(stock.Id, nameof(Stock.ReservedQuantity), stock.ReservedQuantity),
-				new StockReserve(stock, doc, -quantity)
+				new StockReserve(stock, doc, -quantity),
+				Action(doc, stock, quantity, false)
 			};
 		}
 
 		/// <summary>
 		/// Goods come into the free quantity of a lot (surplus, a receipt, a cancelled posting).
 		/// </summary>
-		public static List<object> Income(Stock stock, decimal quantity)
+		public static List<object> Income(BaseDoc doc, Stock stock, decimal quantity)
 		{
 			stock.Quantity += quantity;
 			stock.IsNew = true;
-			return new List<object> { stock, new StockLog(stock.Id, nameof(Stock.Quantity), stock.Quantity) };
+			return new List<object> { stock, new StockLog(stock.Id, nameof(Stock.Quantity), stock.Quantity), Action(doc, stock, quantity, true) };
 		}
 
 		/// <summary>
-		/// Free goods leave a lot without a reserve (a shortage found by a stocktaking).
+		/// Free goods leave a lot without a reserve (a shortage found by a stocktaking, a cancelled posting).
 		/// </summary>
-		public static List<object> Outcome(Stock stock, decimal quantity)
+		public static List<object> Outcome(BaseDoc doc, Stock stock, decimal quantity)
 		{
 			stock.SetQuantityNoValidate(stock.Quantity - quantity);
 			stock.IsNew = true;
-			return new List<object> { stock, new StockLog(stock.Id, nameof(Stock.Quantity), stock.Quantity) };
+			return new List<object> { stock, new StockLog(stock.Id, nameof(Stock.Quantity), stock.Quantity), Action(doc, stock, quantity, false) };
 		}
+
+		/// <summary>
+		/// The lot's ledger row (StockAction) for a move by the document: the goods reports count TypeChange 0
+		/// (NoChange) as goods in, any other as goods out.
+		/// </summary>
+		public static StockAction Action(BaseDoc doc, Stock stock, decimal quantity, bool income)
+			=> new StockAction(doc.GetDocType() switch {
+				InventoryDocType.Waybill => ActionType.Waybill,
+				InventoryDocType.Writeoff => ActionType.Writeoff,
+				InventoryDocType.Return => ActionType.Return,
+				InventoryDocType.Shipping => ActionType.Shipping,
+				InventoryDocType.Displacement => ActionType.Displacement,
+				InventoryDocType.Inventory => ActionType.Inventory,
+				InventoryDocType.Inventory2 => ActionType.Inventory2,
+				InventoryDocType.Unpacking => ActionType.Unpacking,
+				InventoryDocType.Quarantine => ActionType.Quarantine,
+				InventoryDocType.Reassessment => ActionType.Reassessment,
+				var type => throw new System.ArgumentException($"{type} does not move goods"),
+			}, income ? ActionTypeChange.NoChange : ActionTypeChange.Dec, stock, doc, quantity, 0);
 
 		/// <summary>
 		/// A document gives back what it reserved, e.g. when its line or the document goes.

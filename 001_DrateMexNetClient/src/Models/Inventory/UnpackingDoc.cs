@@ -54,6 +54,9 @@ namespace DrateMex.Net.Client.Models.Inventory
 				throw new EndUserException($"Документ {this} уже проведен");
 			foreach (var line in Lines) {
 				await StockMoves.Save(session, StockMoves.Spend(this, line.SrcStock, line.Quantity));
+				// The units made of the opened packs come in.
+				if (line.DstStock != null)
+					await session.Save(StockMoves.Action(this, line.DstStock, line.Quantity * line.DstStock.Multiplicity, true));
 				if (line.DstStock?.Status == StockStatus.InTransit) {
 					line.DstStock.Status = StockStatus.Available;
 					line.DstStock.IsNew = true;
