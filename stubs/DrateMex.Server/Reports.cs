@@ -40,7 +40,8 @@ namespace DrateMex.Server
 					continue;
 				if (!where(name => Lookup(stock, name) ?? Lookup(action, name)))
 					continue;
-				var change = (int?)action["TypeChange"] ?? 0;
+				// As the client's own reports count them: TypeChange 0 brings goods in, any other takes them out.
+				var incoming = ((int?)action["TypeChange"] ?? 0) == 0;
 				var quantity = (decimal?)action["Quantity"] ?? 0;
 				result.Add(new JObject {
 					["StockId"] = action["StockId"], ["AddressId"] = Convert.ToUInt32(Lookup(stock, "AddressId") ?? 0m),
@@ -48,8 +49,8 @@ namespace DrateMex.Server
 					["CatalogGuidId"] = stock["CatalogGuidId"], ["Catalog"] = stock["Product"],
 					["ActionDate"] = action["ActionDate"], ["DateDoc"] = action["DateDoc"], ["NumberDoc"] = action["NumberDoc"],
 					["DisplayDoc"] = action["DisplayDoc"],
-					["InQuantity"] = change == 2 ? quantity : 0, ["OutQuantity"] = change == 1 ? quantity : 0,
-					["InMultiplicy"] = change == 2 ? action["Multiplicity"] : null, ["OutMultiplicy"] = change == 1 ? action["Multiplicity"] : null,
+					["InQuantity"] = incoming ? quantity : 0, ["OutQuantity"] = incoming ? 0 : quantity,
+					["InMultiplicy"] = incoming ? action["Multiplicity"] : null, ["OutMultiplicy"] = incoming ? null : action["Multiplicity"],
 					["EndQuantity"] = (decimal?)stock["Quantity"] ?? 0, ["SupplierCost"] = stock["SupplierCost"],
 					["SupplierCostWithoutNds"] = (decimal?)stock["SupplierCostWithoutNds"] ?? 0,
 					["RetailCost"] = action["RetailCost"] ?? stock["RetailCost"], ["StockRetailCost"] = (decimal?)stock["RetailCost"] ?? 0,
