@@ -369,9 +369,13 @@ namespace DrateMex.Net.Tests
 			await env.Session(s => { s.Save(type); s.Save(new BonusCard(type, address, "2000000000015", "Иванов") { Amount = 300 }); });
 			await Add(await NewStock("Аспирин", 200m, 5), 2);
 			await Add(await NewStock("Бинт", 100m, 5), 1);
-			// As a scan of the card sets it (EnterBonusCard fails: BonusCard.GetByBarcodeOrPhone fetches two bags).
+			answer = model => {
+				var input = (BonusCardNumber)model;
+				input.Number = "2000000000015";
+				return input.OK();
+			};
+			await till.EnterBonusCard();
 			var check = till.Check.Value;
-			check.BonusCard = await env.Query(s => BonusCard.Find(s, "2000000000015"));
 
 			// No screen spends points yet (nothing calls BonusCard.Apply): 100 points are worth 50, the dearer line
 			// takes them, up to 20 % of its price.

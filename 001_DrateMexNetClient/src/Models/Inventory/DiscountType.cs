@@ -65,7 +65,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 		public virtual ISet<DiscountRange> Ranges { get; set; } = new HashSet<DiscountRange>();
 		public virtual ISet<DiscountSchedule> Schedules { get; set; } = new HashSet<DiscountSchedule>();
-		public virtual IList<ProductWithoutDiscount> Lines { get; set; } = new List<ProductWithoutDiscount>();
+		// A set: the card look-ups fetch it beside a card's list of details, and two lists cannot be fetched at once.
+		public virtual ISet<ProductWithoutDiscount> Lines { get; set; } = new HashSet<ProductWithoutDiscount>();
 		public virtual IList<DiscountBonus> Bonuses { get; set; } = new List<DiscountBonus>();
 
 		// The kinds that take a percentage off the line price.
