@@ -48,9 +48,11 @@ namespace DbMigrations
 
 			if (fresh) {
 				UpdateSchema();
-				// The sync reads the stock logs in the order of the RowId that the RowId migration adds outside the mapping.
+				// The sync reads the stock actions and logs in the order of the RowId that the RowId migration adds outside
+				// the mapping.
 				if (!DrateMex.Net.Client.Helpers.DbConnectionHelper.IsSqlite(connection))
-					connection.Execute("alter table StockLogs add column RowId int unsigned not null AUTO_INCREMENT, add unique (RowId)");
+					foreach (var table in new[] {"StockActions", "StockLogs"})
+						connection.Execute($"alter table {table} add column RowId int unsigned not null AUTO_INCREMENT, add unique (RowId)");
 				foreach (var type in schemaMigrations.Concat(dataMigrations).Where(x => !IsApplied(connection, x)))
 					connection.Insert(new SchemaMigration(type.FullName));
 				return;

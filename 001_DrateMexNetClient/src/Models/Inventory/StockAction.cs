@@ -1,4 +1,5 @@
 using System;
+using Common.NHibernate;
 using Common.Tools;
 using DrateMex.Net.Client.Helpers;
 
@@ -61,6 +62,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 		}
 
 		public virtual Guid Id { get; set; }
+		// Numbered by the database (the RowId migration), read by the sync.
+		[Ignore]
 		public virtual long RowId { get; set; }
 		public virtual ActionType ActionType { get; set; }
 		public virtual ActionTypeChange TypeChange { get; set; }
