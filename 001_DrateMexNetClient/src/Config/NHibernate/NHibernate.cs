@@ -38,6 +38,10 @@ namespace DrateMex.Net.Client.Config.NHibernate
 
 		// Columns that the reports' SQL names in snake_case on the PascalCase tables.
 		private static readonly HashSet<string> snakeColumns = new HashSet<string> { "AccountingDate" };
+		// Columns that the SQL names apart from their property (st.WaybillGuidId AS WaybillId).
+		private static readonly Dictionary<string, string> columnNames = new Dictionary<string, string> {
+			{ "Stock.WaybillId", "WaybillGuidId" }, { "Stock.WaybillLineId", "WaybillLineGuidId" }, { "Stock.ReturnedToSupplier", "returned" },
+		};
 
 		// Entities of the contract shared with the server (namespace DrateMex.Contract).
 		private static readonly HashSet<string> contractEntities = new HashSet<string> { "StockLog" };
@@ -179,6 +183,8 @@ namespace DrateMex.Net.Client.Config.NHibernate
 
 		private static string ColumnName(Type entity, PropertyInfo property)
 		{
+			if (columnNames.TryGetValue(entity.Name + "." + property.Name, out var column))
+				return column;
 			var snake = IsModernType(entity) || property.IsDefined(typeof(SnakeCaseAttribute), true) || snakeColumns.Contains(property.Name);
 			var name = snake ? SnakeCase(property.Name) : property.Name;
 			if (IsEntity(property.PropertyType))

@@ -75,24 +75,33 @@ namespace DrateMex.Net.Client.Models.Inventory
 		[SnakeCase]
 		public virtual decimal ReservedQuantity { get; set; }
 		public virtual decimal SupplyQuantity { get; set; }
+		public virtual decimal InitQuantity { get; set; }
+		[SnakeCase]
 		public virtual decimal WaitConfirmSgtinQuantity { get; set; }
 		public virtual StockStatus Status { get; set; }
 		public virtual RejectStatus RejectStatus { get; set; }
+		public virtual uint? RejectId { get; set; }
 		public virtual Address Address { get; set; }
 		public virtual string AddressName { get; set; }
 		public virtual Stock UnpackingSource { get; set; }
 		public virtual bool Unpacked { get; set; }
+		// Column "returned", as the stock search reads it.
+		public virtual bool ReturnedToSupplier { get; set; }
 		public virtual int Multiplicity { get; set; } = 1;
 
 		public virtual Guid? WaybillId { get; set; }
 		public virtual Guid WaybillLineId { get; set; }
+		public virtual uint? LegacyWaybillId { get; set; }
 		public virtual string WaybillNumber { get; set; }
 		public virtual DateTime DocumentDate { get; set; }
 		public virtual uint? SupplierId { get; set; }
 		public virtual string SupplierFullName { get; set; }
+		[SnakeCase]
 		public virtual string ShipperId { get; set; }
+		[SnakeCase]
 		public virtual Guid? CompanyId { get; set; }
 		public virtual Guid? HaltId { get; set; }
+		public virtual ulong? PromotionId { get; set; }
 
 		public virtual Guid ProductGuidId { get; set; }
 		public virtual Guid CatalogGuidId { get; set; }
@@ -105,14 +114,18 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual string SerialNumber { get; set; }
 		public virtual string Period { get; set; }
 		public virtual DateTime? Exp { get; set; }
+		[SnakeCase]
 		public virtual DateTime? DateOfManufacture { get; set; }
 		public virtual string Certificates { get; set; }
+		public virtual string RegionCert { get; set; }
+		public virtual string Category { get; set; }
 		public virtual string BillOfEntryNumber { get; set; }
 		// A lot under batch control (column control_batch, read by the stock search and the unsold goods report).
 		[SnakeCase]
 		public virtual bool ControlBatch { get; set; }
 		public virtual bool VitallyImportant { get; set; }
 		public virtual bool IsOverdue { get; set; }
+		[SnakeCase]
 		public virtual DateTime? InventoryDate { get; set; }
 		public virtual string StorageShelf { get; set; }
 		public virtual string ShopWindow { get; set; }
@@ -121,11 +134,14 @@ namespace DrateMex.Net.Client.Models.Inventory
 		// 0 unmarked, 1 one code per unit, 2 volume-sort accounting (KatMarking).
 		[SnakeCase]
 		public virtual int KatMark { get; set; }
+		[SnakeCase]
 		public virtual bool IsStrictMarking { get; set; }
 
 		public virtual decimal? ProducerCost { get; set; }
+		public virtual decimal? RegistryCost { get; set; }
 		public virtual decimal? SupplierCost { get; set; }
 		public virtual decimal? SupplierCostWithoutNds { get; set; }
+		public virtual decimal? SupplierPriceMarkup { get; set; }
 		public virtual decimal? RetailCost { get; set; }
 		public virtual decimal? RetailMarkup { get; set; }
 		public virtual int? Nds { get; set; }
@@ -133,6 +149,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 		public virtual string InternetOrderId { get; set; }
 		public virtual string InternetOrderPhone { get; set; }
+		public virtual DateTime? InternetOrderDate { get; set; }
+		public virtual decimal? InternetOrderSum { get; set; }
 
 		/// <summary>
 		/// A lot is marked once its goods carry codes: a marking category and a known GTIN.
