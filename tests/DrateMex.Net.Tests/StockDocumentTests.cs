@@ -55,8 +55,7 @@ namespace DrateMex.Net.Tests
 
 		private void On<T>(Func<T, Task> answer) where T : SlimScreen => answers[typeof(T)] = x => answer((T)x);
 
-		// The editors add a lot picked in the stock search (or scanned) through Add(stock); the search itself fails on
-		// this schema (StockSearch.LoadItems1 reads stocks columns the Stock mapping names otherwise), so the lot is
+		// The editors add a lot picked in the stock search (StockSearchTests) or scanned through Add(stock): the lot is
 		// handed to Add(stock) and the quantity dialog answered as the user does.
 		private void Quantity(decimal quantity) => On<EditStock>(x => {
 			x.Stock.Value.Quantity = quantity;
@@ -202,8 +201,8 @@ namespace DrateMex.Net.Tests
 				return Task.CompletedTask;
 			});
 			await list.Create();
-			// The editor adds lines only through the stock search (EditDisplacementDoc.Add()), which fails on this
-			// schema: the model adds the line as the editor does.
+			// The editor adds lines through the stock search (EditDisplacementDoc.Add(), StockSearchTests): here the
+			// model adds the line as the editor does.
 			var doc = await Loaded((await Editor<EditDisplacementDoc>()).Doc);
 			var (line, log, reserve) = doc.AddLine(stock, 4);
 			await SaveLine(doc, line, stock, log, reserve);
