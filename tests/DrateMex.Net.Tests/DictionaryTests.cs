@@ -36,6 +36,11 @@ namespace DrateMex.Net.Tests
 			public override bool Confirm(string question) { Asked = question; return true; }
 		}
 
+		private class AnsweredInsuranceCompanies : InsuranceCompanies
+		{
+			public override bool Confirm(string question) => true;
+		}
+
 		// The program's database start, signed in as a user who may write reference books.
 		private static Env Start(params object[] rows)
 		{
@@ -66,6 +71,12 @@ namespace DrateMex.Net.Tests
 			fill(dialog);
 			await ok(dialog);
 			Assert.False(dialog.WasCancelled);
+		}
+
+		// Every dialog the screen shows through Env.ResultRunner is of type T, answered by fill and ok.
+		private static void Dialogs<T>(Env env, Action<T> fill, Func<T, Task> ok) where T : SlimScreen, ICancelable
+		{
+			env.ResultRunner = x => Answer((T)((DialogResult)x).Model, fill, ok);
 		}
 
 		[Fact]
@@ -165,6 +176,39 @@ namespace DrateMex.Net.Tests
 
 			Assert.Equal($"Невозможно выполнить удаление контрагента Ромашка, т.к. с ним связаны документы: \"{waybill.DisplayName}\" №{waybill.NumberDoc} от {waybill.Date:d}.", refused.Message);
 			Assert.Equal("Ромашка", (await Shown(() => screen.Items.Value, x => x.Count == 1)).Single().Name);
+		}
+
+		[Fact]
+		public async Task Insurance_company_is_added_edited_and_hidden()
+		{
+			var env = Start();
+			var screen = Open(new AnsweredInsuranceCompanies());
+			var (name, inn) = ("", "");
+			Dialogs<EditInsuranceCompany>(env, d => {
+				(d.Item.Value.Name, d.Item.Value.FullName, d.Item.Value.Inn) = (name, "АО " + name, inn);
+				(d.Item.Value.Address, d.Item.Value.OrgFullName) = ("Москва", "АО " + name);
+			}, d => d.OK());
+			(name, inn) = ("Согаз", "7736035485");
+			await screen.Add();
+			(name, inn) = ("Ингосстрах", "7705042179");
+			await screen.Add();
+			var items = await Shown(() => screen.Items.Value, x => x?.Count == 2);
+			Assert.Equal(new[] {"Ингосстрах", "Согаз"}, items.Select(x => x.Name));
+
+			// EnterItem shows the dialog through DialogResult.ExecuteAsync (a WPF window): built as it builds it.
+			screen.CurrentItem.Value = items[1];
+			await Answer(new EditInsuranceCompany(items[1].Id), d => d.Item.Value.Name = "Согаз-Мед", d => d.OK());
+			items = await Shown(() => screen.Items.Value, x => x[1].Name == "Согаз-Мед");
+			screen.SearchText.Value = "7705";
+			Assert.Equal("Ингосстрах", (await Shown(() => screen.Items.Value, x => x.Count == 1)).Single().Name);
+			screen.SearchText.Value = "";
+			items = await Shown(() => screen.Items.Value, x => x.Count == 2);
+
+			screen.CurrentItem.Value = items[0];
+			await screen.Delete();
+
+			Assert.Equal("Согаз-Мед", (await Shown(() => screen.Items.Value, x => x.Count == 1)).Single().Name);
+			Assert.True(env.Query(s => s.Get<InsuranceCompany>(items[0].Id)).Result.Hidden);
 		}
 	}
 }
