@@ -354,6 +354,15 @@ namespace Caliburn.Micro
 					return base.EnsureItem(newItem);
 				}
 
+				// The previous item is deactivated, not closed: it stays in Items to be returned to.
+				public override void ActivateItem(T item)
+				{
+					if (item != null && item.Equals(ActiveItem))
+						base.ActivateItem(item);
+					else
+						ChangeActiveItem(item, false);
+				}
+
 				public override void DeactivateItem(T item, bool close)
 				{
 					if (item == null)

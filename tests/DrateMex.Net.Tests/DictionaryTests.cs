@@ -41,6 +41,12 @@ namespace DrateMex.Net.Tests
 			public override bool Confirm(string question) => true;
 		}
 
+		private class AnsweredDiscountTypes : DiscountTypes
+		{
+			public string Asked;
+			public override bool Confirm(string question) { Asked = question; return true; }
+		}
+
 		// The program's database start, signed in as a user who may write reference books.
 		private static Env Start(params object[] rows)
 		{
@@ -54,6 +60,19 @@ namespace DrateMex.Net.Tests
 		{
 			((IActivate)screen).Activate();
 			return screen;
+		}
+
+		// The program's shell, for screens that open others in it (Shell.Navigate).
+		private static ShellViewModel Shell(Env env)
+		{
+			Program.ConfigureLogging(env.Config);
+			return new ShellViewModel(env);
+		}
+
+		// The screen on top of the shell, activated as the shell's window would activate it.
+		private static T Top<T>(ShellViewModel shell) where T : SlimScreen
+		{
+			return Open((T)shell.ActiveItem);
 		}
 
 		// Screens load and reload in the background: waits for the value the user would see.
@@ -209,6 +228,45 @@ namespace DrateMex.Net.Tests
 
 			Assert.Equal("Согаз-Мед", (await Shown(() => screen.Items.Value, x => x.Count == 1)).Single().Name);
 			Assert.True(env.Query(s => s.Get<InsuranceCompany>(items[0].Id)).Result.Hidden);
+		}
+
+		[Fact]
+		public async Task Discount_type_is_created_edited_and_deleted_its_cards_moved_to_another()
+		{
+			var address = new Address { Name = "Аптека 1" };
+			var other = new DiscountType(address, Rounding.None) { Name = "Социальная", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Fix, DiscountValue = 3 };
+			var env = Start(address, other);
+			var shell = Shell(env);
+			shell.Navigate(new AnsweredDiscountTypes());
+			var screen = Top<AnsweredDiscountTypes>(shell);
+			await Shown(() => screen.Items.Count, x => x == 1);
+
+			screen.Create();
+			var edit = Top<EditDiscountType>(shell);
+			await Shown(() => edit.Addresses2.Value, x => x != null);
+			(edit.Doc.Value.Name, edit.Doc.Value.DiscountAlgorithmId, edit.Doc.Value.DiscountValue, edit.Doc.Value.IsActive) = ("Пенсионная", DiscountAlgorithmEnum.Fix, 5, true);
+			await edit.Save();
+			await Shown(() => screen.Items.Count, x => x == 2);
+			Assert.Equal(new[] {("Пенсионная", 5m, "Аптека 1"), ("Социальная", 3m, "Аптека 1")}, screen.Items.Select(x => (x.Name, x.DiscountValue, x.Address.Name)));
+
+			screen.CurrentItem.Value = screen.Items[0];
+			screen.Edit();
+			edit = Top<EditDiscountType>(shell);
+			await Shown(() => edit.Addresses2.Value, x => x != null);
+			(edit.Doc.Value.DiscountValue, edit.Doc.Value.IsActive) = (7, false);
+			await edit.Save();
+			await Shown(() => screen.Items, x => x[0].DiscountValue == 7);
+			var card = new DiscountCard(address) { DiscountType = screen.Items[0], Barcode = "12345678", Person = "Сидоров" };
+			env.Session(s => s.Save(card)).Wait();
+
+			// The type still has a card: DeleteDiscountType moves it to the type the user picks.
+			Dialogs<DeleteDiscountType>(env, d => d.CurrentDiscountType.Value = d.DiscountTypes.Value.Single(), d => d.Ok());
+			screen.CurrentItem.Value = screen.Items[0];
+			await screen.Delete();
+
+			Assert.Equal("Вы действительно хотите удалить скидку 'Пенсионная'?", screen.Asked);
+			Assert.Equal("Социальная", (await Shown(() => screen.Items, x => x.Count == 1)).Single().Name);
+			Assert.Equal(other.Id, env.Query(s => s.Query<DiscountCard>().Single().DiscountType.Id).Result);
 		}
 	}
 }

@@ -52,27 +52,28 @@ namespace DrateMex.Net.Client.Helpers
 			});
 		}
 
-		// Creates every NotifyValue<> field and property of the object that is still null.
+		// Creates every NotifyValue<> and ReactiveCollection<> field and property of the object that is still null.
 		public static void InitFields(this object value)
 		{
 			var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 			for (var type = value.GetType(); type != null; type = type.BaseType) {
 				foreach (var field in type.GetFields(flags | BindingFlags.DeclaredOnly)) {
-					if (IsNotifyValue(field.FieldType) && field.GetValue(value) == null)
+					if (IsInitField(field.FieldType) && field.GetValue(value) == null)
 						field.SetValue(value, Activator.CreateInstance(field.FieldType));
 				}
 				// Auto-properties are covered by their backing fields; this catches properties with other setters.
 				foreach (var property in type.GetProperties(flags | BindingFlags.DeclaredOnly)) {
-					if (IsNotifyValue(property.PropertyType) && property.CanRead && property.CanWrite
+					if (IsInitField(property.PropertyType) && property.CanRead && property.CanWrite
 						&& property.GetIndexParameters().Length == 0 && property.GetValue(value) == null)
 						property.SetValue(value, Activator.CreateInstance(property.PropertyType));
 				}
 			}
 		}
 
-		private static bool IsNotifyValue(Type type)
+		private static bool IsInitField(Type type)
 		{
-			return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(NotifyValue<>);
+			var generic = type.IsGenericType ? type.GetGenericTypeDefinition() : null;
+			return generic == typeof(NotifyValue<>) || generic == typeof(ReactiveUI.ReactiveCollection<>);
 		}
 
 		public static Style Set(this Style style, DependencyProperty property, object value)

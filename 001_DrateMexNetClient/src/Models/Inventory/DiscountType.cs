@@ -63,10 +63,11 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual DateTime? AutostartTime { get; set; }
 		public virtual DateTime? AutostopTime { get; set; }
 
+		// Sets, so that EditDiscountType can fetch all four in one query.
 		public virtual ISet<DiscountRange> Ranges { get; set; } = new HashSet<DiscountRange>();
 		public virtual ISet<DiscountSchedule> Schedules { get; set; } = new HashSet<DiscountSchedule>();
-		public virtual IList<ProductWithoutDiscount> Lines { get; set; } = new List<ProductWithoutDiscount>();
-		public virtual IList<DiscountBonus> Bonuses { get; set; } = new List<DiscountBonus>();
+		public virtual ISet<ProductWithoutDiscount> Lines { get; set; } = new HashSet<ProductWithoutDiscount>();
+		public virtual ISet<DiscountBonus> Bonuses { get; set; } = new HashSet<DiscountBonus>();
 
 		// The kinds that take a percentage off the line price.
 		[Ignore]

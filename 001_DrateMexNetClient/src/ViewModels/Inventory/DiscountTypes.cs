@@ -63,7 +63,8 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		{
 			var selectedAddresses = 
 				Addresses2.Value.Where(x => x.IsSelected).Select(x => x.Item.Id).ToArray();
-			IQueryable<DiscountType> query = s.Query<DiscountType>();
+			// Deleted discounts are hidden (DiscountType.Delete).
+			IQueryable<DiscountType> query = s.Query<DiscountType>().Where(x => !x.Hidden);
 			// Status filter: index 0 is "Active" and index 1 is "Inactive", as added in the
 			// constructor. With both or neither checked, no status filter is applied.
 			if (DiscountStatus.Value?.Count > 0)
