@@ -41,6 +41,11 @@ namespace DrateMex.Net.Tests
 			public override bool Confirm(string question) => true;
 		}
 
+		private class AnsweredBonusCards : BonusCards
+		{
+			public override bool Confirm(string question) => true;
+		}
+
 		private class AnsweredDiscountTypes : DiscountTypes
 		{
 			public string Asked;
@@ -267,6 +272,33 @@ namespace DrateMex.Net.Tests
 			Assert.Equal("Вы действительно хотите удалить скидку 'Пенсионная'?", screen.Asked);
 			Assert.Equal("Социальная", (await Shown(() => screen.Items, x => x.Count == 1)).Single().Name);
 			Assert.Equal(other.Id, env.Query(s => s.Query<DiscountCard>().Single().DiscountType.Id).Result);
+		}
+
+		[Fact]
+		public async Task Bonus_card_is_created_edited_and_hidden_through_its_screen()
+		{
+			var address = new Address { Name = "Аптека 1" };
+			var type = new DiscountType(address, Rounding.None) { Name = "Бонусы", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Bonus, BonusAccuralValue = 10, BonusPaymentValue = 1, BonusPercentPayment = 20 };
+			var env = Start(address, type);
+			var screen = Open(new AnsweredBonusCards());
+			await Shown(() => screen.DiscountTypes.Value, x => x.Count == 1);
+			Action<EditBonusCard> fill = x => (x.Doc.Value.DiscountType, x.Doc.Value.Barcode, x.Doc.Value.Person) = (x.DiscountTypes.Value.Single(), "2001", "Петров");
+			Dialogs<EditBonusCard>(env, x => fill(x), x => x.Save());
+
+			await screen.Create();
+			var card = (await Shown(() => screen.Items.Value, x => x?.Count == 1)).Single();
+			Assert.Equal(("2001", "Петров", "Бонусы", "Аптека 1"), (card.Barcode, card.Person, card.DiscountType.Name, card.AddressName));
+			screen.SelectionChanged(card);
+			fill = x => x.Doc.Value.Person = "Петров П.П.";
+			await screen.Edit();
+			card = (await Shown(() => screen.Items.Value, x => x.Single().Person != "Петров")).Single();
+			Assert.Equal(("2001", "Петров П.П."), (card.Barcode, card.Person));
+
+			screen.SelectionChanged(card);
+			await screen.Delete();
+
+			Assert.Empty(await Shown(() => screen.Items.Value, x => x.Count == 0));
+			Assert.True(env.Query(s => s.Get<BonusCard>(card.Id)).Result.Hidden);
 		}
 	}
 }
