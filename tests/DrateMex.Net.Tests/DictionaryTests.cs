@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.Helpers;
@@ -46,6 +48,11 @@ namespace DrateMex.Net.Tests
 			public override bool Confirm(string question) => true;
 		}
 
+		private class AnsweredGiftCards : GiftCards
+		{
+			public override bool Confirm(string question) => true;
+		}
+
 		private class AnsweredDiscountTypes : DiscountTypes
 		{
 			public string Asked;
@@ -74,10 +81,14 @@ namespace DrateMex.Net.Tests
 			return new ShellViewModel(env);
 		}
 
-		// The screen on top of the shell, activated as the shell's window would activate it.
-		private static T Top<T>(ShellViewModel shell) where T : SlimScreen
+		// The screen on top of the shell, activated as the shell's window would activate it, once it has loaded.
+		private static async Task<T> Top<T>(ShellViewModel shell) where T : SlimScreen
 		{
-			return Open((T)shell.ActiveItem);
+			var screen = (T)shell.ActiveItem;
+			var loaded = screen.DbReloadToken.FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
+			Open(screen);
+			await loaded;
+			return screen;
 		}
 
 		// Screens load and reload in the background: waits for the value the user would see.
@@ -243,12 +254,11 @@ namespace DrateMex.Net.Tests
 			var env = Start(address, other);
 			var shell = Shell(env);
 			shell.Navigate(new AnsweredDiscountTypes());
-			var screen = Top<AnsweredDiscountTypes>(shell);
+			var screen = await Top<AnsweredDiscountTypes>(shell);
 			await Shown(() => screen.Items.Count, x => x == 1);
 
 			screen.Create();
-			var edit = Top<EditDiscountType>(shell);
-			await Shown(() => edit.Addresses2.Value, x => x != null);
+			var edit = await Top<EditDiscountType>(shell);
 			(edit.Doc.Value.Name, edit.Doc.Value.DiscountAlgorithmId, edit.Doc.Value.DiscountValue, edit.Doc.Value.IsActive) = ("Пенсионная", DiscountAlgorithmEnum.Fix, 5, true);
 			await edit.Save();
 			await Shown(() => screen.Items.Count, x => x == 2);
@@ -256,8 +266,7 @@ namespace DrateMex.Net.Tests
 
 			screen.CurrentItem.Value = screen.Items[0];
 			screen.Edit();
-			edit = Top<EditDiscountType>(shell);
-			await Shown(() => edit.Addresses2.Value, x => x != null);
+			edit = await Top<EditDiscountType>(shell);
 			(edit.Doc.Value.DiscountValue, edit.Doc.Value.IsActive) = (7, false);
 			await edit.Save();
 			await Shown(() => screen.Items, x => x[0].DiscountValue == 7);
@@ -299,6 +308,47 @@ namespace DrateMex.Net.Tests
 
 			Assert.Empty(await Shown(() => screen.Items.Value, x => x.Count == 0));
 			Assert.True(env.Query(s => s.Get<BonusCard>(card.Id)).Result.Hidden);
+		}
+
+		[Fact]
+		public async Task Gift_card_group_is_created_its_numbers_edited_picked_and_deleted()
+		{
+			var env = Start(new Address { Name = "Аптека 1" });
+			var shell = Shell(env);
+			shell.Navigate(new AnsweredGiftCards());
+			var screen = await Top<AnsweredGiftCards>(shell);
+			await Shown(() => screen.Items.Value, x => x != null);
+
+			screen.Create();
+			var edit = await Top<EditGiftCards>(shell);
+			(edit.Doc.Value.Name, edit.Doc.Value.Nominal) = ("Подарок 500", 500);
+			foreach (var number in new[] {"0001", "0002"}) {
+				edit.NewBarcode.Value = number;
+				edit.Add();
+			}
+			await edit.Save();
+			var group = (await Shown(() => screen.Items.Value, x => x.Count == 1)).Single();
+			screen.CurrentItem.Value = group;
+			Assert.Equal(new[] {"0001", "0002"}, (await Shown(() => screen.Lines.Value, x => x?.Count == 2)).Select(x => x.Barcode));
+
+			screen.Edit();
+			edit = await Top<EditGiftCards>(shell);
+			edit.CurrentLine.Value = edit.Lines[1];
+			edit.Delete();
+			((IBarcodeAware)edit).BarcodeScanned("0003");
+			await edit.Save();
+			screen.CurrentItem.Value = (await Shown(() => screen.Items.Value, x => x[0] != group)).Single();
+			var lines = await Shown(() => screen.Lines.Value, x => x.Count == 2 && x[1].Barcode == "0003");
+			Assert.Equal(new[] {"0001", "0003"}, lines.Select(x => x.Barcode));
+			// The cashier picks one of the group's cards: the first is offered.
+			var pick = new GiftCardType(lines);
+			pick.OK();
+			Assert.Equal(("0001", false), (pick.CurrentCard.Value.Barcode, pick.WasCancelled));
+
+			await screen.Delete();
+
+			Assert.Empty(await Shown(() => screen.Items.Value, x => x.Count == 0));
+			Assert.Equal(0, env.Query(s => s.Query<GiftCard>().Count()).Result);
 		}
 	}
 }

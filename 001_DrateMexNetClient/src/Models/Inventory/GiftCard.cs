@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using DrateMex.Net.Client.Helpers;
 using NHibernate;
+using NHibernate.Linq;
 
 namespace DrateMex.Net.Client.Models.Inventory
 {
@@ -19,7 +21,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 	/// <summary>
 	/// A group (issue) of gift cards with one nominal. It is edited while Opened; posting closes
-	/// it for sale. Its cards go with it when it is deleted (cascading key of GiftCards).
+	/// it for sale. Its cards go with it when it is deleted.
 	/// </summary>
 	public class GiftCardsGroup : BaseSync
 	{
@@ -56,6 +58,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		{
 			if (Status != DocStatus.Opened)
 				throw new EndUserException("Проведенную группу сертификатов/карт удалить нельзя.");
+			session.Query<GiftCard>().Where(x => x.GiftCardsGroup.Id == Id).Delete();
 			session.Delete(this);
 		}
 	}
