@@ -53,6 +53,11 @@ namespace DrateMex.Net.Tests
 			public override bool Confirm(string question) => true;
 		}
 
+		private class AnsweredCatalogLists : CatalogLists
+		{
+			public override bool Confirm(string question) => true;
+		}
+
 		private class AnsweredDiscountTypes : DiscountTypes
 		{
 			public string Asked;
@@ -349,6 +354,50 @@ namespace DrateMex.Net.Tests
 
 			Assert.Empty(await Shown(() => screen.Items.Value, x => x.Count == 0));
 			Assert.Equal(0, env.Query(s => s.Query<GiftCard>().Count()).Result);
+		}
+
+		[Fact]
+		public async Task Catalog_list_is_added_its_lines_picked_changed_and_removed_then_the_list_hidden()
+		{
+			var env = Start(new Address { Name = "Аптека 1" }, new Catalog("Аспирин 500 мг"), new Catalog("Парацетамол 200 мг"), new Catalog("Аспирин кардио 100 мг"));
+			var shell = Shell(env);
+			shell.Navigate(new AnsweredCatalogLists());
+			var screen = await Top<AnsweredCatalogLists>(shell);
+			env.ResultRunner = async x => {
+				var model = ((DialogResult)x).Model;
+				if (model is AddCatalogList add) {
+					add.Item.Name = "Жаропонижающие";
+					await add.OK();
+				}
+				// The picker: the user selects the first two rows of the grid and presses Enter.
+				else if (model is Catalogs picker) {
+					picker.SelectedItems.AddRange((await Shown(() => Open(picker).Items.Value, v => v?.Count == 3)).Take(2));
+					picker.EnterItem();
+				}
+				else
+					await Answer((EditCatalogListItem)model, d => d.CatalogTerm.Value = "парацетамол", async d => {
+						d.CurrentCatalog.Value = (await Shown(() => d.Catalogs.Value, v => v?.Count == 1)).Single();
+						d.OK();
+					});
+			};
+
+			await screen.Add();
+			var edit = await Top<EditCatalogList>(shell);
+			await edit.Add();
+			Assert.Equal(new[] {"Аспирин 500 мг", "Аспирин кардио 100 мг"}, edit.Lines.Select(x => x.CatalogName));
+			edit.CurrentLine.Value = edit.Lines[0];
+			await edit.EditLine();
+			edit.CurrentLine.Value = edit.Lines[1];
+			await edit.Delete();
+
+			var saved = new EditCatalogList(edit.CatalogList.Value.Id);
+			await saved.Load();
+			Assert.Equal("Парацетамол 200 мг", saved.Lines.Single().CatalogName);
+			var list = (await Shown(() => screen.Items.Value, x => x?.Count == 1)).Single();
+			Assert.Equal(("Жаропонижающие", "Аптека 1"), (list.Name, list.Address.Name));
+			screen.CurrentItem.Value = list;
+			await screen.Delete();
+			Assert.Empty(await Shown(() => screen.Items.Value, x => x.Count == 0));
 		}
 	}
 }

@@ -117,6 +117,9 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 			var edit = new EditCatalogListItem(CurrentLine.Value);
 			await Dialog(edit, false, false);
+			// The dialog edits a copy it reloads: the chosen product is taken from it.
+			if (!edit.WasCancelled)
+				CurrentLine.Value.Catalog = edit.Line.Value.Catalog;
 			// Saves even when the dialog was cancelled; edits made to the line inside the dialog
 			// are kept.
 			await Save();
