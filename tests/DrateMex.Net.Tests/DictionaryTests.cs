@@ -58,6 +58,11 @@ namespace DrateMex.Net.Tests
 			public override bool Confirm(string question) => true;
 		}
 
+		private class AnsweredPriorities : Priorities
+		{
+			public override bool Confirm(string question) => true;
+		}
+
 		private class AnsweredDiscountTypes : DiscountTypes
 		{
 			public string Asked;
@@ -87,9 +92,13 @@ namespace DrateMex.Net.Tests
 		}
 
 		// The screen on top of the shell, activated as the shell's window would activate it, once it has loaded.
-		private static async Task<T> Top<T>(ShellViewModel shell) where T : SlimScreen
+		private static Task<T> Top<T>(ShellViewModel shell) where T : SlimScreen
 		{
-			var screen = (T)shell.ActiveItem;
+			return Loaded((T)shell.ActiveItem);
+		}
+
+		private static async Task<T> Loaded<T>(T screen) where T : SlimScreen
+		{
 			var loaded = screen.DbReloadToken.FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
 			Open(screen);
 			await loaded;
@@ -398,6 +407,43 @@ namespace DrateMex.Net.Tests
 			screen.CurrentItem.Value = list;
 			await screen.Delete();
 			Assert.Empty(await Shown(() => screen.Items.Value, x => x.Count == 0));
+		}
+
+		[Fact]
+		public async Task Priority_is_added_for_all_addresses_narrowed_to_one_and_hidden()
+		{
+			var address = new Address { Name = "Аптека 1" };
+			var product = new Product("Аспирин 500 мг");
+			var env = Start(address, product.Catalog, product);
+			var screen = Open(new AnsweredPriorities());
+			Func<EditPriority, Task> fill = null;
+			env.ResultRunner = async x => {
+				var dialog = await Loaded((EditPriority)((DialogResult)x).Model);
+				await fill(dialog);
+				await dialog.OK();
+			};
+
+			// The user types a part of the name and picks the product found.
+			fill = async d => {
+				d.ItemProduct.Term.Value = "аспирин";
+				d.ItemProduct.Current.Value = (await Shown(() => d.ItemProduct.Items, y => y.Count == 1)).Single();
+			};
+			await screen.Add();
+			var rule = screen.Items.Single();
+			Assert.Equal(("Аспирин 500 мг", null), (rule.Product.Name, rule.Address));
+			screen.CurrentItem.Value = rule;
+			fill = d => { d.ItemAddress.Current.Value = d.ItemAddress.Items.Single(y => y.Name == "Аптека 1"); return Task.CompletedTask; };
+			await screen.Edit();
+			screen.Update();
+			rule = (await Shown(() => screen.Items, x => x.Count == 1 && x[0].Address != null)).Single();
+			Assert.Equal(("Аспирин 500 мг", "Аптека 1"), (rule.Product.Name, rule.Address.Name));
+
+			screen.CurrentItem.Value = rule;
+			await screen.Delete();
+			screen.Update();
+
+			Assert.Empty(await Shown(() => screen.Items, x => x.Count == 0));
+			Assert.True(env.Query(s => s.Get<Priority>(rule.Id)).Result.Hidden);
 		}
 	}
 }
