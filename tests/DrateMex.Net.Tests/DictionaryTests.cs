@@ -63,6 +63,11 @@ namespace DrateMex.Net.Tests
 			public override bool Confirm(string question) => true;
 		}
 
+		private class AnsweredProductInquiries : ProductInquiryes
+		{
+			public override bool Confirm(string question) => true;
+		}
+
 		private class AnsweredDiscountTypes : DiscountTypes
 		{
 			public string Asked;
@@ -444,6 +449,34 @@ namespace DrateMex.Net.Tests
 
 			Assert.Empty(await Shown(() => screen.Items, x => x.Count == 0));
 			Assert.True(env.Query(s => s.Get<Priority>(rule.Id)).Result.Hidden);
+		}
+
+		[Fact]
+		public async Task Product_inquiries_are_added_from_the_catalogue_and_as_free_text_and_one_hidden()
+		{
+			var product = new Product("Аспирин 500 мг");
+			var env = Start(new Address { Name = "Аптека 1" }, product.Catalog, product);
+			env.Login.Value.Name = "Иванова";
+			await Shell(env).LoadAddresses();
+			// Frontend shows AddProductInquiry through its ExecuteAsync; Frontend itself needs WPF, so it is shown here.
+			foreach (var (term, comment) in new[] {("аспирин", "к пятнице"), ("Нурофен форте", "")}) {
+				var add = await Loaded(new AddProductInquiry());
+				add.ProductTerm.Value = term;
+				var found = await Shown(() => add.Products.Value, x => x != null);
+				add.CurrentProduct.Value = found.SingleOrDefault();
+				add.Comment.Value = comment;
+				await add.OK();
+				Assert.False(add.WasCancelled);
+			}
+			var screen = Open(new AnsweredProductInquiries());
+			var items = await Shown(() => screen.Items.Value, x => x?.Count == 2);
+			Assert.Equal(new[] {("Аспирин 500 мг", "к пятнице", "Иванова", "Аптека 1", true), ("Нурофен форте", "", "Иванова", "Аптека 1", false)},
+				items.OrderBy(x => x.Name).Select(x => (x.Name, x.Comment, x.Clerk, x.Address.Name, x.ProductGuidId == product.GuidId)));
+
+			screen.CurrentItem.Value = items.Single(x => x.Name == "Нурофен форте");
+			await screen.Delete();
+
+			Assert.Equal("Аспирин 500 мг", (await Shown(() => screen.Items.Value, x => x.Count == 1)).Single().Name);
 		}
 	}
 }
