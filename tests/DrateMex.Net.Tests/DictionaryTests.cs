@@ -478,5 +478,26 @@ namespace DrateMex.Net.Tests
 
 			Assert.Equal("Аспирин 500 мг", (await Shown(() => screen.Items.Value, x => x.Count == 1)).Single().Name);
 		}
+
+		[Fact]
+		public async Task Mkb_catalogue_shows_its_roots_opens_a_branch_finds_a_code_and_returns_the_leaf_path()
+		{
+			var root = new MkbCatalogName { Code = "A00-B09", Name = "Кишечные инфекции", NodeCount = 1 };
+			var env = Start(root, new MkbCatalogName { Code = "A00", Name = "Холера", ParentCode = "A00-B09", Parent = root });
+			string chosen = null;
+			var screen = new MkbCatalog(null, (node, path) => chosen = path);
+
+			var top = (await Shown(() => screen.Items.Value, x => x != null)).Single();
+			Assert.Equal(("Кишечные инфекции", 1, true), (top.Name, top.Childs.Value.Count, top.IsSelected));
+			screen.SetCurrent(top);
+			screen.EnterItem();
+			Assert.Equal("Холера", (await Shown(() => top.Childs.Value, x => x.Count == 1 && x[0].Id != top.Id)).Single().Name);
+			screen.SearchBehavior.ActiveSearchTerm.Value = "A00";
+			var found = await Shown(() => screen.Items.Value, x => x.Count == 2);
+			screen.SetCurrent(found.Single(x => x.Code == "A00"));
+			screen.EnterItem();
+
+			Assert.Equal("Справочник МКБ 10 -> A00-B09 Кишечные инфекции -> A00 Холера", chosen);
+		}
 	}
 }
