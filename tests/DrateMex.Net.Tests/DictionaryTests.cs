@@ -499,5 +499,29 @@ namespace DrateMex.Net.Tests
 
 			Assert.Equal("Справочник МКБ 10 -> A00-B09 Кишечные инфекции -> A00 Холера", chosen);
 		}
+
+		[Fact]
+		public async Task Tags_list_the_available_lots_of_the_addresses_found_by_name_and_one_is_picked()
+		{
+			var address = new Address { Name = "Аптека 1" };
+			var stock = new[] {
+				new Stock { Address = address, Product = "Аспирин", Barcode = "4601234567893", Quantity = 3, RetailCost = 150, Status = StockStatus.Available },
+				new Stock { Address = address, Product = "Бинт", Barcode = "4607000000019", Quantity = 1, RetailCost = 40, Status = StockStatus.Available },
+				// Sold out and in transit: no tag.
+				new Stock { Address = address, Product = "Вата", Quantity = 0, RetailCost = 30, Status = StockStatus.Available },
+				new Stock { Address = address, Product = "Глюкоза", Quantity = 2, RetailCost = 60, Status = StockStatus.InTransit },
+			};
+			Start(new object[] {address}.Concat(stock).ToArray());
+			var screen = Open(new Tags());
+
+			var lines = await Shown(() => screen.Lines.Value, x => x?.Count == 2);
+			Assert.Equal(new[] {("Аспирин", 150m, "Аптека 1"), ("Бинт", 40m, "Аптека 1")}, lines.Select(x => (x.Product, x.RetailCost.Value, x.AddressName)));
+			screen.SearchText.Value = "4607";
+			lines = await Shown(() => screen.Lines.Value, x => x.Count == 1);
+			var pick = new SelectTag(lines);
+			pick.CurrentItem.Value = lines[0];
+			pick.EnterItem();
+			Assert.Equal("Бинт", pick.CurrentItem.Value.Product);
+		}
 	}
 }

@@ -29,12 +29,13 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 		protected override void OnInitialize()
 		{
-			base.OnInitialize();
 			TrackDb(typeof(Stock));
 			DbReloadToken.Merge(SearchText.Changed())
 				.Throttle(Consts.TextInputLoadTimeout, UiScheduler)
 				.SelectMany(_ => RxQuery(LoadItems))
 				.Subscribe(Lines, CloseCancellation.Token);
+			// The list listens before the screen loads.
+			base.OnInitialize();
 		}
 
 		// One row per available lot of the user's addresses; the client name is that of the address's waybill
