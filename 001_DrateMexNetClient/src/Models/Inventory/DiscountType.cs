@@ -63,11 +63,12 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual DateTime? AutostartTime { get; set; }
 		public virtual DateTime? AutostopTime { get; set; }
 
+		// Sets, so that EditDiscountType can fetch all four in one query, and the card look-ups the excluded products
+		// beside a card's list of details (two lists cannot be fetched at once).
 		public virtual ISet<DiscountRange> Ranges { get; set; } = new HashSet<DiscountRange>();
 		public virtual ISet<DiscountSchedule> Schedules { get; set; } = new HashSet<DiscountSchedule>();
-		// A set: the card look-ups fetch it beside a card's list of details, and two lists cannot be fetched at once.
 		public virtual ISet<ProductWithoutDiscount> Lines { get; set; } = new HashSet<ProductWithoutDiscount>();
-		public virtual IList<DiscountBonus> Bonuses { get; set; } = new List<DiscountBonus>();
+		public virtual ISet<DiscountBonus> Bonuses { get; set; } = new HashSet<DiscountBonus>();
 
 		// The kinds that take a percentage off the line price.
 		[Ignore]
