@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Common.NHibernate;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.Controls;
 using DrateMex.Net.Client.Models;
@@ -25,10 +24,12 @@ namespace DrateMex.Net.Tests
 		private readonly App app = new App { Id = 5 };
 		private readonly Login login = new Login { Id = 3, Name = "Иванова" };
 		private readonly Stock stock;
+		private readonly Frontend till;
 
 		public GoodsReportTests()
 		{
 			login.ActiveApp = app;
+			till = Till.Open(env, app, login);
 			// 10 on hand at supplier 60, retail 100: opening 600 / 1000.
 			stock = new Stock { Address = address, Product = "Аспирин", Quantity = 10, SupplierCost = 60, RetailCost = 100, Status = StockStatus.Available };
 			env.Session(s => { s.Save(address); s.Save(stock); }).Wait();
@@ -36,20 +37,7 @@ namespace DrateMex.Net.Tests
 
 		private void SellAndWriteOff()
 		{
-			var check = new Check { Address = address, Date = DateTime.Now, CheckType = CheckType.SaleBuyer, Clerk = login.Name };
-			check.Lines.Add(new CheckLine(stock, 3) { Doc = check });
-			check.UpdateStat(true);
-			check.Status = CheckStatus.Closed;
-			env.Session(s => {
-				check.Create(s, app, login);
-				foreach (var line in check.Lines) {
-					s.Save(line);
-					var (action, log) = line.UpdateStock();
-					s.SaveNotNull(action);
-					s.SaveNotNull(log);
-					s.Update(line.Stock);
-				}
-			}).Wait();
+			till.Close(DateTime.Now, CheckType.SaleBuyer, null, (stock, 3));
 			var writeoff = new WriteoffDoc(address, app, login);
 			env.Execute(s => writeoff.Create(s, app, login, true)).Wait();
 			env.Session(s => {

@@ -8,18 +8,18 @@ using DrateMex.Net.Client;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Inventory;
-using Common.NHibernate;
+using DrateMex.Net.Client.ViewModels.Inventory.Cashbox;
 using Common.Tools;
-using NHibernate.Linq;
 using Xunit;
 using App = DrateMex.Net.Client.Models.App;
 
 namespace DrateMex.Net.Tests
 {
 	// The sales reports through their screens: opened as the shell opens them (addresses, then Load, then the
-	// first build), on checks closed as Frontend closes them (Frontend itself needs a WPF window manager).
+	// first build), on checks closed by the till (Till below).
 	[Collection("Database")]
 	public class SalesReportTests : IDisposable
 	{
@@ -30,10 +30,11 @@ namespace DrateMex.Net.Tests
 		private readonly Address b = new Address { Name = "Аптека 2", Available = true };
 		private readonly App app = new App { Id = 7 };
 		private readonly Login login = new Login { Id = 1, Name = "Иванова" };
+		private readonly Frontend till;
 
 		public SalesReportTests()
 		{
-			env.Config.EmulateDevices = true;
+			till = Till.Open(env, app, login);
 			env.Session(s => { s.Save(a); s.Save(b); }).Wait();
 		}
 
@@ -45,61 +46,20 @@ namespace DrateMex.Net.Tests
 			return stock;
 		}
 
-		// Frontend: NewCheck and AddStock (the setup is what the cashier adds: a card, a doctor), the payment as
-		// Checkout takes it, then CloseCheck: the register, the check, its lines and stock moves, the cards.
-		private Check Sell(DateTime date, Action<Check> setup, params (Stock stock, uint quantity)[] lines)
-		{
-			var check = new Check { Address = lines[0].stock.Address, Date = date, CheckType = CheckType.SaleBuyer, Clerk = login.Name };
-			foreach (var (stock, quantity) in lines)
-				check.Lines.Add(new CheckLine(stock, quantity) { Doc = check });
-			setup?.Invoke(check);
-			check.UpdateStat(true);
-			return Close(check, date);
-		}
+		private Check Sell(DateTime date, Action<Check> setup, params (Stock stock, uint quantity)[] lines) => till.Close(date, CheckType.SaleBuyer, setup, lines);
 
-		// Frontend.ReturnCheck of the whole sale.
+		// Frontend.ReturnCheck (F4) of the whole sale, picked in its list, at the sale's address.
 		private Check Return(Check sale, DateTime date)
 		{
-			var loaded = env.Query(s => Check.Query(s).Where(x => x.Id == sale.Id).FetchMany(x => x.Lines).ThenFetch(x => x.Stock).ToList()[0]).Result;
-			var check = new Check { Address = sale.Address, Date = date, CheckType = CheckType.CheckReturn, OwnerCheck = loaded, Clerk = login.Name };
-			foreach (var line in loaded.Lines) {
-				var copy = line.Clone();
-				copy.Doc = check;
-				copy.ConfirmedQuantity = 0;
-				copy.AvialibleReturn = line.Quantity;
-				check.Lines.Add(copy);
-			}
-			check.UpdateStat(false);
-			return Close(check, date);
-		}
-
-		private Check Close(Check check, DateTime date)
-		{
-			Checkout.ApplyPayment(check, Checkout.AmountToPay(check), 0);
-			Checkout.Pay(check, app, login, Devices.CreateKKM(env.Settings.Value, env.LocalSettings.Value, env.Config), null);
-			check.Status = CheckStatus.Closed;
-			SystemTime2.Now = () => date;
-			try {
-				env.Session(s => {
-					check.Create(s, app, login);
-					foreach (var line in check.Lines) {
-						s.SaveOrUpdate(line);
-						var (action, stockLog) = line.UpdateStock();
-						s.SaveNotNull(action);
-						s.SaveNotNull(stockLog);
-						s.Update(line.Stock);
-					}
-					check.BonusCard?.Save(s, check);
-					if (check.DiscountCard != null) {
-						check.DiscountCard.UpdateDiscountValue(check.RetailSum, check.DiscountSum);
-						s.Update(check.DiscountCard);
-					}
-				}).Wait();
-			}
-			finally {
-				SystemTime2.Now = () => DateTime.Now;
-			}
-			return check;
+			till.Address = sale.Address;
+			foreach (var result in till.ReturnCheck())
+				if (result is DialogResult dialog && dialog.Model is SelectReturnCheck select) {
+					select.CurrentItem.Value = sale;
+					select.EnterItem();
+				}
+				else
+					((TaskResult)result).Task.Wait();
+			return till.CloseAt(till.Check.Value, date);
 		}
 
 		// Opens the screen as the shell does (its addresses, Load, the first build); closed with the test.
@@ -170,7 +130,6 @@ namespace DrateMex.Net.Tests
 			login.Id = petrova.Id;
 			Sell(Day.AddHours(2), x => x.Lines[0].Priority = 1, (aspirin, 1));
 			Program.ConfigureLogging(env.Config);
-			env.App.Value = app;
 			var shell = new ShellViewModel(env);
 			var report = Open(new CashiersReport { Shell = shell }, x => x.Cashiers.Value != null);
 			report.Begin.Value = Day;
@@ -278,6 +237,46 @@ namespace DrateMex.Net.Tests
 			// 3 checks with a discount by 2 cards: 400 retail, 10 % off = 40, 360 paid; the undiscounted ones are left out.
 			Assert.Equal(new[] { "Аптека 1 Скидка 10 % 3 2 400 40 360 10.00", "Итого  3 2 400 40 360 10.00" },
 				rows.Select(x => $"{x.AddressName} {x.DiscountType} {x.ChecksCount} {x.CardsCount} {x.RetailSum:0} {x.DiscountSum:0} {x.Sum:0} {x.DiscountPercent:0.00}"));
+		}
+	}
+
+	// The till of the signed-in program, with which the report tests close their checks.
+	internal static class Till
+	{
+		// The till of the app and login signed in, on the emulated devices; its constructor asks for a window manager (none here).
+		public static Frontend Open(Env env, App app, Login login)
+		{
+			(env.App.Value, env.Login.Value, env.Config.EmulateDevices) = (app, login, true);
+			var getInstance = IoC.GetInstance;
+			IoC.GetInstance = (type, key) => null;
+			var till = new Frontend();
+			IoC.GetInstance = getInstance;
+			return till;
+		}
+
+		// A check as the till makes it (a CheckLine(stock, quantity) a lot, at the lots' address), what the cashier adds (setup), closed.
+		public static Check Close(this Frontend till, DateTime at, CheckType type, Action<Check> setup, params (Stock stock, uint quantity)[] lines)
+		{
+			var check = new Check { Address = lines[0].stock.Address, Date = at, CheckType = type, Clerk = till.Login.Name };
+			foreach (var (stock, quantity) in lines)
+				check.Lines.Add(new CheckLine(stock, quantity) { Doc = check });
+			setup?.Invoke(check);
+			check.UpdateStat(true);
+			return till.CloseAt(check, at);
+		}
+
+		// Paid in cash as Checkout takes it, then the till's own CloseCheck (register, check, lines, stock, cards) dated at.
+		public static Check CloseAt(this Frontend till, Check check, DateTime at)
+		{
+			Checkout.ApplyPayment(check, Checkout.AmountToPay(check), 0);
+			SystemTime2.Now = () => at;
+			try {
+				till.CloseCheck(check).Wait();
+			}
+			finally {
+				SystemTime2.Now = () => DateTime.Now;
+			}
+			return check;
 		}
 	}
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Common.NHibernate;
 using Common.Tools;
 using DrateMex.Contract;
 using DrateMex.Net.Client;
@@ -30,10 +29,12 @@ namespace DrateMex.Net.Tests
 		private readonly Login login = new Login { Id = 3, Name = "Иванова" };
 		private readonly Dictionary<string, Guid> products = new Dictionary<string, Guid>();
 		private static readonly DateTime Today = DateTime.Today;
+		private readonly Frontend till;
 
 		public StockReportTests()
 		{
 			login.ActiveApp = app;
+			till = Till.Open(env, app, login);
 			env.Session(s => { s.Save(address); s.Save(other); }).Wait();
 		}
 
@@ -51,30 +52,7 @@ namespace DrateMex.Net.Tests
 			return stock;
 		}
 
-		// A check of the lots' address closed at the given time as Frontend.CloseCheck writes it.
-		private void Close(DateTime at, CheckType type, params (Stock stock, uint quantity)[] lines)
-		{
-			var check = new Check { Address = lines[0].stock.Address, CheckType = type, Clerk = login.Name, Status = CheckStatus.Closed };
-			foreach (var (stock, quantity) in lines)
-				check.Lines.Add(new CheckLine(stock, quantity) { Doc = check });
-			check.UpdateStat(true);
-			SystemTime2.Now = () => at;
-			try {
-				env.Session(s => {
-					check.Create(s, app, login);
-					foreach (var line in check.Lines) {
-						s.SaveOrUpdate(line);
-						var (action, log) = line.UpdateStock();
-						s.SaveNotNull(action);
-						s.SaveNotNull(log);
-						s.Update(line.Stock);
-					}
-				}).Wait();
-			}
-			finally {
-				SystemTime2.Now = () => DateTime.Now;
-			}
-		}
+		private void Close(DateTime at, CheckType type, params (Stock stock, uint quantity)[] lines) => till.Close(at, type, null, lines);
 
 		[Fact]
 		public void Unsold_goods_are_the_lots_received_before_the_days_with_the_last_receipt_and_group()
@@ -239,7 +217,6 @@ namespace DrateMex.Net.Tests
 				env.Config.BaseUrl = server.Url;
 				var user = server.AddUser("anna", "secret", "Анна Петрова", homeAppId: app.Id);
 				env.Login.Value = new Login(new UserAttr { Id = user.Id, Identity = "anna", Name = user.Name, Password = "secret" }) { ActiveApp = app };
-				env.App.Value = app;
 				app.IsStockEnabled = true;
 				await env.Session(s => { s.Save(app); s.Save(env.Login.Value); });
 				// Lots made here (as a stocktaking makes them) go to the server with the next sync.
