@@ -19,7 +19,7 @@ using App = DrateMex.Net.Client.Models.App;
 namespace DrateMex.Net.Tests
 {
 	// The sales reports through their screens: opened as the shell opens them (addresses, then Load, then the
-	// first build), on checks closed by the till (Till below).
+	// first build), on checks closed by the till (Till.cs).
 	[Collection("Database")]
 	public class SalesReportTests : IDisposable
 	{
@@ -237,46 +237,6 @@ namespace DrateMex.Net.Tests
 			// 3 checks with a discount by 2 cards: 400 retail, 10 % off = 40, 360 paid; the undiscounted ones are left out.
 			Assert.Equal(new[] { "Аптека 1 Скидка 10 % 3 2 400 40 360 10.00", "Итого  3 2 400 40 360 10.00" },
 				rows.Select(x => $"{x.AddressName} {x.DiscountType} {x.ChecksCount} {x.CardsCount} {x.RetailSum:0} {x.DiscountSum:0} {x.Sum:0} {x.DiscountPercent:0.00}"));
-		}
-	}
-
-	// The till of the signed-in program, with which the report tests close their checks.
-	internal static class Till
-	{
-		// The till of the app and login signed in, on the emulated devices; its constructor asks for a window manager (none here).
-		public static Frontend Open(Env env, App app, Login login)
-		{
-			(env.App.Value, env.Login.Value, env.Config.EmulateDevices) = (app, login, true);
-			var getInstance = IoC.GetInstance;
-			IoC.GetInstance = (type, key) => null;
-			var till = new Frontend();
-			IoC.GetInstance = getInstance;
-			return till;
-		}
-
-		// A check as the till makes it (a CheckLine(stock, quantity) a lot, at the lots' address), what the cashier adds (setup), closed.
-		public static Check Close(this Frontend till, DateTime at, CheckType type, Action<Check> setup, params (Stock stock, uint quantity)[] lines)
-		{
-			var check = new Check { Address = lines[0].stock.Address, Date = at, CheckType = type, Clerk = till.Login.Name };
-			foreach (var (stock, quantity) in lines)
-				check.Lines.Add(new CheckLine(stock, quantity) { Doc = check });
-			setup?.Invoke(check);
-			check.UpdateStat(true);
-			return till.CloseAt(check, at);
-		}
-
-		// Paid in cash as Checkout takes it, then the till's own CloseCheck (register, check, lines, stock, cards) dated at.
-		public static Check CloseAt(this Frontend till, Check check, DateTime at)
-		{
-			Checkout.ApplyPayment(check, Checkout.AmountToPay(check), 0);
-			SystemTime2.Now = () => at;
-			try {
-				till.CloseCheck(check).Wait();
-			}
-			finally {
-				SystemTime2.Now = () => DateTime.Now;
-			}
-			return check;
 		}
 	}
 }
