@@ -231,7 +231,7 @@ namespace DrateMex.Net.Tests
 			await env.Session(s => doc.CreateInsideClient(s, app, login));
 			var (line, logs, reserves) = doc.AddLine(stock, 140, 3);
 			await SaveLine(doc, line, stock, logs, reserves);
-			Assert.Equal(420m, doc.Sum);
+			Assert.Equal(420m, doc.Amount);
 
 			await env.Session(s => s.Load<ShippingDoc>(doc.Id).Post(s, login));
 			Assert.Equal((7m, 0m), Held(stock));

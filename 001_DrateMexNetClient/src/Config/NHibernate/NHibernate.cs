@@ -38,9 +38,10 @@ namespace DrateMex.Net.Client.Config.NHibernate
 
 		// Columns that the reports' SQL names in snake_case on the PascalCase tables.
 		private static readonly HashSet<string> snakeColumns = new HashSet<string> { "AccountingDate" };
-		// Columns that the SQL names apart from their property (st.WaybillGuidId AS WaybillId).
+		// Columns that the SQL names apart from their property (st.WaybillGuidId AS WaybillId; a check line's lot).
 		private static readonly Dictionary<string, string> columnNames = new Dictionary<string, string> {
 			{ "Stock.WaybillId", "WaybillGuidId" }, { "Stock.WaybillLineId", "WaybillLineGuidId" }, { "Stock.ReturnedToSupplier", "returned" },
+			{ "CheckLine.Stock", "GuidStockId" },
 		};
 
 		// Entities of the contract shared with the server (namespace DrateMex.Contract).
@@ -273,9 +274,6 @@ namespace DrateMex.Net.Client.Config.NHibernate
 				// stateless session cannot read the type it has not fetched.
 				if (member.LocalMember.ReflectedType.Name == "DiscountCard" && member.LocalMember.Name == "DiscountType")
 					map.Access(Accessor.Field);
-				// A check line names its lot GuidStockId, as the reports and migrations read it.
-				if (member.LocalMember.ReflectedType.Name == "CheckLine" && member.LocalMember.Name == "Stock")
-					map.Column("GuidStockId");
 			};
 			// Lists map as bags, sets (DiscountType.Ranges) as sets, both the same way.
 			mapper.BeforeMapBag += (inspector, member, map) => Collection(inspector, member, map);

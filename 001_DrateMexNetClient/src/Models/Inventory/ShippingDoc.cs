@@ -39,8 +39,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		// Made at another workstation and received by the sync.
 		public virtual bool IsOtherApp { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
-		public virtual decimal Sum { get; set; }
-		// Sum under the name the document's view and the goods reports read.
+		// The sum of the lines, under the name the document's view and the goods reports read.
 		public virtual decimal Amount { get; set; }
 		public virtual decimal RetailAmount { get; set; }
 		public virtual decimal? SupplyAmount { get; set; }
@@ -57,7 +56,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 		public virtual void UpdateStat()
 		{
-			Amount = Sum = Lines.Sum(x => x.Amount);
+			Amount = Lines.Sum(x => x.Amount);
 			RetailAmount = Lines.Sum(x => x.RetailSum);
 			SupplyAmount = Lines.Sum(x => x.SupplierSum);
 			LinesCount = Lines.Count;
