@@ -1,34 +1,12 @@
 using System.Collections.Generic;
-using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Inventory;
-using DrateMex.Net.Client.Models.Results;
 
 namespace DrateMex.Net.Client.ViewModels.Dialogs
 {
-	/// <summary>
-	/// One of the bonus cards found by a partial number or phone; WasCancelled stays true unless EnterItem accepts
-	/// one.
-	/// </summary>
-	public class SelectBonusCard : SlimScreen, ICancelable
+	public class SelectBonusCard : SelectCard<BonusCard>
 	{
-		public SelectBonusCard(List<BonusCard> cards)
+		public SelectBonusCard(List<BonusCard> cards) : base("Выбор бонусной карты", cards)
 		{
-			DisplayName = "Выбор бонусной карты";
-			WasCancelled = true;
-			Items.Value = cards;
-			CurrentItem.Value = cards.Count > 0 ? cards[0] : null;
-		}
-
-		public NotifyValue<List<BonusCard>> Items { get; set; }
-		public NotifyValue<BonusCard> CurrentItem { get; set; }
-		public bool WasCancelled { get; private set; }
-
-		public void EnterItem()
-		{
-			if (CurrentItem.Value == null)
-				return;
-			WasCancelled = false;
-			TryClose();
 		}
 	}
 }
