@@ -97,6 +97,7 @@ namespace DrateMex.Net.Client
 				windowManager = new WindowManager();
 				ViewModelHelper.Setup();
 				NotifyValueConvention.Register();
+				ElementConventions.Register();
 				// A time picker named after a property binds its time value.
 				ConventionManager.AddElementConvention<Xceed.Wpf.Toolkit.TimePicker>(Xceed.Wpf.Toolkit.TimePicker.ValueProperty, "ValueChanged");
 			}

@@ -90,18 +90,24 @@ namespace Caliburn.Micro
 		{
 			for (var current = source; current != null; current = Parent(current)) {
 				var target = current.GetValue(TargetProperty);
-				if (target != null && target.GetType().GetMethod(method) != null) {
+				if (target != null && HasMethod(target.GetType(), method)) {
 					view = current;
 					return target;
 				}
 				var context = (current as FrameworkElement)?.DataContext ?? (current as FrameworkContentElement)?.DataContext;
-				if (context != null && context.GetType().GetMethod(method) != null) {
+				if (context != null && HasMethod(context.GetType(), method)) {
 					view = current;
 					return context;
 				}
 			}
 			view = null;
 			return null;
+		}
+
+		// Overloads (TryClose(), TryClose(bool?)) count as one action; Invoke picks among them.
+		internal static bool HasMethod(Type type, string name)
+		{
+			return type.GetMethods().Any(x => x.Name == name);
 		}
 
 		private static DependencyObject Parent(DependencyObject d)

@@ -35,6 +35,15 @@ namespace Caliburn.Micro
 		/// </summary>
 		public static Func<PropertyInfo, string, string> ValuePath = (property, path) => path;
 
+		/// <summary>
+		/// A path part that a type lacks, as the path to bind in its place (or null); the
+		/// application can look through value holders ("Name" on a holder gives "Value.Name").
+		/// </summary>
+		public static Func<Type, string, string> MissingPart = (type, name) => null;
+
+		public static Func<string, string> Singularize = name => name.EndsWith("ies") ? name.Substring(0, name.Length - 3) + "y"
+			: name.EndsWith("s") ? name.Substring(0, name.Length - 1) : name;
+
 		static ConventionManager()
 		{
 			AddElementConvention<FrameworkElement>(FrameworkElement.DataContextProperty, "Loaded");
@@ -105,9 +114,7 @@ namespace Caliburn.Micro
 		{
 			if (selector.GetBindingExpression(Selector.SelectedItemProperty) != null)
 				return;
-			var last = path.Split('.').Last();
-			var singular = last.EndsWith("ies") ? last.Substring(0, last.Length - 3) + "y"
-				: last.EndsWith("s") ? last.Substring(0, last.Length - 1) : last;
+			var singular = Singularize(path.Split('.').Last());
 			var prefix = path.Contains('.') ? path.Substring(0, path.LastIndexOf('.') + 1) : "";
 			foreach (var name in new[] { "Current" + singular, "Selected" + singular, "Active" + singular }) {
 				var property = ViewModelBinder.GetPropertyByPath(viewModelType, prefix + name);
@@ -155,14 +162,13 @@ namespace Caliburn.Micro
 				var convention = ConventionManager.GetElementConvention(element.GetType());
 				if (convention == null)
 					continue;
-				var method = element.Name.Contains('_') ? null : viewModelType.GetMethod(element.Name);
-				if (method != null) {
+				if (!element.Name.Contains('_') && Message.HasMethod(viewModelType, element.Name)) {
 					if (string.IsNullOrEmpty(Message.GetAttach(element)))
 						Message.SetAttach(element, $"[Event {convention.EventName}] = [Action {element.Name}]");
 					continue;
 				}
 				var path = element.Name.Replace('_', '.');
-				var property = GetPropertyByPath(viewModelType, path);
+				var property = GetPropertyByPath(viewModelType, ref path);
 				if (property != null)
 					convention.ApplyBinding(viewModelType, path, property, element, convention);
 			}
@@ -191,16 +197,36 @@ namespace Caliburn.Micro
 
 		internal static PropertyInfo GetPropertyByPath(Type type, string path)
 		{
+			return GetPropertyByPath(type, ref path);
+		}
+
+		/// <summary>
+		/// The property the path names; a part that a type lacks is looked up through
+		/// ConventionManager.MissingPart, and the path becomes the one to bind.
+		/// </summary>
+		internal static PropertyInfo GetPropertyByPath(Type type, ref string path)
+		{
 			PropertyInfo property = null;
-			foreach (var part in path.Split('.')) {
-				if (type == null)
+			var bound = new List<string>();
+			foreach (var name in path.Split('.')) {
+				var parts = Property(type, name) != null ? name : ConventionManager.MissingPart(type, name);
+				if (parts == null)
 					return null;
-				property = type.GetProperty(part, BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
-				if (property == null)
-					return null;
-				type = property.PropertyType;
+				foreach (var part in parts.Split('.')) {
+					property = Property(type, part);
+					if (property == null)
+						return null;
+					type = property.PropertyType;
+					bound.Add(part);
+				}
 			}
+			path = string.Join(".", bound);
 			return property;
+		}
+
+		private static PropertyInfo Property(Type type, string name)
+		{
+			return type.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
 		}
 	}
 
