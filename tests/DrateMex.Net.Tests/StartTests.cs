@@ -4,8 +4,10 @@ using System.Linq;
 using Caliburn.Micro;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.ViewModels;
+using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using Xunit;
+using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
 
 namespace DrateMex.Net.Tests
 {
@@ -40,21 +42,66 @@ namespace DrateMex.Net.Tests
 			Assert.NotEmpty(shell.MainMenu());
 		}
 
-		[Fact]
-		public void Shell_hands_a_scan_to_the_screen_on_top()
+		private class Report : SlimScreen, IPrintable
+		{
+			public int Printed;
+			public readonly IResult Excel = new OpenResult("report.xls");
+			public override PrintResult Print() { Printed++; return null; }
+			public override IResult Export() => Excel;
+		}
+
+		private static ShellViewModel Shell()
 		{
 			var config = TestDatabase.FreshConfig();
 			Program.ConfigureLogging(config);
-			var env = AppBootstrapper.InitDatabase(config);
-			var shell = new ShellViewModel(env);
-			var scanner = new Scanner();
-			shell.Navigate(scanner);
+			return new ShellViewModel(AppBootstrapper.InitDatabase(config)) { Manager = new WindowManager() };
+		}
 
+		[Fact]
+		public void Shell_hands_a_scan_to_an_open_dialog_that_takes_it_else_to_the_screen_on_top()
+		{
+			var shell = Shell();
+			var scanner = new Scanner();
+			var dialog = new Scanner();
+			shell.Navigate(scanner);
+			// As WindowManager.ShowDialog holds the dialog while it is open.
+			shell.Manager.Dialogs.Add(dialog);
+			shell.Manager.Dialogs.Add(new Screen());
+
+			shell.HandleBarcode("4680000000012", false);
+			shell.Manager.Dialogs.Clear();
 			shell.HandleBarcode("4601234567893", false);
 			shell.Navigate(new Screen());
 			shell.HandleBarcode("4607000000019", false);
 
+			Assert.Equal(new[] {"4680000000012"}, dialog.Scanned);
 			Assert.Equal(new[] {"4601234567893"}, scanner.Scanned);
+		}
+
+		[Fact]
+		public void Shell_prints_and_exports_the_screen_on_top_where_it_may()
+		{
+			var shell = Shell();
+			var report = new Report();
+			shell.Navigate(report);
+
+			shell.Print();
+			Assert.Equal(1, report.Printed);
+			Assert.Null(shell.Export());
+			report.CanExport.Value = true;
+			Assert.Same(report.Excel, shell.Export());
+		}
+
+		[Fact]
+		public void A_search_screen_goes_back_to_the_screen_beneath()
+		{
+			var shell = Shell();
+			shell.ShowMain();
+			shell.ShowUnpackingLineSearch();
+
+			((SlimScreen)shell.ActiveItem).NavigateBackward();
+
+			Assert.IsType<Main>(shell.ActiveItem);
 		}
 
 		[Fact]

@@ -24,7 +24,7 @@ namespace DrateMex.Net.Client.ViewModels
 	/// <summary>
 	/// The main window: signs the user in, keeps the current address and the GraphQL clients, and conducts the
 	/// screens as a stack: Navigate opens a screen over the current one, closing it returns to the one beneath,
-	/// NavigateRoot starts the stack anew. Scans go to the screen on top.
+	/// NavigateRoot starts the stack anew. Scans go to an open dialog that takes them, else to the screen on top.
 	/// </summary>
 	public class ShellViewModel : Conductor<IScreen>.Collection.OneActive, INavigator
 	{
@@ -203,19 +203,24 @@ namespace DrateMex.Net.Client.ViewModels
 		}
 
 		/// <summary>
-		/// A scan goes to the screen on top when it takes barcodes; one typed into Trace's box to a screen that
-		/// does not is answered with a warning.
+		/// A scan goes to the last open dialog that takes barcodes, else to the screen on top when it does; one
+		/// typed into Trace's box to a screen that does not is answered with a warning.
 		/// </summary>
 		public void HandleBarcode(string barcode, bool fromTrace, string rawBarcode = null)
 		{
 			log.Info($"Получен штрихкод {barcode}{(fromTrace ? " (введен вручную)" : "")}");
-			if (ActiveItem is IBarcodeRawAware raw)
+			var target = Manager.Dialogs.LastOrDefault(x => x is IBarcodeRawAware || x is IBarcodeAware) ?? ActiveItem;
+			if (target is IBarcodeRawAware raw)
 				raw.BarcodeScanned(barcode, rawBarcode ?? barcode);
-			else if (ActiveItem is IBarcodeAware aware)
+			else if (target is IBarcodeAware aware)
 				aware.BarcodeScanned(barcode);
 			else if (fromTrace)
 				Manager.Warning("Текущая форма не принимает штрихкоды");
 		}
+
+		// The print and export entries of the window run what the screen on top offers, where it may.
+		public IResult Print() => ActiveItem is IPrintable screen && screen.CanPrint ? screen.Print() : null;
+		public IResult Export() => ActiveItem is SlimScreen screen && screen.CanExport.Value ? screen.Export() : null;
 
 		public void OpenDoc(Guid id, InventoryDocType type)
 		{

@@ -144,6 +144,12 @@ namespace DrateMex.Net.Client.ViewModels
 			return Task.CompletedTask;
 		}
 
+		// The Назад button of a screen: back to the screen beneath it.
+		public void NavigateBackward()
+		{
+			Shell.NavigateBack();
+		}
+
 		// Reloads everything that listens to DbReloadToken.
 		public void Update()
 		{

@@ -26,6 +26,20 @@ namespace DrateMex.Net.Client.Config.Caliburn
 		public IObservable<MessageBoxResult> MessageBoxClosed
 			=> (Subject<MessageBoxResult>)(messageBoxClosed ?? (messageBoxClosed = new Subject<MessageBoxResult>()));
 
+		// The models of the open dialogs, the last opened last: a scan goes to the one on top.
+		public List<object> Dialogs { get; } = new List<object>();
+
+		public override bool? ShowDialog(object rootModel, object context = null, IDictionary<string, object> settings = null)
+		{
+			Dialogs.Add(rootModel);
+			try {
+				return base.ShowDialog(rootModel, context, settings);
+			}
+			finally {
+				Dialogs.Remove(rootModel);
+			}
+		}
+
 		public void Warning(string text)
 		{
 			ShowMessageBox(text, Caption + ": Внимание", MessageBoxButton.OK, MessageBoxImage.Warning);
