@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -12,7 +14,8 @@ namespace DrateMex.Net.Client.Config.Caliburn.Conventions
 {
 	// What the program's names imply for its elements: a selector named after an enum property lists the
 	// enum's descriptions and sets the property; a grid named Items puts its selected rows into SelectedItems;
-	// a ComboBox2 named Products takes its typed text into ProductTerm; a PasswordBox sets its property.
+	// a ComboBox2 named Products takes its typed text into ProductTerm; a PasswordBox sets its property; a
+	// ContentControl over a list of ISelectable (the address filter) shows it as a PopupSelector.
 	public static class ElementConventions
 	{
 		// The model's value for an element whose own property can't be bound (a password, the selected rows).
@@ -21,12 +24,20 @@ namespace DrateMex.Net.Client.Config.Caliburn.Conventions
 
 		public static void Register()
 		{
+			var content = ConventionManager.GetElementConvention(typeof(ContentControl));
+			var bindContent = content.ApplyBinding;
+			content.ApplyBinding = (viewModelType, path, property, element, convention) => {
+				if (!typeof(IEnumerable<ISelectable>).IsAssignableFrom(ValueType(property)))
+					return bindContent(viewModelType, path, property, element, convention);
+				var popup = new PopupSelector();
+				popup.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(ConventionManager.ValuePath(property, path)));
+				((ContentControl)element).Content = popup;
+				return true;
+			};
 			var selector = ConventionManager.GetElementConvention(typeof(Selector));
 			var bindItems = selector.ApplyBinding;
 			selector.ApplyBinding = (viewModelType, path, property, element, convention) => {
-				var type = property.PropertyType;
-				if (NotifyValueConvention.IsNotifyValue(type))
-					type = type.GetProperty("Value").PropertyType;
+				var type = ValueType(property);
 				type = Nullable.GetUnderlyingType(type) ?? type;
 				if (type.IsEnum)
 					return BindEnum((Selector)element, type, ConventionManager.ValuePath(property, path));
@@ -50,6 +61,13 @@ namespace DrateMex.Net.Client.Config.Caliburn.Conventions
 				box.PasswordChanged += (s, e) => box.SetValue(ValueProperty, box.Password);
 				return true;
 			};
+		}
+
+		// The type of what an element bound to the property shows: the value of a NotifyValue.
+		private static Type ValueType(PropertyInfo property)
+		{
+			var type = property.PropertyType;
+			return NotifyValueConvention.IsNotifyValue(type) ? type.GetProperty("Value").PropertyType : type;
 		}
 
 		private static bool BindEnum(Selector selector, Type type, string path)
