@@ -81,7 +81,7 @@ namespace DrateMex.Net.Tests
 		public void Dispose()
 		{
 			// Closing the screen closes its connection and ends its "exchange in use" heartbeat.
-			shell.DeactivateItem(shell.ActiveItem, true);
+			shell.CloseAll();
 			IoC.GetInstance = getInstance;
 			server.Dispose();
 		}
@@ -95,14 +95,19 @@ namespace DrateMex.Net.Tests
 		// window is a WPF window: its scheduler here never runs, so it is never shown. The tab in front is not
 		// refreshed by Load: UploadMarkingCurrent.Refresh ends in CheckCreateReturnDoc, which cannot run without WPF
 		// (its TextDoc makes a FlowDocument), so the tests make the calls Refresh makes before it.
-		private async Task<UploadMarking> Open()
+		private Task<UploadMarking> Open()
 		{
 			var screen = new UploadMarking();
 			screen.WaitDialog = new WaitDialog(screen.Manager, new HistoricalScheduler());
 			screen.UploadMarkingDocsReadyAndSent.IsActive.Value = false;
-			var loaded = screen.DbReloadToken.FirstAsync().ToTask();
 			shell.Navigate(screen);
-			// The shell is not shown, so not active: the screen is activated as an active shell activates it.
+			return Loaded(screen);
+		}
+
+		// The shell is not shown, so not active: the screen is activated as an active shell activates it.
+		private static async Task<T> Loaded<T>(T screen) where T : SlimScreen
+		{
+			var loaded = screen.DbReloadToken.FirstAsync().ToTask();
 			((IActivate)screen).Activate();
 			Assert.Same(loaded, await Task.WhenAny(loaded, Task.Delay(10000)));
 			return screen;
@@ -209,6 +214,22 @@ namespace DrateMex.Net.Tests
 			var success = screen.UploadMarkingDocsWithSuccess;
 			await success.Refresh();
 			Assert.Equal(action.DocId, Assert.Single(success.Uploads).DocId);
+		}
+
+		// The archive (HonestSign.Index, as the shell opens it) connects on Load and lists, among the outgoing
+		// documents, the one the exchange screen's tab sent.
+		[Fact]
+		public async Task Archive_lists_the_sent_document()
+		{
+			server.AddSgtin(Code(1), Gtin, Pharmacy);
+			var action = await Writeoff(Code(1));
+			await Send((await Open()).UploadMarkingDocsReadyAndSent);
+
+			shell.ShowHonestSign();
+			var archive = Assert.IsType<Client.ViewModels.HonestSign.Index>(shell.ActiveItem);
+			archive.TypeFilter.Value = Client.Models.HonestSign.Json.DocumentType.Outcome;
+			await Loaded(archive);
+			Assert.Equal((await Stored(action)).RequestId, Assert.Single(archive.Items.Value).Id);
 		}
 
 		[Fact]

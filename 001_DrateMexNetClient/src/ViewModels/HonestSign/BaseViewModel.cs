@@ -48,6 +48,12 @@ namespace DrateMex.Net.Client.ViewModels.HonestSign
 			}
 		}
 
+		// Connects before the screen lists anything.
+		public override async Task Load()
+		{
+			await InitValidate();
+		}
+
 		// The connection that serves the address.
 		public IHsClient GetConnect(Address address)
 		{
