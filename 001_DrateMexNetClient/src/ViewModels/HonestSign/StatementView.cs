@@ -126,14 +126,14 @@ namespace DrateMex.Net.Client.ViewModels.HonestSign
         }
     }
 
-    public class _417_MoveOrder : BaseDocumentView
+    public class _417_MoveDefective : BaseDocumentView
     {
         public NotifyValue<_417> Doc { get; set; } = new NotifyValue<_417>();
         public NotifyValue<string> Sender { get; set; } = new NotifyValue<string>();
         public NotifyValue<string> Receiver { get; set; } = new NotifyValue<string>();
         public NotifyValue<SgtinSsccDetail> Items { get; set; } = new NotifyValue<SgtinSsccDetail>();
 
-        public _417_MoveOrder(IHsClient connect, BaseDocument doc) : base(connect)
+        public _417_MoveDefective(IHsClient connect, BaseDocument doc) : base(connect)
         {
             Doc.Value = doc as _417;
         }

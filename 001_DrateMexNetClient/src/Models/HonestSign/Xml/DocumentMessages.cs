@@ -212,7 +212,7 @@ namespace DrateMex.Net.Client.Models.HonestSign.Xml
 
 		public override BaseDocumentView CreateViewModel(IHsClient connect)
 		{
-			return new _417_MoveOrder(connect, this);
+			return new DrateMex.Net.Client.ViewModels.HonestSign._417_MoveDefective(connect, this);
 		}
 	}
 
