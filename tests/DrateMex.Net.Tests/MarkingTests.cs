@@ -19,6 +19,7 @@ using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.HonestSign.Xml;
 using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using DrateMex.Net.Client.ViewModels.Waybills.UploadMarking;
@@ -230,6 +231,65 @@ namespace DrateMex.Net.Tests
 			archive.TypeFilter.Value = Client.Models.HonestSign.Json.DocumentType.Outcome;
 			await Loaded(archive);
 			Assert.Equal((await Stored(action)).RequestId, Assert.Single(archive.Items.Value).Id);
+		}
+
+		// A code scanned in the waybill list lists the waybills that received it (SgtinSearch), one scanned in the
+		// check list the checks that sold it (CheckSgtinSearch).
+		[Fact]
+		public async Task Scanned_code_finds_its_waybill_and_its_check()
+		{
+			var stock = new Stock { Address = address, Product = "Аспирин", Quantity = 2, RetailCost = 150, KatMark = 1, Gtin = Gtin };
+			var waybill = new Waybill { ProviderDocumentId = "П-18", DocumentDate = SystemTime2.Today(), Address = address, Status = WaybillStatus.Closed };
+			var line = new WaybillLine { Waybill = waybill, Product = "Аспирин", Gtin = Gtin, KatMark = 1, Quantity = 2, Stock = stock };
+			await env.Session(s => {
+				s.Save(stock);
+				s.Save(waybill);
+				s.Save(line);
+				s.Save(new SgtinAction(Code(1), line));
+			});
+			Till.Open(env, app, login).Close(SystemTime2.Now(), CheckType.SaleBuyer,
+				x => x.Lines[0].Sgtins.Add(new CheckLineSgtin(Code(1), Code(1), x.Lines[0])), (stock, 1));
+
+			shell.ShowWaybills();
+			await ((WaybillsViewModel)shell.ActiveItem).FindSgtin(Code(1));
+			var waybills = await Loaded(Assert.IsType<SgtinSearch>(shell.ActiveItem));
+			Assert.Equal(waybill.Id, Assert.Single(waybills.Lines.Value).Id);
+			shell.ShowChecks();
+			await ((Client.ViewModels.Inventory.Checks)shell.ActiveItem).FindSgtin(Code(1));
+			var checks = await Loaded(Assert.IsType<Client.ViewModels.Inventory.CheckSgtinSearch>(shell.ActiveItem));
+			Assert.Equal(Code(1), Assert.Single(checks.Lines.Value).Sgtin);
+		}
+
+		// The stock card: the codes of the lot in the document of a marking document (DocSgtins), and the documents
+		// of a code typed as its 13-character part (ShowSgtinDoc).
+		[Fact]
+		public async Task Stock_card_shows_the_codes_of_a_document_and_the_documents_of_a_code()
+		{
+			server.AddSgtin(Code(1), Gtin, Pharmacy);
+			var action = await Writeoff(Code(1));
+			await Send((await Open()).UploadMarkingDocsReadyAndSent);
+			var sent = await env.Query(s => s.Get<MarkingDocument>(s.Get<SgtinAction>(action.Id).RequestId.Value));
+			var shown = new List<SlimScreen>();
+			env.ResultRunner = async x => {
+				var dialog = (SlimScreen)((DialogResult)x).Model;
+				if (dialog is EnterBarcodeManually input) {
+					input.Barcode = Code(1).Substring(14);
+					input.OK();
+					return;
+				}
+				await dialog.Load();
+				shown.Add(dialog);
+			};
+
+			shell.ShowStockAssortment();
+			var card = (Client.ViewModels.Inventory.StockAssortment)shell.ActiveItem;
+			card.CurrentStock.Value = await env.Query(s => s.Query<Stock>().Single());
+			card.CurrentMarkingDoc.Value = sent;
+			await card.ShowSgtins();
+			await card.Sgtin();
+
+			Assert.Equal(Code(1), Assert.Single(((DocSgtins)shown[0]).SgtinActions.Value).Sgtin);
+			Assert.Equal(action.DocId, Assert.Single(((ShowSgtinDoc)shown[1]).Items.Value).BaseDocId);
 		}
 
 		[Fact]

@@ -4,9 +4,13 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DrateMex.Net.Client.Helpers;
+using DrateMex.Contract;
+using DrateMex.Net.Client.Config.Caliburn;
 using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.ViewModels.Inventory;
 using NHibernate;
 using NHibernate.Linq;
 
@@ -16,7 +20,7 @@ namespace DrateMex.Net.Client.ViewModels
 	/// The waybills of the chosen addresses received in a period (Views.WaybillsView; the name Waybills belongs to
 	/// the namespace of the waybill screens): a manual waybill is created here, an unposted one deleted, Enter opens one.
 	/// </summary>
-	public class WaybillsViewModel : SlimScreen
+	public class WaybillsViewModel : SlimScreen, IBarcodeAware
 	{
 		// The totals row under the grid, on the paths of its columns.
 		public class WaybillsTotalRow
@@ -141,6 +145,19 @@ namespace DrateMex.Net.Client.ViewModels
 			if (CurrentWaybill.Value == null)
 				return;
 			Shell.OpenWaybill(CurrentWaybill.Value.Id);
+		}
+
+		public void BarcodeScanned(string barcode) => FindSgtin(barcode).ProcessResult();
+
+		// A scanned marking code lists the waybills that received it.
+		public async Task FindSgtin(string barcode)
+		{
+			var ids = await Query(s => s.Query<SgtinAction>()
+				.Where(x => x.Sgtin == barcode && x.TypeDoc == InventoryDocType.Waybill && !x.Hidden)
+				.Select(x => x.DocId).Distinct().ToArray());
+			if (ids.Length == 0)
+				throw new EndUserException($"КИЗ '{barcode}' не найден в накладных");
+			Shell.Navigate(new SgtinSearch(ids, barcode));
 		}
 	}
 }

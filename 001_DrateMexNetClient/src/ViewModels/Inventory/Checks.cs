@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
+using DrateMex.Net.Client.Config.Caliburn;
 using DrateMex.Net.Client.Controls;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
@@ -17,7 +18,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 	/// with a totals row; the lines of the chosen check below. Opened from the doctor report it shows that doctor's
 	/// checks.
 	/// </summary>
-	public class Checks : SlimScreen
+	public class Checks : SlimScreen, IBarcodeAware
 	{
 		private readonly DoctorChecksSelector? doctor;
 
@@ -122,6 +123,17 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			if (CurrentItem.Value?.Check == null)
 				return;
 			Shell.Navigate(new CheckDetails(CurrentItem.Value.Check.Id));
+		}
+
+		public void BarcodeScanned(string barcode) => FindSgtin(barcode).ProcessResult();
+
+		// A scanned marking code lists the checks that sold it.
+		public async System.Threading.Tasks.Task FindSgtin(string barcode)
+		{
+			var lines = await Query(s => s.Query<CheckLineSgtin>().Where(x => x.Sgtin == barcode).ToArray());
+			if (lines.Length == 0)
+				throw new EndUserException($"КИЗ '{barcode}' не найден в чеках");
+			Shell.Navigate(new CheckSgtinSearch(lines, barcode));
 		}
 	}
 }

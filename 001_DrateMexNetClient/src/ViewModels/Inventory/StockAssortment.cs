@@ -261,5 +261,24 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			});
 			NotifyDbChanged(typeof(Stock));
 		}
+
+		// The codes of the current lot in the stock document of the chosen marking document.
+		public Task ShowSgtins()
+		{
+			var doc = CurrentMarkingDoc.Value;
+			if (doc == null || CurrentStock.Value == null)
+				return Task.CompletedTask;
+			return Dialog(new DocSgtins(doc.Waybill?.Id ?? doc.DocumentId.GetValueOrDefault(), doc.InventoryDocType,
+				CurrentStock.Value, doc.DocumentDescription));
+		}
+
+		// The documents that moved a marking code, typed in full or as its 13-character part.
+		public async Task Sgtin()
+		{
+			var input = new EnterBarcodeManually(null, true);
+			await Dialog(input);
+			if (!input.WasCancelled)
+				await Dialog(new ShowSgtinDoc(input.Barcode, input.IsPartOfSgtin));
+		}
 	}
 }
