@@ -28,6 +28,8 @@ namespace DrateMex.Server
 		public List<JObject> Orders { get; } = new List<JObject>();
 		// Discounts of the "discounts" query (id, algorithm, description, autostartTime, autostopTime, lines [...]).
 		public List<JObject> Discounts { get; } = new List<JObject>();
+		// Product descriptions of the "description" query (id, name, descriptionText, composition, dosing, ...).
+		public List<JObject> Descriptions { get; } = new List<JObject>();
 		// Partner orders (id, addressId, number, date, status, isDisassembledRequired, reservedUntil,
 		// lines [{id, quantity, price, stock {id}}]).
 		public List<JObject> AsnaOrders { get; } = new List<JObject>();
@@ -91,6 +93,8 @@ namespace DrateMex.Server
 							Set(line, "hidden", 1);
 					return true;
 				}
+				case "description":
+					return Descriptions.FirstOrDefault(x => Same(Find(x, "id"), args["id"]));
 				case "asnaorders":
 					return new JArray(AsnaOrders.Where(x => Same(Find(x, "addressId"), args["addressId"])));
 				case "updateasnaorder": {

@@ -1,6 +1,8 @@
-// Stand-in for the company server: the command line entry, "DrateMex.Server.exe --port 8080 [--user identity:password]...".
+// Stand-in for the company server: the command line entry, "DrateMex.Server.exe --port 8080 [--user identity:password[:app id]]...";
+// a user works in the program copy given (1 when none is), which the first login offers.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace DrateMex.Server
@@ -17,8 +19,11 @@ namespace DrateMex.Server
 				else if (args[i] == "--user")
 					users.Add(args[i + 1]);
 			using (var server = new Server(port).Start()) {
-				foreach (var user in users)
-					server.AddUser(user.Substring(0, user.IndexOf(':')), user.Substring(user.IndexOf(':') + 1));
+				foreach (var user in users.Select(x => x.Split(':'))) {
+					var app = user.Length > 2 ? uint.Parse(user[2]) : 1;
+					server.AddUser(user[0], user[1], homeAppId: app);
+					server.AddApp(user[0], app, $"Копия {app}");
+				}
 				Console.WriteLine($"Listening on {server.Url}, Ctrl+C to stop");
 				var stop = new ManualResetEvent(false);
 				Console.CancelKeyPress += (s, e) => {

@@ -172,7 +172,7 @@ namespace DrateMex.Server
 				case "report": return Answer.Json(MovementReport((JObject)Json()));
 				case "long/stocks": return Exchange(request.Headers["Request-Token"], body);
 				case "long/update/bin": return UpdateBin((JObject)Json());
-				case "long/update/data": return UpdateData();
+				case "long/update/data": return Download(x => true, null, Copy(appId));
 				case "service/graphql": return GraphQL((JObject)Json(), appId);
 			}
 			throw new HttpError(404, $"Нет такого запроса: {request.Url.AbsolutePath}");

@@ -52,14 +52,38 @@ namespace DrateMex.Server
 		// dictionary of column values; a column "Id" is the key).
 		public void AddRow(string table, object row)
 		{
-			var values = row as IDictionary<string, object>
-				?? row.GetType().GetProperties().ToDictionary(x => x.Name, x => x.GetValue(row));
-			var data = new DataTable(table);
-			foreach (var pair in values)
-				data.Columns.Add(pair.Key, Nullable.GetUnderlyingType(pair.Value?.GetType() ?? typeof(string)) ?? pair.Value?.GetType() ?? typeof(string));
-			data.Rows.Add(values.Values.Select(x => x ?? DBNull.Value).ToArray());
+			var data = Table(table, new[] { row });
 			lock (sync)
 				Store(table + ".txt", data, Guid.Empty);
+		}
+
+		// A table of rows given as anonymous objects or dictionaries of column values; the first row gives the columns.
+		private static DataTable Table(string name, IEnumerable<object> rows)
+		{
+			var data = new DataTable(name);
+			foreach (var row in rows) {
+				var values = row as IDictionary<string, object>
+					?? row.GetType().GetProperties().ToDictionary(x => x.Name, x => x.GetValue(row));
+				if (data.Columns.Count == 0)
+					foreach (var pair in values)
+						data.Columns.Add(pair.Key, Nullable.GetUnderlyingType(pair.Value?.GetType() ?? typeof(string)) ?? pair.Value?.GetType() ?? typeof(string));
+				data.Rows.Add(values.Values.Select(x => x ?? DBNull.Value).ToArray());
+			}
+			return data;
+		}
+
+		// The copy of the program itself (its App row, stock-keeping) and its employees with their rights, as the full
+		// data of the copy carries them.
+		private DataTable[] Copy(uint appId)
+		{
+			var users = Users.Where(x => x.HomeAppId == appId || x.Apps.ContainsKey(appId)).ToList();
+			var permissions = Users.SelectMany(x => x.Permissions).Distinct().ToList();
+			return new[] {
+				Table("Apps", new[] { new { Id = appId, Name = users.Select(x => x.Apps.TryGetValue(appId, out var name) ? name : null).FirstOrDefault(x => x != null), IsStockEnabled = true } }),
+				Table("Logins", users.Select(x => new { x.Id, x.Identity, x.Name, x.Disabled, x.PhoneConfirmationRequired })),
+				Table("Permissions", permissions.Select(x => new { Id = (uint)permissions.IndexOf(x) + 1, Name = x })),
+				Table("LoginPermissions", users.SelectMany(x => x.Permissions.Select(p => new { LoginId = x.Id, PermissionId = (uint)permissions.IndexOf(p) + 1 }))),
+			};
 		}
 
 		private Answer Exchange(string requestToken, byte[] body)
@@ -103,7 +127,7 @@ namespace DrateMex.Server
 				? (x => x.Change > from)
 				: (Func<StoredRow, bool>)(x => x.Time > request.ServerLastSync);
 			var addresses = new HashSet<string>((request.AddressIds ?? new uint[0]).Select(x => x.ToString()));
-			return Download(x => x.Token != request.Token && since(x), addresses) ?? Answer.NoContent;
+			return Download(x => x.Token != request.Token && since(x), addresses);
 		}
 
 		private static IEnumerable<JObject> AddNew(List<JObject> list, JArray rows)
@@ -135,9 +159,9 @@ namespace DrateMex.Server
 				table.Upsert(row, ++changes, token);
 		}
 
-		// The rows passing the filter, one table file each in the import format of the client, and
-		// server-timestamp; null when there are none.
-		private Answer Download(Func<StoredRow, bool> filter, HashSet<string> addresses)
+		// The rows passing the filter and the tables given, one table file each in the import format of the client, and
+		// server-timestamp (alone when nothing is new).
+		private Answer Download(Func<StoredRow, bool> filter, HashSet<string> addresses, params DataTable[] more)
 		{
 			var time = DateTime.Now;
 			using (var zip = new ZipFile()) {
@@ -151,12 +175,10 @@ namespace DrateMex.Server
 					var answer = table.Data.Clone();
 					foreach (var row in rows)
 						answer.ImportRow(row.Row);
-					var stream = new MemoryStream();
-					answer.WriteXml(stream, XmlWriteMode.WriteSchema);
-					zip.AddEntry(table.FileName, stream.ToArray());
+					zip.AddEntry(table.FileName, Xml(answer));
 				}
-				if (zip.Count == 0)
-					return null;
+				foreach (var table in more.Where(x => x.Rows.Count > 0))
+					zip.AddEntry(table.TableName + ".txt", Xml(table));
 				zip.AddEntry("server-timestamp", time.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture), new UTF8Encoding(false));
 				var result = new MemoryStream();
 				zip.Save(result);
@@ -174,7 +196,12 @@ namespace DrateMex.Server
 			return Answer.Zip(BinUpdate);
 		}
 
-		private Answer UpdateData() => Download(x => true, null) ?? Answer.NoContent;
+		private static byte[] Xml(DataTable table)
+		{
+			var stream = new MemoryStream();
+			table.WriteXml(stream, XmlWriteMode.WriteSchema);
+			return stream.ToArray();
+		}
 
 		// multipart/form-data: a zip with "check-videos" (named VideoInfos) and the video files by name.
 		private Answer CheckVideo(string contentType, byte[] body)
