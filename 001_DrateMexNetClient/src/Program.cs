@@ -56,7 +56,8 @@ namespace DrateMex.Net.Client
 
 		/// <summary>
 		/// The arguments of the launcher and the updater: --bin "path of the launcher", --sqlite for a local SQLite
-		/// database, and commands such as "import" (the updater restarts the program with it).
+		/// database, --emulate-devices for the program's own register and terminal emulators, and commands such as
+		/// "import" (the updater restarts the program with it).
 		/// </summary>
 		public static Config.Config ParseArgs(string[] args, out List<string> commands)
 		{
@@ -64,6 +65,7 @@ namespace DrateMex.Net.Client
 			var options = new OptionSet {
 				{ "bin=", "путь к программе запуска", v => config.Bin = v },
 				{ "sqlite", "локальная база данных SQLite", v => config.IsSqlite = v != null },
+				{ "emulate-devices", "эмуляторы ККМ и банковского терминала", v => config.EmulateDevices = v != null },
 			};
 			commands = options.Parse(args);
 			return config;

@@ -1,8 +1,13 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using DrateMex.Net.Client;
+using DrateMex.Net.Client.Helpers;
+using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.Hardware;
+using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using Xunit;
@@ -21,8 +26,8 @@ namespace DrateMex.Net.Tests
 		[Fact]
 		public void Start_reads_the_launcher_arguments_logs_and_opens_the_database()
 		{
-			var config = Program.ParseArgs(new[] {"import", "--bin", "C:\\app\\bootstrapper.exe"}, out var commands);
-			Assert.Equal("C:\\app\\bootstrapper.exe", config.Bin);
+			var config = Program.ParseArgs(new[] {"import", "--bin", "C:\\app\\bootstrapper.exe", "--emulate-devices"}, out var commands);
+			Assert.Equal(("C:\\app\\bootstrapper.exe", true), (config.Bin, config.EmulateDevices));
 			Assert.Equal(new[] {"import"}, commands);
 
 			var fresh = TestDatabase.FreshConfig();
@@ -38,6 +43,38 @@ namespace DrateMex.Net.Tests
 			Assert.Contains("start test", File.ReadAllText(Path.Combine(config.RootDir, "DrateMex.Net.log")));
 			var shell = new ShellViewModel(env);
 			Assert.NotEmpty(shell.MainMenu());
+		}
+
+		[Fact]
+		public async Task Settings_keep_the_markups_the_marking_certificate_and_the_devices_for_the_code_that_reads_them()
+		{
+			var certificate = TestCertificate.Get();
+			var config = TestDatabase.FreshConfig();
+			Program.ConfigureLogging(config);
+			var shell = new ShellViewModel(AppBootstrapper.InitDatabase(config));
+			var address = new Address { Name = "Ленина, 1" };
+			await shell.Env.Session(s => s.Save(address));
+			await shell.LoadAddresses();
+
+			// As the register of maximum prices opens the settings (CustomMaxProduserCostViewModel.OpenSettings).
+			shell.ShowSettings("VitallyImportantMarkupsTab");
+			var settings = (SettingsViewModel)shell.ActiveItem;
+			await settings.Load();
+			Assert.Equal("VitallyImportantMarkupsTab", settings.SelectedTab);
+			settings.Markups.Add(new MarkupConfig { Begin = 0, End = 50, Markup = 25, MaxMarkup = 30 });
+			settings.CurrentCertificate = settings.Certificates.First(x => x.StartsWith(TestCertificate.Name));
+			settings.CheckPrintingType = CheckPrintingType.AtolKKMv10;
+			settings.TerminalType = BankTerminalType.Vtb;
+			await settings.OK();
+
+			var saved = shell.Env.Settings.Value;
+			var markup = Assert.Single(saved.Markups);
+			Assert.Equal((MarkupType.VitallyImportant, address.Id, 25m), (markup.Type, markup.Address.Id, markup.Markup));
+			Assert.Equal(certificate.Thumbprint, DigitalSignature.GetCertificate(saved.HsCert).Thumbprint);
+			Assert.IsType<Atolv10>(Devices.CreateKKM(saved, shell.Env.LocalSettings.Value, config));
+			Assert.IsType<VtbTerminal>(Devices.CreateTerminal(saved, shell.Env.LocalSettings.Value, config));
+			Assert.True(saved.IsNew);
+			Assert.Empty(shell.Items);
 		}
 
 		[Fact]

@@ -18,12 +18,11 @@ using DrateMex.Net.Client.Views.Login;
 using Caliburn.Micro;
 using log4net;
 using Ionic.Zip;
+using NHibernate.Linq;
 using Xunit;
-using App = DrateMex.Net.Client.Models.App;
 using CatalogName = DrateMex.Net.Client.ViewModels.Inventory.CatalogName;
 using DialogResult = DrateMex.Net.Client.Models.Results.DialogResult;
 using Server = server::DrateMex.Server.Server;
-using ServerUser = server::DrateMex.Server.ServerUser;
 
 namespace DrateMex.Net.Tests
 {
@@ -78,37 +77,43 @@ namespace DrateMex.Net.Tests
 			return new ShellViewModel(env);
 		}
 
-		// Anna, an employee of a stock-keeping copy serving one address, signs in as the shell starts.
-		private async Task<ShellViewModel> SignIn(bool syncOnStart = false, Action<NHibernate.ISession> data = null)
+		// Anna, an employee of a stock-keeping copy serving one address, signs in at the first start of the copy, which
+		// loads the copy's data from the server; data: the rows of the database before that start.
+		private async Task<ShellViewModel> SignIn(Action<NHibernate.ISession> data = null)
 		{
 			var shell = Shell();
-			var attrs = server.AddUser("anna", "secret", "Анна Петрова", homeAppId: AppId);
-			await shell.Env.Session(s => {
-				s.Save(new App { Id = AppId, Name = "Аптека 1", IsStockEnabled = true });
-				s.Save(new Address { Id = 1, Name = "Ленина, 1", Available = true });
-				data?.Invoke(s);
-			});
-			Store(attrs);
-			user = SignsIn("secret");
-			shell.SyncOnStart = syncOnStart;
+			server.AddUser("anna", "secret", "Анна Петрова", homeAppId: AppId);
+			server.AddApp("anna", AppId, "Аптека 1");
+			server.AddRow("Addresses", new { Id = 1u, Name = "Ленина, 1", Available = true });
+			if (data != null)
+				await shell.Env.Session(data);
+			user = async dialog => {
+				if (dialog is FirstLogin first)
+					await SignsInFirst(first, "anna", "secret");
+			};
 			await shell.Start();
 			return shell;
 		}
 
-		// AuthEmployee: the only employee is preselected, the password typed, OK.
-		private static Func<object, Task> SignsIn(string password) => async dialog => {
+		// FirstLogin.OK needs WPF (MessageBox.Show in its body and in Name's change handler): its request is made here,
+		// the copies are taken through its own GetAppCopies.
+		private static async Task SignsInFirst(FirstLogin first, string name, string password)
+		{
+			using (var client = await first.GetHttpClient())
+				first.LoginAttrs = await client.PostApi<UserAttr>("Identity/Auth", new { Name = name, Password = password }, default);
+			first.LoginAttrs.Password = password;
+			first.WasCancelled = false;
+			Assert.True(await first.GetAppCopies(null, first.LoginAttrs));
+		}
+
+		// AuthEmployee: the employee chosen, the password typed, OK.
+		private static Func<object, Task> SignsIn(string identity, string password) => async dialog => {
 			var auth = (AuthEmployee)dialog;
 			await auth.Load();
+			auth.CurrentLogin.Value = auth.Logins.Value.Single(x => x.Identity == identity);
 			auth.Password.Value = password;
 			await auth.OK();
 		};
-
-		// An employee of the copy as the sync stores them, under the server's id.
-		private static void Store(ServerUser user)
-		{
-			using (var connection = TestDatabase.Open())
-				connection.Execute("insert into Logins (Id, Identity, Name) values (@Id, @Identity, 'Анна')", user);
-		}
 
 		private static int Count(string sql)
 		{
@@ -117,20 +122,21 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Employee_signs_in_and_first_login_confirms_the_phone_by_sms_code()
+		public async Task First_login_confirms_the_phone_loads_the_copy_and_its_employee_signs_in_at_the_next_start()
 		{
 			var boris = server.AddUser("boris", "pass1", phone: "+79160000001", phoneConfirmationRequired: true, homeAppId: AppId);
 			server.AddApp("boris", AppId, "Аптека 1");
 			server.AddApp("boris", 8, "Аптека 2");
+			server.AddUser("anna", "secret", "Анна Петрова", homeAppId: AppId, permissions: "CASH");
 			var shell = Shell();
 			var env = shell.Env;
 			string[] copies = null;
+			PostUpdate post = null;
 			user = async dialog => {
 				switch (dialog) {
 					case FirstLogin first:
-						// FirstLogin.OK needs WPF (MessageBox.Show in its body and in Name's change handler), and so does
-						// AuthBase.SpecifyPhoneNumber (WindowManager.ShowMessageBox with MessageBoxButton): their requests
-						// are made here, the phone dialogs and the copies through their own screens.
+						// As FirstLogin.OK, whose body needs WPF, and so does AuthBase.SpecifyPhoneNumber (WindowManager.
+						// ShowMessageBox with MessageBoxButton): the phone dialogs and the copies through their own screens.
 						using (var client = await first.GetHttpClient())
 							first.LoginAttrs = await client.PostApi<UserAttr>("Identity/Auth", new { Name = "+79160000001", Password = "pass1" }, default);
 						Assert.True(first.LoginAttrs.PhoneConfirmationRequired);
@@ -155,31 +161,63 @@ namespace DrateMex.Net.Tests
 						select.CurrentItem = select.Items[0];
 						select.OK();
 						break;
+					case PostUpdate summary:
+						post = summary;
+						break;
 				}
 			};
 
-			// The first start: the phone login, its confirmation by the SMS code, the copy chosen.
-			await shell.Authenticate();
+			// The first start: the phone login, its confirmation by the SMS code, the copy chosen, its data loaded.
+			await shell.Start();
 
 			Assert.False(boris.PhoneConfirmationRequired);
 			Assert.Equal("+79169999999", boris.Phone);
 			Assert.Equal(new[] { "[7] - <Аптека 1>", "[8] - <Аптека 2>" }, copies);
-			Assert.Equal((AppId, "Аптека 1", "boris"), (env.App.Value.Id, env.App.Value.Name, env.Login.Value.Identity));
-			Assert.True(shell.SyncOnStart);
+			Assert.Equal((AppId, "Аптека 1", true, "boris"), (env.App.Value.Id, env.App.Value.Name, env.App.Value.IsStockEnabled, env.Login.Value.Identity));
+			Assert.Equal(2, Count("select count(*) from Logins"));
+			Assert.NotEqual(DateTime.MinValue, env.LocalSettings.Value.LastSync);
+			Assert.NotNull(post);
+			Assert.IsType<Main>(shell.ActiveItem);
+			shell.CancelDisposable.Dispose();
 
-			// A later start: an employee of the copy, stored by the sync. AuthEmployee.OK reports a refused password
-			// through WindowManager.TryWarn (MessageBox): the server's refusal is read here.
-			var anna = server.AddUser("anna", "secret", "Анна Петрова");
-			Store(anna);
+			// The next start: an employee of the copy. AuthEmployee.OK reports a refused password through
+			// WindowManager.TryWarn (MessageBox): the server's refusal is read here.
 			using (var client = await new AuthEmployee().GetHttpClient()) {
 				var refusal = await Assert.ThrowsAsync<EndUserException>(() => client.PostApi<UserAttr>("Identity/Auth", new { Identity = "anna", Value = "wrong" }, default));
 				Assert.Equal("Неверное имя пользователя или пароль", refusal.Message);
 			}
-			user = SignsIn("secret");
+			shell = Shell();
+			user = SignsIn("anna", "secret");
+			await shell.Start();
+			Assert.Equal(("anna", true), (shell.Login.Identity, shell.Login.HasCashPermission()));
+			Assert.IsType<Main>(shell.ActiveItem);
+		}
+
+		[Fact]
+		public async Task Password_reset_at_the_first_login_goes_on_to_the_program_copy()
+		{
+			server.AddUser("boris", "pass1", homeAppId: AppId);
+			server.AddApp("boris", AppId, "Аптека 1");
+			var shell = Shell();
+			user = async dialog => {
+				switch (dialog) {
+					case FirstLogin first:
+						await first.Reset();
+						break;
+					case Reset reset:
+						reset.Name.Value = "boris";
+						await reset.OK();
+						break;
+					case ConfirmReset confirm:
+						confirm.Code.Value = server.SmsCodes["boris"];
+						await confirm.OK();
+						break;
+				}
+			};
+
 			await shell.Authenticate();
-			// The stored employee takes the server's answer.
-			Assert.Equal("anna", env.Login.Value.Identity);
-			Assert.Equal("Анна Петрова", await env.Query(s => s.Get<Login>(anna.Id).Name));
+
+			Assert.Equal((AppId, "boris"), (shell.Env.App.Value.Id, shell.Login.Identity));
 		}
 
 		[Fact]
@@ -208,9 +246,31 @@ namespace DrateMex.Net.Tests
 			await shell.Authenticate();
 			Assert.NotEqual("secret", password);
 
-			user = SignsIn(password);
+			user = SignsIn("anna", password);
 			await shell.Authenticate();
 			Assert.Equal(password, shell.Login.GetPassword());
+		}
+
+		[Fact]
+		public async Task Employee_gives_the_contact_for_password_reset_codes_confirmed_by_a_code_sent_there()
+		{
+			var shell = await SignIn();
+			user = async dialog => {
+				switch (dialog) {
+					case SetupPasswordReset setup:
+						setup.Name.Value = "+79165555555";
+						await setup.OK();
+						break;
+					case SetupConfirm confirm:
+						confirm.Code.Value = server.SmsCodes["+79165555555"];
+						await confirm.OK();
+						break;
+				}
+			};
+
+			await shell.ShowSetupPasswordReset();
+
+			Assert.Equal("+79165555555", server.Users.Single(x => x.Identity == "anna").Phone);
 		}
 
 		[Fact]
@@ -218,10 +278,8 @@ namespace DrateMex.Net.Tests
 		{
 			var doctor = new Doctor("Иванова И.И.");
 			Catalog catalog = null;
-			var serverDoctor = Guid.NewGuid();
-			server.AddRow("Doctors", new { Id = serverDoctor, Name = "Сидоров С.С.", IsNew = true, Hidden = false });
-			// The shell's sync at the start after an update, with the changes made before it.
-			var shell = await SignIn(true, s => {
+			// The changes made before the data update of the first start, which keeps them for the sync.
+			var shell = await SignIn(s => {
 				doctor.Save(s);
 				// CreateCatalog.OK: a custom catalog form and its product.
 				var name = new CatalogName { Id = 1, Name = "Настойка пиона" };
@@ -231,13 +289,20 @@ namespace DrateMex.Net.Tests
 				s.Save(new Product(catalog));
 			});
 			var env = shell.Env;
+			var serverDoctor = Guid.NewGuid();
+			server.AddRow("Doctors", new { Id = serverDoctor, Name = "Сидоров С.С.", IsNew = true, Hidden = false });
+			var changed = new System.Collections.Generic.List<Type>();
+			env.Bus.Listen<DbChangedMessage>().Subscribe(x => changed.Add(x.Type));
+
+			// The screen's sync tells the open screens what came.
+			await ((SlimScreen)shell.ActiveItem).Sync();
 
 			Assert.Contains(server.GetTable("Doctors").Rows.Cast<System.Data.DataRow>(), x => x["Id"].ToString() == doctor.Id.ToString());
 			Assert.Contains(server.GetTable("Catalogs").Rows.Cast<System.Data.DataRow>(), x => x["GuidId"].ToString() == catalog.GuidId.ToString());
 			Assert.Equal("Сидоров С.С.", await env.Query(s => s.Get<Doctor>(serverDoctor).Name));
+			Assert.Contains(typeof(Doctor), changed);
 			Assert.Equal(0, Count("select count(*) from Doctors where IsNew = 1")
 				+ Count("select count(*) from Catalogs where IsNew = 1") + Count("select count(*) from Products where IsNew = 1"));
-			Assert.NotEqual(DateTime.MinValue, env.LocalSettings.Value.LastSync);
 
 			// The background loop the shell started runs the next sync when a screen asks for it.
 			await ((SlimScreen)shell.ActiveItem).BackgroundSyncAndWait(TimeSpan.FromSeconds(30));
@@ -246,6 +311,34 @@ namespace DrateMex.Net.Tests
 			var second = server.SyncRequests[1];
 			Assert.Equal(server.SyncRequests[0]["Token"], second["PrevToken"]);
 			Assert.Equal(2, server.GetTable("Doctors").Rows.Count);
+			// Nothing new came, and the sync is recorded: the next one goes on from it.
+			Assert.Equal(Guid.Parse((string)second["Token"]), await env.Query(s => s.Query<LocalSettings>().First().ServerLastSyncToken));
+		}
+
+		[Fact]
+		public async Task Background_sync_takes_no_request_while_the_copy_keeps_no_stock()
+		{
+			var shell = await SignIn();
+			shell.Env.App.Value.IsStockEnabled = false;
+
+			((SlimScreen)shell.ActiveItem).BackgroundSync();
+
+			for (var i = 0; i < 100 && shell.Env.NeedBackgroundSync.IsSet; i++)
+				await Task.Delay(20);
+			Assert.False(shell.Env.NeedBackgroundSync.IsSet);
+			Assert.Empty(server.SyncRequests);
+		}
+
+		[Fact]
+		public async Task Failed_data_update_of_the_first_start_still_opens_the_main_screen()
+		{
+			// A table of the ordering part, which this program does not have: the import refuses the answer.
+			server.AddRow("Offers", new { Id = 1 });
+
+			var shell = await SignIn();
+
+			Assert.IsType<Main>(shell.ActiveItem);
+			Assert.Equal(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
 		}
 
 		[Fact]
@@ -271,19 +364,9 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Update_check_downloads_a_newer_program_for_the_next_start()
+		public async Task Update_of_the_first_start_downloads_a_newer_program_for_the_next_start()
 		{
-			// No screen runs the check (UpdateCommand has no caller but GQLClient's GetAccessToken): the command runs.
-			var env = (await SignIn()).Env;
 			config.RootDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dratemex-update-" + Guid.NewGuid().ToString("N"))).FullName;
-			UpdateResult Check()
-			{
-				using (var cmd = new UpdateCommand()) {
-					cmd.InitSession();
-					cmd.Configure(config, env.Login, null, default);
-					return cmd.Execute();
-				}
-			}
 			byte[] Bin(string version)
 			{
 				using (var zip = new ZipFile())
@@ -296,15 +379,16 @@ namespace DrateMex.Net.Tests
 			}
 
 			try {
-				server.BinUpdate = Bin(typeof(UpdateCommand).Assembly.GetName().Version.ToString());
-				Assert.NotEqual(UpdateResult.UpdatePending, Check());
-				Assert.Null(BinHelper.GetPendingUpdate(config));
-
 				server.BinUpdate = Bin("99.1.0.0");
-				Assert.Equal(UpdateResult.UpdatePending, Check());
+				var shell = await SignIn();
 				var pending = BinHelper.GetPendingUpdate(config);
 				Assert.Equal(new Version(99, 1, 0, 0), pending.Version);
 				Assert.True(File.Exists(Path.Combine(pending.Dir, "Updater.exe")));
+				// The program's own version is no update: the data come (the restart after the update, "import").
+				Assert.Equal(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
+				server.BinUpdate = Bin(typeof(UpdateCommand).Assembly.GetName().Version.ToString());
+				await shell.Update();
+				Assert.NotEqual(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
 			}
 			finally {
 				Directory.Delete(config.RootDir, true);

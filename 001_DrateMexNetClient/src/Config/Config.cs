@@ -44,14 +44,17 @@ namespace DrateMex.Net.Client.Config
 		public string DbUser { get; set; } = "root";
 		public string DbPassword { get; set; } = "";
 
-		// Dapper calls run inside NHibernate transactions, hence IgnoreCommandTransaction.
-		public string ConnectionString => $"Server={DbHost};Port={DbPort};Database={DbName};User Id={DbUser};"
+		// Dapper calls run inside NHibernate transactions, hence IgnoreCommandTransaction. SQLite keeps the database in
+		// the file DbName.sqlite of the program folder.
+		public string ConnectionString => IsSqlite ? $"Data Source={Path.Combine(RootDir, DbName + ".sqlite")}"
+			: $"Server={DbHost};Port={DbPort};Database={DbName};User Id={DbUser};"
 			+ $"Password={DbPassword};CharSet=utf8mb4;GuidFormat=Char36;AllowUserVariables=true;IgnoreCommandTransaction=true";
 
-		// One synchronisation at a time, foreground or background.
-		// The cash desk uses the program's own register and terminal emulators instead of the devices of the settings.
+		// The cash desk uses the program's own register and terminal emulators instead of the devices of the settings
+		// (--emulate-devices).
 		public bool EmulateDevices { get; set; }
 
+		// One synchronisation at a time, foreground or background.
 		public SemaphoreSlim SyncLock { get; } = new SemaphoreSlim(1, 1);
 
 		// Set by the background synchronisation when a requested run has ended.

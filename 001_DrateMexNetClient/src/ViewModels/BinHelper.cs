@@ -38,6 +38,8 @@ namespace DrateMex.Net.Client.ViewModels
 			var parameters = "import";
 			if (config.IsSqlite)
 				parameters += " --sqlite";
+			if (config.EmulateDevices)
+				parameters += " --emulate-devices";
 			ProcessHelper.StartProcess(updaterPath, $"{Process.GetCurrentProcess().Id} \"{config.Bin}\" {parameters}");
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading;
@@ -9,6 +10,7 @@ using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using Caliburn.Micro;
 using NHibernate;
+using NHibernate.Linq;
 using ReactiveUI;
 using AsyncSession = DrateMex.Net.Client.Config.NHibernate.SessionAsync;
 
@@ -72,6 +74,17 @@ namespace DrateMex.Net.Client.ViewModels
 			return Session(s => {
 				action(s);
 				return true;
+			});
+		}
+
+		// The settings as the screens read them: with their markups and waybill settings.
+		public async Task ReloadSettings()
+		{
+			Settings.Value = await Session(s => {
+				var settings = s.Query<Models.Settings>().First();
+				NHibernateUtil.Initialize(settings.Markups);
+				NHibernateUtil.Initialize(settings.Waybills);
+				return settings;
 			});
 		}
 

@@ -30,21 +30,20 @@ namespace DrateMex.Net.Client.ViewModels
 	{
 		private static readonly ILog log = LogManager.GetLogger(typeof(ShellViewModel));
 
-		// The editors of the documents, opened with the document's id. They are found by name, since not every
-		// editor is part of the build yet.
-		private static readonly Dictionary<InventoryDocType, string> editors = new Dictionary<InventoryDocType, string> {
-			{ InventoryDocType.Waybill, "WaybillDetails2" },
-			{ InventoryDocType.Inventory, "Inventory.EditInventoryDoc" },
-			{ InventoryDocType.Reassessment, "Inventory.EditReassessmentDoc" },
-			{ InventoryDocType.Writeoff, "Inventory.EditWriteoffDoc" },
-			{ InventoryDocType.Return, "Inventory.EditReturnToSupplierDoc" },
-			{ InventoryDocType.Displacement, "Inventory.EditDisplacementDoc" },
-			{ InventoryDocType.Shipping, "Inventory.EditShippingDoc" },
-			{ InventoryDocType.Inventory2, "Inventory.EditInventoryDoc2" },
-			{ InventoryDocType.Quarantine, "Inventory.EditQuarantineDoc" },
-			{ InventoryDocType.Unpacking, "Inventory.EditUnpackingDoc" },
-			{ InventoryDocType.SsccUnpack, "WaybillDetails2" },
-			{ InventoryDocType.Check, "Inventory.CheckDetails" },
+		// The editors of the documents, opened with the document's id.
+		private static readonly Dictionary<InventoryDocType, Func<Guid, IScreen>> editors = new Dictionary<InventoryDocType, Func<Guid, IScreen>> {
+			{ InventoryDocType.Waybill, x => new WaybillDetails2(x) },
+			{ InventoryDocType.Inventory, x => new EditInventoryDoc(x) },
+			{ InventoryDocType.Reassessment, x => new EditReassessmentDoc(x) },
+			{ InventoryDocType.Writeoff, x => new EditWriteoffDoc(x) },
+			{ InventoryDocType.Return, x => new EditReturnToSupplierDoc(x) },
+			{ InventoryDocType.Displacement, x => new EditDisplacementDoc(x) },
+			{ InventoryDocType.Shipping, x => new EditShippingDoc(x) },
+			{ InventoryDocType.Inventory2, x => new EditInventoryDoc2(x) },
+			{ InventoryDocType.Quarantine, x => new EditQuarantineDoc(x) },
+			{ InventoryDocType.Unpacking, x => new EditUnpackingDoc(x) },
+			{ InventoryDocType.SsccUnpack, x => new WaybillDetails2(x) },
+			{ InventoryDocType.Check, x => new CheckDetails(x) },
 		};
 
 		private WindowManager manager;
@@ -81,7 +80,7 @@ namespace DrateMex.Net.Client.ViewModels
 		// Ordering from suppliers (offers, the order batch) is not part of this program.
 		public bool IsOrderEnabled { get; set; }
 
-		// The updater restarted the program: the data are imported again after sign-in.
+		// The first start of a copy, or the updater restarted the program: the data are loaded after sign-in.
 		public bool SyncOnStart { get; set; }
 
 		public IEnumerable<IScreen> NavigationStack => Items;
@@ -115,15 +114,37 @@ namespace DrateMex.Net.Client.ViewModels
 			await Init();
 			if (SyncOnStart) {
 				SyncOnStart = false;
-				var command = new SyncCommand();
-				await Env.ResultRunner(new TaskResult(Config, command, new Dialogs.SyncViewModel(command, Env.UiScheduler)) { Manager = Manager });
-				// The background sync runs only for a client synced once: it reads LastSync from these settings.
-				Env.LocalSettings.Value = await Env.Query(s => s.Query<LocalSettings>().First());
-				await LoadAddresses();
+				await Update();
 			}
-			SyncCommand.Start(Config, Env.Login, Env.App, Env.LocalSettings, GQLServiceClient,
-				CancelDisposable.Token, Env.NeedBackgroundSync).LogResult();
+			// The background work runs off the window's thread: its exchanges are synchronous.
+			Task.Run(() => SyncCommand.Start(Config, Env.Login, Env.App, Env.LocalSettings, GQLServiceClient,
+				CancelDisposable.Token, Env.NeedBackgroundSync)).LogResult();
+			Task.Run(() => Models.Inventory.SendCheckVideos.Start(Config, Env.Login, Env.App, Env.LocalSettings, GQLServiceClient,
+				CancelDisposable.Token)).LogResult();
 			NavigateRoot(new Main());
+		}
+
+		/// <summary>
+		/// The update from the server: a newer program (installed at the next start) or the data of the copy, then the
+		/// summary of what came. A failure is logged and the work goes on with the data at hand.
+		/// </summary>
+		public async Task Update()
+		{
+			var command = new UpdateCommand();
+			try {
+				await Env.ResultRunner(new TaskResult(Config, command, new Dialogs.SyncViewModel(command, Env.UiScheduler)) { Manager = Manager });
+			}
+			catch (Exception e) {
+				log.Error("Не удалось загрузить данные с сервера", e);
+				return;
+			}
+			// The background sync reads IsStockEnabled of the copy and LastSync of these settings.
+			Login.ActiveApp = Env.App.Value = await Env.Query(s => s.Query<Models.App>().First());
+			Env.LocalSettings.Value = await Env.Query(s => s.Query<LocalSettings>().First());
+			await Env.ReloadSettings();
+			await LoadAddresses();
+			if (command.ImportedTables != null)
+				await Env.ResultRunner(new DialogResult(new Dialogs.PostUpdate(command.ImportedTables)));
 		}
 
 		/// <summary>
@@ -142,7 +163,7 @@ namespace DrateMex.Net.Client.ViewModels
 					throw new OperationCanceledException();
 				login = await Env.Query(s => s.Get<Login>(first.LoginAttrs.Id)) ?? new Login(first.LoginAttrs);
 				login.UpdatePassword(first.LoginAttrs.Password);
-				// The employees and the settings of the copy come with the first sync.
+				// The employees and the settings of the copy come with the first update.
 				SyncOnStart = true;
 			}
 			else {
@@ -219,14 +240,11 @@ namespace DrateMex.Net.Client.ViewModels
 
 		public void OpenDoc(Guid id, InventoryDocType type)
 		{
-			var editor = editors.TryGetValue(type, out var name)
-				? typeof(ShellViewModel).Assembly.GetType($"{typeof(ShellViewModel).Namespace}.{name}")
-				: null;
-			if (editor == null) {
+			if (!editors.TryGetValue(type, out var editor)) {
 				Manager.Warning($"Документ типа '{type.GetDescription()}' нельзя открыть");
 				return;
 			}
-			Navigate((IScreen)Activator.CreateInstance(editor, id));
+			Navigate(editor(id));
 		}
 
 		public void OpenWaybill(Guid id)
@@ -234,11 +252,13 @@ namespace DrateMex.Net.Client.ViewModels
 			OpenDoc(id, InventoryDocType.Waybill);
 		}
 
-		// The settings screen of the program is not part of this build.
-		public void ShowSettings(string tabName)
+		public void ShowSettings(string tabName) => Navigate(new SettingsViewModel(tabName));
+
+		// The contact that the codes of a password reset go to: given, then confirmed by the code sent there.
+		public async Task ShowSetupPasswordReset()
 		{
-			log.Warn($"Запрошена вкладка настроек {tabName}");
-			Manager.Warning("Настройки программы недоступны");
+			await Env.ResultRunner(new DialogResult(new SetupPasswordReset()));
+			await Env.ResultRunner(new DialogResult(new SetupConfirm()));
 		}
 
 		// The order batch belongs to ordering, which this program does not have: there is nothing to reload.

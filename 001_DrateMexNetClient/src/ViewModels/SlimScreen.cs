@@ -342,11 +342,12 @@ namespace DrateMex.Net.Client.ViewModels
 			}
 		}
 
-		// Synchronisation in the foreground, with the dialog of its progress.
-		public Task Sync()
+		// Synchronisation in the foreground, with the dialog of its progress; the open screens are told what came.
+		public async Task Sync()
 		{
 			var command = new SyncCommand();
-			return ExecuteAsync(new TaskResult(Config, command, new Dialogs.SyncViewModel(command, UiScheduler)) { Manager = Manager });
+			await ExecuteAsync(new TaskResult(Config, command, new Dialogs.SyncViewModel(command, UiScheduler)) { Manager = Manager });
+			SyncCommand.Notify(command.ImportedTables?.Length > 0 ? UpdateResult.OK : UpdateResult.NotReload, command.ImportedTables);
 		}
 
 		// Asks the background synchronisation to run now.

@@ -743,6 +743,9 @@ where d." + filter;
 				var manualSync = await signalNeedBackgroundSync.WaitAsync(TimeSpan.FromSeconds(30), token);
 				if (token.IsCancellationRequested)
 					break;
+				// Reset before syncing, so a request that arrives during this run triggers another
+				// pass, and before a skip, so a request that may not run is not taken again at once.
+				signalNeedBackgroundSync.Reset();
 				if (login.Value == null)
 					continue;
 				if (app.Value?.IsStockEnabled == false)
@@ -751,9 +754,6 @@ where d." + filter;
 					GlobalLog.Info("Фоновая синхронизация - принудительный запуск");
 				else
 					GlobalLog.Info("Фоновая синхронизация - запуск по таймауту");
-				// Reset before syncing, so a request that arrives during this run triggers another
-				// pass.
-				signalNeedBackgroundSync.Reset();
 				var locked = false;
 				try {
 					GlobalLog.Info("Проверка выполнения конкурентной синхронизации");

@@ -137,7 +137,9 @@ namespace DrateMex.Net.Client.Views.Login
 				Password.Value = confim.UserAttrs.Password;
 
 				WasCancelled = false;
-				TryClose();
+				// The user goes on to the copy of the program, as after a sign-in.
+				if (await GetAppCopies(null, LoginAttrs))
+					TryClose();
 			}
 			catch (OperationCanceledException) {
 			}
