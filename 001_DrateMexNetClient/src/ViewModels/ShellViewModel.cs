@@ -277,7 +277,9 @@ namespace DrateMex.Net.Client.ViewModels
 		public void ShowProductInquiries() => Navigate(new ProductInquiryes());
 		public void ShowMinimumResidues() => Navigate(new MinimumResidues());
 		public void ShowGoodsReport() => Navigate(new GoodsReport());
+		public void ShowGoodsReportDaySales() => Navigate(new GoodsReportDaySales());
 		public void ShowGoodsReportDocumentDate() => Navigate(new GoodsReportDocumentDate());
+		public void ShowGoodsReportDocumentDateDetailsDaySales() => Navigate(new GoodsReportDocumentDateDetailsDaySales());
 		public void ShowGoodsReportWithNDS() => Navigate(new GoodsReportWithNDS());
 		public void ShowMarkupReport() => Navigate(new MarkupReport());
 		public void ShowChecksStatReport() => Navigate(new ChecksStatReport());
