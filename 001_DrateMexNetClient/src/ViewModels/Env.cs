@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading;
@@ -78,8 +80,16 @@ namespace DrateMex.Net.Client.ViewModels
 		public Task<T> Query<T>(Func<IStatelessSession, T> query)
 		{
 			return Scheduler.Query(new Task<T>(() => {
-				using (var session = Factory.OpenStatelessSession())
-					return query(session);
+				using (var session = Factory.OpenStatelessSession()) {
+					var result = query(session);
+					// A query handed back unrun is run while its session is open; its rows stay queryable.
+					if (!(result is IQueryable rows))
+						return result;
+					var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(rows.ElementType));
+					foreach (var row in rows)
+						list.Add(row);
+					return (T)list.AsQueryable();
+				}
 			}));
 		}
 
