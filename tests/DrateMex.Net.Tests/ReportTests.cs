@@ -2,14 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using DrateMex.Contract;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Commands;
 using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using NPOI.HSSF.UserModel;
 using Xunit;
+using App = DrateMex.Net.Client.Models.App;
 
 namespace DrateMex.Net.Tests
 {
@@ -76,6 +81,78 @@ namespace DrateMex.Net.Tests
 			var early = march.AddDays(-1);
 			Assert.IsType<EndUserException>(Assert.Throws<AggregateException>(() => env.Query(s => StockSnapshoot.GetSnapshoot(s, early)).Wait()).InnerException);
 			Assert.IsType<EndUserException>(Assert.Throws<AggregateException>(() => env.Query(s => DocSnapshoot.GetSnapshoots(s, early, new[] {3u})).Wait()).InnerException);
+		}
+
+		[Fact]
+		public async Task Max_price_register_takes_the_special_markups_of_the_products_group()
+		{
+			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
+			var address = new Address { Name = "Аптека 1" };
+			var (special, vital) = (new Catalog("Анальгин") { VitallyImportant = true, Narcotic = true }, new Catalog("Аспирин") { VitallyImportant = true });
+			var (group, other) = (new MarkupGroup("Льготные", address), new MarkupGroup("Сетевые", address));
+			MarkupConfig Markup(MarkupType type, MarkupGroup markupGroup, decimal supplier, decimal retail)
+				=> new MarkupConfig { Address = address, Type = type, MarkupGroup = markupGroup, Begin = 0, End = 1000, MaxSupplierMarkup = supplier, MaxMarkup = retail };
+			await env.Session(s => {
+				s.Save(address);
+				foreach (var catalog in new[] {special, vital}) {
+					catalog.Name = new CatalogName { Name = catalog.FullName };
+					s.Save(catalog.Name);
+					s.Save(catalog);
+					var product = new Product(catalog);
+					s.Save(product);
+					s.Save(new MaxProducerCost { Catalog = catalog, ProductId = product.Id, Cost = 100 });
+					if (catalog == special)
+						new MarkupAssortment(address, group, product).Save(s);
+				}
+				s.Save(group);
+				s.Save(other);
+				foreach (var markup in new[] {Markup(MarkupType.Special, group, 20, 25), Markup(MarkupType.Special, other, 50, 50), Markup(MarkupType.VitallyImportant, null, 10, 15)})
+					s.Save(markup);
+			});
+			// The screen's constructor builds WPF menu items; its base's makes the rest.
+			var register = (CustomMaxProduserCostViewModel)FormatterServices.GetUninitializedObject(typeof(CustomMaxProduserCostViewModel));
+			typeof(SlimScreenWithAddress).GetConstructor(Type.EmptyTypes).Invoke(register, null);
+			register.Address = address;
+
+			await register.Create();
+
+			// 100 + 20 % = 120, + 25 % of 100 = 145, with VAT 159.50; the other group's markup is not the product's.
+			// The vital one without a group: 110, 125, 137.50.
+			Assert.Equal(new[] { "Анальгин 20 120 25 145 159.50", "Аспирин 10 110 15 125 137.50" },
+				(await env.Query(register.LoadItems)).Select(x => $"{x.Catalog.FullName} {x.WholesaleMarkup:0} {x.MaxWholesaleCost:0} {x.RetailMarkup:0} {x.MaxRetailCostWithoutNDS:0} {x.MaxRetailCost:0.00}").OrderBy(x => x));
+		}
+
+		[Fact]
+		public async Task Operations_journal_opens_the_document_of_an_entry()
+		{
+			var env = AppBootstrapper.InitDatabase(TestDatabase.FreshConfig());
+			var (address, app, login) = (new Address { Name = "Аптека 1" }, new App { Id = 5 }, new Login { Id = 3, Name = "Иванова" });
+			var stock = new Stock { Address = address, Product = "Аспирин", Quantity = 10, RetailCost = 100, Status = StockStatus.Available };
+			await env.Session(s => { s.Save(address); s.Save(stock); });
+			// A write-off of 2 posted as the write-off screen posts it.
+			var writeoff = new WriteoffDoc(address, app, login);
+			await env.Execute(s => writeoff.Create(s, app, login, true));
+			await env.Session(s => {
+				var doc = s.Load<WriteoffDoc>(writeoff.Id);
+				var (line, log, reserve) = doc.AddLine(s.Get<Stock>(stock.Id), 2);
+				s.Save(line);
+				s.Save(log);
+				s.Save(reserve);
+				doc.PostWithNewQuantities(s, login, null);
+			});
+			writeoff = await env.Query(s => s.Get<WriteoffDoc>(writeoff.Id));
+			Program.ConfigureLogging(env.Config);
+			var shell = new ShellViewModel(env);
+			shell.ShowActionLog();
+			var journal = (ActionLog)shell.ActiveItem;
+			// The entry of the posting, as the company server lists it.
+			journal.SelectedItem = new ActionLogItem { TypeDoc = InventoryDocType.Writeoff, Action = DocumentLogAction.Post, DocumentNumber = writeoff.NumberDoc, Date = writeoff.CloseDate.Value };
+
+			await journal.Open();
+
+			var editor = (EditWriteoffDoc)shell.ActiveItem;
+			await editor.Load();
+			Assert.Equal(writeoff.Id, editor.Doc.Value.Id);
 		}
 
 		[Fact]

@@ -4,7 +4,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 {
 	/// <summary>
 	/// A markup of a type for a price band Begin..End at an address, capped for vital drugs by
-	/// MaxMarkup.
+	/// MaxMarkup (MaxSupplierMarkup caps the supplier's); a special markup belongs to its group.
 	/// </summary>
 	public class MarkupConfig
 	{
@@ -17,6 +17,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public virtual decimal End { get; set; }
 		public virtual decimal Markup { get; set; }
 		public virtual decimal MaxMarkup { get; set; }
+		public virtual decimal MaxSupplierMarkup { get; set; }
+		public virtual MarkupGroup MarkupGroup { get; set; }
 		public virtual MarkupAssortment MarkupAssortment { get; set; }
 	}
 }
