@@ -265,7 +265,8 @@ order by p.Name").ToList());
 
 		public void ShowCatalog()
 		{
-			// Offers open only when ordering is enabled in the shell.
+			// Offers belong to ordering, which is not part of this program: IsOrderEnabled stays false, so
+			// nothing opens.
 			if (!(bool)Shell?.IsOrderEnabled) {
 				return;
 			}
