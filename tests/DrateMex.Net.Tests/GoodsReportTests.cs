@@ -38,16 +38,23 @@ namespace DrateMex.Net.Tests
 		private void SellAndWriteOff()
 		{
 			till.Close(DateTime.Now, CheckType.SaleBuyer, null, (stock, 3));
-			var writeoff = new WriteoffDoc(address, app, login);
+			WriteOff(env, stock, 2, app, login);
+		}
+
+		// A write-off of the lot, posted as the write-off screen posts it.
+		internal static WriteoffDoc WriteOff(Env env, Stock stock, decimal quantity, App app, Login login)
+		{
+			var writeoff = new WriteoffDoc(stock.Address, app, login);
 			env.Execute(s => writeoff.Create(s, app, login, true)).Wait();
 			env.Session(s => {
 				var loaded = s.Load<WriteoffDoc>(writeoff.Id);
-				var (line, log, reserve) = loaded.AddLine(s.Get<Stock>(stock.Id), 2);
+				var (line, log, reserve) = loaded.AddLine(s.Get<Stock>(stock.Id), quantity);
 				s.Save(line);
 				s.Save(log);
 				s.Save(reserve);
 				loaded.PostWithNewQuantities(s, login, null);
 			}).Wait();
+			return env.Query(s => s.Get<WriteoffDoc>(writeoff.Id)).Result;
 		}
 
 		private static List<Selectable<Address>> Selected(Address address, bool selected) => new List<Selectable<Address>> { new Selectable<Address>(address) { IsSelected = selected } };

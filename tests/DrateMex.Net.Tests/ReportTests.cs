@@ -129,18 +129,7 @@ namespace DrateMex.Net.Tests
 			var (address, app, login) = (new Address { Name = "Аптека 1" }, new App { Id = 5 }, new Login { Id = 3, Name = "Иванова" });
 			var stock = new Stock { Address = address, Product = "Аспирин", Quantity = 10, RetailCost = 100, Status = StockStatus.Available };
 			await env.Session(s => { s.Save(address); s.Save(stock); });
-			// A write-off of 2 posted as the write-off screen posts it.
-			var writeoff = new WriteoffDoc(address, app, login);
-			await env.Execute(s => writeoff.Create(s, app, login, true));
-			await env.Session(s => {
-				var doc = s.Load<WriteoffDoc>(writeoff.Id);
-				var (line, log, reserve) = doc.AddLine(s.Get<Stock>(stock.Id), 2);
-				s.Save(line);
-				s.Save(log);
-				s.Save(reserve);
-				doc.PostWithNewQuantities(s, login, null);
-			});
-			writeoff = await env.Query(s => s.Get<WriteoffDoc>(writeoff.Id));
+			var writeoff = GoodsReportTests.WriteOff(env, stock, 2, app, login);
 			Program.ConfigureLogging(env.Config);
 			var shell = new ShellViewModel(env);
 			shell.ShowActionLog();
