@@ -1,0 +1,10 @@
+namespace DrateMex.Net.Client.Views.Inventory.Kkt
+{
+	public partial class KktService
+	{
+		public KktService()
+		{
+			InitializeComponent();
+		}
+	}
+}
