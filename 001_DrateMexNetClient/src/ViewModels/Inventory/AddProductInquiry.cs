@@ -31,7 +31,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		{
 			base.OnInitialize();
 
-			Products = ProductTerm
+			ProductTerm
 				.Throttle(Consts.TextInputLoadTimeout, UiScheduler)
 				.Select(t => RxQuery(s => {
 						if (CurrentProduct.Value?.Name == t) {
@@ -61,7 +61,7 @@ limit 500) p",
 						return result.OrderBy(x => x.Name).ToList();
 					}))
 				.Switch()
-				.ToValue(CloseCancellation);
+				.Subscribe(Products, CloseCancellation.Token);
 		}
 
 		public async Task OK()
