@@ -266,8 +266,9 @@ namespace DrateMex.Net.Client.ViewModels
 		public void ShowMain() => NavigateRoot(new Main());
 		public void ShowFrontend() => Navigate(new Frontend());
 		public void ShowCashOperations() => Navigate(new CashOperations());
-		public void ShowReservationOrders() => Navigate(new ReservationOrders());
-		public void ShowInternetOrders() => Navigate(new InternetOrders());
+		// An order taken from the menu is sold at the till, as from the till's own buttons.
+		public void ShowReservationOrders() { ShowFrontend(); Util.LogResult(((Frontend)ActiveItem).ReservationOrders()); }
+		public void ShowInternetOrders() { ShowFrontend(); Util.LogResult(((Frontend)ActiveItem).InternetOrders()); }
 		public void ShowCatalogs() => Navigate(new Catalogs());
 		public void ShowShippingDocs() => Navigate(new ShippingDocs());
 		public void ShowWriteoffDocs() => Navigate(new WriteoffDocs());
