@@ -89,10 +89,10 @@ namespace DrateMex.Net.Tests
 			Assert.True(done());
 		}
 
-		private async Task<Stock> NewStock(string product, decimal retailCost, decimal quantity, bool vitallyImportant = false)
+		private async Task<Stock> NewStock(string product, decimal retailCost, decimal quantity, bool vitallyImportant = false, Guid? catalog = null)
 		{
 			var stock = new Stock {
-				Product = product, ProductGuidId = Guid.NewGuid(), CatalogGuidId = Guid.NewGuid(), Address = address,
+				Product = product, ProductGuidId = Guid.NewGuid(), CatalogGuidId = catalog ?? Guid.NewGuid(), Address = address,
 				Status = StockStatus.Available, Quantity = quantity, RetailCost = retailCost, SupplierCost = retailCost / 2,
 				VitallyImportant = vitallyImportant,
 			};
@@ -136,12 +136,13 @@ namespace DrateMex.Net.Tests
 				await env.ResultRunner(result);
 		}
 
-		// The quantity typed into the grid. (Its inline warning is not checked: without a dispatcher the
-		// InlineEditWarning's Throttle on the current-thread scheduler clears it before it can be read.)
-		private CheckLine Enter(CheckLine line, decimal quantity)
+		// The quantity typed into the grid (the Editable behaviour sets the row's Value, then Updated). (Its inline
+		// warning is not checked: without a dispatcher the InlineEditWarning's Throttle on the current-thread
+		// scheduler clears it before it can be read.)
+		private CheckLine Enter(CheckLine line, uint quantity)
 		{
 			till.CurrentLine.Value = line;
-			line.Quantity = quantity;
+			line.Value = quantity;
 			till.Updated();
 			return line;
 		}
@@ -158,9 +159,11 @@ namespace DrateMex.Net.Tests
 			await Start();
 			var a = await NewStock("Аспирин", 120.509m, 5);
 			var b = await NewStock("Бинт", 99.99m, 3);
-			await Add(a, 2);
+			await Add(a, 1);
 			await Add(b, 1);
 			var check = till.Check.Value;
+			Enter(check.Lines[0], 2);
+			Assert.Equal(340.99m, check.Sum);
 			pay = x => x.CashAmount.Value = 500;
 			var number = Emulator.Instance.Number;
 
@@ -366,7 +369,7 @@ namespace DrateMex.Net.Tests
 				Name = "Бонусы", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Bonus,
 				BonusAccuralValue = 100, BonusPaymentValue = 0.5m, BonusPercentPayment = 20, BonusValidDays = 30,
 			};
-			await env.Session(s => { s.Save(type); s.Save(new BonusCard(type, address, "2000000000015", "Иванов") { Amount = 300 }); });
+			await env.Session(s => { s.Save(type); s.Save(new BonusCard(type, address, "2000000000015", "Иванов") { Amount = 100 }); });
 			await Add(await NewStock("Аспирин", 200m, 5), 2);
 			await Add(await NewStock("Бинт", 100m, 5), 1);
 			answer = model => {
@@ -377,17 +380,14 @@ namespace DrateMex.Net.Tests
 			await till.EnterBonusCard();
 			var check = till.Check.Value;
 
-			// No screen spends points yet (nothing calls BonusCard.Apply): 100 points are worth 50, the dearer line
-			// takes them, up to 20 % of its price.
-			check.BonusCard.AmountTemp = 100;
-			check.BonusCard.Apply(check);
+			// The card's 100 points are spent as it is entered: worth 50, the dearer line takes them, up to 20 % of its price.
 			Assert.Equal(new[] { 175m, 100m }, check.Lines.Select(x => x.Price.Value));
 			Assert.Equal(450m, check.Sum);
 			Assert.Equal(100m, check.BonusAmountInPoints);
 			await Close();
 
-			// 300 - 100 spent + 450 / 100 earned.
-			Assert.Equal(204m, Db("select amount from bonus_cards"));
+			// 100 - 100 spent + 450 / 100 earned.
+			Assert.Equal(4m, Db("select amount from bonus_cards"));
 			Assert.Equal(new[] { "1:100", "0:4" }, TestDatabase.Open().Query<string>("select concat(operation, ':', round(amount)) from bonus_card_details order by operation desc"));
 			check.CheckType = CheckType.CheckReturn;
 			Assert.Throws<EndUserException>(() => check.BonusCard.Apply(check));
@@ -413,10 +413,65 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(1000m * 20 / 120, line.NdsAmount.Value);
 			await Close();
 			Assert.Equal(1000m, Db("select Sum from Checks"));
+			Assert.Equal(1, Db("select count(*) from GiftCards where CheckSaleId = @Id", sale));
+			// Sold: the number is refused (with a message box, WPF).
+			var again = new GiftCardNumber { Number = "2900000000017" };
+			await Assert.ThrowsAnyAsync<Exception>(again.OK);
+			Assert.Null(again.Cards);
 
 			await Return(sale);
 			var back = Enter(till.Check.Value.Lines.Single(), 1);
 			Assert.Equal(0, back.Quantity);
+		}
+
+		[Fact]
+		public async Task Part_of_a_pack_is_sold_and_the_unpacking_is_posted_with_the_check()
+		{
+			await Start();
+			var name = new CatalogName { Name = "Аспирин" };
+			var catalog = new Catalog("Аспирин таб. №10") { Name = name };
+			await env.Session(s => { s.Save(name); s.Save(catalog); });
+			var pack = await NewStock("Аспирин таб. №10", 100m, 5, catalog: catalog.GuidId);
+			await Add(pack, 1);
+			// Ctrl+U: the pack opened into 10 units, 3 sold, as Unpack.OK leaves it once the cashier agrees (WPF).
+			answer = model => {
+				var unpack = (Unpack)model;
+				unpack.DstStock.Value = unpack.SrcStock.Value.Unpack(10, Rounding.None, true);
+				unpack.Quantity.Value = 3;
+				unpack.WasCancelled = false;
+				return Task.CompletedTask;
+			};
+			await till.Unpack();
+			Assert.Equal(30m, till.Check.Value.Sum);
+			await Close();
+
+			Assert.Equal(4, Db("select Quantity from Stocks where Id = @Id", pack));
+			Assert.Equal(7, Db("select Quantity from Stocks where Unpacked = 1 and Status = 0"));
+			Assert.Equal(1, Db("select count(*) from UnpackingDocs where Status = 1"));
+			Assert.Equal(3, Db("select Quantity from CheckLines where StockForUnpackingId = @Id", pack));
+		}
+
+		[Fact]
+		public async Task Check_put_aside_holds_its_goods_and_comes_back_to_be_sold()
+		{
+			await Start();
+			await Add(await NewStock("Аспирин", 100m, 5), 2);
+			await till.DelayCheck();
+			Assert.Empty(till.Check.Value.Lines);
+			Assert.Equal(2, Db("select reserved_quantity from Stocks where Quantity = 3"));
+			// F9: the check chosen in the list (Восстановить asks first, WPF).
+			answer = async model => {
+				var delayed = (DelayedChecks)model;
+				await Until(() => delayed.Items.Value?.Count == 1);
+				delayed.CurrentItem.Value = delayed.Items.Value[0];
+				delayed.WasCancelled = false;
+			};
+			await till.DelayedChecks();
+			Assert.Equal(200m, till.Check.Value.Sum);
+			Assert.Equal(0, Db("select count(*) from Checks"));
+			Assert.Equal(0, Db("select reserved_quantity from Stocks where Quantity = 5"));
+			await Close();
+			Assert.Equal(3, Db("select Quantity from Stocks"));
 		}
 	}
 }

@@ -40,6 +40,8 @@ namespace DrateMex.Net.Client.Models
 		public virtual decimal MaxCost { get; set; }
 		public virtual bool FreeSale { get; set; }
 		public virtual bool LoadPriceWithLeaders { get; set; }
+		// The till offers the stock of the same international name after a product is added.
+		public virtual bool ShowRelatedProducts { get; set; }
 		// Months before expiry from which goods count as junk.
 		public virtual int JunkPeriod { get; set; }
 		public virtual Address StaticAddress { get; set; }

@@ -42,7 +42,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 		[Ignore]
 		public virtual decimal MaxCost { get; set; }
 
-		public virtual IList<CheckLine> Lines { get; set; } = new List<CheckLine>();
+		// Observable, so the till's grid shows a line as it is added.
+		public virtual IList<CheckLine> Lines { get; set; } = new System.Collections.ObjectModel.ObservableCollection<CheckLine>();
 		public override Address Address { get; set; }
 		public virtual CheckStatus Status { get; set; }
 		public virtual CheckType CheckType { get; set; }
@@ -120,6 +121,10 @@ namespace DrateMex.Net.Client.Models.Inventory
 		// The check rounding of the settings, applied by UpdateStat.
 		[Ignore]
 		public virtual Rounding Rounding { get; set; }
+
+		// The prescription of a concessional release (the Recipe dialog), saved with the check.
+		[Ignore]
+		public virtual Recipe Recipe { get; set; }
 
 		// Already returned against this sale (filled by the return check selection).
 		[Ignore]

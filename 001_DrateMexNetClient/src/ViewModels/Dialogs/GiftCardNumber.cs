@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DrateMex.Net.Client.Models.Inventory;
@@ -8,7 +9,7 @@ using NHibernate.Linq;
 namespace DrateMex.Net.Client.ViewModels.Dialogs
 {
 	/// <summary>
-	/// The number of a gift card to sell: OK closes only on a card of a posted group that is not sold yet.
+	/// The number of a gift card to sell: OK closes only on the cards of posted groups that are not sold yet.
 	/// </summary>
 	public class GiftCardNumber : SlimScreen, ICancelable
 	{
@@ -19,7 +20,8 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 		}
 
 		public string Number { get; set; }
-		public GiftCard Card { get; private set; }
+		// The unsold cards of the number (one a group).
+		public List<GiftCard> Cards { get; private set; }
 		public bool WasCancelled { get; private set; }
 
 		public async Task OK()
@@ -29,20 +31,21 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 				Manager.Warning("Не указан номер подарочного сертификата");
 				return;
 			}
-			var card = await Query(s => s.Query<GiftCard>()
+			var cards = await Query(s => s.Query<GiftCard>()
 				.Fetch(x => x.GiftCardsGroup)
 				.Where(x => x.Barcode == number && !x.Hidden)
 				.ToList()
-				.FirstOrDefault());
-			if (card == null || card.GiftCardsGroup.Status != DocStatus.Closed) {
+				.Where(x => x.GiftCardsGroup.Status == DocStatus.Closed)
+				.ToList());
+			if (cards.Count == 0) {
 				Manager.Warning($"Подарочный сертификат {number} не найден");
 				return;
 			}
-			if (card.CheckSale != null) {
+			if (cards.All(x => x.CheckSale != null)) {
 				Manager.Warning($"Подарочный сертификат {number} уже продан");
 				return;
 			}
-			Card = card;
+			Cards = cards.Where(x => x.CheckSale == null).ToList();
 			WasCancelled = false;
 			TryClose();
 		}

@@ -28,6 +28,8 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 	{
 		private static readonly ILog log = LogManager.GetLogger(typeof(Frontend));
 		private VideoRecorder recorder;
+		// The products of the day (LoadTodayDiscounts), priced as they are added.
+		private List<DiscountProductOfTheDay> todayDiscounts;
 		private DateTime? recordStart;
 
 		// Reservation orders needing the pharmacy's action, shown on the button of every cash desk.
@@ -42,14 +44,17 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			ReservationInfo = new InlineEditWarning(Manager);
 			AsnaInfo.Value = new InlineEditWarning(Manager);
 			NewReservationDocsCount.Subscribe(x => NewDocsCount.Value = x > 0 ? $"({x})" : "");
+			// The grid shows the lines of the check in hand, which is replaced on load, close and clear.
+			Check.Subscribe(_ => NotifyOfPropertyChange(nameof(Lines)));
 			Check.Value = NewCheck();
+			ProductInfo = new ProductInfo2(Manager, CurrentLine.Select(x => x?.ProductGuidId));
 		}
 
 		public GQLClient gqlClient => GQLClient;
 		public NotifyValue<Check> Check { get; set; }
-		public NotifyValue<List<CheckLine>> LinesValue { get; set; }
 		public IList<CheckLine> Lines => Check.Value?.Lines ?? new List<CheckLine>();
 		public NotifyValue<CheckLine> CurrentLine { get; set; }
+		public ProductInfo2 ProductInfo { get; }
 		public InlineEditWarning Warning { get; set; }
 		public InlineEditWarning ReservationInfo { get; set; }
 		public NotifyValue<InlineEditWarning> AsnaInfo { get; set; }
@@ -69,7 +74,18 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		{
 			HasCheckReturnPermission.Value = Login?.HasCheckReturn() == true;
 			Check.Value = NewCheck();
+			// The server's answers come later and only fill what they serve: a failure is logged.
+			async Task LoadOffers() => todayDiscounts = await LoadTodayDiscounts();
+			Util.LogResult(LoadOffers());
+			Util.LogResult(LoadReservationsCount());
 			return Task.CompletedTask;
+		}
+
+		private async Task LoadReservationsCount()
+		{
+			var statistics = await new Cashbox.ReservationOrders().GetResrervationOrdersStatistics(Address, CloseCancellation.Token,
+				Login, App, Settings.Value, Config, LocalSettings);
+			NewReservationDocsCount.Value = statistics.Orders_Statistics.Count(x => x.IsProcessingRequired);
 		}
 
 		private Check NewCheck()
@@ -93,7 +109,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		{
 			if (CurrentLine.Value == null)
 				return;
-			TryUpdateQuantity(CurrentLine.Value, CurrentLine.Value.Quantity);
+			TryUpdateQuantity(CurrentLine.Value, CurrentLine.Value.EditableValue);
 		}
 
 		public void Committed()
@@ -184,9 +200,15 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			string sgtin, string rawSgtin = null)
 		{
 			EnsureAddProduct(sgtin != null);
-			var line = new CheckLine(stock, quantity, Check.Value.HasReservation) { Doc = Check.Value };
+			// A lot listed by a search is an OrderedStock, which the sessions do not map: the line holds the lot itself.
+			var line = new CheckLine(stock is OrderedStock ? stock.Clone() : stock, quantity, Check.Value.HasReservation) { Doc = Check.Value };
 			if (barcodeProduct != null)
 				line.Barcode = barcodeProduct.Barcode;
+			var offer = todayDiscounts?.FirstOrDefault(x => x.Stock.Id == stock.Id);
+			if (offer != null) {
+				offer.DiscountType.ApplyDiscount(line, offer.DiscountMethod, offer.DiscountValue);
+				line.DiscountLineId = offer.Id;
+			}
 			Check.Value.Lines.Add(line);
 			if (sgtin != null) {
 				await using var session = await OpenSessionAsync();
@@ -201,13 +223,19 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			CurrentLine.Value = line;
 			ProductName.Value = line.Product;
 			UpdateStatus();
+			if (confirm && Settings.Value.ShowRelatedProducts) {
+				var related = new RelatedProducts(line.CatalogGuidId, Address);
+				await ExecuteAsync(new DialogResult(related));
+				if (!related.WasCancelled)
+					(await AddStock(related.CurrentItem.Value, 1, false, null, null)).TryConfirm();
+			}
 			return line;
 		}
 
 		private async Task AddBarcodeProduct(BarcodeProducts barcodeProduct, uint quantity, decimal retailCost)
 		{
 			EnsureAddProduct(false);
-			var line = new CheckLine(barcodeProduct, quantity, retailCost) { Doc = Check.Value };
+			var line = new CheckLine(barcodeProduct, quantity, retailCost) { Doc = Check.Value, ConfirmedQuantity = quantity };
 			Check.Value.Lines.Add(line);
 			Check.Value.UpdateStat(true);
 			CurrentLine.Value = line;
@@ -286,6 +314,11 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		{
 			if (Check.Value?.Lines.Count > 0 && !Confirm("Очистить чек?"))
 				return;
+			NewCheckInHand();
+		}
+
+		private void NewCheckInHand()
+		{
 			StopRecordVideo(null).LogResult();
 			Check.Value = NewCheck();
 			CurrentLine.Value = null;
@@ -298,6 +331,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		public async Task ClearDiscount()
 		{
 			AssertIsReadOnly();
+			Check.Value.BonusCard?.ResetApply(Check.Value);
 			Check.Value.DiscountCard = null;
 			Check.Value.BonusCard = null;
 			Check.Value.DiscountType = null;
@@ -340,6 +374,13 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			var terminal = Devices.CreateTerminal(Settings.Value, LocalSettings.Value, Config);
 			await Task.Run(() => Checkout.Pay(check, App, Login, kkm, terminal, x => Status.Value = x.Text));
 			check.Status = CheckStatus.Closed;
+			// A pack opened for the sale: its lot of units and the posted unpacking come in before the sale takes them.
+			foreach (var line in check.Lines.Where(x => x.StockForUnpacking != null)) {
+				await using var session = await OpenSessionAsync();
+				await session.Save(typeof(Stock).FullName, line.Stock);
+				await line.CreateUnpackDoc(session, App, Login, line.Sgtins.FirstOrDefault()?.Sgtin);
+				await session.Commit();
+			}
 			await Session(s => {
 				check.Create(s, App, Login);
 				foreach (var line in check.Lines) {
@@ -349,6 +390,21 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 					s.SaveNotNull(stockLog);
 					if (line.Stock != null)
 						s.Update(typeof(Stock).FullName, line.Stock); // a lot found by a search is an OrderedStock
+					if (line.GiftCard != null && check.CheckType != CheckType.CheckReturn) {
+						line.GiftCard.CheckSale = check;
+						line.GiftCard.IsNew = true;
+						s.Update(line.GiftCard);
+					}
+					if (line.CheckRecipe != null) {
+						line.CheckRecipe.CheckGuidId = check.Id;
+						line.CheckRecipe.CheckLineGuidId = line.Id;
+						line.CheckRecipe.IsNew = true;
+						line.CheckRecipe.Save(s);
+					}
+				}
+				if (check.Recipe != null) {
+					check.Recipe.CheckId = check.Id;
+					check.Recipe.Save(s);
 				}
 				check.BonusCard?.Save(s, check);
 				if (check.DiscountCard != null) {
@@ -364,7 +420,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 		public void ShowDescription()
 		{
-			new ProductInfo2(Manager, Observable.Return((Guid?)CurrentLine.Value?.ProductGuidId)).ShowDescription();
+			ProductInfo.ShowDescription();
 		}
 
 		public async Task Help()
@@ -376,13 +432,18 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				new HelpItem("Ctrl+F2", "Отменить скидку"),
 				new HelpItem("F3", "Очистить чек"),
 				new HelpItem("F4", "Возврат"),
+				new HelpItem("F5", "Отпуск по льготе"),
 				new HelpItem("F6", "Проверить коды маркировки"),
 				new HelpItem("F7", "Закрыть чек"),
+				new HelpItem("F8", "Отложить чек"),
+				new HelpItem("F9", "Отложенные чеки"),
 				new HelpItem("Ctrl+D", "Описание товара"),
+				new HelpItem("Ctrl+E", "Поиск в других аптеках"),
 				new HelpItem("Ctrl+F", "Поиск по цене"),
 				new HelpItem("Ctrl+G", "Свободная продажа"),
 				new HelpItem("Ctrl+H", "Продажа подарочной карты"),
 				new HelpItem("Ctrl+Q", "Запрос товара"),
+				new HelpItem("Ctrl+R", "Рецепт позиции"),
 				new HelpItem("Ctrl+S", "Выбор партии товара"),
 				new HelpItem("Ctrl+U", "Распаковка")));
 		}
@@ -395,18 +456,24 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				await AddStock(dialog.CurrentItem.Value, dialog.CurrentItem.Value.Ordered ?? 1, true, null, null);
 		}
 
+		/// <summary>
+		/// Ctrl+G: a product of the catalogue that is not in stock, at the price and quantity the cashier types.
+		/// </summary>
 		public async Task FreeSale()
 		{
 			AssertIsReadOnly();
-			var product = await Query(s => s.Query<Product>().FirstOrDefault(x => x.GuidId == CurrentLine.Value.ProductGuidId));
-			if (product == null)
+			var chooser = new ProductChooser();
+			await ExecuteAsync(new DialogResult(chooser, false, true) { WidthFactor = 0.9 });
+			var product = chooser.CurrentProduct.Value;
+			if (chooser.WasCancelled || product == null)
 				return;
 			var input = new InputQuantityRetailCost(product);
 			await ExecuteAsync(new DialogResult(input));
 			if (input.WasCancelled)
 				return;
+			EnsureAddProduct(false);
 			var line = new CheckLine(product, input.Quantity.Value.Value, input.RetailCost.Value.Value,
-				input.Multiplicity.Value ?? 1) { Doc = Check.Value };
+				input.Multiplicity.Value ?? 1) { Doc = Check.Value, ConfirmedQuantity = input.Quantity.Value.Value };
 			Check.Value.Lines.Add(line);
 			Check.Value.UpdateStat(true);
 			UpdateStatus();
@@ -457,18 +524,23 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		}
 
 		/// <summary>
-		/// Sells part of a pack: the current line's lot is unpacked and the parts go into the check.
+		/// Sells part of a pack: the current line's lot is unpacked and the parts go into the check in place of one pack.
 		/// </summary>
 		public async Task Unpack()
 		{
 			AssertIsReadOnly();
-			var stock = CurrentLine.Value?.Stock;
+			var pack = CurrentLine.Value;
+			var stock = pack?.Stock;
 			if (stock == null)
 				return;
 			var unpack = new Unpack(stock, true);
 			await ExecuteAsync(new DialogResult(unpack));
 			if (unpack.WasCancelled || unpack.DstStock.Value == null)
 				return;
+			if (pack.Quantity > 1)
+				TryUpdateQuantity(pack, pack.Quantity - 1);
+			else
+				Check.Value.Lines.Remove(pack);
 			var line = new CheckLine(unpack.DstStock.Value, stock, unpack.Quantity.Value.Value) { Doc = Check.Value };
 			Check.Value.Lines.Add(line);
 			Check.Value.UpdateStat(true);
@@ -486,8 +558,25 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				return;
 			var chooser = new StockChooser(line.Stock.CatalogGuidId, Lines, Address);
 			await ExecuteAsync(new DialogResult(chooser));
-			if (chooser.WasCancelled)
-				return;
+			if (!chooser.WasCancelled)
+				await AddOrdered(chooser);
+		}
+
+		/// <summary>
+		/// Enter in the search box: the catalogue forms in stock with the typed name, then the lots of the chosen one.
+		/// </summary>
+		public async Task Search()
+		{
+			var catalog = new CatalogChooser(SearchText.Value);
+			SearchText.Value = null;
+			var search = new CatalogStockChooser(catalog, () => new StockChooser(catalog.CurrentItem.Value.GuidId, Lines, Address));
+			await ExecuteAsync(new DialogResult(search, fullScreen: true));
+			if (search.StockChooser?.WasCancelled == false)
+				await AddOrdered(search.StockChooser);
+		}
+
+		private async Task AddOrdered(StockChooser chooser)
+		{
 			foreach (var stock in chooser.Ordered.Where(x => Lines.All(l => l.Stock?.Id != x.Id)))
 				await AddStock(stock, stock.Ordered.Value, true, null, null);
 		}
@@ -499,10 +588,19 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			await ExecuteAsync(new DialogResult(input));
 			if (input.WasCancelled)
 				return;
-			if (Lines.Any(x => x.GiftCard?.Id == input.Card.Id))
-				throw new EndUserException($"Подарочная карта {input.Card.Barcode} уже есть в чеке");
+			// The same number in groups of other nominals: the cashier picks the card.
+			var card = input.Cards[0];
+			if (input.Cards.Count > 1) {
+				var select = new GiftCardType(input.Cards);
+				await ExecuteAsync(new DialogResult(select));
+				if (select.WasCancelled)
+					return;
+				card = select.CurrentCard.Value;
+			}
+			if (Lines.Any(x => x.GiftCard?.Id == card.Id))
+				throw new EndUserException($"Подарочная карта {card.Barcode} уже есть в чеке");
 			EnsureAddProduct(false);
-			Check.Value.Lines.Add(new CheckLine(input.Card) { Doc = Check.Value });
+			Check.Value.Lines.Add(new CheckLine(card) { Doc = Check.Value, ConfirmedQuantity = 1 });
 			Check.Value.UpdateStat(true);
 			UpdateStatus();
 		}
@@ -558,6 +656,102 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			check.UpdateStat(false);
 			Check.Value = check;
 			UpdateStatus();
+		}
+
+		/// <summary>
+		/// Puts the check aside: saved open under its number, the goods of its lines held in reserve until
+		/// DelayedChecks takes it back (the units of an opened pack are saved, the pack holds nothing yet).
+		/// </summary>
+		public async Task DelayCheck()
+		{
+			AssertIsReadOnly();
+			var check = Check.Value;
+			if (check.Lines.Count == 0)
+				return;
+			await Session(s => {
+				foreach (var line in check.Lines.Where(x => x.StockForUnpacking != null))
+					s.Save(typeof(Stock).FullName, line.Stock);
+				check.Create(s, App, Login);
+				foreach (var line in check.Lines.Where(x => x.Stock != null && x.StockForUnpacking == null)) {
+					var (log, reserve) = line.Stock.Reserve(check, line.Quantity);
+					s.SaveNotNull(log);
+					s.SaveNotNull(reserve);
+					s.Update(typeof(Stock).FullName, line.Stock);
+				}
+			});
+			NewCheckInHand();
+		}
+
+		/// <summary>
+		/// A check put aside comes back: its lines and codes in a new check, the delayed one deleted with its reserve.
+		/// </summary>
+		public async Task DelayedChecks()
+		{
+			AssertIsReadOnly();
+			var select = new DelayedChecks();
+			await ExecuteAsync(new DialogResult(select, fullScreen: true));
+			if (select.WasCancelled)
+				return;
+			var check = NewCheck();
+			await Session(s => {
+				var lines = s.Query<CheckLine>().Where(x => x.Doc.Id == select.CurrentItem.Value.Id)
+					.Fetch(x => x.Doc).Fetch(x => x.Stock).Fetch(x => x.StockForUnpacking).Fetch(x => x.GiftCard).ToList();
+				foreach (var line in lines) {
+					var copy = line.Clone();
+					copy.Doc = check;
+					copy.ConfirmedQuantity = (uint)line.Quantity;
+					foreach (var code in line.Sgtins)
+						copy.Sgtins.Add(new CheckLineSgtin(code.Sgtin, code.RawSgtin, copy));
+					check.Lines.Add(copy);
+				}
+				lines.FirstOrDefault()?.Doc.DeleteDelayed(Config, s);
+			});
+			check.UpdateStat(true);
+			Check.Value = check;
+			UpdateStatus();
+		}
+
+		/// <summary>
+		/// A concessional release: a discount of its kind on the lines, then the prescription, saved with the check.
+		/// </summary>
+		public async Task ReleaseOfConcessional()
+		{
+			AssertIsReadOnly();
+			var select = new DiscountOfReleaseOfConcessional();
+			await ExecuteAsync(new DialogResult(select));
+			var type = select.SelectedItem.Value;
+			if (select.WasCancelled || type == null)
+				return;
+			Check.Value.DiscountType = type;
+			foreach (var line in Lines.Where(x => !x.IsBonus))
+				type.ApplyDiscount(line, DiscountMethod.Discount_Percent, type.DiscountValue);
+			Check.Value.UpdateStat(false);
+			var recipe = new Recipe(Check.Value);
+			await ExecuteAsync(new DialogResult(recipe));
+			if (recipe.WasCancelled) {
+				await ClearDiscount();
+				return;
+			}
+			Check.Value.Recipe = recipe.RecipeValues;
+			CheckLinesDiscountAnalysis();
+		}
+
+		/// <summary>
+		/// The prescription of the current line (series, number, date), sent to the register with it.
+		/// </summary>
+		public async Task RecipeData()
+		{
+			AssertIsReadOnly();
+			if (CurrentLine.Value != null)
+				await ExecuteAsync(new DialogResult(new Cashbox.RecipeData(Check.Value, CurrentLine.Value)));
+		}
+
+		/// <summary>
+		/// The typed name in the other pharmacies of the company.
+		/// </summary>
+		public async Task GlobalSearch()
+		{
+			await ExecuteAsync(new DialogResult(new Cashbox.GlobalSearch(SearchText.Value), fullScreen: true));
 		}
 
 		public async Task ProductInquiry()

@@ -45,7 +45,17 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 					return;
 				card = select.CurrentItem.Value;
 			}
+			ApplyBonusCard(card);
+		}
+
+		/// <summary>
+		/// The card's points pay for part of the lines as it is attached; Ctrl+F2 gives them back.
+		/// </summary>
+		private void ApplyBonusCard(Models.Inventory.BonusCard card)
+		{
+			card.AmountTemp = card.Amount;
 			Check.Value.BonusCard = card;
+			card.Apply(Check.Value);
 			UpdateStatus();
 		}
 

@@ -279,7 +279,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				var bonusCard = await Query(s =>
 					BonusCard.Find(s, barcode));
 				if (bonusCard != null) {
-					Check.Value.BonusCard = bonusCard;
+					ApplyBonusCard(bonusCard);
 					return;
 				}
 			}

@@ -33,8 +33,10 @@ namespace DrateMex.Net.Client.Views.Inventory
             };
 
             SearchText.KeyDown += (sender, args) => {
-                if (args.Key == Key.Enter)
+                if (args.Key == Key.Enter) {
+                    Util.LogResult(Model.Search());
                     DataGridHelper.Focus(Lines);
+                }
             };
 
             // Clicking a toolbar button would otherwise leave focus on the button, so it goes back
@@ -203,6 +205,36 @@ namespace DrateMex.Net.Client.Views.Inventory
             if (args.Key == Key.Q && Keyboard.Modifiers == ModifierKeys.Control)
             {
                 Util.LogResult(Model.ProductInquiry());
+                args.Handled = true;
+            }
+
+            if (args.Key == Key.F5)
+            {
+                Util.LogResult(Model.ReleaseOfConcessional());
+                args.Handled = true;
+            }
+
+            if (args.Key == Key.F8)
+            {
+                Util.LogResult(Model.DelayCheck());
+                args.Handled = true;
+            }
+
+            if (args.Key == Key.F9)
+            {
+                Util.LogResult(Model.DelayedChecks());
+                args.Handled = true;
+            }
+
+            if (args.Key == Key.R && Keyboard.Modifiers == ModifierKeys.Control)
+            {
+                Util.LogResult(Model.RecipeData());
+                args.Handled = true;
+            }
+
+            if (args.Key == Key.E && Keyboard.Modifiers == ModifierKeys.Control)
+            {
+                Util.LogResult(Model.GlobalSearch());
                 args.Handled = true;
             }
         }

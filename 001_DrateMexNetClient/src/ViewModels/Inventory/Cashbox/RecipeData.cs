@@ -47,6 +47,8 @@ namespace DrateMex.Net.Client.ViewModels.Inventory.Cashbox
 			line.CheckRecipe.Series = Series.Value?.Trim() ?? "";
 			line.CheckRecipe.Number = Number.Value.Trim();
 			line.CheckRecipe.Date = Date.Value.Value.Date;
+			// The register drivers send a prescription only once it is taken (IsSawed).
+			line.CheckRecipe.IsSawed = true;
 			WasCancelled = false;
 			TryClose();
 		}
