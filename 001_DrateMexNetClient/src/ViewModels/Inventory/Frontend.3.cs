@@ -277,6 +277,9 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		private bool TryUpdateQuantity(CheckLine line, decimal quantity)
 		{
 			var result = line.TryUpdateQuantity(quantity, out var error);
+			// A line with no lot (free sale, gift card) has nothing to scan: its quantity is confirmed as typed.
+			if (line.Stock == null)
+				line.ConfirmedQuantity = (uint)line.Quantity;
 			if (error != null)
 				Warning.Warning(error);
 			UpdateStatus();
