@@ -133,9 +133,17 @@ namespace DrateMex.Net.Tests
 		public async Task Return_to_supplier_spends_its_reserve_on_post_and_delete_gives_it_back()
 		{
 			var stock = NewStock(10);
-			// No list screen creates returns here (the list is not in the sources), so the model creates it.
-			var doc = Create(new ReturnDoc(address, app, login));
-			var editor = await Open(new EditReturnToSupplierDoc(doc.Id));
+			var supplier = new Supplier("Протек");
+			await env.Session(s => s.Save(supplier));
+			On<CreateReturnToSupplier>(x => {
+				x.CurrentSupplier.Value = supplier;
+				x.CurrentShema.Value = x.Shemas.Value[0];
+				return x.OK();
+			});
+			await (await Open(new ReturnToSuppliers())).Create();
+			var editor = await Editor<EditReturnToSupplierDoc>();
+			var doc = editor.Doc.Value;
+			Assert.Equal(("Протек", 415), (doc.SupplierName, doc.NumberShemaReturn));
 			Quantity(3);
 			await editor.Add(Load(stock));
 			Assert.Equal((7m, 3m), Held(stock));
@@ -267,9 +275,10 @@ namespace DrateMex.Net.Tests
 		public async Task Reassessment_moves_the_lot_to_a_new_one_at_the_new_price_and_delete_gives_it_back()
 		{
 			var stock = NewStock(10);
-			// The reassessment is made from the stock list (SlimScreen.ReassessStock), the editor adds a lot at a new price.
-			var doc = Create(new ReassessmentDoc(address, app, login));
-			var editor = await Open(new EditReassessmentDoc(doc.Id));
+			On<CreateReassessmentDoc>(x => x.OK());
+			await (await Open(new ReassessmentDocs())).Create();
+			var editor = await Editor<EditReassessmentDoc>();
+			var doc = editor.Doc.Value;
 			var price = "120";
 			On<EditStock>(x => {
 				x.RetailCost.Value = price;
@@ -361,23 +370,35 @@ namespace DrateMex.Net.Tests
 					settings.Markups.Add(config);
 				}
 			});
+			var product = new Product("Аспирин");
 			var waybill = new Waybill { Address = address, AddressName = address.Name, DocumentDate = DateTime.Today, IsCreatedByUser = true, ProviderDocumentId = "4711" };
-			waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = "Аспирин", Quantity = 5, SupplierCost = 111.10m, SupplierCostWithoutNds = 101m, Nds = 10 });
+			waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = "Аспирин", Catalog = product.Catalog, ProductGuidId = product.GuidId,
+				Quantity = 5, SupplierCost = 111.10m, SupplierCostWithoutNds = 101m, Nds = 10 });
 			await env.Session(s => {
+				s.Save(product.Catalog);
+				s.Save(product);
 				s.Save(waybill);
 				s.Save(waybill.Lines[0]);
 			});
 
 			using (var command = new CalculateRetailCostWaybillCommand(new[] { waybill.Id }) { Config = config })
 				command.Execute();
-			await using (var s = await env.SessionAsync()) {
-				await BaseDoc.PostDocument(await BaseDoc.GetDocument(s, Contract.InventoryDocType.Waybill, waybill.Id), s, config, null, login);
-				await s.Commit();
-			}
+			// Opened from the list, a line's quantity changed in its editor, posted.
+			var list = await Open(new WaybillsViewModel());
+			list.CurrentWaybill.Value = (await Loaded(list.Waybills)).Single();
+			list.EnterWaybill();
+			var editor = await Editor<WaybillDetails2>();
+			editor.CurrentWaybillLine.Value = editor.Waybill.Value.Lines.Single();
+			On<Client.ViewModels.Waybills.EditWaybillLine>(x => {
+				x.Item.Value.Quantity = 4;
+				return x.OK();
+			});
+			await editor.EnterLine();
+			await editor.Post();
 
 			// 111.10 + 101 * 25% * 1.10 = 138.875, rounded to 50 kopecks.
 			var stock = env.Query(s => s.Query<Stock>().Single(x => x.WaybillId == waybill.Id)).Result;
-			Assert.Equal((5m, 139m, 25m, StockStatus.Available), (stock.Quantity, stock.RetailCost.Value, stock.RetailMarkup.Value, stock.Status));
+			Assert.Equal((4m, 139m, 25m, StockStatus.Available), (stock.Quantity, stock.RetailCost.Value, stock.RetailMarkup.Value, stock.Status));
 			Assert.Equal("4711", stock.WaybillNumber);
 			Assert.Equal(WaybillStatus.Closed, env.Query(s => s.Get<Waybill>(waybill.Id).Status).Result);
 		}

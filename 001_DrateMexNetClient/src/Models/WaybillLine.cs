@@ -9,6 +9,7 @@ using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Log;
 using NHibernate;
+using NHibernate.Linq;
 
 namespace DrateMex.Net.Client.Models
 {
@@ -92,7 +93,7 @@ namespace DrateMex.Net.Client.Models
 
 		public static bool IsMatchGtin(string gtin) => gtin != null && gtinReg.IsMatch(gtin.Trim());
 
-		public virtual Product GetProduct(IStatelessSession session) => session.Get<Product>(ProductGuidId);
+		public virtual Product GetProduct(IStatelessSession session) => session.Query<Product>().FirstOrDefault(x => x.GuidId == ProductGuidId);
 
 		public virtual Producer GetProducer(IStatelessSession session)
 			=> ProducerId == null ? null : session.Get<Producer>(ProducerId.Value);

@@ -315,6 +315,8 @@ namespace DrateMex.Net.Client.ViewModels
 		public void ShowStockAssortment() => Navigate(new StockAssortment());
 		public void ShowWaybills() => Navigate(new WaybillsViewModel());
 		public void ShowDisplacementDocs() => Navigate(new DisplacementDocs());
+		public void ShowReturnToSuppliers() => Navigate(new ReturnToSuppliers());
+		public void ShowReassessmentDocs() => Navigate(new ReassessmentDocs());
 		public void ShowBonusCards() => Navigate(new BonusCards());
 		public void ShowUnpackingDocs() => Navigate(new UnpackingDocs());
 		public void ShowFixCosts() => Navigate(new FixCosts());

@@ -1,12 +1,14 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Common.Tools;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Print;
 using DrateMex.Net.Client.Models.Results;
+using DrateMex.Net.Client.ViewModels.Dialogs;
 using DrateMex.Net.Client.ViewModels.Waybills;
 using NHibernate.Linq;
 
@@ -54,6 +56,102 @@ namespace DrateMex.Net.Client.ViewModels
 				return;
 			IsMarkingWater = CurrentWaybillLine.Value?.KatMark == (int)KatMarking.Water;
 			await Dialog(new Marking(Waybill.Value), false, true);
+		}
+
+		// Enter on a line opens it in its editor; the waybill is read again with what was saved.
+		public async Task EnterLine()
+		{
+			var line = CurrentWaybillLine.Value;
+			if (line == null)
+				return;
+			await Dialog(new EditWaybillLine(line.Id));
+			await Reload(line.Id);
+		}
+
+		// The line's goods matched to a product and producer of the catalogue, where the line allows it.
+		public async Task MatchProduct()
+		{
+			var line = CurrentWaybillLine.Value;
+			if (line == null)
+				return;
+			var match = new Waybills.MatchProduct(line);
+			await Dialog(match);
+			await Session(s => {
+				var saved = s.Load<WaybillLine>(line.Id);
+				if (match.CanMatchProduct && match.CurrentProduct.Value != null) {
+					saved.ProductGuidId = match.CurrentProduct.Value.GuidId;
+					saved.Catalog = match.CurrentProduct.Value.Catalog;
+					saved.WasMatchProduct = true;
+				}
+				if (match.CanMatchProducer && match.CurrentProducer.Value != null) {
+					saved.ProducerId = match.CurrentProducer.Value.Id;
+					saved.WasMatchProducer = true;
+				}
+			});
+			await Reload(line.Id);
+		}
+
+		// An unposted waybill goes to another address and is priced by its markups.
+		public async Task Move()
+		{
+			var waybill = Waybill.Value;
+			if (!waybill.IsNotPosted)
+				return;
+			var dialog = new WaybillMoveDialog { DstAddresses = Addresses.Where(x => x.Id != waybill.Address?.Id).ToList() };
+			await Dialog(dialog);
+			waybill.Address = dialog.DstAddress.Value;
+			waybill.AddressName = waybill.Address.Name;
+			waybill.Calculate(Settings.Value);
+			await Session(s => {
+				s.Update(waybill);
+				waybill.Lines.Each(s.Update);
+			});
+			await Reload(CurrentWaybillLine.Value?.Id);
+		}
+
+		// The totals the user types over the computed ones: both, the sum or the VAT.
+		public Task EditSum() => EditTotals(new EditSumSettings(Waybill.Value), x => {
+			Waybill.Value.UserSum = x.UserSum;
+			Waybill.Value.UserTaxSum = x.UserTaxSum;
+		});
+
+		public Task EditUserSum() => EditTotals(new EditUserSumSettings(Waybill.Value), x => Waybill.Value.UserSum = x.UserSum);
+
+		public Task EditUserTaxSum() => EditTotals(new EditUserTaxSumSettings(Waybill.Value), x => Waybill.Value.UserTaxSum = x.UserTaxSum);
+
+		private async Task EditTotals<T>(T totals, Action<T> apply)
+		{
+			await Dialog(new SimpleSettings(totals));
+			apply(totals);
+			await Session(s => s.Update(Waybill.Value));
+			await Reload(CurrentWaybillLine.Value?.Id);
+		}
+
+		// Brings the goods into stock; marked goods whose codes are not all confirmed come on hold.
+		public async Task Post()
+		{
+			if (!Waybill.Value.IsNotPosted)
+				return;
+			await using (var session = await OpenSessionAsync()) {
+				var waybill = (await session.Query<Waybill>()
+					.Fetch(x => x.Address)
+					.Fetch(x => x.Supplier)
+					.FetchMany(x => x.Lines)
+					.ThenFetch(x => x.Catalog)
+					.Where(x => x.Id == id)
+					.ToList()).First();
+				await waybill.Post(session);
+				await session.Commit();
+			}
+			NotifyDbChanged(typeof(Waybill));
+			NotifyDbChanged(typeof(Stock));
+			await Reload(CurrentWaybillLine.Value?.Id);
+		}
+
+		private async Task Reload(Guid? lineId)
+		{
+			await Load();
+			CurrentWaybillLine.Value = Waybill.Value.Lines.FirstOrDefault(x => x.Id == lineId);
 		}
 
 		public override PrintResult Print()

@@ -53,7 +53,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				throw new EndUserException("Строка инветаризации не найдена");
 			}
 
-			Product.Value = await Query(s => s.Get<Product>(Item.Value.ProductGuidId));
+			Product.Value = await Query(s => s.Query<Product>().FirstOrDefault(x => x.GuidId == Item.Value.ProductGuidId));
 			Catalog.Value = await Query(s => s.Query<Catalog>()
 				.Fetch(x => x.Category)
 				.Fetch(x => x.Name)

@@ -56,7 +56,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 			Item.Value.WaybillLatch = true;
 			Item.Value.Waybill.Init(Settings);
 
-			Product.Value = await Query(s => s.Get<Product>(Item.Value.ProductGuidId));
+			Product.Value = await Query(s => s.Query<Product>().FirstOrDefault(x => x.GuidId == Item.Value.ProductGuidId));
 			Catalog.Value = await Query(s => s.Query<Catalog>()
 				.Fetch(x => x.Category)
 				.Fetch(x => x.Name)
