@@ -303,6 +303,37 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
+		public async Task Minimum_residues_screen_lists_the_address_products_with_their_quantities()
+		{
+			var product = new Product("Аспирин");
+			await env.Session(s => {
+				s.Save(product.Catalog);
+				s.Save(product);
+				s.Save(new MinimumResidue(address, product) { ThresholdQuantity = 2, OrderQuantity = 5 });
+			});
+			await env.Session(s => s.Query<Settings>().First().ADRMarketing = true);
+			shell.ShowMinimumResidues();
+			var screen = (MinimumResidues)shell.ActiveItem;
+			var loaded = Filled(screen.Items);
+			await Open(screen);
+			await loaded;
+			var item = screen.Items.Single();
+			Assert.Equal(("Аспирин", address.Name, 2u, 5u, false), (item.Product, item.Address, item.ThresholdQuantity, item.OrderQuantity, item.IsMarketingPromotion));
+
+			// The batch of the address: nothing on stock or ordered, so the optimal quantity is ordered.
+			On<EditBatchLines>(async x => {
+				await Filled(x.Items);
+				x.OK();
+			});
+			await screen.SaveBatchLines();
+			var line = env.Query(s => s.Query<BatchLine>().Single()).Result;
+			Assert.Equal(("Аспирин", 5u), (line.ProductSynonym, line.Quantity));
+		}
+
+		private static Task Filled<T>(System.Collections.ObjectModel.Collection<T> items) => items.Count > 0 ? Task.CompletedTask
+			: Observable.FromEventPattern(items, "CollectionChanged").Where(_ => items.Count > 0).FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
+
+		[Fact]
 		public async Task Stocktaking_brings_surplus_in_takes_shortage_out_and_makes_lots_of_catalogue_lines()
 		{
 			var more = NewStock(10);

@@ -63,5 +63,87 @@ namespace DrateMex.Net.Client.Models
 		public virtual Address Address { get; set; }
 		public virtual bool Send { get; set; }
 		public virtual bool Frozen { get; set; }
+		public virtual uint PriceId { get; set; }
+		public virtual DateTime SavePriceDate { get; set; }
+		public virtual DateTime CreatedOn { get; set; }
+	}
+
+	// The tables of ordering that the batch (EditBatchLines) and the minimum residues read, with the columns they
+	// read; ordering is not part of this program, so nothing here fills them.
+	public class OrderLine
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint OrderId { get; set; }
+		public virtual uint ProductId { get; set; }
+		public virtual uint? ProducerId { get; set; }
+		public virtual uint Count { get; set; }
+	}
+
+	public class SentOrder
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint ServerId { get; set; }
+		public virtual uint PriceId { get; set; }
+		public virtual uint AddressId { get; set; }
+		public virtual DateTime SentOn { get; set; }
+		public virtual DateTime CreatedOn { get; set; }
+	}
+
+	public class SentOrderLine
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint OrderId { get; set; }
+		public virtual uint ServerOrderId { get; set; }
+		public virtual uint ProductId { get; set; }
+		public virtual uint? ProducerId { get; set; }
+		public virtual uint Count { get; set; }
+	}
+
+	public class Price
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint PriceId { get; set; }
+		public virtual string SupplierName { get; set; }
+	}
+
+	public class WaybillOrder
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint OrderLineId { get; set; }
+	}
+
+	public class OrderReject
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint AddressId { get; set; }
+		public virtual DateTime WriteTime { get; set; }
+	}
+
+	public class OrderRejectLine
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint OrderRejectId { get; set; }
+		public virtual uint OrderLineId { get; set; }
+		public virtual uint ProductId { get; set; }
+		public virtual uint? ProducerId { get; set; }
+		public virtual uint Count { get; set; }
+		public virtual uint? Ordered { get; set; }
+	}
+
+	public class Offer
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint ProductId { get; set; }
+		public virtual uint? ProducerId { get; set; }
+		public virtual uint? PromotionId { get; set; }
+	}
+
+	public class MPromotionsProduct
+	{
+		public virtual uint Id { get; set; }
+		public virtual uint PromotionId { get; set; }
+		public virtual Guid? ProductGuidId { get; set; }
+		public virtual uint? ProducerId { get; set; }
+		public virtual string Barcode { get; set; }
 	}
 }

@@ -219,6 +219,8 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			mapper.IsEntity((type, declared) => IsEntity(type));
 			mapper.IsRootEntity((type, declared) => IsEntity(type) && !IsEntity(type.BaseType));
 			mapper.IsPersistentProperty((member, declared) => member is PropertyInfo property && IsPersistent(property));
+			// The id is Id alone: a column named after its class (Prices.PriceId) is a plain one.
+			mapper.IsPersistentId((member, declared) => member.Name == "Id");
 			mapper.IsVersion((member, declared) => member.Name == "Version"
 				&& typeof(IHasVersion).IsAssignableFrom(member.ReflectedType));
 			// IList collections are bags, ISet ones sets.
@@ -270,6 +272,9 @@ namespace DrateMex.Net.Client.Config.NHibernate
 					map.Column("CatalogGuidId");
 					map.PropertyRef("GuidId");
 				}
+				// A minimum residue names its product by GuidId too (MinimumResidues.ProductId = Products.GuidId).
+				if (member.LocalMember.ReflectedType.Name == "MinimumResidue" && member.LocalMember.Name == "Product")
+					map.PropertyRef("GuidId");
 				// A card's setter recomputes its discount from the type's ranges: loading writes the field, as a
 				// stateless session cannot read the type it has not fetched.
 				if (member.LocalMember.ReflectedType.Name == "DiscountCard" && member.LocalMember.Name == "DiscountType")
