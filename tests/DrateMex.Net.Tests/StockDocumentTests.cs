@@ -170,6 +170,30 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
+		public async Task Old_unposted_documents_are_found_by_their_cutoff_and_posted()
+		{
+			var stock = NewStock(10);
+			var old = Create(new ReturnDoc(address, app, login));
+			var recent = Create(new ReturnDoc(address, app, login));
+			var (line, log, reserve) = old.AddLine(stock, 3);
+			old.Date = DateTime.Today.AddDays(-10);
+			recent.Date = DateTime.Today.AddDays(-5);
+			await SaveLine(old, line, stock, log, reserve);
+			await env.Session(s => s.Update(recent));
+
+			// The main screen (Main.ProcessOldDocuments) finds them by the local settings' cutoffs (3 days, returns 9)
+			// and asks in ProcessedOldDoc (a FlowDocument property: WPF), so the model finds and posts them.
+			await using (var s = await env.SessionAsync()) {
+				var found = await BaseDoc.GetOldDocuments(s, login, DateTime.Today.AddDays(-3), DateTime.Today.AddDays(-9));
+				Assert.Equal(old.Id, found.Single().Id);
+				await BaseDoc.PostDocument(await BaseDoc.GetDocument(s, found[0].GetDocType(), old.Id), s, config, null, login);
+				await s.Commit();
+			}
+			Assert.Equal((7m, 0m), Held(stock));
+			Assert.Equal(0, Reserved(old));
+		}
+
+		[Fact]
 		public async Task Writeoff_posts_the_quantity_the_marking_scan_allows_and_delete_gives_the_reserve_back()
 		{
 			var stock = NewStock(10);

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Threading.Tasks;
 using DrateMex.Net.Client.Helpers;
+using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.ViewModels.Dialogs;
 
 namespace DrateMex.Net.Client.ViewModels
 {
@@ -50,6 +53,39 @@ namespace DrateMex.Net.Client.ViewModels
 		{
 			base.OnInitialize();
 			BuildItems();
+		}
+
+		public override Task Load() => ProcessOldDocuments();
+
+		/// <summary>
+		/// The unposted documents of this copy older than the local settings keep them (returns to suppliers by their
+		/// own cutoff, in days) are shown; the user posts them all or deletes them all.
+		/// </summary>
+		public async Task ProcessOldDocuments()
+		{
+			var settings = LocalSettings?.Value;
+			if (settings == null || Login?.ActiveApp == null)
+				return;
+			List<BaseDoc> docs;
+			await using (var session = await OpenSessionAsync())
+				docs = await BaseDoc.GetOldDocuments(session, Login, DateTime.Today.AddDays(-settings.DeleteNotPostOlderThan),
+					DateTime.Today.AddDays(-settings.DeleteNotPostReturnDocOlderThan));
+			if (docs.Count == 0)
+				return;
+			var dialog = new ProcessedOldDoc("Непроведенные документы",
+				string.Join(Environment.NewLine, docs.Select(x => $"{x.DisplayName} {x}")),
+				"Обнаружены непроведенные документы, срок хранения которых истек");
+			await Dialog(dialog);
+			await using (var session = await OpenSessionAsync()) {
+				foreach (var doc in docs) {
+					var loaded = await BaseDoc.GetDocument(session, doc.GetDocType(), doc.Id);
+					if (dialog.SpendDocs)
+						await BaseDoc.PostDocument(loaded, session, Config, GQLClient, Login);
+					else
+						await BaseDoc.DeleteDocument(loaded, session, Config, Login, Settings.Value);
+				}
+				await session.Commit();
+			}
 		}
 
 		private Section[] BuildItems()
