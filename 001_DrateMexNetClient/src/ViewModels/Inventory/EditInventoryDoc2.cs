@@ -41,6 +41,9 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			Commands.Add(new PrintCommand("Сличительная ведомость", PrintInventoryCollationStatement));
 			Commands.Add(new PrintCommand("Акт об излишках", PrintInventoryAct));
 			Commands.Add(new PrintCommand("Акт списания", PrintAct));
+			// The shell's print menu offers the same forms.
+			foreach (var command in Commands.OfType<PrintCommand>())
+				PrintMenuItems.Add(command);
 			Commands.Add(new NamedCommand("Частичная инвентаризация", Search, CanSearch));
 
 			// Lines shown in the grid are the document lines filtered by the search text, matched

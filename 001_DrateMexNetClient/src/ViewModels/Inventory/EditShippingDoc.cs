@@ -27,7 +27,7 @@ using ReactiveUI;
 
 namespace DrateMex.Net.Client.ViewModels.Inventory
 {
-	public class EditShippingDoc : SlimScreen, IBarcodeAware
+	public class EditShippingDoc : SlimScreen, IPrintable, IBarcodeAware
 	{
 		private Guid id;
 
@@ -49,6 +49,9 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				() => PreviewAsync(new CertificateRegistry(Doc.Value, Settings.Value))));
 			Commands.Add(new PrintCommand("Счет", BillDocument));
 			Commands.Add(new PrintCommand("Счет-фактура", PrintInvoice));
+			// The shell's print menu offers the same forms.
+			foreach (var command in Commands.OfType<PrintCommand>())
+				PrintMenuItems.Add(command);
 		}
 
 		public NotifyValue<ShippingDoc> Doc { get; set; }
