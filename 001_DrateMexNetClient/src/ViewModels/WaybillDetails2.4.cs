@@ -9,6 +9,7 @@ using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Print;
 using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.ViewModels.Inventory;
 using DrateMex.Net.Client.ViewModels.Waybills;
 using NHibernate.Linq;
 
@@ -146,6 +147,41 @@ namespace DrateMex.Net.Client.ViewModels
 			NotifyDbChanged(typeof(Waybill));
 			NotifyDbChanged(typeof(Stock));
 			await Reload(CurrentWaybillLine.Value?.Id);
+		}
+
+		// The protocol of agreed prices of the vital drugs, signed by the person asked for (kept in the settings).
+		public async Task PrintProtocol()
+		{
+			await Dialog(new RequirementNegotiationProtocol());
+			await PreviewAsync(new WaybillProtocolDocument2(Waybill.Value, Waybill.Value.Lines.Where(x => !x.Hidden).ToList()));
+		}
+
+		public Task PrintPriceTags() => PrintTags("Ценники", TagType.PriceTag);
+
+		public Task PrintRackingMaps() => PrintTags("Стеллажные карты", TagType.RackingMap);
+
+		// Tags of the waybill's goods: the ones ticked in SelectTag, else the one chosen there.
+		private async Task PrintTags(string name, TagType type)
+		{
+			var waybill = Waybill.Value;
+			var tags = waybill.Lines.Where(x => !x.Hidden).Select(x => new TagPrintable {
+				Product = x.Product,
+				ClientName = waybill.WaybillSettings?.Name,
+				AddressName = waybill.WaybillSettings?.Address ?? waybill.AddressName,
+				Barcode = x.Barcode,
+				BarcodeCopyCount = 1,
+				ProviderDocumentId = waybill.ProviderDocumentId,
+				DocumentDate = waybill.DocumentDate,
+				SerialNumber = x.SerialNumber,
+				RetailCost = x.RetailCost,
+			}).ToList();
+			var select = new SelectTag(tags);
+			await Dialog(select);
+			var selected = tags.Where(x => x.Selected).ToList();
+			if (selected.Count == 0 && select.CurrentItem.Value != null)
+				selected.Add(select.CurrentItem.Value);
+			if (selected.Count > 0)
+				await PreviewAsync(new TagDocument(selected, type), name);
 		}
 
 		private async Task Reload(Guid? lineId)

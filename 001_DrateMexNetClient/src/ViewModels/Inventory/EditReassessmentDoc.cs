@@ -135,6 +135,17 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				await Add(stock);
 		}
 
+		// A group of lots picked by receipt date and price ranges (StockGroupSearch), each repriced as one lot is.
+		public async Task AddGroup()
+		{
+			if (!CanAdd)
+				return;
+			var search = new StockGroupSearch(Doc.Value.Address);
+			await Dialog(search, resizable: true);
+			foreach (var stock in search.SelectedItems)
+				await Add(stock);
+		}
+
 		public async Task Add(Stock stock)
 		{
 			if (Lines.Any(x => x.SrcStock?.Id == stock.Id)) {
