@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Common.NHibernate;
+using DrateMex.Net.Client.Helpers;
+using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Inventory;
 using NHibernate;
 using NHibernate.Linq;
@@ -37,6 +40,10 @@ namespace DrateMex.Net.Client.Models
 		public virtual bool Combined { get; set; }
 		public virtual bool Other { get; set; }
 		public virtual bool IsPKU { get; set; }
+		// The kind of a controlled drug (ПКУ) as the goods' cards name it, after the filters of the same kinds.
+		[Ignore]
+		public virtual string PKU => (Narcotic ? FilterType.PKUNarcotic : Toxic ? FilterType.PKUToxic : Combined ? FilterType.PKUCombined
+			: Other ? FilterType.PKUOther : IsPKU ? FilterType.PKU : (FilterType?)null)?.GetDescription();
 		// Made on this workstation rather than received from the server.
 		public virtual bool Custom { get; set; }
 		public virtual bool Hidden { get; set; }

@@ -4,5 +4,6 @@ namespace DrateMex.Net.Client.Models
 	public class Category
 	{
 		public virtual uint Id { get; set; }
+		public virtual string Name { get; set; }
 	}
 }

@@ -34,6 +34,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		// or rejected.
 		public virtual bool IsReadOnly { get; set; }
 		public virtual bool IsOtherApp { get; set; }
+		public virtual string Comment { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
 		public virtual IList<DisplacementLine> Lines { get; set; } = new List<DisplacementLine>();
 

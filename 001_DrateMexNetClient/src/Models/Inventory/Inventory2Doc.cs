@@ -32,6 +32,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 
 		public override Address Address { get; set; }
 		public virtual Inventory2Type Type { get; set; }
+		public virtual string Comment { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
 		public virtual decimal? SurplusSum { get; set; }
 		public virtual decimal? DeficitSum { get; set; }

@@ -25,6 +25,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		}
 
 		public override Address Address { get; set; }
+		public virtual string Comment { get; set; }
 		public virtual DateTime? CloseDate { get; set; }
 		// Set on posting, for the goods reports.
 		public virtual decimal? SupplySum { get; set; }

@@ -9,6 +9,15 @@ namespace DrateMex.Net.Client.Models.Inventory
 		{
 		}
 
+		// A surplus of the lot: the line carries the lot's goods and prices.
+		public InventoryLine(InventoryDoc doc, Stock stock, decimal quantity)
+		{
+			Stock.Copy(stock, this);
+			Doc = doc;
+			Stock = stock;
+			Quantity = quantity;
+		}
+
 		public virtual InventoryDoc Doc { get; set; }
 		public new virtual Stock Stock { get; set; }
 		public virtual decimal? SupplierSum => SupplierCost * Quantity;

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Common.Tools;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
+using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Results;
 using NHibernate.Linq;
 
@@ -36,7 +37,8 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 
 		public override async Task Load()
 		{
-			allSuppliers = await Query(s => s.Query<Supplier>().OrderBy(x => x.FullName).ToList());
+			allSuppliers = await Query(s => s.Query<Supplier>().OrderBy(x => x.FullName).ToList()
+				.Concat(s.Query<Company>().Where(x => !x.Hidden).ToList().Select(x => new Supplier(x))).ToList());
 			Filter();
 		}
 
@@ -52,6 +54,16 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 				CurrentSupplier.Value = Suppliers.Value.Count == 1 ? Suppliers.Value[0] : null;
 		}
 
+		// A new own counterparty (EditCompany) becomes a supplier of the list; its waybills name it by UserSupplierId.
+		public async Task Add()
+		{
+			var edit = new EditCompany();
+			await Dialog(edit);
+			allSuppliers.Add(new Supplier(edit.Item.Value));
+			Filter();
+			CurrentSupplier.Value = allSuppliers.Last();
+		}
+
 		public async Task OK()
 		{
 			if (CurrentSupplier.Value == null) {
@@ -62,7 +74,8 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 				Manager.Warning("Не указан номер накладной");
 				return;
 			}
-			Waybill.Supplier = CurrentSupplier.Value;
+			Waybill.Supplier = CurrentSupplier.Value.IsCustom ? null : CurrentSupplier.Value;
+			Waybill.UserSupplierId = CurrentSupplier.Value.Company?.Id;
 			Waybill.SupplierName = CurrentSupplier.Value.FullName;
 			Waybill.WriteTime = SystemTime2.Now();
 			await Execute(s => Waybill.Create(s, App, Login));

@@ -84,6 +84,8 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			await Dialog(dialog);
 			if (dialog.WasCancelled)
 				return;
+			doc.SrcAddressId = doc.Address.Id;
+			doc.SrcAddressName = doc.Address.Name;
 			doc.DstAddressName = doc.DstAddress?.Name;
 			await Session(s => {
 				doc.Create(s, App, Login);

@@ -39,6 +39,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		public NotifyValue<Producer> Producer { get; set; }
 		public NotifyValue<Product> Product { get; set; }
 		public NotifyValue<Catalog> Catalog { get; set; }
+		public NotifyValue<CustomBarcode> CustomBarcode { get; set; }
 		public NotifyValue<bool> IsConfirmedEditBarcode { get; set; }
 
 		public override async Task Load()
@@ -60,6 +61,8 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				.ThenFetch(x => x.Mnn)
 				.FirstOrDefault(x => x.GuidId == Item.Value.CatalogGuidId)
 			);
+			CustomBarcode.Value = await Query(s =>
+				s.Query<CustomBarcode>().FirstOrDefault(x => x.CatalogGuidId == Item.Value.CatalogGuidId));
 			if (Item.Value.ProducerId.HasValue){
 				Producer.Value = await Query(s => s.Get<Producer>(Item.Value.ProducerId.Value));
 			}

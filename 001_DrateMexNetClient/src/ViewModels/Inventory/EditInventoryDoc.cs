@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Inventory;
+using DrateMex.Net.Client.ViewModels.Dialogs;
+using DrateMex.Net.Client.ViewModels.Waybills;
 using NHibernate.Linq;
 using ReactiveUI;
 
@@ -54,6 +56,51 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				.First());
 			DisplayName = "Излишки " + Doc.Value.NumberDoc;
 			Lines.Reset(Doc.Value.Lines);
+		}
+
+		// A surplus of a lot of the address, picked in the stock search; the quantity found is asked.
+		public async Task Add()
+		{
+			if (!CanPost)
+				return;
+			var search = new StockSearch(Doc.Value.Address);
+			await Dialog(search, false, true);
+			var edit = new EditStock(search.CurrentItem.Value, EditStock.Mode.EditQuantity) { MinQuantity = 1, MaxQuantity = decimal.MaxValue };
+			await Dialog(edit);
+			await AddLine(new InventoryLine(Doc.Value, search.CurrentItem.Value, edit.Stock.Value.Quantity));
+		}
+
+		// A surplus of goods the address has no lot of: a new empty lot of the catalogue's product that posting fills.
+		public async Task AddFromCatalog()
+		{
+			if (!CanPost)
+				return;
+			var dialog = new AddWaybillLineFromCatalog { RetailCostRequired = true };
+			await Dialog(dialog);
+			var product = dialog.CurrentProduct.Value;
+			var stock = new Stock {
+				Address = Doc.Value.Address,
+				AddressName = Doc.Value.Address.Name,
+				Product = product.Name,
+				ProductGuidId = product.GuidId,
+				CatalogGuidId = product.Catalog.GuidId,
+				Producer = dialog.CurrentProducer.Value?.Name,
+				ProducerId = dialog.CurrentProducer.Value?.Id,
+				SupplierCost = dialog.SupplierCost.Value,
+				RetailCost = dialog.RetailCost.Value,
+				Nds = dialog.Nds.Value,
+				Status = StockStatus.Available,
+			};
+			await Session(s => s.Save(stock));
+			await AddLine(new InventoryLine(Doc.Value, stock, dialog.Quantity.Value));
+		}
+
+		private async Task AddLine(InventoryLine line)
+		{
+			await Session(s => s.Save(line));
+			Doc.Value.Lines.Add(line);
+			Lines.Add(line);
+			CurrentLine.Value = line;
 		}
 
 		public async Task Delete()
