@@ -261,5 +261,14 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			});
 			NotifyDbChanged(typeof(Stock));
 		}
+
+		// The codes of the current lot in the stock document of the chosen marking document.
+		public Task ShowSgtins()
+		{
+			var doc = CurrentMarkingDoc.Value;
+			if (doc == null || CurrentStock.Value == null)
+				return Task.CompletedTask;
+			return Dialog(new DocSgtins(doc.Waybill?.Id ?? doc.DocumentId ?? Guid.Empty, doc.InventoryDocType, CurrentStock.Value, doc.DocumentDescription));
+		}
 	}
 }
