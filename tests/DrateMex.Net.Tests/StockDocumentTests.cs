@@ -133,9 +133,17 @@ namespace DrateMex.Net.Tests
 		public async Task Return_to_supplier_spends_its_reserve_on_post_and_delete_gives_it_back()
 		{
 			var stock = NewStock(10);
-			// No list screen creates returns here (the list is not in the sources), so the model creates it.
-			var doc = Create(new ReturnDoc(address, app, login));
-			var editor = await Open(new EditReturnToSupplierDoc(doc.Id));
+			var supplier = new Supplier("Протек");
+			await env.Session(s => s.Save(supplier));
+			On<CreateReturnToSupplier>(x => {
+				x.CurrentSupplier.Value = supplier;
+				x.CurrentShema.Value = x.Shemas.Value[0];
+				return x.OK();
+			});
+			await (await Open(new ReturnToSuppliers())).Create();
+			var editor = await Editor<EditReturnToSupplierDoc>();
+			var doc = editor.Doc.Value;
+			Assert.Equal(("Протек", 415), (doc.SupplierName, doc.NumberShemaReturn));
 			Quantity(3);
 			await editor.Add(Load(stock));
 			Assert.Equal((7m, 3m), Held(stock));
@@ -159,6 +167,30 @@ namespace DrateMex.Net.Tests
 			Assert.Equal((7m, 0m), Held(stock));
 			Assert.Equal(0, Reserved(other));
 			Assert.EndsWith("-00000002", other.NumberDoc);
+		}
+
+		[Fact]
+		public async Task Old_unposted_documents_are_found_by_their_cutoff_and_posted()
+		{
+			var stock = NewStock(10);
+			var old = Create(new ReturnDoc(address, app, login));
+			var recent = Create(new ReturnDoc(address, app, login));
+			var (line, log, reserve) = old.AddLine(stock, 3);
+			old.Date = DateTime.Today.AddDays(-10);
+			recent.Date = DateTime.Today.AddDays(-5);
+			await SaveLine(old, line, stock, log, reserve);
+			await env.Session(s => s.Update(recent));
+
+			// The main screen (Main.ProcessOldDocuments) finds them by the local settings' cutoffs (3 days, returns 9)
+			// and asks in ProcessedOldDoc (a FlowDocument property: WPF), so the model finds and posts them.
+			await using (var s = await env.SessionAsync()) {
+				var found = await BaseDoc.GetOldDocuments(s, login, DateTime.Today.AddDays(-3), DateTime.Today.AddDays(-9));
+				Assert.Equal(old.Id, found.Single().Id);
+				await BaseDoc.PostDocument(await BaseDoc.GetDocument(s, found[0].GetDocType(), old.Id), s, config, null, login);
+				await s.Commit();
+			}
+			Assert.Equal((7m, 0m), Held(stock));
+			Assert.Equal(0, Reserved(old));
 		}
 
 		[Fact]
@@ -267,9 +299,10 @@ namespace DrateMex.Net.Tests
 		public async Task Reassessment_moves_the_lot_to_a_new_one_at_the_new_price_and_delete_gives_it_back()
 		{
 			var stock = NewStock(10);
-			// The reassessment is made from the stock list (SlimScreen.ReassessStock), the editor adds a lot at a new price.
-			var doc = Create(new ReassessmentDoc(address, app, login));
-			var editor = await Open(new EditReassessmentDoc(doc.Id));
+			On<CreateReassessmentDoc>(x => x.OK());
+			await (await Open(new ReassessmentDocs())).Create();
+			var editor = await Editor<EditReassessmentDoc>();
+			var doc = editor.Doc.Value;
 			var price = "120";
 			On<EditStock>(x => {
 				x.RetailCost.Value = price;
@@ -292,6 +325,37 @@ namespace DrateMex.Net.Tests
 			await Delete(other);
 			Assert.Equal((10m, 0m), Held(repriced));
 		}
+
+		[Fact]
+		public async Task Minimum_residues_screen_lists_the_address_products_with_their_quantities()
+		{
+			var product = new Product("Аспирин");
+			await env.Session(s => {
+				s.Save(product.Catalog);
+				s.Save(product);
+				s.Save(new MinimumResidue(address, product) { ThresholdQuantity = 2, OrderQuantity = 5 });
+			});
+			await env.Session(s => s.Query<Settings>().First().ADRMarketing = true);
+			shell.ShowMinimumResidues();
+			var screen = (MinimumResidues)shell.ActiveItem;
+			var loaded = Filled(screen.Items);
+			await Open(screen);
+			await loaded;
+			var item = screen.Items.Single();
+			Assert.Equal(("Аспирин", address.Name, 2u, 5u, false), (item.Product, item.Address, item.ThresholdQuantity, item.OrderQuantity, item.IsMarketingPromotion));
+
+			// The batch of the address: nothing on stock or ordered, so the optimal quantity is ordered.
+			On<EditBatchLines>(async x => {
+				await Filled(x.Items);
+				x.OK();
+			});
+			await screen.SaveBatchLines();
+			var line = env.Query(s => s.Query<BatchLine>().Single()).Result;
+			Assert.Equal(("Аспирин", 5u), (line.ProductSynonym, line.Quantity));
+		}
+
+		private static Task Filled<T>(System.Collections.ObjectModel.Collection<T> items) => items.Count > 0 ? Task.CompletedTask
+			: Observable.FromEventPattern(items, "CollectionChanged").Where(_ => items.Count > 0).FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
 
 		[Fact]
 		public async Task Stocktaking_brings_surplus_in_takes_shortage_out_and_makes_lots_of_catalogue_lines()
@@ -361,23 +425,35 @@ namespace DrateMex.Net.Tests
 					settings.Markups.Add(config);
 				}
 			});
+			var product = new Product("Аспирин");
 			var waybill = new Waybill { Address = address, AddressName = address.Name, DocumentDate = DateTime.Today, IsCreatedByUser = true, ProviderDocumentId = "4711" };
-			waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = "Аспирин", Quantity = 5, SupplierCost = 111.10m, SupplierCostWithoutNds = 101m, Nds = 10 });
+			waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = "Аспирин", Catalog = product.Catalog, ProductGuidId = product.GuidId,
+				Quantity = 5, SupplierCost = 111.10m, SupplierCostWithoutNds = 101m, Nds = 10 });
 			await env.Session(s => {
+				s.Save(product.Catalog);
+				s.Save(product);
 				s.Save(waybill);
 				s.Save(waybill.Lines[0]);
 			});
 
 			using (var command = new CalculateRetailCostWaybillCommand(new[] { waybill.Id }) { Config = config })
 				command.Execute();
-			await using (var s = await env.SessionAsync()) {
-				await BaseDoc.PostDocument(await BaseDoc.GetDocument(s, Contract.InventoryDocType.Waybill, waybill.Id), s, config, null, login);
-				await s.Commit();
-			}
+			// Opened from the list, a line's quantity changed in its editor, posted.
+			var list = await Open(new WaybillsViewModel());
+			list.CurrentWaybill.Value = (await Loaded(list.Waybills)).Single();
+			list.EnterWaybill();
+			var editor = await Editor<WaybillDetails2>();
+			editor.CurrentWaybillLine.Value = editor.Waybill.Value.Lines.Single();
+			On<Client.ViewModels.Waybills.EditWaybillLine>(x => {
+				x.Item.Value.Quantity = 4;
+				return x.OK();
+			});
+			await editor.EnterLine();
+			await editor.Post();
 
 			// 111.10 + 101 * 25% * 1.10 = 138.875, rounded to 50 kopecks.
 			var stock = env.Query(s => s.Query<Stock>().Single(x => x.WaybillId == waybill.Id)).Result;
-			Assert.Equal((5m, 139m, 25m, StockStatus.Available), (stock.Quantity, stock.RetailCost.Value, stock.RetailMarkup.Value, stock.Status));
+			Assert.Equal((4m, 139m, 25m, StockStatus.Available), (stock.Quantity, stock.RetailCost.Value, stock.RetailMarkup.Value, stock.Status));
 			Assert.Equal("4711", stock.WaybillNumber);
 			Assert.Equal(WaybillStatus.Closed, env.Query(s => s.Get<Waybill>(waybill.Id).Status).Result);
 		}

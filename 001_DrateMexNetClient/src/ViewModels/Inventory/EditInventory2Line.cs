@@ -39,6 +39,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		public NotifyValue<Producer> Producer { get; set; }
 		public NotifyValue<Product> Product { get; set; }
 		public NotifyValue<Catalog> Catalog { get; set; }
+		public NotifyValue<CustomBarcode> CustomBarcode { get; set; }
 		public NotifyValue<bool> IsConfirmedEditBarcode { get; set; }
 
 		public override async Task Load()
@@ -53,13 +54,15 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				throw new EndUserException("Строка инветаризации не найдена");
 			}
 
-			Product.Value = await Query(s => s.Get<Product>(Item.Value.ProductGuidId));
+			Product.Value = await Query(s => s.Query<Product>().FirstOrDefault(x => x.GuidId == Item.Value.ProductGuidId));
 			Catalog.Value = await Query(s => s.Query<Catalog>()
 				.Fetch(x => x.Category)
 				.Fetch(x => x.Name)
 				.ThenFetch(x => x.Mnn)
 				.FirstOrDefault(x => x.GuidId == Item.Value.CatalogGuidId)
 			);
+			CustomBarcode.Value = await Query(s =>
+				s.Query<CustomBarcode>().FirstOrDefault(x => x.CatalogGuidId == Item.Value.CatalogGuidId));
 			if (Item.Value.ProducerId.HasValue){
 				Producer.Value = await Query(s => s.Get<Producer>(Item.Value.ProducerId.Value));
 			}
