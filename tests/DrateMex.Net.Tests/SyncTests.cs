@@ -332,8 +332,8 @@ namespace DrateMex.Net.Tests
 		[Fact]
 		public async Task Failed_data_update_of_the_first_start_still_opens_the_main_screen()
 		{
-			// A table of the ordering part, which this program does not have: the import refuses the answer.
-			server.AddRow("Offers", new { Id = 1 });
+			// A table this program does not have: the import refuses the answer.
+			server.AddRow("Unknown", new { Id = 1 });
 
 			var shell = await SignIn();
 
