@@ -134,14 +134,7 @@ namespace DrateMex.Net.Client.ViewModels
 			if (!Waybill.Value.IsNotPosted)
 				return;
 			await using (var session = await OpenSessionAsync()) {
-				var waybill = (await session.Query<Waybill>()
-					.Fetch(x => x.Address)
-					.Fetch(x => x.Supplier)
-					.FetchMany(x => x.Lines)
-					.ThenFetch(x => x.Catalog)
-					.Where(x => x.Id == id)
-					.ToList()).First();
-				await waybill.Post(session);
+				await BaseDoc.PostDocument(await BaseDoc.GetDocument(session, Waybill.Value.GetDocType(), id), session, Config, GQLClient, Login);
 				await session.Commit();
 			}
 			NotifyDbChanged(typeof(Waybill));

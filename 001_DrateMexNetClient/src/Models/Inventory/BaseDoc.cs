@@ -224,10 +224,14 @@ namespace DrateMex.Net.Client.Models.Inventory
 		{
 			switch (docType) {
 				case InventoryDocType.Waybill:
+					// Posting reads the supplier and the lines' catalogues, which a stateless session cannot load later.
 					return session.Query<Waybill>()
 						.Fetch(x => x.Address)
+						.Fetch(x => x.Supplier)
 						.FetchMany(x => x.Lines)
 						.ThenFetch(x => x.Stock)
+						.FetchMany(x => x.Lines)
+						.ThenFetch(x => x.Catalog)
 						.Where(x => x.Id == id && !x.Hidden).ToList().FirstOrDefault();
 				case InventoryDocType.Displacement:
 					// Displacements also fetch the destination address, and their lines use
@@ -307,8 +311,11 @@ namespace DrateMex.Net.Client.Models.Inventory
 				case InventoryDocType.Waybill:
 					return (await sessionAsync.Query<Waybill>()
 						.Fetch(x => x.Address)
+						.Fetch(x => x.Supplier)
 						.FetchMany(x => x.Lines)
 						.ThenFetch(x => x.Stock)
+						.FetchMany(x => x.Lines)
+						.ThenFetch(x => x.Catalog)
 						.Where(x => x.Id == id && !x.Hidden).ToList()).FirstOrDefault();
 				case InventoryDocType.Displacement:
 					return (await sessionAsync.Query<DisplacementDoc>()
