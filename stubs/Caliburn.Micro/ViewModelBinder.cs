@@ -48,7 +48,7 @@ namespace Caliburn.Micro
 		{
 			AddElementConvention<FrameworkElement>(FrameworkElement.DataContextProperty, "Loaded");
 			AddElementConvention<ContentControl>(ContentControl.ContentProperty, "Loaded").ApplyBinding = (viewModelType, path, property, element, convention) => {
-				var type = property.PropertyType;
+				var type = ValueProperty(property, path).PropertyType;
 				if (type.IsValueType || type == typeof(string))
 					return SetBinding(viewModelType, path, property, element, convention);
 				element.SetBinding(View.ModelProperty, new Binding(ValuePath(property, path)));
@@ -59,6 +59,7 @@ namespace Caliburn.Micro
 			AddElementConvention<ButtonBase>(ContentControl.ContentProperty, "Click");
 			AddElementConvention<ToggleButton>(ToggleButton.IsCheckedProperty, "Click");
 			AddElementConvention<ItemsControl>(ItemsControl.ItemsSourceProperty, "Loaded");
+			AddElementConvention<MenuItem>(ItemsControl.ItemsSourceProperty, "Click");
 			AddElementConvention<Selector>(ItemsControl.ItemsSourceProperty, "SelectionChanged").ApplyBinding = (viewModelType, path, property, element, convention) => {
 				if (!SetBinding(viewModelType, path, property, element, convention))
 					return false;
@@ -91,7 +92,7 @@ namespace Caliburn.Micro
 
 		/// <summary>
 		/// Binds the convention's property unless the XAML binds it already; two-way where the
-		/// model property can be written.
+		/// bound member has a public setter.
 		/// </summary>
 		public static bool SetBinding(Type viewModelType, string path, PropertyInfo property, FrameworkElement element, ElementConvention convention)
 		{
@@ -99,12 +100,21 @@ namespace Caliburn.Micro
 			if (target == null || element.GetBindingExpression(target) != null)
 				return false;
 			var binding = new Binding(ValuePath(property, path));
-			if (property.CanWrite && !target.ReadOnly)
+			if (ValueProperty(property, path).GetSetMethod() != null && !target.ReadOnly)
 				binding.Mode = BindingMode.TwoWay;
 			if (element is TextBox)
 				binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
 			element.SetBinding(target, binding);
 			return true;
+		}
+
+		/// <summary>
+		/// The member that the value path of the property ends at (a holder's value).
+		/// </summary>
+		private static PropertyInfo ValueProperty(PropertyInfo property, string path)
+		{
+			var rest = ValuePath(property, path).Substring(path.Length).TrimStart('.');
+			return rest.Length == 0 ? property : ViewModelBinder.GetPropertyByPath(property.PropertyType, rest);
 		}
 
 		/// <summary>
@@ -146,13 +156,16 @@ namespace Caliburn.Micro
 			if (element != null && setContext)
 				element.DataContext = viewModel;
 			Message.SetTarget(view, viewModel);
-			if (element != null && element.GetValue(ConventionsAppliedProperty) != viewModel) {
-				element.SetValue(ConventionsAppliedProperty, viewModel);
-				ApplyConventions(viewModel.GetType(), element);
-			}
+			var generated = (bool)view.GetValue(View.IsGeneratedProperty);
 			var attached = view;
-			if (view is Window window && (bool)window.GetValue(View.IsGeneratedProperty) && window.Content is DependencyObject content)
+			if (view is Window window && generated && window.Content is DependencyObject content)
 				attached = content;
+			// The conventions apply to the model's view, not to the window or popup generated around it.
+			var root = (view is Popup popup && generated ? popup.Child : attached) as FrameworkElement;
+			if (root != null && root.GetValue(ConventionsAppliedProperty) != viewModel) {
+				root.SetValue(ConventionsAppliedProperty, viewModel);
+				ApplyConventions(viewModel.GetType(), root);
+			}
 			(viewModel as IViewAware)?.AttachView(attached, context);
 		}
 
