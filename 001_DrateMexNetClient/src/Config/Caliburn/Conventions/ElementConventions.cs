@@ -15,7 +15,8 @@ namespace DrateMex.Net.Client.Config.Caliburn.Conventions
 	// What the program's names imply for its elements: a selector named after an enum property lists the
 	// enum's descriptions and sets the property; a grid named Items puts its selected rows into SelectedItems;
 	// a ComboBox2 named Products takes its typed text into ProductTerm; a PasswordBox sets its property; a
-	// ContentControl over a list of ISelectable (the address filter) shows it as a PopupSelector.
+	// ContentControl over a list of ISelectable (the address filter) shows it as a PopupSelector; the selection of
+	// GoodsAddresses is CurrentGoodsAddress, of Bonuses CurrentBonus.
 	public static class ElementConventions
 	{
 		// The model's value for an element whose own property can't be bound (a password, the selected rows).
@@ -24,6 +25,9 @@ namespace DrateMex.Net.Client.Config.Caliburn.Conventions
 
 		public static void Register()
 		{
+			var singularize = ConventionManager.Singularize;
+			ConventionManager.Singularize = name => name.EndsWith("sses") || name.EndsWith("uses")
+				? name.Substring(0, name.Length - 2) : singularize(name);
 			var content = ConventionManager.GetElementConvention(typeof(ContentControl));
 			var bindContent = content.ApplyBinding;
 			content.ApplyBinding = (viewModelType, path, property, element, convention) => {
