@@ -124,9 +124,10 @@ namespace DrateMex.Net.Tests
 
 			shell.Print();
 			Assert.Equal(1, report.Printed);
-			Assert.Null(shell.Export());
-			report.CanExport.Value = true;
+			// A screen that overrides Export() exports.
 			Assert.Same(report.Excel, shell.Export());
+			report.CanExport.Value = false;
+			Assert.Null(shell.Export());
 		}
 
 		[Fact]

@@ -57,8 +57,10 @@ namespace DrateMex.Net.Client.ViewModels
 			OnCloseDisposable = new CompositeDisposable(CloseCancellation);
 			DbReloadToken = reload.AsObservable();
 			ResultsSink.Subscribe(x => ProcessResult(ExecuteAsync(x)));
-			var exportable = GetType().GetProperties().FirstOrDefault(x => x.IsDefined(typeof(ExportAttribute)));
-			CanExport.Value = exportable != null && Login?.CanExport(this, exportable.Name) != false;
+			// A screen exports an [Export] property, or as its own Export() does.
+			var exportable = GetType().GetProperties().FirstOrDefault(x => x.IsDefined(typeof(ExportAttribute)))?.Name
+				?? (GetType().GetMethod(nameof(Export), Type.EmptyTypes).DeclaringType != typeof(SlimScreen) ? nameof(Export) : null);
+			CanExport.Value = exportable != null && Login?.CanExport(this, exportable) != false;
 		}
 
 		public Env Env { get; set; }
