@@ -1,9 +1,13 @@
+using System;
 using System.Collections;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Markup;
 
 namespace DrateMex.Net.Client.Controls
@@ -47,10 +51,37 @@ namespace DrateMex.Net.Client.Controls
 	</Grid>
 </ControlTemplate>");
 
-		private static readonly DataTemplate itemTemplate = (DataTemplate)XamlReader.Parse(@"
-<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>
-	<CheckBox IsChecked='{Binding IsSelected}' Content='{Binding Name}' Margin='2' />
-</DataTemplate>");
+		private static readonly DataTemplate itemTemplate = CreateItemTemplate();
+
+		private static DataTemplate CreateItemTemplate()
+		{
+			var box = new FrameworkElementFactory(typeof(CheckBox));
+			box.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(ISelectable.IsSelected)));
+			box.SetBinding(ContentControl.ContentProperty, new Binding { Converter = new TextConverter() });
+			box.SetValue(MarginProperty, new Thickness(2));
+			return new DataTemplate { VisualTree = box };
+		}
+
+		/// <summary>
+		/// What an item is called: its Name, else the Name or FullName of the value it holds, else that value's text.
+		/// </summary>
+		private static string Text(ISelectable selectable)
+		{
+			if (selectable.Name != null)
+				return selectable.Name;
+			var item = selectable.GetType().GetProperty("Item")?.GetValue(selectable);
+			var type = item?.GetType();
+			return (type?.GetProperty("Name")?.GetValue(item) ?? type?.GetProperty("FullName")?.GetValue(item) ?? item)?.ToString();
+		}
+
+		private class TextConverter : IValueConverter
+		{
+			public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+				=> value is ISelectable selectable ? Text(selectable) : value;
+
+			public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+				=> throw new NotSupportedException();
+		}
 
 		public PopupSelector()
 		{
@@ -108,7 +139,7 @@ namespace DrateMex.Net.Client.Controls
 			else if (selected.Length == 0)
 				text = "Ничего не выбрано";
 			else
-				text = string.Join(", ", selected.Select(x => x.Name));
+				text = string.Join(", ", selected.Select(Text));
 			SetValue(ButtonContentPropertyKey, text);
 		}
 	}
