@@ -15,7 +15,7 @@ using Address = DrateMex.Net.Client.Models.Address;
 
 namespace DrateMex.Net.Client.ViewModels.Inventory
 {
-	public partial class GoodsReportWithNDS : SlimScreen
+	public partial class GoodsReportWithNDS : SlimScreen, IPrintable
 	{
 		public GoodsReportWithNDS()
 		{
