@@ -303,6 +303,35 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
+		public async Task Discount_type_address_is_the_item_of_its_list_all_addresses_or_another_chosen_there()
+		{
+			var (first, second) = (new Address { Name = "Аптека 1" }, new Address { Name = "Аптека 2" });
+			var other = new DiscountType(first, Rounding.None) { Name = "Социальная", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Fix, DiscountValue = 3 };
+			var env = Start(first, second, other);
+			var shell = Shell(env);
+			shell.Navigate(new AnsweredDiscountTypes());
+			var screen = await Top<AnsweredDiscountTypes>(shell);
+			await Shown(() => screen.Items.Count, x => x == 1);
+
+			// The address box selects Doc.Value.Address among Addresses2 ("Все адреса" first), so it must be that list's item.
+			screen.Create();
+			var edit = await Top<EditDiscountType>(shell);
+			Assert.Same(edit.Addresses2.Value[1], edit.Doc.Value.Address);
+			(edit.Doc.Value.Name, edit.Doc.Value.DiscountAlgorithmId, edit.Doc.Value.DiscountValue, edit.Doc.Value.Address) = ("Пенсионная", DiscountAlgorithmEnum.Fix, 5, edit.Addresses2.Value[0]);
+			await edit.Save();
+			await Shown(() => screen.Items.Count, x => x == 2);
+
+			screen.CurrentItem.Value = screen.Items[1];
+			screen.Edit();
+			edit = await Top<EditDiscountType>(shell);
+			Assert.Same(edit.Addresses2.Value[1], edit.Doc.Value.Address);
+			edit.Doc.Value.Address = edit.Addresses2.Value[2];
+			await edit.Save();
+			var items = await Shown(() => screen.Items, x => x[1].Address?.Name == "Аптека 2");
+			Assert.Equal(new[] {("Пенсионная", null), ("Социальная", "Аптека 2")}, items.Select(x => (x.Name, x.Address?.Name)));
+		}
+
+		[Fact]
 		public async Task Bonus_card_is_created_edited_and_hidden_through_its_screen()
 		{
 			var address = new Address { Name = "Аптека 1" };

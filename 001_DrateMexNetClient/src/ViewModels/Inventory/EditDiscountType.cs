@@ -193,8 +193,12 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				OldAdresesIsAll = true;
 			}
 			else {
+				// The address box binds its selection to Doc.Value.Address and selects only an item of its list.
+				Doc.Value.Address = Addresses.FirstOrDefault(x => x.Id == Doc.Value.Address.Id) ?? Doc.Value.Address;
 				OldAdresesIsAll = false;
 			}
+			// Shown again now that the list and the address are set.
+			Doc.Refresh();
 
 			var edit = Login.HasWritePermission( PermissionItem.ReferenceBook);
 			CanSave.Value = edit;
