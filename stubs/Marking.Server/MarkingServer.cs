@@ -36,8 +36,6 @@ namespace Marking.Server
 		public Uri Url { get; }
 		// Minutes a token lives.
 		public int TokenLifeTime { get; set; } = 30;
-		// While true, sent documents wait unprocessed (no receipt) until ProcessPending.
-		public bool Hold { get; set; }
 		public List<MarkingMember> Members { get; } = new List<MarkingMember>();
 		public Dictionary<string, MarkingClient> Clients { get; } = new Dictionary<string, MarkingClient>();
 		// Issued tokens; removing one makes the next call with it answer 401.

@@ -16,14 +16,6 @@ namespace Marking.Server
 	{
 		private const string InCirculation = "in_circulation";
 
-		// Processes the documents sent while Hold was on, in the order they came.
-		public void ProcessPending()
-		{
-			lock (sync)
-				foreach (var doc in Documents.Where(x => x.SenderMember != null && x.Result == null).ToList())
-					Process(doc);
-		}
-
 		private Answer Send(MarkingToken token, JObject body)
 		{
 			var requestId = (string)body["request_id"];
@@ -46,8 +38,7 @@ namespace Marking.Server
 				RequestId = requestId, Date = Now(), SenderMember = token.Member, Xml = Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF')
 			}, document.Elements().FirstOrDefault());
 			Documents.Add(doc);
-			if (!Hold)
-				Process(doc);
+			Process(doc);
 			return Answer.Json(new { document_id = doc.Id });
 		}
 

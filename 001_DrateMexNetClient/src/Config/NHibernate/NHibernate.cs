@@ -25,7 +25,7 @@ namespace DrateMex.Net.Client.Config.NHibernate
 		// Classes named in snake_case (table and columns), unlike the PascalCase plural tables of the older classes.
 		private static readonly HashSet<string> modernTypes = new HashSet<string> {
 			"BonusCard", "BonusCardDetail", "CheckLineSgtin", "CheckVideo", "ClientDocumentLog", "DiscountBonus",
-			"DocumentLog", "MkbCatalogName", "ProductGroup", "ProductGroupItem", "PromotionDescription", "Sgtin",
+			"DocumentLog", "MkbCatalogName", "ProductGroup", "ProductGroupItem", "Sgtin",
 			"SgtinAction", "StockPromotion", "StockSnapshoot",
 		};
 

@@ -1,16 +1,12 @@
-using System.Linq;
 using System.Threading.Tasks;
 using DrateMex.Net.Client.Helpers;
-using DrateMex.Net.Client.Models;
-using DrateMex.Net.Client.Models.Print;
 using DrateMex.Net.Client.Models.Results;
-using NHibernate.Linq;
 
 namespace DrateMex.Net.Client.ViewModels.Dialogs
 {
 	/// <summary>
 	/// The authorised person signing the price-agreement protocol of vitally important drugs
-	/// (WaybillProtocolDocumentSettings.Person1Name), kept in the settings.
+	/// (WaybillProtocolDocumentSettings.Person1Name), kept in the loaded settings only (the database does not hold it).
 	/// </summary>
 	public class RequirementNegotiationProtocol : SlimScreen, ICancelable
 	{
@@ -29,20 +25,10 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 			return Task.CompletedTask;
 		}
 
-		public async Task OK()
+		public void OK()
 		{
-			var fio = Fio.Value?.Trim();
-			await Session(s => {
-				var settings = s.Query<Settings>().First();
-				if (settings.WaybillProtocolDoc == null)
-					settings.WaybillProtocolDoc = new WaybillProtocolDocumentSettings();
-				settings.WaybillProtocolDoc.Person1Name = fio;
-				settings.IsNew = true;
-				s.Update(settings);
-			});
 			if (Settings.Value?.WaybillProtocolDoc != null)
-				Settings.Value.WaybillProtocolDoc.Person1Name = fio;
-			NotifyDbChanged(typeof(Settings));
+				Settings.Value.WaybillProtocolDoc.Person1Name = Fio.Value?.Trim();
 			WasCancelled = false;
 			TryClose();
 		}
