@@ -11,6 +11,7 @@ using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.ViewModels;
 using Caliburn.Micro;
+using Dapper;
 using log4net;
 using NHibernate;
 using NHibernate.Linq;
@@ -40,12 +41,15 @@ namespace DrateMex.Net.Client
 		}
 
 		/// <summary>
-		/// Opens the database and brings it to the current mapping, makes sure the settings rows exist and sets
-		/// Env.Current with the settings and the program copy loaded. Without a dispatcher the UI scheduler is
-		/// the current thread.
+		/// Opens the database (on MySQL it is created where the server lacks it) and brings it to the current mapping,
+		/// makes sure the settings rows exist and sets Env.Current with the settings and the program copy loaded.
+		/// Without a dispatcher the UI scheduler is the current thread.
 		/// </summary>
 		public static Env InitDatabase(Config.Config config, IMessageBus bus = null, IScheduler uiScheduler = null)
 		{
+			if (!config.IsSqlite)
+				using (var connection = new Devart.Data.MySql.MySqlConnection(config.ServerConnectionString))
+					connection.Execute($"create database if not exists `{config.DbName}` character set utf8mb4");
 			NHibernate = new Config.NHibernate.NHibernate();
 			NHibernate.Init(config.ConnectionString, config.IsSqlite);
 			NHibernate.Migrate();

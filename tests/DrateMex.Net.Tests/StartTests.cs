@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using Caliburn.Micro;
+using Dapper;
 using DrateMex.Net.Client;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
@@ -33,6 +36,9 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(new[] {"import"}, commands);
 
 			var fresh = TestDatabase.FreshConfig();
+			// A database server without the program's database: the start creates it.
+			using (var connection = TestDatabase.Open(null))
+				connection.Execute("drop database data");
 			config.DbPort = fresh.DbPort;
 			config.RootDir = Directory.CreateDirectory(Path.Combine(fresh.RootDir, "start")).FullName;
 			Program.ConfigureLogging(config);

@@ -47,7 +47,10 @@ namespace DrateMex.Net.Client.Config
 		// Dapper calls run inside NHibernate transactions, hence IgnoreCommandTransaction. SQLite keeps the database in
 		// the file DbName.sqlite of the program folder.
 		public string ConnectionString => IsSqlite ? $"Data Source={Path.Combine(RootDir, DbName + ".sqlite")}"
-			: $"Server={DbHost};Port={DbPort};Database={DbName};User Id={DbUser};"
+			: $"Database={DbName};" + ServerConnectionString;
+
+		// The MySQL server without the database, which the start creates where it is missing.
+		public string ServerConnectionString => $"Server={DbHost};Port={DbPort};User Id={DbUser};"
 			+ $"Password={DbPassword};CharSet=utf8mb4;GuidFormat=Char36;AllowUserVariables=true;IgnoreCommandTransaction=true";
 
 		// The cash desk uses the program's own register and terminal emulators instead of the devices of the settings
