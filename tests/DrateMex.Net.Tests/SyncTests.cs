@@ -339,6 +339,11 @@ namespace DrateMex.Net.Tests
 
 			Assert.IsType<Main>(shell.ActiveItem);
 			Assert.Equal(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
+			// The next start finds the copy without employees: the first login again, over the copy kept.
+			shell.CancelDisposable.Dispose();
+			shell = Shell();
+			await shell.Start();
+			Assert.Equal((AppId, "anna"), (shell.Env.App.Value.Id, shell.Login.Identity));
 		}
 
 		[Fact]
@@ -384,11 +389,13 @@ namespace DrateMex.Net.Tests
 				var pending = BinHelper.GetPendingUpdate(config);
 				Assert.Equal(new Version(99, 1, 0, 0), pending.Version);
 				Assert.True(File.Exists(Path.Combine(pending.Dir, "Updater.exe")));
-				// The program's own version is no update: the data come (the restart after the update, "import").
-				Assert.Equal(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
-				server.BinUpdate = Bin(typeof(UpdateCommand).Assembly.GetName().Version.ToString());
-				await shell.Update();
+				// The copy's data came too: its employee signs in at the next start.
 				Assert.NotEqual(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
+				shell.CancelDisposable.Dispose();
+				shell = Shell();
+				user = SignsIn("anna", "secret");
+				await shell.Start();
+				Assert.Equal("anna", shell.Login.Identity);
 			}
 			finally {
 				Directory.Delete(config.RootDir, true);

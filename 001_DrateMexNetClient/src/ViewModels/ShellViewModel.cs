@@ -148,14 +148,15 @@ namespace DrateMex.Net.Client.ViewModels
 		}
 
 		/// <summary>
-		/// The first start asks for the phone login and the program copy, later starts for an employee of the copy.
+		/// The first start asks for the phone login and the program copy, later starts for an employee of the copy;
+		/// a copy without employees (its data never came) starts as the first time.
 		/// Throws OperationCanceledException when the user closes the dialog.
 		/// </summary>
 		public async Task Authenticate()
 		{
 			var app = await Env.Query(s => s.Query<Models.App>().FirstOrDefault());
 			Login login;
-			if (app == null) {
+			if (app == null || !await Env.Query(s => s.Query<Login>().Any(x => !x.Disabled))) {
 				var first = new FirstLogin();
 				await Env.ResultRunner(new DialogResult(first));
 				app = await Env.Query(s => s.Query<Models.App>().FirstOrDefault());

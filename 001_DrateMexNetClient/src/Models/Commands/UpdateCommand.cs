@@ -16,8 +16,8 @@ using NHibernate.Linq;
 namespace DrateMex.Net.Client.Models.Commands
 {
 	/// <summary>
-	/// The update from the server: first a newer program (unpacked to RootDir\updated for the updater, the result is
-	/// then UpdatePending), else the full data of the workstation in the import format of the sync, after which the
+	/// The update from the server: a newer program (unpacked to RootDir\updated for the updater, the result is then
+	/// UpdatePending), and the full data of the workstation in the import format of the sync, after which the
 	/// background sync carries on from the server's timestamp.
 	/// </summary>
 	public class UpdateCommand : RemoteCommand
@@ -32,9 +32,10 @@ namespace DrateMex.Net.Client.Models.Commands
 				LocalSettings = LocalSettings ?? Session.Query<LocalSettings>().FirstOrDefault() ?? new LocalSettings();
 				var request = new UpdateRequest(typeof(UpdateCommand).Assembly.GetName().Version.ToString(),
 					LocalSettings.MaxHistoryDepthInMonths);
-				if (LoadBin(request))
-					return UpdateResult.UpdatePending;
-				return LoadData(request);
+				// The data come also with a newer program: its update installs at the next start, after sign-in.
+				var pending = LoadBin(request);
+				var result = LoadData(request);
+				return pending ? UpdateResult.UpdatePending : result;
 			}
 			finally {
 				Config.SyncLock.Release();

@@ -115,7 +115,7 @@ namespace DrateMex.Net.Client.Views.Login
 					Id = newAppId.AppId,
 					Name = newAppId.AppName
 				};
-				await Session(s => s.Save(app));
+				await Session(s => s.SaveOrUpdate(app));
 
 			}
 
