@@ -163,6 +163,7 @@ namespace DrateMex.Net.Tests
 						break;
 					case PostUpdate summary:
 						post = summary;
+						summary.ShowNewDocs();
 						break;
 				}
 			};
@@ -177,7 +178,8 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(2, Count("select count(*) from Logins"));
 			Assert.NotEqual(DateTime.MinValue, env.LocalSettings.Value.LastSync);
 			Assert.NotNull(post);
-			Assert.IsType<Main>(shell.ActiveItem);
+			// What the summary opened stays open over the main screen.
+			Assert.Equal(new[] { typeof(Main), typeof(WaybillsViewModel) }, shell.Items.Select(x => x.GetType()));
 			shell.CancelDisposable.Dispose();
 
 			// The next start: an employee of the copy. AuthEmployee.OK reports a refused password through

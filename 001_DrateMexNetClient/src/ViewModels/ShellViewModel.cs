@@ -99,8 +99,8 @@ namespace DrateMex.Net.Client.ViewModels
 		}
 
 		/// <summary>
-		/// Signs the user in, loads the addresses, starts the background sync and shows the main screen. When the
-		/// user gives up signing in, the program closes.
+		/// Signs the user in, loads the addresses, shows the main screen, under what the update's summary opens, and
+		/// starts the background sync. When the user gives up signing in, the program closes.
 		/// </summary>
 		public async Task Start()
 		{
@@ -112,6 +112,7 @@ namespace DrateMex.Net.Client.ViewModels
 				return;
 			}
 			await Init();
+			NavigateRoot(new Main());
 			if (SyncOnStart) {
 				SyncOnStart = false;
 				await Update();
@@ -121,7 +122,6 @@ namespace DrateMex.Net.Client.ViewModels
 				CancelDisposable.Token, Env.NeedBackgroundSync)).LogResult();
 			Task.Run(() => Models.Inventory.SendCheckVideos.Start(Config, Env.Login, Env.App, Env.LocalSettings, GQLServiceClient,
 				CancelDisposable.Token)).LogResult();
-			NavigateRoot(new Main());
 		}
 
 		/// <summary>
