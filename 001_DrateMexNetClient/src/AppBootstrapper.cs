@@ -66,6 +66,7 @@ namespace DrateMex.Net.Client
 				}
 				NHibernateUtil.Initialize(settings.Markups);
 				NHibernateUtil.Initialize(settings.Waybills);
+				NHibernateUtil.Initialize(settings.StaticAddress);
 				var localSettings = session.Query<LocalSettings>().FirstOrDefault();
 				if (localSettings == null) {
 					localSettings = new LocalSettings();

@@ -10,6 +10,7 @@ using DrateMex.Net.Client;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models;
 using DrateMex.Net.Client.Models.Hardware;
+using DrateMex.Net.Client.Models.HonestSign;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.Models.Results;
@@ -54,23 +55,35 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Settings_keep_the_markups_the_marking_certificate_and_the_devices_for_the_code_that_reads_them()
+		public async Task Settings_keep_the_markups_the_marking_sign_in_the_devices_and_the_sales_address_for_the_code_that_reads_them()
 		{
 			var certificate = TestCertificate.Get();
 			var config = TestDatabase.FreshConfig();
 			Program.ConfigureLogging(config);
 			var shell = new ShellViewModel(AppBootstrapper.InitDatabase(config));
 			var address = new Address { Name = "Ленина, 1" };
-			await shell.Env.Session(s => s.Save(address));
+			using var marking = new Marking.Server.MarkingServer(18310).Start();
+			marking.AddClient("pharmacy", "secret", marking.AddMember("Аптека", "7701000001"));
+			shell.Env.Settings.Value.HsUrl = marking.Url.ToString();
+			shell.Env.LocalSettings.Value.DebugUseTestSign = true;
+			await shell.Env.Session(s => {
+				s.Save(address);
+				s.Update(shell.Env.Settings.Value);
+			});
 			await shell.LoadAddresses();
 
-			// As the register of maximum prices opens the settings (CustomMaxProduserCostViewModel.OpenSettings).
+			// As the register of maximum prices opens the settings (CustomMaxProduserCostViewModel.OpenSettings); the
+			// shell is not shown, so the screen is activated as an active shell activates it.
 			shell.ShowSettings("VitallyImportantMarkupsTab");
 			var settings = (SettingsViewModel)shell.ActiveItem;
-			await settings.Load();
+			var loaded = settings.DbReloadToken.FirstAsync().ToTask();
+			((IActivate)settings).Activate();
+			await loaded;
 			Assert.Equal("VitallyImportantMarkupsTab", settings.SelectedTab);
 			settings.Markups.Add(new MarkupConfig { Begin = 0, End = 50, Markup = 25, MaxMarkup = 30 });
 			settings.CurrentCertificate = settings.Certificates.First(x => x.StartsWith(TestCertificate.Name));
+			(settings.HsClientId, settings.HsClientSecret) = ("pharmacy", "secret");
+			settings.StaticAddress = settings.Addresses.Single();
 			settings.CheckPrintingType = CheckPrintingType.AtolKKMv10;
 			settings.TerminalType = BankTerminalType.Vtb;
 			await settings.OK();
@@ -79,10 +92,15 @@ namespace DrateMex.Net.Tests
 			var markup = Assert.Single(saved.Markups);
 			Assert.Equal((MarkupType.VitallyImportant, address.Id, 25m), (markup.Type, markup.Address.Id, markup.Markup));
 			Assert.Equal(certificate.Thumbprint, DigitalSignature.GetCertificate(saved.HsCert).Thumbprint);
+			// The marking client signs in with the id and secret.
+			new HsClient(saved, null).Validate();
 			Assert.IsType<Atolv10>(Devices.CreateKKM(saved, shell.Env.LocalSettings.Value, config));
 			Assert.IsType<VtbTerminal>(Devices.CreateTerminal(saved, shell.Env.LocalSettings.Value, config));
 			Assert.True(saved.IsNew);
 			Assert.Empty(shell.Items);
+			// The till (Frontend.LoadTodayDiscounts) finds its sales address, at the next start too.
+			Assert.Equal("Ленина, 1", saved.StaticAddress.Name);
+			Assert.Equal("Ленина, 1", AppBootstrapper.InitDatabase(config).Settings.Value.StaticAddress.Name);
 		}
 
 		private class Report : SlimScreen, IPrintable

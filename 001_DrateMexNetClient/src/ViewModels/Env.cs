@@ -85,6 +85,7 @@ namespace DrateMex.Net.Client.ViewModels
 				var settings = s.Query<Models.Settings>().First();
 				NHibernateUtil.Initialize(settings.Markups);
 				NHibernateUtil.Initialize(settings.Waybills);
+				NHibernateUtil.Initialize(settings.StaticAddress);
 				return settings;
 			});
 		}

@@ -10,8 +10,9 @@ namespace DrateMex.Net.Client.ViewModels
 {
 	/// <summary>
 	/// The settings the work needs from the user, one tab each: the markups of vitally important drugs at the current
-	/// address (VitallyImportantMarkupsTab), the certificate for the marking system (MarkingTab), the fiscal register
-	/// and the bank terminal of the cash desk (DevicesTab). OK saves them; the next sync sends them to the server.
+	/// address (VitallyImportantMarkupsTab), the certificate, client id and secret for the marking system (MarkingTab),
+	/// the fiscal register, the bank terminal and the sales address of the cash desk (DevicesTab). OK saves them; the
+	/// next sync sends them to the server.
 	/// </summary>
 	public class SettingsViewModel : SlimScreen
 	{
@@ -27,8 +28,12 @@ namespace DrateMex.Net.Client.ViewModels
 		public List<MarkupConfig> Markups { get; private set; }
 		public string[] Certificates { get; private set; }
 		public string CurrentCertificate { get; set; }
+		public string HsClientId { get; set; }
+		public string HsClientSecret { get; set; }
 		public CheckPrintingType CheckPrintingType { get; set; }
 		public BankTerminalType TerminalType { get; set; }
+		// One of Addresses: the one whose products of the day the till sells (Frontend.LoadTodayDiscounts).
+		public Address StaticAddress { get; set; }
 
 		public override Task Load()
 		{
@@ -40,6 +45,9 @@ namespace DrateMex.Net.Client.ViewModels
 				.ToList();
 			Certificates = DigitalSignature.GetListCertificate();
 			CurrentCertificate = settings.HsCert;
+			HsClientId = settings.HsClientId;
+			HsClientSecret = settings.HsClientSecret;
+			StaticAddress = Addresses.FirstOrDefault(x => x.Id == settings.StaticAddress?.Id);
 			CheckPrintingType = settings.CheckPrintingType;
 			TerminalType = settings.TerminalType;
 			Refresh();
@@ -52,6 +60,9 @@ namespace DrateMex.Net.Client.ViewModels
 			await Session(s => {
 				var settings = s.Query<Settings>().First();
 				settings.HsCert = CurrentCertificate;
+				settings.HsClientId = HsClientId;
+				settings.HsClientSecret = HsClientSecret;
+				settings.StaticAddress = StaticAddress == null ? null : s.Load<Address>(StaticAddress.Id);
 				settings.CheckPrintingType = CheckPrintingType;
 				settings.TerminalType = TerminalType;
 				foreach (var markup in Markups) {
