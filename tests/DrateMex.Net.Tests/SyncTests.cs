@@ -163,6 +163,7 @@ namespace DrateMex.Net.Tests
 						break;
 					case PostUpdate summary:
 						post = summary;
+						summary.ShowNewDocs();
 						break;
 				}
 			};
@@ -177,7 +178,8 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(2, Count("select count(*) from Logins"));
 			Assert.NotEqual(DateTime.MinValue, env.LocalSettings.Value.LastSync);
 			Assert.NotNull(post);
-			Assert.IsType<Main>(shell.ActiveItem);
+			// What the summary opened stays open over the main screen.
+			Assert.Equal(new[] { typeof(Main), typeof(WaybillsViewModel) }, shell.Items.Select(x => x.GetType()));
 			shell.CancelDisposable.Dispose();
 
 			// The next start: an employee of the copy. AuthEmployee.OK reports a refused password through
@@ -339,6 +341,11 @@ namespace DrateMex.Net.Tests
 
 			Assert.IsType<Main>(shell.ActiveItem);
 			Assert.Equal(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
+			// The next start finds the copy without employees: the first login again, over the copy kept.
+			shell.CancelDisposable.Dispose();
+			shell = Shell();
+			await shell.Start();
+			Assert.Equal((AppId, "anna"), (shell.Env.App.Value.Id, shell.Login.Identity));
 		}
 
 		[Fact]
@@ -384,11 +391,13 @@ namespace DrateMex.Net.Tests
 				var pending = BinHelper.GetPendingUpdate(config);
 				Assert.Equal(new Version(99, 1, 0, 0), pending.Version);
 				Assert.True(File.Exists(Path.Combine(pending.Dir, "Updater.exe")));
-				// The program's own version is no update: the data come (the restart after the update, "import").
-				Assert.Equal(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
-				server.BinUpdate = Bin(typeof(UpdateCommand).Assembly.GetName().Version.ToString());
-				await shell.Update();
+				// The copy's data came too: its employee signs in at the next start.
 				Assert.NotEqual(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
+				shell.CancelDisposable.Dispose();
+				shell = Shell();
+				user = SignsIn("anna", "secret");
+				await shell.Start();
+				Assert.Equal("anna", shell.Login.Identity);
 			}
 			finally {
 				Directory.Delete(config.RootDir, true);

@@ -99,8 +99,8 @@ namespace DrateMex.Net.Client.ViewModels
 		}
 
 		/// <summary>
-		/// Signs the user in, loads the addresses, starts the background sync and shows the main screen. When the
-		/// user gives up signing in, the program closes.
+		/// Signs the user in, loads the addresses, shows the main screen, under what the update's summary opens, and
+		/// starts the background sync. When the user gives up signing in, the program closes.
 		/// </summary>
 		public async Task Start()
 		{
@@ -112,6 +112,7 @@ namespace DrateMex.Net.Client.ViewModels
 				return;
 			}
 			await Init();
+			NavigateRoot(new Main());
 			if (SyncOnStart) {
 				SyncOnStart = false;
 				await Update();
@@ -121,7 +122,6 @@ namespace DrateMex.Net.Client.ViewModels
 				CancelDisposable.Token, Env.NeedBackgroundSync)).LogResult();
 			Task.Run(() => Models.Inventory.SendCheckVideos.Start(Config, Env.Login, Env.App, Env.LocalSettings, GQLServiceClient,
 				CancelDisposable.Token)).LogResult();
-			NavigateRoot(new Main());
 		}
 
 		/// <summary>
@@ -148,14 +148,15 @@ namespace DrateMex.Net.Client.ViewModels
 		}
 
 		/// <summary>
-		/// The first start asks for the phone login and the program copy, later starts for an employee of the copy.
+		/// The first start asks for the phone login and the program copy, later starts for an employee of the copy;
+		/// a copy without employees (its data never came) starts as the first time.
 		/// Throws OperationCanceledException when the user closes the dialog.
 		/// </summary>
 		public async Task Authenticate()
 		{
 			var app = await Env.Query(s => s.Query<Models.App>().FirstOrDefault());
 			Login login;
-			if (app == null) {
+			if (app == null || !await Env.Query(s => s.Query<Login>().Any(x => !x.Disabled))) {
 				var first = new FirstLogin();
 				await Env.ResultRunner(new DialogResult(first));
 				app = await Env.Query(s => s.Query<Models.App>().FirstOrDefault());
