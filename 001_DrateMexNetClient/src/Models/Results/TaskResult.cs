@@ -45,6 +45,7 @@ namespace DrateMex.Net.Client.Models.Results
 
 		public void Execute(ActionExecutionContext context)
 		{
+			var manager = Manager ?? (WindowManager)IoC.Get<IWindowManager>();
 			// The continuation is scheduled on the UI synchronization context when there is one,
 			// so Complete and the error dialog run on the thread that owns the wait dialog.
 			var scheduler = (SynchronizationContext.Current != null)
@@ -63,7 +64,7 @@ namespace DrateMex.Net.Client.Models.Results
 				viewModel.Complete();
 				if (t.IsFaulted) {
 					if(Notify)
-						Manager.TryError(t.Exception, viewModel.GenericErrorMessage);
+						manager.TryError(t.Exception, viewModel.GenericErrorMessage);
 					log.Warn($"Операция '{viewModel.DisplayName}' завершилась ошибкой", t.Exception);
 				}
 			}, scheduler);
@@ -71,7 +72,7 @@ namespace DrateMex.Net.Client.Models.Results
 			// running, and calling Start on it would throw.
 			if (Task.Status == TaskStatus.Created)
 				Task.Start(TaskScheduler.Default);
-			Manager.ShowFixedDialog(viewModel);
+			manager.ShowFixedDialog(viewModel);
 			// The continuation fills args, and Completed passes it on only after ShowFixedDialog
 			// returns.
 			Completed?.Invoke(this, args);
