@@ -27,6 +27,8 @@ namespace DrateMex.Net.Client.Helpers
 			("Exp", "Срок годности", 10, "d"),
 			("Period", "Период годности", 10, null),
 			("DisplayedQuantity", "Кол-во", 8, null),
+			// The quantity the cashier takes from a lot (OrderedStock, the lot dialog).
+			("Ordered", "Заказ", 7, null),
 			("ReservedQuantity", "Резерв", 7, "0.###"),
 			("SupplierCost", "Цена поставщика", 9, "0.00"),
 			("RetailMarkup", "Наценка, %", 7, "0.00"),
@@ -52,7 +54,7 @@ namespace DrateMex.Net.Client.Helpers
 			foreach (var column in StockColumns) {
 				if (typeof(T).GetProperty(column.Name) == null)
 					continue;
-				var isVisible = visible.Contains(column.Name) || useSerialNumber && column.Name == "SerialNumber";
+				var isVisible = visible.Contains(column.Name) || useSerialNumber && column.Name == "SerialNumber" || column.Name == "Ordered";
 				if (!isVisible && !allColumns)
 					continue;
 				grid.Columns.Add(new DataGridTextColumnEx {
@@ -61,7 +63,7 @@ namespace DrateMex.Net.Client.Helpers
 					SortMemberPath = column.Name,
 					Width = new DataGridLength(column.Width, DataGridLengthUnitType.Star),
 					Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed,
-					IsReadOnly = true,
+					IsReadOnly = readOnly || column.Name != "Ordered",
 				});
 			}
 		}

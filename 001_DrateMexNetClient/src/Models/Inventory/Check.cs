@@ -247,6 +247,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 			SumRounding = Sum - RoundDown(Sum, Rounding);
 			PaymentByCash = Math.Max(0, Sum - SumRounding - PaymentByCard - GiftCardSum);
 			OnPropertyChanged(nameof(Sum));
+			OnPropertyChanged(nameof(DiscountSum));
+			OnPropertyChanged(nameof(GiftCardSum));
 		}
 
 		/// <summary>

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -46,6 +48,13 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			NewReservationDocsCount.Subscribe(x => NewDocsCount.Value = x > 0 ? $"({x})" : "");
 			// The grid shows the lines of the check in hand, which is replaced on load, close and clear.
 			Check.Subscribe(_ => NotifyOfPropertyChange(nameof(Lines)));
+			// A line deleted in the grid takes its sums with it.
+			Check.Select(x => x?.Lines is INotifyCollectionChanged lines
+					? Observable.FromEventPattern<NotifyCollectionChangedEventArgs>(lines, nameof(lines.CollectionChanged))
+					: Observable.Empty<EventPattern<NotifyCollectionChangedEventArgs>>())
+				.Switch()
+				.Where(x => x.EventArgs.Action == NotifyCollectionChangedAction.Remove)
+				.Subscribe(_ => Committed());
 			Check.Value = NewCheck();
 			ProductInfo = new ProductInfo2(Manager, CurrentLine.Select(x => x?.ProductGuidId));
 		}
@@ -214,9 +223,6 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				await using var session = await OpenSessionAsync();
 				await line.AddSgtin(session, sgtin, rawSgtin);
 				await session.Commit();
-			}
-			else if (confirm && !line.IsMarking) {
-				line.TryConfirm();
 			}
 			NeedOpenMarking = NeedOpenMarking || line.IsMarking;
 			Check.Value.UpdateStat(true);
@@ -456,7 +462,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			var dialog = new Dialogs.FindByRetailCostDialog(Lines);
 			await ExecuteAsync(new DialogResult(dialog));
 			if (!dialog.WasCancelled && dialog.CurrentItem.Value != null)
-				await AddStock(dialog.CurrentItem.Value, dialog.CurrentItem.Value.Ordered ?? 1, true, null, null);
+				(await AddStock(dialog.CurrentItem.Value, dialog.CurrentItem.Value.Ordered ?? 1, true, null, null)).TryConfirm();
 		}
 
 		/// <summary>
@@ -581,7 +587,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		private async Task AddOrdered(StockChooser chooser)
 		{
 			foreach (var stock in chooser.Ordered.Where(x => Lines.All(l => l.Stock?.Id != x.Id)))
-				await AddStock(stock, stock.Ordered.Value, true, null, null);
+				(await AddStock(stock, stock.Ordered.Value, true, null, null)).TryConfirm();
 		}
 
 		public async Task SaleGiftCard()
@@ -730,10 +736,12 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				type.ApplyDiscount(line, DiscountMethod.Discount_Percent, type.DiscountValue);
 			Check.Value.UpdateStat(false);
 			var recipe = new Recipe(Check.Value);
-			await ExecuteAsync(new DialogResult(recipe));
-			if (recipe.WasCancelled) {
+			try {
+				await ExecuteAsync(new DialogResult(recipe));
+			}
+			catch (OperationCanceledException) {
 				await ClearDiscount();
-				return;
+				throw;
 			}
 			Check.Value.Recipe = recipe.RecipeValues;
 			CheckLinesDiscountAnalysis();

@@ -72,7 +72,7 @@ namespace DrateMex.Net.Client.Views.Inventory
                 Model.AsnaInfo.Changed().Subscribe(c => {
                     // With no AsnaInfo the reservation panel keeps its normal margin; otherwise it
                     // is shifted up 40 units.
-                    ReservationInfo.Margin = Model.AsnaInfo == null
+                    ReservationPanel.Margin = Model.AsnaInfo == null
                         ? new Thickness(0, 0, 0, 0)
                         : new Thickness(0, -40, 0, 0);
                 });
