@@ -170,6 +170,7 @@ namespace DrateMex.Server
 				case "checkvideos": return CheckVideo(request.ContentType, body);
 				case "operationreport/search": return Answer.Json(SearchOperations((JObject)Json()));
 				case "report": return Answer.Json(MovementReport((JObject)Json()));
+				case "stocks/search": return Answer.Json(SearchStocks((string)Json()));
 				case "long/stocks": return Exchange(request.Headers["Request-Token"], body);
 				case "long/update/bin": return UpdateBin((JObject)Json());
 				case "long/update/data": return Download(x => true, null, Copy(appId));

@@ -130,6 +130,20 @@ namespace DrateMex.Server
 			return Download(x => x.Token != request.Token && since(x), addresses);
 		}
 
+		// Stocks/Search: the lots held (as the copies sent them) whose product has every word of the term.
+		private List<OnlineStock> SearchStocks(string term)
+		{
+			var words = (term ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			return Stocks.Values
+				.Where(x => (decimal?)x["Quantity"] > 0
+					&& words.All(w => ((string)x["Product"] ?? "").IndexOf(w, StringComparison.CurrentCultureIgnoreCase) >= 0))
+				.Select(x => new OnlineStock {
+					Address = (string)x.SelectToken("Address.Name"), Product = (string)x["Product"],
+					Quantity = (decimal)x["Quantity"], RetailCost = (decimal?)x["RetailCost"] ?? 0,
+				})
+				.ToList();
+		}
+
 		private static IEnumerable<JObject> AddNew(List<JObject> list, JArray rows)
 		{
 			var added = rows.OfType<JObject>().Where(x => list.All(y => !JToken.DeepEquals(y["Id"], x["Id"]))).ToList();
