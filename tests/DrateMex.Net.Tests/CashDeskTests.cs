@@ -1,6 +1,8 @@
+extern alias server;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
 using Dapper;
@@ -16,7 +18,10 @@ using DrateMex.Net.Client.ViewModels.Inventory.Cashbox;
 using DrateMex.Net.Client.ViewModels.Inventory.Kkt;
 using DrateMex.Net.Client.Views.Login;
 using Common.Tools;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using Server = server::DrateMex.Server.Server;
+using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
 
 namespace DrateMex.Net.Tests
 {
@@ -24,7 +29,8 @@ namespace DrateMex.Net.Tests
 	// and signs the cashier in, opens the till (Frontend); goods come by the search by price (Ctrl+F), since a scan
 	// (Frontend.handleBarcode) calls Manager.Question with WPF's MessageBoxButton, which Mono cannot load; the
 	// check is paid in the Checkout dialog and closed by Frontend.Close. Dialogs are answered through
-	// Env.ResultRunner as the user would; message boxes need WPF, so the paths taken show none (no window manager).
+	// Env.ResultRunner as the user would (a dialog left cancelled cancels, as DialogResult does); message boxes need
+	// WPF, so the paths taken show none (no window manager, but for the wait dialogs of a return).
 	[Collection("Database")]
 	public class CashDeskTests : IDisposable
 	{
@@ -79,6 +85,8 @@ namespace DrateMex.Net.Tests
 				var screen = (IScreen)((DialogResult)result).Model;
 				screen.Activate();
 				await answer(screen);
+				if ((screen as ICancelable)?.WasCancelled == true)
+					throw new OperationCanceledException();
 			}
 		}
 
@@ -132,8 +140,17 @@ namespace DrateMex.Net.Tests
 				select.CurrentItem.Value = select.Items.Value.Single(x => x.Id == sale.Id);
 				select.EnterItem();
 			};
+			// Its wait dialog (TaskResult) as the program shows it, through the window manager of IoC.
+			IoC.GetInstance = (type, key) => type == typeof(IWindowManager) ? new Waits() : null;
 			foreach (var result in till.ReturnCheck())
-				await env.ResultRunner(result);
+				await (result is TaskResult ? result.ExecuteAsync() : env.ResultRunner(result));
+			IoC.GetInstance = (type, key) => null;
+		}
+
+		// A wait dialog stays until its task ends (WindowManager.ShowFixedDialog, without its WPF window).
+		private class Waits : WindowManager
+		{
+			public override void ShowFixedDialog(object model) => SpinWait.SpinUntil(() => ((WaitViewModel)model).IsCompleted, 10000);
 		}
 
 		// The quantity typed into the grid (the Editable behaviour sets the row's Value, then Updated). (Its inline
@@ -424,16 +441,15 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(0, back.Quantity);
 		}
 
-		[Fact]
-		public async Task Part_of_a_pack_is_sold_and_the_unpacking_is_posted_with_the_check()
+		// A pack of 10 (5 in stock) in the check, then Ctrl+U: opened into 10 units, 3 sold, as Unpack.OK leaves it
+		// once the cashier agrees (WPF).
+		private async Task<Stock> SellPartOfAPack()
 		{
-			await Start();
 			var name = new CatalogName { Name = "Аспирин" };
 			var catalog = new Catalog("Аспирин таб. №10") { Name = name };
 			await env.Session(s => { s.Save(name); s.Save(catalog); });
 			var pack = await NewStock("Аспирин таб. №10", 100m, 5, catalog: catalog.GuidId);
 			await Add(pack, 1);
-			// Ctrl+U: the pack opened into 10 units, 3 sold, as Unpack.OK leaves it once the cashier agrees (WPF).
 			answer = model => {
 				var unpack = (Unpack)model;
 				unpack.DstStock.Value = unpack.SrcStock.Value.Unpack(10, Rounding.None, true);
@@ -443,6 +459,14 @@ namespace DrateMex.Net.Tests
 			};
 			await till.Unpack();
 			Assert.Equal(30m, till.Check.Value.Sum);
+			return pack;
+		}
+
+		[Fact]
+		public async Task Part_of_a_pack_is_sold_and_the_unpacking_is_posted_with_the_check()
+		{
+			await Start();
+			var pack = await SellPartOfAPack();
 			await Close();
 
 			Assert.Equal(4, Db("select Quantity from Stocks where Id = @Id", pack));
@@ -472,6 +496,95 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(0, Db("select reserved_quantity from Stocks where Quantity = 5"));
 			await Close();
 			Assert.Equal(3, Db("select Quantity from Stocks"));
+		}
+
+		[Fact]
+		public async Task Check_put_aside_with_part_of_a_pack_is_closed_with_one_lot_of_units()
+		{
+			await Start();
+			await SellPartOfAPack();
+			await till.DelayCheck();
+			answer = async model => {
+				var delayed = (DelayedChecks)model;
+				await Until(() => delayed.Items.Value?.Count == 1);
+				delayed.CurrentItem.Value = delayed.Items.Value[0];
+				delayed.WasCancelled = false;
+			};
+			await till.DelayedChecks();
+			await Close();
+			Assert.Equal(7, Db("select sum(Quantity) from Stocks where Unpacked = 1"));
+			Assert.Equal(1, Db("select count(*) from Stocks where Unpacked = 1"));
+		}
+
+		[Fact]
+		public async Task Price_search_lists_the_lots_of_the_typed_price()
+		{
+			await Start();
+			await NewStock("Аспирин", 120.50m, 5);
+			var b = await NewStock("Бинт", 99.99m, 3);
+			answer = async model => {
+				var search = (FindByRetailCostDialog)model;
+				await Until(() => search.Items.Value?.Count == 2);
+				search.RetailCostStr.Value = "99.99";
+				await Until(() => search.Items.Value.Count == 1);
+				search.CurrentItem.Value = search.Items.Value[0];
+				search.CurrentItem.Value.Ordered = 1;
+				search.EnterItem();
+			};
+			await till.FindByRetailCost();
+			var line = till.Check.Value.Lines.Single();
+			Assert.Equal((b.Id, 1m, 1u), (line.Stock.Id, line.Quantity, line.ConfirmedQuantity));
+		}
+
+		[Fact]
+		public async Task Totals_follow_a_removed_line_and_a_cancelled_concessional_release()
+		{
+			await Start();
+			await env.Session(s => s.Save(new DiscountType(address, Rounding.None) {
+				Name = "Льгота", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.ReleaseOfConcessional, DiscountValue = 10 }));
+			await Add(await NewStock("Аспирин", 200m, 5), 1);
+			await Add(await NewStock("Бинт", 100m, 5), 1);
+			var check = till.Check.Value;
+			var changed = new List<string>();
+			check.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+			// F5: the discount type taken, the prescription dialog closed without OK.
+			answer = async model => {
+				if (model is DiscountOfReleaseOfConcessional select) {
+					await Until(() => select.SelectedItem.Value != null);
+					select.OK();
+				}
+			};
+			await Assert.ThrowsAnyAsync<OperationCanceledException>(till.ReleaseOfConcessional);
+			Assert.Equal((300m, 0m, null), (check.Sum, check.DiscountSum, check.DiscountType));
+			Assert.Contains(nameof(Check.DiscountSum), changed);
+
+			check.Lines.RemoveAt(0);
+			Assert.Equal(100m, check.Sum);
+			Assert.Equal("Позиций: 1, к оплате: 100.00", till.Status.Value);
+		}
+
+		[Fact]
+		public async Task Search_in_the_other_pharmacies_lists_the_lots_the_copies_sent_to_the_company_server()
+		{
+			await Start();
+			using (var server = new Server(18479).Start()) {
+				env.Config.BaseUrl = server.Url;
+				server.AddUser("anna", "secret");
+				login.Identity = "anna";
+				login.UpdatePassword("secret");
+				// The lots as a copy's sync sends them ("stocks").
+				foreach (var stock in new[] { await NewStock("Аспирин Кардио", 120.50m, 5), await NewStock("Бинт", 99.99m, 3) })
+					server.Stocks[stock.Id] = JObject.FromObject(stock);
+				till.SearchText.Value = "аспирин";
+				GlobalSearch search = null;
+				answer = async model => {
+					search = (GlobalSearch)model;
+					await Until(() => search.Items.Value != null);
+				};
+				await till.GlobalSearch();
+				Assert.Equal(new[] { ("Аптека на Ленина", "Аспирин Кардио", 5m, 120.50m) },
+					search.Items.Value.Select(x => (x.Address, x.Product, x.Quantity, x.RetailCost)));
+			}
 		}
 	}
 }
