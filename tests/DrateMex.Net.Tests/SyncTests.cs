@@ -196,6 +196,21 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
+		public async Task First_start_takes_the_copys_settings_with_the_requisites_of_its_address()
+		{
+			// The copy's settings as another install of it uploaded them.
+			var id = Guid.NewGuid();
+			server.AddRow("Settings", new { Id = id, FreeSale = true });
+			server.AddRow("WaybillSettings", new { Id = 1u, SettingsId = id, BelongsToAddressId = 1u, Name = "ООО Аптека", Inn = "7701000000" });
+
+			var shell = await SignIn();
+
+			var waybill = Assert.Single(shell.Env.Settings.Value.Waybills);
+			Assert.Equal((1u, "ООО Аптека", "7701000000"), (waybill.BelongsToAddress.Id, waybill.Name, waybill.Inn));
+			Assert.Equal(1, Count("select count(*) from Settings"));
+		}
+
+		[Fact]
 		public async Task Password_reset_at_the_first_login_goes_on_to_the_program_copy()
 		{
 			server.AddUser("boris", "pass1", homeAppId: AppId);

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Common.Tools;
+using Dapper;
 using DrateMex.Contract;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.ViewModels;
@@ -83,6 +85,15 @@ namespace DrateMex.Net.Client.Models.Commands
 
 			using (var transaction = Session.BeginTransaction()) {
 				var items = ImportCommand.ImportItem.GetDbData(dir);
+				// Settings holds one row: the copy's from the server replaces the default of a fresh install, with its
+				// child rows; a row changed here and not sent yet stays.
+				var settings = items.FirstOrDefault(x => x.TableName.Equals("Settings", StringComparison.OrdinalIgnoreCase));
+				if (settings != null) {
+					var ids = settings.Read().Rows.Cast<DataRow>().Select(x => x["Id"].ToString()).ToArray();
+					foreach (var table in new[] { "WaybillSettings", "PriceTagSettings", "MarkupConfigs" })
+						Session.Connection.Execute($"delete from {table} where SettingsId in (select Id from Settings where IsNew = 0 and Id not in @ids)", new { ids });
+					Session.Connection.Execute("delete from Settings where IsNew = 0 and Id not in @ids", new { ids });
+				}
 				Configure(new ImportCommand(items, Login)).Import();
 				LocalSettings.LastUpdate = SystemTime2.Now();
 				LocalSettings.LastSync = SystemTime2.Now();
