@@ -59,7 +59,7 @@ namespace DrateMex.Net.Client.ViewModels
 
 		/// <summary>
 		/// The unposted documents of this copy older than the local settings keep them (returns to suppliers by their
-		/// own cutoff, in days) are shown; the user posts them all or deletes them all.
+		/// own cutoff, in days) are shown; the user posts them all, deletes them all or leaves them.
 		/// </summary>
 		public async Task ProcessOldDocuments()
 		{
@@ -76,6 +76,9 @@ namespace DrateMex.Net.Client.ViewModels
 				string.Join(Environment.NewLine, docs.Select(x => $"{x.DisplayName} {x}")),
 				"Обнаружены непроведенные документы, срок хранения которых истек");
 			await Dialog(dialog);
+			// Отмена (or closing the dialog) leaves the documents as they are.
+			if (!dialog.SpendDocs && !dialog.DeleteDocs)
+				return;
 			await using (var session = await OpenSessionAsync()) {
 				foreach (var doc in docs) {
 					var loaded = await BaseDoc.GetDocument(session, doc.GetDocType(), doc.Id);

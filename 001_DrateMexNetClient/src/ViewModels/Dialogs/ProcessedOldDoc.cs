@@ -26,9 +26,9 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
         public bool SpendDocs { get; set; }
 
         /// <summary>
-        /// Each read builds a new document, so changes to Text or Header appear on the next read.
+        /// Each read builds a new document, so changes to Text or Header appear on the next read. An object, so that the dialog loads where WPF does not run.
         /// </summary>
-        public FlowDocument Document
+        public object Document
         {
             get { return ToFlowDocument(); }
             set { }
