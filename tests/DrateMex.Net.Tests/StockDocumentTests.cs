@@ -30,10 +30,10 @@ namespace DrateMex.Net.Tests
 		private readonly Address address = new Address { Name = "Аптека на Ленина" };
 		private readonly App app = new App { Id = 12 };
 		private readonly Login login = new Login { Id = 3, Name = "Иванова", Permissions = new[] { "WriteoffDocWrite", "ReturnToSupplierWrite",
-			"DisplacementDocWrite", "ReassessmentDocWrite" }.Select(x => new Permission(x)).ToList() };
+			"DisplacementDocWrite", "ReassessmentDocWrite", "WaybillWrite" }.Select(x => new Permission(x)).ToList() };
 		private readonly ShellViewModel shell;
 		// The user's answer to each dialog the screens open, by the dialog's type.
-		private readonly Dictionary<Type, Func<SlimScreen, Task>> answers = new Dictionary<Type, Func<SlimScreen, Task>>();
+		private readonly Dictionary<Type, Func<object, Task>> answers = new Dictionary<Type, Func<object, Task>>();
 
 		public StockDocumentTests()
 		{
@@ -46,14 +46,14 @@ namespace DrateMex.Net.Tests
 			env.Session(s => s.Save(address)).Wait();
 			shell = new ShellViewModel(env);
 			env.ResultRunner = async result => {
-				var dialog = await Open((SlimScreen)((DialogResult)result).Model);
+				var dialog = ((DialogResult)result).Model is SlimScreen screen ? await Open(screen) : ((DialogResult)result).Model;
 				await answers[dialog.GetType()](dialog);
 				if ((dialog as ICancelable)?.WasCancelled == true)
 					throw new OperationCanceledException();
 			};
 		}
 
-		private void On<T>(Func<T, Task> answer) where T : SlimScreen => answers[typeof(T)] = x => answer((T)x);
+		private void On<T>(Func<T, Task> answer) => answers[typeof(T)] = x => answer((T)x);
 
 		// The editors add a lot picked in the stock search (StockSearchTests) or scanned through Add(stock): the lot is
 		// handed to Add(stock) and the quantity dialog answered as the user does.
@@ -170,7 +170,7 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Old_unposted_documents_are_found_by_their_cutoff_and_posted()
+		public async Task Old_unposted_documents_are_found_by_their_cutoff_left_on_cancel_and_posted()
 		{
 			var stock = NewStock(10);
 			var old = Create(new ReturnDoc(address, app, login));
@@ -181,14 +181,23 @@ namespace DrateMex.Net.Tests
 			await SaveLine(old, line, stock, log, reserve);
 			await env.Session(s => s.Update(recent));
 
-			// The main screen (Main.ProcessOldDocuments) finds them by the local settings' cutoffs (3 days, returns 9)
-			// and asks in ProcessedOldDoc (a FlowDocument property: WPF), so the model finds and posts them.
-			await using (var s = await env.SessionAsync()) {
-				var found = await BaseDoc.GetOldDocuments(s, login, DateTime.Today.AddDays(-3), DateTime.Today.AddDays(-9));
-				Assert.Equal(old.Id, found.Single().Id);
-				await BaseDoc.PostDocument(await BaseDoc.GetDocument(s, found[0].GetDocType(), old.Id), s, config, null, login);
-				await s.Commit();
-			}
+			// The main screen finds them by the local settings' cutoffs (3 days, returns 9) and asks in ProcessedOldDoc:
+			// Отмена leaves them, then Провести posts the old one only.
+			var found = new List<string>();
+			On<ProcessedOldDoc>(x => {
+				found.Add(x.Text);
+				x.TryClose();
+				return Task.CompletedTask;
+			});
+			await Open(new Main());
+			Assert.Equal((7m, 3m), Held(stock));
+			On<ProcessedOldDoc>(x => {
+				found.Add(x.Text);
+				x.SpendDocument();
+				return Task.CompletedTask;
+			});
+			await Open(new Main());
+			Assert.Equal($"{old.DisplayName} {old}", found.Distinct().Single());
 			Assert.Equal((7m, 0m), Held(stock));
 			Assert.Equal(0, Reserved(old));
 		}
@@ -456,6 +465,48 @@ namespace DrateMex.Net.Tests
 			Assert.Equal((4m, 139m, 25m, StockStatus.Available), (stock.Quantity, stock.RetailCost.Value, stock.RetailMarkup.Value, stock.Status));
 			Assert.Equal("4711", stock.WaybillNumber);
 			Assert.Equal(WaybillStatus.Closed, env.Query(s => s.Get<Waybill>(waybill.Id).Status).Result);
+		}
+
+		[Fact]
+		public async Task Manual_waybill_takes_a_scanned_product_once_confirms_the_second_scan_moves_and_posts()
+		{
+			var product = new Product("Аспирин");
+			var producer = new Producer("Байер");
+			var other = new Address { Name = "Аптека на Мира" };
+			await env.Session(s => {
+				s.Save(product.Catalog);
+				s.Save(product);
+				s.Save(producer);
+				s.Save(new BarcodeProducts { Product = product, Producer = producer, Barcode = "4601234567890" });
+				s.Save(new Supplier("Протек"));
+				s.Save(other);
+			});
+			On<CreateWaybill>(x => {
+				(x.Waybill.ProviderDocumentId, x.CurrentSupplier.Value) = ("17", x.Suppliers.Value.Single());
+				return x.OK();
+			});
+			await (await Open(new WaybillsViewModel())).Create();
+			var editor = await Editor<WaybillDetails2>();
+			On<Client.ViewModels.Waybills.AddWaybillLineFromCatalog>(x => {
+				(x.Quantity.Value, x.SupplierCost.Value, x.RetailCost.Value) = (2, 100, 130);
+				return x.OK();
+			});
+			// The scanner's BarcodeScanned runs HandleBarcode and shows its errors: its task is awaited here.
+			var scan = typeof(WaybillDetails2).GetMethod("HandleBarcode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			for (var i = 0; i < 2; i++)
+				await (Task)scan.Invoke(editor, new object[] { "4601234567890" });
+			var line = env.Query(s => s.Query<WaybillLine>().Single()).Result;
+			Assert.Equal(("Аспирин", 2u, true), (line.Product, line.ConfirmedQuantity, line.Confirmed));
+
+			On<Client.ViewModels.Waybills.WaybillMoveDialog>(x => {
+				x.DstAddress.Value = x.DstAddresses.Single();
+				x.OK();
+				return Task.CompletedTask;
+			});
+			await editor.Move();
+			await editor.Post();
+			var stock = env.Query(s => s.Query<Stock>().Single()).Result;
+			Assert.Equal((2m, 130m, other.Id), (stock.Quantity, stock.RetailCost.Value, stock.Address.Id));
 		}
 	}
 }

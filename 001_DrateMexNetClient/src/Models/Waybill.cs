@@ -114,16 +114,17 @@ namespace DrateMex.Net.Client.Models
 		}
 
 		/// <summary>
-		/// True when every marked line has a confirmed code for each of its units.
+		/// True when the waybill has marked lines and every one has a confirmed code for each of its units.
 		/// </summary>
 		public virtual async Task<bool> DefineIsAllMarkingConfirmed(ISessionAsync session)
 		{
-			foreach (var line in Lines.Where(x => !x.Hidden && x.IsMarking)) {
+			var marked = Lines.Where(x => !x.Hidden && x.IsMarking).ToList();
+			foreach (var line in marked) {
 				var confirmed = await SgtinAction.LoadSgtinActions(session, line).Count(x => x.Confirmed);
 				if (confirmed < line.Quantity)
 					return false;
 			}
-			return true;
+			return marked.Count > 0;
 		}
 
 		/// <summary>

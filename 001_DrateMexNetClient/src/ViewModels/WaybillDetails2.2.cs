@@ -104,7 +104,7 @@ namespace DrateMex.Net.Client.ViewModels
                     if (Waybill.Value.IsEditableOrCreatedByUser) {
                         //штрих-код не заматчился на существущие строки, выполним быстрый поиск
                         //в каталоге
-                        var product = await Session(s => s.Query<BarcodeProducts>()
+                        var product = await Session(s => s.Query<BarcodeProducts>().Fetch(x => x.Product)
                             .FirstOrDefault(x => x.Barcode == ean13));
                         if (product == null) {
                             Manager.Notify($"Товар по штрихкоду '{ean13}' не найден");
@@ -120,11 +120,12 @@ namespace DrateMex.Net.Client.ViewModels
                             var add = new AddWaybillLineFromCatalog(product.Product.GuidId, product.Producer.Id);
                             await Dialog(add);
                             var line = await AddLine(add);
-                            // The scanned codes are stored on the new line before saving, so that
+                            // The scanned codes are stored on the new line AddLine saved, so that
                             // later scans match it.
                             line.EAN13 = ean13;
+                            line.Barcode = ean13;
                             line.Gtin = gtin;
-                            await Session(s => s.Save(line));
+                            await Session(s => s.Update(line));
                             if (await TryConfirm(line, barcode)) {
                                 CanOpenMarking.Value = true;
                             }

@@ -37,12 +37,8 @@ namespace DrateMex.Net.Client.ViewModels
 
 		public override async Task Load()
 		{
-			var waybill = await Query(s => s.Query<Waybill>()
-				.Fetch(x => x.Address)
-				.FetchMany(x => x.Lines)
-				.Where(x => x.Id == id)
-				.ToList()
-				.FirstOrDefault());
+			// Pricing (Move, an added line) and the protocol read the lines' catalogues.
+			var waybill = (Waybill)await Query(s => BaseDoc.GetDocument(s, DrateMex.Contract.InventoryDocType.Waybill, id));
 			if (waybill == null)
 				throw new EndUserException("Накладная не найдена");
 			waybill.Init(Settings);
