@@ -467,6 +467,18 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(WaybillStatus.Closed, env.Query(s => s.Get<Waybill>(waybill.Id).Status).Result);
 		}
 
+		// The stock list's totals row adds up the lots it shows.
+		[Fact]
+		public async Task Stock_list_totals_its_lots()
+		{
+			NewStock(10);
+			var reserved = NewStock(5);
+			reserved.ReservedQuantity = 2;
+			await env.Session(s => s.Update(reserved));
+			var total = (await Loaded((await Open(new Stocks())).ItemsTotal)).Single();
+			Assert.Equal(("Итого:", "15", 2m), (total.Product, total.DisplayedQuantity, total.ReservedQuantity));
+		}
+
 		[Fact]
 		public async Task Manual_waybill_takes_a_scanned_product_once_confirms_the_second_scan_moves_and_posts()
 		{

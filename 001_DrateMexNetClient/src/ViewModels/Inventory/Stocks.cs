@@ -56,13 +56,27 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				.Merge(StatusFilter.FilterChanged())
 				.Throttle(TimeSpan.FromMilliseconds(100), UiScheduler)
 				.SelectMany(_ => RxQuery(IsAsyncOperationInProgress, LoadItems))
-				.Subscribe(x => Items.Reset(x), CloseCancellation.Token);
+				.Subscribe(x => {
+					Items.Reset(x);
+					ItemsTotal.Value = new List<ItemsTotalRow> {
+						new ItemsTotalRow { DisplayedQuantity = x.Sum(y => y.Quantity).ToString("0.###"), ReservedQuantity = x.Sum(y => y.ReservedQuantity) }
+					};
+				}, CloseCancellation.Token);
 			CurrentItem.Select(x => x?.WaybillId != null).Subscribe(CanOpenWaybill);
+		}
+
+		// The totals row under the list (DgItemsTotal): the quantities of the lots shown.
+		public class ItemsTotalRow
+		{
+			public string Product { get; set; } = "Итого:";
+			public string DisplayedQuantity { get; set; }
+			public decimal ReservedQuantity { get; set; }
 		}
 
 		public SearchBehavior SearchBehavior { get; }
 		// A collection rather than a value: the view asks it for rows directly.
 		public ReactiveCollection<Stock> Items { get; } = new ReactiveCollection<Stock>();
+		public NotifyValue<List<ItemsTotalRow>> ItemsTotal { get; set; }
 		public NotifyValue<Stock> CurrentItem { get; set; }
 		public NotifyValue<StockAddressFilter[]> Filter { get; set; }
 		public NotifyValue<StockAddressFilter> CurrentFilter { get; set; }

@@ -12,10 +12,10 @@ namespace DrateMex.Net.Client.Views.Inventory
         {
             InitializeComponent();
             // The unlabelled checkbox column goes first. Its header sets Selected on every
-            // TagPrintable in the grid to the header's value. The cells bind one way.
+            // TagPrintable in the grid to the header's value; a ticked cell sets its row's Selected.
             Items.Columns.Insert(0,
                 DataGridHelper.CheckBoxColumn("", nameof(TagPrintable.Selected),
-                    x => Items.Items.OfType<TagPrintable>().Each(y => y.Selected = x), oneWay: true));
+                    x => Items.Items.OfType<TagPrintable>().Each(y => y.Selected = x)));
         }
     }
 }
