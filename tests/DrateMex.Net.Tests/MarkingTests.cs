@@ -233,6 +233,46 @@ namespace DrateMex.Net.Tests
 			Assert.Equal((await Stored(action)).RequestId, Assert.Single(archive.Items.Value).Id);
 		}
 
+		// An incoming 415 in the archive: the document shown (as BaseDocumentView.OnViewLoaded loads it) lists its codes.
+		[Fact]
+		public async Task Archive_shows_the_codes_of_an_incoming_415()
+		{
+			server.AddSgtin(Code(1), Gtin, Supplier);
+			server.AddIncoming(Pharmacy, new Document(new _415_MoveOrder { SubjectId = Supplier, ReceiverId = Pharmacy, OperationDate = SystemTime2.Now(),
+				DocumentNumber = "П-19", DocumentDate = SystemTime2.Today(), TurnoverType = TurnoverType.Sale, Orders = new ShipmentOrder { Items = Orders(1) } }).ToString());
+			shell.ShowHonestSign();
+			var archive = Assert.IsType<Client.ViewModels.HonestSign.Index>(shell.ActiveItem);
+			archive.TypeFilter.Value = Client.Models.HonestSign.Json.DocumentType.Income;
+			var shown = archive.Document.Where(x => x != null).FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
+			await Loaded(archive);
+			var view = Assert.IsType<Client.ViewModels.HonestSign._415_MoveOrder>(await shown);
+			await view.Load();
+			Assert.Equal(Code(1), Assert.Single(view.Sgtins.Value).Id);
+		}
+
+		// Открыть on a stocktaking's codes in the exchange opens the stocktaking.
+		[Fact]
+		public async Task Exchange_opens_the_stocktaking_of_its_codes()
+		{
+			// A stocktaking that found the marked pack missing writes its code off.
+			var stock = new Stock { Address = address, Product = "Аспирин", Quantity = 1, KatMark = 1, Gtin = Gtin };
+			await env.Session(s => {
+				s.Save(stock);
+				s.Save(new Sgtin(Code(1), stock));
+			});
+			var doc = new Inventory2Doc(address, app, login);
+			await env.Session(s => doc.Create(s, app, login));
+			doc.Lines.Add(new Inventory2Line(doc, stock, 0));
+			await env.Session(s => s.Update(doc));
+			Assert.True(await env.Session(s => s.Load<Inventory2Doc>(doc.Id).Post(s, login)));
+
+			var tab = (await Open()).UploadMarkingDocsReadyAndSent;
+			await tab.LoadUploads();
+			tab.CurrentUpload.Value = Assert.Single(tab.Uploads);
+			tab.Open();
+			Assert.IsType<Client.ViewModels.Inventory.EditInventoryDoc2>(shell.ActiveItem);
+		}
+
 		// A code scanned in the waybill list lists the waybills that received it (SgtinSearch), one scanned in the
 		// check list the checks that sold it (CheckSgtinSearch).
 		[Fact]
@@ -260,17 +300,22 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(Code(1), Assert.Single(checks.Lines.Value).Sgtin);
 		}
 
-		// The stock card: the codes of the lot in the document of a marking document (DocSgtins), and the documents
-		// of a code typed as its 13-character part (ShowSgtinDoc).
+		// The stock card: the codes of the lot in the document of a marking document (DocSgtins), the documents of a
+		// code typed as its 13-character part (ShowSgtinDoc), the marking document and its receipt.
 		[Fact]
-		public async Task Stock_card_shows_the_codes_of_a_document_and_the_documents_of_a_code()
+		public async Task Stock_card_shows_the_codes_of_a_document_and_the_documents_of_a_code_and_opens_and_saves_the_document()
 		{
 			server.AddSgtin(Code(1), Gtin, Pharmacy);
 			var action = await Writeoff(Code(1));
 			await Send((await Open()).UploadMarkingDocsReadyAndSent);
 			var sent = await env.Query(s => s.Get<MarkingDocument>(s.Get<SgtinAction>(action.Id).RequestId.Value));
 			var shown = new List<SlimScreen>();
+			var files = new List<string>();
 			env.ResultRunner = async x => {
+				if (x is OpenResult || x is SelectResult) {
+					files.Add((x as OpenResult)?.Filename ?? ((SelectResult)x).Filename);
+					return;
+				}
 				var dialog = (SlimScreen)((DialogResult)x).Model;
 				if (dialog is EnterBarcodeManually input) {
 					input.Barcode = Code(1).Substring(14);
@@ -290,6 +335,12 @@ namespace DrateMex.Net.Tests
 
 			Assert.Equal(Code(1), Assert.Single(((DocSgtins)shown[0]).SgtinActions.Value).Sgtin);
 			Assert.Equal(action.DocId, Assert.Single(((ShowSgtinDoc)shown[1]).Items.Value).BaseDocId);
+
+			// The document opened, its receipt saved to the documents folder, as the archive does it.
+			await card.DocumentOpen();
+			await card.TicketSave();
+			Assert.Equal(new[] { Path.Combine(Path.GetTempPath(), sent.Id + ".xml"), Path.Combine(env.Config.RootDir, "Честный знак", $"ticket-{sent.Id}.xml") }, files);
+			Assert.All(files, x => Assert.Contains("<", File.ReadAllText(x)));
 		}
 
 		[Fact]

@@ -60,6 +60,7 @@ namespace DrateMex.Net.Client.ViewModels.HonestSign
                     x.Cost = action?.Cost;
                     x.Vat = action?.Vat;
                 });
+                Sgtins.Value = sgtins;
             }
 
             // An empty or missing id skips the lookup and leaves the name null instead of calling

@@ -272,6 +272,28 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				CurrentStock.Value, doc.DocumentDescription));
 		}
 
+		// The chosen marking document or its receipt, shown or kept in the documents folder as the archive does it
+		// (BaseViewModel.Open, Save) over a connection of the settings' certificate.
+		public Task DocumentOpen() => Exchange((x, doc) => x.Open(doc.Id, doc.Address));
+		public Task DocumentSave() => Exchange((x, doc) => x.Save(doc.Id, doc.Address));
+		public Task TicketOpen() => Exchange((x, doc) => x.Open(doc.Id, doc.Address, true));
+		public Task TicketSave() => Exchange((x, doc) => x.Save(doc.Id, doc.Address, true));
+
+		private async Task Exchange(Func<HonestSign.BaseViewModel, MarkingDocument, Task> action)
+		{
+			var doc = CurrentMarkingDoc.Value;
+			if (doc == null)
+				return;
+			var exchange = new HonestSign.BaseViewModel();
+			try {
+				if (await exchange.InitValidate())
+					await action(exchange, doc);
+			}
+			finally {
+				((Caliburn.Micro.IDeactivate)exchange).Deactivate(true);
+			}
+		}
+
 		// The documents that moved a marking code, typed in full or as its 13-character part.
 		public async Task Sgtin()
 		{

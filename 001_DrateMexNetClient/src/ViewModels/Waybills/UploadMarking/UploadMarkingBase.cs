@@ -164,9 +164,8 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 		{
 			if (!CanOpen)
 				return;
-			// Inventory2 documents open as Inventory and SsccUnpack documents open as Waybill;
-			// other types open as they are.
-			var saveType = CurrentUpload.Value.TypeDoc == InventoryDocType.Inventory2 ? InventoryDocType.Inventory :
+			// SsccUnpack documents open as Waybill; other types, the stocktaking too, open as they are.
+			var saveType =
 				CurrentUpload.Value.TypeDoc == InventoryDocType.SsccUnpack ? InventoryDocType.Waybill :
 				CurrentUpload.Value.TypeDoc;
 
