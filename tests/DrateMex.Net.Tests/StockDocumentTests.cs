@@ -423,7 +423,7 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Waybill_priced_by_the_markup_of_its_band_and_rounded_posts_into_stock()
+		public async Task Waybill_priced_by_the_markup_of_its_band_and_rounded_moves_and_posts_into_stock()
 		{
 			await env.Session(s => {
 				var settings = s.Query<Settings>().First();
@@ -435,19 +435,22 @@ namespace DrateMex.Net.Tests
 				}
 			});
 			var product = new Product("Аспирин");
+			var other = new Address { Name = "Аптека на Мира" };
 			var waybill = new Waybill { Address = address, AddressName = address.Name, DocumentDate = DateTime.Today, IsCreatedByUser = true, ProviderDocumentId = "4711" };
 			waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = "Аспирин", Catalog = product.Catalog, ProductGuidId = product.GuidId,
 				Quantity = 5, SupplierCost = 111.10m, SupplierCostWithoutNds = 101m, Nds = 10 });
 			await env.Session(s => {
 				s.Save(product.Catalog);
 				s.Save(product);
+				s.Save(other);
 				s.Save(waybill);
 				s.Save(waybill.Lines[0]);
 			});
 
 			using (var command = new CalculateRetailCostWaybillCommand(new[] { waybill.Id }) { Config = config })
 				command.Execute();
-			// Opened from the list, a line's quantity changed in its editor, posted.
+			// Opened from the list, a line's quantity changed in its editor, moved to an address without markups (the price
+			// stays), posted.
 			var list = await Open(new WaybillsViewModel());
 			list.CurrentWaybill.Value = (await Loaded(list.Waybills)).Single();
 			list.EnterWaybill();
@@ -458,11 +461,17 @@ namespace DrateMex.Net.Tests
 				return x.OK();
 			});
 			await editor.EnterLine();
+			On<Client.ViewModels.Waybills.WaybillMoveDialog>(x => {
+				x.DstAddress.Value = x.DstAddresses.Single();
+				x.OK();
+				return Task.CompletedTask;
+			});
+			await editor.Move();
 			await editor.Post();
 
 			// 111.10 + 101 * 25% * 1.10 = 138.875, rounded to 50 kopecks.
 			var stock = env.Query(s => s.Query<Stock>().Single(x => x.WaybillId == waybill.Id)).Result;
-			Assert.Equal((4m, 139m, 25m, StockStatus.Available), (stock.Quantity, stock.RetailCost.Value, stock.RetailMarkup.Value, stock.Status));
+			Assert.Equal((4m, 139m, 25m, StockStatus.Available, other.Id), (stock.Quantity, stock.RetailCost.Value, stock.RetailMarkup.Value, stock.Status, stock.Address.Id));
 			Assert.Equal("4711", stock.WaybillNumber);
 			Assert.Equal(WaybillStatus.Closed, env.Query(s => s.Get<Waybill>(waybill.Id).Status).Result);
 		}
@@ -480,18 +489,16 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Manual_waybill_takes_a_scanned_product_once_confirms_the_second_scan_moves_and_posts()
+		public async Task Manual_waybill_takes_a_scanned_product_once_confirms_the_second_scan_and_posts()
 		{
 			var product = new Product("Аспирин");
 			var producer = new Producer("Байер");
-			var other = new Address { Name = "Аптека на Мира" };
 			await env.Session(s => {
 				s.Save(product.Catalog);
 				s.Save(product);
 				s.Save(producer);
 				s.Save(new BarcodeProducts { Product = product, Producer = producer, Barcode = "4601234567890" });
 				s.Save(new Supplier("Протек"));
-				s.Save(other);
 			});
 			On<CreateWaybill>(x => {
 				(x.Waybill.ProviderDocumentId, x.CurrentSupplier.Value) = ("17", x.Suppliers.Value.Single());
@@ -510,15 +517,9 @@ namespace DrateMex.Net.Tests
 			var line = env.Query(s => s.Query<WaybillLine>().Single()).Result;
 			Assert.Equal(("Аспирин", 2u, true), (line.Product, line.ConfirmedQuantity, line.Confirmed));
 
-			On<Client.ViewModels.Waybills.WaybillMoveDialog>(x => {
-				x.DstAddress.Value = x.DstAddresses.Single();
-				x.OK();
-				return Task.CompletedTask;
-			});
-			await editor.Move();
 			await editor.Post();
 			var stock = env.Query(s => s.Query<Stock>().Single()).Result;
-			Assert.Equal((2m, 130m, other.Id), (stock.Quantity, stock.RetailCost.Value, stock.Address.Id));
+			Assert.Equal((2m, 130m, "4601234567890"), (stock.Quantity, stock.RetailCost.Value, stock.Barcode));
 		}
 	}
 }
