@@ -138,7 +138,7 @@ namespace DrateMex.Net.Client.ViewModels
 			await Reload(CurrentWaybillLine.Value?.Id);
 		}
 
-		// The protocol of agreed prices of the vital drugs, signed by the person asked for (kept in the settings).
+		// The protocol of agreed prices of the vital drugs, signed by the person asked for (kept in the loaded settings).
 		public async Task PrintProtocol()
 		{
 			await Dialog(new RequirementNegotiationProtocol());
