@@ -483,7 +483,17 @@ namespace DrateMex.Net.Tests
 			await till.DelayCheck();
 			Assert.Empty(till.Check.Value.Lines);
 			Assert.Equal(2, Db("select reserved_quantity from Stocks where Quantity = 3"));
-			// F9: the check chosen in the list (Восстановить asks first, WPF).
+			await TakeBackDelayed();
+			Assert.Equal(200m, till.Check.Value.Sum);
+			Assert.Equal(0, Db("select count(*) from Checks"));
+			Assert.Equal(0, Db("select reserved_quantity from Stocks where Quantity = 5"));
+			await Close();
+			Assert.Equal(3, Db("select Quantity from Stocks"));
+		}
+
+		// F9: the one check put aside, chosen in the list (Восстановить asks first, WPF).
+		private async Task TakeBackDelayed()
+		{
 			answer = async model => {
 				var delayed = (DelayedChecks)model;
 				await Until(() => delayed.Items.Value?.Count == 1);
@@ -491,11 +501,6 @@ namespace DrateMex.Net.Tests
 				delayed.WasCancelled = false;
 			};
 			await till.DelayedChecks();
-			Assert.Equal(200m, till.Check.Value.Sum);
-			Assert.Equal(0, Db("select count(*) from Checks"));
-			Assert.Equal(0, Db("select reserved_quantity from Stocks where Quantity = 5"));
-			await Close();
-			Assert.Equal(3, Db("select Quantity from Stocks"));
 		}
 
 		[Fact]
@@ -504,13 +509,7 @@ namespace DrateMex.Net.Tests
 			await Start();
 			await SellPartOfAPack();
 			await till.DelayCheck();
-			answer = async model => {
-				var delayed = (DelayedChecks)model;
-				await Until(() => delayed.Items.Value?.Count == 1);
-				delayed.CurrentItem.Value = delayed.Items.Value[0];
-				delayed.WasCancelled = false;
-			};
-			await till.DelayedChecks();
+			await TakeBackDelayed();
 			await Close();
 			Assert.Equal(7, Db("select sum(Quantity) from Stocks where Unpacked = 1"));
 			Assert.Equal(1, Db("select count(*) from Stocks where Unpacked = 1"));

@@ -265,16 +265,23 @@ namespace DrateMex.Net.Tests
 			Assert.True(env.Query(s => s.Get<InsuranceCompany>(items[0].Id)).Result.Hidden);
 		}
 
+		// The discount types list opened from the shell over these entities, showing its one type.
+		private async Task<(Env, ShellViewModel, AnsweredDiscountTypes)> DiscountTypes(params object[] entities)
+		{
+			var env = Start(entities);
+			var shell = Shell(env);
+			shell.Navigate(new AnsweredDiscountTypes());
+			var screen = await Top<AnsweredDiscountTypes>(shell);
+			await Shown(() => screen.Items.Count, x => x == 1);
+			return (env, shell, screen);
+		}
+
 		[Fact]
 		public async Task Discount_type_is_created_edited_and_deleted_its_cards_moved_to_another()
 		{
 			var address = new Address { Name = "Аптека 1" };
 			var other = new DiscountType(address, Rounding.None) { Name = "Социальная", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Fix, DiscountValue = 3 };
-			var env = Start(address, other);
-			var shell = Shell(env);
-			shell.Navigate(new AnsweredDiscountTypes());
-			var screen = await Top<AnsweredDiscountTypes>(shell);
-			await Shown(() => screen.Items.Count, x => x == 1);
+			var (env, shell, screen) = await DiscountTypes(address, other);
 
 			screen.Create();
 			var edit = await Top<EditDiscountType>(shell);
@@ -307,11 +314,7 @@ namespace DrateMex.Net.Tests
 		{
 			var (first, second) = (new Address { Name = "Аптека 1" }, new Address { Name = "Аптека 2" });
 			var other = new DiscountType(first, Rounding.None) { Name = "Социальная", IsActive = true, DiscountAlgorithmId = DiscountAlgorithmEnum.Fix, DiscountValue = 3 };
-			var env = Start(first, second, other);
-			var shell = Shell(env);
-			shell.Navigate(new AnsweredDiscountTypes());
-			var screen = await Top<AnsweredDiscountTypes>(shell);
-			await Shown(() => screen.Items.Count, x => x == 1);
+			var (env, shell, screen) = await DiscountTypes(first, second, other);
 
 			// The address box selects Doc.Value.Address among Addresses2 ("Все адреса" first), so it must be that list's item.
 			screen.Create();
