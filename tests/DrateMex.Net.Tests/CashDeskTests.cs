@@ -516,12 +516,17 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Price_search_lists_the_lots_of_the_typed_price()
+		public async Task Price_search_lists_the_lots_of_the_typed_price_and_sets_the_quantity_of_a_lot_in_the_check()
 		{
-			await Start();
+			await Start(x => x.ShowRelatedProducts = true);
 			await NewStock("Аспирин", 120.50m, 5);
 			var b = await NewStock("Бинт", 99.99m, 3);
 			answer = async model => {
+				// The related products offered after the line is added, closed without a choice.
+				if (model is RelatedProducts related) {
+					await Until(() => related.Items.Value != null);
+					return;
+				}
 				var search = (FindByRetailCostDialog)model;
 				await Until(() => search.Items.Value?.Count == 2);
 				search.RetailCostStr.Value = "99.99";
@@ -533,6 +538,10 @@ namespace DrateMex.Net.Tests
 			await till.FindByRetailCost();
 			var line = till.Check.Value.Lines.Single();
 			Assert.Equal((b.Id, 1m, 1u), (line.Stock.Id, line.Quantity, line.ConfirmedQuantity));
+
+			await Add(b, 2);
+			Assert.Same(line, till.Check.Value.Lines.Single());
+			Assert.Equal(2m, line.Quantity);
 		}
 
 		[Fact]

@@ -231,7 +231,12 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			UpdateStatus();
 			if (confirm && Settings.Value.ShowRelatedProducts) {
 				var related = new RelatedProducts(line.CatalogGuidId, Address);
-				await ExecuteAsync(new DialogResult(related));
+				try {
+					await ExecuteAsync(new DialogResult(related));
+				}
+				catch (OperationCanceledException) {
+					// Closing the offer is the cashier's "no thanks": the line stays as added.
+				}
 				if (!related.WasCancelled)
 					(await AddStock(related.CurrentItem.Value, 1, false, null, null)).TryConfirm();
 			}
@@ -461,8 +466,15 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		{
 			var dialog = new Dialogs.FindByRetailCostDialog(Lines);
 			await ExecuteAsync(new DialogResult(dialog));
-			if (!dialog.WasCancelled && dialog.CurrentItem.Value != null)
-				(await AddStock(dialog.CurrentItem.Value, dialog.CurrentItem.Value.Ordered ?? 1, true, null, null)).TryConfirm();
+			var item = dialog.CurrentItem.Value;
+			if (dialog.WasCancelled || item == null)
+				return;
+			// A lot already in the check comes with that line's quantity in Ordered: the line takes the quantity.
+			var line = Lines.FirstOrDefault(x => !x.IsBonus && x.Stock?.Id == item.Id);
+			if (line != null)
+				TryUpdateQuantity(line, item.Ordered ?? 1);
+			else
+				(await AddStock(item, item.Ordered ?? 1, true, null, null)).TryConfirm();
 		}
 
 		/// <summary>
