@@ -237,9 +237,15 @@ namespace Caliburn.Micro
 			return property;
 		}
 
+		// A property hidden by a "new" one of another type is found on both types: the most derived declaration counts.
 		private static PropertyInfo Property(Type type, string name)
 		{
-			return type.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
+			for (; type != null; type = type.BaseType) {
+				var property = type.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+				if (property != null)
+					return property;
+			}
+			return null;
 		}
 	}
 
