@@ -272,9 +272,15 @@ namespace DrateMex.Net.Client.ViewModels
 			return ExecuteAsync(new DialogResult(new PrintPreviewViewModel(new PrintResult(name ?? DisplayName, document)), true));
 		}
 
+		// The screen's grid (Items where it has several) printed under the screen's name; null where its view has no grid.
+		// A loop, not a lambda: one over a grid would share the class's compiler-made class, which then fails under Mono.
 		public virtual PrintResult Print()
 		{
-			return null;
+			DataGrid grid = null;
+			foreach (var found in GetControls(GetView()))
+				if (grid == null || found.Name == "Items")
+					grid = found;
+			return grid == null ? null : new PrintResult(DisplayName, new TableDoc(DisplayName, grid));
 		}
 
 		public virtual IResult Export()
