@@ -3,7 +3,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Threading;
@@ -84,20 +83,8 @@ namespace Caliburn.Micro
 				Invoke(current, action);
 		}
 
-		public static void BeginOnUIThread(this Action action)
-		{
-			var current = Dispatcher;
-			if (current == null)
-				action();
-			else
-				BeginInvoke(current, action);
-		}
-
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static void Invoke(Dispatcher current, Action action) => current.Invoke(action);
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		private static void BeginInvoke(Dispatcher current, Action action) => current.BeginInvoke(action);
 	}
 
 	/// <summary>
@@ -112,11 +99,6 @@ namespace Caliburn.Micro
 		public static T Get<T>(string key = null)
 		{
 			return (T)GetInstance(typeof(T), key);
-		}
-
-		public static IEnumerable<T> GetAll<T>()
-		{
-			return GetAllInstances(typeof(T)).Cast<T>();
 		}
 
 		private static Exception NotInitialized()

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Controls.Primitives;
 
 namespace Caliburn.Micro
 {
@@ -227,10 +226,6 @@ namespace Caliburn.Micro
 		private void CloseView(bool? dialogResult)
 		{
 			foreach (var view in AttachedViews) {
-				if (view is Popup popup) {
-					popup.IsOpen = false;
-					return;
-				}
 				var window = view as Window ?? (view is DependencyObject d ? Window.GetWindow(d) : null);
 				if (window == null || window.DataContext != this)
 					continue;

@@ -70,16 +70,11 @@ namespace Caliburn.Micro
 		public static readonly DependencyProperty IsGeneratedProperty =
 			DependencyProperty.RegisterAttached("IsGenerated", typeof(bool), typeof(View), new PropertyMetadata(false));
 
-		public static readonly DependencyProperty ContextProperty =
-			DependencyProperty.RegisterAttached("Context", typeof(object), typeof(View), new PropertyMetadata(null, OnModelChanged));
-
 		public static readonly DependencyProperty ModelProperty =
 			DependencyProperty.RegisterAttached("Model", typeof(object), typeof(View), new PropertyMetadata(null, OnModelChanged));
 
 		public static object GetModel(DependencyObject d) => d.GetValue(ModelProperty);
 		public static void SetModel(DependencyObject d, object value) => d.SetValue(ModelProperty, value);
-		public static object GetContext(DependencyObject d) => d.GetValue(ContextProperty);
-		public static void SetContext(DependencyObject d, object value) => d.SetValue(ContextProperty, value);
 
 		private static void OnModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
@@ -90,9 +85,8 @@ namespace Caliburn.Micro
 				host.Content = null;
 				return;
 			}
-			var context = GetContext(d);
-			var view = ViewLocator.LocateForModel(model, host, context);
-			ViewModelBinder.Bind(model, view, context);
+			var view = ViewLocator.LocateForModel(model, host, null);
+			ViewModelBinder.Bind(model, view, null);
 			host.Content = view;
 		}
 	}

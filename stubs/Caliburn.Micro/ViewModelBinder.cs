@@ -147,21 +147,15 @@ namespace Caliburn.Micro
 
 		public static void Bind(object viewModel, DependencyObject view, object context)
 		{
-			Bind(viewModel, view, context, true);
-		}
-
-		internal static void Bind(object viewModel, DependencyObject view, object context, bool setContext)
-		{
-			var element = view as FrameworkElement;
-			if (element != null && setContext)
+			if (view is FrameworkElement element)
 				element.DataContext = viewModel;
 			Message.SetTarget(view, viewModel);
 			var generated = (bool)view.GetValue(View.IsGeneratedProperty);
 			var attached = view;
 			if (view is Window window && generated && window.Content is DependencyObject content)
 				attached = content;
-			// The conventions apply to the model's view, not to the window or popup generated around it.
-			var root = (view is Popup popup && generated ? popup.Child : attached) as FrameworkElement;
+			// The conventions apply to the model's view, not to the window generated around it.
+			var root = attached as FrameworkElement;
 			if (root != null && root.GetValue(ConventionsAppliedProperty) != viewModel) {
 				root.SetValue(ConventionsAppliedProperty, viewModel);
 				ApplyConventions(viewModel.GetType(), root);
@@ -250,23 +244,17 @@ namespace Caliburn.Micro
 	}
 
 	/// <summary>
-	/// Bind.Model binds a model to an element and its named children (setting DataContext),
-	/// Bind.ModelWithoutContext does so without touching DataContext.
+	/// Bind.Model binds a model to an element and its named children (setting DataContext).
 	/// </summary>
 	public static class Bind
 	{
 		public static readonly DependencyProperty ModelProperty =
-			DependencyProperty.RegisterAttached("Model", typeof(object), typeof(Bind), new PropertyMetadata(null, (d, e) => OnModelChanged(d, e, true)));
-
-		public static readonly DependencyProperty ModelWithoutContextProperty =
-			DependencyProperty.RegisterAttached("ModelWithoutContext", typeof(object), typeof(Bind), new PropertyMetadata(null, (d, e) => OnModelChanged(d, e, false)));
+			DependencyProperty.RegisterAttached("Model", typeof(object), typeof(Bind), new PropertyMetadata(null, OnModelChanged));
 
 		public static object GetModel(DependencyObject d) => d.GetValue(ModelProperty);
 		public static void SetModel(DependencyObject d, object value) => d.SetValue(ModelProperty, value);
-		public static object GetModelWithoutContext(DependencyObject d) => d.GetValue(ModelWithoutContextProperty);
-		public static void SetModelWithoutContext(DependencyObject d, object value) => d.SetValue(ModelWithoutContextProperty, value);
 
-		private static void OnModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e, bool setContext)
+		private static void OnModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			if (e.NewValue == null || e.NewValue == e.OldValue)
 				return;
@@ -275,12 +263,12 @@ namespace Caliburn.Micro
 				RoutedEventHandler handler = null;
 				handler = (s, a) => {
 					element.Loaded -= handler;
-					ViewModelBinder.Bind(e.NewValue, d, null, setContext);
+					ViewModelBinder.Bind(e.NewValue, d, null);
 				};
 				element.Loaded += handler;
 				return;
 			}
-			ViewModelBinder.Bind(e.NewValue, d, null, setContext);
+			ViewModelBinder.Bind(e.NewValue, d, null);
 		}
 	}
 }

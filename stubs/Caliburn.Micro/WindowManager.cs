@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 
 namespace Caliburn.Micro
@@ -12,11 +11,10 @@ namespace Caliburn.Micro
 	{
 		bool? ShowDialog(object rootModel, object context = null, IDictionary<string, object> settings = null);
 		void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null);
-		void ShowPopup(object rootModel, object context = null, IDictionary<string, object> settings = null);
 	}
 
 	/// <summary>
-	/// Shows a model in a window, dialog or popup made from its view; the window activates the
+	/// Shows a model in a window or dialog made from its view; the window activates the
 	/// model, asks it before closing and deactivates it when closed.
 	/// </summary>
 	public class WindowManager : IWindowManager
@@ -36,27 +34,6 @@ namespace Caliburn.Micro
 		public virtual void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null)
 		{
 			CreateWindow(rootModel, false, context, settings).Show();
-		}
-
-		public virtual void ShowPopup(object rootModel, object context = null, IDictionary<string, object> settings = null)
-		{
-			var popup = CreatePopup(rootModel, settings);
-			var view = ViewLocator.LocateForModel(rootModel, popup, context);
-			popup.Child = view;
-			popup.SetValue(View.IsGeneratedProperty, true);
-			ViewModelBinder.Bind(rootModel, popup, null);
-			(rootModel as IActivate)?.Activate();
-			if (rootModel is IDeactivate deactivate)
-				popup.Closed += (s, e) => deactivate.Deactivate(true);
-			popup.IsOpen = true;
-			popup.CaptureMouse();
-		}
-
-		protected Popup CreatePopup(object rootModel, IDictionary<string, object> settings)
-		{
-			var popup = new Popup { Placement = PlacementMode.MousePoint, AllowsTransparency = true, StaysOpen = false };
-			ApplySettings(popup, settings);
-			return popup;
 		}
 
 		protected Window CreateWindow(object rootModel, bool isDialog, object context, IDictionary<string, object> settings)
