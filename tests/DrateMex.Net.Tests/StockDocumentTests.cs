@@ -263,6 +263,52 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
+		public async Task Displacement_between_two_addresses_of_the_copy_is_received_there_or_unposted_back_into_reserve()
+		{
+			var dst = new Address { Name = "Аптека на Мира", Available = true };
+			address.Available = true;
+			await env.Session(s => {
+				s.Update(address);
+				s.Save(dst);
+			});
+			var stock = NewStock(10);
+			var list = await Open(new DisplacementDocs());
+			On<CreateDisplacementDoc>(x => {
+				x.Doc.Address = address;
+				x.Doc.DstAddress = dst;
+				x.OK();
+				return Task.CompletedTask;
+			});
+			await list.Create();
+			var editor = await Editor<EditDisplacementDoc>();
+			var doc = await Loaded(editor.Doc);
+			var (line, log, reserve) = doc.AddLine(stock, 4);
+			await SaveLine(doc, line, stock, log, reserve);
+			await DisplacementDoc.Post(new[] { doc }, config, login, null);
+
+			await editor.Receive();
+			Assert.Equal((DisplacementDocStatus.Received, true), (editor.Doc.Value.Status, editor.Doc.Value.CloseDate != null));
+			var received = env.Query(s => s.Query<Stock>().Single(x => x.Address == dst)).Result;
+			Assert.Equal((4m, "Аспирин"), (received.Quantity, received.Product));
+			Assert.Equal((6m, 0m), Held(stock));
+			await Assert.ThrowsAsync<EndUserException>(() => editor.Unpost());
+
+			await list.Create();
+			editor = await Editor<EditDisplacementDoc>();
+			var other = await Loaded(editor.Doc);
+			stock = Load(stock);
+			(line, log, reserve) = other.AddLine(stock, 5);
+			await SaveLine(other, line, stock, log, reserve);
+			await DisplacementDoc.Post(new[] { other }, config, login, null);
+			Assert.Equal((1m, 0m), Held(stock));
+
+			await editor.Unpost();
+			Assert.Equal((1m, 5m), Held(stock));
+			Assert.Equal(5m, Reserved(other));
+			Assert.Equal(DisplacementDocStatus.New, editor.Doc.Value.Status);
+		}
+
+		[Fact]
 		public async Task Shipping_unpost_puts_the_goods_back_into_reserve_of_a_new_open_copy()
 		{
 			var stock = NewStock(10);

@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Common.NHibernate;
 using Common.Tools;
 using DrateMex.Contract;
 using DrateMex.Net.Client.Config.NHibernate;
 using DrateMex.Net.Client.Helpers;
 using DrateMex.Net.Client.Models.Log;
 using DrateMex.Net.Client.ViewModels;
+using NHibernate;
 
 namespace DrateMex.Net.Client.Models.Inventory
 {
@@ -92,6 +94,61 @@ namespace DrateMex.Net.Client.Models.Inventory
 				}
 				await session.Commit();
 			}
+		}
+
+		/// <summary>
+		/// Takes a sent move in at its target, an address this copy serves: each line's goods become a lot there
+		/// (DstStock), copied from the sender's lot with the line's quantity; the move is Received at its close date,
+		/// its confirmed codes wait for the marking system (SgtinAction.ToWaitConfirmSgtin) and it is no longer
+		/// read-only, so the sync does not refuse it.
+		/// </summary>
+		public virtual void Receive(ISession session)
+		{
+			if (Status != DisplacementDocStatus.Posted)
+				throw new EndUserException(Status == DisplacementDocStatus.Received ? $"Документ {this} уже получен" : $"Документ {this} не проведен");
+			if (DstAddress?.Available != true)
+				throw new EndUserException($"Документ {this} может получить только получатель {OutTo}");
+			var items = new List<object>();
+			foreach (var line in Lines) {
+				var dst = new Stock(line.SrcStock, line.SrcStock.Status, 0, line.SrcStock.RetailCost, line.SrcStock.RetailMarkup);
+				dst.Address = DstAddress;
+				dst.AddressName = DstAddress.Name;
+				dst.Quantity = line.Quantity;
+				line.DstStock = dst;
+				items.Add(dst);
+				items.Add(StockMoves.Action(this, dst, line.Quantity, true));
+				items.Add(line);
+			}
+			Status = DisplacementDocStatus.Received;
+			CloseDate = SystemTime2.Now();
+			IsReadOnly = false;
+			IsNew = true;
+			items.Add(this);
+			StockMoves.Save(session, items);
+			SgtinAction.ToWaitConfirmSgtin(session, SgtinAction.LoadSgtinActions(session, this)
+				.Where(x => x.Confirmed && x.Status == SgtinActionStatus.New).ToList());
+		}
+
+		/// <summary>
+		/// Takes back a sent move the target has not received: the goods return to the sender's lots into the
+		/// move's reserve and it is New again. Codes already sent to the marking system stop this.
+		/// </summary>
+		public virtual void Unpost(ISession session)
+		{
+			if (Status != DisplacementDocStatus.Posted)
+				throw new EndUserException(Status == DisplacementDocStatus.Received ? $"Документ {this} уже получен" : $"Документ {this} не проведен");
+			if (SgtinAction.HasSendSgtins(session, this))
+				throw new EndUserException("Распроведение невозможно, по документу КИЗ (коды маркировки) были отправлены в ИС Честный знак!");
+			foreach (var line in Lines) {
+				StockMoves.Save(session, StockMoves.Income(this, line.SrcStock, line.Quantity));
+				var (log, reserve) = line.SrcStock.Reserve(this, line.Quantity);
+				session.SaveNotNull(log);
+				session.SaveNotNull(reserve);
+			}
+			Status = DisplacementDocStatus.New;
+			CloseDate = null;
+			IsNew = true;
+			session.Update(this);
 		}
 
 		public virtual Task Delete(Config.Config config, ISessionAsync session)

@@ -104,6 +104,30 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			await Load();
 		}
 
+		// Takes a sent move back into reserve at the sender; the model refuses a move not sent or already received.
+		public async Task Unpost()
+		{
+			if (Doc.Value == null || Doc.Value.IsReadOnly || !Login.HasWritePermission(PermissionItem.DisplacementDoc))
+				return;
+			using (TryLockUI2())
+				await Session(s => s.Load<DisplacementDoc>(id).Unpost(s));
+			NotifyDbChanged(typeof(DisplacementDoc));
+			NotifyDbChanged(typeof(Stock));
+			await Load();
+		}
+
+		// Takes a sent move in at its target address; the model refuses a move not sent or addressed elsewhere.
+		public async Task Receive()
+		{
+			if (Doc.Value == null || !Login.HasWritePermission(PermissionItem.DisplacementDoc))
+				return;
+			using (TryLockUI2())
+				await Session(s => s.Load<DisplacementDoc>(id).Receive(s));
+			NotifyDbChanged(typeof(DisplacementDoc));
+			NotifyDbChanged(typeof(Stock));
+			await Load();
+		}
+
 		public Task Marking()
 		{
 			return Dialog(new Waybills.Marking(Doc.Value, false, !CanEdit));
