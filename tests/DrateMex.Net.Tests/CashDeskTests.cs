@@ -52,7 +52,9 @@ namespace DrateMex.Net.Tests
 			env.Settings.Value.CheckPrintingType = CheckPrintingType.AtolKKMv10;
 			env.Settings.Value.TerminalType = BankTerminalType.Gazprombank;
 			settings?.Invoke(env.Settings.Value);
-			await env.Session(s => { s.Save(address); s.Save(new Client.Models.App { Id = 7 }); s.Save(login); });
+			// A copy whose data came just now: the start asks no update.
+			env.LocalSettings.Value.LastUpdate = DateTime.Now;
+			await env.Session(s => { s.Save(address); s.Save(new Client.Models.App { Id = 7 }); s.Save(login); s.Update(env.LocalSettings.Value); });
 			IoC.GetInstance = (type, key) => null;
 			env.ResultRunner = Answer;
 			shell = new ShellViewModel(env);

@@ -1,3 +1,5 @@
+extern alias server;
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -15,7 +17,10 @@ using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels.Inventory;
+using DrateMex.Net.Client.Views.Login;
+using DrateMex.Contract;
 using Xunit;
+using Server = server::DrateMex.Server.Server;
 using WindowManager = DrateMex.Net.Client.Config.Caliburn.WindowManager;
 
 namespace DrateMex.Net.Tests
@@ -55,7 +60,7 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Settings_keep_the_markups_the_marking_sign_in_the_devices_and_the_sales_address_for_the_code_that_reads_them()
+		public async Task Settings_keep_the_markups_the_marking_sign_in_the_devices_the_sales_address_and_the_history_depth_for_the_code_that_reads_them()
 		{
 			var certificate = TestCertificate.Get();
 			var config = TestDatabase.FreshConfig();
@@ -86,6 +91,9 @@ namespace DrateMex.Net.Tests
 			settings.StaticAddress = settings.Addresses.Single();
 			settings.CheckPrintingType = CheckPrintingType.AtolKKMv10;
 			settings.TerminalType = BankTerminalType.Vtb;
+			// The history depth an update asks for (UpdateCommand), kept in this workstation's LocalSettings.
+			Assert.Equal(3, settings.MaxHistoryDepthInMonths);
+			settings.MaxHistoryDepthInMonths = 6;
 			await settings.OK();
 
 			var saved = shell.Env.Settings.Value;
@@ -98,9 +106,53 @@ namespace DrateMex.Net.Tests
 			Assert.IsType<VtbTerminal>(Devices.CreateTerminal(saved, shell.Env.LocalSettings.Value, config));
 			Assert.True(saved.IsNew);
 			Assert.Empty(shell.Items);
-			// The till (Frontend.LoadTodayDiscounts) finds its sales address, at the next start too.
-			Assert.Equal("Ленина, 1", saved.StaticAddress.Name);
-			Assert.Equal("Ленина, 1", AppBootstrapper.InitDatabase(config).Settings.Value.StaticAddress.Name);
+			// The till (Frontend.LoadTodayDiscounts) finds its sales address, at the next start too; so does the update
+			// its history depth.
+			Assert.Equal(("Ленина, 1", 6), (saved.StaticAddress.Name, shell.Env.LocalSettings.Value.MaxHistoryDepthInMonths));
+			var next = AppBootstrapper.InitDatabase(config);
+			Assert.Equal(("Ленина, 1", 6), (next.Settings.Value.StaticAddress.Name, next.LocalSettings.Value.MaxHistoryDepthInMonths));
+		}
+
+		// The user answers the shell's question yes.
+		private class AnsweringShell : ShellViewModel
+		{
+			public string Asked;
+			public AnsweringShell(Env env) : base(env) { }
+			public override bool Confirm(string question) { Asked = question; return true; }
+		}
+
+		[Fact]
+		public async Task Start_over_data_older_than_8_hours_asks_and_on_yes_updates_them_from_the_server()
+		{
+			using var server = new Server(18479).Start();
+			var user = server.AddUser("anna", "secret", "Анна Петрова", homeAppId: 7);
+			server.AddRow("Addresses", new { Id = 1u, Name = "Ленина, 1", Available = true });
+			var config = TestDatabase.FreshConfig();
+			config.BaseUrl = server.Url;
+			Program.ConfigureLogging(config);
+			var env = AppBootstrapper.InitDatabase(config);
+			// A copy whose data came 9 hours ago.
+			var login = new Login(new UserAttr { Id = user.Id, Identity = "anna", Name = user.Name, Password = "secret" });
+			env.LocalSettings.Value.LastUpdate = DateTime.Now.AddHours(-9);
+			await env.Session(s => { s.Save(new Client.Models.App { Id = 7 }); s.Save(login); s.Update(env.LocalSettings.Value); });
+			// The employee signs in, the wait dialog's task is awaited (as TaskResult.Execute), the summary is left.
+			env.ResultRunner = async result => {
+				if (result is TaskResult wait) {
+					if (wait.Task.Status == TaskStatus.Created)
+						wait.Task.Start(TaskScheduler.Default);
+					await wait.Task;
+				}
+				else if (((DialogResult)result).Model is AuthEmployee auth)
+					auth.CurrentLogin.Value = login;
+			};
+			var shell = new AnsweringShell(env) { Manager = new WindowManager() };
+
+			await shell.Start();
+			shell.CancelDisposable.Dispose();
+
+			Assert.Equal("Вы работаете с устаревшим набором данных. Выполнить обновление?", shell.Asked);
+			Assert.Equal("Ленина, 1", Assert.Single(shell.Addresses).Name);
+			Assert.True(env.LocalSettings.Value.LastUpdate > DateTime.Now.AddHours(-1));
 		}
 
 		private class Report : SlimScreen, IPrintable

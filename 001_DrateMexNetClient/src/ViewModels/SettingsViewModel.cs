@@ -11,8 +11,9 @@ namespace DrateMex.Net.Client.ViewModels
 	/// <summary>
 	/// The settings the work needs from the user, one tab each: the markups of vitally important drugs at the current
 	/// address (VitallyImportantMarkupsTab), the certificate, client id and secret for the marking system (MarkingTab),
-	/// the fiscal register, the bank terminal and the sales address of the cash desk (DevicesTab). OK saves them; the
-	/// next sync sends them to the server.
+	/// the fiscal register, the bank terminal and the sales address of the cash desk (DevicesTab), the months of document
+	/// history an update loads (AdditionalTab, kept in this workstation's LocalSettings). OK saves them; the next sync
+	/// sends the settings to the server.
 	/// </summary>
 	public class SettingsViewModel : SlimScreen
 	{
@@ -34,6 +35,7 @@ namespace DrateMex.Net.Client.ViewModels
 		public BankTerminalType TerminalType { get; set; }
 		// One of Addresses: the one whose products of the day the till sells (Frontend.LoadTodayDiscounts).
 		public Address StaticAddress { get; set; }
+		public int MaxHistoryDepthInMonths { get; set; }
 
 		public override Task Load()
 		{
@@ -50,6 +52,7 @@ namespace DrateMex.Net.Client.ViewModels
 			StaticAddress = Addresses.FirstOrDefault(x => x.Id == settings.StaticAddress?.Id);
 			CheckPrintingType = settings.CheckPrintingType;
 			TerminalType = settings.TerminalType;
+			MaxHistoryDepthInMonths = LocalSettings.Value.MaxHistoryDepthInMonths;
 			Refresh();
 			return base.Load();
 		}
@@ -75,7 +78,9 @@ namespace DrateMex.Net.Client.ViewModels
 					saved.MaxMarkup = markup.MaxMarkup;
 				}
 				settings.IsNew = true;
+				s.Query<LocalSettings>().First().MaxHistoryDepthInMonths = MaxHistoryDepthInMonths;
 			});
+			LocalSettings.Value.MaxHistoryDepthInMonths = MaxHistoryDepthInMonths;
 			await Env.ReloadSettings();
 			TryClose();
 		}

@@ -113,7 +113,8 @@ namespace DrateMex.Net.Client.ViewModels
 			}
 			await Init();
 			NavigateRoot(new Main());
-			if (SyncOnStart) {
+			// The first start loads the data; a later one offers to when they never came or are older than 8 hours.
+			if (SyncOnStart || Env.LocalSettings.Value.CheckUpdateCondition() is string question && Confirm(question)) {
 				SyncOnStart = false;
 				await Update();
 			}
@@ -122,6 +123,13 @@ namespace DrateMex.Net.Client.ViewModels
 				CancelDisposable.Token, Env.NeedBackgroundSync)).LogResult();
 			Task.Run(() => Models.Inventory.SendCheckVideos.Start(Config, Env.Login, Env.App, Env.LocalSettings, GQLServiceClient,
 				CancelDisposable.Token)).LogResult();
+		}
+
+		// The user's yes or no; virtual, as SlimScreen.Confirm, so that a question can be answered where its message box
+		// cannot show.
+		public virtual bool Confirm(string question)
+		{
+			return Manager.Question(question, System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.Yes;
 		}
 
 		/// <summary>
