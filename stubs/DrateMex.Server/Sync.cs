@@ -57,6 +57,18 @@ namespace DrateMex.Server
 				Store(table + ".txt", data, Guid.Empty);
 		}
 
+		// The table files of a folder, in the form of a sync upload ("<table>.txt", a DataTable written with its schema),
+		// as rows changed on the server itself: every copy gets them with its full data.
+		public void AddTables(string folder)
+		{
+			foreach (var file in Directory.GetFiles(folder, "*.txt")) {
+				var data = new DataTable();
+				data.ReadXml(file);
+				lock (sync)
+					Store(Path.GetFileName(file), data, Guid.Empty);
+			}
+		}
+
 		// A table of rows given as anonymous objects or dictionaries of column values; the first row gives the columns.
 		private static DataTable Table(string name, IEnumerable<object> rows)
 		{

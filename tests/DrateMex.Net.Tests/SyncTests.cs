@@ -333,6 +333,20 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
+		public async Task First_start_loads_the_addresses_and_catalogue_of_the_stand_ins_data_folder()
+		{
+			// The folder README starts the stand-in with (stubs/DrateMex.Server/data, copied beside the tests).
+			server.AddTables(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+
+			var shell = await SignIn();
+
+			Assert.Equal(new[] { "Ленина, 1", "Мира, 5" }, shell.Addresses.Select(x => x.Name));
+			// The scan finds the product of a barcode, as the waybill and the till look it up.
+			var found = await shell.Env.Query(s => Client.ViewModels.Inventory.Frontend.Keyboard.Match(s, "4607027001018"));
+			Assert.Equal(("Парацетамол табл. 500мг N10", "Фармстандарт"), (found.Product.Name, found.Producer.Name));
+		}
+
+		[Fact]
 		public async Task Background_sync_takes_no_request_while_the_copy_keeps_no_stock()
 		{
 			var shell = await SignIn();
