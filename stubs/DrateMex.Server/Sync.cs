@@ -118,7 +118,8 @@ namespace DrateMex.Server
 				foreach (var file in files.Where(x => x.Key.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))) {
 					var table = new DataTable();
 					table.ReadXml(new MemoryStream(file.Value));
-					Store(file.Key, table, request.Token);
+					if (Kept(file.Key, table) != null)
+						Store(file.Key, table, request.Token);
 				}
 				JArray Entry(string name) => files.TryGetValue(name, out var json) ? JArray.Parse(Utf8(json)) : new JArray();
 				foreach (JObject stock in Entry("stocks"))
@@ -140,6 +141,21 @@ namespace DrateMex.Server
 				: (Func<StoredRow, bool>)(x => x.Time > request.ServerLastSync);
 			var addresses = new HashSet<string>((request.AddressIds ?? new uint[0]).Select(x => x.ToString()));
 			return Download(x => x.Token != request.Token && since(x), addresses);
+		}
+
+		// What a sync uploads, in the shape the full data give back: the copy's import takes only its own tables with
+		// their own columns. A dirty flag (IsNew, is_new) is the copy's local state, not data (the addresses of a gift
+		// card group carry the group's); the catalogue goes up in shapes of its own, CatalogForms (its forms by GuidId)
+		// and Catalogs with the Name of its CatalogNames row joined. Null: nothing of the file is kept.
+		private static DataTable Kept(string fileName, DataTable table)
+		{
+			var name = Norm(Path.GetFileNameWithoutExtension(fileName).TrimEnd('_'));
+			if (name == "catalogforms")
+				return null;
+			foreach (var column in table.Columns.Cast<DataColumn>().ToList())
+				if (Norm(column.ColumnName) == "isnew" || name == "catalogs" && Norm(column.ColumnName) == "name")
+					table.Columns.Remove(column);
+			return table;
 		}
 
 		// Stocks/Search: the lots held (as the copies sent them) whose product has every word of the term.

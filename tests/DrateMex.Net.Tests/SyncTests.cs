@@ -291,19 +291,25 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
-		public async Task Sync_sends_local_changes_imports_the_servers_and_a_second_sync_sends_nothing_new()
+		public async Task Sync_sends_local_changes_imports_the_servers_a_second_sync_sends_nothing_new_and_a_new_install_loads_them()
 		{
 			var doctor = new Doctor("Иванова И.И.");
 			Catalog catalog = null;
+			var group = new GiftCardsGroup("Сертификаты 500");
+			server.AddRow("CatalogNames", new { Id = 1u, Name = "Настойка пиона" });
 			// The changes made before the data update of the first start, which keeps them for the sync.
 			var shell = await SignIn(s => {
 				doctor.Save(s);
-				// CreateCatalog.OK: a custom catalog form and its product.
+				// CreateCatalog.OK: a custom catalog form of a name of the server's catalogue, and its product.
 				var name = new CatalogName { Id = 1, Name = "Настойка пиона" };
 				s.Save(name);
 				catalog = new Catalog("Настойка пиона фл. 25мл") { Name = name, Form = "фл. 25мл" };
 				s.Save(catalog);
 				s.Save(new Product(catalog));
+				var address = new Address(1, "Ленина, 1") { Available = true };
+				s.Save(address);
+				group.Addresses.Add(address);
+				s.Save(group);
 			});
 			var env = shell.Env;
 			var serverDoctor = Guid.NewGuid();
@@ -330,6 +336,15 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(2, server.GetTable("Doctors").Rows.Count);
 			// Nothing new came, and the sync is recorded: the next one goes on from it.
 			Assert.Equal(Guid.Parse((string)second["Token"]), await env.Query(s => s.Query<LocalSettings>().First().ServerLastSyncToken));
+
+			// A new install of the copy: its first start loads what the syncs sent.
+			shell.CancelDisposable.Dispose();
+			TestDatabase.FreshConfig();
+			shell = Shell();
+			await shell.Start();
+			Assert.NotEqual(DateTime.MinValue, shell.Env.LocalSettings.Value.LastSync);
+			Assert.Equal((1, 1), (Count($"select count(*) from Catalogs where GuidId = '{catalog.GuidId}'"),
+				Count($"select count(*) from GiftCardsGroupAddresses where GiftCardsGroupId = '{group.Id}'")));
 		}
 
 		[Fact]
