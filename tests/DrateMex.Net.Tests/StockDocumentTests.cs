@@ -409,8 +409,9 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(("Аспирин", 5u), (line.ProductSynonym, line.Quantity));
 		}
 
-		private static Task Filled<T>(System.Collections.ObjectModel.Collection<T> items) => items.Count > 0 ? Task.CompletedTask
-			: Observable.FromEventPattern(items, "CollectionChanged").Where(_ => items.Count > 0).FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
+		// The list filled and left alone for a second: a screen may reload it more than once while it opens.
+		private static Task Filled<T>(System.Collections.ObjectModel.Collection<T> items) => Observable.FromEventPattern(items, "CollectionChanged")
+			.Select(_ => 0).StartWith(0).Throttle(TimeSpan.FromSeconds(1)).Where(_ => items.Count > 0).FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
 
 		[Fact]
 		public async Task Stocktaking_brings_surplus_in_takes_shortage_out_and_makes_lots_of_catalogue_lines()
