@@ -104,8 +104,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		/// </summary>
 		public virtual void Receive(ISession session)
 		{
-			if (Status != DisplacementDocStatus.Posted)
-				throw new EndUserException(Status == DisplacementDocStatus.Received ? $"Документ {this} уже получен" : $"Документ {this} не проведен");
+			CheckSent();
 			if (DstAddress?.Available != true)
 				throw new EndUserException($"Документ {this} может получить только получатель {OutTo}");
 			var items = new List<object>();
@@ -135,8 +134,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 		/// </summary>
 		public virtual void Unpost(ISession session)
 		{
-			if (Status != DisplacementDocStatus.Posted)
-				throw new EndUserException(Status == DisplacementDocStatus.Received ? $"Документ {this} уже получен" : $"Документ {this} не проведен");
+			CheckSent();
 			if (SgtinAction.HasSendSgtins(session, this))
 				throw new EndUserException("Распроведение невозможно, по документу КИЗ (коды маркировки) были отправлены в ИС Честный знак!");
 			foreach (var line in Lines) {
@@ -149,6 +147,13 @@ namespace DrateMex.Net.Client.Models.Inventory
 			CloseDate = null;
 			IsNew = true;
 			session.Update(this);
+		}
+
+		// Receive and Unpost take only a sent move, neither received nor still new.
+		private void CheckSent()
+		{
+			if (Status != DisplacementDocStatus.Posted)
+				throw new EndUserException(Status == DisplacementDocStatus.Received ? $"Документ {this} уже получен" : $"Документ {this} не проведен");
 		}
 
 		public virtual Task Delete(Config.Config config, ISessionAsync session)
