@@ -105,24 +105,18 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		}
 
 		// Takes a sent move back into reserve at the sender; the model refuses a move not sent or already received.
-		public async Task Unpost()
-		{
-			if (Doc.Value == null || Doc.Value.IsReadOnly || !Login.HasWritePermission(PermissionItem.DisplacementDoc))
-				return;
-			using (TryLockUI2())
-				await Session(s => s.Load<DisplacementDoc>(id).Unpost(s));
-			NotifyDbChanged(typeof(DisplacementDoc));
-			NotifyDbChanged(typeof(Stock));
-			await Load();
-		}
+		public Task Unpost() => Doc.Value?.IsReadOnly == true ? Task.CompletedTask : Change((doc, s) => doc.Unpost(s));
 
 		// Takes a sent move in at its target address; the model refuses a move not sent or addressed elsewhere.
-		public async Task Receive()
+		public Task Receive() => Change((doc, s) => doc.Receive(s));
+
+		// A sent move changed in the database under the right to write moves, then shown again with its lots.
+		private async Task Change(Action<DisplacementDoc, NHibernate.ISession> change)
 		{
 			if (Doc.Value == null || !Login.HasWritePermission(PermissionItem.DisplacementDoc))
 				return;
 			using (TryLockUI2())
-				await Session(s => s.Load<DisplacementDoc>(id).Receive(s));
+				await Session(s => change(s.Load<DisplacementDoc>(id), s));
 			NotifyDbChanged(typeof(DisplacementDoc));
 			NotifyDbChanged(typeof(Stock));
 			await Load();
