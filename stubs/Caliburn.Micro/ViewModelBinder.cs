@@ -150,13 +150,11 @@ namespace Caliburn.Micro
 			if (view is FrameworkElement element)
 				element.DataContext = viewModel;
 			Message.SetTarget(view, viewModel);
-			var generated = (bool)view.GetValue(View.IsGeneratedProperty);
 			var attached = view;
-			if (view is Window window && generated && window.Content is DependencyObject content)
+			if (view is Window window && (bool)window.GetValue(View.IsGeneratedProperty) && window.Content is DependencyObject content)
 				attached = content;
 			// The conventions apply to the model's view, not to the window generated around it.
-			var root = attached as FrameworkElement;
-			if (root != null && root.GetValue(ConventionsAppliedProperty) != viewModel) {
+			if (attached is FrameworkElement root && root.GetValue(ConventionsAppliedProperty) != viewModel) {
 				root.SetValue(ConventionsAppliedProperty, viewModel);
 				ApplyConventions(viewModel.GetType(), root);
 			}
