@@ -5,7 +5,7 @@ using System.Windows.Data;
 namespace DrateMex.Net.Client.Helpers
 {
 	// A sum of money as the printed totals and the money columns write it: roubles with digit grouping and two kopeck
-	// digits.
+	// digits. A column bound to a NotifyValue holder shows the sum it holds.
 	public class CurrencyConverter : IValueConverter
 	{
 		public static readonly CurrencyConverter Instance = new CurrencyConverter();
@@ -17,6 +17,8 @@ namespace DrateMex.Net.Client.Helpers
 
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
+			if (value is NotifyValue<decimal> holder)
+				value = holder.Value;
 			return value == null ? null : Convert(System.Convert.ToDecimal(value));
 		}
 
