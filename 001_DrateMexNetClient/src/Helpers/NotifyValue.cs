@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reactive.Disposables;
 
@@ -24,7 +25,8 @@ namespace DrateMex.Net.Client.Helpers
 			set => OnPropertyChanged(ref _value, value);
 		}
 
-		public bool HasValue => _value != null;
+		// A value type's default (0, false) counts as no value, as a null does.
+		public bool HasValue => !EqualityComparer<T>.Default.Equals(_value, default);
 
 		// Announces Value again, so bindings and subscribers see it even when it is the same object.
 		public void Refresh()
