@@ -274,6 +274,8 @@ namespace DrateMex.Net.Tests
 			Assert.Equal(new[] { "Withdrawal:200.00", "Deposite:-500.00" },
 				operations.Items.Value.OrderBy(x => x.Type).Select(x => $"{x.Type}:{x.Amount:0.00}"));
 			Assert.All(operations.Items.Value, x => Assert.Equal(login.Id, x.LoginId));
+			// The total comes from another subscriber of Items: waited for itself.
+			await Until(() => operations.Stat.Value?.Single().Amount.Value != 0);
 			Assert.Equal(-300m, operations.Stat.Value.Single().Amount.Value);
 			env.Settings.Value.CheckPrintingType = CheckPrintingType.None;
 			Assert.IsType<Nope>(service.Kkm);
@@ -521,8 +523,14 @@ namespace DrateMex.Net.Tests
 		public async Task Price_search_lists_the_lots_of_the_typed_price_and_sets_the_quantity_of_a_lot_in_the_check()
 		{
 			await Start(x => x.ShowRelatedProducts = true);
-			await NewStock("Аспирин", 120.50m, 5);
-			var b = await NewStock("Бинт", 99.99m, 3);
+			// Two forms of one international name: each is offered as related to the other.
+			var mnn = new Mnn { Name = "Ацетилсалициловая кислота" };
+			var name = new CatalogName { Name = "Аспирин", Mnn = mnn };
+			var tablets = new Catalog("Аспирин таб.") { Name = name };
+			var effervescent = new Catalog("Аспирин шип. таб.") { Name = name };
+			await env.Session(s => { s.Save(mnn); s.Save(name); s.Save(tablets); s.Save(effervescent); });
+			var a = await NewStock("Аспирин таб.", 120.50m, 5, catalog: tablets.GuidId);
+			var b = await NewStock("Аспирин шип. таб.", 99.99m, 3, catalog: effervescent.GuidId);
 			answer = async model => {
 				// The related products offered after the line is added, closed without a choice.
 				if (model is RelatedProducts related) {
@@ -544,6 +552,24 @@ namespace DrateMex.Net.Tests
 			await Add(b, 2);
 			Assert.Same(line, till.Check.Value.Lines.Single());
 			Assert.Equal(2m, line.Quantity);
+
+			// The other form is found, and the offered lot, already in the check, is taken: its line takes one unit more.
+			answer = async model => {
+				if (model is RelatedProducts offer) {
+					await Until(() => offer.CurrentItem.Value?.Id == b.Id);
+					offer.EnterItem();
+					return;
+				}
+				var search = (FindByRetailCostDialog)model;
+				// The dialog picks its first row itself once the list is in: the cashier's choice comes after.
+				await Until(() => search.Items.Value?.Count == 2 && search.CurrentItem.Value != null);
+				search.CurrentItem.Value = search.Items.Value.Single(x => x.Id == a.Id);
+				search.CurrentItem.Value.Ordered = 1;
+				search.EnterItem();
+			};
+			await till.FindByRetailCost();
+			Assert.Equal(new[] { b.Id, a.Id }, till.Check.Value.Lines.Select(x => x.Stock.Id));
+			Assert.Equal(3m, line.Quantity);
 		}
 
 		[Fact]

@@ -237,8 +237,14 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				catch (OperationCanceledException) {
 					// Closing the offer is the cashier's "no thanks": the line stays as added.
 				}
-				if (!related.WasCancelled)
-					(await AddStock(related.CurrentItem.Value, 1, false, null, null)).TryConfirm();
+				if (!related.WasCancelled) {
+					// An offered lot already in the check: its line takes one more unit, as a scan of it does.
+					var existing = Lines.FirstOrDefault(x => !x.IsBonus && x.Stock?.Id == related.CurrentItem.Value.Id);
+					if (existing == null)
+						(await AddStock(related.CurrentItem.Value, 1, false, null, null)).TryConfirm();
+					else if (TryUpdateQuantity(existing, existing.Quantity + 1))
+						existing.TryConfirm();
+				}
 			}
 			return line;
 		}
