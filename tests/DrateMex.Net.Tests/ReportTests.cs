@@ -142,6 +142,20 @@ namespace DrateMex.Net.Tests
 			var editor = (EditWriteoffDoc)shell.ActiveItem;
 			await editor.Load();
 			Assert.Equal(writeoff.Id, editor.Doc.Value.Id);
+
+			// A move's posting is found by the time it was sent.
+			var move = new DisplacementDoc { Address = address, DstAddress = new Address { Name = "Аптека 2" }, Date = DateTime.Now, AccountingDate = DateTime.Today };
+			await env.Session(s => s.Save(move.DstAddress));
+			await env.Execute(s => move.Create(s, app, login, true));
+			await DisplacementDoc.Post(new[] { move }, env.Config, login, null);
+			move = await env.Query(s => s.Get<DisplacementDoc>(move.Id));
+			journal.SelectedItem = new ActionLogItem { TypeDoc = InventoryDocType.Displacement, Action = DocumentLogAction.Post, DocumentNumber = move.NumberDoc, Date = move.CloseDate.Value };
+
+			await journal.Open();
+
+			var moveEditor = (EditDisplacementDoc)shell.ActiveItem;
+			await moveEditor.Load();
+			Assert.Equal(move.Id, moveEditor.Doc.Value.Id);
 		}
 
 		[Fact]

@@ -87,6 +87,7 @@ namespace DrateMex.Net.Client.Models.Inventory
 					var items = doc.Lines.SelectMany(x => StockMoves.Spend(doc, x.SrcStock, x.Quantity)).ToList();
 					doc.Status = DisplacementDocStatus.Posted;
 					doc.CloseDate = SystemTime2.Now();
+					doc.AcceptDate = doc.CloseDate;
 					doc.IsNew = true;
 					items.Add(doc);
 					items.Add(new ClientDocumentLog(doc, DocumentLogAction.Post, login.Id, 0));
