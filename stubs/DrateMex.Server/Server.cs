@@ -282,6 +282,8 @@ namespace DrateMex.Server
 		{
 			var code = (BitConverter.ToUInt32(RandomBytes(4), 0) % 900000 + 100000).ToString();
 			SmsCodes[to ?? ""] = code;
+			// No message is sent: the code is shown on the console, for whoever runs the stand-in.
+			Console.WriteLine($"Код подтверждения для {to}: {code}");
 			return code;
 		}
 

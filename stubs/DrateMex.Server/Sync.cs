@@ -35,8 +35,6 @@ namespace DrateMex.Server
 		public Dictionary<string, byte[]> CheckVideoFiles { get; } = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 		// The next that many sync uploads are answered 500 (the client's ServerException path).
 		public int FailStocks { get; set; }
-		// Sync uploads that carry SyncOperations are answered 500 (the client retries without them).
-		public bool FailStocksWithOperations { get; set; }
 		// A program update: a zip with Updater.exe and version.txt, given out while its version is newer than the
 		// client's.
 		public byte[] BinUpdate { get; set; }
@@ -108,7 +106,7 @@ namespace DrateMex.Server
 			if (requestToken != null && Guid.Parse(requestToken) != request.Token)
 				throw new HttpError(400, "Request-Token не совпадает с meta");
 			SyncRequests.Add(meta);
-			if (FailStocks > 0 || FailStocksWithOperations && request.SyncOperations?.Length > 0) {
+			if (FailStocks > 0) {
 				FailStocks = Math.Max(0, FailStocks - 1);
 				throw new HttpError(500, "Сбой сервера при синхронизации");
 			}
