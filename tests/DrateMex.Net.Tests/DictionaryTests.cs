@@ -519,7 +519,8 @@ namespace DrateMex.Net.Tests
 			string chosen = null;
 			var screen = new MkbCatalog(null, (node, path) => chosen = path);
 
-			var top = (await Shown(() => screen.Items.Value, x => x != null)).Single();
+			// The first root is selected by another subscriber of Items: waited for itself.
+			var top = (await Shown(() => screen.Items.Value, x => x?.FirstOrDefault()?.IsSelected == true)).Single();
 			Assert.Equal(("Кишечные инфекции", 1, true), (top.Name, top.Childs.Value.Count, top.IsSelected));
 			screen.SetCurrent(top);
 			screen.EnterItem();

@@ -151,7 +151,8 @@ namespace DrateMex.Net.Tests
 			var sales = Open((SaleCashiers)shell.ActiveItem, x => true);
 			var goods = Next(sales.Lines, x => x.Count == 2);
 			Assert.Equal(new[] { "Аспирин 2 200 120", "Бинт 2 100 80" }, goods.Select(x => $"{x.Product} {x.Quantity} {x.RetailSum:0} {x.SupplySum:0}"));
-			Assert.Equal(300m, sales.Stat.Value.Single().RetailSum.Value);
+			// The totals row comes from another subscriber of Lines: waited for itself.
+			Assert.Equal(300m, Next(sales.Stat, x => x.Single().RetailSum.Value != 0).Single().RetailSum.Value);
 			sales.CurrentLine.Value = goods[1];
 			sales.EnterLines();
 			var lines = Next(Open((SaleCashierDetails)shell.ActiveItem, x => true).Lines, x => x.Count > 0);
