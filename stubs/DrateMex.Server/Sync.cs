@@ -116,8 +116,9 @@ namespace DrateMex.Server
 				foreach (var file in files.Where(x => x.Key.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))) {
 					var table = new DataTable();
 					table.ReadXml(new MemoryStream(file.Value));
-					if (Kept(file.Key, table) != null)
-						Store(file.Key, table, request.Token);
+					var kept = Kept(file.Key, table);
+					if (kept != null)
+						Store(file.Key, kept, request.Token);
 				}
 				JArray Entry(string name) => files.TryGetValue(name, out var json) ? JArray.Parse(Utf8(json)) : new JArray();
 				foreach (JObject stock in Entry("stocks"))
