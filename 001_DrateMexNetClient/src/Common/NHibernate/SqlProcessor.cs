@@ -25,9 +25,10 @@ namespace Common.NHibernate
             // Cuts the output before the first parameter listing, leaving only the statement.
             if (matches.Length > 0)
                 sqlLength = matches[0].Index;
-            // A parameter name listed twice makes ToDictionary throw.
+            // A parameter name listed again later keeps its first value.
             var nameToValue = matches
-                .ToDictionary(c => c.Groups["name"].Value, m => Convert(m.Groups["value"].Value, m.Groups["type"].Value));
+                .GroupBy(c => c.Groups["name"].Value)
+                .ToDictionary(g => g.Key, g => Convert(g.First().Groups["value"].Value, g.First().Groups["type"].Value));
             var referenceReg = new Regex(@"(?<name>\?p\d+)");
             return PatchSql(referenceReg, sql, sqlLength, nameToValue);
         }
