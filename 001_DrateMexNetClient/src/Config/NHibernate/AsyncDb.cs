@@ -288,7 +288,13 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			var session = await dbScheduler
 				.Query(new Task<IStatelessSession>(() => dbScheduler.Factory.OpenStatelessSession()));
 			var result = new SessionAsync(dbScheduler, session, token, indicator);
-			await result.BeginTransaction();
+			try {
+				await result.BeginTransaction();
+			}
+			catch {
+				await result.DisposeAsync();
+				throw;
+			}
 			return result;
 		}
 
@@ -432,7 +438,12 @@ namespace DrateMex.Net.Client.Config.NHibernate
 		public virtual Task<int> Execute(string sql, object param = null)
 		{
 			// Runs raw SQL through Dapper on the session's connection.
-			return _dbScheduler.Query(new Task<int>(() => Session.Connection.Execute(sql, param)));
+			return _dbScheduler.Query(new Task<int>(() => {
+				using (var cmd = Session.Connection.CreateCommand()) {
+					Session.Transaction.Enlist(cmd);
+					return Session.Connection.Execute(sql, param, cmd.Transaction);
+				}
+			}));
 		}
 
 		public async Task Commit()
@@ -509,7 +520,7 @@ namespace DrateMex.Net.Client.Config.NHibernate
 			return _dbScheduler.Query(new Task(() => _transaction.Begin()));
 		}
 
-		public bool IsActive => _transaction.IsActive;
+		public bool IsActive => _transaction?.IsActive == true;
 		public bool WasCommitted => _transaction.WasCommitted;
 		public bool WasRolledBack => _transaction.WasRolledBack;
 
