@@ -63,7 +63,7 @@ namespace DrateMex.Net.Client.Controls
 			if (!(CollectionViewSource.GetDefaultView(grid.ItemsSource) is ListCollectionView view))
 				return false;
 
-			view.CustomSort = new DataGridSortComparer(column.SortDirection.GetValueOrDefault());
+			view.CustomSort = GetSorter(column) ?? new DataGridSortComparer(column.SortDirection.GetValueOrDefault());
 			return true;
 		}
 
