@@ -20,10 +20,12 @@ namespace DrateMex.Net.Client.Controls
             DependencyProperty.Register("CancelCommand", typeof(RoutedCommand), typeof(WaitingPanel));
 
         /// <summary>
-        /// This is static and shared. Each constructed panel adds a handler here and none is
-        /// removed, so invoking it calls OnClick of every panel created so far.
+        /// This is static and shared. Each loaded panel adds a handler here and removes it when
+        /// unloaded, so invoking it calls OnClick of every panel currently loaded.
         /// </summary>
         private static RoutedEventHandler cancelCommand;
+
+        private readonly RoutedEventHandler cancelHandler;
 
         public static RoutedEventHandler CancelCommand => cancelCommand;
 
@@ -33,7 +35,12 @@ namespace DrateMex.Net.Client.Controls
         {
             // SetCurrentValue gives a default text without replacing a binding on Message.
             SetCurrentValue(MessageProperty, "Выполнение операции...");
-            cancelCommand += (_, __) => OnClick();
+            cancelHandler = (_, __) => OnClick?.Invoke();
+            Loaded += (_, __) => {
+                cancelCommand -= cancelHandler;
+                cancelCommand += cancelHandler;
+            };
+            Unloaded += (_, __) => cancelCommand -= cancelHandler;
         }
 
         protected UIElement PreviousFocusedElement { get; set; }
