@@ -16,6 +16,12 @@ namespace DrateMex.Net.Client.Models.Commands.Migrations
 
         public void Up(DbConnection connection)
         {
+            // The column query and CHANGE COLUMN are MySQL syntax; an embedded SQLite database is skipped.
+            if (NHHelper.IsSqlite(connection))
+            {
+                return;
+            }
+
             // Runs only while the old name exists, so a repeated run does nothing.
             if (IsColumnExists(connection, "addresses", "Enabled"))
             {
