@@ -126,6 +126,7 @@ namespace DrateMex.Net.Client.Models.Commands
 						if (operations == null)
 							throw;
 						operations = null;
+						exported.Clear();
 					}
 				}
 				return Import();
@@ -161,8 +162,8 @@ namespace DrateMex.Net.Client.Models.Commands
 				.Select(i => new SyncOperation(InventoryDocType.DisplacementDoc, i, SyncOperationCommand.EdiReject)))
 				.ToArray();
 			if (request.SyncOperations != null) {
-				// AddEach appends to the caller's operation array as it is referenced.
-				request.SyncOperations.AddEach(rejectOp);
+				// Reject operations are appended to a copy of the caller's operation array.
+				request.SyncOperations = request.SyncOperations.Concat(rejectOp).ToArray();
 			}
 			else {
 				request.SyncOperations = rejectOp.Length > 0 ? rejectOp : null;
