@@ -133,7 +133,7 @@ namespace DrateMex.Net.Client.Models.Hardware
 			var session = OpenSession();
 			try {
 				// Report request uses operation code 4 with zero amount and check number.
-				var request = "$01 4 0 0";
+				var request = "01 4 0 0";
 				return ProcessRequest(session, request);
 			}
 			finally {
