@@ -164,8 +164,8 @@ namespace DrateMex.Net.Client.Models.HonestSign
 		public virtual int? SsccSgtinsCount { get; set; }
 
 		/// <summary>
-		/// Resets processing state and deletes the box and item rows and this document from the
-		/// session; the local list is emptied only after both deletes finish.
+		/// Resets processing state, deletes the box and item rows from the session and saves this
+		/// document; the local list is emptied only after the delete and save finish.
 		/// </summary>
 		public virtual async Task Unhide(ISessionAsync sessionAsync)
 		{
@@ -174,7 +174,7 @@ namespace DrateMex.Net.Client.Models.HonestSign
 			Waybill = null;
 			Comment = null;
 			await sessionAsync.DeleteEach(Sgtins);
-			await sessionAsync.Delete(this);
+			await sessionAsync.Save(this);
 			Sgtins.Clear();
 		}
 
