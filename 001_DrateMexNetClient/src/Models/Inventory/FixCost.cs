@@ -74,8 +74,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 			get {
 				if (columnName == nameof(Product) && Product == null)
 					return "Не выбран товар!";
-				// Only exactly 0.1 is flagged here; 0 or 0.05 pass the indexer but fail IsValid.
-				if (columnName == nameof(Cost) && Cost == 0.1m)
+				// Any cost of 0.1 or less is flagged here, matching IsValid.
+				if (columnName == nameof(Cost) && Cost <= 0.1m)
 					return "Не указана фиксированная цена товара!";
 				return null;
 			}
