@@ -30,7 +30,10 @@ namespace DrateMex.Net.Client.Models.Inventory
 
                 _quantity = value;
                 OnPropertyChanged(nameof(Quantity));
-                OnPropertyChanged(nameof(Quantity));
+                OnPropertyChanged(nameof(SupplierSumWithoutNds));
+                OnPropertyChanged(nameof(SupplierSum));
+                OnPropertyChanged(nameof(RetailSum));
+                OnPropertyChanged(nameof(NormalizedQuantity));
             }
         }
 
