@@ -757,17 +757,17 @@ namespace DrateMex.Net.Client.Models.Inventory
             var sgtinActions = await sessionAsync.Query<SgtinAction>()
                 .Where(x => x.DocId == returnDoc.Id && x.TypeDoc == InventoryDocType.ReturnDoc && !x.Hidden).ToList();
 
-            sgtinActions.Each(x =>
+            foreach (var x in sgtinActions)
             {
                 x.Status = SgtinActionStatus.Ready;
                 x.Request702Id = null;
                 x.DateSend = null;
                 x.DateRefused = null;
                 x.RefusedId = null;
-                x.Save(sessionAsync);
+                await x.Save(sessionAsync);
                 Env.Current?.Bus?.SendMessage<DbChangedMessage>(new DbChangedMessage(typeof(SgtinAction), null,
                     new object[] { x.Id }));
-            });
+            }
         }
 
         /// <summary>
@@ -1647,11 +1647,11 @@ namespace DrateMex.Net.Client.Models.Inventory
                         item.Confirm();
                         item.Confirm(ssccItem.ConfirmId.GetValueOrDefault());
                         var sgtins = await sessionAsync.Query<Sgtin>().Fetch(x => x.SgtinAction).Where(i => i.SgtinAction == item).ToList();
-                        sgtins.ForEach(async x =>
+                        foreach (var x in sgtins)
                         {
                             x.IsNotAvailable = false;
                             await x.Save(sessionAsync);
-                        });
+                        }
                     }
 
                     item.Status = SgtinActionStatus.SsccUnpacked;
