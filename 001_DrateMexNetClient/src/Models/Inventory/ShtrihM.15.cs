@@ -20,11 +20,16 @@ namespace DrateMex.Net.Client.Models.Inventory
 		public uint GetLastFdNumber()
 		{
 			dynamic comObject = Create();
-			// DocumentNumber is only read after FNGetStatus succeeds, so the error check must come
-			// first or a stale value could be returned.
-			CheckErrorCode(comObject, comObject.FNGetStatus());
-			var lastDocNumber = (uint)comObject.DocumentNumber;
-			return lastDocNumber;
+			try {
+				// DocumentNumber is only read after FNGetStatus succeeds, so the error check must come
+				// first or a stale value could be returned.
+				CheckErrorCode(comObject, comObject.FNGetStatus());
+				var lastDocNumber = (uint)comObject.DocumentNumber;
+				return lastDocNumber;
+			}
+			finally {
+				comObject.Disconnect();
+			}
 		}
 	}
 }
