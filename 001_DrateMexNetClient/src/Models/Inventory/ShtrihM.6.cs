@@ -151,8 +151,8 @@ namespace DrateMex.Net.Client.Models.Inventory
 						}
 					}
 					else {
-						// SingleOrDefault throws when such a line holds more than one code.
-						PrintLine(dev, line, line.Quantity, exceededNomenclature, line.Sgtins.SingleOrDefault());
+						// Such a line prints once with its first code, if any.
+						PrintLine(dev, line, line.Quantity, exceededNomenclature, line.Sgtins.FirstOrDefault());
 					}
 					if (line.DiscontSum > 0) {
 						Print(dev, $" Сумма без скидки : {line.RetailSum:0.00}");
