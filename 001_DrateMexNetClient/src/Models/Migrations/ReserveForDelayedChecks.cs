@@ -50,12 +50,9 @@ and Id in (select l.GuidStockId
  new { date = date });
 
 			// Logs the reservation per stock; the filter must match the update to stay consistent.
-			connection.Execute(@"
-insert into StockLogs(Id, StockId, Property, Value)
-select l.GuidStockId, 
-l.GuidStockId, 
-'ReservedQuantity', 
-sum(l.Quantity) 
+			var rows = connection.Query(@"
+select l.GuidStockId as StockId, 
+sum(l.Quantity) as Value 
 from CheckLines as l left join Checks as c on c.Id = l.DocId left join Stocks as s on s.Id = l.GuidStockId
 Where c.Date > @date
 and c.Status = 1
@@ -63,7 +60,12 @@ and c.Number > 0
 and l.StockForUnpackingId is null
 and s.IsNew = 0
 group by l.GuidStockId",
-	new { date = date });
+	new { date = date }).ToList();
+			foreach (var row in rows)
+				connection.Execute(@"
+insert into StockLogs(Id, StockId, Property, Value)
+values (@Id, @StockId, 'ReservedQuantity', @Value)",
+					new { Id = Guid.NewGuid(), StockId = (object)row.StockId, Value = (object)row.Value });
 		}
 	}
 }
