@@ -68,7 +68,7 @@ namespace DrateMex.Net.Client.Models.Print
 					var header = text + Util.GetValue(@group, "Name").ToString();
 					var items1 = (System.Collections.ObjectModel.ReadOnlyObservableCollection<object>)Util.GetValue(@group, "Items");
 					var data = items1.OfType<object>()
-						.Select(x => columns.Select(c => Util.GetValue(x, ((Binding)c.Binding).Path.Path)).ToArray());
+						.Select(x => columns.Select(c => c.Binding == null ? null : Util.GetValue(x, ((Binding)c.Binding).Path.Path)).ToArray());
 					table = BuildGroups(header, data, printColumns, table);
 				}
 				doc.Blocks.Add(table);
