@@ -180,12 +180,12 @@ namespace DrateMex.Net.Client.Models.Print
 		}
 
 		/// <summary>
-		/// Under Nds the line must have a RetailCost; reading .Value on an empty one throws.
+		/// Under Nds a missing RetailCost prints as an empty cell.
 		/// </summary>
 		private string GetRetailCostNDS(WaybillLine line)
 		{
 			if (this.waybill.WaybillSettings.Taxation == Taxation.Nds)
-				return line.RetailCost.Value.ToString("0.00");
+				return line.RetailCost?.ToString("0.00") ?? "";
 			if (this.waybill.WaybillSettings.Taxation == Taxation.Envd)
 				return line.RetailCost.HasValue ? "-" : "";
 			return "";
@@ -202,7 +202,7 @@ namespace DrateMex.Net.Client.Models.Print
 			if (this.waybill.WaybillSettings.Taxation == Taxation.Envd)
 				return line.RetailCost.HasValue ? "-" : "";
 			if (this.waybill.WaybillSettings.Taxation == Taxation.Nds)
-				return (Math.Truncate(line.RetailCost.Value / (100 + (line.Nds ?? 0)) * 100 * 100) / 100.00m).ToString("0.00");
+				return line.RetailCost.HasValue ? (Math.Truncate(line.RetailCost.Value / (100 + (line.Nds ?? 0)) * 100 * 100) / 100.00m).ToString("0.00") : "";
 			return "";
 		}
 
