@@ -29,7 +29,7 @@ namespace DrateMex.Net.Client.Models
 
 		public static StockSnapshoot GetSnapshoot(IStatelessSession session, DateTime begin)
 		{
-			var snapshoot = session.Query<StockSnapshoot>().FirstOrDefault();
+			var snapshoot = session.Query<StockSnapshoot>().OrderBy(i => i.Date).FirstOrDefault();
 			var min = snapshoot?.Date;
 			// When no snapshot exists, min is null, the lifted comparison is false and null is
 			// returned without throwing.
