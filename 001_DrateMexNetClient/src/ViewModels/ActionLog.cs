@@ -236,13 +236,18 @@ namespace DrateMex.Net.Client.ViewModels
     //Это для фильтров на шапке
     public async Task GetData()
     {
-        // Unlike Build, this assigns Items directly and does not check cashiers or return early on
-        // an empty filter. The busy level is restored in finally, even if the request throws.
+        // Unlike Build, this assigns Items directly and does not check cashiers. An empty filter
+        // clears Items. The busy level is restored in finally, even if the request throws.
         IsAsyncOperationInProgress.Level++;
         try
         {
             var parameters = new Dictionary<string, object>();
             var filter = GetFilter(parameters);
+            if (!filter.Any())
+            {
+                Items.Value = new List<ActionLogItem>();
+                return;
+            }
 
             var order = "";
             if (filter.Any())
