@@ -360,7 +360,7 @@ FROM (
     and o.AddressId in @addressIds
     and o.CreatedOn >  ADDDATE(CURDATE(), INTERVAL -@delta DAY)
 
-  UNION
+  UNION ALL
 
   -- Отправленные заказы, но по которым не получено накладной
   select p.GuidId, l.ProducerId, o.AddressId, l.Count
