@@ -16,6 +16,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 	{
 		public bool WasCancelled { get; private set; }
 		public NotifyValue<Doctor> Item { get; set; }
+		private bool saved;
 
 		public EditDoctor()
 		{
@@ -62,6 +63,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 		{
 			// A name clash counts only against other visible doctors, so the record itself and
 			// hidden ones are ignored.
+			saved = false;
 			var duplicate = await Session(x => x.Query<Doctor>()
 				.Where(d => d.Name == Item.Value.Name)
 				.Where(d => d.Id != Item.Value.Id && !d.Hidden)
@@ -74,11 +76,11 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 
 			await Session(s => Item.Value.Save(s));
 			NotifyDbChanged(typeof(Doctor));
+			saved = true;
 		}
 
 		/// <summary>
-		/// The dialog closes even if Save refused a duplicate, because Save reports the error
-		/// without telling OK.
+		/// The dialog stays open if Save refused a duplicate, so the edits are kept.
 		/// </summary>
 		public async Task OK()
 		{
@@ -86,6 +88,8 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 				return;
 
 			await Save();
+			if (!saved)
+				return;
 			WasCancelled = false;
 			TryClose();
 		}
