@@ -104,7 +104,7 @@ where s.AddressId = @addressId
 				.Join(s.Query<MPromotion>(), x => (uint)x.PromotionId, i => i.Id, (stockPromotions, mpromotions) => new {
 					stockPromotions, mpromotions
 				})
-				.Where(x => x.stockPromotions.PromotionBegin < DateTime.Now.AddDays(-1)
+				.Where(x => x.stockPromotions.PromotionBegin <= DateTime.Now
 					&& x.stockPromotions.PromotionEnd > DateTime.Now)
 				.GroupBy(x => x.stockPromotions.StockId)
 				.ToDictionary(x => x.Key);
