@@ -69,7 +69,7 @@ namespace DrateMex.Net.Client.ViewModels.HonestSign
 						// The second argument asks for the receipt, which only outgoing documents
 						// have.
 						var doc = await x.Connect.GetDocument<Models.HonestSign.Xml.Document>(x.Id, true);
-						Ticket.Value = doc?.Body.CreateViewModel(x.Connect);
+						Ticket.Value = doc?.Body?.CreateViewModel(x.Connect);
 					}
 					else {
 						Ticket.Value = null;
