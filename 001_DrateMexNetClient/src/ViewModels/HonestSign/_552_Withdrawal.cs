@@ -48,9 +48,8 @@ namespace DrateMex.Net.Client.ViewModels.HonestSign
                  }
 
                 var sgtins = Doc.Value?.Orders?.Items?.Where(x => x is SgtinValue).Select(x => x.Value).Distinct().ToArray();
-                // Unlike the SSCC branch above, this has no null fallback: with no orders, sgtins
-                // is null here.
-                if (sgtins.Any()) {
+                // With no orders, sgtins is null here and the request is skipped.
+                if (sgtins != null && sgtins.Any()) {
                     var sgtinPacks = await client.GetSgtins(sgtins);
                     result.AddRange(sgtinPacks);
                 }
