@@ -65,7 +65,7 @@ namespace DrateMex.Net.Client.ViewModels.HonestSign
 			.Do(_ => IsLoading.Value = false, _ => IsLoading.Value = false)
 			.Subscribe(x => {
 				OrderDetails.Value = x.Select(sgtin => new OrderDetail {
-					Sgtin = sgtin.Id,
+					Sgtin = sgtin.Id ?? sgtin.Sscc,
 					Trademark = sgtin.Trademark,
 					Name = sgtin.Name,
 					Form = sgtin.Form,
