@@ -362,6 +362,9 @@ query {
 			// is still re-prepared.
 			if (updIdx >= 0)
 				Items.Value[updIdx] = result2.UpdateOrder;
+			var ordIdx = Orders?.FindIndex(x => x.GuidId == id) ?? -1;
+			if (ordIdx >= 0)
+				Orders[ordIdx] = result2.UpdateOrder;
 			var items = await PrepareOrders(Items.Value);
 			Items.Value = items;
 			Frontend.NewReservationDocsCount.Value = Items.Value.Count(x => x.IsProcessingRequired);
