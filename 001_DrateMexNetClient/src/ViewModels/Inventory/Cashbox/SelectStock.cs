@@ -40,16 +40,16 @@ namespace DrateMex.Net.Client.ViewModels.Inventory.Cashbox
 				return orderedStocks.ToDictionary(x => x.Id, x => x);
 			});
 
-			// Stops at the first stock missing from the query result, so Items is then never set
-			// and the list stays empty; stocks before it keep the values already copied.
+			// Stocks missing from the query result are skipped and keep their current values;
+			// the others take the values copied from the query.
 			foreach (var stock in stocks) {
 				if (!ordered.TryGetValue(stock.Id, out var orderedStock))
-					return;
+					continue;
 				stock.Priority = orderedStock.Priority;
 				stock.ProductGroup = orderedStock.ProductGroup;
 			}
 
-			// Items is set only after every stock has been matched and updated.
+			// Items is set after every matched stock has been updated.
 			Items.Value = stocks;
 		}
 
