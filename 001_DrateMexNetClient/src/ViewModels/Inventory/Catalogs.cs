@@ -18,6 +18,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 		public Catalogs()
 		{
 			DisplayName = "Товары";
+			WasCancelled = true;
 			// Search behavior is built with a value of 3.
 			SearchBehavior = new SearchBehavior(this, 3);
 			SelectedItems = new List<Catalog>();
