@@ -239,11 +239,10 @@ group by c.AddressId;";
                 if (stockTotals != null && stockTotals.Any()) {
                     var previous = stockTotals.FirstOrDefault(x => x.AddressId == item.AddressId);
                     if (previous != null) {
-                        // The stock totals from the actions query may be null for a store; adding
-                        // to null keeps null, so such a store shows no stock even when the
-                        // snapshot has some.
-                        item.RetailStockAmount += previous.RetailStockAmount.GetValueOrDefault();
-                        item.SupplierStockAmount += previous.SupplierStockAmount.GetValueOrDefault();
+                        // The stock totals from the actions query may be null for a store; they
+                        // then count as zero, so the snapshot stock still shows.
+                        item.RetailStockAmount = (item.RetailStockAmount ?? 0) + previous.RetailStockAmount ?? item.RetailStockAmount;
+                        item.SupplierStockAmount = (item.SupplierStockAmount ?? 0) + previous.SupplierStockAmount ?? item.SupplierStockAmount;
                         item.ProductsCount += previous.ProductsCount;
                     }
                 }
