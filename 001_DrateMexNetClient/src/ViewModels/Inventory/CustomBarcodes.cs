@@ -176,7 +176,7 @@ Select * from CustomBarcodes cb
 						CatalogGuidId = x.CatalogGuidId
 					}).ToList();
 			}
-			else {
+			else if (CurrentItem.Value != null) {
 				res.Add(new TagPrintable {
 					Product = CurrentItem.Value.Name,
 					ClientName = waybillSettings.Name,
