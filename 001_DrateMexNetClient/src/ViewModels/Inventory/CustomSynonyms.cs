@@ -60,8 +60,11 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			if (CurrentItem.Value == null)
 				return;
 
+			var items = SelectedItems.Count > 0
+				? SelectedItems.ToList()
+				: new List<CustomSynonym> { CurrentItem.Value };
 			await Session(s => {
-				foreach (var item in SelectedItems) {
+				foreach (var item in items) {
 					// Each selected mapping is loaded by id in this session before it is hidden,
 					// so the update is done on a session-tracked object.
 					var cs = s.Load<CustomSynonym>(item.Id);
