@@ -116,8 +116,9 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 		public async Task Delete()
 		{
-			// Only the current item is checked for use; other selected items are not.
-			if (!CurrentItem.HasValue || isBusyDoctor())
+			// The current item and every other selected item are checked for use.
+			if (!CurrentItem.HasValue || isBusyDoctor()
+				|| (cross.HasValue && SelectedItems.Any(x => cross.Value.Contains(x))))
 				return;
 			// With nothing selected, the current item alone is deleted.
 			if (!SelectedItems.Any())
