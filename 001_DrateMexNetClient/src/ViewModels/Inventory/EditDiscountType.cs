@@ -236,7 +236,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			else {
 				// A discount that was loaded for all addresses cannot be narrowed to one address
 				// here; the save stops before any data is cleared or written.
-				if (OldAdresesIsAll) {
+				if (OldAdresesIsAll && !IsCreate) {
 					Manager.Warning("Выбранная скидка относится ко всем аптекам сети, для изменения набора аптек (выбора конкретной аптеки), - удалите скидку и создайте ее заново. Если к скидке привязаны дисконтные или бонусные карты, то сначала создайте новую скидку, а затем удалите старую, назначив картам новую скидку.");
 					return;
 				}
