@@ -613,7 +613,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			// Marked lines counted in full are confirmed automatically with the first
 			// Stock.Quantity codes of their stock, so they need no scanning. Example: stock
 			// quantity 3 with 5 known codes confirms the first 3.
-			var markingLines = Lines.Where(x => x.IsMarking
+			var markingLines = Doc.Value.Lines.Where(x => x.IsMarking
 				&& x.FactQuantity == x.Quantity)
 				.ToList();
 
@@ -631,7 +631,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 			// Packed marked lines counted short must have their remaining codes scanned; posting
 			// stops if the user declines or scanning is still incomplete afterwards.
-			var needScanLines = Lines.Where(x => x.IsMarking && x.FactQuantity < x.Quantity && !x.IsUnpacked);
+			var needScanLines = Doc.Value.Lines.Where(x => x.IsMarking && x.FactQuantity < x.Quantity && !x.IsUnpacked);
 
 			if (needScanLines != null
 				&& await Waybills.Marking.IsNeedScan(this, Doc.Value, MarkingCheckMode.Mix, needScanLines)) {
@@ -651,7 +651,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 			// Unpacked marked lines counted as zero are confirmed with up to Stock.Quantity codes
 			// of their stock, and only when any codes exist.
-			var unpackedLines = Lines.Where(x => x.IsMarking
+			var unpackedLines = Doc.Value.Lines.Where(x => x.IsMarking
 				&& x.FactQuantity == 0
 				&& x.IsUnpacked);
 
