@@ -85,7 +85,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			// A discount is dropped entirely if any one of its lines is hidden, not just the
 			// hidden line.
 			var discounts = response.Discounts
-				.Where(dis => !dis.Lines.Any(d => d.Hide == true))
+				.Where(dis => dis.Lines == null || !dis.Lines.Any(d => d.Hide == true))
 				.ToList();
 			// The session is committed only after every discount is processed, so the
 			// autostart/autostop times copied onto local DiscountType rows are saved together; an
