@@ -84,7 +84,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             {
                 var one = 100;
                 // A null or zero supplier sum yields null instead of dividing by zero.
-                if (SupplierSum != null && SupplierSum != 0)
+                if (SupplierSum != null && SupplierSum != 0 && StockSum != null)
                     if (!(Document?.StartsWith("Распаковка") ?? false))
                         return Math.Round((((StockSum - SupplierSum) / SupplierSum) * one).Value, 2); 
                 return  null;
@@ -96,7 +96,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             get
             {
                 var one = 100;
-                if (SupplierSumWithOutNDS != null && SupplierSumWithOutNDS != 0)
+                if (SupplierSumWithOutNDS != null && SupplierSumWithOutNDS != 0 && StockSumWithOutNDS != null)
                     if (!(Document?.StartsWith("Распаковка") ?? false))
                         return Math.Round((((StockSumWithOutNDS - SupplierSumWithOutNDS) / SupplierSumWithOutNDS) * one).Value, 2);
                 return null;
@@ -108,7 +108,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             get
             {
                 var one = 100;
-                if (SupplierSumWithOutNDS10 != null && SupplierSumWithOutNDS10 != 0)
+                if (SupplierSumWithOutNDS10 != null && SupplierSumWithOutNDS10 != 0 && StockSumWithOutNDS10 != null)
                     if (!(Document?.StartsWith("Распаковка") ?? false))
                         return Math.Round((((StockSumWithOutNDS10 - SupplierSumWithOutNDS10) / SupplierSumWithOutNDS10) * one).Value, 2);
                 return null;
@@ -121,7 +121,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             get
             {
                 var one = 100;
-                if (SupplierSumNDS10 != null && SupplierSumNDS10 != 0)
+                if (SupplierSumNDS10 != null && SupplierSumNDS10 != 0 && StockSumNDS10 != null)
                     if (!(Document?.StartsWith("Распаковка") ?? false))
                         return Math.Round((((StockSumNDS10 - SupplierSumNDS10) / SupplierSumNDS10) * one).Value, 2);
                 return null;
@@ -133,7 +133,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             get
             {
                 var one = 100;
-                if (SupplierSumWithOutNDS20 != null && SupplierSumWithOutNDS20 != 0)
+                if (SupplierSumWithOutNDS20 != null && SupplierSumWithOutNDS20 != 0 && StockSumWithOutNDS20 != null)
                     if (!(Document?.StartsWith("Распаковка") ?? false))
                         return Math.Round((((StockSumWithOutNDS20 - SupplierSumWithOutNDS20) / SupplierSumWithOutNDS20) * one).Value, 2);
                 return null;
@@ -145,7 +145,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             get
             {
                 var one = 100;
-                if (SupplierSumNDS20 != null && SupplierSumNDS20 != 0)
+                if (SupplierSumNDS20 != null && SupplierSumNDS20 != 0 && StockSumNDS20 != null)
                     if (!(Document?.StartsWith("Распаковка") ?? false))
                         return Math.Round((((StockSumNDS20 - SupplierSumNDS20) / SupplierSumNDS20) * one).Value, 2);
                 return null;
