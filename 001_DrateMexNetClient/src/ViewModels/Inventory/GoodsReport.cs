@@ -454,7 +454,7 @@ where w.Status = 1
 Union all
 
 select
-	false Bold, 14 as Sort1, 'Расход' MovementType, 'Инвентаризация 2' as Document,
+	false Bold, 14 as Sort1, 'Расход' MovementType, 'Инвентаризация 2 ' as Document,
 	w.Date DocumentDate, w.NumberDoc, null Counterparty,
 	null as Description,
 	round(-w.SupplySum, 2) as SupplierSum,
@@ -1396,6 +1396,9 @@ where " + whereAddress;
 		/// </summary>
 		public async Task TruePrint()
 		{
+			if (Items.Value == null)
+				return;
+
 			TableSettings.SaveView(GetView());
 			var document = PrepareGoodsReportDocumentForPrint(false);
 			await PreviewAsync(document, DisplayName);
