@@ -1692,7 +1692,7 @@ select
 			sum(case when l.Nds = 10 then (l.RetailCost * l.Quantity
 			- (case when l.Price is not null then l.Price else l.RetailCost end) * l.Quantity)
 			* case when c.CheckType = 1 then -1 else 1 end else 0 end)
-		, 2) - round(
+		, 2) + round(
 				sum(case when l.Nds = 10 then (l.RetailCost * l.Quantity
 				- (case when l.Price is not null then l.Price else l.RetailCost end) * l.Quantity) / 1.1
 				* case when c.CheckType = 1 then -1 else 1 end else 0 end)
@@ -1717,7 +1717,7 @@ select
 			sum(case when l.Nds = 20 then (l.RetailCost * l.Quantity
 			- (case when l.Price is not null then l.Price else l.RetailCost end) * l.Quantity)
 			* case when c.CheckType = 1 then -1 else 1 end else 0 end)
-		, 2) - round(
+		, 2) + round(
 				sum(case when l.Nds = 20 then (l.RetailCost * l.Quantity
 				- (case when l.Price is not null then l.Price else l.RetailCost end) * l.Quantity) / 1.2
 				* case when c.CheckType = 1 then -1 else 1 end else 0 end)
