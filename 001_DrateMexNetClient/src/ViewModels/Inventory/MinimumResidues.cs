@@ -244,7 +244,7 @@ drop temporary table promotion_descriptions;
 					return false;
 				}
 			}
-			else if (wasThresholdQuantityEditing && item.ThresholdQuantity > 0 && item.OrderQuantity == 0) {
+			else if (wasThresholdQuantityEditing && item.ThresholdQuantity > 0 && item.ThresholdQuantity > item.OrderQuantity) {
 				if (Manager.Question($"Значение параметра {gbc} превышает {obj}! Установить значение параметра {obj} равным {item.ThresholdQuantity}?", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
 					item.OrderQuantity = item.ThresholdQuantity;
 				}
