@@ -96,6 +96,12 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
                 return;
             }
 
+            if (End.Value.Month + End.Value.Year * 12 < Begin.Value.Month + Begin.Value.Year * 12)
+            {
+                Manager.Warning("Дата окончания периода раньше даты начала");
+                return;
+            }
+
             WasCancelled = false;
 
             // Print runs only after LoadData has filled Lines.
@@ -275,9 +281,9 @@ ORDER BY ActionDate", snapshootSelectCondition);
                 var monthIndex = (dateDoc.Month + dateDoc.Year * 12) - (now.Month + now.Year * 12);
 
                 // A dated row from before the first month would index Lines below zero, so it is
-                // folded into the opening balance instead.
+                // posted to the first month instead.
                 if (line.TypeChange != 2 && monthIndex < 0)
-                    line.TypeChange = 2;
+                    monthIndex = 0;
 
                 switch (line.TypeChange)
                 {
