@@ -134,7 +134,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				new {
 					begin = Begin.Value, 
 					end = End.Value.AddDays(1),
-					users = Users.Value.Where(x => x.IsSelected).Select(x => x.Item).ToArray(),
+					users = Users.Value?.Where(x => x.IsSelected).Select(x => x.Item).ToArray() ?? new string[0],
 					address = Addresses2.Value.Where(x => x.IsSelected).Select(x => x.Item.Id).ToArray(),
 					term = "%" + SearchBehavior.ActiveSearchTerm.Value + "%",
 				}
