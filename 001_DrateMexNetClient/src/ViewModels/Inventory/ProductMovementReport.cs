@@ -256,7 +256,7 @@ order by p.Name").ToList());
 		{
 			// Description is allowed only after the current product's addresses have loaded and it
 			// has a description id.
-			if (!CanShowDescription) {
+			if (!CanShowDescription || CurrentCatalog.Value?.DescriptionId == null) {
 				return;
 			}
 
