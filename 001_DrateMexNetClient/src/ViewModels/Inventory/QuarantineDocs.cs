@@ -161,6 +161,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 					}
 					await s.Commit();
 				}
+				SelectedItems.Clear();
 				// Stock is also signalled as changed, since deleting a document can alter stock
 				// views elsewhere.
 				AfterEdit();
