@@ -166,7 +166,7 @@ group by cl.Barcode, cl.Product, cl.ProductGuidId, cl.CatalogGuidId, cl.Producer
 			if (!String.IsNullOrEmpty(SearchBehavior.ActiveSearchTerm.Value))
 			{
 				var term = SearchBehavior.ActiveSearchTerm.Value;
-				query = query.Where(x => x.Product.Contains(term));
+				query = query.Where(x => x.Product != null && x.Product.Contains(term));
 			}
 
 			return query.OrderBy(x => x.Product).ToList();
