@@ -130,6 +130,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 					await doc.Delete(Config, session);
 				await session.Commit();
 			}
+			SelectedItems.Clear();
 			// Both ShippingDoc and Stock are signalled because deleting, posting or unposting
 			// changes stock quantities shown elsewhere.
 			Notify();
