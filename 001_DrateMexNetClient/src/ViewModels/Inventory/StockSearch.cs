@@ -370,9 +370,15 @@ WHERE st.Quantity > 0 AND st.Hidden = 0
 			}
 
 			if (this.selectStocks != null) {
-				// The callback is not awaited. If the user chooses to continue, the window stays
-				// open for more picks and the quantities are not restored.
-				selectStocks(GetSelectedStocks(), this).LogResult();
+				// The callback is not awaited. The picked rows get their stored quantities back
+				// first. If the user chooses to continue, the window stays open for more picks.
+				var selected = GetSelectedStocks();
+				foreach (var stock in selected) {
+					stock.WaitConfirmSgtinQuantity -= stock.TempWaitConfirmSgtinQuantity;
+					stock.Quantity += stock.TempWaitConfirmSgtinQuantity;
+					stock.TempWaitConfirmSgtinQuantity = 0;
+				}
+				selectStocks(selected, this).LogResult();
 				if (this.Confirm("Продолжить выбор препаратов?")) {
 					return;
 				}
