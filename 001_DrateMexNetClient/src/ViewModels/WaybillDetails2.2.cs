@@ -35,8 +35,9 @@ namespace DrateMex.Net.Client.ViewModels
                 ean13 = gtin.Substring(1, 13);
             }
             // Where() never returns null, so the null checks below are redundant. Only the first
-            // unconfirmed visible line is checked for confirmed codes.
-            var barcodeLine = Waybill.Value.Lines.Where(l => !l.Hidden && l.Confirmed == false).ToList();
+            // unconfirmed visible line matching the scanned codes is checked for confirmed codes.
+            var barcodeLine = Waybill.Value.Lines.Where(l => !l.Hidden && l.Confirmed == false
+                && l.Barcode == ean13 && l.Gtin == gtin).ToList();
             var reload = 0;
 
             await using (var localSession = await OpenSessionAsync()) {
