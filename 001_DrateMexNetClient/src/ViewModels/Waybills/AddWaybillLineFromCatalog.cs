@@ -176,9 +176,10 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 				Manager.Warning(error);
 				return;
 			}
-			// This message only warns: the dialog still closes as accepted afterwards.
+			// Unpacking a vitally important product is forbidden: the dialog stays open.
 			if (Unpacked.Value && CurrentProduct.Value.Catalog.VitallyImportant) {
 				Manager.Warning("Распаковка ЖНВЛС товаров запрещена");
+				return;
 			}
 
 			WasCancelled = false;
