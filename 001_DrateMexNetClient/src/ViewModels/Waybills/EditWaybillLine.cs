@@ -86,9 +86,10 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 			if (!IsValid(Item.Value)) {
 				return;
 			}
-			// This is only a message: there is no return, so saving goes on.
+			// Unpacking a vitally important product is forbidden, so saving stops here.
 			if (Item.Value.VitallyImportant.GetValueOrDefault() && Item.Value.Unpacked) {
 				Manager.Error("Распаковка ЖНВЛС товаров запрещена");
+				return;
 			}
 			if (Item.Value.Unpacked && Item.Value.Quantity > Item.Value.Multiplicity) {
 				Manager.Error("Указанное 'Количество' больше значения 'Количества в упаковке'");
@@ -112,10 +113,9 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 					Item.Value.Gtin = dialog.Barcode.Substring(0, 14);
 				}
 
-				// Counts scan actions on this line that lack either Sgtin or Sscc. Any such action
-				// blocks a GTIN change.
-				sgtinActionsCount = await Query(s => s.Query<SgtinAction>().Where(x => x.DocLineId == Item.Value.Id
-					&& !(x.Sgtin != null && x.Sscc != null)).Count());
+				// Counts scan actions on this line, loose or bound to a box. Any such action blocks a
+				// GTIN change.
+				sgtinActionsCount = await Query(s => s.Query<SgtinAction>().Where(x => x.DocLineId == Item.Value.Id).Count());
 
 				if (sgtinActionsCount > 0) {
 					Manager.Error("По данной позиции уже есть отсканированные и привязанные КИЗ, редактирование GTIN невозможно");
@@ -137,8 +137,8 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 			// When switching to category 0, the GTIN is cleared and flagged as changed, so
 			// UpdateGtin and repricing run on save.
 			if (Item.Value.KatMark != KatMark.Value && KatMark.Value == 0) {
-				// sgtinActionsCount is only queried when the GTIN changed, so here it is 0
-				// otherwise and this block doesn't stop the switch.
+				// Scan actions on this line block the switch to unmarked.
+				sgtinActionsCount = await Query(s => s.Query<SgtinAction>().Where(x => x.DocLineId == Item.Value.Id).Count());
 				if (sgtinActionsCount > 0) {
 					Manager.Error("По данной позиции уже есть отсканированные и привязанные КИЗ, изменить категорию маркировки на \"Немаркированый товар\" нельзя ");
 					return;
