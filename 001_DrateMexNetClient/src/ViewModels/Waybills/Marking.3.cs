@@ -319,7 +319,9 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 				}
 			}
 			// Every other path, including after the dialog, ends with the Hard check.
-			var isHardScan = await IsNeedScanWriteOff(screen, doc, MarkingCheckMode.Hard);
+			var isHardScan = await IsNeedScan(screen, doc, MarkingCheckMode.Hard,
+				doc.GetLines().Where(x => doc.GetDocType() != InventoryDocType.ReturnSupplier
+					|| !StocksStutusOnHold.Any(y => y.WaybillLineId == x.WaybillLineId)).ToList());
 			if (isHardScan)
 				throw new EndUserException("Требуется подтверждение всех КИЗ (кодов маркировки)");
 			return null;
