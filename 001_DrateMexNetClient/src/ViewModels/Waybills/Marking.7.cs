@@ -45,7 +45,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
                 {
                     _deletedSgtinActions.Add(deletedsgtinAction);
                     SgtinActions.Remove(deletedsgtinAction);
-                    lookup[CurrentLine.Value.Id].Remove(deletedsgtinAction);
+                    lookup[Lines.First(x => x.Id == deletedsgtinAction.DocLineId).Id].Remove(deletedsgtinAction);
                     // The line count is the confirmed unit codes on that line minus all duplicates
                     // marked for removal on it. For example, 5 confirmed with 2 removed gives 3.
                     Lines.First(x => x.Id == deletedsgtinAction.DocLineId).CountSgtins =
@@ -152,7 +152,7 @@ mutation DeleteDublSgtinActionsInServer($docId: UUID!, $sgtins: [String]!, $id: 
                 Quantity = (int)x.Quantity,
                 Multiplicy = x.Multiplicity,
                 IsPosted = x.Waybill.Status == WaybillStatus.Closed,
-                Vat = Math.Round((x.RetailCost ?? 0) * (x.Nds ?? 0) / (100 + x.Nds ?? 0), 2),
+                Vat = Math.Round((x.RetailCost ?? 0) * (x.Nds ?? 0) / (100 + (x.Nds ?? 0)), 2),
             }).ToArray();
         }
     }
