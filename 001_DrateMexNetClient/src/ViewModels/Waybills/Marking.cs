@@ -258,8 +258,10 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
                 // Single-pack codes are grouped under their line, SSCC entries under the document,
                 // matching the keys of lookup.
                 var id = sgtinAction.IsSgtin ? sgtinAction.DocLineId : sgtinAction.DocId;
-                // Throws if no group exists for that key.
-                var group = lookup[id];
+                // Codes whose group is not on this screen are skipped.
+                if (!lookup.TryGetValue(id, out var group)) {
+                    continue;
+                }
                 if (current == null) {
                     group.Add(sgtinAction);
                 }
