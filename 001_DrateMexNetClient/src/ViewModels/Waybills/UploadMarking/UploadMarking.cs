@@ -282,9 +282,11 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 								}
 							}
 
-							returnDoc.HsDocumentId = docId_605;
-							s.Update(returnDoc);
-							returnDocs.Add(returnDoc);
+							if (!first) {
+								returnDoc.HsDocumentId = docId_605;
+								s.Update(returnDoc);
+								returnDocs.Add(returnDoc);
+							}
 						});
 					}
 				}
@@ -295,6 +297,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 
 		public async void LoadRejection()
 		{
+			try {
 			var docs = new List<RejectionResultEntrie>();
 			await using (var sessionAsync = await OpenSessionAsync())
 			{
@@ -337,10 +340,15 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 				// and both are committed together.
 				var process = await ProcessReject(sessionAsync, rejectHs);
 
-				rejectHs.Each(async x => { await x.Save(sessionAsync); });
+				foreach (var x in rejectHs)
+					await x.Save(sessionAsync);
 				await sessionAsync.Commit();
 				// A server sync runs only when at least one stock's status changed.
 				if (process) await BackgroundSync();
+			}
+			}
+			catch (Exception e) {
+				await LogException(e, false);
 			}
 		}
 
@@ -349,6 +357,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 			// The level counter drives the wait dialog and must be decremented on the same path it
 			// was raised.
 			IsAsyncOperationInProgress.Level++;
+			try {
 			WaitDialog.Text = $"Получение забраковки из Честного знака \r\nЗагружено";
 			WaitDialog.Description = $"С использованием сертификата {client.Name}";
 			// Pages hold 100 entries each. For Total = 250 the requests use StartFrom 0, 100 and
@@ -372,8 +381,11 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 						$"Получение забраковки из Честного знака \r\nЗагружено {i * 100} документов из {result.Total}";
 				}
 
-			IsAsyncOperationInProgress.Level--;
 			return docs;
+			}
+			finally {
+				IsAsyncOperationInProgress.Level--;
+			}
 		}
 		public async Task<bool> ProcessReject(ISessionAsync sessionAsync, List<Rejections> rejections)
 		{
@@ -433,7 +445,12 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 		{
 			while (!CloseCancellation.Token.IsCancellationRequested) {
 				if (IsActive) {
-					await GetUsed();
+					try {
+						await GetUsed();
+					}
+					catch (Exception e) {
+						Log.Error("Ошибка обмена данными", e);
+					}
 				}
 
 				// Checked again after the call so a close during the request ends the loop without
