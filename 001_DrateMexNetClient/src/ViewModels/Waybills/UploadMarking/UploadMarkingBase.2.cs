@@ -298,7 +298,12 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 				DocumentDate = displacement.Date,
                 Orders = new MoveOrderDetail {
                     Items = sgtinActions.Select(x => {
-                        // Every action is sent as an SGTIN, even if it is an SSCC package.
+                        // SSCC packages are sent as SSCC values, everything else as an SGTIN.
+                        if (x.IsSscc) {
+                            return (SsccOrSgtin) new SsccValue {
+                                Value = x.Sscc
+                            };
+                        }
                         return new SgtinValue {
                             Value = x.Sgtin
                         };
