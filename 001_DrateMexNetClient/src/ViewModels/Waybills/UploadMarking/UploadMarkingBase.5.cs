@@ -34,8 +34,11 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking;
 
 public partial class UploadMarkingBase : ViewAware
 {
+	private UploadItem _ticketRequestItem;
+
 	void EditUploadItemChanged(UploadItem item)
 	{
+		_ticketRequestItem = item;
 		// A null selection loads an empty detail list rather than leaving the previous entry's
 		// rows.
 		Details.Load(item?.Details ?? Array.Empty<UploadDetail>());
@@ -74,6 +77,8 @@ public partial class UploadMarkingBase : ViewAware
 			.Do(_ => GetTicketInProgress.Level--, _ => GetTicketInProgress.Level--)
 			.Subscribe(x => {
 				var item1 = x.document;
+				if (item1 != _ticketRequestItem)
+					return;
 				var document = x.response;
 				var connect = x.connect;
 				if (document == null) {
