@@ -121,11 +121,10 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 							&& l.IsSscc && l.DocId == wayBill)
 					.ToListAsync();
 					var ssccIds = sscc.Select(l => l.Sscc).ToArray();
-					// Merges in every address-filtered sent action, across all waybills, whose
-					// SSCC is not already in the list. A box seen on another waybill is therefore
-					// added to this waybill's batch too.
+					// Merges in this waybill's address-filtered sent actions whose SSCC is not
+					// already in the list.
 					foreach (var item in wayBillSedWThisAddress) {
-						if (!ssccIds.Contains(item.s.Sscc))
+						if (item.w.Id == wayBill && !ssccIds.Contains(item.s.Sscc))
 							sscc.Add(item.s);
 					}
 					var ssccIdsList_2 = sscc.Select(l => l.Sscc).ToArray();
@@ -169,7 +168,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 					.ToListAsync();
 					var ssccIds = sscc.Select(l => l.Sgtin).ToArray();
 					foreach (var item in shippingSedWThisAddres) {
-						if (!ssccIds.Contains(item.s.Sgtin))
+						if (item.w.Id == wayBill && !ssccIds.Contains(item.s.Sgtin))
 							sscc.Add(item.s);
 					}
 					var ssccIdsList_2 = sscc.Select(l => l.Sgtin).ToArray();
@@ -210,11 +209,10 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 					.Select(l => l.First())
 					.ToListAsync();
 				var returnIds = returnDocuments.Select(l => l.Id).ToArray();
-				// RETURN_FROM_RETAIL selects Aggregation actions and otherwise Removal. When both
-				// types are requested, only Aggregation is used, so cancellation actions are not
-				// fetched.
+				// RETURN_FROM_RETAIL selects Aggregation actions and RETURN_CANCELLATION selects
+				// Removal. When both types are requested, both kinds are fetched.
 				var returnActions = await sessionAsync.Query<SgtinAction>()
-					.Where(l => returnIds.Contains(l.DocId) && l.IsSscc && (types.Contains(DocumentType.RETURN_FROM_RETAIL) ? l.Action == Aggregation : l.Action == Removal))
+					.Where(l => returnIds.Contains(l.DocId) && l.IsSscc && ((types.Contains(DocumentType.RETURN_FROM_RETAIL) && l.Action == Aggregation) || (types.Contains(DocumentType.RETURN_CANCELLATION) && l.Action == Removal)))
 					.ToListAsync();
 				// Whole return documents are listed only for RETURN_FROM_RETAIL. A cancellation
 				// alone lists only the code batches.
@@ -301,11 +299,10 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 					foreach (var sgtin in sgtinGroups) {
 						var docSgtinDetail = sgtin.First(x => inventory2Docs.Any(l => l.Id == x.DocId));
 						var inventory2Doc = inventory2Docs.First(l => l.Id == docSgtinDetail.DocId);
-						// The per-DocId batch takes every action of that document and type from
-						// docSgtins, not only those in this SSCC group. A document that spans
-						// several boxes is therefore added once per box with the same full set.
+						// The per-DocId batch takes only that document's actions in this SSCC
+						// group.
 						sgtin.GroupBy(l => l.DocId)
-							.Select(x => new KeyValuePair<Guid, SgtinAction[]>(x.Key, docSgtins.Where(q => q.DocId == x.First().DocId).ToArray()))
+							.Select(x => new KeyValuePair<Guid, SgtinAction[]>(x.Key, x.ToArray()))
 							.ForEach(x => uploadItems.Add(new UploadItem(inventory2Doc, x.Key, x.Value)));
 					}
 				}
