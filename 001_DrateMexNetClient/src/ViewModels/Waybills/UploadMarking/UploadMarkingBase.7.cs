@@ -408,8 +408,8 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
                         var productCodes = docSgtins
                             .Where(x => !x.RequestId.HasValue || x.RequestId == Guid.Empty)
                             .Where(x => x.ConfirmId == null)
-                            .GroupBy(x => x.RequestId)
-                            .ToDictionary(x => x.Key.GetValueOrDefault(),
+                            .GroupBy(x => x.RequestId.GetValueOrDefault())
+                            .ToDictionary(x => x.Key,
                                 x => x.ToArray());
                         productCodes.Each(x => uploadItems.Add(
                             new UploadItem(inventory2Doc, x.Key, x.Value)));
