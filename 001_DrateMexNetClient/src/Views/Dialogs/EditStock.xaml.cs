@@ -125,10 +125,11 @@ namespace DrateMex.Net.Client.Views.Dialogs
 								// 130, supplier 110, base 100, VAT 10% gives
 								// (130-110)/(100*1.1)*100 = 18.18.
 								if (model.Stock.Value.VitallyImportant == true)	{
-									model.RetailMarkup.Value = ((decimal?)((decvalue - model.Stock.Value.SupplierCost.Value) /
-										(model.Stock.Value.ProducerCost.Value * ndsRatio) * 100)).Round(2);
+									if (model.Stock.Value.ProducerCost > 0)
+										model.RetailMarkup.Value = ((decimal?)((decvalue - model.Stock.Value.SupplierCost.Value) /
+											(model.Stock.Value.ProducerCost.Value * ndsRatio) * 100)).Round(2);
 								}
-								else {
+								else if (model.Stock.Value.SupplierCostWithoutNds > 0) {
 									model.RetailMarkup.Value = ((decimal?)((decvalue - model.Stock.Value.SupplierCost.Value) /
 										(model.Stock.Value.SupplierCostWithoutNds.Value * ndsRatio) * 100)).Round(2);
 								}
