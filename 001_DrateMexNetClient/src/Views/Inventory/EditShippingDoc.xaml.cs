@@ -48,7 +48,7 @@ namespace DrateMex.Net.Client.Views.Inventory
 					return;
 				// The blackout is added only when the accounting date is not before the document
 				// date, so the selected date never falls inside a blacked-out range.
-				if (x.AccountingDate >= x.Date.Date) {
+				if (x.AccountingDate >= x.Date.Date && x.Date.Date > DateTime.MinValue) {
 					Doc_AccountingDate.BlackoutDates.Clear();
 					// Blocks every day before the document date, e.g. a document dated the 10th
 					// blocks everything through the 9th.
