@@ -54,8 +54,10 @@ namespace DrateMex.Net.Client.Views.Inventory
                 Model.Check.Subscribe(c => {
                     // The return-quantity column appears only on a return check; it is inserted at
                     // index 9, so the grid must already hold at least nine columns.
-                    if (c != null && c.CheckType == CheckType.CheckReturn)
-                        Lines.Columns.Insert(9, AvialibleReturn);
+                    if (c != null && c.CheckType == CheckType.CheckReturn) {
+                        if (!Lines.Columns.Contains(AvialibleReturn))
+                            Lines.Columns.Insert(9, AvialibleReturn);
+                    }
                     else {
                         // IndexOf returns -1 when the column is not present, so leaving a
                         // non-return check with no column is a no-op.
