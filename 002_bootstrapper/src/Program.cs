@@ -127,9 +127,20 @@ namespace bootstrapper
             var writer = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite);
             await resp.Content.CopyToAsync(writer);
             writer.Close();
-            // Both archives of one architecture extract into the same folder; ExtractToDirectory
-            // throws if a file there already exists.
-            System.IO.Compression.ZipFile.ExtractToDirectory(filename, Path.Combine(dir.FullName, targetDir));
+            // Both archives of one architecture extract into the same folder; a file that already
+            // exists there is overwritten.
+            using (var archive = System.IO.Compression.ZipFile.OpenRead(filename))
+                foreach (var entry in archive.Entries)
+                {
+                    var entryPath = Path.Combine(dir.FullName, targetDir, entry.FullName);
+                    if (string.IsNullOrEmpty(entry.Name))
+                    {
+                        Directory.CreateDirectory(entryPath);
+                        continue;
+                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                    System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, entryPath, true);
+                }
             return writer;
         }
 
