@@ -11,6 +11,10 @@ namespace DrateMex.Net.Client.Models.Commands.Migrations
 
 		public void Up(DbConnection connection)
 		{
+			// information_schema and the schema-qualified ALTER TABLE are MySQL only.
+			if (NHHelper.IsSqlite(connection))
+				return;
+
 			var constraint = connection.Query(@"SELECT 1
 				FROM information_schema.REFERENTIAL_CONSTRAINTS
 				WHERE CONSTRAINT_SCHEMA = 'data'
