@@ -12,6 +12,10 @@ namespace DrateMex.Net.Client.Models.Commands.Migrations
 
 		public void Up(DbConnection connection)
 		{
+			// information_schema is MySQL only; SQLite databases are left as they are.
+			if (connection.IsSqlite())
+				return;
+
 			// The foreign key is dropped before its index, and only while information_schema still
 			// lists it, so a rerun does nothing.
 			var bonusConstraint = connection.Query(@"SELECT *
