@@ -388,10 +388,9 @@ namespace DrateMex.Net.Client.Models.Hardware
 					}
 					else
 					{
-						// A line whose Multiplicity is not 1 is registered as one position with at
-						// most one marking code; SingleOrDefault throws if the line has more than
-						// one.
-						PrintLine(driver, line, varTaxType, line.GetCheckQuntity(line.Quantity), line.Sgtins.SingleOrDefault(), arrSenderInfoFFD1_20);
+						// A line whose Multiplicity is not 1 is registered as one position with its
+						// first marking code, if any.
+						PrintLine(driver, line, varTaxType, line.GetCheckQuntity(line.Quantity), line.Sgtins.FirstOrDefault(), arrSenderInfoFFD1_20);
 					}
 
 					if (line.DiscontSum > 0)
