@@ -72,5 +72,25 @@ namespace DrateMex.Net.Tests
 				Assert.Equal(1, connection.ExecuteScalar<int>("select count(*) from information_schema.key_column_usage where table_schema = 'data' and table_name = 'checklines' and referenced_table_name = 'checks'"));
 			}
 		}
+
+		[Fact]
+		public void Held_check_reserve_is_logged_beside_an_earlier_log_of_its_stock()
+		{
+			AppBootstrapper.InitDatabase(config);
+			using (var connection = TestDatabase.Open()) {
+				var stock = Guid.NewGuid().ToString();
+				var check = Guid.NewGuid().ToString();
+				connection.Execute("insert into Stocks (Id, Quantity, IsNew) values (@stock, 10, 0)", new { stock });
+				// The log row that ReservedQuantity writes for a stock, under the stock's own id.
+				connection.Execute("insert into StockLogs (Id, StockId, Property, Value) values (@stock, @stock, 'ReservedQuantity', '1')", new { stock });
+				connection.Execute("insert into Checks (Id, Date, Status, Number) values (@check, @date, 1, 5)", new { check, date = DateTime.Today });
+				connection.Execute("insert into CheckLines (Id, DocId, GuidStockId, Quantity) values (@line, @check, @stock, 3)", new { line = Guid.NewGuid().ToString(), check, stock });
+
+				new ReserveForDelayedChecks().Up(connection);
+
+				Assert.Equal(7m, connection.ExecuteScalar<decimal>("select Quantity from Stocks where Id = @stock", new { stock }));
+				Assert.Equal(2, connection.ExecuteScalar<int>("select count(*) from StockLogs where StockId = @stock", new { stock }));
+			}
+		}
 	}
 }
