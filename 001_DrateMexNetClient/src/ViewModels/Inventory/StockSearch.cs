@@ -219,11 +219,11 @@ WHERE st.Quantity > 0 AND st.Hidden = 0
 			var promotions = s.Query<StockPromotion>();
 			var mpromotions = s.Query<MPromotion>();
 
-			// Only promotions that began more than a day ago and have not yet ended count. They
+			// Only promotions that have begun and have not yet ended count. They
 			// are grouped by stock so each stock looks up all its active promotions at once.
 			var stockPromotionsInfo = promotions.Join(mpromotions, i => (uint)i.PromotionId, i => i.Id,
 				(stockPromotions, mpromotions) => new {stockPromotions, mpromotions})
-				.Where(x => x.stockPromotions.PromotionBegin < DateTime.Now.AddDays(-1) && x.stockPromotions.PromotionEnd > DateTime.Now)
+				.Where(x => x.stockPromotions.PromotionBegin <= DateTime.Now && x.stockPromotions.PromotionEnd > DateTime.Now)
 				.GroupBy(x => x.stockPromotions.StockId)
 				.ToDictionary(x => x.Key);
 			var stocksIds = items.Select(x => x.Id).ToList();
