@@ -270,7 +270,7 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 
 
             Promotions.Value = await Query(s => s.Query<Models.Inventory.Bonus.StockPromotion>()
-                .Where(x => x.StockId == Stock.Value.Id && x.PromotionBegin < DateTime.Now.AddDays(-1) && x.PromotionEnd > DateTime.Now)
+                .Where(x => x.StockId == Stock.Value.Id && x.PromotionBegin <= DateTime.Now && x.PromotionEnd > DateTime.Now)
                 .Cast<Models.Inventory.Bonus.StockPromotion>()
                 .ToList());
         }
