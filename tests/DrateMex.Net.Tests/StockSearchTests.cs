@@ -13,6 +13,7 @@ using DrateMex.Net.Client.Models.Results;
 using DrateMex.Net.Client.ViewModels;
 using DrateMex.Net.Client.ViewModels.Dialogs;
 using DrateMex.Net.Client.ViewModels.Inventory;
+using DrateMex.Net.Client.ViewModels.Inventory.Cashbox;
 using Xunit;
 using App = DrateMex.Net.Client.Models.App;
 
@@ -163,6 +164,18 @@ namespace DrateMex.Net.Tests
 			NewStock("Аспирин", 5, 120);
 			using (var connection = TestDatabase.Open())
 				new Client.Models.Commands.Migrations.SgtinChangeStatus().Up(connection);
+		}
+
+		// The till's lot choice of a scan: a lot no longer in the database is listed as it came.
+		[Fact]
+		public async Task Lot_choice_of_a_scan_lists_its_lots_also_when_one_is_no_longer_in_the_database()
+		{
+			IoC.GetInstance = (type, key) => null;
+			var lot = NewStock("Аспирин", 5, 120m);
+			var gone = new Stock { Product = "Аспирин", Address = address, Status = StockStatus.Available, Quantity = 1, RetailCost = 120m };
+			var dialog = new SelectStock(new List<Stock> { gone, lot });
+			await dialog.Load();
+			Assert.Equal(new[] { gone.Id, lot.Id }, dialog.Items.Value.Select(x => x.Id));
 		}
 	}
 }
