@@ -409,15 +409,23 @@ namespace DrateMex.Net.Tests
 			var shell = Shell(env);
 			shell.Navigate(new AnsweredCatalogLists());
 			var screen = await Top<AnsweredCatalogLists>(shell);
+			var closePicker = true;
 			env.ResultRunner = async x => {
 				var model = ((DialogResult)x).Model;
 				if (model is AddCatalogList add) {
 					add.Item.Name = "Жаропонижающие";
 					await add.OK();
 				}
-				// The picker: the user selects the first two rows of the grid and presses Enter.
+				// The picker: the user selects the first two rows of the grid and presses Enter. The first time, the user
+				// closes the window instead; a cancelled dialog throws, as DialogResult's does.
 				else if (model is Catalogs picker) {
 					picker.SelectedItems.AddRange((await Shown(() => Open(picker).Items.Value, v => v?.Count == 3)).Take(2));
+					if (closePicker) {
+						closePicker = false;
+						if (picker.WasCancelled)
+							throw new OperationCanceledException();
+						return;
+					}
 					picker.EnterItem();
 				}
 				else
@@ -429,6 +437,8 @@ namespace DrateMex.Net.Tests
 
 			await screen.Add();
 			var edit = await Top<EditCatalogList>(shell);
+			await Assert.ThrowsAnyAsync<OperationCanceledException>(edit.Add);
+			Assert.Empty(edit.Lines);
 			await edit.Add();
 			Assert.Equal(new[] {"Аспирин 500 мг", "Аспирин кардио 100 мг"}, edit.Lines.Select(x => x.CatalogName));
 			edit.CurrentLine.Value = edit.Lines[0];
