@@ -135,6 +135,27 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
+		public async Task Goods_report_totals_a_surplus_and_a_shortage_stocktaking_each_in_its_section()
+		{
+			// Counted 12 of 10, then 10 of 12: 2 x 60 / 2 x 100 in and out.
+			foreach (var fact in new[] { 12u, 10u }) {
+				var doc = new Inventory2Doc(address, app, login);
+				await env.Session(s => doc.Create(s, app, login));
+				doc.Lines.Add(new Inventory2Line(doc, await env.Query(s => s.Get<Stock>(stock.Id)), fact));
+				doc.UpdateStat();
+				await env.Session(s => s.Update(doc));
+				await env.Session(s => s.Load<Inventory2Doc>(doc.Id).Post(s, login));
+			}
+			var report = new GoodsReport { Addresses2 = { Value = Selected(address, true) } };
+			report.Begin.Value = report.End.Value = DateTime.Today;
+
+			var rows = await env.Query(report.LoadData);
+
+			Assert.Equal(new[] { (4, 120m, 200m), (14, 120m, 200m) }, rows.Where(x => x.Description?.StartsWith("   Итого по документу Инвентаризация 2") == true)
+				.Select(x => (x.Sort1, x.SupplierSum.Value, x.RetailSum.Value)));
+		}
+
+		[Fact]
 		public void Addresses_listed_but_none_selected_give_no_movement()
 		{
 			SellAndWriteOff();
