@@ -125,6 +125,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
                     loaded.Delete(s);
                 }
             });
+            SelectedItems.Clear();
 
             UpdateData();
         }
