@@ -118,6 +118,38 @@ namespace DrateMex.Net.Tests
 				(item.ShipperId, item.DateOfManufacture, item.InventoryDate, item.WaitConfirmSgtinQuantity));
 		}
 
+		// EditInventoryDoc2.Search: with the user's answer to go on picking.
+		private class PartialInventorySearch : StockSearch
+		{
+			public PartialInventorySearch(Address address, Func<List<Stock>, StockSearch, Task> picked)
+				: base(address, "", Mode.Inventory, false, picked) { }
+
+			public override bool Confirm(string question) => false;
+		}
+
+		[Fact]
+		public async Task Partial_inventory_takes_the_picked_lot_with_its_unavailable_codes()
+		{
+			var stock = NewStock("Аспирин", 5, 120);
+			(stock.KatMark, stock.Gtin) = (1, "04601234567893");
+			await env.Session(s => {
+				s.Update(stock);
+				for (var i = 1; i <= 2; i++)
+					s.Save(new Client.Models.HonestSign.Sgtin(stock.Gtin + "SERIAL000000" + i, stock) { IsNotAvailable = true });
+			});
+			string picked = null;
+			var search = new PartialInventorySearch(address, (stocks, _) => {
+				picked = Names(stocks);
+				return Task.CompletedTask;
+			});
+			var items = await Open(search, search.Items.Skip(1).Where(x => x != null));
+			// The search shows the lot less its 2 unavailable codes; the inventory gets its whole quantity.
+			Assert.Equal("Аспирин 3", Names(items));
+			search.CurrentItem.Value = items.Single();
+			search.EnterItem();
+			Assert.Equal("Аспирин 5", picked);
+		}
+
 		[Fact]
 		public async Task Till_chooser_lists_the_lots_of_the_product_soonest_expiry_first_and_filters_by_text()
 		{
