@@ -536,6 +536,30 @@ namespace DrateMex.Net.Tests
 		}
 
 		[Fact]
+		public async Task Waybill_confirms_a_scanned_code_after_another_line_got_all_its_codes_on_the_marking_screen()
+		{
+			var waybill = new Waybill { Address = address, AddressName = address.Name, DocumentDate = DateTime.Today, ProviderDocumentId = "4712" };
+			foreach (var (product, gtin) in new[] { ("Аспирин", "04601234567893"), ("Бинт", "04607000000019") })
+				waybill.Lines.Add(new WaybillLine { Waybill = waybill, Product = product, Gtin = gtin, Barcode = gtin.Substring(1), KatMark = 1, Quantity = 1 });
+			// The first line's code was confirmed on the marking screen, which leaves the line itself unconfirmed.
+			await env.Session(s => {
+				s.Save(waybill);
+				foreach (var line in waybill.Lines)
+					s.Save(line);
+				var done = new SgtinAction("04601234567893SERIAL0000001", waybill.Lines[0]) { Status = SgtinActionStatus.Ready };
+				done.Confirm();
+				s.Save(done);
+			});
+			var list = await Open(new WaybillsViewModel());
+			list.CurrentWaybill.Value = (await Loaded(list.Waybills)).Single();
+			list.EnterWaybill();
+			var editor = await Editor<WaybillDetails2>();
+			var scan = typeof(WaybillDetails2).GetMethod("HandleBarcode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			await (Task)scan.Invoke(editor, new object[] { "04607000000019SERIAL0000001" });
+			Assert.True(env.Query(s => s.Query<WaybillLine>().Single(x => x.Product == "Бинт").Confirmed).Result);
+		}
+
+		[Fact]
 		public async Task Manual_waybill_takes_a_scanned_product_once_confirms_the_second_scan_and_posts()
 		{
 			var product = new Product("Аспирин");
