@@ -419,6 +419,20 @@ namespace DrateMex.Net.Tests
 			Assert.All(new[] { Code(1), Code(2) }, x => Assert.Equal(Pharmacy, server.Sgtins[x].Owner));
 		}
 
+		// A box of a closed waybill belongs to none of its lines, so returning it alone makes no return document.
+		[Fact]
+		public async Task Return_of_a_box_alone_makes_no_document()
+		{
+			var waybill = new Waybill { ProviderDocumentId = "П-18", DocumentDate = SystemTime2.Today(), Address = address, Status = WaybillStatus.Closed };
+			await env.Session(s => s.Save(waybill));
+			env.Login.Value = login;
+			env.App.Value = app;
+			var screen = await Open();
+
+			Assert.Empty(await screen.CreateReturnToSupplier(new[] { new SgtinAction("046012345678901234", waybill) }));
+			Assert.Empty(await env.Query(s => s.Query<ReturnDoc>().ToList()));
+		}
+
 		[Fact]
 		public void Sgtin_states_change_on_sale_and_writeoff()
 		{
