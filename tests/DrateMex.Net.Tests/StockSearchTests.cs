@@ -20,7 +20,7 @@ using App = DrateMex.Net.Client.Models.App;
 namespace DrateMex.Net.Tests
 {
 	// The lot choosers whose raw SQL reads the stocks columns by the first commit's names: the documents' stock search
-	// (StockSearch.LoadItems1) and the till's stock chooser (StockChooser.UnsafeQueryStocks).
+	// (StockSearch.ItemsQuery) and the till's stock chooser (StockChooser.UnsafeQueryStocks).
 	[Collection("Database")]
 	public class StockSearchTests
 	{

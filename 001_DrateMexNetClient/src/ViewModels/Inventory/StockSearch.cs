@@ -111,7 +111,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			WasCancelled = true;
 			TrackDb(typeof(Stock));
 
-			// Any of these signals reruns fnt on the database: a "reload" bus message, a stock
+			// Any of these signals reruns LoadItems on the database: a "reload" bus message, a stock
 			// table change, the overdue flags or the inventory date. The search term is throttled
 			// so typing does not start a query per keystroke.
 			Observable.Merge(Bus.Listen<string>("reload").Cast<object>(),
@@ -120,11 +120,11 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 				.Merge(IsOverdue.Changed())
 				.Merge(InventoryDate.Changed())
 				.Merge(SearchBehavior.ActiveSearchTerm.Changed().Throttle(Consts.TextInputLoadTimeout, UiScheduler))
-				.SelectMany(_ => RxQuery(IsAsyncOperationInProgress, fnt))
+				.SelectMany(_ => RxQuery(IsAsyncOperationInProgress, LoadItems))
 				.Subscribe(Items, CloseCancellation.Token);
 		}
 
-		public IQueryable<Stock> LoadItems1(IStatelessSession s)
+		public IQueryable<Stock> ItemsQuery(IStatelessSession s)
 		{
 			var reassessment = new StringBuilder("");
 			var reassessmentField = new StringBuilder("");
@@ -452,9 +452,9 @@ WHERE st.Quantity > 0 AND st.Hidden = 0
 			TryClose();
 		}
 
-		private List<Stock> fnt(IStatelessSession s)
+		private List<Stock> LoadItems(IStatelessSession s)
 		{
-			var query = LoadItems1(s)
+			var query = ItemsQuery(s)
 				.Where(x => AvailableStatues.Contains(x.Status) && x.Product != null);
 
 			if (CompanyId != null && CompanyId != Guid.Empty)
