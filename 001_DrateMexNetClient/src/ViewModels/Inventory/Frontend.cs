@@ -228,10 +228,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 					var success = false;
 					// Marked goods need their own SGTIN scan. The returned code replaces the
 					// barcode used below.
-					var (sndlBarcode, rndlRawBarcode, iSgtin) = await ScanSgtin(productLine.Stock);
-					barcode = sndlBarcode;
-					rawBarcode = rndlRawBarcode;
-					success = iSgtin;
+					(barcode, rawBarcode, success) = await ScanSgtin(productLine.Stock);
 
 					// This branch works on CurrentLine, not productLine. The quantity grows only
 					// after the first confirmation and is then fully confirmed.
