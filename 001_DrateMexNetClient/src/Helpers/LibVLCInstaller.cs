@@ -29,7 +29,7 @@ namespace DrateMex.Net.Client.Helpers
         {
             var libvlcDir = Path.Combine(config.RootDir, LibVLCDirName);
             var downloadTmpDir = Path.Combine(config.TmpDir, LibVLCDirName);
-            var libvlcZip = Path.Combine(downloadTmpDir, "libvlc.nupkb");
+            var libvlcZip = Path.Combine(downloadTmpDir, "libvlc.nupkg");
             var exactBuildTmpDir = Path.Combine(downloadTmpDir, "build");
 
             if (Directory.Exists(downloadTmpDir))
