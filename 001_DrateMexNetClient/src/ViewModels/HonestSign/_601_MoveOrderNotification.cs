@@ -33,8 +33,8 @@ namespace DrateMex.Net.Client.ViewModels.HonestSign
         }
         
         /// <summary>
-        /// Unlike the properties above, this and PackDetails have no initializer here, so they stay
-        /// null until something assigns them.
+        /// Unlike the properties above, this and PackDetails have no initializer here; the base
+        /// constructor's InitFields creates them.
         /// </summary>
         public NotifyValue<IList<JsonSgtin>> Sgtins { get; set; }
         public NotifyValue<IList<SsccDetailItemDoc>> PackDetails { get; set; }
