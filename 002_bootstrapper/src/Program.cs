@@ -43,13 +43,13 @@ namespace bootstrapper
             {
                 exeName = "DrateMex.Net.x64.exe";
                 dotNetPath = Path.Combine("runtime", "x64");
-                var boosterConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bootstrapper.config");
-                if (File.Exists(boosterConfig))
+                var bootstrapperConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bootstrapper.config");
+                if (File.Exists(bootstrapperConfig))
                     try
                     {
                         // Only the exact text "x86", ignoring surrounding whitespace, switches to
                         // the 32-bit build; any other content keeps x64.
-                        if (File.ReadAllText(boosterConfig)?.Trim() == "x86")
+                        if (File.ReadAllText(bootstrapperConfig)?.Trim() == "x86")
                         {
                             exeName = "DrateMex.Net.x86.exe";
                             dotNetPath = Path.Combine("runtime", "x86");
@@ -152,11 +152,11 @@ namespace bootstrapper
             // never reads the config.
             if (IntPtr.Size == 8)
             {
-                var boosterConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bootstrapper.config");
-                if (File.Exists(boosterConfig))
+                var bootstrapperConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bootstrapper.config");
+                if (File.Exists(bootstrapperConfig))
                     try
                     {
-                        is32OnNet4 = File.ReadAllText(boosterConfig)?.Trim() == "x86";
+                        is32OnNet4 = File.ReadAllText(bootstrapperConfig)?.Trim() == "x86";
                     }
                     catch (Exception e)
                     {
