@@ -326,30 +326,5 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
 				throw new EndUserException("Требуется подтверждение всех КИЗ (кодов маркировки)");
 			return null;
 		}
-
-		/// <summary>
-		/// Unlike NeedScan, this checks every line and does not skip MarkRu lines.
-		/// </summary>
-		private static async Task<bool> IsNeedScanWriteOff(SlimScreen screen, BaseDoc doc,
-			MarkingCheckMode mode)
-		{
-			var hasSscc = await screen.Env.Session(s => SgtinAction.HasSscc(s, doc));
-			if (hasSscc)
-				return false;
-
-			var sgtinActions = await screen.Env.Session(s => SgtinAction.LoadSgtinActions(s, doc)
-				.Where(x => x.Confirmed)
-				.ToList());
-
-			foreach (var line in doc.GetLines())
-			{
-				var confirmed = sgtinActions.Count(x => x.DocLineId == line.Id);
-				if (line.IsMarking
-					&& !MarkingUtils.CheckSgtinCount(line, confirmed, mode))
-					return true;
-			}
-
-			return false;
-		}
 	}
 }
