@@ -249,9 +249,7 @@ namespace DrateMex.Net.Client.ViewModels
                 return;
             }
 
-            var order = "";
-            if (filter.Any())
-                order += "where " + filter.Implode(" and ");
+            var order = "where " + filter.Implode(" and ");
 
             var request = new DrateMex.Contract.ReportRequest(order, parameters);
 
