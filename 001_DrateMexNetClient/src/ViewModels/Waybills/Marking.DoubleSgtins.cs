@@ -45,7 +45,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills
                 {
                     _deletedSgtinActions.Add(deletedsgtinAction);
                     SgtinActions.Remove(deletedsgtinAction);
-                    lookup[Lines.First(x => x.Id == deletedsgtinAction.DocLineId).Id].Remove(deletedsgtinAction);
+                    lookup[deletedsgtinAction.DocLineId].Remove(deletedsgtinAction);
                     // The line count is the confirmed unit codes on that line minus all duplicates
                     // marked for removal on it. For example, 5 confirmed with 2 removed gives 3.
                     Lines.First(x => x.Id == deletedsgtinAction.DocLineId).CountSgtins =
