@@ -27,8 +27,8 @@ namespace Common.NHibernate
                 sqlLength = matches[0].Index;
             // A parameter name listed again later keeps its first value.
             var nameToValue = matches
-                .GroupBy(c => c.Groups["name"].Value)
-                .ToDictionary(g => g.Key, g => Convert(g.First().Groups["value"].Value, g.First().Groups["type"].Value));
+                .GroupBy(c => c.Groups["name"].Value, (name, listings) => listings.First())
+                .ToDictionary(c => c.Groups["name"].Value, m => Convert(m.Groups["value"].Value, m.Groups["type"].Value));
             var referenceReg = new Regex(@"(?<name>\?p\d+)");
             return PatchSql(referenceReg, sql, sqlLength, nameToValue);
         }
