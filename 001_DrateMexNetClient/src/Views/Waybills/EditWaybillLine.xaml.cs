@@ -36,16 +36,16 @@ namespace DrateMex.Net.Client.Views.Waybills
 					// keeps everything locked.
 					ChnageState(true);
 					if (line.Waybill.Status != WaybillStatus.Closed) {
-						var catalogPricing = Model.Login.HasPermission("WaybillPricing");
-						// Without the pricing permission, retail cost and markup stay read-only
-						// even when the rest is editable.
-						Item_RetailCost.IsReadOnly = !catalogPricing;
-						Item_RetailMarkup.IsReadOnly = !catalogPricing;
 						if (line.Waybill.IsEditableOrCreatedByUser) {
 							ChnageState(false);
 							Item_Producer.IsReadOnly = true;
 							Item_Product.IsReadOnly = true;
 						}
+						var catalogPricing = Model.Login.HasPermission("WaybillPricing");
+						// Without the pricing permission, retail cost and markup stay read-only
+						// even when the rest is editable.
+						Item_RetailCost.IsReadOnly = !catalogPricing;
+						Item_RetailMarkup.IsReadOnly = !catalogPricing;
 						// Quantity and marking type come from the supplier on received waybills,
 						// so they are locked there.
 						if (!line.Waybill.IsCreatedByUser) {
