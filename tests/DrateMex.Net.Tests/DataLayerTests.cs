@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
 using DrateMex.Net.Client;
+using DrateMex.Net.Client.Models.Commands.Migrations;
 using DrateMex.Net.Client.Models.Inventory;
 using DrateMex.Net.Client.Models.Migrations;
 using Xunit;
@@ -70,6 +71,17 @@ namespace DrateMex.Net.Tests
 
 				Assert.Equal(0, connection.ExecuteScalar<int>("select count(*) from checklines"));
 				Assert.Equal(1, connection.ExecuteScalar<int>("select count(*) from information_schema.key_column_usage where table_schema = 'data' and table_name = 'checklines' and referenced_table_name = 'checks'"));
+
+				// The order keys of an older database, whose deleted orders this client no longer maps: a sent line
+				// whose order is gone no longer stops them.
+				connection.Execute("create table deletedorders (Id int unsigned not null primary key)");
+				connection.Execute("create table deletedorderlines (Id int unsigned not null primary key, OrderId int unsigned not null)");
+				connection.Execute("insert into sentorderlines (OrderId) values (5)");
+
+				new FixFKSentOrder().Up(connection);
+
+				Assert.Equal(0, connection.ExecuteScalar<int>("select count(*) from sentorderlines"));
+				Assert.Equal(2, connection.ExecuteScalar<int>("select count(*) from information_schema.referential_constraints where constraint_schema = 'data' and constraint_name in ('fk_sendorder_sendorderlines', 'fk_deleteorder_deleteorderlines')"));
 			}
 		}
 

@@ -15,6 +15,14 @@ namespace DrateMex.Net.Client.Models.Commands.Migrations
 			if (NHHelper.IsSqlite(connection))
 				return;
 
+			// Removes lines whose parent order no longer exists, for both sent and deleted orders,
+			// before the keys that such lines would block are added.
+			connection.Execute(@"DELETE FROM data.sentorderlines
+					WHERE OrderId NOT IN (SELECT ID FROM sentorders);
+
+					DELETE FROM data.deletedorderlines
+					WHERE OrderId NOT IN (SELECT ID FROM deletedorders);");
+
 			var constraint = connection.Query(@"SELECT 1
 				FROM information_schema.REFERENTIAL_CONSTRAINTS
 				WHERE CONSTRAINT_SCHEMA = 'data'
@@ -36,13 +44,6 @@ namespace DrateMex.Net.Client.Models.Commands.Migrations
 				connection.Execute(@"ALTER TABLE data.deletedorderlines
 					ADD CONSTRAINT fk_deleteorder_deleteorderlines FOREIGN KEY (OrderId)
 					REFERENCES data.deletedorders (Id) ON DELETE CASCADE;");
-
-			// Removes lines whose parent order no longer exists, for both sent and deleted orders.
-			connection.Execute(@"DELETE FROM data.sentorderlines
-					WHERE OrderId NOT IN (SELECT ID FROM sentorders);
-
-					DELETE FROM data.deletedorderlines
-					WHERE OrderId NOT IN (SELECT ID FROM deletedorders);");
 		}
 	}
 }
