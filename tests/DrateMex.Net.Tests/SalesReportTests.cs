@@ -140,10 +140,10 @@ namespace DrateMex.Net.Tests
 			string Row(CashiersReportLine x) => $"{x.Cashier} {x.CheckCount} {x.CheckLineCount} {x.Quantity:0} {x.RevenueSum:0} {x.SupplierSum:0}"
 				+ $" {x.MarkupSum:0} {x.MarkupPercent:0.00} {x.AverageCheckSum:0.00} {x.ParticipationPercentage:0} {x.PrioritySum:0} {x.PriorityParticipationPercentage:0}";
 			// Иванова: 2 checks, 3 lines, 4 packs, 100 + 2 x 50 + 100 = 300 on 60 + 80 + 60 = 200, markup 100 = 33.33 % of
-			// revenue; 300 of 400 = 75 %; priority 100 of 200. Петрова: 100 on 60. Total: markup 140 / supply 260.
+			// revenue; 300 of 400 = 75 %; priority 100 of 200. Петрова: 100 on 60. Total: markup 140 / revenue 400, as in the lines.
 			Assert.Equal(new[] { "Иванова 2 3 4 300 200 100 33.33 150.00 75 100 50", "Петрова 1 1 1 100 60 40 40.00 100.00 25 100 50" },
 				rows.OrderBy(x => x.Cashier).Select(Row));
-			Assert.Equal("ИТОГО 3 4 5 400 260 140 53.85 133.33 100 200 100", Row(report.Total.Value.Single()));
+			Assert.Equal("ИТОГО 3 4 5 400 260 140 35.00 133.33 100 200 100", Row(report.Total.Value.Single()));
 			// The drill-down: Иванова's goods (2 x 100 on 60, 2 x 50 on 40), then the lines of one of them.
 			report.CurrentItem.Value = rows.Single(x => x.Cashier == "Иванова");
 			report.EnterItem();
@@ -160,7 +160,7 @@ namespace DrateMex.Net.Tests
 			// With Петрова left out the shares of the rest are summed, not set to 100.
 			report.Cashiers.Value.Single(x => x.Item == petrova.Id).IsSelected = false;
 			Next(report.Items, x => x.Count == 1);
-			Assert.Equal("ИТОГО 2 3 4 300 200 100 50.00 150.00 100 100 50", Row(report.Total.Value.Single()));
+			Assert.Equal("ИТОГО 2 3 4 300 200 100 33.33 150.00 100 100 50", Row(report.Total.Value.Single()));
 		}
 
 		[Fact]

@@ -38,10 +38,12 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
             MarkupSum = items.Sum(x => x.MarkupSum);
             var supplierSum = items.Sum(x => x.SupplierSum);
             SupplierSum = supplierSum;
-            // Markup percent is recomputed from summed amounts rather than averaged, e.g. markup
-            // 25 on supplier 200 gives 12.5; zero supplier sum gives 0.
-            MarkupPercent = supplierSum != 0
-                ? Math.Round(MarkupSum / supplierSum * 100, 2)
+            // Markup percent is recomputed from summed amounts rather than averaged, over the
+            // revenue after discount of every check as in each line, e.g. markup 25 on revenue 200
+            // gives 12.5; zero revenue gives 0.
+            var revenue = RevenueSum + items.Sum(x => x.InternetOrderSum);
+            MarkupPercent = revenue != 0
+                ? Math.Round(MarkupSum / revenue * 100, 2)
                 : 0;
             var promotionSum = items.Sum(x => x.PromotionSum);
             PromotionSum = promotionSum;
