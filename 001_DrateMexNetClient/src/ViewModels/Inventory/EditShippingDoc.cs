@@ -454,8 +454,8 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 			};
 			await ExecuteAsync(new DialogResult(dialogResult, false, false));
 
-			// Quantity and price are applied after the dialog closes; the dialog result is not
-			// checked here, so cancelling relies on the dialog leaving editItem unchanged.
+			// Quantity and price are applied after the dialog closes; a cancelled dialog throws
+			// OperationCanceledException from the await above, so it never reaches the line.
 			var (logs, reserveInfos) = line.Update((uint)editItem.Quantity, editItem.RetailCost.Value);
 
 			string sgtin = null;
