@@ -248,7 +248,7 @@ namespace DrateMex.Net.Client.ViewModels.Inventory
 
 				// KatMark 2 goods scanned by a plain barcode are not confirmed until they have an
 				// SGTIN.
-				if (productLine.Stock.KatMark == 2
+				if (productLine.Stock?.KatMark == 2
 					&& !isSgtinMad
 					&& !productLine.Sgtins.Any()
 				) {
