@@ -87,10 +87,6 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
 
         public async Task Ok()
         {
-            // Set before validation, so leaving after the warning below still reports the dialog
-            // as not cancelled.
-            WasCancelled = false;
-
             if (IsNewSet.Value)
             {
                 if (!CurrentDiscountType.HasValue)
@@ -137,6 +133,9 @@ namespace DrateMex.Net.Client.ViewModels.Dialogs
                         });
                     });
                 }
+            // Set only once the cards are dealt with, so leaving after the warning above reports
+            // the dialog as cancelled.
+            WasCancelled = false;
             TryClose();
         }
     }
