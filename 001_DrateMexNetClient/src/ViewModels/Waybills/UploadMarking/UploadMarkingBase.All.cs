@@ -34,7 +34,8 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 			var uploadItems = new List<UploadItem>();
 			if (types.Contains(DocumentType.RECEIPT)) {
 				// The query yields one row per waybill line, so a waybill with several lines
-				// appears several times. Documents with no address always pass. With addressIds
+				// appears several times; the loop below takes each waybill once. Documents with no
+				// address always pass. With addressIds
 				// null, only documents without an address match here, unlike the waybill queries
 				// below, where null means every address.
 				var сonsumptionDocuments = await sessionAsync.Query<WaybillLine>()
@@ -52,7 +53,7 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 					.ToListAsync();
 				// A waybill that has any SSCC remove or aggregation action is skipped as a whole
 				// document. Its codes are listed by the SSCC loop below instead.
-				foreach (var item in сonsumptionDocuments) {
+				foreach (var item in сonsumptionDocuments.GroupBy(l => l.Waybill.Id).Select(g => g.First())) {
 					if (sscc.Any(q => q.DocId == item.Waybill.Id)) {
 						continue;
 					}
