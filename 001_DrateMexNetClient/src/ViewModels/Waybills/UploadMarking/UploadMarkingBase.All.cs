@@ -35,9 +35,8 @@ namespace DrateMex.Net.Client.ViewModels.Waybills.UploadMarking
 			if (types.Contains(DocumentType.RECEIPT)) {
 				// The query yields one row per waybill line, so a waybill with several lines
 				// appears several times; the loop below takes each waybill once. Documents with no
-				// address always pass. With addressIds
-				// null, only documents without an address match here, unlike the waybill queries
-				// below, where null means every address.
+				// address always pass. With addressIds null, only documents without an address
+				// match here, unlike the waybill queries below, where null means every address.
 				var сonsumptionDocuments = await sessionAsync.Query<WaybillLine>()
 					.Fetch(l => l.Waybill)
 					.ThenFetchMany(w => w.Lines)
